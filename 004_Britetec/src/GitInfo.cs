@@ -1,0 +1,10 @@
+namespace Britetec
+{
+	/// <summary>
+	/// Has no state or members beyond a public parameterless constructor.
+	/// </summary>
+	public sealed class GitInfo
+	{
+		public GitInfo() { }
+	}
+}

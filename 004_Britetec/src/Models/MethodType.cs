@@ -1,0 +1,15 @@
+namespace Britetec.Models
+{
+    /// <summary>
+    /// Values are explicit so stored or transmitted numbers keep their meaning.
+    /// </summary>
+    public enum MethodType
+    {
+        BOOT = 0,
+        BENCH = 1,
+        OBD = 2,
+        DATALOGS = 3,
+        DTC = 4,
+        UNLOCK = 5,
+    }
+}

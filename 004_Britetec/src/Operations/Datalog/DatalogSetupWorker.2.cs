@@ -1,0 +1,220 @@
+using NLog;
+using System;
+using System.ComponentModel;
+using System.Linq;
+using System.Windows.Threading;
+using Britetec.Controllers;
+using Britetec.Exceptions;
+using Britetec.Hardware.Exceptions;
+using Britetec.Models;
+using static Britetec.Hardware.BritetecInterface;
+using Britetec.Hardware.Scripts;
+using Britetec.Hardware.Exceptions.CmdClient;
+using Britetec.Models.TCPClient.Commands.CmdClient;
+
+namespace Britetec.Operations.Datalog
+{
+    /// <summary>
+    /// Runs a datalog setup script on the interface in the background and forwards interface
+    /// messages to the progress cluster while it runs.
+    /// </summary>
+    sealed class DatalogSetupWorker : AbstractOperationWorker
+    {
+        private static readonly Logger Log = LogManager.GetCurrentClassLogger();
+
+        public event RunWorkerCompletedEventHandler OnDatalogSetupCompletedAsync;
+
+        private readonly ATDatalogScript datalogScript;
+        private readonly ATProtocol protocol;
+
+        public DatalogSetupWorker(
+            MwProxy mwProxy,
+            Dispatcher dispatcher,
+            ATDatalogScript datalogScript,
+            ATProtocol protocol,
+            String initialMessage)
+            : base(mwProxy, dispatcher, initialMessage)
+        {
+            this.datalogScript = datalogScript;
+            this.protocol = protocol;
+        }
+
+        protected override void DoWork(object sender, DoWorkEventArgs e)
+        {
+            InitializeUpdateClusterProgressCompleteColumn();
+            ReportProgress(-1);
+            MiddleWareProxy.UnlockIfNeeded();
+
+            // Subscribed before the script starts so messages raised during execution reach the
+            // cluster; the handler is removed in RunWorkerCompleted, not here.
+            MiddleWareProxy.Interface.MessageEvent += OnMessageEventAsync;
+            try
+            {
+                DoWorkCore(sender, e);
+
+                if (CancellationPending)
+                {
+                    Log.Warn("Operation was cancelled, reporting to BackgroundWorker thread");
+                    e.Cancel = true;
+                }
+            }
+            catch (ScriptCancelledException )
+            {
+                Log.Warn("Operation was cancelled from user which is not a real exception, stepping out.");
+                e.Cancel = true;
+            }
+            catch (ScriptVrMissingException exc)
+            {
+                Log.Warn("VR is missing, stepping out.");
+                e.Cancel = true;
+                throw exc;
+            }
+            catch (ScriptException exc)
+            {
+                Log.Error(exc, "Unexpected exception during ScriptExecutor.");
+                throw exc;
+            }
+            finally
+            {
+                // Runs on every path, including rethrows; RunWorkerCompleted calls it again, so it
+                // has to tolerate a second call.
+                UnInitializeUpdateClusterProgressCompleteColumn();
+            }
+
+        }        
+
+        protected override void DoWorkCore(object sender, DoWorkEventArgs e)
+        {
+            MiddleWareProxy.Interface.ExecuteScript(datalogScript, this, null, protocol, Operation);
+        }
+
+        protected override void RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            // Subscribers are told first, before the progress column and message handler are torn
+            // down.
+            OnDatalogSetupCompletedAsync?.Invoke(sender, e);
+
+            UnInitializeUpdateClusterProgressCompleteColumn();
+            MiddleWareProxy.Interface.MessageEvent -= OnMessageEventAsync;
+
+            if (e.Error != null)
+            {
+                String errorMessage = null;
+                bool errorMessageIsHighlighted = true;
+
+                // Checked before the broader InterfaceException, so command errors get the command
+                // and code in their message.
+                if (e.Error is InterfaceCommandException ice)
+                {
+                    // ECU communication errors set no message and fall through to the generic text
+                    // below.
+                    if (ice.Code != InterfaceCommandException.ErrorCode.ERROR_COMMUNICATION_ECU)
+                    {
+                        errorMessage = string.Format(
+                            Properties.Resources.InterfaceCommandReturnedError,
+                            ice.Command,
+                            ice.Code);
+                        Log.Error(
+                            $"InterfaceCommandException with code '{ice.Code}' was thrown from command '{ice.Command}'.",
+                            errorMessage);
+                    }                     
+                }
+                else if (e.Error is InvalidClientIpServerError)
+                {
+                    errorMessage = Properties.Resources.InvalidClientIpServerError + Environment.NewLine + Environment.NewLine +
+                                   Properties.Resources.PleaseRestartApplication;
+                    Log.Error(
+                        $"Invalid client IP exception from middleware was thrown, closing down operation",
+                        errorMessage);
+                    // Only this branch pushes a progress entry; the other branches only log and
+                    // build a message.
+                    AddUpdateClusterProgress(
+                        ProgressType.Error,
+                        errorMessage,
+                        Properties.Resources.NetworkError,
+                        true);
+                }
+                else if (e.Error is InterfaceException ie)
+                {
+                    errorMessage = string.Format(
+                        Properties.Resources.InterfaceReturnedError,
+                        e.Error.Message);
+                    Log.Error($"InterfaceException with message '{e.Error.Message}' was thrown.", errorMessage);
+                }
+                else if (e.Error is ScriptVrMissingException sve)
+                {
+                    errorMessageIsHighlighted = false;
+                    Log.Info($"VR is not available, setting highlighted false");
+                }
+                else if (e.Error is ScriptException se)
+                {
+                    errorMessageIsHighlighted = false;
+                    errorMessage = e.Error.Message;
+                    Log.Error(
+                        $"ScriptException with message '{e.Error.Message}' was thrown.",
+                        errorMessage);
+                }
+                else if (e.Error is MiddleWareException mwe)
+                {
+                    errorMessage = e.Error.Message;
+                    Log.Error(
+                        $"MiddleWareException with message '{e.Error.Message}' was thrown.",
+                        errorMessage);
+                }
+                else if (e.Error is OperationException oe)
+                {
+                    errorMessage = e.Error.Message;
+                    Log.Error(
+                        $"OperationException with message '{e.Error.Message}' was thrown.",
+                        errorMessage);
+                }
+                else if (e.Error != null)
+                {
+                    errorMessage = string.Format(
+                        Properties.Resources.UnexpectedException,
+                        e.Error.Message);
+
+                    Log.Error(
+                        $"Unexpected Exception with message '{e.Error.Message}' was thrown.",
+                        errorMessage);
+                }
+
+                // Lowlighted errors always end up with the generic text, even when a message was
+                // set, e.g. from a ScriptException.
+                if (!errorMessageIsHighlighted || string.IsNullOrEmpty(errorMessage))
+                {
+                    errorMessage = Properties.Resources.OperationCompletedWithErrors;
+
+                    Log.Error(
+                        $"No dedicated error message is available, using lowlighted generic one instead.");
+                }
+            }
+            else
+            {
+                if (e.Cancelled)
+                {
+                    // e.Error is always null on this branch, so only the text is logged.
+                    Log.Info(e.Error, "Operation was cancelled.");
+
+                    this.AddUpdateClusterAction(
+                        ProgressType.Error,
+                        "" + Properties.Resources.OperationCancelled,
+                        "" + Properties.Resources.ResourceManager.GetString(
+                            "OperationCancelled",
+                            System.Globalization.CultureInfo.InvariantCulture),
+                        true);
+                    // Throws from the completion handler after reporting the cancel; the teardown
+                    // worker returns here instead.
+                    throw new OperationCanceledException();
+                }
+
+                Log.Info("Operation completed.");
+            }
+        }        
+
+        protected override void OnMessageEventAsync(ProgressType type, string messageBase)
+        {
+            this.AddUpdateClusterAction(type, messageBase, messageBase, true);
+        }
+    }
+}

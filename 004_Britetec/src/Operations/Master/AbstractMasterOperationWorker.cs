@@ -1,0 +1,234 @@
+using Britetec.Controllers;
+using Britetec.Exceptions;
+using Britetec.Properties;
+using NLog;
+using System;
+using System.ComponentModel;
+using System.Windows.Threading;
+using Britetec.Hardware.AutotunerInterface;
+using Britetec.Hardware.Exceptions;
+
+namespace Britetec.Operations.Master
+{
+    internal abstract class AbstractMasterOperationWorker : AbstractOperationWorker
+    {
+        private static readonly Logger LOG = LogManager.GetCurrentClassLogger();
+        private RunWorkerCompletedEventHandler workerCompletedEvent;
+        private int downloadPosition = 0;
+        private int downloadCurSize = 0;
+        private int downloadTotalSize = 0;
+        private uint slaveId;
+
+        public AbstractMasterOperationWorker(MwProxy aMiddleWareProxy, Dispatcher aDispatcher, string aCustomLogoPath, uint aSlaveId)
+            : base(aMiddleWareProxy, aDispatcher, aCustomLogoPath)
+        {
+            SlaveId = aSlaveId;
+        }
+
+        /// <summary>
+        /// Lock-free add. It builds a new combined delegate from the current value and stores it
+        /// only if the field still holds that value. If another thread changed the field meanwhile,
+        /// the loop retries from the newer value, so no concurrent registration is lost.
+        /// </summary>
+        public void AddCompleteEvent(RunWorkerCompletedEventHandler aHandle)
+        {
+            RunWorkerCompletedEventHandler lCompleteEvent = this.workerCompletedEvent;
+            RunWorkerCompletedEventHandler lAddEvent;
+
+            do
+            {
+                lAddEvent = lCompleteEvent;
+                RunWorkerCompletedEventHandler lNewEvent = (RunWorkerCompletedEventHandler)Delegate.Combine(lAddEvent, aHandle);
+                lCompleteEvent = System.Threading.Interlocked.CompareExchange(ref workerCompletedEvent, lNewEvent, lAddEvent);
+            }
+            while (lCompleteEvent != lAddEvent);
+        }
+
+        /// <summary>
+        /// Same retry pattern as AddCompleteEvent. Removing a handler that is not registered leaves
+        /// the list unchanged.
+        /// </summary>
+        public void RemoveCompleteEvent(RunWorkerCompletedEventHandler aHandle)
+        {
+            RunWorkerCompletedEventHandler lCompleteEvent = this.workerCompletedEvent;
+            RunWorkerCompletedEventHandler lAddEvent;
+
+            do
+            {
+                lAddEvent = lCompleteEvent;
+                RunWorkerCompletedEventHandler lNewEvent = (RunWorkerCompletedEventHandler)Delegate.Remove(lAddEvent, aHandle);
+                lCompleteEvent = System.Threading.Interlocked.CompareExchange(ref workerCompletedEvent, lNewEvent, lAddEvent);
+            }
+            while (lCompleteEvent != lAddEvent);
+        }
+
+        /// <summary>
+        /// Position, current size and total share one unit. Subclasses set them so that
+        /// Interface_TransferProgressEvent can scale per-transfer percentages to the whole
+        /// operation.
+        /// </summary>
+        protected int DownloadPosition { get => this.downloadPosition; set => this.downloadPosition = value; }
+
+        protected int DownloadCurSize { get => this.downloadCurSize; set => this.downloadCurSize = value; }
+
+        protected int DownloadTotalSize { get => this.downloadTotalSize; set => this.downloadTotalSize = value; }
+
+        protected uint SlaveId
+        {
+            get
+            {
+                return slaveId;
+            }
+            private set
+            {
+                this.slaveId = value;
+            }
+        }
+
+
+        protected override void BackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            // Extra completion handlers run first, before the mutex is released and before any
+            // feedback or telemetry is sent. ReleaseGlobalServerMutex also runs in the finally of
+            // BackgroundWorker_DoWork, so it is called twice per operation.
+            workerCompletedEvent?.Invoke(sender, e);
+
+            ReleaseGlobalServerMutex();
+
+            if (e.Error != null)
+            {
+                string lMessage = null;
+                bool lIsToFailDialog = true;
+
+                // Only the first matching type is handled. A more specific exception type
+                // therefore has to be tested before any type it derives from.
+                if (e.Error is InterfaceCommandException ICE)
+                {
+                    // A communication error leaves lMessage null, so the generic text below is
+                    // shown instead.
+                    if(ICE.Code != InterfaceCommandException.ErrorCode.DEVICE_COMMUNICATION_ERROR)
+                    {
+                        lMessage = string.Format(Resources.InterfaceCommandReturnedError, ICE.Command, ICE.Code);
+                        LOG.Error("BackgroundWorkerBase", lMessage);
+                    }
+                }
+                else if (e.Error is InvalidClientIpServerError)
+                {
+                    lMessage = Resources.InvalidClientIpServerError + Environment.NewLine + Environment.NewLine + Resources.PleaseRestartApplication;
+                    LOG.Error("BackgroundWorkerBase", lMessage);
+                    ReportErrors(ProgressType.OPERATION_ERROR, lMessage, Resources.NetworkError, true);
+                }
+                else if (e.Error is InterfaceException IE)
+                {
+                    lMessage = string.Format(Resources.InterfaceReturnedError, e.Error.Message);
+                    LOG.Error("BackgroundWorkerBase", lMessage);
+                }
+                else if (e.Error is ScriptException SE)
+                {
+                    // The script's own message only reaches the log. The user sees the generic
+                    // OperationCompletedWithErrors text set below.
+                    lIsToFailDialog = false;
+                    // simply use the error message sent by the Script execution modul
+                    lMessage = e.Error.Message;
+                    LOG.Error("BackgroundWorkerBase", lMessage);
+                }
+                else if (e.Error is MiddleWareException MWE)
+                {
+                    lMessage = e.Error.Message;
+                    LOG.Error("BackgroundWorkerBase", lMessage);
+                }
+                else if (e.Error is OperationException OE)
+                {
+                    lMessage = e.Error.Message;
+                    LOG.Error("BackgroundWorkerBase", lMessage);
+                }
+                else if(e.Error != null)
+                {
+                    lMessage = string.Format(Resources.UnexpectedException, e.Error.Message);
+                    LOG.Error("BackgroundWorkerBase", lMessage);
+                }
+
+                if ((!lIsToFailDialog) || (String.IsNullOrEmpty(lMessage)))
+                {
+                    lMessage = Resources.OperationCompletedWithErrors;
+                    LOG.Error("BackgroundWorkerBase", lMessage);
+                }
+
+                ProcessFeedback(ProgressType.OPERATION_ERROR, "\n" + lMessage, "\n" + lMessage, true);
+                MiddleWareProxy.SendTelemetry(Operation, lMessage, ElapsedMilliseconds, false);
+            }
+            else if (e.Cancelled)
+            {
+                LOG.Info(e.Error, Resources.ResourceManager.GetString("CancelledOperation", System.Globalization.CultureInfo.InvariantCulture));
+                ProcessFeedback(ProgressType.OPERATION_ERROR, "\n" + Resources.OperationCancelled, "\n" + Resources.ResourceManager.GetString("OperationCancelled", System.Globalization.CultureInfo.InvariantCulture), true);
+                // Cancellation is shown to the user as OPERATION_ERROR, but its telemetry carries
+                // the same flag as a success.
+                MiddleWareProxy.SendTelemetry(Operation, Resources.OperationCancelled, ElapsedMilliseconds, true);
+            }
+            else
+            {
+                LOG.Info(Resources.ResourceManager.GetString("SuccessfulOperation", System.Globalization.CultureInfo.InvariantCulture));
+                MiddleWareProxy.SendTelemetry(Operation, Resources.ResourceManager.GetString("SuccessfulOperation", System.Globalization.CultureInfo.InvariantCulture), ElapsedMilliseconds, true);
+            }
+
+            ConfirmTransactionFinalized();
+
+            // These handlers were attached at the start of BackgroundWorker_DoWork and are removed
+            // only here, so progress and messages keep reaching the UI until completion.
+            MiddleWareProxy.Interface.MessageEvent -= Interface_MessageEvent;
+            MiddleWareProxy.Interface.ProgressEvent -= ProcessFeedback;
+
+            // Reset the user feedback to ensure it will not be sent a second time
+            ReportUserFeedback(string.Empty, string.Empty, true);
+        }
+
+        protected override void BackgroundWorker_DoWork(object sender, DoWorkEventArgs e)
+        {
+            MiddleWareProxy.Interface.ProgressEvent += ProcessFeedback;
+            MiddleWareProxy.Interface.MessageEvent += Interface_MessageEvent;
+
+            // Progress and user feedback are cleared before the device memory slots are reset and
+            // the work starts.
+            ReportProgress(0);
+            ResetUserFeedback();
+
+            MiddleWareProxy.Interface.ResetMemorySlots();
+
+            // Position and total restart for each run. DownloadCurSize is not reset and keeps its
+            // last value until a subclass sets it.
+            DownloadPosition = 0;
+            DownloadTotalSize = 0;
+            MiddleWareProxy.Interface.TransferProgressEvent += Interface_TransferProgressEvent;
+            try
+            {
+                ReportProgress(-1);
+                OnDoWork(sender, e);
+            }
+            catch (Exception ex)
+            {
+                LOG.Error(ex, "Exception occured during instrument block. Re-Throwing as custom MiddleWareException.");
+                throw ex;
+            }
+            finally
+            {
+                MiddleWareProxy.Interface.TransferProgressEvent -= Interface_TransferProgressEvent;
+                ReleaseGlobalServerMutex();
+            }
+        }
+
+        private void Interface_TransferProgressEvent(int aPercentProgress)
+        {
+            // Maps one transfer's percentage onto the whole operation. The product and division
+            // are done in int before widening, so fractions are dropped. Example: position 1000,
+            // current size 500 and 40% give 1000 + 200 = 1200; with a total of 4000 that reports
+            // 30%.
+            double progress = DownloadPosition + aPercentProgress * DownloadCurSize / 100;
+            // With no total set, nothing is reported, which also avoids dividing by zero.
+            if (DownloadTotalSize > 0)
+            {
+                double progressPercent = ((double)progress * 100) / DownloadTotalSize;
+                ReportProgress((int)progressPercent);
+            }
+        }
+    }
+}

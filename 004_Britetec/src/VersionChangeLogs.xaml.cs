@@ -1,0 +1,94 @@
+using Britetec.Controllers;
+using Britetec.Tools;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Windows;
+
+namespace Britetec
+{
+    /// <summary>
+    /// Диалог с историей обновлений
+    /// </summary>
+    public sealed partial class VersionChangeLogs
+    {
+        private MwProxy _proxy;
+
+        private static readonly DependencyProperty ChangelogsHistoryProperty = DependencyProperty.Register(
+            nameof(ChangeLogs), typeof(ObservableCollection<News>), typeof(VersionChangeLogs));
+
+        public ObservableCollection<News> ChangeLogs
+        {
+            get => (ObservableCollection<News>)GetValue(ChangelogsHistoryProperty);
+            private set => ATTools.Invoke(Dispatcher, () => SetValue(ChangelogsHistoryProperty, value));
+        }
+
+        /// <exception cref="ArgumentNullException"></exception>
+        public VersionChangeLogs(Window windowOwner, MwProxy controller, List<News> @params)
+        {
+            Owner = windowOwner ?? throw new ArgumentNullException(nameof(windowOwner));
+            _proxy = controller ?? throw new ArgumentNullException(nameof(controller));
+            // The proxy is kept not-ready for as long as this dialog is open, and the flag is
+            // restored on closing.
+            _proxy.IsReady = false;
+            ChangeLogs = new ObservableCollection<News>(@params);
+
+            DataContext = this;
+            InitializeComponent();
+
+            // Closing is used instead of the OK handler so the proxy flag, the blur overlay and
+            // the graph refresh are also restored when the window is closed by other means.
+            Closing += Window_Closing;
+        }
+
+        private void Window_Closing(object sender, CancelEventArgs args)
+        {
+            if (_proxy != null)
+            {
+                _proxy.IsReady = true;
+                // Unsubscribes the handler added in ShowDialog so a closed dialog is not called
+                // again.
+                _proxy.Ready -= OnReady;
+            }
+
+            // ReSharper disable once PossibleNullReferenceException
+            ((UIElement)(Owner as MainWindow).StpBlurEffectGrid).Visibility = Visibility.Collapsed;
+            (Application.Current.MainWindow as MainWindow).UpdateGraphs();
+        }
+
+        /// <summary>
+        /// If the proxy reports it is no longer ready, the dialog closes with a false result.
+        /// </summary>
+        private void OnReady(bool isReady)
+        {
+            if (!isReady)
+            {
+                DialogResult = false;
+                Close();
+            }
+        }
+
+        /// <inheritdoc />
+        public new bool ShowDialog()
+        {
+            if (_proxy != null)
+            {
+                _proxy.Ready += OnReady;
+            }
+
+            // ReSharper disable once PossibleNullReferenceException
+            _proxy.IsReady = false;
+            ((UIElement)(Owner as MainWindow).StpBlurEffectGrid).Visibility = Visibility.Visible;
+            // This hides Window.ShowDialog rather than overriding it, so the subscription and blur
+            // run only when called through this type. Closing without OK gives false.
+            return base.ShowDialog().GetValueOrDefault();
+        }
+
+        private void BtnOk_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = true;
+            Close();
+        }
+    }
+}
