@@ -441,6 +441,19 @@ namespace Britetec.Hardware.Exceptions
         }
     }
 
+    /// <summary>
+    /// An error answer from a server, with the HTTP status code it came with.
+    /// </summary>
+    public class ServerError : Exception
+    {
+        public ServerError(HttpStatusCode statusCode)
+        {
+            StatusCode = statusCode;
+        }
+
+        public HttpStatusCode StatusCode { get; }
+    }
+
     public class ServerRequestCancelledException : Exception
     {
         public ServerRequestCancelledException()
