@@ -41,7 +41,7 @@ namespace Britetec.Models
         private readonly static string DatalogGenericSubtitle = "teleservice_datalog";
 
         // Generic - DTC
-        public static readonly string DTC_METHOD_NAME = "DTC";
+        public const string DTC_METHOD_NAME = "DTC";
         public static readonly string DTC_OPERATION_NAME = "DTC";
         public static int GENERIC_DTC_ECU_ID = -1;
         private readonly static string DtcGenericPicto = "DTC";

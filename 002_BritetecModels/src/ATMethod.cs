@@ -39,6 +39,16 @@ namespace Britetec.Models
 
     public const string VOLTAGE_SOURCE_BOOT = "boot";
     public const string VOLTAGE_SOURCE_OBD = "obd";
+    /// <summary>
+    /// Generic methods have no voltage source; the value names neither boot nor obd.
+    /// </summary>
+    public const string NO_VOLTAGE_SOURCE = "none";
+
+    /// <summary>
+    /// A method with both operations also gets a DTC method in its aggregate.
+    /// </summary>
+    public const string READ_DTC_OPERATION = "ReadDTC";
+    public const string CLEAR_DTC_OPERATION = "ClearDTC";
 
     [JsonProperty(PropertyName = "voltage_src")]
     public string VoltageSource { get; set; }

@@ -109,5 +109,68 @@ namespace Britetec.Models.Properties {
                 return ResourceManager.GetString("CAT_VR", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Diesel.
+        /// </summary>
+        internal static string Misc_LocalizedFuelName_Diesel {
+            get {
+                return ResourceManager.GetString("Misc_LocalizedFuelName_Diesel", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Electric.
+        /// </summary>
+        internal static string Misc_LocalizedFuelName_Electric {
+            get {
+                return ResourceManager.GetString("Misc_LocalizedFuelName_Electric", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Hybrid.
+        /// </summary>
+        internal static string Misc_LocalizedFuelName_Hybrid {
+            get {
+                return ResourceManager.GetString("Misc_LocalizedFuelName_Hybrid", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Hybrid (Diesel).
+        /// </summary>
+        internal static string Misc_LocalizedFuelName_HybridDiesel {
+            get {
+                return ResourceManager.GetString("Misc_LocalizedFuelName_HybridDiesel", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Hybrid (Gas).
+        /// </summary>
+        internal static string Misc_LocalizedFuelName_HybridGas {
+            get {
+                return ResourceManager.GetString("Misc_LocalizedFuelName_HybridGas", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Hybrid (Petrol).
+        /// </summary>
+        internal static string Misc_LocalizedFuelName_HybridPetrol {
+            get {
+                return ResourceManager.GetString("Misc_LocalizedFuelName_HybridPetrol", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Petrol.
+        /// </summary>
+        internal static string Misc_LocalizedFuelName_Petrol {
+            get {
+                return ResourceManager.GetString("Misc_LocalizedFuelName_Petrol", resourceCulture);
+            }
+        }
     }
 }
