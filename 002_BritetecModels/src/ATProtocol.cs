@@ -122,13 +122,12 @@ namespace Britetec.Models
     }
 
     /// <summary>
-    /// Tags.GetHashCode is per list instance, so two equal protocols with separate tag lists
-    /// usually hash differently.
+    /// Tags count only by number, as Equals ignores their order.
     /// </summary>
     public override int GetHashCode()
     {
       return ((((((((851 + Brand.GetHashCode()) * 37 + Model.GetHashCode()) * 37 + Engine.GetHashCode()) * 37 +
-                Ecu.GetHashCode()) * 37 + Method.GetHashCode()) * 37 + ModelYearEngineId) * 37 + Tags.GetHashCode()) * 37 +
+                Ecu.GetHashCode()) * 37 + Method.GetHashCode()) * 37 + ModelYearEngineId) * 37 + Tags.Count) * 37 +
              (HasObdLocation ? 1 : 0)) * 37 + (HasEcuLocation ? 1 : 0);
     }
 
