@@ -1,10 +1,11 @@
-namespace Britetec.Models
+namespace Britetec
 {
     /// <summary>
     /// Method names and subtitles that ATMethod sorts on, and the marker of special operations.
-    /// Internal, so it never clashes with the desktop program's own Constants class.
+    /// One class for the libraries and the desktop program: it lives here, in namespace Britetec,
+    /// where both reach it, and holds the desktop program's constants too.
     /// </summary>
-    internal static class Constants
+    public static class Constants
     {
         public const string METHOD_NAME_PREHEATER = "Preheater";
         public const string METHOD_SUBNAME_TASK = "Task";
