@@ -1,0 +1,15 @@
+// Stand-in for MaterialDesignThemes.Wpf (not served by NuGet here): only what Britetec uses.
+using System.Windows;
+using System.Windows.Controls;
+
+namespace MaterialDesignThemes.Wpf
+{
+    /// <summary>A content panel drawn on its own background (template in Themes/Generic.xaml).</summary>
+    public class Card : ContentControl
+    {
+        static Card()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(Card), new FrameworkPropertyMetadata(typeof(Card)));
+        }
+    }
+}
