@@ -20,7 +20,7 @@ namespace Britetec.Tools
                 horsePowers = (int)value;
 
                 if (horsePowers > 0)
-                    return string.Format(culture, "{0}", EnginePower.ConvertToKilowatt(horsePowers));
+                    return string.Format(culture, "{0}", EnginePower.ConvertHpToKW(horsePowers));
             }
 
             return string.Empty;

@@ -48,7 +48,7 @@ namespace Britetec.Tools
                     switch (wmiFixerLevel)
                     {
                         case 0:
-                            ATMessageBox.ShowDialog(myWindow, string.Format(Resources.WmiFixerErrorMsg, Environment.NewLine, "Running step 1: Re-install 32 bit Wmi repository"), MessageBoxButton.OK);
+                            ATMessageBox.Show(myWindow, string.Format(Resources.WmiFixerErrorMsg, Environment.NewLine, "Running step 1: Re-install 32 bit Wmi repository"), MessageBoxButton.OK);
                             Log.Info("Running step 1: Re-install 32 bit Wmi repository.");
                             // File-system redirection is switched off only around this start. The
                             // saved old state must be handed back to the revert call afterwards.
@@ -63,7 +63,7 @@ namespace Britetec.Tools
                             proc.Start();
                             proc.WaitForExit();
                             WMIFixer.Wow64RevertWow64FsRedirection(@oldValue);
-                            ATMessageBox.ShowInfoDialog(myWindow, string.Format(Resources.WmiFixerRestartComputer, Environment.NewLine), MessageBoxButton.OK);
+                            ATMessageBox.ShowInformation(myWindow, string.Format(Resources.WmiFixerRestartComputer, Environment.NewLine), MessageBoxButton.OK);
                             // The level is advanced only after the step ran and the user confirmed
                             // the dialog. If the run stops earlier, step 1 repeats on the next
                             // start.
@@ -75,7 +75,7 @@ namespace Britetec.Tools
                             });
                             break;
                         case 1:
-                            ATMessageBox.ShowDialog(myWindow, string.Format(Resources.WmiFixerErrorMsg, Environment.NewLine, "Running step 2: Register DCOM services"), MessageBoxButton.OK);
+                            ATMessageBox.Show(myWindow, string.Format(Resources.WmiFixerErrorMsg, Environment.NewLine, "Running step 2: Register DCOM services"), MessageBoxButton.OK);
                             Log.Info("Running step 2: Register DCOM services.");
                             proc.StartInfo.FileName = @"regsvr32.exe";
                             proc.StartInfo.Arguments = @"/S /N /U /I:""wbemdisp.dll""";
@@ -105,7 +105,7 @@ namespace Britetec.Tools
                         // Level 2 or higher is never reset here, so every later call ends with the
                         // fatal message and a shutdown.
                         default:
-                            ATMessageBox.ShowDialog(myWindow, string.Format(Resources.WmiFixerFatalMsg, Environment.NewLine), "Error while running step 3: give up");
+                            ATMessageBox.Show(myWindow, string.Format(Resources.WmiFixerFatalMsg, Environment.NewLine), "Error while running step 3: give up");
                             myWindow.Dispatcher.Invoke(() =>
                             {
                                 Log.Info("Shutting down.");

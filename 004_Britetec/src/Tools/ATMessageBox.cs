@@ -1,0 +1,98 @@
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Threading;
+
+namespace Britetec.Tools
+{
+    /// <summary>
+    /// Added: the program's message boxes, which its files call under many names. One name per
+    /// family; a caller brought into the build is pointed at it:
+    /// - plain box: Show (for Display, DisplayDialog, DisplayOk, DisplayNotice, ShowDialog,
+    ///   ShowMessageBox, ShowMessageBoxDialog, ShowMessageBoxYesNo, EnhancedMessageBox, OK, OKCancel,
+    ///   Ask, ShowConfirmation, ShowQuestion, ShowYesNoCancel, DispatcherInvokeMessageBox,
+    ///   showAndWaitOk and the obfuscated dya, dyb, eco, ecq, ecr);
+    /// - error: ShowError (for Error, FatalError, ShowErrorReport, ATShowErrorReportPage,
+    ///   ApplyErrorMessageBox, dyd);
+    /// - warning, and the scripts' important notices: ShowWarning (for Warning, ShowWarn,
+    ///   ApplyWarningMessageBox, ApplyImportantMessageBox);
+    /// - information: ShowInformation (for Information, Info, ShowInfo, ShowInfoDialog,
+    ///   Notification, CreateInfo, ApplyInfoMessageBox);
+    /// - a format with its arguments: ShowFormatted (for DisplayFormatted, and Show or Error called
+    ///   with a format and arguments);
+    /// - from a worker thread without waiting: ShowAsync.
+    /// The owner is a window, or the dispatcher of the thread that must show the box.
+    /// showCancel false drops the Cancel button from OKCancel and YesNoCancel.
+    /// </summary>
+    public static class ATMessageBox
+    {
+        public static MessageBoxResult Show(Window owner, string message, MessageBoxButton buttons)
+            => Box(owner, message, null, buttons, MessageBoxImage.None, true);
+
+        public static MessageBoxResult Show(Window owner, string message, string title, MessageBoxButton buttons = MessageBoxButton.OK, bool showCancel = true)
+            => Box(owner, message, title, buttons, MessageBoxImage.None, showCancel);
+
+        public static MessageBoxResult Show(Dispatcher dispatcher, string message, MessageBoxButton buttons)
+            => dispatcher.Invoke(() => Box(null, message, null, buttons, MessageBoxImage.None, true));
+
+        public static MessageBoxResult Show(Dispatcher dispatcher, string message, string title, MessageBoxButton buttons = MessageBoxButton.OK, bool showCancel = true)
+            => dispatcher.Invoke(() => Box(null, message, title, buttons, MessageBoxImage.None, showCancel));
+
+        public static MessageBoxResult ShowError(Window owner, string message, MessageBoxButton buttons)
+            => Box(owner, message, null, buttons, MessageBoxImage.Error, true);
+
+        public static MessageBoxResult ShowError(Window owner, string message, string title, MessageBoxButton buttons = MessageBoxButton.OK, bool showCancel = true)
+            => Box(owner, message, title, buttons, MessageBoxImage.Error, showCancel);
+
+        public static MessageBoxResult ShowError(Dispatcher dispatcher, string message, MessageBoxButton buttons)
+            => dispatcher.Invoke(() => Box(null, message, null, buttons, MessageBoxImage.Error, true));
+
+        public static MessageBoxResult ShowError(Dispatcher dispatcher, string message, string title, MessageBoxButton buttons = MessageBoxButton.OK, bool showCancel = true)
+            => dispatcher.Invoke(() => Box(null, message, title, buttons, MessageBoxImage.Error, showCancel));
+
+        public static MessageBoxResult ShowWarning(Window owner, string message, MessageBoxButton buttons)
+            => Box(owner, message, null, buttons, MessageBoxImage.Warning, true);
+
+        public static MessageBoxResult ShowWarning(Window owner, string message, string title, MessageBoxButton buttons = MessageBoxButton.OK, bool showCancel = true)
+            => Box(owner, message, title, buttons, MessageBoxImage.Warning, showCancel);
+
+        public static MessageBoxResult ShowWarning(Dispatcher dispatcher, string message, MessageBoxButton buttons)
+            => dispatcher.Invoke(() => Box(null, message, null, buttons, MessageBoxImage.Warning, true));
+
+        public static MessageBoxResult ShowInformation(Window owner, string message, MessageBoxButton buttons)
+            => Box(owner, message, null, buttons, MessageBoxImage.Information, true);
+
+        public static MessageBoxResult ShowInformation(Window owner, string message, string title, MessageBoxButton buttons = MessageBoxButton.OK, bool showCancel = true)
+            => Box(owner, message, title, buttons, MessageBoxImage.Information, showCancel);
+
+        public static MessageBoxResult ShowInformation(Dispatcher dispatcher, string message, MessageBoxButton buttons)
+            => dispatcher.Invoke(() => Box(null, message, null, buttons, MessageBoxImage.Information, true));
+
+        public static MessageBoxResult ShowFormatted(Window owner, string format, params object[] args)
+            => Box(owner, string.Format(format, args), null, MessageBoxButton.OK, MessageBoxImage.None, true);
+
+        /// <summary>
+        /// Queues the box on the dispatcher and returns at once; the task ends when it is closed.
+        /// </summary>
+        public static Task<MessageBoxResult> ShowAsync(Dispatcher dispatcher, string message, MessageBoxButton buttons)
+            => dispatcher.InvokeAsync(() => Box(null, message, null, buttons, MessageBoxImage.None, true)).Task;
+
+        private static MessageBoxResult Box(Window owner, string message, string title, MessageBoxButton buttons, MessageBoxImage image, bool showCancel)
+        {
+            buttons = WithoutCancel(buttons, showCancel);
+            return owner == null
+                ? MessageBox.Show(message, title ?? string.Empty, buttons, image)
+                : MessageBox.Show(owner, message, title ?? string.Empty, buttons, image);
+        }
+
+        private static MessageBoxButton WithoutCancel(MessageBoxButton buttons, bool showCancel)
+        {
+            if (showCancel)
+            {
+                return buttons;
+            }
+            return buttons == MessageBoxButton.OKCancel ? MessageBoxButton.OK
+                : buttons == MessageBoxButton.YesNoCancel ? MessageBoxButton.YesNo
+                : buttons;
+        }
+    }
+}

@@ -1,0 +1,38 @@
+using System;
+using System.Windows.Threading;
+
+namespace Britetec.Tools
+{
+    /// <summary>
+    /// Added: the program's small UI helpers, which its files call under many names. One name per
+    /// family; a caller brought into the build is pointed at it:
+    /// - run an action on a dispatcher's thread and wait for it: InvokeOnDispatcher (for
+    ///   ATInvoke, DispatcherInvoke, SendToMainThread, runInUiThread, ExecuteOnGuiThread,
+    ///   ExecuteInUiContext, ATDispatcherInvoke, InvokeUI, AddUIThread, SafeExecuteOnDispatcher,
+    ///   RunOnUiThread, RunOnUIThread, InvokeOnUi, Invoke and the obfuscated eaw, efk);
+    /// - a brand's logo from the server: LoadBrandLogoAsync (for UpdateBrandLogoAsync,
+    ///   GetBrandLogoAsync, UpdateBrandAsync, LoadBrandImageAsync, SearchForBrand, eaw with a
+    ///   brand), written with the server clients;
+    /// - a model's miniature from the server: LoadModelMiniatureAsync (for LoadModelMiniaturesAsync,
+    ///   GetModelMiniatureAsync, GetJSONPictureAsync, ExportImageFromProtocolStartup), written with
+    ///   the server clients;
+    /// - can the update server be reached: IsServerReachable (for CanConnectToServer), written
+    ///   with the server clients.
+    /// </summary>
+    public static class ATTools
+    {
+        /// <summary>
+        /// Runs the action at once when called on the dispatcher's thread, else on that thread,
+        /// returning when it has run (so a value read inside it can be used after).
+        /// </summary>
+        public static void InvokeOnDispatcher(Dispatcher dispatcher, Action action)
+        {
+            if (dispatcher.CheckAccess())
+            {
+                action();
+                return;
+            }
+            dispatcher.Invoke(action);
+        }
+    }
+}
