@@ -22,6 +22,8 @@ namespace Britetec.Tools
     /// - from a worker thread without waiting: ShowAsync.
     /// The owner is a window, or the dispatcher of the thread that must show the box.
     /// showCancel false drops the Cancel button from OKCancel and YesNoCancel.
+    /// ShowMsgBoxProtocolRightsGeneric, showAndShutDownIfPowerSupply and CreateBlocking do more
+    /// than show a box: they come with their callers.
     /// </summary>
     public static class ATMessageBox
     {

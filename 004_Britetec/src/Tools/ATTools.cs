@@ -18,6 +18,9 @@ namespace Britetec.Tools
     ///   the server clients;
     /// - can the update server be reached: IsServerReachable (for CanConnectToServer), written
     ///   with the server clients.
+    /// The other members that files name (GreenBrushResourceKey, RegistryHeader,
+    /// DisableSelectionImages, LoadImageFromResource, DisplayMsgAndShowLogFilePath) come with their
+    /// callers.
     /// </summary>
     public static class ATTools
     {
