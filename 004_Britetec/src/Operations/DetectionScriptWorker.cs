@@ -6,7 +6,7 @@ using System.Windows.Threading;
 using Britetec.Hardware.Exceptions;
 using Britetec.Hardware.Models;
 using Britetec.Hardware.Scripts;
-using Britetec.Hardware.ServerManager;
+using static Britetec.Hardware.ServerManager;
 using Britetec.Models;
 using NLog;
 

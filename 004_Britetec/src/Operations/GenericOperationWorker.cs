@@ -7,7 +7,7 @@ using Britetec.Hardware.Exceptions;
 using Britetec.Hardware.Executors;
 using Britetec.Hardware.Models;
 using Britetec.Hardware.Scripts;
-using Britetec.Hardware.ServerManager;
+using static Britetec.Hardware.ServerManager;
 using Britetec.Models;
 using NLog;
 

@@ -6,7 +6,7 @@ using Britetec.Exceptions;
 using Britetec.Hardware.BritetecInterface;
 using Britetec.Hardware.Exceptions;
 using Britetec.Hardware.Models;
-using Britetec.Hardware.ServerManager;
+using static Britetec.Hardware.ServerManager;
 using Britetec.Models;
 using NLog;
 
