@@ -25,7 +25,7 @@ namespace Britetec
         public ChangelogItem(long id, string shortDate, string title, string key, string langCode, string cultureName) : base(id, shortDate, title, key, langCode)
         {
             // A key not in YYYY-MM form throws ArgumentException before any field is set.
-            int[] monthYearOut = ToMonthYear(key);
+            int[] monthYearOut = GetDate(key);
             Year = monthYearOut[0];
             Month = monthYearOut[1];
             _languageCode = cultureName ?? throw new System.ArgumentNullException(nameof(cultureName));
@@ -67,7 +67,7 @@ namespace Britetec
         /// The result is [year, month], year first. Parts after the second are ignored, so
         /// "2021-05-17" gives [2021, 5].
         /// </summary>
-        public static int[] ToMonthYear(string input) // format YYYY-MM
+        public static int[] GetDate(string input) // format YYYY-MM
         {
             int[] monthYearOut = new int[2];
 
@@ -100,7 +100,7 @@ namespace Britetec
         /// Every entry is appended, and duplicate keys are kept. Id and ShortDate follow the
         /// highest id seen, so the month reports its latest entry.
         /// </summary>
-        public void AddToLogsList(long id, string shortDate, string key, string value)
+        public void AddChangelogEntry(long id, string shortDate, string key, string value)
         {
             if (string.IsNullOrEmpty(key))
                 throw new ArgumentNullException("key was not supplied.");
