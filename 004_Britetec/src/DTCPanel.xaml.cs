@@ -146,7 +146,7 @@ namespace Britetec
 			MiddleWareProxy = middleWareProxy;
 			// This subscribes the BackClickCallBackHandler overload, which calls the callback only
 			// while this panel is visible.
-			_mainWindow.BackClickEvent += Handle_MiddleProcessHomeClick;
+			_mainWindow.RegisterForBackClickEvent(Handle_MiddleProcessHomeClick);
 
 			InitializeComponent();
 
@@ -622,7 +622,7 @@ namespace Britetec
 					 CurrentProtocolForDiag.Method.Id.ToString(),
 					 CurrentProtocolForDiag.ModelYearEngineId.ToString(),
 					 vinForScan));
-				var allCatIdForScan = _currentDtcScan.GetTranslationKeys();
+				var allCatIdForScan = _currentDtcScan.GetIds();
 				var translationDatas = new Dictionary<string, Translation>();
 				// A failed translation request is only logged. The dictionary then stays empty and
 				// every code gets a null translation below.
@@ -645,16 +645,16 @@ namespace Britetec
 
 				var lstDtcItemProcessed = new List<DTC>();
 
-				foreach (var eachDtcItem in _currentDtcScan.Modules.SelectMany(x => x.DtcCollection))
+				foreach (var eachDtcItem in _currentDtcScan.Modules.SelectMany(x => x.Dtcs))
 				{
 					Translation needTranslationToDisplayData = null;
 					// When no translation matches, needTranslationToDisplayData stays null and
-					// null is passed on to loadTranslateData.
-					if (!translationDatas.TryGetValue(_currentDtcScan.GetTranslationKeys(eachDtcItem), out needTranslationToDisplayData))
+					// null is passed on to SetDescription.
+					if (!translationDatas.TryGetValue(_currentDtcScan.GetKey(eachDtcItem), out needTranslationToDisplayData))
 					{
 						_logger.Warn("Cannot not find translation. Using English content instead");
 					}
-					eachDtcItem.loadTranslateData(needTranslationToDisplayData);
+					eachDtcItem.SetDescription(needTranslationToDisplayData);
 					lstDtcItemProcessed.Add(eachDtcItem);
 				}
 				// Sorted by status first: Confirmed, then Pending, then Switched Off, then any
@@ -730,7 +730,7 @@ namespace Britetec
 			{
 
 				// The server-side clear uses the scan id registered by the last read.
-				_middleWareProxy.ServerMgr.ClearDTCScan(_currentDtcScan.ScanId);
+				_middleWareProxy.ServerMgr.ClearDTCScan(_currentDtcScan.Id);
 
 			}
 			catch (RpcException exp)

@@ -6304,5 +6304,32 @@ namespace Britetec.Properties {
                 return ResourceManager.GetString("ZoomDisplayTooLargeError", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to PCM.
+        /// </summary>
+        public static string PCMModule {
+            get {
+                return ResourceManager.GetString("PCMModule", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to TCM.
+        /// </summary>
+        public static string TCMModule {
+            get {
+                return ResourceManager.GetString("TCMModule", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to LECM.
+        /// </summary>
+        public static string LECMModule {
+            get {
+                return ResourceManager.GetString("LECMModule", resourceCulture);
+            }
+        }
     }
 }

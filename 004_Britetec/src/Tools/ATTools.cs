@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using System.Windows.Threading;
 
 namespace Britetec.Tools
@@ -10,6 +11,7 @@ namespace Britetec.Tools
     ///   ATInvoke, DispatcherInvoke, SendToMainThread, runInUiThread, ExecuteOnGuiThread,
     ///   ExecuteInUiContext, ATDispatcherInvoke, InvokeUI, AddUIThread, SafeExecuteOnDispatcher,
     ///   RunOnUiThread, RunOnUIThread, InvokeOnUi, Invoke and the obfuscated eaw, efk);
+    /// - the same without waiting when called from another thread: OnUIThreadAsync;
     /// - a brand's logo from the server: LoadBrandLogoAsync (for UpdateBrandLogoAsync,
     ///   GetBrandLogoAsync, UpdateBrandAsync, LoadBrandImageAsync, SearchForBrand, eaw with a
     ///   brand), written with the server clients;
@@ -36,6 +38,20 @@ namespace Britetec.Tools
                 return;
             }
             dispatcher.Invoke(action);
+        }
+
+        /// <summary>
+        /// Runs the action at once when called on the dispatcher's thread, else queues it on that
+        /// thread without waiting; the task completes when it has run.
+        /// </summary>
+        public static Task OnUIThreadAsync(this Dispatcher dispatcher, Action action)
+        {
+            if (dispatcher.CheckAccess())
+            {
+                action();
+                return Task.CompletedTask;
+            }
+            return dispatcher.InvokeAsync(action).Task;
         }
     }
 }

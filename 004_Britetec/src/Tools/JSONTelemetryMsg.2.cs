@@ -70,5 +70,11 @@ namespace Britetec.Tools
                 return Newtonsoft.Json.JsonConvert.SerializeObject(paramsObj);
             }
         }
+
+        //  Added: a message of the given kind about the vehicle of the given VIN (DTCPanel)
+        public static string CreateV2(string kind, string vin, string message)
+        {
+            return GetPlainJSON(kind, message, new Dictionary<string, string>() { { "Vin", vin } });
+        }
     }
 }
