@@ -45,6 +45,7 @@ namespace AutoTuner
                     ? (DataGridViewColumn)new DataGridViewCheckBoxColumn()
                     : new DataGridViewTextBoxColumn());
                 gridExperiments.Columns[gridExperiments.Columns.Count - 1].Name = field.Name;
+                gridExperiments.Columns[field.Name].ValueType = field.FieldType;
             }
             gridExperiments.DefaultValuesNeeded += (s, e) =>
             {
@@ -97,7 +98,7 @@ namespace AutoTuner
         }
 
         /// <summary>Copies the settings into the dialog and, after OK, back into the settings file.</summary>
-        void EditConnectionSettings()
+        internal void EditConnectionSettings()
         {
             var s = App.Settings;
             using (var f = new ConnectionSettingsForm())

@@ -20,7 +20,7 @@ namespace PWLib.Hardware.Elmo
     {
         const double CountsPerSec2PerAmp = 2.0e6;
         const double NaturalFreqHz = 6.0;
-        const double DampingRatio = 0.25;
+        const double DampingRatio = 0.7;
         public double Pos, Vel;
 
         public void Step(double amps, double dt)
@@ -229,7 +229,7 @@ namespace PWLib.Hardware.Elmo
                 _cmdVel = _vel = _acc = 0;
                 return;
             }
-            double oldVel = _cmdVel, target = _cmdVel;
+            double oldVel = _cmdVel, target;
             double accel = _reg["AC"], decel = _reg["DC"];
             switch (_mode)
             {
@@ -249,12 +249,13 @@ namespace PWLib.Hardware.Elmo
             }
             double limit = (Math.Abs(target) > Math.Abs(_cmdVel) ? accel : decel) * dt;
             _cmdVel += Math.Max(-limit, Math.Min(limit, target - _cmdVel));
+            double maxAcc = Math.Max(accel, decel); // snapping onto the target is no jolt
+            _acc = Math.Max(-maxAcc, Math.Min(maxAcc, (_cmdVel - oldVel) / dt));
             _cmdPos += _cmdVel * dt;
             if (_mode == Mode.Stop && _cmdVel == 0) _mode = Mode.Hold;
 
             double before = Px;
             double newBase = _basePos + (_cmdPos - _basePos) * Math.Min(1, dt / TrackingTimeSec);
-            _acc = ((newBase - _basePos) / dt - _vel) / dt;
             _vel = (newBase - _basePos) / dt;
             _basePos = newBase;
             CaptureIndex(before, Px);
