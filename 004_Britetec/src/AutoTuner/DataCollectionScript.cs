@@ -200,6 +200,8 @@ namespace AutoTuner
             // motors off.
             void restore()
             {
+                this.prRestore.Starting();
+                bool restored = true;
                 for (int i = 0; i < 2; i++)
                 {
                     this.Report($"Restoring original tuning parameters to Axis{i}");
@@ -216,9 +218,11 @@ namespace AutoTuner
                     }
                     catch (Exception ex)
                     {
+                        restored = false;
                         this.Report("Error restoring parameters: " + ex.Message);
                     }
                 }
+                if (restored) this.prRestore.Succeeded(); else this.prRestore.Failed();
             }
             // The restore handler is registered only after both axes are backed up, so a cancel
             // never sends unfilled parameters. restore() catches errors per axis, so a failure on
@@ -619,19 +623,19 @@ namespace AutoTuner
                     double pos1Degs = pos1 / elmoEncoderCountsPerDeg[1];
 
 
+                    if (doingAxis0)
+                    {
+                        // Ignore the position of axis 0
+                        azErrToo = 0;
+                        azDegsToo = 0;
+                    }
+
                     // In the first pass, record the errors. In later passes we don't want to
                     // overwrite that memory.
                     if (azError == double.MinValue)
                     {
                         azError = azDegsToo;
                         altError = altDegsToo;
-                    }
-
-                    if (doingAxis0)
-                    {
-                        // Ignore the position of axis 0
-                        azErrToo = 0;
-                        azDegsToo = 0;
                     }
 
 

@@ -67,7 +67,7 @@ namespace PWLib.ControlSystems
         public enum CurrentLevelType { Pingpong, Fixed }
 
         const int SettleCycles = 3, MeasureCycles = 10;
-        const double SettleSec = 0.1, TargetMotionDegs = 0.02, LowQuality = 0.9;
+        const double SettleSec = 0.2, TargetMotionDegs = 0.02, LowQuality = 0.9;
 
         readonly ElmoCommSession _axis;
         public event Action<string> ReportStatus;
@@ -204,10 +204,14 @@ namespace PWLib.ControlSystems
             double iRe = 0, iIm = 0, xRe = 0, xIm = 0, xMean = 0, power = 0;
             var window = Enumerable.Range(0, record.TimeSec.Count).Where(k => record.TimeSec[k] > start).ToList();
             if (window.Count < 4) return new PlantSample { FrequencyHz = freqHz, CurrentAmps = amps };
+            // The axis may still drift (end of a slew): take the straight line through the window away.
+            double tMean = window.Average(k => record.TimeSec[k]);
             xMean = window.Average(k => record.PositionCounts[k]);
+            double slope = window.Sum(k => (record.TimeSec[k] - tMean) * (record.PositionCounts[k] - xMean))
+                / window.Sum(k => (record.TimeSec[k] - tMean) * (record.TimeSec[k] - tMean));
             foreach (int k in window)
             {
-                double t = record.TimeSec[k], x = record.PositionCounts[k] - xMean;
+                double t = record.TimeSec[k], x = record.PositionCounts[k] - xMean - slope * (t - tMean);
                 iRe += record.CurrentAmps[k] * Math.Cos(w * t);
                 iIm -= record.CurrentAmps[k] * Math.Sin(w * t);
                 xRe += x * Math.Cos(w * t);
