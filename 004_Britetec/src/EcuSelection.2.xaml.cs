@@ -73,7 +73,7 @@ namespace Britetec
         public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>
-        /// Private, so outside code subscribes through AddEcuSelectedHandler and
+        /// Private, so outside code subscribes through RegisterForATEcuSelectedEvent and
         /// RemoveEcuSelectedHandler.
         /// </summary>
         private event ATEcuSelectedEventHandler ATEcuSelected;
@@ -97,6 +97,7 @@ namespace Britetec
         private int previousSelectedItemIndex = -1;
         private readonly ObservableCollection<ATModel> models = new ObservableCollection<ATModel>();
         private readonly ObservableCollection<ATMethod> methods = new ObservableCollection<ATMethod>();
+        private readonly ObservableCollection<FavoriteBrandSlot> favoriteBrandSlots = new ObservableCollection<FavoriteBrandSlot>();
 
         /// <summary>
         /// DataContext is set to this control before InitializeComponent, so the XAML bindings
@@ -125,8 +126,12 @@ namespace Britetec
 
             InitializeComponent();
 
+            RestoreConfiguration();
+            UpdateFavoriteBrands();
+            BrandUsageStore.AddCountUpdated(UpdateFavoriteBrands);
+            BrandUsageStore.AddFavoritesUpdated(UpdateFavoriteBrands);
             MiddleWareProxy.EcuListUpdated += WhiteFrame_ATEcuSelected;
-            whiteWindow.AddBackClickHandler(OnBackClick);
+            whiteWindow.RegisterForBackClickEvent(OnBackClick);
             this.backClickCallBack = backClickCallBack ?? throw new ArgumentNullException(nameof(backClickCallBack));
 
             // Each setter recomputes IsFilterMenuEnabled, so the last one written decides it.
@@ -169,7 +174,7 @@ namespace Britetec
             AllBrands = new List<ATBrand>();
         }
 
-        public void AddEcuSelectedHandler(ATEcuSelectedEventHandler handler)
+        public void RegisterForATEcuSelectedEvent(ATEcuSelectedEventHandler handler)
         {
             this.ATEcuSelected += handler;
         }
@@ -240,12 +245,12 @@ namespace Britetec
         /// </summary>
         public ITransitionWipe ForwardWipeTransition
         {
-            set => ATTools.DispatcherInvoke(Dispatcher, () => SetValue(ForwardWipeTransitionProperty, value));
+            set => ATTools.InvokeOnDispatcher(Dispatcher, () => SetValue(ForwardWipeTransitionProperty, value));
         }
 
         public ITransitionWipe BackwardWipeTransition
         {
-            set => ATTools.DispatcherInvoke(Dispatcher, () => SetValue(BackwardWipeTransitionProperty, value));
+            set => ATTools.InvokeOnDispatcher(Dispatcher, () => SetValue(BackwardWipeTransitionProperty, value));
         }
 
         // Create a dependency property that can be bound.
@@ -387,6 +392,14 @@ namespace Britetec
 
         public ObservableCollection<ATMethod> Methods { get => methods; }
 
+        public ObservableCollection<FavoriteBrandSlot> FavoriteBrandSlots => favoriteBrandSlots;
+
+        // The four method filters that MainWindow switches back on when it returns to the selection.
+        internal ToggleButton FilterCheckBox1 => ObdToggle;
+        internal ToggleButton FilterCheckBox2 => BenchToggle;
+        internal ToggleButton FilterCheckBox3 => BootToggle;
+        internal ToggleButton FilterCheckBox4 => DatalogsToggle;
+
         /// <summary>
         /// Counts methods whose Picto is either value, not distinct kinds. One of each gives 2 and
         /// true, but two methods with the same picto also give true, and three give false.
@@ -396,7 +409,7 @@ namespace Britetec
             int enginesListForOBDSelectionCount = 0;
             foreach (var method in Methods)
             {
-                if (method.Picto.Equals(ATMethod.PictoOBDUnlock) || method.Picto.Equals(ATMethod.PictoBenchPwdRead))
+                if (method.Picto.Equals("OBDPicto") || method.Picto.Equals("BelPicto"))
                 {
                     enginesListForOBDSelectionCount++;
                 }
@@ -524,9 +537,9 @@ namespace Britetec
                     selectedListBoxItem?.Focus();
                     Keyboard.Focus(selectedListBoxItem);
                 }
-                else if (wasVisible && !whiteWindow.gvEcuSearch.IsQuickSearch)
+                else if (wasVisible && !whiteWindow.QuickSearchBar.IsQuickSearch)
                 {
-                    whiteWindow.gvEcuSearch.ResetQuickSearch();
+                    whiteWindow.QuickSearchBar.ResetQuickSearch();
                     isVisible = true;
                 }
             }
@@ -568,7 +581,17 @@ namespace Britetec
             {
                 foreach (ATMethod method in aggregatedProtocol.Methods)
                 {
-                    ATFilterCapability filter = new ATFilterCapability(aggregatedProtocol.Ecu.IsTCU ? TcuFilter : EcuFilter, method.Name, aggregatedProtocol.Engine.FuelName);
+                    ATFilterCapability filter;
+                    try
+                    {
+                        filter = new ATFilterCapability(aggregatedProtocol.Ecu.IsTCU ? TcuFilter : EcuFilter, method.Name, aggregatedProtocol.Engine.FuelName);
+                    }
+                    catch (Britetec.Exceptions.FailureException ex)
+                    {
+                        // A method whose capability cannot be built is logged and skipped.
+                        logger.Warn(ex, "Unable to build the filter capability of method {0}", method.Name);
+                        continue;
+                    }
                     ATVehicleType atVehicleType = new ATVehicleType() { Type = aggregatedProtocol.Brand.VehicleType };
                     // A new key gets its list and first entry at once. Later combinations are
                     // added only when Contains finds no equal entry.
@@ -649,7 +672,7 @@ namespace Britetec
                 {
                     logger.Debug("Connected update filters");
                 }
-                LoadEcuList(ecuList);
+                ShowPreviousEcuList(ecuList);
                 Transitioner.SelectedIndex = 0;
             }
         }
@@ -658,7 +681,7 @@ namespace Britetec
         /// UpdateFilters runs before the visible lists are refilled, so every item added below has
         /// an entry in the filter maps.
         /// </summary>
-        internal void LoadEcuList(ATEcuList ecuList)
+        internal void ShowPreviousEcuList(ATEcuList ecuList)
         {
             AggregatedProtocolsList = ecuList.AggregatedProtocolsList;
 
@@ -685,7 +708,7 @@ namespace Britetec
                 MiddleWareProxy.SendTelemetry(string.Format("No ECU found [MachineName:{0}]", whiteWindow.DeviceId), null, true);
 
                 // Warn user that he can ask for a quota
-                ATMessageBox.DispatcherInvokeMessageBox(whiteWindow.Dispatcher, String.Format(Properties.Resources.EcuListNoSelectableProtocol, Environment.NewLine), Properties.Resources.EcuListError);
+                ATMessageBox.Show(whiteWindow.Dispatcher, String.Format(Properties.Resources.EcuListNoSelectableProtocol, Environment.NewLine), Properties.Resources.EcuListError);
 
                 // Open credit site
                 Process.Start("https://forms.example/quota-request");
@@ -964,7 +987,7 @@ namespace Britetec
                 previousSelectedItemIndex = -1;
 
                 // Decoded vehicles are kept from an earlier lookup and are cleared only by
-                // ResetToVehicleTypes. Each model chosen afterwards gets its engine list narrowed
+                // ResetVehicleSelection. Each model chosen afterwards gets its engine list narrowed
                 // by them.
                 if (repeatedFieldDecodedVehicles != null)
                 {
@@ -1222,7 +1245,7 @@ namespace Britetec
             listBox.UpdateLayout();
             ListBoxItem listBoxItem = listBox.ItemContainerGenerator.ContainerFromIndex(selectedIndex) as ListBoxItem;
             // The selection is handed on only when someone has subscribed through
-            // AddEcuSelectedHandler, every earlier step is complete, and the tool is not in
+            // RegisterForATEcuSelectedEvent, every earlier step is complete, and the tool is not in
             // offline mode.
             if (ATEcuSelected != null && previousSelectedItemIndex != selectedIndex && whiteWindow.BrandSelectionCompleted && whiteWindow.ModelSelectionCompleted && whiteWindow.EngineSelectionCompleted && whiteWindow.MethodSelectionCompleted && blockSelectionEvent == false && IsOfflineMode == false)
             {
@@ -1282,7 +1305,7 @@ namespace Britetec
 
                 // The current quick search text goes along with the protocol, so handlers can tell
                 // how the vehicle was found.
-                ATEcuSelected(atProtocol, SelectionUsage, whiteWindow.gvEcuSearch.LatestQuery);
+                ATEcuSelected(atProtocol, SelectionUsage, whiteWindow.QuickSearchBar.LatestQuery);
             }
         }
         #endregion
@@ -1301,7 +1324,7 @@ namespace Britetec
         /// Clears every completion flag, every header field and every list selection, and drops the
         /// decoded vehicles, so the next pass starts from the vehicle type alone.
         /// </summary>
-        public void ResetToVehicleTypes()
+        public void ResetVehicleSelection()
         {
             repeatedFieldDecodedVehicles = null;
             whiteWindow.MethodSelectionCompleted = false;
@@ -1419,7 +1442,7 @@ namespace Britetec
                 return;
             }
 
-            if (VehicleTypesPanelShown && !whiteWindow.gvEcuSearch.IsQuickSearch)
+            if (VehicleTypesPanelShown && !whiteWindow.QuickSearchBar.IsQuickSearch)
             {
                 VehicleTypeList.SelectedIndex = -1;
                 callBack();
@@ -1428,11 +1451,11 @@ namespace Britetec
 
             // Leaving a quick search by Back is reported as telemetry, with an empty query when
             // LatestQuery is null, and then the quick search is reset.
-            if (whiteWindow.gvEcuSearch.IsQuickSearch)
+            if (whiteWindow.QuickSearchBar.IsQuickSearch)
             {
-                string telemetry = JsonConvert.SerializeObject(new TelemetryEntry<string, string, string>("QuickSearch", whiteWindow.gvEcuSearch.LatestQuery ?? string.Empty, "Back"));
+                string telemetry = JsonConvert.SerializeObject(new { Brand = "QuickSearch", Model = whiteWindow.QuickSearchBar.LatestQuery ?? string.Empty, Event = "Back" });
                 MiddleWareProxy.SendTelemetryAsync(null, "EcuSelection", telemetry, null, null, true);
-                whiteWindow.gvEcuSearch.ResetQuickSearch();
+                whiteWindow.QuickSearchBar.ResetQuickSearch();
             }
 
             switch (Transitioner.SelectedIndex)
@@ -1651,6 +1674,7 @@ namespace Britetec
                     {
                         whiteWindow.BrandSelectionCompleted = true;
                         listBoxBrands_SelectionChanged(sender, null);
+                        RegisterBrandUsage();
                     }
                     else if (listBox == ModelList)
                     {
@@ -1772,6 +1796,7 @@ namespace Britetec
                 blockSelectionEvent = false;
                 whiteWindow.BrandSelectionCompleted = true;
                 listBoxBrands_SelectionChanged(sender, null);
+                RegisterBrandUsage();
                 FocusCurrentList();
                 Transitioner.CommandBindings.Clear();
             }
@@ -1881,6 +1906,11 @@ namespace Britetec
 
             itemCollectionViewSource.View.Filter = IsItemVisibleInFilter;
             itemCollectionViewSource.View.Refresh();
+
+            if (BrandPanelShown)
+            {
+                UpdateFavoriteBrands();
+            }
         }
 
         public bool IsItemVisibleInFilter(object item)
@@ -1938,36 +1968,37 @@ namespace Britetec
             List<FuelType> fuelTypes = new List<FuelType>();
             if (list_filters.Contains(FilterFuelPetrol))
             {
-                fuelTypes.Add(FuelType.Petrol);
+                fuelTypes.Add(FuelType.PETROL);
             }
             if (list_filters.Contains(FilterFuelDiesel))
             {
-                fuelTypes.Add(FuelType.Diesel);
+                fuelTypes.Add(FuelType.DIESEL);
             }
             if (list_filters.Contains(FilterFuelGasoline))
             {
-                fuelTypes.Add(FuelType.Gasoline);
+                fuelTypes.Add(FuelType.PETROL);
             }
-            // LPG, GPF and BIFUEL also let Gasoline through. So with only the LPG toggle on, an
-            // engine whose capability fuel is Gasoline still shows.
+            // LPG, GPF and BIFUEL also let petrol through. So with only the LPG toggle on, an
+            // engine whose capability fuel is PETROL still shows. The catalogue's fuels name LPG
+            // and CNG engines HYBRID_GAS and bi-fuel ones HYBRID.
             if (list_filters.Contains(FilterFuelLpg))
             {
-                fuelTypes.Add(FuelType.LPG);
-                fuelTypes.Add(FuelType.Gasoline);
+                fuelTypes.Add(FuelType.HYBRID_GAS);
+                fuelTypes.Add(FuelType.PETROL);
             }
             if (list_filters.Contains(FilterFuelGasolineGpf))
             {
-                fuelTypes.Add(FuelType.GASOLINE_GPF);
-                fuelTypes.Add(FuelType.Gasoline);
+                fuelTypes.Add(FuelType.PETROL);
+                fuelTypes.Add(FuelType.PETROL);
             }
             if (list_filters.Contains(FilterFuelBifuel))
             {
-                fuelTypes.Add(FuelType.BIFUEL);
-                fuelTypes.Add(FuelType.Gasoline);
+                fuelTypes.Add(FuelType.HYBRID);
+                fuelTypes.Add(FuelType.PETROL);
             }
             if (list_filters.Contains(FilterFuelCng))
             {
-                fuelTypes.Add(FuelType.CNG);
+                fuelTypes.Add(FuelType.HYBRID_GAS);
             }
 
             List<MethodType> methodTypes = new List<MethodType>();
@@ -2220,8 +2251,8 @@ namespace Britetec
             list_filters.RemoveAll(x => x.Equals(EcuFilter));
             list_filters.Add(TcuFilter);
             GenerateFilters();
-            SaveConfiguration("tcu", false);
-            SaveConfiguration("ecu", true);
+            SaveConfiguration("tcu", true);
+            SaveConfiguration("ecu", false);
             FiltersChanged();
         }
 
@@ -2230,8 +2261,8 @@ namespace Britetec
             list_filters.RemoveAll(x => x.Equals(TcuFilter));
             list_filters.Add(EcuFilter);
             GenerateFilters();
-            SaveConfiguration("ecu", false);
-            SaveConfiguration("tcu", true);
+            SaveConfiguration("ecu", true);
+            SaveConfiguration("tcu", false);
             FiltersChanged();
         }
 
@@ -2272,6 +2303,15 @@ namespace Britetec
             {
                 UpdateFiltersLists(MethodList);
             }
+        }
+
+        /// <summary>
+        /// The shown list was refiltered by GenerateFilters; its selected (or first enabled) item
+        /// takes the focus again.
+        /// </summary>
+        private void UpdateFiltersLists(ListBox listBox)
+        {
+            FocusSelectedItem(listBox);
         }
 
         private void listBox_KeyDown(object sender, KeyEventArgs e)
@@ -2501,7 +2541,7 @@ namespace Britetec
             switch (index)
             {
                 case 0:
-                    ResetToVehicleTypes();
+                    ResetVehicleSelection();
                     break;
                 case 1:
                     ResetBrandTransition();
@@ -2546,6 +2586,199 @@ namespace Britetec
         private void stepOoopsIButtonEcu4_back_Click(object sender, RoutedEventArgs e)
         {
             BackClick(3);
+        }
+
+        /// <summary>
+        /// When a list is shown, its selected (or first enabled) item takes the focus as soon as it
+        /// can, through listBoxItemFocus_IsEnabledChanged.
+        /// </summary>
+        private void ListBox_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            ListBox listBox = sender as ListBox;
+            if (listBox == null || !(bool)e.NewValue)
+            {
+                return;
+            }
+            int index = listBox.SelectedIndex != -1 ? listBox.SelectedIndex : getFirstEnabledItem(listBox);
+            if (listBox.ItemContainerGenerator.ContainerFromIndex(index) is ListBoxItem listBoxItem)
+            {
+                listBoxItem.IsEnabledChanged += listBoxItemFocus_IsEnabledChanged;
+                listBoxItem.IsVisibleChanged += listBoxItemFocus_IsEnabledChanged;
+            }
+        }
+
+        /// <summary>
+        /// Puts the filter toggles back as SaveConfiguration stored them; a toggle never stored is
+        /// on, except TCU. Each toggle's Checked handler then adds its filter.
+        /// </summary>
+        private void RestoreConfiguration()
+        {
+            using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(@"Software\J2534 Britetec"))
+            {
+                Func<string, bool, bool> saved = (configName, byDefault) =>
+                    registryKey?.GetValue(configName) is string value && bool.TryParse(value, out bool config) ? config : byDefault;
+                FirstFuelToggle.IsChecked = saved("diesel", true);
+                SecondFuelToggle.IsChecked = saved("gasoline", true);
+                ThirdFuelToggle.IsChecked = saved("lpg", true);
+                FourthFuelToggle.IsChecked = saved("gpf", true);
+                FifthFuelToggle.IsChecked = saved("cng", true);
+                ObdToggle.IsChecked = saved("obd", true);
+                BenchToggle.IsChecked = saved("bench", true);
+                BootToggle.IsChecked = saved("boot", true);
+                DatalogsToggle.IsChecked = saved("datalog", true);
+                DtcToggle.IsChecked = saved("dtc", true);
+                TcuToggle.IsChecked = saved("tcu", false);
+            }
+        }
+
+        /// <summary>
+        /// Up to four favourite brands, taken from the brands currently in BrandList's view, so the
+        /// filters and the chosen vehicle type apply. They are ranked by use count, then by most
+        /// recent use. With ShowFavorites off, the row is empty.
+        /// </summary>
+        private void UpdateFavoriteBrands()
+        {
+            var brandUsages = BrandUsageStore.GetCopy();
+            List<ATBrand> favoriteBrands;
+            if (!BrandUsageStore.ShowFavorites)
+            {
+                favoriteBrands = new List<ATBrand>();
+            }
+            else
+            {
+                favoriteBrands = BrandList.Items.OfType<ATBrand>()
+                    .Where(brand => brandUsages.ContainsKey(brand.Id))
+                    .OrderByDescending(brand => brandUsages[brand.Id].Count)
+                    .ThenByDescending(brand => brandUsages[brand.Id].LastUseTicks)
+                    .Take(4)
+                    .ToList();
+            }
+
+            if (FavoriteBrandSlots.Select(slot => slot.Brand).SequenceEqual(favoriteBrands))
+            {
+                return;
+            }
+
+            FavoriteBrandSlots.Clear();
+            foreach (var brand in favoriteBrands)
+            {
+                FavoriteBrandSlots.Add(new FavoriteBrandSlot(brand));
+            }
+        }
+
+        /// <summary>
+        /// Counted only once the brand handler has advanced to the model panel, so a selection that
+        /// did not go through is not recorded.
+        /// </summary>
+        private void RegisterBrandUsage()
+        {
+            if (ModelPanelShown && BrandList.SelectedItem is ATBrand brand)
+            {
+                BrandUsageStore.LogUsage(brand.Id);
+            }
+        }
+
+        /// <summary>
+        /// A favourite slot click acts as a confirmed brand selection.
+        /// </summary>
+        private void BrandClick(object sender, RoutedEventArgs e)
+        {
+            var brand = (sender as Button)?.Tag as ATBrand;
+            if (brand == null)
+            {
+                return;
+            }
+
+            Transitioner.CommandBindings.Clear();
+            Transitioner.CommandBindings.AddRange(cbArrowKeyStore);
+            blockSelectionEvent = false;
+            BrandList.SelectedItem = brand;
+            whiteWindow.BrandSelectionCompleted = true;
+            listBoxBrands_SelectionChanged(BrandList, null);
+            RegisterBrandUsage();
+            FocusCurrentList();
+            Transitioner.CommandBindings.Clear();
+        }
+
+        /// <summary>
+        /// Preselects what the decoded vehicles (from the VIN or the ECU detection) agree on, step
+        /// by step: a vehicle type, brand or model shared by every candidate is selected as if
+        /// clicked; where they differ, that step's list is narrowed to the candidates' values and
+        /// the choice is left to the user. The candidates are kept, so each model chosen afterwards
+        /// gets its engines narrowed by them, and a single matching engine opens the methods.
+        /// </summary>
+        public void LoadDecodedVehicleList(RepeatedField<DecodedVehicle> decodedVehicles)
+        {
+            ResetVehicleSelection();
+            if (decodedVehicles == null || decodedVehicles.Count == 0)
+            {
+                return;
+            }
+            repeatedFieldDecodedVehicles = decodedVehicles;
+
+            string typeName = GetUniformOrNull(decodedVehicles, v => v.Type);
+            ATVehicleType vehicleType = typeName == null ? null : GetSingleOrDefault(VehicleTypes, t => t.TypeAsString.Equals(typeName, StringComparison.OrdinalIgnoreCase));
+            if (vehicleType == null)
+            {
+                logger.Info("Decoded vehicles give no single known vehicle type");
+                return;
+            }
+            ApplyAndSelect(VehicleTypeList, vehicleType,
+                           () => whiteWindow.VehicleTypeSelectionCompleted = true,
+                           () => listBoxVehicleType_SelectionChanged(VehicleTypeList, null));
+
+            string brandName = GetUniformOrNull(decodedVehicles, v => v.Manufacturer?.Name);
+            ATBrand brand = brandName == null ? null : GetSingleOrDefault(Brands, b => b.Name.Equals(brandName, StringComparison.OrdinalIgnoreCase));
+            if (brand == null)
+            {
+                FilterItemsByVehicleValues(Brands, decodedVehicles, v => v.Manufacturer?.Name, b => b.Name, "brands");
+                return;
+            }
+            ApplyAndSelect(BrandList, brand,
+                           () => whiteWindow.BrandSelectionCompleted = true,
+                           () => listBoxBrands_SelectionChanged(BrandList, null));
+
+            string modelName = GetUniformOrNull(decodedVehicles, v => v.Model?.Name);
+            List<ATModel> matchingModels = modelName == null
+                ? new List<ATModel>()
+                : GetModelsFilteredBy(Models, modelName, GetUniformOrNull(decodedVehicles, v => v.ModelYear?.Name));
+            if (matchingModels.Count != 1)
+            {
+                FilterItemsByVehicleValues(Models, decodedVehicles, v => v.Model?.Name, m => m.Name, "models");
+                return;
+            }
+            ApplyAndSelect(ModelList, matchingModels[0],
+                           () => whiteWindow.ModelSelectionCompleted = true,
+                           () => listBoxModels_SelectionChanged(ModelList, null));
+        }
+
+        /// <summary>
+        /// The ECU detection's decoded vehicles; false when there is nothing to populate from.
+        /// </summary>
+        public bool PopulateEcusFromDecodedProtocol(RepeatedField<DecodedVehicle> decodedProtocols)
+        {
+            if (decodedProtocols == null || AggregatedProtocolsList.Count == 0)
+            {
+                return false;
+            }
+            LoadDecodedVehicleList(decodedProtocols);
+            return true;
+        }
+
+        /// <summary>
+        /// Drops an earlier detection's vehicles and selection.
+        /// </summary>
+        public void ClearEcuPopulation()
+        {
+            ResetVehicleSelection();
+        }
+
+        /// <summary>
+        /// Called once the middleware is ready; null starts the selection from the vehicle type.
+        /// </summary>
+        public void UpdateControlState(RepeatedField<DecodedVehicle> decodedVehicles)
+        {
+            LoadDecodedVehicleList(decodedVehicles);
         }
     }
 }
