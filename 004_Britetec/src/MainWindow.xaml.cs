@@ -233,7 +233,7 @@ namespace Britetec
         private double _lastWindowHeight;
         private UIElement _previousPanel;
         private UIElement _splashScreen;
-        private Britetec.View.EcuSelection.EcuSelection EcuSelection;
+        private Britetec.EcuSelection EcuSelection;
         private SlaveFilesPanel SlaveFilesPanel;
         private ATEcuList _ecuList;
         public View.Panel.QuickSearchResults QuickSearchResults;
@@ -371,7 +371,7 @@ namespace Britetec
 
             // EcuSelection must exist before QuickSearchResults and the splash screen, which both
             // receive it.
-            EcuSelection = new Britetec.View.EcuSelection.EcuSelection(this, MiddleWareProxy, new BackClickCallBackHandler(BackClickCallBack));
+            EcuSelection = new Britetec.EcuSelection(this, MiddleWareProxy, new BackClickCallBackHandler(BackClickCallBack));
             EcuSelection.RegisterForATEcuSelectedEvent(MainWindow_ATEcuSelected);
 
             SlaveFilesPanel = new SlaveFilesPanel(this, MiddleWareProxy);
