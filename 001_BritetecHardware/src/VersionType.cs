@@ -1,0 +1,10 @@
+namespace Britetec.Hardware
+{
+	/// <summary>Which version the server is asked about.</summary>
+	public enum VersionType
+	{
+		Application,
+		Firmware,
+		Bootloader
+	}
+}
