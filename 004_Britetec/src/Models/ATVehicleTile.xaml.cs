@@ -1,4 +1,5 @@
 using Britetec.Controllers;
+using Britetec.View.Panel;
 using NLog;
 using System;
 using System.Windows;
