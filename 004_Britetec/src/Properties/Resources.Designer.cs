@@ -1028,6 +1028,15 @@ namespace Britetec.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Connected to Interface Id {0}.
+        /// </summary>
+        public static string ConnectedToAutotunerInterfaceId {
+            get {
+                return ResourceManager.GetString("ConnectedToAutotunerInterfaceId", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Connecting to Interface.
         /// </summary>
         public static string ConnectingToInterface {
@@ -2536,6 +2545,24 @@ namespace Britetec.Properties {
         public static string HardwareVersion {
             get {
                 return ResourceManager.GetString("HardwareVersion", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to {0}: {1}{2}{3}: {4}.
+        /// </summary>
+        public static string HardwareVersionFormat {
+            get {
+                return ResourceManager.GetString("HardwareVersionFormat", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to v{0}.
+        /// </summary>
+        public static string HardwareVersionShortFormat {
+            get {
+                return ResourceManager.GetString("HardwareVersionShortFormat", resourceCulture);
             }
         }
         

@@ -2,7 +2,7 @@ using NLog;
 using System;
 using System.Globalization;
 using System.Windows.Data;
-using static Britetec.Hardware.AutotunerInterface;
+using static Britetec.Hardware.BritetecInterface;
 
 namespace Britetec.Tools
 {

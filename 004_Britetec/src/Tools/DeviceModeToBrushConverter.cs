@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Media;
-using static Britetec.Hardware.AutotunerInterface;
+using static Britetec.Hardware.BritetecInterface;
 
 namespace Britetec.Tools
 {
