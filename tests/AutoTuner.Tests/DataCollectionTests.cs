@@ -85,27 +85,29 @@ namespace AutoTuner.Tests
         }
 
         [Fact]
-        public void CancelDuringASlewTurnsTheMotorsOffAndRestoresTheDrives()
+        public void CancelDuringASweepTurnsTheMotorsOffAndRestoresTheDrives()
         {
             ConnectUdp("127.0.4.1", "127.0.4.2");
             try
             {
                 string before = DriveSettings();
-                var script = NewScript("Job4Cancel", At(20, 20, 0));
+                var script = NewScript("Job4Cancel", At(0.5, 0.5, 1));
                 script.InitProgressReport();
+                var scan = script.ProgressReport.Items.Single(i => i.Name.Contains(" Scan "));
                 var timeout = Stopwatch.StartNew();
-                while (script.Step() && script.ProgressReport.Items.All(i => i.State != ProgressState.Active || !i.Name.Contains("Slew")))
+                while (script.Step() && (scan.State != ProgressState.Active || scan.ProgressPercent < 20))
                 {
-                    Assert.True(timeout.Elapsed.TotalSeconds < 30, "the slew did not start");
+                    Assert.True(timeout.Elapsed.TotalSeconds < 30, "the sweep did not start");
                 }
-                Assert.Equal(1, App.Mount.Axis0.GetInt("MO"));
+                Assert.Equal(ProgressState.Active, scan.State);
+                Assert.Equal(1, App.Mount.Axis1.GetInt("MO"));
 
                 script.Cancel();
 
                 Assert.False(script.Step());
                 Assert.Equal(0, App.Mount.Axis0.GetInt("MO") + App.Mount.Axis1.GetInt("MO"));
                 Assert.Equal(before, DriveSettings());
-                Assert.Contains(script.ProgressReport.Items, i => i.State == ProgressState.Cancelled);
+                Assert.Equal(ProgressState.Cancelled, scan.State);
             }
             finally
             {

@@ -7,6 +7,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 
 namespace PWLib
@@ -126,22 +127,31 @@ namespace PWLib
         }
     }
 
-    /// <summary>Writes comma separated rows, numbers in the invariant culture.</summary>
+    /// <summary>
+    /// Writes comma separated rows, numbers in the invariant culture. Rows are kept until Flush,
+    /// which appends them to the file; the file is open only while it does.
+    /// </summary>
     public class CsvWriter
     {
-        readonly StreamWriter _writer;
+        readonly string _path;
+        readonly StringBuilder _pending = new StringBuilder();
 
         public CsvWriter(string path, bool append)
         {
-            _writer = new StreamWriter(path, append);
+            _path = path;
+            if (!append) File.WriteAllText(path, "");
         }
 
-        public void WriteHeader(string header) => _writer.WriteLine(header);
+        public void WriteHeader(string header) => _pending.AppendLine(header);
 
         public void WriteLine(params double[] values) =>
-            _writer.WriteLine(string.Join(",", values.Select(v => v.ToString("R", CultureInfo.InvariantCulture))));
+            _pending.AppendLine(string.Join(",", values.Select(v => v.ToString("R", CultureInfo.InvariantCulture))));
 
-        public void Flush() => _writer.Flush();
+        public void Flush()
+        {
+            File.AppendAllText(_path, _pending.ToString());
+            _pending.Clear();
+        }
     }
 
     public struct Timestamp

@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace PWLib.Scripting
 {
@@ -31,13 +32,13 @@ namespace PWLib.Scripting
             return !_finished;
         }
 
-        /// <summary>Runs the cancel handlers in the order they were added, then ends the script.</summary>
+        /// <summary>Runs the cancel handlers, the last added first, then ends the script.</summary>
         public void Cancel()
         {
             if (_finished || IsCancelled) return;
             IsCancelled = true;
             _finished = true;
-            foreach (var handler in _cancelHandlers.ToArray()) handler();
+            foreach (var handler in _cancelHandlers.AsEnumerable().Reverse().ToArray()) handler();
         }
 
         protected object AddCancelHandler(Action handler)

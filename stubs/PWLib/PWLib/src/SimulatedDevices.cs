@@ -107,9 +107,15 @@ namespace PWLib.Hardware.Elmo
                     Set(command.Substring(0, eq).Trim(), double.Parse(command.Substring(eq + 1), CultureInfo.InvariantCulture));
                     return "";
                 }
-                if (command == "BG" || command == "ST")
+                if (command == "BG")
                 {
-                    Begin(command == "BG" ? _beginMode : Mode.Stop);
+                    if (!_mo) throw new DeviceException("Elmo drive: motor is off (error 57)");
+                    _mode = _beginMode;
+                    return "";
+                }
+                if (command == "ST")
+                {
+                    if (_mo) _mode = Mode.Stop;
                     return "";
                 }
                 return Evaluate(command).ToString("R", CultureInfo.InvariantCulture);
@@ -178,12 +184,6 @@ namespace PWLib.Hardware.Elmo
                     break;
             }
             _reg[name] = value;
-        }
-
-        void Begin(Mode mode)
-        {
-            if (!_mo) throw new DeviceException("Elmo drive: motor is off (error 57)");
-            _mode = mode;
         }
 
         void Redefine(double offset)
