@@ -111,7 +111,7 @@ namespace Britetec.Hardware
 
 		#region Device
 
-		public uint GetDeviceId() => Call(() => UsbInterface.Id);
+		public uint GetDeviceId() => Call(() => mDevice.Id);
 
 		public DeviceMode GetDeviceMode()
 		{

@@ -100,7 +100,7 @@ namespace Britetec.Hardware
 			{
 				var stats = NetworkInterface.GetAllNetworkInterfaces()
 					.Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
-					.Select(n => n.GetIPStatistics()).ToList();
+					.Select(n => n.GetIPv4Statistics()).ToList();
 				return new NetworkUsageBytes(stats.Sum(s => s.BytesSent), stats.Sum(s => s.BytesReceived));
 			}
 			catch (NetworkInformationException)

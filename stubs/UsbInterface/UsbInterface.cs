@@ -81,12 +81,21 @@ namespace Britetec.Usb
         /// <summary>Opens the device; a serial number, when given, must be the device's.</summary>
         public static UsbInterface Open(int vendorId, int productId, int release, int interfaceNumber, string serialNumber)
         {
-            if (!Present || (serialNumber != null && serialNumber != Id.ToString("X8")))
+            if (!Present || (serialNumber != null && serialNumber != DeviceId.ToString("X8")))
                 throw new IOException("Device not found");
             return new UsbInterface();
         }
 
-        public static uint Id => 0x0001E240;
+        public const uint DeviceId = 0x0001E240;
+
+        public uint Id
+        {
+            get
+            {
+                Check();
+                return DeviceId;
+            }
+        }
 
         public UsbDeviceMode Mode
         {
@@ -140,7 +149,7 @@ namespace Britetec.Usb
             {
                 case 0: return Encoding.ASCII.GetBytes(Vin);
                 case 1: return Encoding.ASCII.GetBytes(SoftwareId);
-                case 2: return Encoding.ASCII.GetBytes(Id.ToString("X8"));
+                case 2: return Encoding.ASCII.GetBytes(DeviceId.ToString("X8"));
                 default: throw new UsbCommandException(CmdRead, UsbCommandException.StatusNoData, "No such data");
             }
         }
