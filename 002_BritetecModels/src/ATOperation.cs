@@ -4,6 +4,13 @@ namespace Britetec.Models
 {
   public class ATOperation : IATSearchableItem
   {
+    /// <summary>
+    /// Added: the operations the ECU write workers run; "write" is the name the operation
+    /// header knows, the original is written back under its own name.
+    /// </summary>
+    public const string Write = "write";
+    public const string Write_Origin = "write_origin";
+
     [JsonProperty(PropertyName = "label")]
     public string Label { get; set; }
 

@@ -23,8 +23,8 @@ namespace Britetec
         /// Backing property for Speed; set only through the dispatcher so it can be written from
         /// any thread.
         /// </summary>
-        public static readonly DependencyProperty tv = DependencyProperty.Register(am.st(-495321346), typeof(string), typeof(ATMessageBoxDownloadWindow));
-        public static readonly DependencyProperty tw = DependencyProperty.Register(am.st(-495321398), typeof(bool), typeof(ATMessageBoxDownloadWindow));
+        public static readonly DependencyProperty tv = DependencyProperty.Register(nameof(Speed), typeof(string), typeof(ATMessageBoxDownloadWindow));
+        public static readonly DependencyProperty tw = DependencyProperty.Register(nameof(Updated), typeof(bool), typeof(ATMessageBoxDownloadWindow));
         /// <summary>
         /// Holds the single open window; a constructor call while this is non-null returns early
         /// and leaves that object uninitialized.
@@ -69,7 +69,7 @@ namespace Britetec
         /// <summary>
         /// increase counter
         /// </summary>
-        public static void ejs()
+        public static void Sound()
         {
             lock (counterLock)
             {
@@ -80,7 +80,7 @@ namespace Britetec
         /// <summary>
         /// decrease counter
         /// </summary>
-        public static void uv()
+        public static void Mute()
         {
             lock (counterLock)
             {
@@ -112,7 +112,7 @@ namespace Britetec
 
             set
             {
-                ATTools.eaw(this.Dispatcher, () => this.SetValue(tv, value));
+                ATTools.InvokeOnDispatcher(this.Dispatcher, () => this.SetValue(tv, value));
             }
         }
 
@@ -125,7 +125,7 @@ namespace Britetec
 
             set
             {
-                ATTools.eaw(this.Dispatcher, () => this.SetValue(tw, value));
+                ATTools.InvokeOnDispatcher(this.Dispatcher, () => this.SetValue(tw, value));
             }
         }
 
@@ -181,16 +181,16 @@ namespace Britetec
                     if (this.Message != null && x >= 3)
                     {
                         // parse string, after download are mb/s
-                        string[] tempStrings = Regex.Split(this.Message, am.st(-495321580)); 
+                        string[] tempStrings = Regex.Split(this.Message, StringResources.GetString(-495321580)); 
                         // Only the part after the first match is used; no match gives one element
                         // and the fallback text.
                         if (tempStrings != null && tempStrings.Count() > 1)
                         {
-                            Speed = am.st(-495321370) + tempStrings[1];
+                            Speed = StringResources.GetString(-495321370) + tempStrings[1];
                         }
                         else
                         {
-                            Speed = am.st(-495321353);
+                            Speed = StringResources.GetString(-495321353);
                         }
                     }
                 }
@@ -206,19 +206,43 @@ namespace Britetec
 
         #region instance of window handling, constructor closed when this instance is not null
         /// <summary>
+        /// Added (the ECU operation worker calls it): opens the download window on the
+        /// dispatcher's thread with the handler that hears the user's cancel, and gives it back;
+        /// while one is open, that one is given.
+        /// </summary>
+        public static ATMessageBoxDownloadWindow Spawn(Dispatcher dispatcher, ATMessageBoxWindowResultEventHandler handler, ATProtocol protocol, MwProxy middlewareProxy, string operation)
+        {
+            ATMessageBoxDownloadWindow window = null;
+            ATTools.InvokeOnDispatcher(dispatcher, () =>
+            {
+                lock (instanceLock)
+                {
+                    if (instance == null)
+                    {
+                        instance = new ATMessageBoxDownloadWindow(middlewareProxy, protocol, operation, dispatcher);
+                        instance.uu(handler);
+                        instance.Show();
+                    }
+                    window = instance;
+                }
+            });
+            return window;
+        }
+
+        /// <summary>
         /// Hides the main content and closes ATMessageBoxDownload window.
         /// </summary>
         public static void uu(Dispatcher dispatcher)
         {
             // The main window overlay is hidden even when no download window is open.
-            ATTools.eaw(dispatcher, () =>
+            ATTools.InvokeOnDispatcher(dispatcher, () =>
             {
                 ((System.Windows.Application.Current as App).MainWindow as MainWindow).cdm.Visibility = System.Windows.Visibility.Hidden;
             });
 
             if (instance != null)
             {
-                ATTools.eaw(dispatcher, () =>
+                ATTools.InvokeOnDispatcher(dispatcher, () =>
                 {
                     lock (instanceLock)
                     {
@@ -241,22 +265,22 @@ namespace Britetec
         {
             // The handlers are static and use the last stored dispatcher and protocol, so they
             // report for the most recently constructed window.
-            ATTools.eaw(ownerDispatcher, () =>
+            ATTools.InvokeOnDispatcher(ownerDispatcher, () =>
             {
                 (System.Windows.Application.Current.MainWindow as MainWindow).cdm.Visibility = System.Windows.Visibility.Visible;
             });
 
-            mwProxy.SendTelemetryAsync(currentProtocol, currentProtocolBody, am.st(-495321388), null, null, true);
+            mwProxy.SendTelemetryAsync(currentProtocol, currentProtocolBody, StringResources.GetString(-495321388), null, null, true);
         }
 
         private static void ATMessageBoxDownloadWindow_Closing(object sender, CancelEventArgs e)
         {
-            ATTools.eaw(ownerDispatcher, () =>
+            ATTools.InvokeOnDispatcher(ownerDispatcher, () =>
             {
                 (System.Windows.Application.Current.MainWindow as MainWindow).cdm.Visibility = System.Windows.Visibility.Hidden;
             });
 
-            mwProxy.SendTelemetryAsync(currentProtocol, currentProtocolBody, am.st(-495321409), null, null, true);
+            mwProxy.SendTelemetryAsync(currentProtocol, currentProtocolBody, StringResources.GetString(-495321409), null, null, true);
 
             // Unhooking here keeps a closed window from sending telemetry again; the static field
             // is cleared under the same lock that uu takes.

@@ -38,7 +38,7 @@ namespace Britetec
             this.Owner = owner;
             InitializeComponent();
 
-            (Owner as MainWindow).pMainPanel.Visibility = Visibility.Visible;
+            (Owner as MainWindow).cdm.Visibility = Visibility.Visible;
 
             this.commPayloadText = commPayloadText;
             this.userName = emailadress;
@@ -86,7 +86,7 @@ namespace Britetec
         /// </summary>
         private void VrContainer_Closed(object sender, EventArgs e)
         {
-            (Owner as MainWindow).pMainPanel.Visibility = Visibility.Collapsed;
+            (Owner as MainWindow).cdm.Visibility = Visibility.Collapsed;
 
             if (middlewareProxy != null)
                 middlewareProxy.Ready -= MiddlewareProxy_Ready;
@@ -94,7 +94,7 @@ namespace Britetec
 
         private void Exit_Button_Click(object sender, EventArgs e)
         {
-            (Owner as MainWindow).pMainPanel.Visibility = Visibility.Collapsed;
+            (Owner as MainWindow).cdm.Visibility = Visibility.Collapsed;
             Close();
         }
 
@@ -122,7 +122,7 @@ namespace Britetec
             try
             {
                 // Sends the typed address together with the address given to the constructor.
-                await middlewareProxy.ServerMgr.AddVrNotification(commPayloadText, emailadress_textbox.Text, userName, stock_swpartId, remap_swpartId);
+                await middlewareProxy.ServerMgr.AddVrNotification(commPayloadText.ToFullString(), emailadress_textbox.Text, userName, stock_swpartId, remap_swpartId);
             }
             catch (NoMatchingElementException ex)
             {
@@ -220,7 +220,7 @@ namespace Britetec
 
         private void Vr_noavailable_cancleButton_Click(object sender, RoutedEventArgs e)
         {
-            (Owner as MainWindow).pMainPanel.Visibility = Visibility.Collapsed;
+            (Owner as MainWindow).cdm.Visibility = Visibility.Collapsed;
             Close();
         }
 

@@ -16,12 +16,11 @@ using Britetec.Hardware.Models;
 using Britetec.Hardware.Scripts;
 using Britetec.Models;
 using static Britetec.Hardware.ServerManager;
-using static Britetec.Hardware.AutotunerInterface;
+using static Britetec.Hardware.BritetecInterface;
 using System.Collections.Concurrent;
 using Britetec.Properties;
 using NLog;
 using static Britetec.Hardware.Scripts.ScriptExecutor;
-using Britetec.Hardware.XContent;
 
 namespace Britetec.Operations
 {
@@ -32,6 +31,17 @@ namespace Britetec.Operations
         private static readonly Logger LOGGER = LogManager.GetCurrentClassLogger();
 
         private static readonly string SEPARATOR = Environment.NewLine + "-------------------------------------" + Environment.NewLine;
+
+        /// <summary>
+        /// Line break between the lines of the header the write operations print.
+        /// </summary>
+        protected static readonly string NEW_LINE = Environment.NewLine;
+
+        /// <summary>
+        /// Put before each message of a failed download; empty, as the other copy of the read
+        /// worker puts nothing there.
+        /// </summary>
+        protected static readonly string TextTitleDownloadFail = string.Empty;
         /// <summary>
         /// Static, so one lock serializes download-window and message-box handling across all
         /// worker instances.
@@ -183,12 +193,12 @@ namespace Britetec.Operations
             this.AddParameter("language", languageISOCode);
         }
 
-        protected override void HandleInterfaceMessage(ProgressType progressType, string message)
+        protected virtual void HandleInterfaceMessage(ProgressType progressType, string message)
         {
             // The interface supplies one text, so it fills both the localized and the English
             // argument.
-            this.ReportProgress(progressType, message);
-            this.ReportProgress(progressType, message, message, true);
+            this.AddMsgToLog(progressType, message);
+            this.UpdateProgress(progressType, message, message, true);
         }
 
         protected virtual string GetHeaderText(bool invariantCulture)
@@ -349,7 +359,7 @@ namespace Britetec.Operations
                                 this.dmbw = null;
                             };
 
-                            ATTools.InvokeUI(this.UIDispatcher, closeDownloadMessageBoxAction as System.Action);
+                            ATTools.InvokeOnDispatcher(this.UIDispatcher, closeDownloadMessageBoxAction as System.Action);
                         }
 
                         break;
@@ -361,17 +371,17 @@ namespace Britetec.Operations
                         switch (messageType)
                         {
                             case ScriptExecutor.UserFeedbackType.IMPORTANT:
-                                messageboxDel = ATMessageBox.ApplyImportantMessageBox;
+                                messageboxDel = ATMessageBox.ShowWarning;
                                 break;
                             case ScriptExecutor.UserFeedbackType.INFO:
                             case ScriptExecutor.UserFeedbackType.UNKNOWN:
-                                messageboxDel = ATMessageBox.ApplyInfoMessageBox;
+                                messageboxDel = ATMessageBox.ShowInformation;
                                 break;
                             case ScriptExecutor.UserFeedbackType.WARNING:
-                                messageboxDel = ATMessageBox.ApplyWarningMessageBox;
+                                messageboxDel = ATMessageBox.ShowWarning;
                                 break;
                             case ScriptExecutor.UserFeedbackType.ERROR:
-                                messageboxDel = ATMessageBox.ApplyErrorMessageBox;
+                                messageboxDel = ATMessageBox.ShowError;
                                 break;
                             default:
                                 messageboxDel = null;
@@ -453,7 +463,7 @@ namespace Britetec.Operations
                 userResponse = userChallDlg.ShowDialog();
             };
 
-            ATTools.InvokeUI(this.UIDispatcher, createDialogAction as System.Action);
+            ATTools.InvokeOnDispatcher(this.UIDispatcher, createDialogAction as System.Action);
 
             // A dialog that was never created, or was closed without confirming, gives
             // NOT_CONFIRMED. A confirmed empty entry gives CONFIRMED with zero bytes.
@@ -470,12 +480,12 @@ namespace Britetec.Operations
         /// <summary>
         /// Concrete subclasses can override this method to decorate the header with additional info.
         /// </summary>
-        protected virtual string GetHeaderAdditionalInfo(bool last)
+        protected virtual string GetDefaultFileTemplate(bool error = false)
         {
             return string.Empty;
         }
 
-        protected virtual string GetHeaderAdditionalInfoFileName()
+        protected virtual string GetfileName()
         {
             return string.Empty;
         }
@@ -483,7 +493,7 @@ namespace Britetec.Operations
         /// <summary>
         /// Called when Backgroundworker has finished
         /// </summary>
-        protected sealed override async void OnWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        protected sealed override void HandleRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // Subscribers are notified before the finished flag, window closing, dialogs and
             // telemetry below.
@@ -496,7 +506,7 @@ namespace Britetec.Operations
                 this.IsOperationFinished = true;
             }
 
-            this.StopOperationTimer();
+            this.ElapsedTimePause();
 
             if (this.dmbw != null)
             {
@@ -541,7 +551,7 @@ namespace Britetec.Operations
 
                     // In addition to the log lines below, this error is also reported with the
                     // network error title.
-                    this.ReportError(ProgressType.ERROR, formattedMessage, Properties.Resources.NetworkError, true);
+                    this.ShowMessage(ProgressType.ERROR, formattedMessage, Properties.Resources.NetworkError, true);
                 }
                 else if (e.Error is InterfaceException)
                 {
@@ -606,8 +616,8 @@ namespace Britetec.Operations
                 
                 // The English text goes out as a plain progress line, then the localized/English
                 // pair with a "- " prefix.
-                this.ReportProgress(ProgressType.ERROR, formattedMessageEn);
-                this.ReportProgress(ProgressType.ERROR, "- " + formattedMessage, "- " + formattedMessageEn, true);
+                this.AddMsgToLog(ProgressType.ERROR, formattedMessageEn);
+                this.UpdateProgress(ProgressType.ERROR, "- " + formattedMessage, "- " + formattedMessageEn, true);
                 
                 var formattedDownloadOpMsg = this.FormatOpLogToSend(OperationCompletionStatus.ERROR);
                 foreach (var msg in formattedDownloadOpMsg)
@@ -630,7 +640,7 @@ namespace Britetec.Operations
                 LOGGER.Info(e.Error, "Operation cancelled");
                 ATMessageBoxDownloadWindow.Mute();
 
-                this.ReportProgress(ProgressType.ERROR, "- " + Properties.Resources.OperationCancelled, "- " + Properties.Resources.ResourceManager.GetString("OperationCancelled", CultureInfo.InvariantCulture), true);
+                this.UpdateProgress(ProgressType.ERROR, "- " + Properties.Resources.OperationCancelled, "- " + Properties.Resources.ResourceManager.GetString("OperationCancelled", CultureInfo.InvariantCulture), true);
                 
                 var formattedDownloadOpMsg = this.FormatOpLogToSend(OperationCompletionStatus.CANCEL);
                 foreach (var msg in formattedDownloadOpMsg)
@@ -651,7 +661,7 @@ namespace Britetec.Operations
 
             // Runs after the telemetry log has been formatted and sent, for every outcome.
             this.PrintNetworkUsage();
-            this.SaveLagTelemetry();
+            this.PrintElapsedTime();
 
             // The token is reset only after all chunks of this operation have been sent.
             this.MiddleWareProxy.ServerMgr.ResetTelemetryToken();
@@ -664,7 +674,7 @@ namespace Britetec.Operations
         /// <summary>
         /// Called when Backgroundworker starts
         /// </summary>
-        protected override void DoWork(object sender, DoWorkEventArgs e)
+        protected override void HandleDoWork(object sender, DoWorkEventArgs e)
         {
             // Subscribed before anything reports progress; removed again at the end of
             // OnWorkerCompleted.
@@ -684,7 +694,7 @@ namespace Britetec.Operations
 
             this.ReportProgress(0);
 
-            this.StartOperationTimer();
+            this.ElapsedTimeStart();
 
             if (this.PrintOperationHeader)
             {
@@ -695,15 +705,15 @@ namespace Britetec.Operations
                 headerMsg.EcuData = this.Protocol.Ecu.Fullname; 
                 headerMsg.McuData = this.Protocol.Method.Mcu;
                 headerMsg.Operation = this.Operation;
-                this.ReportProgress(headerMsg);
+                this.UpdateProgress(headerMsg);
             }
 
-            var tmpAdditionalInfoFileName = this.GetHeaderAdditionalInfo(false);
-            var tmpAdditionalInfoFileNameEn = this.GetHeaderAdditionalInfo(true);
+            var tmpAdditionalInfoFileName = this.GetDefaultFileTemplate(false);
+            var tmpAdditionalInfoFileNameEn = this.GetDefaultFileTemplate(true);
             // The sub-header is only shown when the localized additional info is non-empty.
             if (!string.IsNullOrEmpty(tmpAdditionalInfoFileName))
             {
-                this.ReportProgress(new ATOperationHeader() { Message = tmpAdditionalInfoFileName, FileName = this.GetHeaderAdditionalInfoFileName(), IsSubHeader = true });
+                this.UpdateProgress(new ATOperationHeader() { Message = tmpAdditionalInfoFileName, FileName = this.GetfileName(), IsSubHeader = true });
             }
 
             this.ReportProgress(-1);
@@ -716,7 +726,7 @@ namespace Britetec.Operations
 
             try
             {
-                this.ExecuteOperation(sender, e);
+                this.OnDoWork(sender, e);
 
                 // A script may return normally after the user cancelled; that run is still
                 // reported as cancelled.
@@ -752,11 +762,11 @@ namespace Britetec.Operations
             {
                 // Here we handle OperationException and any inherited, UnathorizedAccessException
                 // which are those exception that appears when the operation fails with fancy wording item 73
-                if (ex.GetBaseException() is UnauthorizedAccessException && CheckInstalledSoftware.isSoftwareInstalled("avast"))
+                if (ex.GetBaseException() is UnauthorizedAccessException && CheckInstalledSoftware.CheckInstalledSoftwareAsync("avast"))
                 {
-                    this.ReportProgress(ProgressType.FAILED, "- " + Properties.Resources.AvastDetected, "- Avast antivirus software detected", true);
-                    this.ReportProgress(ProgressType.FAILED, "- " + Properties.Resources.AddAuthorizedApplication, "- Consider add Autotuner.exe application to the Exceptions list file in Avast", true);
-                    this.ReportProgress("Please also consider in Avast temporally: 'Shields > Ransomware shield > uncheck Active Ransomware shield'.", false);
+                    this.UpdateProgress(ProgressType.FAILED, "- " + Properties.Resources.AvastDetected, "- Avast antivirus software detected", true);
+                    this.UpdateProgress(ProgressType.FAILED, "- " + Properties.Resources.AddAuthorizedApplication, "- Consider add Autotuner.exe application to the Exceptions list file in Avast", true);
+                    this.UpdateProgress("Please also consider in Avast temporally: 'Shields > Ransomware shield > uncheck Active Ransomware shield'.", false);
                 }
                 throw;
             }
@@ -764,14 +774,14 @@ namespace Britetec.Operations
             {
                 // Runs on every exit path. The timer is stopped again in OnWorkerCompleted, and
                 // dmbw is closed here but not cleared.
-                this.StopOperationTimer();
+                this.ElapsedTimePause();
 
                 Action closeDownloadMessageBoxAction = delegate
                 {
                     this.dmbw?.Close();
                 };
 
-                ATTools.InvokeUI(this.UIDispatcher, closeDownloadMessageBoxAction as System.Action);
+                ATTools.InvokeOnDispatcher(this.UIDispatcher, closeDownloadMessageBoxAction as System.Action);
             }
         }
 
@@ -851,7 +861,7 @@ namespace Britetec.Operations
                 LOGGER.Debug("Network usage {0} / {1}", txUnit, rxUnit);
             }
 
-            this.ReportProgress(ProgressType.COMPLETED,
+            this.UpdateProgress(ProgressType.COMPLETED,
                 string.Format("- " + Resources.SentReceivedByOperation,
                     txUnit,
                     rxUnit),
@@ -914,7 +924,7 @@ namespace Britetec.Operations
                 msgsb.Append('=', 40);
             }
 
-            var additionalInfo = this.GetHeaderAdditionalInfo(true);
+            var additionalInfo = this.GetDefaultFileTemplate(true);
             if (!string.IsNullOrEmpty(additionalInfo))
             {
                 msgsb.Append(Environment.NewLine);
@@ -990,7 +1000,7 @@ namespace Britetec.Operations
             // userResponse is not consulted; closing the window always cancels. The worker, the
             // script and the server request are cancelled in that order, and a failed script
             // cancel is only logged.
-            this.ReportProgress(ProgressType.FAILED, "- " + Properties.Resources.OperationCancelledByUser,
+            this.UpdateProgress(ProgressType.FAILED, "- " + Properties.Resources.OperationCancelledByUser,
                 "- User Cancellation", true);
 
             this.CancelAsync();

@@ -1,5 +1,5 @@
 using Britetec.Controllers;
-using Britetec.Hardware.AutotunerInterface;
+using static Britetec.Hardware.BritetecInterface;
 using NLog;
 using System;
 using System.Collections.Generic;

@@ -6,7 +6,7 @@ using System.Windows.Threading;
 using Britetec.Controllers;
 using Britetec.Exceptions;
 using Britetec.Hardware;
-using Britetec.Hardware.AutotunerInterface;
+using static Britetec.Hardware.BritetecInterface;
 using Britetec.Hardware.Exceptions;
 using Britetec.Hardware.Models;
 using Britetec.Models;
@@ -74,7 +74,7 @@ namespace Britetec.Operations
         /// <summary>
         /// Download the total ecu layout.
         /// </summary>
-        protected EcuData DownloadTotalMemory(ATEcuLayout ecuLayout, AutotunerInterface.DeviceMode mode)
+        protected EcuData DownloadTotalMemory(ATEcuLayout ecuLayout, BritetecInterface.DeviceMode mode)
         {
             // Null means failure, both here and on any block read error below; partial data is
             // never returned.
@@ -106,7 +106,7 @@ namespace Britetec.Operations
                         // unsubscribes.
                         res.AddIFlashData(
                             MiddleWareProxy.Interface
-                                .GetEcuData(ecuLayout, mode, AutotunerInterface.DataType.IFLASH, i, 0, 0));
+                                .GetEcuData(ecuLayout, mode, BritetecInterface.DataType.IFLASH, i, 0, 0));
                     }
                     catch (InterfaceCommandException exX)
                     {
@@ -133,7 +133,7 @@ namespace Britetec.Operations
                 {
                     try
                     {
-                        res.AddDFlashData(MiddleWareProxy.Interface.GetEcuData(ecuLayout, mode, AutotunerInterface.DataType.DFLASH,
+                        res.AddDFlashData(MiddleWareProxy.Interface.GetEcuData(ecuLayout, mode, BritetecInterface.DataType.DFLASH,
                             i, 0, 0));
                     }
                     catch (InterfaceCommandException exX)
@@ -159,7 +159,7 @@ namespace Britetec.Operations
                     try
                     {
                         res.EepromData = MiddleWareProxy.Interface.GetEcuData(ecuLayout, mode,
-                        AutotunerInterface.DataType.EEPROM, (uint)ecuLayout.DFlashCount, 0, 0);
+                        BritetecInterface.DataType.EEPROM, (uint)ecuLayout.DFlashCount, 0, 0);
                     }
                     catch (InterfaceCommandException exX)
                     {
@@ -190,7 +190,7 @@ namespace Britetec.Operations
                     try
                     {
                         res.EFlashData = MiddleWareProxy.Interface
-                            .GetEcuData(ecuLayout, mode, AutotunerInterface.DataType.EFLASH, (uint)ecuLayout.IFlashCount, 0, 0);
+                            .GetEcuData(ecuLayout, mode, BritetecInterface.DataType.EFLASH, (uint)ecuLayout.IFlashCount, 0, 0);
                     }
                     catch (InterfaceCommandException exX)
                     {
@@ -229,7 +229,7 @@ namespace Britetec.Operations
         /// In this circustances for certain ECU's we don't need to download the entire layout
         /// which can save a lot of bandwidth.
         /// </summary>
-        protected EcuData DownloadMapsOnly(ATEcuLayout layout, AutotunerInterface.DeviceMode mode)
+        protected EcuData DownloadMapsOnly(ATEcuLayout layout, BritetecInterface.DeviceMode mode)
         {
             // Reads only IFlash block 0, with progress measured against MapsFileSize. Nothing is
             // caught here, so interface and middleware exceptions reach the caller.
@@ -248,7 +248,7 @@ namespace Britetec.Operations
                 partCurrentSize = layout.IFlashSize;
 
                 res.AddIFlashData(MiddleWareProxy.Interface.GetEcuData(layout,
-                    mode, AutotunerInterface.DataType.IFLASH, 0, 0, 0));
+                    mode, BritetecInterface.DataType.IFLASH, 0, 0, 0));
                 accumulated += layout.IFlashSize;
             }
             finally

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using Britetec.Controllers;
-using Britetec.Hardware.AutotunerInterface;
+using static Britetec.Hardware.BritetecInterface;
 using Britetec.Models;
 using NLog;
 using Britetec.Tools;
@@ -63,7 +63,7 @@ namespace Britetec.Operations
         /// <param name="dataType"></param>
         /// <param name="blockNr"></param>
         /// <param name="data"></param>
-        protected void WriteDataBlock(AutotunerInterface.DataType dataType, byte blockNr, byte[] data)
+        protected void WriteDataBlock(BritetecInterface.DataType dataType, byte blockNr, byte[] data)
         {
             // Uses the proxy's current device mode.
             WriteDataBlock(MiddleWareProxy.DeviceMode, dataType, blockNr, data);
@@ -71,8 +71,8 @@ namespace Britetec.Operations
 
 
         protected void WriteDataBlock(
-            AutotunerInterface.DeviceMode aMode,
-            AutotunerInterface.DataType aDataType,
+            BritetecInterface.DeviceMode aMode,
+            BritetecInterface.DataType aDataType,
             byte aBlockNr,
             byte[] data
             )
@@ -96,7 +96,7 @@ namespace Britetec.Operations
             // Empty when no FilePath was set. Otherwise the whole file is hashed on every call.
             if (!String.IsNullOrEmpty(FilePath))
             {
-                string fileHash = HashComputeHelper.GetMd5HashFromFile(FilePath);
+                string fileHash = HashComputeHelper.HashAsString(FilePath);
                 // A null hash is only warned about. String.Format turns it into an empty string in
                 // the result.
                 if (fileHash == null)

@@ -23,7 +23,7 @@ namespace Britetec.Operations
         /// </summary>
         protected override void OnDoWork(object sender, DoWorkEventArgs e)
         {
-            IdentifyEcu();
+            ExecuteEcuOperation();
         }
     }
 }

@@ -26,39 +26,39 @@ namespace Britetec.Operations
 
         protected override void OnDoWork(object sender, DoWorkEventArgs eventArgs)
         {
-            PingDevice();
+            ExecuteEcuOperation();
 
             // With a maps size of zero or less nothing is read, eventArgs.Result stays unset and
             // no completion is reported.
             if (_ecuLayout.MapsFileSize > 0)
             {
-                InvokeUserInformation(
+                ShowMsgBox(
                        string.Format("{0}", Resources.RetrievingDataFromATDevice),
                        string.Format("{0}", Resources.ResourceManager.GetString("Maps", CultureInfo.InvariantCulture)), true);
 
-                ReportProgress(ProgressType.Information, Resources.ResourceManager.GetString("Maps", CultureInfo.InvariantCulture));
+                AddMsgToLog(ProgressType.LOG, Resources.ResourceManager.GetString("Maps", CultureInfo.InvariantCulture));
 
-                var ecuData = TunerCatMetaDataRead(_ecuLayout, MiddleWareProxy.DeviceMode);
+                var ecuData = DownloadMapsOnly(_ecuLayout, MiddleWareProxy.DeviceMode);
                 // The cast to object makes this a plain reference check, bypassing any == overload
                 // on the result type. A null result leaves eventArgs.Result unset with no success
                 // or completion report.
                 if ((object)ecuData != null)
                 {
-                    InvokeUserInformation(string.Format("{0}", Resources.Done), string.Format("{0}", Resources.ResourceManager.GetString("Success", CultureInfo.InvariantCulture)), true);
-                    ReportProgress(ProgressType.Information, Resources.ResourceManager.GetString("Success", CultureInfo.InvariantCulture));
+                    ShowMsgBox(string.Format("{0}", Resources.Done), string.Format("{0}", Resources.ResourceManager.GetString("Success", CultureInfo.InvariantCulture)), true);
+                    AddMsgToLog(ProgressType.LOG, Resources.ResourceManager.GetString("Success", CultureInfo.InvariantCulture));
                     eventArgs.Result = ecuData;
 
                     // IsTCU selects the TCU completion message; every other controller gets the
                     // ECU one.
                     if (Protocol.Ecu.IsTCU)
                     {
-                        ReportProgress(ProgressType.OperationComplete, Resources.TcuSuccessfulRead, Resources.ResourceManager.GetString("TcuSuccessfulRead", CultureInfo.InvariantCulture), true);
-                        ReportProgress(ProgressType.OperationComplete, Resources.ResourceManager.GetString("TcuSuccessfulRead", CultureInfo.InvariantCulture));
+                        UpdateProgress(ProgressType.RESULT, Resources.TcuSuccessfulRead, Resources.ResourceManager.GetString("TcuSuccessfulRead", CultureInfo.InvariantCulture), true);
+                        AddMsgToLog(ProgressType.RESULT, Resources.ResourceManager.GetString("TcuSuccessfulRead", CultureInfo.InvariantCulture));
                     }
                     else
                     {
-                        ReportProgress(ProgressType.OperationComplete, Resources.EcuSuccessfulRead, Resources.ResourceManager.GetString("EcuSuccessfulRead", CultureInfo.InvariantCulture), true);
-                        ReportProgress(ProgressType.OperationComplete, Resources.ResourceManager.GetString("EcuSuccessfulRead", CultureInfo.InvariantCulture));
+                        UpdateProgress(ProgressType.RESULT, Resources.EcuSuccessfulRead, Resources.ResourceManager.GetString("EcuSuccessfulRead", CultureInfo.InvariantCulture), true);
+                        AddMsgToLog(ProgressType.RESULT, Resources.ResourceManager.GetString("EcuSuccessfulRead", CultureInfo.InvariantCulture));
                     }
                 }
             }

@@ -1,6 +1,6 @@
 using Britetec.Controllers;
 using Britetec.Hardware;
-using Britetec.Hardware.BritetecInterface;
+using static Britetec.Hardware.BritetecInterface;
 using Britetec.Hardware.Exceptions;
 using Britetec.Hardware.Models;
 using Britetec.Models;
@@ -32,7 +32,7 @@ namespace Britetec.Operations
             this.oriFileDataMD5 = oriFileDataMD5;
         }
 
-        protected override void DoWorkOverridable(object sender, DoWorkEventArgs e)
+        protected override void OnDoWork(object sender, DoWorkEventArgs e)
         {
             // A missing or non-EcuData argument ends the work silently, with no write, no reset
             // and no success message.
@@ -56,8 +56,8 @@ namespace Britetec.Operations
                     throw new OperationException("Exception_writeOriDataEmpty");
                 }
 
-                PreShow(Properties.Resources.UploadingOriginalData, Properties.Resources.ResourceManager.GetString("UploadingOriginalData", CultureInfo.InvariantCulture), true);
-                OnMessageChanged(ProgressType.Working, Properties.Resources.ResourceManager.GetString("UploadingOriginalData", CultureInfo.InvariantCulture));
+                ShowMsgBox(Properties.Resources.UploadingOriginalData, Properties.Resources.ResourceManager.GetString("UploadingOriginalData", CultureInfo.InvariantCulture), true);
+                AddMsgToLog(ProgressType.LOG, Properties.Resources.ResourceManager.GetString("UploadingOriginalData", CultureInfo.InvariantCulture));
 
                 // Split flash data wins over a single tuned image: with, say, 3 IFlash blocks and
                 // EFlash data, slots 0 to 2 take IFlash, slot 3 takes EFlash and the tuned write
@@ -67,19 +67,19 @@ namespace Britetec.Operations
                     // Write original data
                     for (; asId < originalData.IFlashDataCount; asId++)
                     {
-                        DoWrite(Hardware.BritetecInterface.DataType.IFlash, asId, originalData.GetIFlashData(asId));
+                        WriteDataBlock(DataType.IFLASH, asId, originalData.GetIFlashData(asId));
                     }
 
                     if (originalData.HasEFlashData)
                     {
                         // The post-increment keeps asId pointing past the EFlash slot for the
                         // tuned write.
-                        DoWrite(Hardware.BritetecInterface.DataType.EFlash, asId++, originalData.EFlashData);
+                        WriteDataBlock(DataType.EFLASH, asId++, originalData.EFlashData);
                     }
                 }
                 else if (MiddleWareProxy.IsMaster && originalData.ContainsTunedData)
                 {
-                    DoWrite(Hardware.BritetecInterface.DataType.IFlash, asId++, originalData.TunedData);
+                    WriteDataBlock(DataType.IFLASH, asId++, originalData.TunedData);
                 }
                 else
                 {
@@ -89,53 +89,53 @@ namespace Britetec.Operations
                 // Write original file hash
                 if (!string.IsNullOrEmpty(oriFileDataMD5))
                 {
-                    // The hash is taken of the stored hash string itself, not of the file bytes.
-                    string md5ForOriginalBin = HashComputeHelper.ComputeHash_MD5(oriFileDataMD5);
+                    // The hash is taken of the original file the path names.
+                    string md5ForOriginalBin = HashComputeHelper.HashAsString(oriFileDataMD5);
                     if (md5ForOriginalBin != null)
                     {
-                        OnMessageChanged(ProgressType.Working, "• " + string.Format(Properties.Resources.FileHash, md5ForOriginalBin), "• " + string.Format(Properties.Resources.ResourceManager.GetString("FileHashWithVar", CultureInfo.InvariantCulture), md5ForOriginalBin), true);
-                        OnMessageChanged(ProgressType.Working, "• " + string.Format(Properties.Resources.ResourceManager.GetString("FileHashWithVar", CultureInfo.InvariantCulture), md5ForOriginalBin));
+                        UpdateProgress(ProgressType.LOG, "• " + string.Format(Properties.Resources.FileHash, md5ForOriginalBin), "• " + string.Format(Properties.Resources.ResourceManager.GetString("FileHashWithVar", CultureInfo.InvariantCulture), md5ForOriginalBin), true);
+                        AddMsgToLog(ProgressType.LOG, "• " + string.Format(Properties.Resources.ResourceManager.GetString("FileHashWithVar", CultureInfo.InvariantCulture), md5ForOriginalBin));
                         logger.Info("• " + string.Format(Properties.Resources.ResourceManager.GetString("FileHashWithVar", CultureInfo.InvariantCulture), md5ForOriginalBin));
                     }
                     else
                     {
                         logger.Warn("Exception_fileHashFailed" + oriFileDataMD5);
-                        OnMessageChanged(ProgressType.Error, "Exception_fileHashFailed" + oriFileDataMD5);
+                        AddMsgToLog(ProgressType.ERROR, "Exception_fileHashFailed" + oriFileDataMD5);
                     }
                 }
             }
 
             // Write tuned data
-            PreShow(Properties.Resources.UploadingData, Properties.Resources.ResourceManager.GetString("UploadingData", CultureInfo.InvariantCulture), true);
-            OnMessageChanged(ProgressType.Working, Properties.Resources.ResourceManager.GetString("UploadingData", CultureInfo.InvariantCulture));
+            ShowMsgBox(Properties.Resources.UploadingData, Properties.Resources.ResourceManager.GetString("UploadingData", CultureInfo.InvariantCulture), true);
+            AddMsgToLog(ProgressType.LOG, Properties.Resources.ResourceManager.GetString("UploadingData", CultureInfo.InvariantCulture));
             // Uses the slot left by the original writes, not always 0.
-            DoWrite(Hardware.BritetecInterface.DataType.IFlash, asId, writedData.TunedData);
+            WriteDataBlock(DataType.IFLASH, asId, writedData.TunedData);
 
-            PreShow(Properties.Resources.Done, Properties.Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture), true);
-            OnMessageChanged(ProgressType.Working, Properties.Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture));
+            ShowMsgBox(Properties.Resources.Done, Properties.Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture), true);
+            AddMsgToLog(ProgressType.LOG, Properties.Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture));
             // Progress is set to 100 after the upload and back to 0 before the reset, so the reset
             // shows as its own phase.
             ReportProgress(100);
 
             // Reset
-            PreShow("   " + Properties.Resources.FlashingEcu, "   " + Properties.Resources.ResourceManager.GetString("FlashingEcu", CultureInfo.InvariantCulture), true);
-            OnMessageChanged(ProgressType.Working, Properties.Resources.ResourceManager.GetString("FlashingEcu", CultureInfo.InvariantCulture));
+            ShowMsgBox("   " + Properties.Resources.FlashingEcu, "   " + Properties.Resources.ResourceManager.GetString("FlashingEcu", CultureInfo.InvariantCulture), true);
+            AddMsgToLog(ProgressType.LOG, Properties.Resources.ResourceManager.GetString("FlashingEcu", CultureInfo.InvariantCulture));
             ReportProgress(0);
-            DoResetSleep();
+            ExecuteEcuOperation();
 
             // Done
-            PreShow(string.Format(CultureInfo.InvariantCulture, Properties.Resources.ResourceManager.GetString("InMildBrackets", CultureInfo.InvariantCulture), Properties.Resources.Done), string.Format(CultureInfo.InvariantCulture, Properties.Resources.ResourceManager.GetString("InMildBrackets", CultureInfo.InvariantCulture), Properties.Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture)), true);
-            OnMessageChanged(ProgressType.Working, Properties.Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture));
+            ShowMsgBox(string.Format(CultureInfo.InvariantCulture, Properties.Resources.ResourceManager.GetString("InMildBrackets", CultureInfo.InvariantCulture), Properties.Resources.Done), string.Format(CultureInfo.InvariantCulture, Properties.Resources.ResourceManager.GetString("InMildBrackets", CultureInfo.InvariantCulture), Properties.Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture)), true);
+            AddMsgToLog(ProgressType.LOG, Properties.Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture));
             // The success text names the gearbox unit or the engine unit by the ECU type.
             if (Protocol.Ecu.IsTCU)
             {
-                OnMessageChanged(ProgressType.Successful, Properties.Resources.TcuSuccessfulWrite, Properties.Resources.ResourceManager.GetString("TcuSuccessfulWrite", CultureInfo.InvariantCulture), true);
-                OnMessageChanged(ProgressType.Successful, Properties.Resources.ResourceManager.GetString("TcuSuccessfulWrite", CultureInfo.InvariantCulture));
+                UpdateProgress(ProgressType.RESULT, Properties.Resources.TcuSuccessfulWrite, Properties.Resources.ResourceManager.GetString("TcuSuccessfulWrite", CultureInfo.InvariantCulture), true);
+                AddMsgToLog(ProgressType.RESULT, Properties.Resources.ResourceManager.GetString("TcuSuccessfulWrite", CultureInfo.InvariantCulture));
             }
             else
             {
-                OnMessageChanged(ProgressType.Successful, Properties.Resources.EcuSuccessfulWrite, Properties.Resources.ResourceManager.GetString("EcuSuccessfulWrite", CultureInfo.InvariantCulture), true);
-                OnMessageChanged(ProgressType.Successful, Properties.Resources.ResourceManager.GetString("EcuSuccessfulWrite", CultureInfo.InvariantCulture));
+                UpdateProgress(ProgressType.RESULT, Properties.Resources.EcuSuccessfulWrite, Properties.Resources.ResourceManager.GetString("EcuSuccessfulWrite", CultureInfo.InvariantCulture), true);
+                AddMsgToLog(ProgressType.RESULT, Properties.Resources.ResourceManager.GetString("EcuSuccessfulWrite", CultureInfo.InvariantCulture));
             }
         }
     }

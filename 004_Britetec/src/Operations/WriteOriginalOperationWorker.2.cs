@@ -1,5 +1,5 @@
 using Britetec.Controllers;
-using Britetec.Hardware.BritetecInterface;
+using static Britetec.Hardware.BritetecInterface;
 using Britetec.Models;
 using System.ComponentModel;
 using System.Globalization;
@@ -18,27 +18,27 @@ namespace Britetec.Operations
         {
         }
 
-        protected override void DoWorkOverridable(object sender, DoWorkEventArgs e)
+        protected override void OnDoWork(object sender, DoWorkEventArgs e)
         {
-            PreShow(Properties.Resources.FlashingOriginalFile, Properties.Resources.ResourceManager.GetString("FlashingOriginalFile", CultureInfo.InvariantCulture), true);
-            OnMessageChanged(ProgressType.Working, Properties.Resources.ResourceManager.GetString("FlashingOriginalFile", CultureInfo.InvariantCulture));
+            ShowMsgBox(Properties.Resources.FlashingOriginalFile, Properties.Resources.ResourceManager.GetString("FlashingOriginalFile", CultureInfo.InvariantCulture), true);
+            AddMsgToLog(ProgressType.LOG, Properties.Resources.ResourceManager.GetString("FlashingOriginalFile", CultureInfo.InvariantCulture));
 
             // Nothing is uploaded here; the operation type given to the base constructor selects
             // the write, and this only waits for the unit to reset.
-            DoResetSleep();
+            ExecuteEcuOperation();
 
             // Done
-            PreShow(string.Format(CultureInfo.InvariantCulture, Properties.Resources.ResourceManager.GetString("InMildBrackets", CultureInfo.InvariantCulture), Properties.Resources.Done), string.Format(CultureInfo.InvariantCulture, Properties.Resources.ResourceManager.GetString("InMildBrackets", CultureInfo.InvariantCulture), Properties.Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture)), true);
-            OnMessageChanged(ProgressType.Working, Properties.Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture));
+            ShowMsgBox(string.Format(CultureInfo.InvariantCulture, Properties.Resources.ResourceManager.GetString("InMildBrackets", CultureInfo.InvariantCulture), Properties.Resources.Done), string.Format(CultureInfo.InvariantCulture, Properties.Resources.ResourceManager.GetString("InMildBrackets", CultureInfo.InvariantCulture), Properties.Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture)), true);
+            AddMsgToLog(ProgressType.LOG, Properties.Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture));
             if (Protocol.Ecu.IsTCU)
             {
-                OnMessageChanged(ProgressType.Successful, Properties.Resources.TcuSuccessfulWrite, Properties.Resources.ResourceManager.GetString("TcuSuccessfulWrite", CultureInfo.InvariantCulture), true);
-                OnMessageChanged(ProgressType.Successful, Properties.Resources.ResourceManager.GetString("TcuSuccessfulWrite", CultureInfo.InvariantCulture));
+                UpdateProgress(ProgressType.RESULT, Properties.Resources.TcuSuccessfulWrite, Properties.Resources.ResourceManager.GetString("TcuSuccessfulWrite", CultureInfo.InvariantCulture), true);
+                AddMsgToLog(ProgressType.RESULT, Properties.Resources.ResourceManager.GetString("TcuSuccessfulWrite", CultureInfo.InvariantCulture));
             }
             else
             {
-                OnMessageChanged(ProgressType.Successful, Properties.Resources.EcuSuccessfulWrite, Properties.Resources.ResourceManager.GetString("EcuSuccessfulWrite", CultureInfo.InvariantCulture), true);
-                OnMessageChanged(ProgressType.Successful, Properties.Resources.ResourceManager.GetString("EcuSuccessfulWrite", CultureInfo.InvariantCulture));
+                UpdateProgress(ProgressType.RESULT, Properties.Resources.EcuSuccessfulWrite, Properties.Resources.ResourceManager.GetString("EcuSuccessfulWrite", CultureInfo.InvariantCulture), true);
+                AddMsgToLog(ProgressType.RESULT, Properties.Resources.ResourceManager.GetString("EcuSuccessfulWrite", CultureInfo.InvariantCulture));
             }
         }
     }

@@ -6358,5 +6358,32 @@ namespace Britetec.Properties {
                 return ResourceManager.GetString("LECMModule", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to identify.
+        /// </summary>
+        public static string Operation_Identify {
+            get {
+                return ResourceManager.GetString("Operation_Identify", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Copied.
+        /// </summary>
+        public static string PasswoedCopied {
+            get {
+                return ResourceManager.GetString("PasswoedCopied", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Copy.
+        /// </summary>
+        public static string PasswoedCopy {
+            get {
+                return ResourceManager.GetString("PasswoedCopy", resourceCulture);
+            }
+        }
     }
 }
