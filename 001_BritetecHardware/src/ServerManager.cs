@@ -6,6 +6,7 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using Britetec.Hardware.Exceptions;
+using Britetec.Hardware.Models;
 using Britetec.Models;
 using Britetec.Servers;
 using Google.Protobuf.Collections;
@@ -226,6 +227,11 @@ namespace Britetec.Hardware
             return RequestAsync("POST", "v1/features", parameters, null, timeout);
         }
 
+        public Task<ATEcuLayout> GetProtocolLayoutAsync(ATProtocol protocol)
+        {
+            return RequestJsonAsync<ATEcuLayout>("GET", "v1/protocols/layout", AddProtocol(GetDefaultParameters(), protocol));
+        }
+
         #endregion
 
         #region Scripts
@@ -391,6 +397,43 @@ namespace Britetec.Hardware
         #endregion
 
         #region Telemetry and datalogs
+
+        /// <summary>
+        /// Sends a telemetry message under the current operation's telemetry token (the server gives
+        /// one when there is none; ResetTelemetryToken ends the operation). A failure is only
+        /// logged: the program sends telemetry without waiting (async void callers), so it must not
+        /// throw.
+        /// </summary>
+        public async Task SendTelemetryAsync(ATProtocol protocol, string operation, string message, NetworkUsageCounter.NetworkUsageBytes networkUsage, long? elapsed, bool isPositive, bool isNeedVehicleDetails = false)
+        {
+            var parameters = AddProtocol(GetDefaultParameters(), protocol);
+            parameters["operation"] = operation ?? string.Empty;
+            parameters["message"] = message ?? string.Empty;
+            parameters["positive"] = isPositive ? "1" : "0";
+            if (elapsed.HasValue)
+                parameters["elapsed"] = elapsed.Value.ToString(CultureInfo.InvariantCulture);
+            if (networkUsage != null)
+            {
+                parameters["tx_bytes"] = networkUsage.TxBytes.ToString(CultureInfo.InvariantCulture);
+                parameters["rx_bytes"] = networkUsage.RxBytes.ToString(CultureInfo.InvariantCulture);
+            }
+            if (isNeedVehicleDetails && protocol != null)
+                parameters["vehicle"] = protocol.ToFullString();
+            string token = mTelemetryToken;
+            if (token != null)
+                parameters["token"] = token;
+
+            try
+            {
+                var reply = await RequestJsonAsync<JObject>("POST", "v1/telemetry", parameters);
+                if (token == null)
+                    mTelemetryToken = (string)reply["token"];
+            }
+            catch (Exception ex) when (ex is ServerError || ex is ServerRequestTimeoutException || ex is ServerRequestCancelledException)
+            {
+                Logger.Warn(ex, "Telemetry not sent: {Operation}", operation);
+            }
+        }
 
         public void ResetTelemetryToken()
         {

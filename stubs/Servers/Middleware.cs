@@ -88,6 +88,9 @@ namespace Britetec.Servers
                     return Ok(dtc.ToString());
                 case "v1/scripts/datalog":
                     return Ok(ScriptList("datalog", p).ToString());
+                case "v1/protocols/layout":
+                    JToken layout = JObject.Parse(ServerData.ReadText("layouts.json"))[Get(p, "ecu_id") ?? string.Empty];
+                    return layout == null ? Status(HttpStatusCode.NotFound, new { error = "no_layout" }) : Ok(layout.ToString());
                 case "v1/protocols/location":
                     if (Get(p, Get(p, "type") == "obd" ? "has_obd_location" : "has_ecu_location") != "1")
                         return Status(HttpStatusCode.NotFound, new { error = "no_location" });

@@ -88,6 +88,25 @@ namespace Britetec.Hardware.Tests
             Assert.False(masterHasSlave);
         }
 
+        // Job 7: the telemetry of one run of an operation travels under one token; the next run,
+        // after ResetTelemetryToken, under another (the server counts a run per token).
+        [Fact]
+        public async Task TelemetryOfOneOperationRunTravelsUnderOneToken()
+        {
+            ATProtocol protocol = (await server.GetEcuListAsync(false, "en", false)).Key.GetProtocol(100, 1, 10);
+            string operation = "Read-" + Guid.NewGuid().ToString("N");
+            await server.SendTelemetryAsync(protocol, operation, "(1/2) log", null, 1000, true);
+            await server.SendTelemetryAsync(protocol, operation, "(2/2) log", new NetworkUsageCounter.NetworkUsageBytes(10, 20), 1000, true);
+            server.ResetTelemetryToken();
+            await server.SendTelemetryAsync(protocol, operation, "(1/1) log", null, 3000, true, true);
+
+            var all = await server.GetProtocolsOperationTimesAsync(TimeSpan.FromSeconds(5));
+            OperationTime time = all.Protocols.Single(p => p.MethodId == 10).OperationTimes.Single(o => o.Operation == operation);
+            Assert.Equal(2, time.Samples);
+            Assert.Equal(2000, time.Mean);
+            Assert.Equal(32768, (await server.GetProtocolLayoutAsync(protocol)).DefaultMapsAreas.Single().Size);
+        }
+
         // The operation times preloaded after an ECU list update answer later per-method questions.
         [Fact]
         public async Task PreloadedOperationTimesAnswerPerMethod()
