@@ -86,7 +86,7 @@ namespace Britetec.Hardware
 		}
 
 		/// <summary>Block index of an area; null when the data doesn't hold it.</summary>
-		public byte[] GetBlock(DataType type, int index)
+		internal byte[] GetBlock(DataType type, int index)
 		{
 			switch (type)
 			{

@@ -57,7 +57,7 @@ namespace Britetec.Hardware.Models
 		public bool DefaultMapsAreasNeedsEFlash => DefaultMapsAreas.Any(area => area.LocationType == DataType.EFLASH);
 
 		/// <summary>The size of one block of the area.</summary>
-		public int GetAreaSize(DataType type)
+		internal int GetAreaSize(DataType type)
 		{
 			switch (type)
 			{
