@@ -251,13 +251,14 @@ namespace PWLib.Hardware.Elmo
             _cmdVel += Math.Max(-limit, Math.Min(limit, target - _cmdVel));
             double maxAcc = Math.Max(accel, decel); // snapping onto the target is no jolt
             _acc = Math.Max(-maxAcc, Math.Min(maxAcc, (_cmdVel - oldVel) / dt));
+            double error = _cmdPos - _basePos;
             _cmdPos += _cmdVel * dt;
             if (_mode == Mode.Stop && _cmdVel == 0) _mode = Mode.Hold;
 
             double before = Px;
-            double newBase = _basePos + (_cmdPos - _basePos) * Math.Min(1, dt / TrackingTimeSec);
-            _vel = (newBase - _basePos) / dt;
-            _basePos = newBase;
+            // The servo follows the command with velocity feed forward and takes out its position error over TrackingTimeSec.
+            _vel = _cmdVel + error / TrackingTimeSec;
+            _basePos += _vel * dt;
             CaptureIndex(before, Px);
 
             if (Math.Abs(_cmdVel - _vel) > _reg["ER[2]"]) Fault(MfSpeedTracking);
