@@ -367,7 +367,7 @@ namespace Britetec
             _newsServerNewsPath = Britetec.Properties.Settings.Default.NewsServerPath;
             _newsServerApiKey = Britetec.Properties.Settings.Default.NewsApiKey;
 
-            _newsProxy = new Britetec.Controllers.NewsProxy(parentWindow: this, baseUri: _newsServerBaseUri, newsPath: _newsServerNewsPath, apiKey: _newsServerApiKey, AppVersion);
+            _newsProxy = new Britetec.Controllers.NewsProxy(this, _newsServerBaseUri, _newsServerApiKey, _newsServerNewsPath, AppVersion);
 
             // EcuSelection must exist before QuickSearchResults and the splash screen, which both
             // receive it.

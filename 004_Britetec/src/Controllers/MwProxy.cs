@@ -160,6 +160,51 @@ namespace Britetec.Controllers
             }
         }
 
+        /// <summary>
+        /// Added (the constructor that MainWindow and DesignProxy call): serverAddress is the
+        /// middleware that ServerManager calls, serverUri the API that the update check, the brand
+        /// logos and the version queries ask over HTTP. The stand-in servers ask for no JWT, so
+        /// useJwtAuthentication changes nothing here.
+        /// </summary>
+        public MwProxy(MainWindow owner, string serverAddress, string serverUri, bool useJwtAuthentication)
+        {
+            mOwner = owner;
+            mServerAddress = serverAddress;
+            mServerUri = serverUri;
+            tokenSource = new CancellationTokenSource();
+            hModelMiniatureRefreshLimit = 7;
+            hBrandLogosLightCachePath = Path.Combine("BrandLogos", "Light");
+            hBrandLogosDarkCachePath = Path.Combine("BrandLogos", "Dark");
+            hHttpClient = new HttpClient();
+            mServerMgr = new ServerManager(serverAddress, (Application.Current as App).DataFolder, Assembly.GetEntryAssembly().GetName().Version.ToString(3));
+            hUsb = new UsbNotifier(8137, 131, 13854, 1);
+        }
+
+        /// <summary>
+        /// Added: opens the device (the ids DisableGui looks for) and reads its id and mode; false
+        /// when no device answers.
+        /// </summary>
+        public bool Connect()
+        {
+            try
+            {
+                mInterface = new BritetecInterface(8137, 131, 13854, 1);
+                DeviceId = mInterface.GetDeviceId();
+                DeviceMode = mInterface.GetDeviceMode();
+            }
+            catch (InterfaceException ex)
+            {
+                Logger.Error(ex, "Could not open the device");
+                mInterface = null;
+                return false;
+            }
+
+            hCachedConnectedProperty = true;
+            OnPropertyChanged("IsConnected");
+            OnPropertyChanged("IsCloseButtonEnabled");
+            return true;
+        }
+
         public bool IsReady
         {
             get { return GetReady(); }
@@ -168,7 +213,7 @@ namespace Britetec.Controllers
                 bool cachedValue, newValue;
                 newValue = value;
                 cachedValue = !newValue;
-                ATTools.ATDispatcherInvoke(Dispatcher, () => { cachedValue = (bool) GetValue(ReadyProperty); });
+                ATTools.InvokeOnDispatcher(Dispatcher, () => { cachedValue = (bool) GetValue(ReadyProperty); });
 
                 if (cachedValue == newValue)
                 {
@@ -180,7 +225,7 @@ namespace Britetec.Controllers
                 if (Logger.IsDebugEnabled)
                     Logger.Debug("State turned -> {NewState}", newValue ? "true" : "false");
 
-                ATTools.ATDispatcherInvoke(Dispatcher, () =>
+                ATTools.InvokeOnDispatcher(Dispatcher, () =>
                 {
                     SetValue(ReadyProperty, newValue);
                     hReady?.Invoke(newValue);
@@ -190,14 +235,15 @@ namespace Britetec.Controllers
             }
         }
 
-        private bool IsMaster
+        public bool IsMaster
         {
-            set { ATTools.ATDispatcherInvoke(Dispatcher, () => { SetValue(MasterProperty, value); }); }
+            get { return GetMaster(); }
+            private set { ATTools.InvokeOnDispatcher(Dispatcher, () => { SetValue(MasterProperty, value); }); }
         }
 
         public bool MasterHasSlave
         {
-            set { ATTools.ATDispatcherInvoke(Dispatcher, () => { SetValue(HasSlaveProperty, value); }); }
+            set { ATTools.InvokeOnDispatcher(Dispatcher, () => { SetValue(HasSlaveProperty, value); }); }
         }
 
         public bool IsCloseButtonEnabled
@@ -486,7 +532,7 @@ namespace Britetec.Controllers
 
             try
             {
-                if (DeviceMode != BritetecInterface.DeviceMode.BootLoader)
+                if (DeviceMode != BritetecInterface.DeviceMode.Bootloader)
                     Unlock();
 
                 IsReady = state;
@@ -1063,7 +1109,7 @@ namespace Britetec.Controllers
             EcuList = ecuList;
             if (hEcuListUpdated != null)
             {
-                ATTools.ATDispatcherInvoke(Dispatcher, () => { hEcuListUpdated(true, ecuList); });
+                ATTools.InvokeOnDispatcher(Dispatcher, () => { hEcuListUpdated(true, ecuList); });
             }
         }
 
@@ -1558,13 +1604,14 @@ namespace Britetec.Controllers
         /// <param name="networkUsage">Amount of bytes transfered on the network, may be null.</param>
         /// <param name="elapsed">Amount of time elapsed while doing the last operation, may be null.</param>
         /// <param name="isPositive">Flag set if the activity performed was successful or not</param>
+        /// <param name="isNeedVehicleDetails">Flag set if the vehicle's details go with the message</param>
         /// <returns></returns>
-        public Task SendTelemetryAsync(ATProtocol protocol, string operation, string message, NetworkUsageCounter.NetworkUsageBytes networkUsage, long? elapsed = null, bool isPositive = true)
+        public Task SendTelemetryAsync(ATProtocol protocol, string operation, string message, NetworkUsageCounter.NetworkUsageBytes networkUsage = null, long? elapsed = null, bool isPositive = true, bool isNeedVehicleDetails = false)
         {
             if (this.mServerMgr == null)
                 return Task.FromResult<object>(null);
 
-            return mServerMgr.SendTelemetryAsync(protocol, operation, message, networkUsage, elapsed, isPositive, false);
+            return mServerMgr.SendTelemetryAsync(protocol, operation, message, networkUsage, elapsed, isPositive, isNeedVehicleDetails);
         }
 
         /// <summary>

@@ -92,7 +92,7 @@ namespace Britetec.Controllers
                 if (_parent != null)
                 {
                     _parent.OpeningHours = _schedule.ToString();
-                    _parent.IsSupportAvailable = _schedule.IsInOpeningHours(DateTime.Now);
+                    _parent.IsSupportAvailable = _schedule.IsOpenNow(DateTime.Now);
 
                     Logger.Debug("UpdatedOpeningHours: {0}", _parent.IsSupportAvailable ? "IN" : "OUT");
                 }
@@ -123,7 +123,7 @@ namespace Britetec.Controllers
                 {
                     Logger.Error("Scedule fetching failed: WebException. falling back to default OpeningHours");
                     UseDefaultSchedule();
-                    _parent.MiddleWareProxy.SendTelemetry("OpeningHoursSetToDefault", fatal: true);
+                    _parent.MiddleWareProxy.SendTelemetry("OpeningHoursSetToDefault", isPositive: false);
                 }
                 finally
                 {
@@ -159,17 +159,19 @@ namespace Britetec.Controllers
                 }
 
                 DateTime now = timeUtc.AddHours(utcOffset);
+                // ATSupportSchedule takes opening, closing, days and a time ending in its offset
+                // ("+01:00"); the hours are the default ones of SamProxy.2.cs.
                 string tstamp = string.Format(
-                    "{0}{1}",
-                    utcOffset > 0 ? "+" : string.Empty,
+                    "{0}{1:00}:00",
+                    utcOffset >= 0 ? "+" : string.Empty,
                     utcOffset);
 
                 Schedule = new ATSupportSchedule(
-                    "Mo",
-                    "00:00:00",
-                    "24:00:00",
+                    "08:00:00",
+                    "17:00:00",
+                    "1,2,3,4,5",
                     string.Format(
-                        "{0}T{1:00}:{2:00}:{3:00}Z{4}",
+                        "{0}T{1:00}:{2:00}:{3:00}{4}",
                         now.Date.ToString("yyyy-MM-dd"),
                         now.TimeOfDay.Hours.ToString("00"),
                         now.TimeOfDay.Minutes.ToString("00"),
@@ -203,8 +205,8 @@ namespace Britetec.Controllers
             bool flag = false;
             try
             {
-                TimeSpan toOpen   = Schedule.GetTimeToOpen();
-                TimeSpan toClose  = Schedule.GetTimeToClose();
+                TimeSpan toOpen   = Schedule.NextOpenTime();
+                TimeSpan toClose  = Schedule.NextCloseTime();
                 TimeSpan interval = _scheduleFetchRetryInterval;
 
                 TimeSpan mini = (toOpen < toClose ? toOpen : toClose);
@@ -253,7 +255,7 @@ namespace Britetec.Controllers
                 return;
             }
 
-            _parent.IsSupportAvailable = Schedule.IsInOpeningHours(DateTime.Now);
+            _parent.IsSupportAvailable = Schedule.IsOpenNow(DateTime.Now);
             Logger.Debug("handleScheduleFetchTimer: {0}", _parent.IsSupportAvailable ? "IN" : "OUT");
 
             try
@@ -280,7 +282,7 @@ namespace Britetec.Controllers
                     if (response.IsSuccessStatusCode)
                     {
                         string json = await response.Content.ReadAsStringAsync();
-                        Schedule = ATSupportSchedule.ApplyZTimestamp(JsonConvert.DeserializeObject<ATSupportScheduleJsonParser>(json));
+                        Schedule = ATSupportSchedule.FromJson(JsonConvert.DeserializeObject<ATSupportScheduleJsonParser>(json));
                         IsUsingDefaultSchedule = false;
                         return true;
                     }
@@ -351,30 +353,30 @@ namespace Britetec.Controllers
                         LogExporter exporter = new LogExporter(archive, _parent.MiddleWareProxy);
 
                         string cmdOutput = opPanel?.ConsoleContent ?? string.Empty;
-                        exporter.addFile(cmdOutput);
+                        exporter.AddActiveErrorReport(cmdOutput);
 
-                        exporter.addMetaData();
-                        exporter.addInitMsgs();
+                        exporter.ExportActiveLogFiles();
+                        exporter.ExportLiveProcessLogs();
 
                         if (opPanel != null)
                         {
-                            ATTools.RunOnUIThread(_parent.Dispatcher, () =>
+                            ATTools.InvokeOnDispatcher(_parent.Dispatcher, () =>
                             {
                                 opPanel.Opacity = 1;
                                 _parent.TakeUICapture(opPanel);
-                                exporter.addUICapture();
+                                exporter.ExportTelemetryScreenShot();
                             });
                         }
 
-                        exporter.addLastSessionData();
-                        exporter.finalize(true);
+                        exporter.ExportProcessLogsFromLogCarouselAndErrs();
+                        exporter.ExportCANHistory(true);
                     }
 
                     // archive 2
                     using (ZipArchive archive = new ZipArchive(compressedZipData, ZipArchiveMode.Update, true))
                     {
                         LogExporter exporter = new LogExporter(archive, _parent.MiddleWareProxy);
-                        exporter.addFile(compressedZipData.Length);
+                        exporter.ExportErrorLogFiles(compressedZipData.Length);
                     }
 
                     compressedZipData.Position = 0;
@@ -463,18 +465,18 @@ namespace Britetec.Controllers
                         // Generate compressed log data.
                         LogExporter exporter = new LogExporter(archive, _parent.MiddleWareProxy);
 
-                        exporter.addMetaData();
-                        exporter.addInitMsgs();
-                        exporter.addLastSessionData();
+                        exporter.ExportActiveLogFiles();
+                        exporter.ExportLiveProcessLogs();
+                        exporter.ExportProcessLogsFromLogCarouselAndErrs();
 
-                        exporter.finalize(true);
+                        exporter.ExportCANHistory(true);
                     }
 
                     // archive 2
                     using (ZipArchive archive = new ZipArchive(compressedZipData, ZipArchiveMode.Update, true))
                     {
                         LogExporter exporter = new LogExporter(archive, _parent.MiddleWareProxy);
-                        exporter.addFile(compressedZipData.Length);
+                        exporter.ExportErrorLogFiles(compressedZipData.Length);
                     }
 
                     compressedZipData.Position = 0;
@@ -511,7 +513,7 @@ namespace Britetec.Controllers
                         var json = await response.Content.ReadAsStringAsync();
                         SupportRequestURL urlData = JsonConvert.DeserializeObject<SupportRequestURL>(json);
 
-                        System.Diagnostics.Process.Start(urlData.price_calculation_url);
+                        System.Diagnostics.Process.Start(urlData.url);
                     }
                 }
             }
@@ -547,7 +549,7 @@ namespace Britetec.Controllers
                 string donationUrl = "test.de";
                 QRCodeGenerator qrGenerator = new QRCodeGenerator();
                 // Erstellen eines QR-Codes aus dem Inhalt
-                QRCodeData qrCodeData = qrGenerator.CreateQrCode(string.Format("{0}{1}", urlData.price_calculation_url, donationUrl), QRCodeGenerator.ECCLevel.L);
+                QRCodeData qrCodeData = qrGenerator.CreateQrCode(string.Format("{0}{1}", urlData.url, donationUrl), QRCodeGenerator.ECCLevel.L);
                 QRCode code = new QRCode(qrCodeData);
 
                 // Generieren der Grafik (als System.Drawing.Image) aus dem QR-Code
@@ -590,7 +592,7 @@ namespace Britetec.Controllers
                 HttpResponseMessage response = await SendSupportRequestAsync(supportPanel, fileName, protocol, appName, fileContent, desc, email);
                 var json = await response.Content.ReadAsStringAsync();
                 SupportRequestURL urlData = JsonConvert.DeserializeObject<SupportRequestURL>(json);
-                System.Diagnostics.Process.Start(string.Format("{0}{1}", urlData.price_calculation_url, "test.de"));
+                System.Diagnostics.Process.Start(string.Format("{0}{1}", urlData.url, "test.de"));
                 return true;
             }
             catch (Exception exception)

@@ -24,7 +24,7 @@ namespace Britetec.Tools
     /// DisableSelectionImages, LoadImageFromResource, DisplayMsgAndShowLogFilePath) come with their
     /// callers.
     /// </summary>
-    public static class ATTools
+    public static partial class ATTools
     {
         /// <summary>
         /// Runs the action at once when called on the dispatcher's thread, else on that thread,
