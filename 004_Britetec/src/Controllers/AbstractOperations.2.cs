@@ -72,22 +72,22 @@ namespace Britetec.Controllers
             for (var index = 0; index < Math.Min(ecuLayout.IFlashCount, ecuData.IFlashDataCount); index++)
             {
                 var data = ecuData.GetIFlashData(index);
-                WriteZipEntry(backupZipArchive, BritetecInterface.DataType.IFlash, data, Resources.IFlashPart, p, index, 0);
+                WriteZipEntry(backupZipArchive, BritetecInterface.DataType.IFLASH, data, Resources.IFlashPart, p, index, 0);
             }
             for (var index = 0; index < Math.Min(ecuLayout.DFlashCount, ecuData.DFlashDataCount); index++)
             {
                 var data = ecuData.GetDFlashData(index);
-                WriteZipEntry(backupZipArchive, BritetecInterface.DataType.DFlash, data, Resources.DFlashPart, p, index, 0);
+                WriteZipEntry(backupZipArchive, BritetecInterface.DataType.DFLASH, data, Resources.DFlashPart, p, index, 0);
             }
             // EEPROM and EFlash are written as a single part with index 0, and only when both the
             // data and a positive layout size exist.
             if (ecuData.EepromData != null && ecuLayout.EepromSize > 0)
             {
-                WriteZipEntry(backupZipArchive, BritetecInterface.DataType.Eeprom, ecuData.EepromData, Resources.EepromPart, p, 0, 0);
+                WriteZipEntry(backupZipArchive, BritetecInterface.DataType.EEPROM, ecuData.EepromData, Resources.EepromPart, p, 0, 0);
             }
             if (ecuData.EFlashData != null && ecuLayout.EFlashSize > 0)
             {
-                WriteZipEntry(backupZipArchive, BritetecInterface.DataType.EFlash, ecuData.EFlashData, Resources.EFlashPart, p, 0, 0);
+                WriteZipEntry(backupZipArchive, BritetecInterface.DataType.EFLASH, ecuData.EFlashData, Resources.EFlashPart, p, 0, 0);
             }
         }
         public abstract EcuData LoadEcuData(string filename, ATEcuLayout ecuLayout, int length);

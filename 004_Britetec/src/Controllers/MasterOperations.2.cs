@@ -63,6 +63,23 @@ namespace Britetec.Controllers
 
         #endregion
 
+        /// <summary>
+        /// Added: the entries of a backup archive, as WriteZipBackup, WriteZipArchive and
+        /// LoadEcuData name them; IFlash and DFlash blocks are numbered from 0.
+        /// </summary>
+        private const string METADATA_INI_FILE_NAME = "metadata.ini";
+        private const string METADATA_ECU_SECTION = "ECU";
+        private const string METADATA_ECU_TYPE_KEY = "Type";
+        private const string FILE_WITHIN_MAP_FILE_NAME = "IFlash";
+        private const string DFLASH_WITHIN_MAP_FILE_NAME = "DFlash";
+        private const string FILE_WITHIN_MAP_FILE_NAME_PATTERN = FILE_WITHIN_MAP_FILE_NAME + "{0}.data";
+        private const string DFLASH_WITHIN_MAP_FILE_NAME_PATTERN = DFLASH_WITHIN_MAP_FILE_NAME + "{0}.data";
+        private const string BACKUP_HELP_USAGE_FILE_NAME = "HowToUseThisBackup.txt";
+        /// <summary>
+        /// A master's archive holds its firmware in this folder, which a backup never has.
+        /// </summary>
+        private const string MASTER_FIRMWARE_DIR_NAME = "firmware/";
+
         public MasterOperations(MwProxy middleWareProxy) : base(middleWareProxy)
         {
         }
@@ -71,22 +88,22 @@ namespace Britetec.Controllers
 
         public override string ReadFileExtension
         {
-            get { return StringResources.st(-495331445); }
+            get { return StringResources.GetString(-495331445); }
         }
 
         public override string ReadFileFilter
         {
-            get { return String.Format(StringResources.st(-495331439), Resources.BinaryFiles); }
+            get { return String.Format(StringResources.GetString(-495331439), Resources.BinaryFiles); }
         }
 
         public override string WriteFileFilter
         {
-            get { return String.Format(StringResources.st(-495333271), Resources.BinaryFiles); }
+            get { return String.Format(StringResources.GetString(-495333271), Resources.BinaryFiles); }
         }
 
         public override string BackupExtension
         {
-            get { return StringResources.st(-495333341); }
+            get { return StringResources.GetString(-495333341); }
         }
 
         #endregion
@@ -106,12 +123,12 @@ namespace Britetec.Controllers
             }
             if (IsRarArchive(processedFileName))
             {
-                Log.Warn(StringResources.st(-495333335));
-                throw new SupportedButNotExpectedFileFormatException(StringResources.st(-495333354));
+                Log.Warn(StringResources.GetString(-495333335));
+                throw new SupportedButNotExpectedFileFormatException(StringResources.GetString(-495333354));
             }
             if (Is7ZipArchive(processedFileName))
             {
-                throw new FileFormatException(StringResources.st(-495333348));
+                throw new FileFormatException(StringResources.GetString(-495333348));
             }
             return false;
         }
@@ -166,7 +183,7 @@ namespace Britetec.Controllers
                 // and IFlash block 0 is used whatever the entry's LocationIndex.
                 if (eraseBeforeWrite)
                 {
-                    if (entry.LocationType != DataType.IFlash)
+                    if (entry.LocationType != DataType.IFLASH)
                     {
                         Log.Error("Expecting IFlash data location area but got something else ({0}), please report this situation to the support team", entry.LocationType);
                         continue;
@@ -178,13 +195,13 @@ namespace Britetec.Controllers
                     // Any other location type leaves buffer null, so that area keeps the 255 fill.
                     switch (entry.LocationType)
                     {
-                        case DataType.IFlash:
+                        case DataType.IFLASH:
                             buffer = data.GetIFlashData(entry.LocationIndex);
                             break;
-                        case DataType.DFlash:
+                        case DataType.DFLASH:
                             buffer = data.GetDFlashData(entry.LocationIndex);
                             break;
-                        case DataType.EFlash:
+                        case DataType.EFLASH:
                             {
                                 buffer = data.EFlashData;
                             }
@@ -282,7 +299,7 @@ namespace Britetec.Controllers
                     // case the layout name is only written if that data carries it.
                     if (IdentificationData != null)
                     {
-                        parser.WriteData(siw, IdentificationData.GetIniData());
+                        parser.WriteData(siw, IdentificationData.ToIniData());
                     }
                     else
                     {
@@ -318,20 +335,20 @@ namespace Britetec.Controllers
                     var iFlashBuffer = data.GetIFlashData(i);
                     // The index i becomes part of the entry name and must run from 0 without gaps
                     // for LoadEcuData to read every block.
-                    WriteZipEntry(archive, DataType.IFlash, iFlashBuffer, FILE_WITHIN_MAP_FILE_NAME_PATTERN, null, i, 36);
+                    WriteZipEntry(archive, DataType.IFLASH, iFlashBuffer, FILE_WITHIN_MAP_FILE_NAME_PATTERN, null, i, 36);
                 }
                 for (var i = 0; i < data.DFlashDataCount; i++)
                 {
                     var dFlashBuffer = data.GetDFlashData(i);
-                    WriteZipEntry(archive, DataType.DFlash, dFlashBuffer, DFLASH_WITHIN_MAP_FILE_NAME_PATTERN, null, i, 36);
+                    WriteZipEntry(archive, DataType.DFLASH, dFlashBuffer, DFLASH_WITHIN_MAP_FILE_NAME_PATTERN, null, i, 36);
                 }
                 if (data.EepromData != null)
                 {
-                    WriteZipEntry(archive, DataType.Eeprom, data.EepromData, "EEPROM.data", null, 0, 36);
+                    WriteZipEntry(archive, DataType.EEPROM, data.EepromData, "EEPROM.data", null, 0, 36);
                 }
                 if (data.EFlashData != null)
                 {
-                    WriteZipEntry(archive, DataType.EFlash, data.EFlashData, "EFlash.data", null, 0, 36);
+                    WriteZipEntry(archive, DataType.EFLASH, data.EFlashData, "EFlash.data", null, 0, 36);
                 }
 
                 using (var metaDataFileStream = archive.CreateEntry(METADATA_INI_FILE_NAME).Open())
@@ -340,7 +357,7 @@ namespace Britetec.Controllers
                     using var siw = new StreamWriter(metaDataFileStream);
                     if (IdentificationData != null)
                     {
-                        parser.WriteData(siw, IdentificationData.GetIniData());
+                        parser.WriteData(siw, IdentificationData.ToIniData());
                     }
                     else
                     {
@@ -609,18 +626,14 @@ namespace Britetec.Controllers
         #region Communication with device
 
         /// <summary>
-        /// Builds "&lt;timestamp&gt;-&lt;DeviceId&gt;-&lt;name&gt;.&lt;extension&gt;" in a Backups
-        /// folder under the user's documents, creating that folder if needed. The timestamp has
+        /// Builds "&lt;timestamp&gt;-&lt;DeviceId&gt;-&lt;name&gt;.&lt;extension&gt;" in the backup
+        /// folder (Tools/BackupFolder), creating that folder if needed. The timestamp has
         /// one-second resolution, so two saves in the same second with the same name share a path.
         /// </summary>
         protected override string ComposeName(string fileNameUnmodifiable, string extension)
         {
-            // go to Environment.SpecialFolder.MyDocuments
-            var baseFolder = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "My Lanrabex Factory", "Backups"));
-            if (!Directory.Exists(baseFolder))
-            {
-                Directory.CreateDirectory(baseFolder);
-            }
+            // The backup folder the user set, created when missing.
+            var baseFolder = BackupFolder.GetBackupFolder();
 
             // compute some file name
             var fullFilename = Path.Combine(baseFolder, $"{DateTime.Now:yyyy-MM-dd HH.mm.ss}-{MiddleWareProxy.DeviceId}-{fileNameUnmodifiable}.{extension}");
@@ -644,7 +657,7 @@ namespace Britetec.Controllers
         public override void WriteDataBlock(DataType dataType, byte currentSlaveIndex, byte[] data)
         {
             // Always sends in Virtual device mode.
-            MiddleWareProxy.Interface.SendEcuData(DeviceMode.Virtual, dataType, currentSlaveIndex, data);
+            MiddleWareProxy.Interface.SendEcuData(DeviceMode.Master, dataType, currentSlaveIndex, data);
         }
 
         #region Determine file types methods

@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Xml.Serialization;
-using Britetec.Hardware.AutotunerInterface;
+using static Britetec.Hardware.BritetecInterface;
 
 
 namespace Britetec.Controllers

@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Xml.Serialization;
 using System.Collections.Generic;
-using Britetec.Hardware.AutotunerInterface;
+using static Britetec.Hardware.BritetecInterface;
 using System.Xml;
 using Britetec.Models;
 using System.Linq;
@@ -15,6 +15,18 @@ namespace Britetec.Controllers
     /// </summary>
     public abstract class SlaveFileDescriptor : ICloneable
     {
+        /// <summary>
+        /// Added: the entries of a slave archive, as SlaveOperations writes and reads them; the
+        /// data entries carry the names the archive writer gives the ECU's areas.
+        /// </summary>
+        public const string infoFilename = "slave.xml";
+        public const string TunerDataInfoFilename = "ident.ini";
+        public const string IFlashPrefix = "IFlash{0}.data";
+        public const string DFlashPrefix = "DFlash{0}.data";
+        public const string EepromEntryName = "EEPROM.data";
+        public const string DemoEeprom = "EFlash.data";
+        public const string TunedEntryName = "Tuned.data";
+
         protected SlaveFileDescriptor()
         {
             //NOOP

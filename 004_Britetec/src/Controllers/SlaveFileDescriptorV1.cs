@@ -1,7 +1,7 @@
 using System;
 using System.Xml.Serialization;
 using System.Collections.Generic;
-using Britetec.Hardware.AutotunerInterface;
+using static Britetec.Hardware.BritetecInterface;
 
 namespace Britetec.Controllers
 {

@@ -5,10 +5,11 @@ using System.IO;
 using System.IO.Compression;
 using Britetec.Exceptions;
 using Britetec.Hardware;
-using Britetec.Hardware.BritetecInterface;
+using static Britetec.Hardware.BritetecInterface;
 using Britetec.Hardware.Exceptions;
 using Britetec.Hardware.Models;
 using Britetec.Models;
+using Britetec.Tools;
 using Britetec.Properties;
 using IniParser;
 using IniParser.Model;
@@ -62,7 +63,7 @@ namespace Britetec.Controllers
 		{
 			// An archive without the info entry is reported as a format inconsistency, not as a
 			// corrupt zip.
-			ZipArchiveEntry infoEntry = archive.GetEntry(ISlaveFileDescriptor.infoFilename);
+			ZipArchiveEntry infoEntry = archive.GetEntry(SlaveFileDescriptor.infoFilename);
 			if (infoEntry == null) {
 				throw new OperationException (
 					string.Format (Resources.InconsistencyFileFormat,
@@ -72,7 +73,7 @@ namespace Britetec.Controllers
 			}
 
 			using (Stream infoEntryStream = infoEntry.Open()) {
-				return SlaveFileDescriptorFactory.NewFromStream(infoEntryStream);
+				return SlaveFileDescriptorFactory.Read(infoEntryStream);
 			}
 		}
 
@@ -174,7 +175,7 @@ namespace Britetec.Controllers
                         // treated as the end, and the blocks that are present are added in
                         // ascending index order.
                         for (int i = 0; i < 16; i++) {
-                            entry = archive.GetEntry(string.Format(ISlaveFileDescriptor.IFlashPrefix, i));
+                            entry = archive.GetEntry(string.Format(SlaveFileDescriptor.IFlashPrefix, i));
                             if (entry != null) {
                                 SlaveFileDataDescriptor dataDesc =
                                     desc.GetFileDataDescriptor(entry.Name);
@@ -201,7 +202,7 @@ namespace Britetec.Controllers
                         }
 
                         for (int i = 0; i < 16; i++) {
-                            entry = archive.GetEntry (string.Format (ISlaveFileDescriptor.DFlashPrefix, i));
+                            entry = archive.GetEntry (string.Format (SlaveFileDescriptor.DFlashPrefix, i));
                             if (entry != null) {
                                 SlaveFileDataDescriptor dataDesc =
                                     desc.GetFileDataDescriptor(entry.Name);
@@ -225,7 +226,7 @@ namespace Britetec.Controllers
                         // The demo EEPROM entry is stored in EFlashData, and the EEPROM entry
                         // below is stored in EepromData. Each of these entries, and the tuned
                         // entry, is optional.
-                        entry = archive.GetEntry (ISlaveFileDescriptor.DemoEeprom);
+                        entry = archive.GetEntry (SlaveFileDescriptor.DemoEeprom);
                         if (entry != null) {
                             SlaveFileDataDescriptor dataDesc =
                                 desc.GetFileDataDescriptor(entry.Name);
@@ -245,7 +246,7 @@ namespace Britetec.Controllers
                             }
                         }
 
-                        entry = archive.GetEntry (ISlaveFileDescriptor.EepromEntryName);
+                        entry = archive.GetEntry (SlaveFileDescriptor.EepromEntryName);
                         if (entry != null) {
                             SlaveFileDataDescriptor dataDesc =
                                 desc.GetFileDataDescriptor(entry.Name);
@@ -265,7 +266,7 @@ namespace Britetec.Controllers
                             }
                         }
 
-                        entry = archive.GetEntry (ISlaveFileDescriptor.TunedEntryName);
+                        entry = archive.GetEntry (SlaveFileDescriptor.TunedEntryName);
                         if (entry != null) {
                             SlaveFileDataDescriptor dataDesc =
                                 desc.GetFileDataDescriptor(entry.Name);
@@ -362,19 +363,19 @@ namespace Britetec.Controllers
 				// block, or LoadEcuData rejects the file.
 				WriteEcuDataToArchive (archive, layout, ecuData, fileDesc.AddDataDescriptor);
 
-				using (Stream infoStream = archive.CreateEntry (ISlaveFileDescriptor.infoFilename).Open()) {
+				using (Stream infoStream = archive.CreateEntry (SlaveFileDescriptor.infoFilename).Open()) {
 					using (var writer = new StreamWriter (infoStream)) {
-						SlaveFileDescriptorFactory.WriteToSlaveFileDescriptor (writer, fileDesc);
+						SlaveFileDescriptorFactory.Write (writer, fileDesc);
 					}
 				}
 
 				// The tuner identification entry is written only when identification data is set.
 				// Its absence is not checked by LoadEcuData.
 				if (IdentificationData != null) {
-					using (Stream dataStream = archive.CreateEntry (ISlaveFileDescriptor.TunerDataInfoFilename).Open()) {
+					using (Stream dataStream = archive.CreateEntry (SlaveFileDescriptor.TunerDataInfoFilename).Open()) {
 						var helper = new StreamIniDataParser ();
 						using (StreamWriter dataWriter = new StreamWriter(dataStream)) {
-							helper.WriteData (dataWriter, IdentificationData.ExportDataToIni());
+							helper.WriteData (dataWriter, IdentificationData.ToIniData());
 						}
 					}
 				}
@@ -393,8 +394,8 @@ namespace Britetec.Controllers
             using (
 			    FileStream stream = new FileStream(filename, FileMode.Create))
 			using (ZipArchive archive = new ZipArchive (stream, ZipArchiveMode.Create)) {
-				WriteZipEntry(archive, (DataType)9999, ecuData, ISlaveFileDescriptor.TunedEntryName, null, 0, 0);
-				using (Stream infoStream = archive.CreateEntry (ISlaveFileDescriptor.infoFilename).Open()) {
+				WriteZipEntry(archive, (DataType)9999, ecuData, SlaveFileDescriptor.TunedEntryName, null, 0, 0);
+				using (Stream infoStream = archive.CreateEntry (SlaveFileDescriptor.infoFilename).Open()) {
 					using (var writer = new StreamWriter (infoStream)) {
 
 						// The descriptor is cloned so the caller's descriptor keeps its own To,
@@ -414,9 +415,9 @@ namespace Britetec.Controllers
 						// The entry name and type must match what WriteZipEntry stored above,
 						// because LoadEcuData looks up the descriptor by entry name and checks its
 						// hash.
-						newFileDesc.AddDataDescriptor (ISlaveFileDescriptor.TunedEntryName, (DataType)9999, 0, ecuData); 
+						newFileDesc.AddDataDescriptor (SlaveFileDescriptor.TunedEntryName, (DataType)9999, 0, ecuData); 
 
-						SlaveFileDescriptorFactory.WriteToSlaveFileDescriptor (writer, newFileDesc);
+						SlaveFileDescriptorFactory.Write (writer, newFileDesc);
 					}
 				}
 			}
@@ -469,12 +470,12 @@ namespace Britetec.Controllers
 				// Blocks are added before the info entry so that the cleared descriptor receives
 				// one data descriptor for each written block before it is serialized.
 				WriteEcuDataToArchive (archive, layout, ecuData, fileDesc.AddDataDescriptor);
-				using (Stream infoStream = archive.CreateEntry (ISlaveFileDescriptor.infoFilename).Open()) {
+				using (Stream infoStream = archive.CreateEntry (SlaveFileDescriptor.infoFilename).Open()) {
 					using (var writer = new StreamWriter (infoStream)) {
 						fileDesc.To = option.From;
 						fileDesc.From = MiddleWareProxy.DeviceId;
 						fileDesc.VirtualRead = false;
-						SlaveFileDescriptorFactory.WriteToSlaveFileDescriptor (writer, fileDesc);
+						SlaveFileDescriptorFactory.Write (writer, fileDesc);
 					}
 				}
 			}
@@ -508,7 +509,7 @@ namespace Britetec.Controllers
         /// <param name="ecuData">The sequences of bytes that form the ecu data.</param>
         public override void WriteDataBlock (DataType section, byte saveMode, byte[] ecuData)
 		{
-			MiddleWareProxy.Interface.SendEcuData (DeviceMode.DEVMODE_TUNER, section, saveMode, ecuData);
+			MiddleWareProxy.Interface.SendEcuData (DeviceMode.Slave, section, saveMode, ecuData);
 		}
 
         #endregion Send/Write Data procedures
@@ -525,17 +526,8 @@ namespace Britetec.Controllers
         /// <param name="extension">The file extension.</param>
         protected override string ComposeName(string name, string extension)
         {
-            // Check if the specified directory exists  
-            string docPath = Path.GetFullPath(Path.Combine(
-                                  Environment.GetFolderPath(
-                                      Environment.SpecialFolder.Personal),
-                                  Resources.AppFolderName));
-            // The application folder under the user's documents is created on first use, so the
-            // FileStream opened later does not fail on a missing directory.
-            if (!Directory.Exists(docPath))
-            {
-                Directory.CreateDirectory(docPath);
-            }
+            // The backup folder the user set, created when missing.
+            string docPath = BackupFolder.GetBackupFolder();
 
             string filename = Path.Combine(docPath,
                               string.Format(Resources.FilenameBackup,

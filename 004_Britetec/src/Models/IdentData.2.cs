@@ -117,25 +117,16 @@ namespace Britetec.Models
 				case VehicleType.CAR:
 					m_type = "O";
 					break;
-				case VehicleType.MOTORCYCLE:
+				case VehicleType.MOTO:
 					m_type = "M";
 					break;
-				case VehicleType.SCOOTER:
-					m_type = "P";
-					break;
-				case VehicleType.POWERBIKE:
-					m_type = "Z";
-					break;
-				case VehicleType.WATERCRAFT:
+				case VehicleType.BOAT:
 					m_type = "B";
-					break;
-				case VehicleType.MOTOR:
-					m_type = "V";
 					break;
 				case VehicleType.ATV:
 					m_type = "V";
 					break;
-				case VehicleType.GENERATOR:
+				case VehicleType.OTHERS:
 					m_type = "V";
 					break;
 				default:

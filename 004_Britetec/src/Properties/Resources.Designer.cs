@@ -215,6 +215,15 @@ namespace Britetec.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to https://www.tuningshop.example/index.php?file=index&amp;menu=zarejestruj_licencje.
+        /// </summary>
+        public static string AtmobiTunerPageLink {
+            get {
+                return ResourceManager.GetString("AtmobiTunerPageLink", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to The Interface will attempt to recognize the vehicle automatically..
         /// </summary>
         public static string AutoDetectDetail {
@@ -2258,6 +2267,15 @@ namespace Britetec.Properties {
         public static string EstimatedTime {
             get {
                 return ResourceManager.GetString("EstimatedTime", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The file {0} could not be downloaded: {1}.
+        /// </summary>
+        public static string ExceptionFileDidNotDownload {
+            get {
+                return ResourceManager.GetString("ExceptionFileDidNotDownload", resourceCulture);
             }
         }
         
@@ -6383,6 +6401,87 @@ namespace Britetec.Properties {
         public static string PasswoedCopy {
             get {
                 return ResourceManager.GetString("PasswoedCopy", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to IFlash{0}.data.
+        /// </summary>
+        public static string IFlashPart {
+            get {
+                return ResourceManager.GetString("IFlashPart", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to DFlash{0}.data.
+        /// </summary>
+        public static string DFlashPart {
+            get {
+                return ResourceManager.GetString("DFlashPart", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to EEPROM.data.
+        /// </summary>
+        public static string EepromPart {
+            get {
+                return ResourceManager.GetString("EepromPart", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to EFlash.data.
+        /// </summary>
+        public static string EFlashPart {
+            get {
+                return ResourceManager.GetString("EFlashPart", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to {0}: {1}.
+        /// </summary>
+        public static string ErrorF {
+            get {
+                return ResourceManager.GetString("ErrorF", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to {0}: {1}.
+        /// </summary>
+        public static string InconsistencyFileFormat {
+            get {
+                return ResourceManager.GetString("InconsistencyFileFormat", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to HowToUseThisBackup.txt.
+        /// </summary>
+        public static string UsageFilename {
+            get {
+                return ResourceManager.GetString("UsageFilename", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to {0:yyyy-MM-dd HH.mm.ss}-{1}-{2}.{3}.
+        /// </summary>
+        public static string FilenameBackup {
+            get {
+                return ResourceManager.GetString("FilenameBackup", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to {0:yyyyMMdd_HH-mm-ss}-{1}.{2}.
+        /// </summary>
+        public static string FilenameBackupByEcu {
+            get {
+                return ResourceManager.GetString("FilenameBackupByEcu", resourceCulture);
             }
         }
     }
