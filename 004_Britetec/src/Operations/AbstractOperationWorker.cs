@@ -258,6 +258,22 @@ namespace Britetec.Operations
         }
 
         /// <summary>
+        /// Added for the script workers (detection, generic, datalog): while a script runs, the
+        /// device's progress is reported as this worker's, as the ECU workers do. Removing is
+        /// harmless when nothing was added, so both may be called more than once.
+        /// </summary>
+        protected void InitializeUpdateClusterProgressCompleteColumn()
+        {
+            MiddleWareProxy.Interface.ProgressEvent -= ReportProgress;
+            MiddleWareProxy.Interface.ProgressEvent += ReportProgress;
+        }
+
+        protected void UnInitializeUpdateClusterProgressCompleteColumn()
+        {
+            MiddleWareProxy.Interface.ProgressEvent -= ReportProgress;
+        }
+
+        /// <summary>
         /// The same text is used for display and for the log, and it is always marked consolidated.
         /// </summary>
         protected virtual void UpdateProgress(ProgressType progressType, string lblMessage)

@@ -50,10 +50,10 @@ namespace Britetec.Operations
             {
                 Log.Info($"Ignore message for operation '{Operation}' and type '{type}': {message}");
             }
-            return UserFeedbackResult.None;
+            return UserFeedbackResult.NONE;
         }
 
-        protected override void RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        protected override void HandleRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             OnDetectionScriptCompletedAsync?.Invoke(sender, e);
 
@@ -78,7 +78,7 @@ namespace Britetec.Operations
         /// Unlike the datalog workers, script exceptions are not caught here and reach
         /// RunWorkerCompleted as Error.
         /// </summary>
-        protected override void DoWork(object sender, DoWorkEventArgs e)
+        protected override void HandleDoWork(object sender, DoWorkEventArgs e)
         {
             InitializeUpdateClusterProgressCompleteColumn();
             ReportProgress(-1);
@@ -86,7 +86,7 @@ namespace Britetec.Operations
 
             try
             {
-                DoWorkCore(sender, e);
+                OnDoWork(sender, e);
 
                 if (CancellationPending)
                 {
@@ -100,7 +100,7 @@ namespace Britetec.Operations
             }
         }
 
-        protected override void DoWorkCore(object sender, DoWorkEventArgs e)
+        protected override void OnDoWork(object sender, DoWorkEventArgs e)
         {
             // The script receives the operation name from the list under the parameter name
             // "operation".

@@ -47,10 +47,10 @@ namespace Britetec.Operations
             {
                 Log.Info($"Ignore message for script '{scriptName}' and type '{type}': {message}");
             }
-            return UserFeedbackResult.None;
+            return UserFeedbackResult.NONE;
         }
 
-        protected override void RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        protected override void HandleRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             OnGenericScriptCompletedAsync?.Invoke(sender, e);
 
@@ -74,7 +74,7 @@ namespace Britetec.Operations
         /// Exceptions are not caught here and reach RunWorkerCompleted as Error; a cancel is
         /// detected only after the script returns.
         /// </summary>
-        protected override void DoWork(object sender, DoWorkEventArgs e)
+        protected override void HandleDoWork(object sender, DoWorkEventArgs e)
         {
             InitializeUpdateClusterProgressCompleteColumn();
             ReportProgress(-1);
@@ -82,7 +82,7 @@ namespace Britetec.Operations
 
             try
             {
-                DoWorkCore(sender, e);
+                OnDoWork(sender, e);
 
                 if (CancellationPending)
                 {
@@ -96,7 +96,7 @@ namespace Britetec.Operations
             }
         }
 
-        protected override void DoWorkCore(object sender, DoWorkEventArgs e)
+        protected override void OnDoWork(object sender, DoWorkEventArgs e)
         {  
             // Runs with no script parameters.
             MiddleWareProxy.Interface.ExecuteGenericScript(scriptName, null, this, UserFeedbackHandler);
