@@ -114,7 +114,7 @@ namespace Britetec
                 this.middlewareProxy.Ready += MiddlewareProxyOnReady;
             }
 
-            ((MainWindow)Owner).activationRequiredGrid.Visibility = Visibility.Visible;
+            ((MainWindow)Owner).cdm.Visibility = Visibility.Visible;
             ShowDialog();
             return selection;
         }
@@ -161,7 +161,7 @@ namespace Britetec
                 middlewareProxy.Ready -= MiddlewareProxyOnReady;
             }
 
-            ((MainWindow)Owner).activationRequiredGrid.Visibility = Visibility.Collapsed;
+            ((MainWindow)Owner).cdm.Visibility = Visibility.Collapsed;
         }
 
         private void Window_ContentRendered(object sender, System.EventArgs e)

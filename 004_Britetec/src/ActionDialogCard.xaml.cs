@@ -7,9 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using XboxDisplayGui.Components;
-using XboxDisplayGui.Tools;
-using DMessageBox = Britetec.Tools.DMessageBox;
 
 namespace Britetec {
     public sealed partial class ActionDialogCard : Card {
@@ -89,7 +86,7 @@ namespace Britetec {
                 // This is async void, so an exception escaping here would reach the dispatcher
                 // unhandled. Failures and cancellation through the proxy token are logged instead.
                 // Runs once for each Image that loads.
-                await ATTools.ExportImageFromProtocolStartup(Dispatcher, MWController, ProtocolActionModel.CurrentProtocol.Model, MWController.tokenSource.Token);
+                await ATTools.LoadModelMiniatureAsync(Dispatcher, MWController, ProtocolActionModel.CurrentProtocol.Model, MWController.tokenSource.Token);
             } catch (Exception ex) {
                 logger.Error(ex, "ExportImage failed");
             }

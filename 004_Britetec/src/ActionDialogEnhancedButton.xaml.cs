@@ -5,8 +5,6 @@ using NLog;
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using XboxDisplayGui.Tools;
-using DMessageBox = Britetec.Tools.DMessageBox;
 
 namespace Britetec {
     public sealed partial class ActionDialogEnhancedButton : Button {
@@ -45,7 +43,7 @@ namespace Britetec {
                 }
                 // This is async void, so every exception, including cancellation through the proxy
                 // token, must be caught here.
-                await ATTools.ExportImageFromProtocolStartup(Dispatcher, MWController, ProtocolActionModel.CurrentProtocol.Model, MWController.tokenSource.Token);
+                await ATTools.LoadModelMiniatureAsync(Dispatcher, MWController, ProtocolActionModel.CurrentProtocol.Model, MWController.tokenSource.Token);
             } catch (Exception ex) {
                 logger.Error(ex, "ExportImage failed");
             }

@@ -86,7 +86,7 @@ namespace Britetec.Tools
                 // Only operations whose name contains "Start" look up the named resource; with any
                 // other name a given logo is ignored.
                 var icon = Application.Current.TryFindResource(logo) as DrawingImage;
-                GetThemedIcon(icon, Brushes.Black);
+                SetIconOrImage(icon, Brushes.Black);
             }
 
             Description = string.Empty;
