@@ -56,7 +56,7 @@ namespace Britetec
             // Check if the key being sended is Esc.
             if (e.Key == Key.Escape)
             {
-                // Esc counts as a refusal, so ShowWindow returns false.
+                // Esc counts as a refusal, so ShowDisclaimerWindow returns false.
                 DialogResult = false;
                 Close();
             }
@@ -68,7 +68,7 @@ namespace Britetec
         /// <param name="focused">x.</param>
         /// <param name="unfocused">x.</param>
         /// <returns>x.</returns>
-        public bool ShowWindow(MwProxy mwProxy, Window parent, in UIElement focused, ref UIElement unfocused)
+        public bool ShowDisclaimerWindow(MwProxy mwProxy, Window parent, in UIElement focused, ref UIElement unfocused)
         {
             // Preconditions: both elements non-null and not equal; otherwise the call throws
             // before anything is shown or subscribed.
@@ -87,7 +87,7 @@ namespace Britetec
                 throw new ArgumentException("Focused element cannot be the same as the unfocused one.");
             }
 
-            // The owner must be a MainWindow; the cast used to reach RepaintLayer throws
+            // The owner must be a MainWindow; the cast used to reach its overlay throws
             // otherwise.
             Owner = parent;
             this.mwProxy = mwProxy;
@@ -98,7 +98,7 @@ namespace Britetec
                 // window while it is shown.
                 this.mwProxy.Ready += Proxy_Ready;
             }
-            ((MainWindow)Owner).RepaintLayer.Visibility = Visibility.Visible;
+            ((MainWindow)Owner).blurEffectBackground.Visibility = Visibility.Visible;
 
             // Start with the 'No' button focused.
             Keyboard.Focus(Bt_No);
@@ -126,7 +126,7 @@ namespace Britetec
         {
             if (!isReady)
             {
-                // Closes without setting a dialog result; ShowWindow then returns false.
+                // Closes without setting a dialog result; ShowDisclaimerWindow then returns false.
                 Close();
             }
         }
@@ -143,7 +143,7 @@ namespace Britetec
                 mwProxy.IsReady = true;
                 mwProxy.Ready -= Proxy_Ready;
             }
-            ((MainWindow)Owner).RepaintLayer.Visibility = Visibility.Collapsed;
+            ((MainWindow)Owner).blurEffectBackground.Visibility = Visibility.Collapsed;
             (Application.Current.MainWindow as MainWindow).Controller.RetrieveSummaryEcu();
         }
 

@@ -44,7 +44,7 @@ namespace Britetec
             // May be null when no file name is given; it is used only in error messages.
             name = fileName;
             // Toggle the repaint layer.
-            ((MainWindow)Owner).RepaintLayer.Visibility = Visibility.Visible;
+            ((MainWindow)Owner).blurEffectBackground.Visibility = Visibility.Visible;
 
             // Start the webClient.
             using (client = new WebClient())
@@ -70,7 +70,7 @@ namespace Britetec
                     // Stopping the stopwatch lets a later close go through without the cancel
                     // prompt.
                     stopwatch.Reset();
-                    ATMessageBox.EnhancedMessageBox(this, string.Format(Properties.Resources.ExceptionFileDidNotDownload, name, exc.Message), MessageBoxButton.OK);
+                    ATMessageBox.Show(this, string.Format(Properties.Resources.ExceptionFileDidNotDownload, name, exc.Message), MessageBoxButton.OK);
                 }
             }
         }
@@ -88,7 +88,7 @@ namespace Britetec
         {
             if (e.Error != null)
             {
-                ATMessageBox.EnhancedMessageBox(this, string.Format(Properties.Resources.ExceptionFileDidNotDownload, name, e.Error.Message), MessageBoxButton.OK);
+                ATMessageBox.Show(this, string.Format(Properties.Resources.ExceptionFileDidNotDownload, name, e.Error.Message), MessageBoxButton.OK);
             }
             // Reset ends the in-progress state whether the download succeeded or failed.
             stopwatch.Reset();
@@ -131,7 +131,7 @@ namespace Britetec
         /// <param name="e">x.</param>
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
-            ((MainWindow)Owner).RepaintLayer.Visibility = Visibility.Collapsed;
+            ((MainWindow)Owner).blurEffectBackground.Visibility = Visibility.Collapsed;
             Close();
         }
 
@@ -149,7 +149,7 @@ namespace Britetec
                
                 // Only asked while the stopwatch runs and progress is below 100; after completion,
                 // failure or a start error the window closes straight away.
-                if (ATMessageBox.EnhancedMessageBox(this, Properties.Resources.AreYouSureToStopDownload, Properties.Resources.CancelDownload, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+                if (ATMessageBox.Show(this, Properties.Resources.AreYouSureToStopDownload, Properties.Resources.CancelDownload, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                 {
                     client.CancelAsync();
                     stopwatch.Reset();
@@ -166,14 +166,14 @@ namespace Britetec
                     // close it, and the repaint layer stays shown.
                     e.Cancel = true;
                     isClosing = false;
-                    ((MainWindow)Owner).RepaintLayer.Visibility = Visibility.Visible;
+                    ((MainWindow)Owner).blurEffectBackground.Visibility = Visibility.Visible;
                 }
             }
 
             // Toggle the repaint layer.
             if (isClosing)
             {
-                ((MainWindow)Owner).RepaintLayer.Visibility = Visibility.Collapsed;
+                ((MainWindow)Owner).blurEffectBackground.Visibility = Visibility.Collapsed;
             }
         }
     }

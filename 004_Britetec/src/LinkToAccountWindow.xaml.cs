@@ -58,7 +58,7 @@ namespace Britetec
         /// Показать окно модально, затемнив главное окно
         /// </summary>
         /// <returns>Результат диалога</returns>
-        public bool ShowLinkDialog()
+        public bool TryShowDialog()
         {
             // Owner must be a MainWindow; the overlay cast below throws otherwise.
             if (proxy != null)
@@ -68,7 +68,7 @@ namespace Britetec
             }
             proxy.IsReady = false;
 
-            ((MainWindow)Owner).Overlay.Visibility = Visibility.Visible;
+            ((MainWindow)Owner).blurEffectBackground.Visibility = Visibility.Visible;
 
             // A null dialog result is reported as false.
             return ShowDialog() ?? false;
@@ -81,7 +81,7 @@ namespace Britetec
             if (!succeeded)
             {
                 // Set before Close so the closing handler does not shut the application down;
-                // DialogResult false makes ShowLinkDialog return false.
+                // DialogResult false makes TryShowDialog return false.
                 closedIntentionally = true;
                 DialogResult= false;
                 Close();
@@ -99,7 +99,7 @@ namespace Britetec
             }
 
             // Убираем затемнение главного окна
-            ((MainWindow)Owner).Overlay.Visibility = Visibility.Collapsed;
+            ((MainWindow)Owner).blurEffectBackground.Visibility = Visibility.Collapsed;
             ((MainWindow)Application.Current.MainWindow).Presenter.Refresh();
             // Закрытие всего приложения, если не был произведен вход в ЛК
             if (!closedIntentionally) Application.Current.Shutdown();

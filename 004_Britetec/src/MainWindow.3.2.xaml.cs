@@ -798,7 +798,7 @@ namespace Britetec
                 return;
             }
 
-            if (CurrentPanel is NewsList)
+            if (CurrentPanel is NewsList || CurrentPanel is SettingsPanel)
             {
                 if (IsOfflineMode)
                 {

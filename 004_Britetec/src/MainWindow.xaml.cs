@@ -203,6 +203,12 @@ namespace Britetec
         /// 10485760 = 10 × 1024 × 1024 bytes.
         /// </summary>
         public static readonly int DataPackageSizeLimit = 10485760;  //10MB
+        /// <summary>
+        /// The log carousel, the logs of earlier sessions under the log folder; a support archive
+        /// takes those of the last LAST_X_DAYS_TO_EXPORT days.
+        /// </summary>
+        public static readonly string LOG_FILES_LOG_D_DIRECTORY = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Constants.REL_PATH_LOG_FILE, "log.d");
+        public static readonly int LAST_X_DAYS_TO_EXPORT = 7;
         public static readonly int WindowMinimumHeight = 260;
 
         private BackClickEventHandler _backClickEventHandler;
@@ -772,6 +778,11 @@ namespace Britetec
         {
             get { return (bool)GetValue(IsSupportAvailableProperty); }
             set { ATTools.InvokeOnDispatcher(this.Dispatcher, () => SetValue(IsSupportAvailableProperty, value)); }
+        }
+
+        public bool OnUserSettingsPanel
+        {
+            set => ATTools.InvokeOnDispatcher(this.Dispatcher, () => UserSettingsPanel.Visibility = value ? Visibility.Visible : Visibility.Hidden);
         }
 
         public static string UILanguage

@@ -20,7 +20,7 @@ namespace Britetec
 
         /// <summary>
         /// The main window is the DataContext, so the NewsItems binding resolves on MainWindow.
-        /// This control also subscribes to its BackClick.
+        /// This control also subscribes to its back click.
         /// </summary>
         public NewsList(MainWindow mainWindow, MwProxy middleWareProxy)
         {
@@ -29,7 +29,7 @@ namespace Britetec
 
             MiddleWareProxy = middleWareProxy;
 
-            this.mainWindow.BackClick += MainWindow_BackClick;
+            this.mainWindow.RegisterForBackClickEvent(MainWindow_BackClick);
 
             InitializeComponent();
         }

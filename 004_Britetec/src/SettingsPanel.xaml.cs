@@ -4,6 +4,7 @@ using Britetec.Tools;
 using NLog;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
@@ -22,9 +23,9 @@ namespace Britetec
             _mw = mw ?? throw new ArgumentNullException(nameof(mw));
             DataContext = _mw;
             MiddleWareProxy = proxy;
-            // The main window raises BackClicked to every subscriber, so OnBackClick filters by
+            // The main window raises its back click to every subscriber, so OnBackClick filters by
             // visibility rather than by unsubscribing.
-            _mw.BackClicked += OnBackClick;
+            _mw.RegisterForBackClickEvent(OnBackClick);
             InitializeComponent();
         }
 
@@ -76,7 +77,7 @@ namespace Britetec
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
             UpdateLangFlagAndText();
-            ResetFavorites.IsEnabled        = BrandUsageStore.hasFavorites();
+            ResetFavorites.IsEnabled        = BrandUsageStore.HasRecords();
             ShowFavoriteBrandsOnly.IsChecked = BrandUsageStore.ShowFavorites;
             BitBucketServer.Text            = BackupFolder.CurrentPath;
             ResetBitBucketServer.Visibility = BackupFolder.IsCustom ? Visibility.Visible : Visibility.Collapsed;
@@ -87,6 +88,9 @@ namespace Britetec
             // A null UILanguage is shown as English, and an unknown code also falls back to
             // English after a warning.
             string lang = (Application.Current as App).UILanguage ?? "eng";
+            // UILanguage holds a culture name (LanguageDialog stores e.g. "de-DE"); the table is
+            // keyed by its three-letter code.
+            try { lang = new CultureInfo(lang).ThreeLetterISOLanguageName; } catch (CultureNotFoundException) { }
             if (!langs.TryGetValue(lang, out var item))
             {
                 // not supported, fallback to eng
@@ -147,7 +151,7 @@ namespace Britetec
             // untouched.
             if (ATMessageBox.Show(Window.GetWindow(this), Properties.Resources.ResetFavoriteBrandsConfirm, Properties.Resources.FavoriteBrands, MessageBoxButton.YesNo, false) != MessageBoxResult.Yes)
                 return;
-            BrandUsageStore.Reset();
+            BrandUsageStore.ClearRecords();
             // Disabled directly because the store was just cleared.
             ResetFavorites.IsEnabled = false;
         }
@@ -176,8 +180,8 @@ namespace Britetec
             }
             try
             {
-                BackupFolder.Set(path);
-                BackupFolder.Apply(path);
+                BackupFolder.CheckFolderIsWritable(path);
+                BackupFolder.SetCustomPath(path);
             }
             catch (Exception ex)
             {
@@ -193,7 +197,7 @@ namespace Britetec
 
         private void ResetBitBucketServer_OnClick(object sender, RoutedEventArgs e)
         {
-            BackupFolder.Set();
+            BackupFolder.UseDefaultPath();
             // Re-reads the path and hides the reset button when the folder is no longer custom.
             UpdateBitBucketServerUI();
         }

@@ -21,7 +21,7 @@ namespace Britetec
         public ObservableCollection<News> ChangeLogs
         {
             get => (ObservableCollection<News>)GetValue(ChangelogsHistoryProperty);
-            private set => ATTools.Invoke(Dispatcher, () => SetValue(ChangelogsHistoryProperty, value));
+            private set => ATTools.InvokeOnDispatcher(Dispatcher, () => SetValue(ChangelogsHistoryProperty, value));
         }
 
         /// <exception cref="ArgumentNullException"></exception>
@@ -47,13 +47,13 @@ namespace Britetec
             if (_proxy != null)
             {
                 _proxy.IsReady = true;
-                // Unsubscribes the handler added in ShowDialog so a closed dialog is not called
+                // Unsubscribes the handler added in TryShowDialog so a closed dialog is not called
                 // again.
                 _proxy.Ready -= OnReady;
             }
 
             // ReSharper disable once PossibleNullReferenceException
-            ((UIElement)(Owner as MainWindow).StpBlurEffectGrid).Visibility = Visibility.Collapsed;
+            ((UIElement)(Owner as MainWindow).blurEffectBackground).Visibility = Visibility.Collapsed;
             (Application.Current.MainWindow as MainWindow).UpdateGraphs();
         }
 
@@ -69,8 +69,10 @@ namespace Britetec
             }
         }
 
-        /// <inheritdoc />
-        public new bool ShowDialog()
+        /// <summary>
+        /// Shows the dialog modally; true when it was accepted with OK.
+        /// </summary>
+        public bool TryShowDialog()
         {
             if (_proxy != null)
             {
@@ -79,10 +81,9 @@ namespace Britetec
 
             // ReSharper disable once PossibleNullReferenceException
             _proxy.IsReady = false;
-            ((UIElement)(Owner as MainWindow).StpBlurEffectGrid).Visibility = Visibility.Visible;
-            // This hides Window.ShowDialog rather than overriding it, so the subscription and blur
-            // run only when called through this type. Closing without OK gives false.
-            return base.ShowDialog().GetValueOrDefault();
+            ((UIElement)(Owner as MainWindow).blurEffectBackground).Visibility = Visibility.Visible;
+            // Closing without OK gives false.
+            return ShowDialog().GetValueOrDefault();
         }
 
         private void BtnOk_Click(object sender, RoutedEventArgs e)

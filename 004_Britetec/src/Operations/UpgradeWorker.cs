@@ -52,7 +52,7 @@ namespace Britetec.Operations
                 // Subscribed only after the switch to bootloader mode, so the progress shown
                 // covers the block transfer alone.
                 _mwProxy.Interface.TransferProgressEvent += OnTransferProgress;
-                _mwProxy.Interface.FlashBlock(_address, _theData);
+                _mwProxy.Interface.FlashBlock((uint)_address, _theData);
                 // Reset is reached only when FlashBlock returns without throwing.
                 _mwProxy.Reset();
                 Logger.Info("Bootblock 0x{0} successfully Flashed", _address);

@@ -162,7 +162,7 @@ namespace Britetec.Tools
                     mainWindow = Application.Current.MainWindow;
                     originalOpacity = mainWindow.Opacity;
                     mainWindow.Opacity = 1.0;
-                    RenderTargetBitmap renderBitmap = ScreenshotHelper.ScreenShot(mainWindow);
+                    RenderTargetBitmap renderBitmap = ScreenshotHelper.GetScreenshot(mainWindow);
                     if (null != renderBitmap)
                     {
                         if (_log.IsInfoEnabled)
@@ -428,13 +428,13 @@ namespace Britetec.Tools
             }
 
             // Only requests below the cap go on, so the budget computed below is at least 1 byte.
-            if (maxSizeInBytes > MainWindow.ERRORS_LOG_FILES_MAX_ARCHIVE_SIZE_BYTES)
+            if (maxSizeInBytes > MainWindow.DataPackageSizeLimit)
             {
                 _log.Error("A maximum size larger than MAX_ARCHIVE_SIZE_BYTES was requested.");
                 _log.Error("Not creating a report.");
                 return;
             }
-            else if (maxSizeInBytes == MainWindow.ERRORS_LOG_FILES_MAX_ARCHIVE_SIZE_BYTES)
+            else if (maxSizeInBytes == MainWindow.DataPackageSizeLimit)
             {
                 _log.Warn("A maximum size equal to MAX_ARCHIVE_SIZE_BYTES was requested.");
                 _log.Warn("Not creating a report.");
@@ -478,7 +478,7 @@ namespace Britetec.Tools
                 }
 
                 //Add or remove reports, attempting to get a total log size of less than or equal to maxSize
-                Int64 maxSize = MainWindow.ERRORS_LOG_FILES_MAX_ARCHIVE_SIZE_BYTES - maxSizeInBytes;
+                Int64 maxSize = MainWindow.DataPackageSizeLimit - maxSizeInBytes;
                 // The budget is what the cap leaves after maxSizeInBytes. For example, a 10 MB cap
                 // with 2 MB requested leaves 8 MB for logs. When over budget, entries with equal
                 // keys are flagged first, and that call reorders the list.
@@ -581,7 +581,7 @@ namespace Britetec.Tools
                     // that differs, so only adjacent runs after the sort count as duplicates. The
                     // newest entry of each run stays, and the sizes of flagged entries come off
                     // logSize.
-                    while (i + j + 1 < errorReports.Count && errorReports[i].ErrReport.EqualKeys(errorReports[i + j + 1].ErrReport))
+                    while (i + j + 1 < errorReports.Count && errorReports[i].ErrReport.IsInDateInterval(errorReports[i + j + 1].ErrReport))
                     {
                         errorReports[i + j + 1] = new ValueTuple<ErrorLog, bool>(errorReports[i + j + 1].ErrReport, true /*shouldRemove*/);
                         logSize = logSize - errorReports[i + j + 1].ErrReport.Size;
