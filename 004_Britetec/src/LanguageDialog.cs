@@ -27,7 +27,7 @@ namespace Britetec
 		public LanguageDialog(Window owner)
 		{
 			Owner = owner;
-			((MainWindow)Owner).blurEffectBackground.Visibility = Visibility.Visible;
+			((MainWindow)Owner).cdm.Visibility = Visibility.Visible;
 			DataContext = this;
 			InitializeComponent();
 			// Checks the radio button whose Uid is "cu_" plus the current language, defaulting to
@@ -98,7 +98,7 @@ namespace Britetec
 
 		private void OnClosed(object snd, EventArgs ev)
 		{
-			((MainWindow)Owner).blurEffectBackground.Visibility = Visibility.Hidden;
+			((MainWindow)Owner).cdm.Visibility = Visibility.Hidden;
 		}
 
 		private void OnLanguageClick(object snd, RoutedEventArgs ev)

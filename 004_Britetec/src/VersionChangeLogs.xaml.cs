@@ -53,7 +53,7 @@ namespace Britetec
             }
 
             // ReSharper disable once PossibleNullReferenceException
-            ((UIElement)(Owner as MainWindow).blurEffectBackground).Visibility = Visibility.Collapsed;
+            ((UIElement)(Owner as MainWindow).cdm).Visibility = Visibility.Collapsed;
             (Application.Current.MainWindow as MainWindow).UpdateGraphs();
         }
 
@@ -81,7 +81,7 @@ namespace Britetec
 
             // ReSharper disable once PossibleNullReferenceException
             _proxy.IsReady = false;
-            ((UIElement)(Owner as MainWindow).blurEffectBackground).Visibility = Visibility.Visible;
+            ((UIElement)(Owner as MainWindow).cdm).Visibility = Visibility.Visible;
             // Closing without OK gives false.
             return ShowDialog().GetValueOrDefault();
         }
