@@ -177,8 +177,9 @@ namespace Britetec
                     using (RegistryKey key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\EVTADOR\\EVTADOR.Autotuner\\"))
                     {
                         // Only the first news item's Id is stored, so LatestNews is expected to
-                        // hold the newest item at index 0.
-                        key.SetValue("LatestNewsRead", LatestNews[0].Id);
+                        // hold the newest item at index 0. Stored as a DWORD: the news fetch reads
+                        // it back as an int.
+                        key.SetValue("LatestNewsRead", (int)LatestNews[0].Id);
 
                         if (Log.IsDebugEnabled)
                             Log.Debug($"Set LatestNews '{LatestNews[0].Id}' as Id");
