@@ -21,7 +21,7 @@ namespace Britetec {
 
         public string AlertValue {
             private set {
-                ATTools.AddUIThread(Dispatcher, () => {
+                ATTools.InvokeOnDispatcher(Dispatcher, () => {
                     SetValue(AlertValueProperty, value);
                 });
             }
@@ -35,7 +35,7 @@ namespace Britetec {
 
         public string WarningValue {
             private set {
-                ATTools.AddUIThread(Dispatcher, () => {
+                ATTools.InvokeOnDispatcher(Dispatcher, () => {
                     SetValue(WarningValueProperty, value);
                 });
             }
@@ -91,24 +91,22 @@ namespace Britetec {
                 WarningValue = string.Empty;
             }
 
-            ((Application.Current.MainWindow as MainWindow).hwAbstract as UIElement).Visibility = Visibility.Visible;
+            (Application.Current.MainWindow as MainWindow).cdm.Visibility = Visibility.Visible;
             alertMaximum.Focus();
-            // Blocks until the dialog closes; the Closing handler collapses hwAbstract again,
+            // Blocks until the dialog closes; the Closing handler collapses the overlay again,
             // which was made visible just above.
             ShowDialog();
         }
 
         private void AlertSettingWindow_Closing(object sender, EventArgs e) {
-            ((Application.Current.MainWindow as MainWindow).hwAbstract as UIElement).Visibility = Visibility.Collapsed;
-            ((Application.Current.MainWindow as MainWindow).hwMenu as HWMenu).checkHardwareMonitorMenu();
+            (Application.Current.MainWindow as MainWindow).cdm.Visibility = Visibility.Collapsed;
         }
 
         private void DefaultTrianglesButton_Click(object sender, RoutedEventArgs e) {
             AlertValue = string.Empty;
             WarningValue = string.Empty;
-            g.clearMaxMinValues();
-            g.clearMaxMinWarningValues();
-            g.clearThresholdColors();
+            g.SetInitialValues();
+            g.StopFlashing();
             // Checking the maximum button raises AlertTrianglesRadioButton_Checked, which empties
             // both text boxes again.
             alertMinTriangelRadioButton.IsChecked = false;
@@ -117,7 +115,7 @@ namespace Britetec {
 
         private void CommitTrianglesButton_Click(object sender, RoutedEventArgs e) {
             // The colours are cleared even when validation below fails and the dialog stays open.
-            g.clearThresholdColors();
+            g.StopFlashing();
             // When both boxes are blank, all four thresholds are cleared and the dialog closes.
             if (alertMaximum.Text.Trim().Length == 0 && alertMinimum.Text.Trim().Length == 0) { // no value, unset values
                 g.MaxThresholdValue = string.Empty;

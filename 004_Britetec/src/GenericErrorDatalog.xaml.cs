@@ -126,14 +126,14 @@ namespace Britetec
 
                 // ConfigureAwait(true) resumes on the UI thread, which is required because the
                 // finally block sets DialogResult and closes the window.
-                _ = await (Owner as MainWindow).SamProxy.aqf(String.Format("SERIAL_{0}", middlewareProxy.DeviceId), protocol, exception.Message, String.Empty).ConfigureAwait(true);
+                _ = await (Owner as MainWindow).SamProxy.TrySendSupportRequestAsync(String.Format("SERIAL_{0}", middlewareProxy.DeviceId), protocol, exception.Message, String.Empty).ConfigureAwait(true);
             }
             catch (Exception ex)
             {
                 logger.Error(ex, $"An error occurred attempted to contact the support team to advise of a generic error was encountered during datalog, VIN: {protocol.Brand.Name} {protocol.Model.Name} {protocol.Engine.Fullname}, Method: {method}, Serial Number: {middlewareProxy.DeviceId}");
 
                 middlewareProxy.SendTelemetry(protocol, "GENERIC_ERROR_SUPPORT_REQUEST_FAILED", $"{method}{Environment.NewLine}{exception.Message}");
-                _ = Tools.ATMessageBox.dyd((Owner as MainWindow).Dispatcher, Properties.Resources.SupportRequestNotSent, MessageBoxButton.OK);
+                _ = Tools.ATMessageBox.ShowError((Owner as MainWindow).Dispatcher, Properties.Resources.SupportRequestNotSent, MessageBoxButton.OK);
             }
             finally
             {

@@ -1,6 +1,6 @@
 using Britetec.Controllers;
 using Britetec.Exceptions;
-using Britetec.Hardware.BritetecInterface;
+using static Britetec.Hardware.BritetecInterface;
 using Britetec.Logging;
 using Britetec.Models;
 using Britetec.Operations;
@@ -92,9 +92,9 @@ namespace Britetec
             }
             private set
             {
-                // Setters go through Dispatcher.ATInvoke so that worker-thread code can assign
+                // Setters go through ATTools.InvokeOnDispatcher so that worker-thread code can assign
                 // these properties; the getters call GetValue directly.
-                Dispatcher.ATInvoke(() => SetValue(HasUploadedLastLogProperty, value));
+                ATTools.InvokeOnDispatcher(Dispatcher, () => SetValue(HasUploadedLastLogProperty, value));
             }
         }
 
@@ -106,7 +106,7 @@ namespace Britetec
             }
             private set
             {
-                Dispatcher.ATInvoke(() => SetValue(IsOBDIIGenericProperty, value));
+                ATTools.InvokeOnDispatcher(Dispatcher, () => SetValue(IsOBDIIGenericProperty, value));
             }
         }
 
@@ -118,7 +118,7 @@ namespace Britetec
             }
             private set
             {
-                Dispatcher.ATInvoke(() => SetValue(MiddleWareProxyProperty, value));
+                ATTools.InvokeOnDispatcher(Dispatcher, () => SetValue(MiddleWareProxyProperty, value));
             }
         }
 
@@ -130,7 +130,7 @@ namespace Britetec
             }
             set
             {
-                Dispatcher.ATInvoke(() => SetValue(LogTitleProperty, value));
+                ATTools.InvokeOnDispatcher(Dispatcher, () => SetValue(LogTitleProperty, value));
             }
         }
 
@@ -142,7 +142,7 @@ namespace Britetec
             }
             set
             {
-                Dispatcher.ATInvoke(() => SetValue(LogVMProperty, value));
+                ATTools.InvokeOnDispatcher(Dispatcher, () => SetValue(LogVMProperty, value));
             }
         }
 
@@ -154,7 +154,7 @@ namespace Britetec
             }
             set
             {
-                Dispatcher.ATInvoke(() => SetValue(RunLogIconKindProperty, value));
+                ATTools.InvokeOnDispatcher(Dispatcher, () => SetValue(RunLogIconKindProperty, value));
             }
         }
 
@@ -166,7 +166,7 @@ namespace Britetec
             }
             set
             {
-                Dispatcher.ATInvoke(() => SetValue(ActiveMeasureCountProperty, value));
+                ATTools.InvokeOnDispatcher(Dispatcher, () => SetValue(ActiveMeasureCountProperty, value));
             }
         }
 
@@ -178,7 +178,7 @@ namespace Britetec
             }
             set
             {
-                Dispatcher.ATInvoke(() => SetValue(IsLogPanelVisibleProperty, value));
+                ATTools.InvokeOnDispatcher(Dispatcher, () => SetValue(IsLogPanelVisibleProperty, value));
             }
         }
 
@@ -190,7 +190,7 @@ namespace Britetec
             }
             set
             {
-                Dispatcher.ATInvoke(() => SetValue(CurrentProtocolProperty, value));
+                ATTools.InvokeOnDispatcher(Dispatcher, () => SetValue(CurrentProtocolProperty, value));
             }
         }
 
@@ -203,7 +203,7 @@ namespace Britetec
             }
             set
             {
-                Dispatcher.ATInvoke(() => SetValue(LogPanelStateProperty, value));
+                ATTools.InvokeOnDispatcher(Dispatcher, () => SetValue(LogPanelStateProperty, value));
             }
         }
         #endregion
@@ -237,7 +237,7 @@ namespace Britetec
 
             // OnBackClicked ignores the event while hidden, so subscribing before the visual tree
             // exists is harmless.
-            associatedWindow.BackClick += OnBackClicked;
+            associatedWindow.RegisterForBackClickEvent(OnBackClicked);
             // Named elements such as RunImage and GaugesPanel are null before this call. Nothing
             // above uses them.
             InitializeComponent();
@@ -266,9 +266,9 @@ namespace Britetec
         private async void OnDatalogScriptStopped()
         {
             RunImage.IsEnabled = false;
-            // The ECU stopped answering. On a worker thread so the UI stays responsive; the button
-            // is disabled until it finishes.
-            await Task.Run(() => StartAbortStopRecording(false, true));
+            // The ECU stopped answering. Queued on the UI thread, the only one that may read the
+            // panel's and the view model's properties; the button is disabled until it finishes.
+            await Dispatcher.InvokeAsync(() => StartAbortStopRecording(false, true));
             RunImage.IsEnabled = true;
         }
 
@@ -278,9 +278,9 @@ namespace Britetec
         private async void OnMaxDurationReached()
         {
             RunImage.IsEnabled = false;
-            // Stops with the max-duration flag on a worker thread; the button is disabled
+            // Stops with the max-duration flag, queued on the UI thread; the button is disabled
             // meanwhile.
-            await Task.Run(() => StartAbortStopRecording(true, false));
+            await Dispatcher.InvokeAsync(() => StartAbortStopRecording(true, false));
             RunImage.IsEnabled = true;
         }
 
@@ -310,9 +310,9 @@ namespace Britetec
             }
 
             RunImage.IsEnabled = false;
-            // All UI work inside StartAbortStopRecording goes through the dispatcher, so it can
-            // run on the thread pool.
-            await Task.Run(() => StartAbortStopRecording(false, false));
+            // Queued on the UI thread: StartAbortStopRecording reads dependency properties, which
+            // throw on any other thread.
+            await Dispatcher.InvokeAsync(() => StartAbortStopRecording(false, false));
             RunImage.IsEnabled = true;
             return true;
         }
@@ -333,7 +333,7 @@ namespace Britetec
                 {
                     throw new ArgumentNullException(nameof(CurrentProtocol));
                 }
-                string jsonOperationDatalogStatus1Begin = JSONTelemetryMsg.BuildSimpleJSONTelMsg(TELEMETRY_LEVEL_INFO,
+                string jsonOperationDatalogStatus1Begin = JSONTelemetryMsg.GetPlainJSON(TELEMETRY_LEVEL_INFO,
                     string.Format("Building datalog gauges for: {0}", CurrentProtocol.ToFullString()));
 
                 MiddleWareProxy.SendTelemetry(CurrentProtocol, ATEcuList.DATALOG_OPERATION_NAME, jsonOperationDatalogStatus1Begin);
@@ -348,7 +348,7 @@ namespace Britetec
                     {//Performance
                         Logger.Debug("Measures:" + latestAvailableDatalog.GetMeasuresAsString());
                     }
-                    jsonOperationDatalogStatus1Begin = JSONTelemetryMsg.BuildSimpleJSONTelMsg(TELEMETRY_LEVEL_INFO,
+                    jsonOperationDatalogStatus1Begin = JSONTelemetryMsg.GetPlainJSON(TELEMETRY_LEVEL_INFO,
                         string.Format("Datalog disabled measure count: {0}", latestAvailableDatalog.DisabledMeasureCount));
 
                     MiddleWareProxy.SendTelemetry(CurrentProtocol, ATEcuList.DATALOG_OPERATION_NAME, jsonOperationDatalogStatus1Begin);
@@ -365,7 +365,7 @@ namespace Britetec
 
                 if (latestAvailableDatalog != null)
                 {
-                    string jsonOperationDatalogStatus2A = JSONTelemetryMsg.BuildSimpleJSONTelMsg(TELEMETRY_LEVEL_INFO,
+                    string jsonOperationDatalogStatus2A = JSONTelemetryMsg.GetPlainJSON(TELEMETRY_LEVEL_INFO,
                         string.Format("Datalog measure count: {0} for {1}", latestAvailableDatalog.Measures.Count, CurrentProtocol.ToFullString()));
                     MiddleWareProxy.SendTelemetry(CurrentProtocol, ATEcuList.DATALOG_OPERATION_NAME, jsonOperationDatalogStatus2A);
 
@@ -402,12 +402,12 @@ namespace Britetec
             {
                 Logger.Error(exception, "Datalog error");
 
-                string jsonOperationDatalogStatus99 = JSONTelemetryMsg.BuildSimpleJSONTelMsg(TELEMETRY_LEVEL_ERROR,
+                string jsonOperationDatalogStatus99 = JSONTelemetryMsg.GetPlainJSON(TELEMETRY_LEVEL_ERROR,
                     string.Format("Datalog exception: {0}", exception.Message));
                 MiddleWareProxy.SendTelemetry(CurrentProtocol, ATEcuList.DATALOG_OPERATION_NAME, jsonOperationDatalogStatus99);
 
                 ATMessageBox.Show(associatedWindow.Dispatcher, Properties.Resources.Error, MessageBoxButton.OK);
-                ATTools.ATInvoke(Dispatcher, () => Back?.Invoke(null, null));
+                ATTools.InvokeOnDispatcher(Dispatcher, () => Back?.Invoke(null, null));
             }
         }
 
@@ -553,13 +553,13 @@ namespace Britetec
         {
             // Called from a worker completion, so the gauge is created and placed on the UI
             // thread.
-            ATTools.ATInvoke(Dispatcher, () =>
+            ATTools.InvokeOnDispatcher(Dispatcher, () =>
             {
                 Gauge gauge = new Gauge(associatedWindow);
                 gauge.DataContext = gauge;
                 // A new gauge starts in the current monitoring state of the view model.
                 gauge.IsMonitoring = LogVM.IsMonitoring;
-                LogVM.SetGauge(gauge, idDB, datalog, CurrentProtocol);
+                LogVM.AddGauge(gauge, idDB, datalog, CurrentProtocol);
 
                 Gauge[] gaugeArray = new Gauge[GaugeHashMap.Count];
                 GaugeHashMap.Values.CopyTo(gaugeArray, 0);
@@ -589,12 +589,12 @@ namespace Britetec
 
         private void Query_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
         {
-            ATTools.ATInvoke(Dispatcher, () => HintAssist.SetBackground(sender as TextBox, TryFindResource("PrimaryHueMidBrush") as Brush));
+            ATTools.InvokeOnDispatcher(Dispatcher, () => HintAssist.SetBackground(sender as TextBox, TryFindResource("PrimaryHueMidBrush") as Brush));
         }
 
         private void Query_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
         {
-            ATTools.ATInvoke(Dispatcher, () => HintAssist.SetBackground(sender as TextBox, new SolidColorBrush(Colors.Transparent)));
+            ATTools.InvokeOnDispatcher(Dispatcher, () => HintAssist.SetBackground(sender as TextBox, new SolidColorBrush(Colors.Transparent)));
         }
 
         /// <summary>
@@ -618,7 +618,7 @@ namespace Britetec
             {
                 return;
             }
-            LogVM.ResetControl();
+            LogVM.Clear(CurrentProtocol);
         }
 
         #endregion
@@ -631,7 +631,7 @@ namespace Britetec
             if (await LogVM.UploadAsync(protocol, sessionMDFStream, measureCount, activeMeasureCount, notes, legacyDatalogPath))
             {
                 associatedWindow.SnackbarQueue.Enqueue(string.Format(Properties.Resources.DatalogUploadSuccessful));
-                Dispatcher.ATInvoke(() => Query.Text = string.Empty);
+                ATTools.InvokeOnDispatcher(Dispatcher, () => Query.Text = string.Empty);
                 RunImage.IsEnabled = true;
                 MiddleWareProxy.IsReady = true;
                 Anchor_Hyperlink_RequestNavigate(null, null);
@@ -640,7 +640,7 @@ namespace Britetec
 
             Logger.Error("Error uploading datalog");
             // The prompt warns that the log is lost unless the upload is retried.
-            if (ATMessageBox.ShowDialog(associatedWindow, string.Format("{0}{1}{2}{3}", Properties.Resources.DatalogUploadFailed, Environment.NewLine, Properties.Resources.LogWillBeLost, Properties.Resources.DoYouWantToRetry),
+            if (ATMessageBox.Show(associatedWindow, string.Format("{0}{1}{2}{3}", Properties.Resources.DatalogUploadFailed, Environment.NewLine, Properties.Resources.LogWillBeLost, Properties.Resources.DoYouWantToRetry),
                 MessageBoxButton.YesNo) == MessageBoxResult.Yes)
             {
                 if (Logger.IsDebugEnabled)
@@ -685,7 +685,7 @@ namespace Britetec
                     {
                         // Space restarts the log only with empty notes and after the user
                         // confirms. Otherwise it types a space normally.
-                        if (Query.Text.Length != 0 || MessageBoxResult.Yes != ATMessageBox.ShowDialog(Dispatcher, string.Format(Properties.Resources.RestartDatalogWarningMsg, Environment.NewLine), MessageBoxButton.YesNo))
+                        if (Query.Text.Length != 0 || MessageBoxResult.Yes != ATMessageBox.Show(Dispatcher, string.Format(Properties.Resources.RestartDatalogWarningMsg, Environment.NewLine), MessageBoxButton.YesNo))
                         {
                             break;
                         }
@@ -710,7 +710,7 @@ namespace Britetec
             RunLogIconKind = PackIconKind.PlayCircleOutline;
             // LogVM.Protocol is assigned above before the front ends are refreshed for the same
             // protocol.
-            LogVM.RefreshFrontEnds(CurrentProtocol);
+            LogVM.Clear(CurrentProtocol);
         }
 
         private void SwitchToLogSummary()
@@ -743,6 +743,19 @@ namespace Britetec
             ActiveMeasureCount = 0;
         }
 
+        #region "Members MainWindow calls"
+
+        // Added: the names under which MainWindow's key and theme handlers reach this panel's
+        // upload button, record button, summary, upload, restart and redraw.
+        internal Button UploadButton => QueryButton;
+        internal Button RestartButton => RunImage;
+        internal StackPanel DatalogView => SummaryPanel;
+        public Task<bool> RestartDatalogAsync() => RunLogAsync();
+        public void SetFileGraphView() => RefreshGauges();
+        public void RefreshEntries() => RefreshGauges();
+
+        #endregion
+
         /// <summary>
         /// Redraws all the gauges
         /// </summary>
@@ -751,21 +764,26 @@ namespace Britetec
             // Hidden rather than Collapsed keeps the panel's layout space, so surrounding controls
             // do not move during the refresh.
             GaugesPanel.Visibility = Visibility.Hidden;
-            ATTools.ATInvoke(Dispatcher, () =>
+            ATTools.InvokeOnDispatcher(Dispatcher, () =>
             {
                 foreach (KeyValuePair<ushort, Gauge> pair in GaugeHashMap)
                 {
-                    pair.Value.Refresh();
+                    pair.Value.RefreshBrushes();
                 }
                 GaugesPanel?.UpdateLayout();
             });
             GaugesPanel.Visibility = Visibility.Visible;
         }
 
+        private async void DownloadClick(object sender, RoutedEventArgs e)
+        {
+            await UploadLastLog();
+        }
+
         /// <summary>
         /// Upload the recorded log with the notes entered by the user
         /// </summary>
-        private async void DownloadClick(object sender, RoutedEventArgs e)
+        public async Task UploadLastLog()
         {
             // The cursor is restored in finally, on every path including the early return.
             Mouse.OverrideCursor = Cursors.AppStarting;
@@ -781,7 +799,7 @@ namespace Britetec
                 {
                     Logger.Error("Assertion failure, MDF was null");
                     ATMessageBox.Show(associatedWindow.Dispatcher, Properties.Resources.DatalogError, MessageBoxButton.OK);
-                    Dispatcher.ATInvoke(() => Query.Text = string.Empty);
+                    ATTools.InvokeOnDispatcher(Dispatcher, () => Query.Text = string.Empty);
                     RunImage.IsEnabled = true;
                     MiddleWareProxy.IsReady = true;
                     return;
@@ -837,8 +855,8 @@ namespace Britetec
                 }
                 // The current vehicle is inserted at the front of the prepared vehicles list each
                 // time the panel is shown.
-                associatedWindow.LatestPreparedVehicles.InsertTile(0, new ATVehicleTile(CurrentProtocol, MiddleWareProxy));
-                associatedWindow.CurrentPreparedCars.RefreshTileDisplay();
+                associatedWindow.LatestPreparedVehicles.Insert(0, new ATVehicleTile(CurrentProtocol, MiddleWareProxy));
+                associatedWindow.LatestPreparedVehicles.Update();
                 ClearTraceList();
 
                 // The gauges are built only when this ends up true: either instructions are turned
@@ -854,7 +872,7 @@ namespace Britetec
                     try
                     {
                         DisclaimerDatalog disclaimerPanel = new DisclaimerDatalog();
-                        if (disclaimerPanel.ShowDialog(MiddleWareProxy, (Window)associatedWindow))
+                        if (disclaimerPanel.ShowWindow(MiddleWareProxy, (Window)associatedWindow))
                         {
                             skipDataLogDisclaimer = disclaimerPanel.DialogResult.GetValueOrDefault();
                         }
@@ -868,7 +886,7 @@ namespace Britetec
                         // panel back below.
                         if (error.Message.Contains("Format"))
                         {
-                            ATMessageBox.ShowDialog((Window)associatedWindow, string.Format("{0}{1}", Properties.Resources.CannotDisplayDatalogging, Properties.Resources.ZoomDisplayTooLargeError),
+                            ATMessageBox.Show((Window)associatedWindow, string.Format("{0}{1}", Properties.Resources.CannotDisplayDatalogging, Properties.Resources.ZoomDisplayTooLargeError),
                                 MessageBoxButton.OK);
                             Back?.Invoke(this, null);
                         }
@@ -906,7 +924,7 @@ namespace Britetec
                     // gauges stay as they are.
                     if (LogVM.IsRecording || LogVM.IsMonitoring)
                     {
-                        LogVM.StopDatalogging();
+                        LogVM.StopRecording();
                         ClearTraceList();
                         TryTearDownComms();
                     }
@@ -933,8 +951,8 @@ namespace Britetec
             {
                 if (LogVM.IsRecording)
                 {
-                    ATTools.ATInvoke(Dispatcher, () => RunImage.IsEnabled = false);
-                    LogVM.StopDatalogging();
+                    ATTools.InvokeOnDispatcher(Dispatcher, () => RunImage.IsEnabled = false);
+                    LogVM.StopRecording();
 
                     if (sessionMDFStream != null)
                     {
@@ -947,7 +965,7 @@ namespace Britetec
                     {
                         Logger.Error("Assertion error, MDF was null");
                         ATMessageBox.Show(Dispatcher, "The datalog file could not be created.", MessageBoxButton.OK);
-                        ATTools.ATInvoke(Dispatcher, () => Back?.Invoke(null, null));
+                        ATTools.InvokeOnDispatcher(Dispatcher, () => Back?.Invoke(null, null));
                     }
                     TryTearDownComms();
                     if (maxDurationReached)
@@ -957,13 +975,13 @@ namespace Britetec
                     else if (ecuNotResponding)
                     {
                         Logger.Warn("Datalog script stopped while recording, ECU not responding");
-                        ATMessageBox.ShowDialog(Dispatcher, Properties.Resources.EcuNotResponding, MessageBoxButton.OK);
+                        ATMessageBox.Show(Dispatcher, Properties.Resources.EcuNotResponding, MessageBoxButton.OK);
                     }
-                    ATTools.ATInvoke(Dispatcher, () => SwitchToLogSummary());
+                    ATTools.InvokeOnDispatcher(Dispatcher, () => SwitchToLogSummary());
                     MiddleWareProxy.IsReady = true;
                     // Left disabled here. RunLogAsync and the event handlers re-enable the button
                     // once the awaited task completes.
-                    ATTools.ATInvoke(Dispatcher, () => RunImage.IsEnabled = false);
+                    ATTools.InvokeOnDispatcher(Dispatcher, () => RunImage.IsEnabled = false);
                 }
                 else
                 {
@@ -974,7 +992,7 @@ namespace Britetec
                                 // Non-short-circuit OR on two bools; the result is the same as ||.
                                 if (maxDurationReached | ecuNotResponding)
                                 {
-                                    LogVM.AbortDatalogging();
+                                    LogVM.AbortRecording();
                                     MiddleWareProxy.IsReady = true;
                                     //Full teardown
                                     TryTearDownComms();
@@ -983,8 +1001,8 @@ namespace Britetec
                                         Logger.Warn("Datalog max duration reached");
                                         _ = MiddleWareProxy.SendTelemetryAsync(CurrentProtocol, ATEcuList.DATALOG_OPERATION_NAME,
                                             LogVM.IsMonitoring ? "Datalog max duration reached while monitoring" : "Datalog max duration reached");
-                                        ATMessageBox.ShowDialog(Dispatcher, Properties.Resources.DatalogMaxDurationReached, MessageBoxButton.OK);
-                                        ATTools.ATInvoke(Dispatcher, () =>
+                                        ATMessageBox.Show(Dispatcher, Properties.Resources.DatalogMaxDurationReached, MessageBoxButton.OK);
+                                        ATTools.InvokeOnDispatcher(Dispatcher, () =>
                                         {
                                             BackBtn.IsEnabled = true;
                                             Back?.Invoke(null, null);
@@ -993,8 +1011,8 @@ namespace Britetec
                                     else if (ecuNotResponding)
                                     {
                                         Logger.Warn("Datalog script stopped while monitoring, ECU not responding");
-                                        ATMessageBox.ShowDialog(Dispatcher, Properties.Resources.EcuNotResponding, MessageBoxButton.OK);
-                                        ATTools.ATInvoke(Dispatcher, () => Back?.Invoke(null, null));
+                                        ATMessageBox.Show(Dispatcher, Properties.Resources.EcuNotResponding, MessageBoxButton.OK);
+                                        ATTools.InvokeOnDispatcher(Dispatcher, () => Back?.Invoke(null, null));
                                     }
                                 }
                                 else
@@ -1003,7 +1021,7 @@ namespace Britetec
                                     // StartDatalogging, so the proxy stays not ready while
                                     // recording.
                                     MiddleWareProxy.IsReady = false;
-                                    ATTools.ATInvoke(Dispatcher, () =>
+                                    ATTools.InvokeOnDispatcher(Dispatcher, () =>
                                     {
                                         DownloadText.Text = Properties.Resources.Stop.ToUpper();
                                         RunImage.Style = (Style)FindResource("RecordingBtn");
@@ -1014,9 +1032,9 @@ namespace Britetec
                                     // protocol.
                                     if (LogVM.IsMonitoring)
                                     {
-                                        LogVM.AbortDatalogging();
+                                        LogVM.AbortRecording();
                                     }
-                                    LogVM.StartDatalogging(CurrentProtocol);
+                                    LogVM.StartRecording(CurrentProtocol);
                                     MiddleWareProxy.IsReady = false;
                                 }
                             }
@@ -1026,7 +1044,7 @@ namespace Britetec
                         // datalog from the start.
                         case LOGPANEL_STATE.SUMMARY:
                             {//NEXT
-                                ATTools.ATInvoke(Dispatcher, () =>
+                                ATTools.InvokeOnDispatcher(Dispatcher, () =>
                                 {
                                     SwitchToQuery();
                                     LogPanelState = LOGPANEL_STATE.QUERYING;
@@ -1040,7 +1058,7 @@ namespace Britetec
                         case LOGPANEL_STATE.QUERYING:
                             {//Allow start
                                 MiddleWareProxy.IsReady = false;
-                                ATTools.ATInvoke(Dispatcher, () => BackBtn.IsEnabled = true);
+                                ATTools.InvokeOnDispatcher(Dispatcher, () => BackBtn.IsEnabled = true);
                             }
                             break;
 
@@ -1140,7 +1158,7 @@ namespace Britetec
                 if (e.Error == null && !e.Cancelled)
                 {
                     Logger.Info("Feedback from client: Datalog setup procedure done");
-                    LogVM.RefreshFrontEnds(CurrentProtocol);
+                    LogVM.Clear(CurrentProtocol);
                     // Taken before enabling removes entries from datalog.Measures, so this is the
                     // full measure count of the datalog. DownloadClick sends it as the measure
                     // count.
@@ -1204,14 +1222,14 @@ namespace Britetec
                             }
                             ResultsList.Add(measure);
                             ActiveMeasureCount = ActiveMeasureCount + 1;
-                            LogVM.AddMeasure(measure);
+                            LogVM.AddDatalogMeasure(measure);
                             // Enabled measures are removed from datalog.Measures. Afterwards that
                             // dictionary holds only the measures that were not enabled, which the
                             // loop below reports.
                             datalog.Measures.Remove(measure.IdDB);
                         }
                         enabled.Append(']');
-                        string jsonOperationDatalogStatus2 = JSONTelemetryMsg.BuildSimpleJSONTelMsg(TELEMETRY_LEVEL_ERROR,
+                        string jsonOperationDatalogStatus2 = JSONTelemetryMsg.GetPlainJSON(TELEMETRY_LEVEL_ERROR,
                             string.Format("Datalog measures enabled: {0}", enabledMeasures.Count),
                             new Dictionary<string, string>() { { "data", enabled.ToString() } });
                         MiddleWareProxy.SendTelemetry(CurrentProtocol, ATEcuList.DATALOG_OPERATION_NAME, jsonOperationDatalogStatus2);
@@ -1244,7 +1262,7 @@ namespace Britetec
                         Logger.Info(string.Format("Measure not enabled: 0x{0:X4}", pair.Value.Did));
                     }
                     sb.Append(']');
-                    string txt = JSONTelemetryMsg.BuildSimpleJSONTelMsg(TELEMETRY_LEVEL_INFO,
+                    string txt = JSONTelemetryMsg.GetPlainJSON(TELEMETRY_LEVEL_INFO,
                         string.Format("Datalog measures queried: {0}", MaxGaugeCount),
                         new Dictionary<string, string>() { { "data", sb.ToString() } });
                     MiddleWareProxy.SendTelemetry(CurrentProtocol, ATEcuList.DATALOG_OPERATION_NAME, txt);
@@ -1286,7 +1304,7 @@ namespace Britetec
                 Logger.Error(error, "Datalog error");
                 MiddleWareProxy.SendTelemetry(CurrentProtocol, ATEcuList.DATALOG_OPERATION_NAME, string.Format("Datalog exception: {0}", error.Message));
                 ATMessageBox.Show(associatedWindow.Dispatcher, Properties.Resources.Error, MessageBoxButton.OK);
-                ATTools.ATInvoke(Dispatcher, () => Back?.Invoke(null, null));
+                ATTools.InvokeOnDispatcher(Dispatcher, () => Back?.Invoke(null, null));
             }
         }
 
@@ -1305,7 +1323,7 @@ namespace Britetec
                 }
                 // Cancelled through the proxy's token source; cancellation lands in the catch and
                 // is only logged.
-                await ATTools.GetJSONPictureAsync(Dispatcher, MiddleWareProxy, CurrentProtocol.Model, MiddleWareProxy.tokenSource.Token);
+                await ATTools.LoadModelMiniatureAsync(Dispatcher, MiddleWareProxy, CurrentProtocol.Model, MiddleWareProxy.tokenSource.Token);
             }
             catch (Exception y)
             {
@@ -1319,7 +1337,7 @@ namespace Britetec
             MiddleWareProxy.SendTelemetry(CurrentProtocol, ATEcuList.DATALOG_OPERATION_NAME, string.Format("Datalog operation canceled: {0}", exception));
             ATMessageBox.Show(associatedWindow.Dispatcher, "The datalog was canceled.", MessageBoxButton.OK);
             // Every cancellation leaves the panel through Back.
-            ATTools.ATInvoke(Dispatcher, () => Back?.Invoke(null, null));
+            ATTools.InvokeOnDispatcher(Dispatcher, () => Back?.Invoke(null, null));
         }
 
         private void OnDatalogException(GenericDatalogException exception)
@@ -1330,35 +1348,35 @@ namespace Britetec
             {
                 case GenericDatalogException.DatalogExceptionType.DATALOG_CANT_BUILD:
                     {
-                        jsonExceptionSample = JSONTelemetryMsg.BuildSimpleJSONTelMsg(TELEMETRY_LEVEL_ERROR,
+                        jsonExceptionSample = JSONTelemetryMsg.GetPlainJSON(TELEMETRY_LEVEL_ERROR,
                             string.Format("Cannot build log file for: {0}", CurrentProtocol.ToFullString()));
                     }
                     break;
 
                 case GenericDatalogException.DatalogExceptionType.DATALOG_NONSUPPORTED:
                     {
-                        jsonExceptionSample = JSONTelemetryMsg.BuildSimpleJSONTelMsg(TELEMETRY_LEVEL_ERROR,
+                        jsonExceptionSample = JSONTelemetryMsg.GetPlainJSON(TELEMETRY_LEVEL_ERROR,
                             string.Format("Datalog not supported for: {0}", CurrentProtocol.ToFullString()));
                     }
                     break;
 
                 case GenericDatalogException.DatalogExceptionType.DATALOG_APPEARS_ENABLE:
                     {
-                        jsonExceptionSample = JSONTelemetryMsg.BuildSimpleJSONTelMsg(TELEMETRY_LEVEL_ERROR,
+                        jsonExceptionSample = JSONTelemetryMsg.GetPlainJSON(TELEMETRY_LEVEL_ERROR,
                             string.Format("Datalog measures enabling failed for: {0}", CurrentProtocol.ToFullString()));
                     }
                     break;
 
                 case GenericDatalogException.DatalogExceptionType.DATALOG_RESPONSE_EXCEPTION:
                     {
-                        jsonExceptionSample = JSONTelemetryMsg.BuildSimpleJSONTelMsg(TELEMETRY_LEVEL_ERROR,
+                        jsonExceptionSample = JSONTelemetryMsg.GetPlainJSON(TELEMETRY_LEVEL_ERROR,
                             string.Format("Datalog setup failed for: {0}", CurrentProtocol.ToFullString()));
                     }
                     break;
 
                 case GenericDatalogException.DatalogExceptionType.DATALOG_NO_MEASURE_ENABLED:
                     {
-                        jsonExceptionSample = JSONTelemetryMsg.BuildSimpleJSONTelMsg(TELEMETRY_LEVEL_ERROR,
+                        jsonExceptionSample = JSONTelemetryMsg.GetPlainJSON(TELEMETRY_LEVEL_ERROR,
                             string.Format("Datalog BUG, zero measures enabled, check DATALOG content: {0}", CurrentProtocol.ToFullString()));
                     }
                     break;
@@ -1385,7 +1403,7 @@ namespace Britetec
                 BuildMeasureGauges();
                 return;
             }
-            ATTools.ATInvoke(Dispatcher, () => Back?.Invoke(null, null));
+            ATTools.InvokeOnDispatcher(Dispatcher, () => Back?.Invoke(null, null));
         }
 
 

@@ -59,6 +59,9 @@ namespace Britetec.Hardware.Logs
 
 		public IEnumerable<ATDatalogMeasure> Measures() => mMeasures;
 
+		/// <summary>Added: the samples kept while recording, in the order they were polled.</summary>
+		public IEnumerable<PollingSample> RecordedSamples() => mRecorded;
+
 		/// <summary>Starts keeping samples: a recording (true) or a monitoring session (false).</summary>
 		public void Start(bool recording)
 		{

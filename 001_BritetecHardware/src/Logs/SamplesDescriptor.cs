@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Xml.Serialization;
 
 namespace Britetec.Hardware.Logs
@@ -11,6 +13,23 @@ namespace Britetec.Hardware.Logs
 		/// </summary>
 		[XmlElement("sample")]
 		public List<SampleDescriptor> Sample { get; set; }
+
+		/// <summary>Added: the samples of a recording, in the order they were polled.</summary>
+		public static SamplesDescriptor FromSamples(IEnumerable<PollingSample> samples)
+		{
+			return new SamplesDescriptor
+			{
+				Sample = samples.Select(s => new SampleDescriptor { MeasureId = s.MeasureId, Value = s.Value }).ToList()
+			};
+		}
+
+		/// <summary>Added: the datalog file that is uploaded, this descriptor as XML.</summary>
+		public MemoryStream ToStream()
+		{
+			var stream = new MemoryStream();
+			new XmlSerializer(typeof(SamplesDescriptor)).Serialize(stream, this);
+			return stream;
+		}
 
 		public object Clone()
 		{

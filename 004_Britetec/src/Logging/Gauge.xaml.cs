@@ -3,9 +3,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Controls;
 using NLog;
-using Autotuner.WindowElements;
 using Britetec.Tools;
-using Autotuner.Enums;
 
 namespace Britetec.Logging
 {
@@ -246,7 +244,7 @@ namespace Britetec.Logging
         /// </summary>
         public string Label
         {
-            private get => (string)GetValue(LabelProperty);
+            get => (string)GetValue(LabelProperty);
             set
             {
                 Dispatcher.Invoke(() =>
@@ -262,7 +260,7 @@ namespace Britetec.Logging
         /// </summary>
         public string Unit
         {
-            private get => (string)GetValue(UnitProperty);
+            get => (string)GetValue(UnitProperty);
             set
             {
                 Dispatcher.Invoke(() =>
@@ -278,7 +276,7 @@ namespace Britetec.Logging
         /// </summary>
         public string MinThresholdValue
         {
-            private get => (string)GetValue(MinThresholdValueProperty);
+            get => (string)GetValue(MinThresholdValueProperty);
             set
             {
                 Dispatcher.Invoke(() =>
@@ -305,7 +303,7 @@ namespace Britetec.Logging
         /// </summary>
         public string MinWarningThresholdValue
         {
-            private get => (string)GetValue(MinWarningThresholdValueProperty);
+            get => (string)GetValue(MinWarningThresholdValueProperty);
             set
             {
                 Dispatcher.Invoke(() =>
@@ -337,7 +335,7 @@ namespace Britetec.Logging
         /// </summary>
         public string MaxThresholdValue
         {
-            private get => (string)GetValue(MaxThresholdValueProperty);
+            get => (string)GetValue(MaxThresholdValueProperty);
             set
             {
                 // The stored maximum is written before the alert text is updated, so the alert
@@ -362,7 +360,7 @@ namespace Britetec.Logging
         /// </summary>
         public string MaxWarningThresholdValue
         {
-            private get => (string)GetValue(MaxWarningThresholdValueProperty);
+            get => (string)GetValue(MaxWarningThresholdValueProperty);
             set
             {
                 Dispatcher.Invoke(() =>
@@ -427,7 +425,7 @@ namespace Britetec.Logging
         public string Id
         {
             // Null until set, since the property is registered without a default.
-            private get => (string)GetValue(IdProperty);
+            get => (string)GetValue(IdProperty);
             set
             {
                 Dispatcher.Invoke(() =>
@@ -444,7 +442,7 @@ namespace Britetec.Logging
         public ushort DID
         {
             // The property is registered without metadata, so the DID reads 0 until it is set.
-            private get => (ushort)GetValue(DidProperty);
+            get => (ushort)GetValue(DidProperty);
             set
             {
                 Dispatcher.Invoke(() =>
@@ -624,6 +622,23 @@ namespace Britetec.Logging
             }
         }
 
+        // Added: the names under which LogViewModel puts the gauge in its threshold states:
+        // normal, warning entered (orange badge), alarm entered (red badge), the fast alarm
+        // blink (red card) and the slow warning blink (orange card).
+        public void StopFlashing()
+        {
+            SetWarningThreshold();
+            SetWarningThresholdReached();
+        }
+
+        public void StartFlashing() => SetMinWarningThreshold();
+
+        public void SetMaxThreshold() => SetMaxWarningThreshold();
+
+        public void StartFlashing(bool isOn) => SetMaxNormalThreshold(isOn);
+
+        public void Blink(bool isOn) => SetMinNormalThreshold(isOn);
+
         /// <summary>
         /// Open a dialog box in order to create a new alert for this gauge
         /// </summary>
@@ -634,7 +649,7 @@ namespace Britetec.Logging
                 // A new dialog is created on each call and given the main window and this gauge.
                 AlertSettingWindow value = new AlertSettingWindow();
 
-                value.Init(_mainWindow, this);
+                value.ShowSettings(_mainWindow, this);
                 value.Focus();
             }
             catch (System.ArgumentException exception)

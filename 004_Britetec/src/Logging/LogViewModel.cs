@@ -4,7 +4,6 @@ using Britetec.Hardware.Exceptions;
 using Britetec.Hardware.Logs;
 using Britetec.Models;
 using Britetec.Properties;
-using Autotuner.Protocol;
 using Britetec.Tools;
 using Newtonsoft.Json;
 using NLog;
@@ -39,6 +38,7 @@ namespace Britetec.Logging
         public event MaxDurationLogSessionHandler MaxDurationLogSessionReached;
 
         private RecordSession _session = null;
+        private SamplesDescriptor _recording = null;
 
         private readonly DispatcherTimer _refreshValuesTimer;
         private readonly DispatcherTimer _sbLogsProtectionTimer;
@@ -114,11 +114,12 @@ namespace Britetec.Logging
             DependencyProperty.Register("IsRecording", typeof(bool), typeof(LogViewModel));
 
         /// <summary>
-        /// Write-only from outside. Readers in this class use GetIsRecording, which reads the
-        /// dependency property on the dispatcher thread.
+        /// Read on the dispatcher thread only, like GetIsRecording, which readers in this class
+        /// use.
         /// </summary>
         public bool IsRecording
         {
+            get => GetIsRecording();
             set
             {
                 ATTools.InvokeOnDispatcher(Dispatcher, () =>
@@ -133,6 +134,7 @@ namespace Britetec.Logging
 
         public bool IsMonitoring
         {
+            get => GetIsMonitoring();
             set
             {
                 ATTools.InvokeOnDispatcher(Dispatcher, () =>
@@ -351,7 +353,7 @@ namespace Britetec.Logging
         }
 
         public async Task<bool> UploadAsync(ATProtocol protocol, MemoryStream recordedLogs,
-            int username, int datalogId, string comment, string vin, string platform)
+            int username, int datalogId, string comment, string vin, string platform = null)
         {
             // sanity check
             if (recordedLogs == null || recordedLogs.Length == 0)
@@ -921,7 +923,7 @@ namespace Britetec.Logging
             string infos = JsonConvert.SerializeObject(new
             {
                 Datalog_Type = "Record",
-                Firmware_Version = IpcBinary.ARDUINO_MEGA_FIRMWARE_VERSION,
+                Firmware_Version = MiddleWareProxy.GetHardwareVersion().FirmwareVersion.ToString(),
                 Responding_Measure_Count = GetRespondingMeasureCount(),
                 Responding_Measure_List = respondingMeasureString,
                 Gauge_Count = GetIsGaugeCount(),
@@ -1035,10 +1037,24 @@ namespace Britetec.Logging
             // was left when recording stopped.
             Duration = _session.MaxDurationValue - _stopwatch.ElapsedMilliseconds;
             // Clearing the collections here empties the caller's collections too, because they are
-            // shared by reference.
+            // shared by reference. The recorded samples are kept for GetMDFFileAsStream first.
             _gauges.Clear();
             _measures.Clear();
+            _recording = SamplesDescriptor.FromSamples(_session.RecordedSamples());
             _session.ClearSamples();
+        }
+
+        /// <summary>
+        /// Added: the last stopped recording as the datalog file to upload, or null when it holds
+        /// no sample.
+        /// </summary>
+        public MemoryStream GetMDFFileAsStream()
+        {
+            if (_recording == null || _recording.Sample.Count == 0)
+            {
+                return null;
+            }
+            return _recording.ToStream();
         }
 
         public void Clear(ATProtocol protocol)

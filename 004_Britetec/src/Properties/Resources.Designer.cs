@@ -87,6 +87,24 @@ namespace Britetec.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to ▲ .
+        /// </summary>
+        public static string AlertGreaterThan {
+            get {
+                return ResourceManager.GetString("AlertGreaterThan", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to ▼ .
+        /// </summary>
+        public static string AlertLessThan {
+            get {
+                return ResourceManager.GetString("AlertLessThan", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Alert threshold: {0}.
         /// </summary>
         public static string AlertValuePlaceholder {
@@ -1244,6 +1262,15 @@ namespace Britetec.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Enabling of the datalog measurements was cancelled..
+        /// </summary>
+        public static string DatalogEnablingCancelled {
+            get {
+                return ResourceManager.GetString("DatalogEnablingCancelled", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to An error occured while performing datalog operation {0}.
         /// </summary>
         public static string DatalogError {
@@ -1280,6 +1307,33 @@ namespace Britetec.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Datalog measurements successfully enabled..
+        /// </summary>
+        public static string DatalogMeasurementsSuccessfullyEnabled {
+            get {
+                return ResourceManager.GetString("DatalogMeasurementsSuccessfullyEnabled", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Datalog measurement {0} was enabled on the ECU..
+        /// </summary>
+        public static string DatalogMeasurementWasEnabledOnTheECU {
+            get {
+                return ResourceManager.GetString("DatalogMeasurementWasEnabledOnTheECU", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Datalog measurement {0} was NOT enabled on the ECU..
+        /// </summary>
+        public static string DatalogMeasurementWasNOTEnabledOnTheECU {
+            get {
+                return ResourceManager.GetString("DatalogMeasurementWasNOTEnabledOnTheECU", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to The software requires the setting of the customer mode before writing software.
         /// 
         ///It is recommended to enable development mode before flashing a modified software.
@@ -1289,6 +1343,15 @@ namespace Britetec.Properties {
         public static string DatalogMethodDefinition {
             get {
                 return ResourceManager.GetString("DatalogMethodDefinition", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The datalog measurements to enable are missing..
+        /// </summary>
+        public static string DatalogNil {
+            get {
+                return ResourceManager.GetString("DatalogNil", resourceCulture);
             }
         }
         
@@ -2175,6 +2238,15 @@ namespace Britetec.Properties {
         public static string ErrorClearDTC {
             get {
                 return ResourceManager.GetString("ErrorClearDTC", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Error during enabling of datalog measurements..
+        /// </summary>
+        public static string ErrorDuringEnablingOfDatalogMeasurements {
+            get {
+                return ResourceManager.GetString("ErrorDuringEnablingOfDatalogMeasurements", resourceCulture);
             }
         }
         
@@ -6270,6 +6342,15 @@ namespace Britetec.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Worker thread was cancelled..
+        /// </summary>
+        public static string WorkerThreadWasCancelled {
+            get {
+                return ResourceManager.GetString("WorkerThreadWasCancelled", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Save.
         /// </summary>
         public static string Write {
@@ -6482,6 +6563,24 @@ namespace Britetec.Properties {
         public static string FilenameBackupByEcu {
             get {
                 return ResourceManager.GetString("FilenameBackupByEcu", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Read DTCs.
+        /// </summary>
+        public static string ReadDTCsOperationName {
+            get {
+                return ResourceManager.GetString("ReadDTCsOperationName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Clear DTCs.
+        /// </summary>
+        public static string ClearDTCsOperationName {
+            get {
+                return ResourceManager.GetString("ClearDTCsOperationName", resourceCulture);
             }
         }
     }

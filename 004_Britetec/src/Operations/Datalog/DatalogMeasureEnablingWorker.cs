@@ -3,7 +3,7 @@ using Britetec.Controllers;
 
 namespace Britetec.Operations.Datalog
 {
-    using Britetec.Hardware.AutotunerInterface;
+    using static Britetec.Hardware.BritetecInterface;
     using Britetec.Models;
     using Britetec.Properties;
     using NLog;

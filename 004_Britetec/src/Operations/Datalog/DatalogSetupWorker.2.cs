@@ -9,8 +9,6 @@ using Britetec.Hardware.Exceptions;
 using Britetec.Models;
 using static Britetec.Hardware.BritetecInterface;
 using Britetec.Hardware.Scripts;
-using Britetec.Hardware.Exceptions.CmdClient;
-using Britetec.Models.TCPClient.Commands.CmdClient;
 
 namespace Britetec.Operations.Datalog
 {
@@ -39,7 +37,7 @@ namespace Britetec.Operations.Datalog
             this.protocol = protocol;
         }
 
-        protected override void DoWork(object sender, DoWorkEventArgs e)
+        protected override void HandleDoWork(object sender, DoWorkEventArgs e)
         {
             InitializeUpdateClusterProgressCompleteColumn();
             ReportProgress(-1);
@@ -50,7 +48,7 @@ namespace Britetec.Operations.Datalog
             MiddleWareProxy.Interface.MessageEvent += OnMessageEventAsync;
             try
             {
-                DoWorkCore(sender, e);
+                OnDoWork(sender, e);
 
                 if (CancellationPending)
                 {
@@ -83,12 +81,12 @@ namespace Britetec.Operations.Datalog
 
         }        
 
-        protected override void DoWorkCore(object sender, DoWorkEventArgs e)
+        protected override void OnDoWork(object sender, DoWorkEventArgs e)
         {
             MiddleWareProxy.Interface.ExecuteScript(datalogScript, this, null, protocol, Operation);
         }
 
-        protected override void RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        protected override void HandleRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // Subscribers are told first, before the progress column and message handler are torn
             // down.
@@ -128,8 +126,8 @@ namespace Britetec.Operations.Datalog
                         errorMessage);
                     // Only this branch pushes a progress entry; the other branches only log and
                     // build a message.
-                    AddUpdateClusterProgress(
-                        ProgressType.Error,
+                    UpdateProgress(
+                        ProgressType.ERROR,
                         errorMessage,
                         Properties.Resources.NetworkError,
                         true);
@@ -196,8 +194,8 @@ namespace Britetec.Operations.Datalog
                     // e.Error is always null on this branch, so only the text is logged.
                     Log.Info(e.Error, "Operation was cancelled.");
 
-                    this.AddUpdateClusterAction(
-                        ProgressType.Error,
+                    this.UpdateProgress(
+                        ProgressType.ERROR,
                         "" + Properties.Resources.OperationCancelled,
                         "" + Properties.Resources.ResourceManager.GetString(
                             "OperationCancelled",
@@ -212,9 +210,9 @@ namespace Britetec.Operations.Datalog
             }
         }        
 
-        protected override void OnMessageEventAsync(ProgressType type, string messageBase)
+        private void OnMessageEventAsync(ProgressType type, string messageBase)
         {
-            this.AddUpdateClusterAction(type, messageBase, messageBase, true);
+            this.UpdateProgress(type, messageBase, messageBase, true);
         }
     }
 }
