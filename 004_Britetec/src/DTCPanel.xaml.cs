@@ -1,7 +1,7 @@
 using Britetec.Controllers;
 using Britetec.Diagnostic;
 using Britetec.Hardware;
-using Britetec.Hardware.AutotunerInterface;
+using static Britetec.Hardware.BritetecInterface;
 using Britetec.Hardware.Exceptions;
 using Britetec.Models;
 using Britetec.Operations;
@@ -316,7 +316,7 @@ namespace Britetec
 				await btDemoScanDTC_Impl();
 				return;
 			}
-			MiddleWareProxy.SendTelemetry(CurrentProtocolForDiag, TelemetryEventKey, JSONTelemetryMsg.CreateV2("DTC-V2", Vin, "Handle ReadDTC user command"), isNeedVehicleDetails: true);
+			MiddleWareProxy.SendTelemetryAsync(CurrentProtocolForDiag, TelemetryEventKey, JSONTelemetryMsg.CreateV2("DTC-V2", Vin, "Handle ReadDTC user command"), isNeedVehicleDetails: true);
 			ShowWelcomeMessage = false;
 			ShowErrorClearDTCMessage = false;
 			ShowErrorScanDTCMessage = false;
@@ -337,7 +337,7 @@ namespace Britetec
 				if (!loadDtcScriptsSuccessfully)
 				{
 					ATMessageBox.Show(_mainWindow.Dispatcher, Properties.Resources.CannotInitializeDTC, MessageBoxButton.OK);
-					MiddleWareProxy.SendTelemetry(CurrentProtocolForDiag, TelemetryEventKey, JSONTelemetryMsg.CreateV2("DTC-V2", Vin, "error: loaded DTC scripts unsuccessfully"), isNeedVehicleDetails: true);
+					MiddleWareProxy.SendTelemetryAsync(CurrentProtocolForDiag, TelemetryEventKey, JSONTelemetryMsg.CreateV2("DTC-V2", Vin, "error: loaded DTC scripts unsuccessfully"), isNeedVehicleDetails: true);
 					MiddleWareProxy.IsReady = true;
 					_mainWindow.btClose_Click(null, e);
 					return;
@@ -408,7 +408,7 @@ namespace Britetec
 				await btDemoClearDTC_Impl();
 				return;
 			}
-			MiddleWareProxy.SendTelemetry(CurrentProtocolForDiag, TelemetryEventKey, JSONTelemetryMsg.CreateV2("DTC-V2", Vin, "Handle ClearDTC user command"), isNeedVehicleDetails: true);
+			MiddleWareProxy.SendTelemetryAsync(CurrentProtocolForDiag, TelemetryEventKey, JSONTelemetryMsg.CreateV2("DTC-V2", Vin, "Handle ClearDTC user command"), isNeedVehicleDetails: true);
 			ShowWelcomeMessage = false;
 			ShowErrorClearDTCMessage = false;
 			ShowErrorScanDTCMessage = false;

@@ -1,6 +1,13 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
 using Britetec.Diagnostic;
+using Britetec.Hardware;
 using Britetec.Models;
+using Grpc.Core;
 using Xunit;
 
 namespace Britetec.Tests
@@ -13,6 +20,47 @@ namespace Britetec.Tests
             foreach (string code in codes)
                 module.Dtcs.Add(new Gui.V1.DTC { Category = "B", Status = "Pending", Code = code });
             return module;
+        }
+
+        // Jobs 1 and 2, their server side as DTCPanel runs it: the DTC scripts come from the server, the
+        // scan of the device data is registered, its codes get their translated descriptions, and
+        // clearing removes the registered scan from the server.
+        [Fact]
+        public async Task ScanIsRegisteredTranslatedAndClearedOnTheServer()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "DiagnosticTests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                var server = new ServerManager("http://127.0.0.1:5101/", folder, "1.2.3");
+                GrpcClients.SetHost("localhost");
+                ATDTCScripts scripts = await server.DownloadDTCScriptsAsync(null);
+                Assert.NotEmpty(scripts.readDTCScripts.Scripts);
+                Assert.NotEmpty(scripts.clearDTCScripts.Scripts);
+
+                var scan = new DTCScan(server.RegisterDTCScan(Encoding.UTF8.GetBytes("SIM0000001"), "123456", "1", "10", null));
+                var translations = server.GetTranslations(scan.GetIds(), "en").GroupBy(x => x.Key).ToDictionary(x => x.Key, x => new Translation
+                {
+                    Language = x.First().Language,
+                    Content = x.First().Content.ToDictionary(y => y.Key, y => y.Value),
+                    Error = x.First().Error
+                });
+                List<DTC> dtcs = scan.Modules.SelectMany(m => m.Dtcs).ToList();
+                foreach (DTC dtc in dtcs)
+                {
+                    translations.TryGetValue(scan.GetKey(dtc), out Translation translation);
+                    dtc.SetDescription(translation);
+                }
+                Assert.Equal(new[] { "P0101", "P0299" }, dtcs.Select(d => d.Code));
+                Assert.Equal("Turbocharger underboost", dtcs[1].Description);
+
+                server.ClearDTCScan(scan.Id);
+                Assert.Throws<RpcException>(() => server.ClearDTCScan(scan.Id));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
 
         [Fact]

@@ -50,14 +50,14 @@ namespace Britetec.Diagnostic
         /// </summary>
         protected override void OnDoWork(object sender, DoWorkEventArgs e)
         {
-            MiddleWareProxy.Interface.ExecuteScriptList(_actionsList, this, Dfz, Protocol, Operation, null);
+            MiddleWareProxy.Interface.ExecuteScriptList(_actionsList, this, HandleUserMessageScript, Protocol, Operation, null);
         }
 
         /// <summary>
-        /// The clear operation produces no result text, so an empty string is returned whatever the
-        /// completion flag says.
+        /// The clear operation adds nothing to the operation header, so an empty string is returned
+        /// whatever the flag says.
         /// </summary>
-        protected override string OnRunWorkerCompleted(bool _)
+        protected override string GetDefaultFileTemplate(bool _)
         {
             return string.Empty;
         }

@@ -46,14 +46,14 @@ namespace Britetec.Diagnostic
         /// </summary>
         protected override void OnDoWork(object sender, DoWorkEventArgs e)
         {
-            MiddleWareProxy.Interface.ExecuteScriptList(_actionsList, this, Dfz, Protocol, Operation, null);
+            MiddleWareProxy.Interface.ExecuteScriptList(_actionsList, this, HandleUserMessageScript, Protocol, Operation, null);
         }
 
         /// <summary>
-        /// Reading returns no result text here, so an empty string is returned whatever the
-        /// completion flag says.
+        /// Reading adds nothing to the operation header, so an empty string is returned
+        /// whatever the flag says.
         /// </summary>
-        protected override string OnRunWorkerCompleted(bool _)
+        protected override string GetDefaultFileTemplate(bool _)
         {
             return string.Empty;
         }
