@@ -299,6 +299,15 @@ namespace Britetec
             } while (current != expected);
         }
 
+        /// <summary>
+        /// Added: the close button's action for the screens that end the program (DTCPanel, when the
+        /// DTC reader can't start); as the window's own close button does, it shuts the program down.
+        /// </summary>
+        public void btClose_Click(object sender, RoutedEventArgs e)
+        {
+            Application.Current.Shutdown();
+        }
+
         #region De/Constructors
 
         public MainWindow()
