@@ -675,7 +675,7 @@ namespace Britetec.Controllers
                 WriteAllBytesOrDelete(reply, "theme_colors", customThemePath);
                 WriteAllBytesOrDelete(reply, "theme_colors_json", customThemeJsonPath);
 
-                mOwner.ViewModel.CustomLogoLoaded = true;
+                mOwner.SplashScreen.CustomLogoLoaded = true;
 
                 using (var key = Registry.CurrentUser.CreateSubKey("Software\\Britetec"))
                 {
@@ -698,12 +698,12 @@ namespace Britetec.Controllers
                     }
                 }
 
-                if (!app.ApplyCustomColors())
+                if (!app.CheckCustomColors())
                 {
-                    mOwner.ShowUnlockWarningBanner(Properties.Resources.CustomColorsCannotBeLoaded);
+                    mOwner.AddLastCheckedSwFile(Properties.Resources.CustomColorsCannotBeLoaded);
                 }
 
-                mOwner.ViewModel.CustomThemeLoaded = true;
+                mOwner.SplashScreen.CustomThemeLoaded = true;
             }
             catch (Exception ex)
             {
@@ -1120,7 +1120,7 @@ namespace Britetec.Controllers
                 if (Logger.IsDebugEnabled)
                     Logger.Debug($"{percent}");
 
-                mOwner.ViewModel.LoadingStatusMessage = $"{Properties.Resources.LoadingVehicleSpecificInformation} ({percent} %)";
+                mOwner.SplashScreen.LoadingStatusMessage = $"{Properties.Resources.LoadingVehicleSpecificInformation} ({percent} %)";
             }
 
             var disableEcuListUpdate = (Application.Current as App).DisableEcuListUpdate;
@@ -1158,7 +1158,7 @@ namespace Britetec.Controllers
             if (Logger.IsTraceEnabled)
                 Logger.Trace("My current language code is : {LanguageCode}", appLang);
 
-            mOwner.ViewModel.LoadingStatusMessage = Properties.Resources.UpdatingEcuList;
+            mOwner.SplashScreen.LoadingStatusMessage = Properties.Resources.UpdatingEcuList;
 
             KeyValuePair<ATEcuList, bool> ecuListResult;
 
@@ -1210,7 +1210,7 @@ namespace Britetec.Controllers
                 miniaturesWatch.Restart();
                 Logger.Info("Updating tuner miniatures");
 
-                mOwner.ViewModel.LoadingStatusMessage = Properties.Resources.LoadingVehicleInformation;
+                mOwner.SplashScreen.LoadingStatusMessage = Properties.Resources.LoadingVehicleInformation;
 
                 ATBrand[] models = new ATBrand[ecuListResult.Key.Brands.Count];
 
@@ -1327,7 +1327,7 @@ namespace Britetec.Controllers
                     if (load)
                     {
                         Logger.Info("Load flag is set. Loading model miniature archive from server.");
-                        mOwner.ViewModel.LoadingStatusMessage = Properties.Resources.LoadingVehicleSpecificInformation;
+                        mOwner.SplashScreen.LoadingStatusMessage = Properties.Resources.LoadingVehicleSpecificInformation;
 
                         if (Logger.IsDebugEnabled)
                             Logger.Debug("Updating model miniatures");
@@ -1360,7 +1360,7 @@ namespace Britetec.Controllers
                 {
                     Logger.Error(ex, "Unable to load local model miniatures");
                 }
-            mOwner.ViewModel.LoadingStatusMessage = string.Empty;
+            mOwner.SplashScreen.LoadingStatusMessage = string.Empty;
             hTasks = null;
             OnEcuListUpdated(ecuListResult.Key);
             IsReady = currentState;
@@ -1480,7 +1480,7 @@ namespace Britetec.Controllers
             {
                 bootloader = (mInterface.GetHardwareVersion().BootloaderVersion.ToString() ?? string.Empty),
                 firmware = (mInterface.GetHardwareVersion().FirmwareVersion.ToString() ?? string.Empty),
-                language = (mOwner.GetUILanguage(false) ?? string.Empty),
+                language = (MainWindow.UILanguage ?? string.Empty),
                 os = (Environment.OSVersion.VersionString ?? string.Empty),
                 framework = (RuntimeInformation.FrameworkDescription ?? string.Empty),
                 driver = (mInterface.GetDriver() ?? string.Empty)
