@@ -77,9 +77,9 @@ namespace Britetec.Models
 
     public string FromString
     {
-      // Always shows From as at least five uppercase hex digits, for example 0x1A2B becomes
-      // "01A2B". The setter's stored value is never read back.
-      get { return String.Format("{0:X5}", From); }
+      // The sender's name once set (SlaveFilesPanel sets the name the server gives); until then,
+      // From as at least five uppercase hex digits, for example 0x1A2B becomes "01A2B".
+      get { return _fromString ?? String.Format("{0:X5}", From); }
       set
       {
         _fromString = value;

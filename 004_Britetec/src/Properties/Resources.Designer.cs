@@ -2883,6 +2883,15 @@ namespace Britetec.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to ({0}).
+        /// </summary>
+        public static string InMildBrackets {
+            get {
+                return ResourceManager.GetString("InMildBrackets", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Interface command generated an error while processing.
         /// </summary>
         public static string InterfaceCommandReturnedError {
@@ -6581,6 +6590,33 @@ namespace Britetec.Properties {
         public static string ClearDTCsOperationName {
             get {
                 return ResourceManager.GetString("ClearDTCsOperationName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Map data.
+        /// </summary>
+        public static string MapData {
+            get {
+                return ResourceManager.GetString("MapData", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Operation completed successfully..
+        /// </summary>
+        public static string SuccessfulOperation {
+            get {
+                return ResourceManager.GetString("SuccessfulOperation", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Operation cancelled..
+        /// </summary>
+        public static string CancelledOperation {
+            get {
+                return ResourceManager.GetString("CancelledOperation", resourceCulture);
             }
         }
     }
