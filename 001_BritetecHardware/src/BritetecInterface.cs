@@ -213,6 +213,18 @@ namespace Britetec.Hardware
 			RunScripts(new[] { script }, ScriptParameters(protocol, operation), worker);
 		}
 
+		/// <summary>
+		/// Added (the generic script worker calls it): runs the script as ExecuteScript does, telling
+		/// it (parameter "withLoader") to work through the loader it puts on the ECU first.
+		/// </summary>
+		public void ExecuteScriptWithLoader(ATEcuScript script, BackgroundWorker worker, ScriptExecutor.UserFeedbackHandler userFeedback,
+			ATProtocol protocol, string operation, ScriptExecutor.UserChallengeHandler userChallenge = null)
+		{
+			List<ATScriptParameter> parameters = ScriptParameters(protocol, operation);
+			parameters.Add(new ATScriptParameter("withLoader", 1));
+			RunScripts(new[] { script }, parameters, worker);
+		}
+
 		public void ExecuteScriptList(ATEcuScriptList scripts, BackgroundWorker worker, ScriptExecutor.UserFeedbackHandler userFeedback,
 			ATProtocol protocol, string operation, ScriptExecutor.UserChallengeHandler userChallenge = null)
 		{

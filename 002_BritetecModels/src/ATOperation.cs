@@ -10,6 +10,11 @@ namespace Britetec.Models
     /// </summary>
     public const string Write = "write";
     public const string Write_Origin = "write_origin";
+    /// <summary>
+    /// Added: a file the server holds (the software chosen after identifying, a back-to-stock
+    /// file) is written under this name.
+    /// </summary>
+    public const string Write_Server = "write_server";
 
     [JsonProperty(PropertyName = "label")]
     public string Label { get; set; }

@@ -1,5 +1,5 @@
 using Britetec.Controllers;
-using Britetec.Hardware.AutotunerInterface;
+using static Britetec.Hardware.BritetecInterface;
 using Britetec.Hardware.Exceptions;
 using Britetec.Hardware.Scripts;
 using Britetec.Models;
@@ -28,7 +28,7 @@ namespace Britetec.Operations
 
         /// <summary>
         /// The success message is kept both in the UI culture and in the invariant culture. Both
-        /// forms are passed to ProcessFeedback at the end of OnDoWork.
+        /// forms are reported at the end of OnDoWork.
         /// </summary>
         public GenericScriptWorker(MwProxy aMiddleWareProxy, Dispatcher aDispatcher, string aCustomLogoPath, byte[] aScriptData, bool aGetResultAfterScript, ATProtocol aDeviceType, bool aWithLoader = false)
             : base(aMiddleWareProxy, aDispatcher, aCustomLogoPath, aDeviceType)
@@ -112,7 +112,7 @@ namespace Britetec.Operations
             }
         }
 
-        protected override string GetReadyMessage(bool aIsDeviceReconnected)
+        protected override string GetHeaderText(bool aIsDeviceReconnected)
         {
             // Side effect: OperationName is set to Operation whenever the ready message is built.
             // The returned text is always the invariant-culture form.
@@ -124,7 +124,7 @@ namespace Britetec.Operations
         /// Returns information about the script, write and read file paths
         /// </summary>
         /// <returns>The logging information</returns>
-        protected override string GetLoggingInfo(bool aWithLoader = false)
+        protected override string GetDefaultFileTemplate(bool aWithLoader = false)
         {
             // Returns an empty string when no path is set. The script line already ends in "\n"
             // and another is added before the next entry, so entries are separated by a blank
@@ -176,50 +176,50 @@ namespace Britetec.Operations
                 {
                     // Each step is reported in both the UI culture and the invariant culture, and
                     // a "Done" follows every completed transfer.
-                    ReportUserFeedback(string.Format(Resources.UploadIFlashData, i), string.Format(Resources.ResourceManager.GetString("UploadIFlashData", System.Globalization.CultureInfo.InvariantCulture), i), true);
+                    ShowMsgBox(string.Format(Resources.UploadIFlashData, i), string.Format(Resources.ResourceManager.GetString("UploadIFlashData", System.Globalization.CultureInfo.InvariantCulture), i), true);
                     byte[] lDataToSend = DataIn.GetIFlashData(i);
-                    SendEcuData(DeviceMode.MM_MODE, DataType.IFLASH, i, lDataToSend);
-                    ReportUserFeedback(Resources.Done, Resources.ResourceManager.GetString("Done", System.Globalization.CultureInfo.InvariantCulture), true);
+                    SendEcuData(MiddleWareProxy.DeviceMode, DataType.IFLASH, i, lDataToSend);
+                    ShowMsgBox(Resources.Done, Resources.ResourceManager.GetString("Done", System.Globalization.CultureInfo.InvariantCulture), true);
                 }
 
                 for (byte i = 0; i < DataIn.DFlashDataCount; i++)
                 {
-                    ReportUserFeedback(string.Format(Resources.UploadDFlashData, i), string.Format(Resources.ResourceManager.GetString("UploadDFlashData", System.Globalization.CultureInfo.InvariantCulture), i), true);
+                    ShowMsgBox(string.Format(Resources.UploadDFlashData, i), string.Format(Resources.ResourceManager.GetString("UploadDFlashData", System.Globalization.CultureInfo.InvariantCulture), i), true);
                     byte[] lDataToSend = DataIn.GetDFlashData(i);
-                    SendEcuData(DeviceMode.MM_MODE, DataType.DFLASH, i, lDataToSend);
-                    ReportUserFeedback(Resources.Done, Resources.ResourceManager.GetString("Done", System.Globalization.CultureInfo.InvariantCulture), true);
+                    SendEcuData(MiddleWareProxy.DeviceMode, DataType.DFLASH, i, lDataToSend);
+                    ShowMsgBox(Resources.Done, Resources.ResourceManager.GetString("Done", System.Globalization.CultureInfo.InvariantCulture), true);
                 }
 
                 if (DataIn.EFlashData != null)
                 {
-                    ReportUserFeedback(Resources.UploadEFlashData, Resources.ResourceManager.GetString("UploadEFlashData", System.Globalization.CultureInfo.InvariantCulture), true);
+                    ShowMsgBox(Resources.UploadEFlashData, Resources.ResourceManager.GetString("UploadEFlashData", System.Globalization.CultureInfo.InvariantCulture), true);
                     // EFlash goes into the IFLASH slot just after the last IFlash block. With 3
                     // IFlash blocks in slots 0 to 2, EFlash takes slot 3, and
                     // DownloadDataFromDevice reads it back from that same index.
-                    SendEcuData(DeviceMode.MM_MODE, DataType.IFLASH, (byte)DataIn.IFlashDataCount, DataIn.EFlashData);
-                    ReportUserFeedback(Resources.Done, Resources.ResourceManager.GetString("Done", System.Globalization.CultureInfo.InvariantCulture), true);
+                    SendEcuData(MiddleWareProxy.DeviceMode, DataType.IFLASH, (byte)DataIn.IFlashDataCount, DataIn.EFlashData);
+                    ShowMsgBox(Resources.Done, Resources.ResourceManager.GetString("Done", System.Globalization.CultureInfo.InvariantCulture), true);
                 }
 
                 if (DataIn.EepromData != null)
                 {
-                    ReportUserFeedback(Resources.UploadEEPROMData, Resources.ResourceManager.GetString("UploadEEPROMData", System.Globalization.CultureInfo.InvariantCulture), true);
+                    ShowMsgBox(Resources.UploadEEPROMData, Resources.ResourceManager.GetString("UploadEEPROMData", System.Globalization.CultureInfo.InvariantCulture), true);
                     // EEPROM likewise takes the DFLASH slot after the last DFlash block. With two
                     // DFlash blocks in slots 0 and 1, EEPROM takes slot 2.
-                    SendEcuData(DeviceMode.MM_MODE, DataType.DFLASH, (byte)DataIn.DFlashDataCount, DataIn.EepromData);
-                    ReportUserFeedback(Resources.Done, Resources.ResourceManager.GetString("Done", System.Globalization.CultureInfo.InvariantCulture), true);
+                    SendEcuData(MiddleWareProxy.DeviceMode, DataType.DFLASH, (byte)DataIn.DFlashDataCount, DataIn.EepromData);
+                    ShowMsgBox(Resources.Done, Resources.ResourceManager.GetString("Done", System.Globalization.CultureInfo.InvariantCulture), true);
                 }
             }
 
             // The script runs only after every upload above has finished, so the data is already
             // in the device slots when it starts. Both paths take the same arguments.
             if (withLoader)
-                MiddleWareProxy.Interface.ExecuteScriptWithLoader(new ATCustomScript(scriptData), this, ScriptUserFeedback, Protocol, Operation, ScriptUserChallenge);
+                MiddleWareProxy.Interface.ExecuteScriptWithLoader(new ATCustomScript(scriptData), this, HandleUserMessageScript, Protocol, Operation, HandleUserChallengeScript);
             else
-                MiddleWareProxy.Interface.ExecuteScript(new ATCustomScript(scriptData), this, ScriptUserFeedback, Protocol, Operation, ScriptUserChallenge);
+                MiddleWareProxy.Interface.ExecuteScript(new ATCustomScript(scriptData), this, HandleUserMessageScript, Protocol, Operation, HandleUserChallengeScript);
 
             if (getResultAfterScript)
             {
-                ReportUserFeedback(string.Format(Resources.RetrievingDataFromATDevice), string.Format(Resources.ResourceManager.GetString("RetrievingDataFromATDevice", System.Globalization.CultureInfo.InvariantCulture), Resources.ATDevice), true);
+                ShowMsgBox(string.Format(Resources.RetrievingDataFromATDevice), string.Format(Resources.ResourceManager.GetString("RetrievingDataFromATDevice", System.Globalization.CultureInfo.InvariantCulture), Resources.ATDevice), true);
                 // Operation is compared exactly and case-sensitively. For "Read Flash", e.Result
                 // is an EcuData shaped like DataIn, so DataIn must be non-null because its counts
                 // drive the download. For any other operation, e.Result is the raw byte array of
@@ -227,11 +227,11 @@ namespace Britetec.Operations
                 if (Operation.Equals("Read Flash"))
                     e.Result = DownloadDataFromDevice(DataIn);
                 else
-                    e.Result = RetrieveDataFromDevice(DeviceMode.MM_MODE, DataType.IFLASH, (byte)0);
+                    e.Result = RetrieveDataFromDevice(MiddleWareProxy.DeviceMode, DataType.IFLASH, (byte)0);
             }
 
             // Reached only when no exception escaped the uploads, the script or the read-back.
-            ProcessFeedback(ProgressType.OPERATION_SUCCESS, OperationSuccessfulMessage, OperationSuccessfulMessageInvariantCulture, true);
+            UpdateProgress(ProgressType.OPERATION_SUCCESS, OperationSuccessfulMessage, OperationSuccessfulMessageInvariantCulture, true);
         }
 
         /// <summary>
@@ -241,13 +241,13 @@ namespace Britetec.Operations
         /// </summary>
         protected EcuData DownloadDataFromDevice(EcuData aResultIn)
         {
-            var lEcuData = new EcuData();
+            var lEcuData = new EcuData(Protocol.Ecu.Name);
             uint lIndex;
             for (lIndex = 0; lIndex < aResultIn.IFlashDataCount; lIndex++)
             {
                 try
                 {
-                    lEcuData.AddIFlashData(MiddleWareProxy.Interface.DownloadData(DeviceMode.MM_MODE, DataType.IFLASH, lIndex, 0, 0));
+                    lEcuData.AddIFlashData(MiddleWareProxy.Interface.DownloadData(MiddleWareProxy.DeviceMode, DataType.IFLASH, lIndex, 0, 0));
                 }
                 catch (InterfaceCommandException ice)
                 {
@@ -255,13 +255,13 @@ namespace Britetec.Operations
                     // cultures, and null is returned. Blocks already read are dropped. Exceptions
                     // of other types propagate to the caller.
                     LOG.Error(ice, string.Format("Error while executing ECU operation. Download of I Flash data element {0} failed. Interface reported error code {1}", lIndex, ice.Code));
-                    ProcessFeedback(ProgressType.OPERATION_ERROR, "\n" + string.Format(Resources.DownloadIFlashInterfaceError, lIndex, ice.Code), "\n" + string.Format(Resources.ResourceManager.GetString("DownloadIFlashInterfaceError", System.Globalization.CultureInfo.InvariantCulture), lIndex, ice.Code), true);
+                    UpdateProgress(ProgressType.OPERATION_ERROR, "\n" + string.Format(Resources.DownloadIFlashInterfaceError, lIndex, ice.Code), "\n" + string.Format(Resources.ResourceManager.GetString("DownloadIFlashInterfaceError", System.Globalization.CultureInfo.InvariantCulture), lIndex, ice.Code), true);
                     return null;
                 }
                 catch (MiddleWareException mwe)
                 {
                     LOG.Error(mwe, string.Format("Error while executing ECU operation. Download of I Flash data element {0} failed, Interface setup may be invalid.", lIndex));
-                    ProcessFeedback(ProgressType.OPERATION_ERROR, "\n" + string.Format(Resources.DownloadIFlashMiddlewareError, lIndex), "\n" + string.Format(Resources.ResourceManager.GetString("DownloadIFlashMiddlewareError", System.Globalization.CultureInfo.InvariantCulture), lIndex), true);
+                    UpdateProgress(ProgressType.OPERATION_ERROR, "\n" + string.Format(Resources.DownloadIFlashMiddlewareError, lIndex), "\n" + string.Format(Resources.ResourceManager.GetString("DownloadIFlashMiddlewareError", System.Globalization.CultureInfo.InvariantCulture), lIndex), true);
                     return null;
                 }
             }
@@ -270,18 +270,18 @@ namespace Britetec.Operations
             {
                 try
                 {
-                    lEcuData.AddDFlashData(MiddleWareProxy.Interface.DownloadData(DeviceMode.MM_MODE, DataType.DFLASH, lIndex, 0, 0));
+                    lEcuData.AddDFlashData(MiddleWareProxy.Interface.DownloadData(MiddleWareProxy.DeviceMode, DataType.DFLASH, lIndex, 0, 0));
                 }
                 catch (InterfaceCommandException ice)
                 {
                     LOG.Error(ice, string.Format("Error while executing ECU operation. Download of D Flash data element {0} failed. Interface reported error code {1}", lIndex, ice.Code));
-                    ProcessFeedback(ProgressType.OPERATION_ERROR, "\n" + string.Format(Resources.DownloadDFlashInterfaceError, lIndex, ice.Code), "\n" + string.Format(Resources.ResourceManager.GetString("DownloadDFlashInterfaceError", System.Globalization.CultureInfo.InvariantCulture), lIndex, ice.Code), true);
+                    UpdateProgress(ProgressType.OPERATION_ERROR, "\n" + string.Format(Resources.DownloadDFlashInterfaceError, lIndex, ice.Code), "\n" + string.Format(Resources.ResourceManager.GetString("DownloadDFlashInterfaceError", System.Globalization.CultureInfo.InvariantCulture), lIndex, ice.Code), true);
                     return null;
                 }
                 catch (MiddleWareException mwe)
                 {
                     LOG.Error(mwe, string.Format("Error while executing ECU operation. Download of D Flash data element {0} failed.", lIndex));
-                    ProcessFeedback(ProgressType.OPERATION_ERROR, "\n" + string.Format(Resources.DownloadDFlashMiddlewareError, lIndex), "\n" + string.Format(Resources.ResourceManager.GetString("DownloadDFlashMiddlewareError", System.Globalization.CultureInfo.InvariantCulture), lIndex), true);
+                    UpdateProgress(ProgressType.OPERATION_ERROR, "\n" + string.Format(Resources.DownloadDFlashMiddlewareError, lIndex), "\n" + string.Format(Resources.ResourceManager.GetString("DownloadDFlashMiddlewareError", System.Globalization.CultureInfo.InvariantCulture), lIndex), true);
                     return null;
                 }
             }
@@ -290,19 +290,19 @@ namespace Britetec.Operations
             {
                 try
                 {
-                    lEcuData.EepromData = MiddleWareProxy.Interface.DownloadData(DeviceMode.MM_MODE, DataType.DFLASH, (uint)aResultIn.DFlashDataCount, 0, 0);
+                    lEcuData.EepromData = MiddleWareProxy.Interface.DownloadData(MiddleWareProxy.DeviceMode, DataType.DFLASH, (uint)aResultIn.DFlashDataCount, 0, 0);
                 }
                 catch (InterfaceCommandException ice)
                 {
                     LOG.Error(ice, string.Format("Error while executing ECU operation. Download of EEPROM data failed. Interface reported error code {0}", ice.Code));
-                    ProcessFeedback(ProgressType.OPERATION_ERROR, "\n" + string.Format(Resources.DownloadEEPROMInterfaceError, ice.Code), "\n" + string.Format(Resources.ResourceManager.GetString("DownloadEEPROMInterfaceError", System.Globalization.CultureInfo.InvariantCulture), ice.Code), true);
+                    UpdateProgress(ProgressType.OPERATION_ERROR, "\n" + string.Format(Resources.DownloadEEPROMInterfaceError, ice.Code), "\n" + string.Format(Resources.ResourceManager.GetString("DownloadEEPROMInterfaceError", System.Globalization.CultureInfo.InvariantCulture), ice.Code), true);
 
                     return null;
                 }
                 catch (MiddleWareException mwe)
                 {
                     LOG.Error(mwe, string.Format("Error while executing ECU operation. Download of EEPROM data failed."));
-                    ProcessFeedback(ProgressType.OPERATION_ERROR, "\n" + Resources.DownloadEEPROMMiddlewareError, "\n" + Resources.ResourceManager.GetString("DownloadEEPROMMiddlewareError", System.Globalization.CultureInfo.InvariantCulture), true);
+                    UpdateProgress(ProgressType.OPERATION_ERROR, "\n" + Resources.DownloadEEPROMMiddlewareError, "\n" + Resources.ResourceManager.GetString("DownloadEEPROMMiddlewareError", System.Globalization.CultureInfo.InvariantCulture), true);
 
                     return null;
                 }
@@ -312,19 +312,19 @@ namespace Britetec.Operations
             {
                 try
                 {
-                    lEcuData.EFlashData = MiddleWareProxy.Interface.DownloadData(DeviceMode.MM_MODE, DataType.IFLASH, (uint)aResultIn.IFlashDataCount, 0, 0);
+                    lEcuData.EFlashData = MiddleWareProxy.Interface.DownloadData(MiddleWareProxy.DeviceMode, DataType.IFLASH, (uint)aResultIn.IFlashDataCount, 0, 0);
                 }
                 catch (InterfaceCommandException ice)
                 {
                     LOG.Error(ice, string.Format("Error while executing ECU operation. Download of EFlash data failed. Interface reported error code {0}", ice.Code));
-                    ProcessFeedback(ProgressType.OPERATION_ERROR, "\n" + string.Format(Resources.DownloadEFlashInterfaceError, ice.Code), "\n" + string.Format(Resources.ResourceManager.GetString("DownloadEFlashInterfaceError", System.Globalization.CultureInfo.InvariantCulture), ice.Code), true);
+                    UpdateProgress(ProgressType.OPERATION_ERROR, "\n" + string.Format(Resources.DownloadEFlashInterfaceError, ice.Code), "\n" + string.Format(Resources.ResourceManager.GetString("DownloadEFlashInterfaceError", System.Globalization.CultureInfo.InvariantCulture), ice.Code), true);
 
                     return null;
                 }
                 catch (MiddleWareException mwe)
                 {
                     LOG.Error(mwe, "Error while executing ECU operation. Download of EFlash data failed.");
-                    ProcessFeedback(ProgressType.OPERATION_ERROR, "\n" + Resources.DownloadEFlashMiddlewareError, "\n" + Resources.ResourceManager.GetString("DownloadEFlashMiddlewareError", System.Globalization.CultureInfo.InvariantCulture), true);
+                    UpdateProgress(ProgressType.OPERATION_ERROR, "\n" + Resources.DownloadEFlashMiddlewareError, "\n" + Resources.ResourceManager.GetString("DownloadEFlashMiddlewareError", System.Globalization.CultureInfo.InvariantCulture), true);
 
                     return null;
                 }

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.IO;
 using System.Globalization;
 using System.Threading.Tasks;
 using System.Windows.Threading;
@@ -12,8 +13,9 @@ using static Britetec.Hardware.BritetecInterface;
 namespace Britetec.Operations
 {
     /// <summary>
-    /// Converts a tuning file on the server, uploads the converted bytes to the device, then pings
-    /// it. eventArgs.Argument must be the file as a byte array.
+    /// Converts a tuning file on the server, uploads the converted bytes to the device, then runs
+    /// the write. eventArgs.Argument is the file as a byte array; without it the file at FilePath
+    /// (which the operation panel sets) is read.
     /// </summary>
     public sealed class WriteFrfOperationWorker : AbstractWriteOperationWorker
     {
@@ -26,12 +28,13 @@ namespace Britetec.Operations
         // Event Handlers
         protected override void OnDoWork(object sender, DoWorkEventArgs eventArgs)
         {
-            // Any other argument, null included, ends the job with no message and no result.
-            if (!(eventArgs.Argument is byte[] frfFileBytes))
+            // With neither bytes nor a path the job ends with no message and no result.
+            byte[] frfFileBytes = eventArgs.Argument as byte[] ?? (string.IsNullOrEmpty(FilePath) ? null : File.ReadAllBytes(FilePath));
+            if (frfFileBytes == null)
                 return;
 
-            InvokeUserInformation(Resources.ConvertingFrf, Resources.ResourceManager.GetString("ConvertingFrf", CultureInfo.InvariantCulture), true);
-            ReportProgress(ProgressType.Information, Resources.ResourceManager.GetString("ConvertingFrf", CultureInfo.InvariantCulture));
+            ShowMsgBox(Resources.ConvertingFrf, Resources.ResourceManager.GetString("ConvertingFrf", CultureInfo.InvariantCulture), true);
+            AddMsgToLog(ProgressType.LOG, Resources.ResourceManager.GetString("ConvertingFrf", CultureInfo.InvariantCulture));
 
             byte[] convertedFrf = null;
             try
@@ -56,36 +59,37 @@ namespace Britetec.Operations
                 }
             }
 
-            InvokeUserInformation(Resources.Done, Resources.ResourceManager.GetString("Success", CultureInfo.InvariantCulture), true);
-            ReportProgress(ProgressType.Information, Resources.ResourceManager.GetString("Success", CultureInfo.InvariantCulture));
+            ShowMsgBox(Resources.Done, Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture), true);
+            AddMsgToLog(ProgressType.LOG, Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture));
 
-            InvokeUserInformation(Resources.UploadingData, Resources.ResourceManager.GetString("UploadingData", CultureInfo.InvariantCulture), true);
-            ReportProgress(ProgressType.Information, Resources.ResourceManager.GetString("UploadingData", CultureInfo.InvariantCulture));
+            ShowMsgBox(Resources.UploadingData, Resources.ResourceManager.GetString("UploadingData", CultureInfo.InvariantCulture), true);
+            AddMsgToLog(ProgressType.LOG, Resources.ResourceManager.GetString("UploadingData", CultureInfo.InvariantCulture));
 
             // Uploads the server's converted bytes, not the original file, at offset 0.
-            TransferData(DeviceMode.GotoProduction, DataType.Frf, 0, convertedFrf);
+            WriteDataBlock(DataType.IFLASH, 0, convertedFrf);
 
-            InvokeUserInformation(Resources.Done, Resources.ResourceManager.GetString("Success", CultureInfo.InvariantCulture), true);
-            ReportProgress(ProgressType.Information, Resources.ResourceManager.GetString("Success", CultureInfo.InvariantCulture));
+            ShowMsgBox(Resources.Done, Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture), true);
+            AddMsgToLog(ProgressType.LOG, Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture));
 
-            InvokeUserInformation(Resources.FlashingFrf, Resources.ResourceManager.GetString("FlashingFrf", CultureInfo.InvariantCulture), true);
-            ReportProgress(ProgressType.Information, Resources.ResourceManager.GetString("FlashingFrf", CultureInfo.InvariantCulture));
+            ShowMsgBox(Resources.FlashingFrf, Resources.ResourceManager.GetString("FlashingFrf", CultureInfo.InvariantCulture), true);
+            AddMsgToLog(ProgressType.LOG, Resources.ResourceManager.GetString("FlashingFrf", CultureInfo.InvariantCulture));
 
-            // The ping is the only step between the FlashingFrf message and the success report.
-            PingDevice();
+            // The write operation is the only step between the FlashingFrf message and the success
+            // report.
+            ExecuteEcuOperation();
 
-            InvokeUserInformation(string.Format("{0}", Resources.Done), string.Format("{0}", Resources.ResourceManager.GetString("Success", CultureInfo.InvariantCulture)), true);
-            ReportProgress(ProgressType.Information, Resources.ResourceManager.GetString("Success", CultureInfo.InvariantCulture));
+            ShowMsgBox(string.Format("{0}", Resources.Done), string.Format("{0}", Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture)), true);
+            AddMsgToLog(ProgressType.LOG, Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture));
 
             if (Protocol.Ecu.IsTCU)
             {
-                ReportProgress(ProgressType.OperationComplete, Resources.TcuSuccessfulWrite, Resources.ResourceManager.GetString("TcuSuccessfulWrite", CultureInfo.InvariantCulture), true);
-                ReportProgress(ProgressType.OperationComplete, Resources.ResourceManager.GetString("TcuSuccessfulWrite", CultureInfo.InvariantCulture));
+                UpdateProgress(ProgressType.RESULT, Resources.TcuSuccessfulWrite, Resources.ResourceManager.GetString("TcuSuccessfulWrite", CultureInfo.InvariantCulture), true);
+                AddMsgToLog(ProgressType.RESULT, Resources.ResourceManager.GetString("TcuSuccessfulWrite", CultureInfo.InvariantCulture));
             }
             else
             {
-                ReportProgress(ProgressType.OperationComplete, Resources.EcuSuccessfulWrite, Resources.ResourceManager.GetString("EcuSuccessfulWrite", CultureInfo.InvariantCulture), true);
-                ReportProgress(ProgressType.OperationComplete, Resources.ResourceManager.GetString("EcuSuccessfulWrite", CultureInfo.InvariantCulture));
+                UpdateProgress(ProgressType.RESULT, Resources.EcuSuccessfulWrite, Resources.ResourceManager.GetString("EcuSuccessfulWrite", CultureInfo.InvariantCulture), true);
+                AddMsgToLog(ProgressType.RESULT, Resources.ResourceManager.GetString("EcuSuccessfulWrite", CultureInfo.InvariantCulture));
             }
         }
     }

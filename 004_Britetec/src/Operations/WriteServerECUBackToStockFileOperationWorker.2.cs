@@ -1,5 +1,5 @@
 using Britetec.Controllers;
-using Britetec.Hardware.BritetecInterface;
+using static Britetec.Hardware.BritetecInterface;
 using Britetec.Models;
 using NLog;
 using System;
@@ -47,29 +47,29 @@ namespace Britetec.Operations
         /// The four values go out in this order before the reset; with a bad status the ToLower
         /// calls throw a NullReferenceException before anything is started beyond "type".
         /// </summary>
-        protected override void DoWorkOverridable(object sender, DoWorkEventArgs e)
+        protected override void OnDoWork(object sender, DoWorkEventArgs e)
         {
             // The type value is sent as given, while the other three are lower-cased with the
             // invariant culture so the case does not depend on the user's locale.
-            DoStart("type", type);
-            DoStart("ftype", ftype.ToLower(CultureInfo.InvariantCulture));
-            DoStart("table", table.ToLower(CultureInfo.InvariantCulture));
-            DoStart("row", row.ToLower(CultureInfo.InvariantCulture));
+            AddParameter("type", type);
+            AddParameter("ftype", ftype.ToLower(CultureInfo.InvariantCulture));
+            AddParameter("table", table.ToLower(CultureInfo.InvariantCulture));
+            AddParameter("row", row.ToLower(CultureInfo.InvariantCulture));
 
-            DoResetSleep();
+            ExecuteEcuOperation();
 
             // Done
-            PreShow(string.Format(CultureInfo.InvariantCulture, Properties.Resources.ResourceManager.GetString("InMildBrackets", CultureInfo.InvariantCulture), Properties.Resources.Done), string.Format(CultureInfo.InvariantCulture, Properties.Resources.ResourceManager.GetString("InMildBrackets", CultureInfo.InvariantCulture), Properties.Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture)), true);
-            OnMessageChanged(ProgressType.Working, Properties.Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture));
+            ShowMsgBox(string.Format(CultureInfo.InvariantCulture, Properties.Resources.ResourceManager.GetString("InMildBrackets", CultureInfo.InvariantCulture), Properties.Resources.Done), string.Format(CultureInfo.InvariantCulture, Properties.Resources.ResourceManager.GetString("InMildBrackets", CultureInfo.InvariantCulture), Properties.Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture)), true);
+            AddMsgToLog(ProgressType.LOG, Properties.Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture));
             if (Protocol.Ecu.IsTCU)
             {
-                OnMessageChanged(ProgressType.Successful, Properties.Resources.TcuSuccessfulWrite, Properties.Resources.ResourceManager.GetString("TcuSuccessfulWrite", CultureInfo.InvariantCulture), true);
-                OnMessageChanged(ProgressType.Successful, Properties.Resources.ResourceManager.GetString("TcuSuccessfulWrite", CultureInfo.InvariantCulture));
+                UpdateProgress(ProgressType.RESULT, Properties.Resources.TcuSuccessfulWrite, Properties.Resources.ResourceManager.GetString("TcuSuccessfulWrite", CultureInfo.InvariantCulture), true);
+                AddMsgToLog(ProgressType.RESULT, Properties.Resources.ResourceManager.GetString("TcuSuccessfulWrite", CultureInfo.InvariantCulture));
             }
             else
             {
-                OnMessageChanged(ProgressType.Successful, Properties.Resources.EcuSuccessfulWrite, Properties.Resources.ResourceManager.GetString("EcuSuccessfulWrite", CultureInfo.InvariantCulture), true);
-                OnMessageChanged(ProgressType.Successful, Properties.Resources.ResourceManager.GetString("EcuSuccessfulWrite", CultureInfo.InvariantCulture));
+                UpdateProgress(ProgressType.RESULT, Properties.Resources.EcuSuccessfulWrite, Properties.Resources.ResourceManager.GetString("EcuSuccessfulWrite", CultureInfo.InvariantCulture), true);
+                AddMsgToLog(ProgressType.RESULT, Properties.Resources.ResourceManager.GetString("EcuSuccessfulWrite", CultureInfo.InvariantCulture));
             }
         }
 
@@ -77,13 +77,13 @@ namespace Britetec.Operations
         /// Describes the target as the three status parts joined by underscores, e.g. "a_b_c" for
         /// ftype a, table b, row c.
         /// </summary>
-        protected override string GetWritingDescriptionOverridable(bool detailed = false)
+        protected override string GetDefaultFileTemplate(bool detailed = false)
         {
             if (detailed)
             {
                 // The detailed text uses the invariant-culture resource, so logs read the same
                 // whatever the UI language.
-                return string.Format(Properties.Resources.ResourceManager.GetString("ReadingIntoTheEcu", CultureInfo.InvariantCulture), ftype + "_" + table + "_" + row);
+                return string.Format(Properties.Resources.ResourceManager.GetString("WritingIntoTheEcu", CultureInfo.InvariantCulture), ftype + "_" + table + "_" + row);
             }
             else
             {

@@ -1,5 +1,5 @@
 using Britetec.Controllers;
-using Britetec.Hardware.BritetecInterface;
+using static Britetec.Hardware.BritetecInterface;
 using Britetec.Models;
 using System;
 using System.ComponentModel;
@@ -24,28 +24,28 @@ namespace Britetec.Operations
             this.md5 = md5;
         }
 
-        protected override void DoWorkOverridable(object sender, DoWorkEventArgs e)
+        protected override void OnDoWork(object sender, DoWorkEventArgs e)
         {
             // The vin goes under "type" and must be started before the file key.
-            DoStart("type", vin);
+            AddParameter("type", vin);
             // The hash is lower-cased with the invariant culture before sending; a null md5 throws
             // here after "type" was already started.
-            DoStart("file", md5.ToLower(CultureInfo.InvariantCulture));
+            AddParameter("file", md5.ToLower(CultureInfo.InvariantCulture));
 
-            DoResetSleep();
+            ExecuteEcuOperation();
 
             // Done
-            PreShow(string.Format(CultureInfo.InvariantCulture, Properties.Resources.ResourceManager.GetString("InMildBrackets", CultureInfo.InvariantCulture), Properties.Resources.Done), string.Format(CultureInfo.InvariantCulture, Properties.Resources.ResourceManager.GetString("InMildBrackets", CultureInfo.InvariantCulture), Properties.Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture)), true);
-            OnMessageChanged(ProgressType.Working, Properties.Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture));
+            ShowMsgBox(string.Format(CultureInfo.InvariantCulture, Properties.Resources.ResourceManager.GetString("InMildBrackets", CultureInfo.InvariantCulture), Properties.Resources.Done), string.Format(CultureInfo.InvariantCulture, Properties.Resources.ResourceManager.GetString("InMildBrackets", CultureInfo.InvariantCulture), Properties.Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture)), true);
+            AddMsgToLog(ProgressType.LOG, Properties.Resources.ResourceManager.GetString("Done", CultureInfo.InvariantCulture));
             if (Protocol.Ecu.IsTCU)
             {
-                OnMessageChanged(ProgressType.Successful, Properties.Resources.TcuSuccessfulWrite, Properties.Resources.ResourceManager.GetString("TcuSuccessfulWrite", CultureInfo.InvariantCulture), true);
-                OnMessageChanged(ProgressType.Successful, Properties.Resources.ResourceManager.GetString("TcuSuccessfulWrite", CultureInfo.InvariantCulture));
+                UpdateProgress(ProgressType.RESULT, Properties.Resources.TcuSuccessfulWrite, Properties.Resources.ResourceManager.GetString("TcuSuccessfulWrite", CultureInfo.InvariantCulture), true);
+                AddMsgToLog(ProgressType.RESULT, Properties.Resources.ResourceManager.GetString("TcuSuccessfulWrite", CultureInfo.InvariantCulture));
             }
             else
             {
-                OnMessageChanged(ProgressType.Successful, Properties.Resources.EcuSuccessfulWrite, Properties.Resources.ResourceManager.GetString("EcuSuccessfulWrite", CultureInfo.InvariantCulture), true);
-                OnMessageChanged(ProgressType.Successful, Properties.Resources.ResourceManager.GetString("EcuSuccessfulWrite", CultureInfo.InvariantCulture));
+                UpdateProgress(ProgressType.RESULT, Properties.Resources.EcuSuccessfulWrite, Properties.Resources.ResourceManager.GetString("EcuSuccessfulWrite", CultureInfo.InvariantCulture), true);
+                AddMsgToLog(ProgressType.RESULT, Properties.Resources.ResourceManager.GetString("EcuSuccessfulWrite", CultureInfo.InvariantCulture));
             }
 
 
@@ -54,13 +54,13 @@ namespace Britetec.Operations
         /// <summary>
         /// Shows the hash as given, not lower-cased, so it may differ in case from the value sent.
         /// </summary>
-        protected override string GetWritingDescriptionOverridable(bool detailed = false)
+        protected override string GetDefaultFileTemplate(bool detailed = false)
         {
             if (detailed)
             {
                 // The detailed text uses the invariant-culture resource, while the short one
                 // follows the UI culture.
-                return string.Format(Properties.Resources.ResourceManager.GetString("ReadingIntoTheEcu", CultureInfo.InvariantCulture), md5);
+                return string.Format(Properties.Resources.ResourceManager.GetString("WritingIntoTheEcu", CultureInfo.InvariantCulture), md5);
             }
             else
             {

@@ -233,6 +233,15 @@ namespace Britetec.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Britetec device.
+        /// </summary>
+        public static string ATDevice {
+            get {
+                return ResourceManager.GetString("ATDevice", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to https://www.tuningshop.example/index.php?file=index&amp;menu=zarejestruj_licencje.
         /// </summary>
         public static string AtmobiTunerPageLink {
@@ -1976,6 +1985,15 @@ namespace Britetec.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to ECU is ready for {0}.
+        /// </summary>
+        public static string EcuIsReady {
+            get {
+                return ResourceManager.GetString("EcuIsReady", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to ECU layout cannot be retrieved from Britetec Database..
         /// </summary>
         public static string ECULayoutCannotBeRetrievedFromServer {
@@ -3155,6 +3173,15 @@ namespace Britetec.Properties {
         public static string LanguageSelection {
             get {
                 return ResourceManager.GetString("LanguageSelection", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Script file: {0}.
+        /// </summary>
+        public static string ScriptFilePath {
+            get {
+                return ResourceManager.GetString("ScriptFilePath", resourceCulture);
             }
         }
         

@@ -6,6 +6,7 @@ using Britetec.Controllers;
 using Britetec.Exceptions;
 using Britetec.Hardware;
 using Britetec.Models;
+using static Britetec.Hardware.BritetecInterface;
 
 namespace Britetec.Operations.Ecu
 {
@@ -22,11 +23,11 @@ namespace Britetec.Operations.Ecu
         
 
         public WriteServerTCUBackToStockFileOperationWorker(MwProxy mwProxy, System.Windows.Threading.Dispatcher dispatcher, ATProtocol protocol, string filePath, string block)
-            : base(mwProxy, dispatcher, "Write Server", protocol)
+            : base(mwProxy, dispatcher, ATOperation.Write_Server, protocol)
         {
             this.filePath = filePath;
 
-            // If block is null, the name stays null; this is only logged, and DoWorkCore's ToLower
+            // If block is null, the name stays null; this is only logged, and OnDoWork's ToLower
             // then throws.
             if (block != null)
             {
@@ -38,61 +39,58 @@ namespace Britetec.Operations.Ecu
             }
         }
 
-        protected override void DoWorkCore(object sender, DoWorkEventArgs e)
+        protected override void OnDoWork(object sender, DoWorkEventArgs e)
         {
-            SetFilename(filePath);
+            AddParameter("file", filePath);
             // Lower-cased with the invariant culture so the name does not depend on the user's
             // locale.
-            SetBlockName(blockName.ToLower(System.Globalization.CultureInfo.InvariantCulture));
-            // Success entries are added only after Write returns; a failing write skips all of
+            AddParameter("block", blockName.ToLower(System.Globalization.CultureInfo.InvariantCulture));
+            // Success entries are added only after the operation returns; a failing write skips all of
             // them.
-            Write();
+            ExecuteEcuOperation();
 
-            AddUpdateClusterProgress(
+            ShowMsgBox(
                 string.Format(Properties.Resources.Done, Properties.Resources.Done),
                 string.Format(Properties.Resources.Done, Properties.Resources.ResourceManager.GetString("Done", System.Globalization.CultureInfo.InvariantCulture)), true);
 
-            this.AddUpdateClusterAction(
-                BritetecInterface.ProgressType.Ok,
+            this.AddMsgToLog(
+                ProgressType.LOG,
                 Properties.Resources.ResourceManager.GetString("Done", System.Globalization.CultureInfo.InvariantCulture));
 
             // A TCU gets the TCU success text; any other ECU gets the generic ECU text.
             if (Protocol.Ecu.IsTCU)
             {
-                this.AddUpdateClusterAction(
-                    BritetecInterface.ProgressType.Information,
+                this.UpdateProgress(
+                    ProgressType.RESULT,
                     Properties.Resources.TcuSuccessfulWrite,
-                    Properties.Resources.ResourceManager.GetString("OperationSuccessfulGeneric", System.Globalization.CultureInfo.InvariantCulture),
+                    Properties.Resources.ResourceManager.GetString("TcuSuccessfulWrite", System.Globalization.CultureInfo.InvariantCulture),
                     true);
 
                 
-                this.AddUpdateClusterAction(
-                    BritetecInterface.ProgressType.Information, 
-                    Properties.Resources.ResourceManager.GetString("OperationSuccessfulGeneric", System.Globalization.CultureInfo.InvariantCulture));
+                this.AddMsgToLog(
+                    ProgressType.RESULT, 
+                    Properties.Resources.ResourceManager.GetString("TcuSuccessfulWrite", System.Globalization.CultureInfo.InvariantCulture));
             }
             else
             {
-                this.AddUpdateClusterAction(
-                    BritetecInterface.ProgressType.Information,
+                this.UpdateProgress(
+                    ProgressType.RESULT,
                     Properties.Resources.EcuSuccessfulWrite,
-                    Properties.Resources.ResourceManager.GetString("EcuSuccessfulWriteInvariant", System.Globalization.CultureInfo.InvariantCulture),
+                    Properties.Resources.ResourceManager.GetString("EcuSuccessfulWrite", System.Globalization.CultureInfo.InvariantCulture),
                     true);
 
                 
-                this.AddUpdateClusterAction(
-                    BritetecInterface.ProgressType.Information,
-                    Properties.Resources.ResourceManager.GetString("EcuSuccessfulWriteInvariant", System.Globalization.CultureInfo.InvariantCulture));
+                this.UpdateProgress(
+                    ProgressType.RESULT,
+                    Properties.Resources.ResourceManager.GetString("EcuSuccessfulWrite", System.Globalization.CultureInfo.InvariantCulture));
             }
         }
 
-        /// <summary>
-        /// The invariant variant uses the VR wording; the localized one does not.
-        /// </summary>
-        protected override string GetInitialMessage(bool isInvariant = false)
+        protected override string GetDefaultFileTemplate(bool isInvariant = false)
         {
             if (isInvariant)
             {
-                return string.Format(Properties.Resources.ResourceManager.GetString("WritingIntoEcuViaVR", System.Globalization.CultureInfo.InvariantCulture), blockName);
+                return string.Format(Properties.Resources.ResourceManager.GetString("WritingIntoTheEcu", System.Globalization.CultureInfo.InvariantCulture), blockName);
             }
             return string.Format(Properties.Resources.WritingIntoTheEcu, blockName);
         }
