@@ -108,7 +108,7 @@ namespace Britetec
 			// against this panel.
 			DataContext = this;
 
-			front.RegisterBackClickCallBack(FrontBackClick);
+			front.RegisterForBackClickEvent(FrontBackClick);
 
 			InitializeComponent();
 
@@ -143,7 +143,7 @@ namespace Britetec
 			{
 				// The refresh worker sets this property off the UI thread, so the write is handed
 				// to the dispatcher.
-				ATTools.InvokeOnUi(Dispatcher, () =>
+				ATTools.InvokeOnDispatcher(Dispatcher, () =>
 				{
 					SetValue(RefreshingProperty, value);
 				}); 
@@ -256,6 +256,42 @@ namespace Britetec
 		}
 
 		/// <summary>
+		/// Added (the scan and the watcher call it): reads the descriptor of the slave file at the
+		/// given path and lists the file under its sender, with the protocol of the ECU list the
+		/// descriptor names (null when the list lacks it).
+		/// </summary>
+		/// <param name="fullPath"> The full path of the file to add.</param>
+		/// <returns> true, if the file was added; false, if it could not be read or is already listed.</returns>
+		private async Task<bool> AddSlaveCollectionFileAsync(string fullPath)
+		{
+			ATSlaveFile slaveFile;
+			try
+			{
+				SlaveFileDescriptor descriptor = await Task.Run(() => slaveOperations.LoadDescriptor(fullPath));
+				// A version 1 file names no ECU; -1 matches any ECU of the engine and method.
+				SlaveFileProtocolDescriptor protocol = descriptor.GetProtocol(-1);
+				slaveFile = new ATSlaveFile(fullPath, MiddleWareProxy.EcuList?.GetProtocol(protocol.ModelId, protocol.EcuId, protocol.MethodId), descriptor.TimeStamp, descriptor.VirtualRead)
+				{
+					From = descriptor.From,
+					To = descriptor.To
+				};
+			}
+			catch (Exception ex) when (ex is OperationException || ex is IOException || ex is UnauthorizedAccessException)
+			{
+				LogHandler.Error(ex, "Could not read Slave File {0}.", fullPath);
+				return false;
+			}
+
+			if (!slaveFileCache.TryAdd(fullPath, slaveFile))
+			{
+				return false;
+			}
+
+			await Dispatcher.InvokeAsync(() => slaveFiles.Add(slaveFile));
+			return true;
+		}
+
+		/// <summary>
 		/// Refreshes the <see cref="ListBox"/> showing the Slave Files.
 		/// </summary>
 		/// <param name="clear"> true, if all files should be removed; otherwise false.</param>
@@ -352,7 +388,7 @@ namespace Britetec
 			{
 				var filesKeys = new HashSet<string>();
 
-				foreach (string filePath in Directory.EnumerateFiles(slaveFolderPath, Constants.SlaveFileExtension, SearchOption.TopDirectoryOnly))
+				foreach (string filePath in Directory.EnumerateFiles(slaveFolderPath, "*" + Constants.SlaveFileExtension, SearchOption.TopDirectoryOnly))
 				{
 					filesKeys.Add(filePath);
 
@@ -451,7 +487,7 @@ namespace Britetec
 				fileSystemWatcher = new FileSystemWatcher()
 				{
 					Path = slaveFolderPath,
-					Filter = Constants.SlaveFileExtension
+					Filter = "*" + Constants.SlaveFileExtension
 				};
 
 				fileSystemWatcher.Created += FileSystemWatcher_OnChanged;
@@ -649,8 +685,8 @@ namespace Britetec
 			actionScreen = new ActionDialog();
 			atAction = new ATAction(Properties.Resources.MapData, Properties.Resources.MapData, PackIconKind.Note, brush, true);
 			actionScreen.AddAction(atAction);
-			atAction.PerformAction +=
-				(s, args) =>
+			atAction.AddActionPerformHandler(
+				action =>
 				{
 					var dialog = new SaveFileDialog()
 					{
@@ -659,9 +695,9 @@ namespace Britetec
 						FileName = prefillFilenameWithoutExtension
 					};
 
-					front.ProgressBar.Visibility = Visibility.Visible;
+					front.cdm.Visibility = Visibility.Visible;
 					bool? result = dialog.ShowDialog(front);
-					front.ProgressBar.Visibility = Visibility.Collapsed;
+					front.cdm.Visibility = Visibility.Collapsed;
 
 					if (!result.GetValueOrDefault())
 					{
@@ -677,7 +713,7 @@ namespace Britetec
 					// the same decrypted data.
 					var decryptWorker = new DecryptOperationWorker(MiddleWareProxy, Dispatcher, selectedItem.From, decryptedData, protocolLayout, true);
 					decryptWorker.ProgressChanged += OnProgressChanged;
-					decryptWorker.Completed(
+					decryptWorker.AddCompleteEvent(
 						(scender, operationCompletionArgs) =>
 						{
 							front.ProgressValue = -1;
@@ -709,7 +745,7 @@ namespace Britetec
 									masterOperations.WriteMapsToStream(fStream, protocolLayout, decryptAsEcuData, false);
 								}
 
-								ATMessageBox.ShowInfo(front, Properties.Resources.MapsFromSlaveFileDecryptionSuccess, MessageBoxButton.OK);
+								ATMessageBox.ShowInformation(front, Properties.Resources.MapsFromSlaveFileDecryptionSuccess, MessageBoxButton.OK);
 							}
 							catch (OperationException e2)
 							{
@@ -739,15 +775,15 @@ namespace Britetec
 					// above sets it back to true.
 					MiddleWareProxy.IsReady = false;
 					decryptWorker.RunWorkerAsync();
-				};
+				});
 
 			// Backup is offered only when the layout creates backups and the file is not a virtual
 			// read. The map action is always enabled.
 			atAction = new ATAction(Properties.Resources.Backup, Properties.Resources.Backup, PackIconKind.ContentSave, brush,
 							protocolLayout.CreateBackup && !selectedItem.VirtualRead);
 			actionScreen.AddAction(atAction);
-			atAction.PerformAction +=
-				(s, args) =>
+			atAction.AddActionPerformHandler(
+				action =>
 				{
 					var dialog = new SaveFileDialog()
 					{
@@ -756,9 +792,9 @@ namespace Britetec
 						FileName = prefillFilenameWithoutExtension
 					};
 
-					front.ProgressBar.Visibility = Visibility.Visible;
+					front.cdm.Visibility = Visibility.Visible;
 					bool? result = dialog.ShowDialog(front);
-					front.ProgressBar.Visibility = Visibility.Collapsed;
+					front.cdm.Visibility = Visibility.Collapsed;
 
 					if (!result.GetValueOrDefault())
 					{
@@ -772,7 +808,7 @@ namespace Britetec
 
 					var decryptWorker = new DecryptOperationWorker(MiddleWareProxy, Dispatcher, selectedItem.From, decryptedData, protocolLayout, false);
 					decryptWorker.ProgressChanged += OnProgressChanged;
-					decryptWorker.Completed(
+					decryptWorker.AddCompleteEvent(
 						(scender, operationCompletionArgs) =>
 						{
 							front.ProgressValue = -1;
@@ -802,7 +838,7 @@ namespace Britetec
 									masterOperations.WriteZipBackup(fStream, protocolLayout, decryptAsEcuData);
 								}
 
-								ATMessageBox.ShowInfo(front, Properties.Resources.SlaveFileBackupSuccessfullyDecrypted, MessageBoxButton.OK);
+								ATMessageBox.ShowInformation(front, Properties.Resources.SlaveFileBackupSuccessfullyDecrypted, MessageBoxButton.OK);
 							}
 							catch (OperationException e2)
 							{
@@ -830,13 +866,13 @@ namespace Britetec
 
 					MiddleWareProxy.IsReady = false;
 					decryptWorker.RunWorkerAsync();
-				};
+				});
 
 			actionScreen.Title = Properties.Resources.DecryptSlaveFile;
 			actionScreen.ActionText = Properties.Resources.WhatToDecrypt;
 
 			actionScreen.Owner = Window.GetWindow(this);
-			actionScreen.ShowForMw(MiddleWareProxy, Application.Current.MainWindow)?.StartShowing();
+			actionScreen.GetSelection(MiddleWareProxy, Application.Current.MainWindow)?.Perform();
 		}
 
 		/// <summary>
@@ -905,8 +941,8 @@ namespace Britetec
 			actionScreen = new ActionDialog();
 			atAction = new ATAction(Properties.Resources.MapData, Properties.Resources.MapData, PackIconKind.Note, brush, true);
 			actionScreen.AddAction(atAction);
-			atAction.PerformAction +=
-				(s, args) =>
+			atAction.AddActionPerformHandler(
+				action =>
 				{
 					var openFileDialog = new OpenFileDialog
 					{
@@ -915,9 +951,9 @@ namespace Britetec
 						CheckFileExists = true
 					};
 
-					front.ProgressBar.Visibility = Visibility.Visible;
+					front.cdm.Visibility = Visibility.Visible;
 					var result = openFileDialog.ShowDialog(front);
-					front.ProgressBar.Visibility = Visibility.Collapsed;
+					front.cdm.Visibility = Visibility.Collapsed;
 
 					if (!result.GetValueOrDefault())
 					{
@@ -957,7 +993,7 @@ namespace Britetec
 					var encryptWorker = new EncryptMapsOperationWorker(MiddleWareProxy, Dispatcher, selectedItem.From, data);
 					encryptWorker.ProgressChanged += OnProgressChanged;
 
-					encryptWorker.Completed(
+					encryptWorker.AddCompleteEvent(
 						(scender, operationCompletionArgs) =>
 						{
 							front.ProgressValue = -1;
@@ -988,12 +1024,12 @@ namespace Britetec
 							// The worker is paused while the modal save dialog is open and resumed
 							// whatever the user answers. Cancelling still ends with IsReady set to
 							// true.
-							encryptWorker.Pause();
-							front.ProgressBar.Visibility = Visibility.Visible;
+							encryptWorker.ElapsedTimePause();
+							front.cdm.Visibility = Visibility.Visible;
 							// Reuses the result variable of the enclosing handler.
 							result = saveFileDialog.ShowDialog(front);
-							front.ProgressBar.Visibility = Visibility.Collapsed;
-							encryptWorker.Resume();
+							front.cdm.Visibility = Visibility.Collapsed;
+							encryptWorker.ElapsedTimeResume();
 
 							if (!result.GetValueOrDefault())
 							{
@@ -1005,7 +1041,7 @@ namespace Britetec
 							{
 								slaveOperations.SaveArchive(saveFileDialog.FileName, slaveFileDescriptor, resultingBytes);
 
-								ATMessageBox.ShowInfo(front, string.Format(Properties.Resources.SlaveMapsSuccessfullyEncrypted, selectedItem.FromString), MessageBoxButton.OK);
+								ATMessageBox.ShowInformation(front, string.Format(Properties.Resources.SlaveMapsSuccessfullyEncrypted, selectedItem.FromString), MessageBoxButton.OK);
 							}
 							catch (OperationException e2)
 							{
@@ -1033,13 +1069,13 @@ namespace Britetec
 
 					MiddleWareProxy.IsReady = false;
 					encryptWorker.RunWorkerAsync();
-				};
+				});
 
 			atAction = new ATAction(Properties.Resources.Backup, Properties.Resources.Backup, PackIconKind.ContentSave, brush,
 							protocolLayout.CreateBackup && !selectedItem.VirtualRead);
 			actionScreen.AddAction(atAction);
-			atAction.PerformAction +=
-				(s, args) =>
+			atAction.AddActionPerformHandler(
+				action =>
 				{
 					var openFileDialog = new OpenFileDialog
 					{
@@ -1048,9 +1084,9 @@ namespace Britetec
 						CheckFileExists = true
 					};
 
-					front.ProgressBar.Visibility = Visibility.Visible;
+					front.cdm.Visibility = Visibility.Visible;
 					var result = openFileDialog.ShowDialog(front);
-					front.ProgressBar.Visibility = Visibility.Collapsed;
+					front.cdm.Visibility = Visibility.Collapsed;
 
 					if (!result.GetValueOrDefault())
 					{
@@ -1091,7 +1127,7 @@ namespace Britetec
 					var encryptWorker = new EncryptBackupOperationWorker(MiddleWareProxy, Dispatcher, selectedItem.From, data, protocolLayout);
 					encryptWorker.ProgressChanged += OnProgressChanged;
 
-					encryptWorker.Completed(
+					encryptWorker.AddCompleteEvent(
 						(scender, operationCompletionArgs) =>
 						{
 							front.ProgressValue = -1;
@@ -1119,11 +1155,11 @@ namespace Britetec
 								FileName = prefillFilenameWithoutExtension
 							};
 
-							encryptWorker.Pause();
-							front.ProgressBar.Visibility = Visibility.Visible;
+							encryptWorker.ElapsedTimePause();
+							front.cdm.Visibility = Visibility.Visible;
 							result = saveFileDialog.ShowDialog(front);
-							front.ProgressBar.Visibility = Visibility.Collapsed;
-							encryptWorker.Resume();
+							front.cdm.Visibility = Visibility.Collapsed;
+							encryptWorker.ElapsedTimeResume();
 
 							if (!result.GetValueOrDefault())
 							{
@@ -1138,7 +1174,7 @@ namespace Britetec
 									slaveOperations.WriteArchiveStream(fStream, slaveFileDescriptor, protocolLayout, resultAsEcuData);
 								}
 
-								ATMessageBox.ShowInfo(front, string.Format(Properties.Resources.SlaveBackupSuccessfullyEncrypted, selectedItem.FromString), MessageBoxButton.OK);
+								ATMessageBox.ShowInformation(front, string.Format(Properties.Resources.SlaveBackupSuccessfullyEncrypted, selectedItem.FromString), MessageBoxButton.OK);
 							}
 							catch (OperationException e2)
 							{
@@ -1167,13 +1203,13 @@ namespace Britetec
 
 					MiddleWareProxy.IsReady = false;
 					encryptWorker.RunWorkerAsync();
-				};
+				});
 
 			actionScreen.Title = Properties.Resources.EncryptFileForSlave;
 			actionScreen.ActionText = Properties.Resources.WhatToEncrypt;
 
 			actionScreen.Owner = Window.GetWindow(this);
-			actionScreen.ShowForMw(MiddleWareProxy, Application.Current.MainWindow)?.StartShowing();
+			actionScreen.GetSelection(MiddleWareProxy, Application.Current.MainWindow)?.Perform();
 		}
 
 		/// <summary>

@@ -3,10 +3,14 @@ using Britetec.Exceptions;
 using Britetec.Properties;
 using NLog;
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Windows.Threading;
-using Britetec.Hardware.AutotunerInterface;
+using Britetec.Hardware;
 using Britetec.Hardware.Exceptions;
+using Britetec.Hardware.Models;
+using static Britetec.Hardware.BritetecInterface;
 
 namespace Britetec.Operations.Master
 {
@@ -86,14 +90,10 @@ namespace Britetec.Operations.Master
         }
 
 
-        protected override void BackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        protected override void HandleRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // Extra completion handlers run first, before the mutex is released and before any
-            // feedback or telemetry is sent. ReleaseGlobalServerMutex also runs in the finally of
-            // BackgroundWorker_DoWork, so it is called twice per operation.
+            // Extra completion handlers run first, before any feedback or telemetry is sent.
             workerCompletedEvent?.Invoke(sender, e);
-
-            ReleaseGlobalServerMutex();
 
             if (e.Error != null)
             {
@@ -116,7 +116,7 @@ namespace Britetec.Operations.Master
                 {
                     lMessage = Resources.InvalidClientIpServerError + Environment.NewLine + Environment.NewLine + Resources.PleaseRestartApplication;
                     LOG.Error("BackgroundWorkerBase", lMessage);
-                    ReportErrors(ProgressType.OPERATION_ERROR, lMessage, Resources.NetworkError, true);
+                    ShowMessage(ProgressType.OPERATION_ERROR, lMessage, Resources.NetworkError, true);
                 }
                 else if (e.Error is InterfaceException IE)
                 {
@@ -154,13 +154,13 @@ namespace Britetec.Operations.Master
                     LOG.Error("BackgroundWorkerBase", lMessage);
                 }
 
-                ProcessFeedback(ProgressType.OPERATION_ERROR, "\n" + lMessage, "\n" + lMessage, true);
+                UpdateProgress(ProgressType.OPERATION_ERROR, "\n" + lMessage, "\n" + lMessage, true);
                 MiddleWareProxy.SendTelemetry(Operation, lMessage, ElapsedMilliseconds, false);
             }
             else if (e.Cancelled)
             {
                 LOG.Info(e.Error, Resources.ResourceManager.GetString("CancelledOperation", System.Globalization.CultureInfo.InvariantCulture));
-                ProcessFeedback(ProgressType.OPERATION_ERROR, "\n" + Resources.OperationCancelled, "\n" + Resources.ResourceManager.GetString("OperationCancelled", System.Globalization.CultureInfo.InvariantCulture), true);
+                UpdateProgress(ProgressType.OPERATION_ERROR, "\n" + Resources.OperationCancelled, "\n" + Resources.ResourceManager.GetString("OperationCancelled", System.Globalization.CultureInfo.InvariantCulture), true);
                 // Cancellation is shown to the user as OPERATION_ERROR, but its telemetry carries
                 // the same flag as a success.
                 MiddleWareProxy.SendTelemetry(Operation, Resources.OperationCancelled, ElapsedMilliseconds, true);
@@ -171,27 +171,28 @@ namespace Britetec.Operations.Master
                 MiddleWareProxy.SendTelemetry(Operation, Resources.ResourceManager.GetString("SuccessfulOperation", System.Globalization.CultureInfo.InvariantCulture), ElapsedMilliseconds, true);
             }
 
-            ConfirmTransactionFinalized();
-
-            // These handlers were attached at the start of BackgroundWorker_DoWork and are removed
+            // These handlers were attached at the start of HandleDoWork and are removed
             // only here, so progress and messages keep reaching the UI until completion.
             MiddleWareProxy.Interface.MessageEvent -= Interface_MessageEvent;
-            MiddleWareProxy.Interface.ProgressEvent -= ProcessFeedback;
+            MiddleWareProxy.Interface.ProgressEvent -= ReportProgress;
 
             // Reset the user feedback to ensure it will not be sent a second time
-            ReportUserFeedback(string.Empty, string.Empty, true);
+            ShowMsgBox(string.Empty, string.Empty, true);
         }
 
-        protected override void BackgroundWorker_DoWork(object sender, DoWorkEventArgs e)
+        protected override void HandleDoWork(object sender, DoWorkEventArgs e)
         {
-            MiddleWareProxy.Interface.ProgressEvent += ProcessFeedback;
+            MiddleWareProxy.Interface.ProgressEvent += ReportProgress;
             MiddleWareProxy.Interface.MessageEvent += Interface_MessageEvent;
 
             // Progress and user feedback are cleared before the device memory slots are reset and
             // the work starts.
             ReportProgress(0);
-            ResetUserFeedback();
+            ShowMsgBox(string.Empty, string.Empty, true);
 
+            // Added: the device works under the slave's key, as the ECU workers unlock before
+            // their work.
+            MiddleWareProxy.UnlockIfNeeded(SlaveId);
             MiddleWareProxy.Interface.ResetMemorySlots();
 
             // Position and total restart for each run. DownloadCurSize is not reset and keeps its
@@ -212,8 +213,60 @@ namespace Britetec.Operations.Master
             finally
             {
                 MiddleWareProxy.Interface.TransferProgressEvent -= Interface_TransferProgressEvent;
-                ReleaseGlobalServerMutex();
             }
+        }
+
+        /// <summary>
+        /// Added (the interface's messages): logged and shown as the ECU workers do.
+        /// </summary>
+        private void Interface_MessageEvent(ProgressType progressType, string message)
+        {
+            AddMsgToLog(progressType, message);
+            UpdateProgress(progressType, message);
+        }
+
+        /// <summary>
+        /// Added (the decrypt and encrypt workers): sends each block of data to the device in
+        /// sendMode, then reads each back in readMode into result, at its area and index; with
+        /// areas, only the blocks those maps areas lie in. The device numbers the EEPROM after the
+        /// D-Flash blocks and the E-Flash after the I-Flash blocks, as the read worker reads them.
+        /// </summary>
+        protected EcuData TransferBlocks(EcuData data, DeviceMode sendMode, DeviceMode readMode, EcuData result, IEnumerable<ATMapsArea> areas = null)
+        {
+            var blocks = new List<Tuple<DataType, int, byte[]>>();
+            for (int i = 0; i < data.IFlashDataCount; i++)
+                blocks.Add(Tuple.Create(DataType.IFLASH, i, data.GetIFlashData(i)));
+            for (int i = 0; i < data.DFlashDataCount; i++)
+                blocks.Add(Tuple.Create(DataType.DFLASH, i, data.GetDFlashData(i)));
+            blocks.Add(Tuple.Create(DataType.EEPROM, 0, data.EepromData));
+            blocks.Add(Tuple.Create(DataType.EFLASH, 0, data.EFlashData));
+            blocks.RemoveAll(b => b.Item3 == null || (areas != null && !areas.Any(a => a.LocationType == b.Item1 && a.LocationIndex == b.Item2)));
+
+            Func<Tuple<DataType, int, byte[]>, uint> deviceIndex = b =>
+                (uint)(b.Item1 == DataType.EEPROM ? data.DFlashDataCount : b.Item1 == DataType.EFLASH ? data.IFlashDataCount : b.Item2);
+
+            // Progress runs over the way out and the way back.
+            DownloadTotalSize = 2 * blocks.Sum(b => b.Item3.Length);
+            foreach (var block in blocks)
+            {
+                DownloadCurSize = block.Item3.Length;
+                MiddleWareProxy.Interface.SendEcuData(sendMode, block.Item1, deviceIndex(block), block.Item3);
+                DownloadPosition += DownloadCurSize;
+            }
+            foreach (var block in blocks)
+            {
+                DownloadCurSize = block.Item3.Length;
+                byte[] read = MiddleWareProxy.Interface.DownloadData(readMode, block.Item1, deviceIndex(block));
+                switch (block.Item1)
+                {
+                    case DataType.IFLASH: result.AddIFlashData(read, block.Item2); break;
+                    case DataType.DFLASH: result.AddDFlashData(read, block.Item2); break;
+                    case DataType.EEPROM: result.EepromData = read; break;
+                    default: result.EFlashData = read; break;
+                }
+                DownloadPosition += DownloadCurSize;
+            }
+            return result;
         }
 
         private void Interface_TransferProgressEvent(int aPercentProgress)
