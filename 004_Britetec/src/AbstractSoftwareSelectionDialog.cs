@@ -11,10 +11,11 @@ namespace Britetec {
 
         /// <summary>
         /// Requires Application.Current to be App and its MainWindow to be a MainWindow; the
-        /// overlay is shown as soon as the dialog is constructed.
+        /// overlay is shown as soon as the dialog is constructed, and hidden on every close.
         /// </summary>
         public AbstractSoftwareSelectionDialog() {
             ((Application.Current as App).MainWindow as MainWindow).cdm.Visibility = Visibility.Visible;
+            Closed += OnDialogClosed;
         }
 
         private static readonly DependencyProperty middlewareProxyProperty = DependencyProperty.Register("MiddlewareProxyProperty", typeof(Britetec.Controllers.MwProxy), typeof(AbstractSoftwareSelectionDialog));
@@ -85,6 +86,9 @@ namespace Britetec {
         /// </summary>
         public abstract bool NeedUserConfirmationBeforeWrite { get; }
 
-        public abstract object GetDialogContent();
+        /// <summary>
+        /// The software the user chose, in the form the write worker of this dialog takes.
+        /// </summary>
+        public abstract object GetSelectedValue();
     }
 }

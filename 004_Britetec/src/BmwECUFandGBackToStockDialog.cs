@@ -93,7 +93,7 @@ namespace Britetec
         /// <summary>
         /// Same order as the constructor's list.
         /// </summary>
-        public override object GetVrIdItemsSource()
+        public override object GetSelectedValue()
         {
             return new string[] { CbootVrId.Id, AswVrId.Id, CalibVrId.Id };
         }

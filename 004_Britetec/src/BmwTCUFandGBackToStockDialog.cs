@@ -52,7 +52,7 @@ namespace Britetec
         /// Returns a single string rather than an array as the three-id dialog does. Callers
         /// receive object either way.
         /// </summary>
-        public override object GetVrIdItemsSource()
+        public override object GetSelectedValue()
         {
             return CalibVrId.Id;
         }

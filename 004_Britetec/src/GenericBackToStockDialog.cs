@@ -38,7 +38,7 @@ namespace Britetec
 			}
 		}
 
-		public override object GetIdentifier()
+		public override object GetSelectedValue()
 		{
 			return VrId.Id.ToString();
 		}

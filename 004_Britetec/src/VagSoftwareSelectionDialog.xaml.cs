@@ -92,7 +92,7 @@ namespace Britetec
         public override bool NeedUserConfirmationBeforeWrite => true;
 
         /// <inheritdoc />
-        public override object GetSelectedSoftware() => ((ATVagId)LbxAvailableVersions.SelectedItem)?.ToString();
+        public override object GetSelectedValue() => ((ATVagId)LbxAvailableVersions.SelectedItem)?.ToString();
 
         /// <summary>
         /// Обработчик выбора прошивки
@@ -109,7 +109,7 @@ namespace Britetec
         {
             if (_currentVersion != null)
             {
-                ItemsControlExtensions.BringIntoView(LbxAvailableVersions, _currentVersion);
+                ItemsControlExtensions.ScrollIntoView(LbxAvailableVersions, _currentVersion);
             }
             else
             {

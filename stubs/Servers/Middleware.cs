@@ -111,6 +111,8 @@ namespace Britetec.Servers
                     return ConvertFrf(body);
                 case "v1/vr/notifications":
                     return string.IsNullOrEmpty(Get(p, "stock_sw_id")) ? Status(HttpStatusCode.NotFound, new { error = "no_matching_software" }) : Json(new { });
+                case "v1/backtostock/files":
+                    return BackToStockFiles(p);
                 case "v1/devices/dataloggers":
                     return Status(HttpStatusCode.NotFound, new { error = "unknown_datalogger" });
                 case "v1/devices/datastocsv/date":
@@ -139,6 +141,18 @@ namespace Britetec.Servers
             lock (Telemetry)
                 Telemetry.Add(record);
             return Json(new { token });
+        }
+
+        /// <summary>
+        /// The files held for an ECU's hardware id (back_to_stock.json), and whether back to stock
+        /// is served for the brand at all.
+        /// </summary>
+        private static MiddlewareReply BackToStockFiles(IDictionary<string, string> p)
+        {
+            JObject data = JObject.Parse(ServerData.ReadText("back_to_stock.json"));
+            bool supported = data["brands"].Values<string>().Contains(Get(p, "brand") ?? string.Empty, StringComparer.OrdinalIgnoreCase);
+            JToken files = ((JObject)data["files"]).GetValue(Get(p, "hw_id") ?? string.Empty, StringComparison.OrdinalIgnoreCase);
+            return Json(new { supported, files = supported && files != null ? files.Values<string>() : Enumerable.Empty<string>() });
         }
 
         private static JObject ScriptList(string name, IDictionary<string, string> p, params JProperty[] extra)

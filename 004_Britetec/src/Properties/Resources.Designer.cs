@@ -3056,6 +3056,15 @@ namespace Britetec.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Internal error..
+        /// </summary>
+        public static string InternalError {
+            get {
+                return ResourceManager.GetString("InternalError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to File format not supported. Cannot continue restore with this backup file..
         /// </summary>
         public static string InvalidBackupFileFormat {
