@@ -2,6 +2,7 @@ using NLog;
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Britetec.Controllers;
@@ -21,6 +22,11 @@ namespace Britetec {
         private bool navigated;
 
         public abstract string GetHelpText();
+
+        /// <summary>
+        /// The address of the page the window shows.
+        /// </summary>
+        public abstract Task<string> GetHelpUriAsync();
 
         public AbstractEdgeRendererWindow(Window owner, MwProxy middlewareProxy, ATProtocol protocol, string baseUri, bool isDarkMode) {
             // Read before InitializeComponent, while Width and Height still hold the WPF default
@@ -207,11 +213,11 @@ namespace Britetec {
                 webView.Source = new Uri(await GetHelpUriAsync());
             } catch (WebView2RuntimeNotFoundException) {
                 logger.Error("WebView2 runtime not installed.");
-                ATMessageBox.dye(Owner.Dispatcher, Properties.Resources.WebView2RuntimeNotFound, MessageBoxButton.OK);
+                ATMessageBox.Show(Owner.Dispatcher, Properties.Resources.WebView2RuntimeNotFound, MessageBoxButton.OK);
                 Close();
             } catch (Exception ex) {
                 logger.Error(ex, "Could not load help.");
-                ATMessageBox.dye(Owner.Dispatcher, Properties.Resources.CannotDisplayHelp, MessageBoxButton.OK);
+                ATMessageBox.Show(Owner.Dispatcher, Properties.Resources.CannotDisplayHelp, MessageBoxButton.OK);
                 Close();
             }
         }

@@ -2,6 +2,7 @@ using MahApps.Metro.Controls;
 using NLog;
 using System;
 using System.Diagnostics;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Britetec.Controllers;
@@ -17,6 +18,11 @@ namespace Britetec {
         private double maxHeight;
 
         public abstract string GetHelpText();
+
+        /// <summary>
+        /// The address of the page the window shows.
+        /// </summary>
+        public abstract Task<string> GetHelpUriAsync();
 
         public AbstractIERendererWindow(Window owner, MwProxy middlewareProxy, ATProtocol protocol, string baseUri, bool isDarkMode) {
             // Read before InitializeComponent, while Width and Height still hold the WPF default

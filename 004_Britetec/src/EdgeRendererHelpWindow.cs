@@ -10,17 +10,17 @@ namespace Britetec
 	{
 		public EdgeRendererHelpWindow(Window owner, MwProxy proxy, ATProtocol protocol, string id, bool darkMode) : base(owner, proxy, protocol, id, darkMode) { }
 
-		public override string GetShortTitle()
+		public string GetShortTitle()
 		{
 			return Properties.Resources.HelpFor;
 		}
 
-		public override string GetTitle()
+		public override string GetHelpText()
 		{
 			return string.Format(@"{0} - {1}", Properties.Resources.HelpFor, SelectedProtocol.ToFullString());
 		}
 
-		public override Task<string> GetUrl()
+		public override Task<string> GetHelpUriAsync()
 		{
 			// Prefers the process-wide default culture, which LanguageDialog sets on Apply. When
 			// none has been set, it uses this thread's culture.

@@ -24,15 +24,15 @@ namespace Britetec
 
         private bool IsObd => SelectedProtocol.Method.IsObd;
 
-        public override string GetLocationTitle() => IsObd ? Properties.Resources.ObdLocation : Properties.Resources.EcuLocation;
+        public string GetLocationTitle() => IsObd ? Properties.Resources.ObdLocation : Properties.Resources.EcuLocation;
 
-        public override string GetLocationDescription() => IsObd ? string.Format("{0} {1}", Properties.Resources.ObdLocationFor, SelectedProtocol) : string.Format("{0} {1}", Properties.Resources.EcuLocationFor, SelectedProtocol);
+        public override string GetHelpText() => IsObd ? string.Format("{0} {1}", Properties.Resources.ObdLocationFor, SelectedProtocol) : string.Format("{0} {1}", Properties.Resources.EcuLocationFor, SelectedProtocol);
 
         /// <summary>
         /// Runs on a pool thread so the server lookup for the URL does not block the UI thread that
         /// awaits it.
         /// </summary>
-        public override Task<string> RenderAsync() => Task.Run(() =>
+        public override Task<string> GetHelpUriAsync() => Task.Run(() =>
         {
             // Prefers the process-wide default culture when one has been set, so the page language
             // follows the app setting rather than only this worker thread's culture.
@@ -57,11 +57,11 @@ namespace Britetec
 
         private bool IsObd => SelectedProtocol.Method.IsObd;
 
-        public override string GetLocationTitle() => IsObd ? Properties.Resources.ObdLocation : Properties.Resources.EcuLocation;
+        public string GetLocationTitle() => IsObd ? Properties.Resources.ObdLocation : Properties.Resources.EcuLocation;
 
-        public override string GetLocationDescription() => IsObd ? string.Format("{0} {1}", Properties.Resources.ObdLocationFor, SelectedProtocol) : string.Format("{0} {1}", Properties.Resources.EcuLocationFor, SelectedProtocol);
+        public override string GetHelpText() => IsObd ? string.Format("{0} {1}", Properties.Resources.ObdLocationFor, SelectedProtocol) : string.Format("{0} {1}", Properties.Resources.EcuLocationFor, SelectedProtocol);
 
-        public override Task<string> RenderAsync() => Task.Run(() =>
+        public override Task<string> GetHelpUriAsync() => Task.Run(() =>
         {
             var culture = CultureInfo.DefaultThreadCurrentCulture ?? CultureInfo.CurrentCulture;
             var type = IsObd ? ServerManager.EcuObdLocationType.Obd : ServerManager.EcuObdLocationType.Ecu;
@@ -102,20 +102,20 @@ namespace Britetec
         {
         }
 
-        public override string GetHelpTitle() => Properties.Resources.HelpFor;
+        public string GetHelpTitle() => Properties.Resources.HelpFor;
 
         /// <summary>
         /// Uses the protocol's full string form, whereas the location windows format the protocol
         /// with its default ToString.
         /// </summary>
-        public override string GetHelpDescription() =>
+        public override string GetHelpText() =>
             string.Format("{0} {1}", Properties.Resources.HelpFor, SelectedProtocol.ToFullString());
 
         /// <summary>
         /// Unlike the location windows, this returns the server manager's task directly instead of
         /// wrapping the call in Task.Run.
         /// </summary>
-        public override Task<string> RenderAsync()
+        public override Task<string> GetHelpUriAsync()
         {
             var culture = CultureInfo.DefaultThreadCurrentCulture ?? CultureInfo.CurrentCulture;
             return MiddlewareProxy.ServerMgr.GetHelpUrl(MiddlewareProxy.DeviceId, SelectedProtocol, culture, false, BaseUri, IsDarkMode);

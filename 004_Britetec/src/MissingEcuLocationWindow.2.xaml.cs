@@ -39,7 +39,7 @@ namespace Britetec
             this.protocol = protocol;
         }
 
-        public bool ShowWithController(MwProxy? controller, Window parentWindow)
+        public bool ShowWindow(MwProxy? controller, Window parentWindow)
         {
             base.Owner = parentWindow;
             this.controller = controller;
@@ -49,7 +49,7 @@ namespace Britetec
                 // result.
                 this.controller.Ready += OnReady;
             }
-            (Owner as MainWindow)!.Overlay.Visibility = Visibility.Visible;
+            (Owner as MainWindow)!.cdm.Visibility = Visibility.Visible;
             // If DialogResult was never set, ShowDialog returns null, and that is treated as
             // false.
             return ShowDialog().GetValueOrDefault();
@@ -73,7 +73,7 @@ namespace Britetec
                 controller.IsReady = true;
                 controller.Ready -= OnReady;
             }
-            (Owner as MainWindow)!.Overlay.Visibility = Visibility.Hidden;
+            (Owner as MainWindow)!.cdm.Visibility = Visibility.Hidden;
             (Application.Current.MainWindow as MainWindow)!.DetailsPanel.Reset();
         }
 

@@ -54,7 +54,7 @@ namespace Britetec
         {
         this.MCs.Ready += MwProxyReadyHandler;
         }
-      (this.Owner as MainWindow).Overlay.Visibility = Visibility.Visible;
+      (this.Owner as MainWindow).cdm.Visibility = Visibility.Visible;
       // ShowDialog blocks until the window closes. A null DialogResult becomes false, so the
       // result is false unless something sets DialogResult to true.
       return ShowDialog().GetValueOrDefault();
@@ -75,8 +75,8 @@ namespace Britetec
 
     /// <summary>
     /// This runs on every close path: the Close button, a failed Ready, or a system close. It
-    /// detaches from the proxy, hides the overlay shown in WakeMeUpModal and releases the main
-    /// window.
+    /// detaches from the proxy, hides the overlay shown in WakeMeUpModal and resets the main
+    /// window's details panel, as the missing-location window does on closing.
     /// </summary>
     private void PWClosingHandler(object sender, EventArgs e)
       {
@@ -85,8 +85,8 @@ namespace Britetec
         MCs.IsReady = true;
         MCs.Ready -= MwProxyReadyHandler;
         }
-      (Owner as MainWindow).Overlay.Visibility = Visibility.Collapsed;
-      (Application.Current.MainWindow as MainWindow).GUISyncCtx.ReleaseMW();
+      (Owner as MainWindow).cdm.Visibility = Visibility.Collapsed;
+      (Application.Current.MainWindow as MainWindow).DetailsPanel.Reset();
       }
 
     private void ClickHandlerExit(object sender, RoutedEventArgs e)

@@ -16,7 +16,7 @@ namespace Britetec.Tools
 	{
 		static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
-		public bool StartChecking(MwProxy mwProxy)
+		public bool CheckBatteryVoltage(MwProxy mwProxy)
 		{
 			try
 			{
@@ -63,7 +63,7 @@ namespace Britetec.Tools
 					// with 20 to 39 minutes in total make it ask instead.
 					if (batteryLife / objectList.Count < 10)
 					{
-						ATMessageBox.OK(Application.Current.MainWindow, Resources.BatteryChargeTooLow, new object[] { 10 });
+						ATMessageBox.ShowFormatted(Application.Current.MainWindow, Resources.BatteryChargeTooLow, 10);
 						return false;
 					}
 					if (batteryLife / objectList.Count < 20)
@@ -80,7 +80,7 @@ namespace Britetec.Tools
 					// without a run time estimate, fall back to the full battery capacity
 					if (maxFullBattery < 10)
 					{
-						ATMessageBox.OK(Application.Current.MainWindow, Resources.BatteryChargeTooLowPercent, new object[] { 10 });
+						ATMessageBox.ShowFormatted(Application.Current.MainWindow, Resources.BatteryChargeTooLowPercent, 10);
 						return false;
 					}
 					if (maxFullBattery < 15)
