@@ -45,9 +45,9 @@ namespace Britetec.Operations
             e.Result = ecuData;
 
             string backupPath = operations.BuildFileName(Protocol, ecuLayout, ecuData);
-            UpdateProgress(ProgressType.INFO, Resources.BackupCreatedAtLocation + " " + backupPath,
-                Resources.ResourceManager.GetString("BackupCreatedAtLocation", CultureInfo.InvariantCulture) + " " + backupPath, true);
-            AddMsgToLog(ProgressType.INFO, Resources.ResourceManager.GetString("BackupCreatedAtLocation", CultureInfo.InvariantCulture) + " " + backupPath);
+            string backupMessage = string.Format(Resources.ResourceManager.GetString("BackupCreatedAtLocation", CultureInfo.InvariantCulture), backupPath);
+            UpdateProgress(ProgressType.INFO, string.Format(Resources.BackupCreatedAtLocation, backupPath), backupMessage, true);
+            AddMsgToLog(ProgressType.INFO, backupMessage);
 
             UpdateProgress(ProgressType.RESULT, Resources.ObdUnlockSuccessful, Resources.ResourceManager.GetString("ObdUnlockSuccessful", CultureInfo.InvariantCulture), true);
             AddMsgToLog(ProgressType.RESULT, Resources.ResourceManager.GetString("ObdUnlockSuccessful", CultureInfo.InvariantCulture));
