@@ -13,7 +13,6 @@ using Britetec.Models;
 using Britetec.Tools;
 using Britetec.Hardware;
 using Britetec.Properties;
-using EVTADOR.Autotuner.Gui.Grpc.Csharp;
 using Microsoft.Win32;
 using NLog;
 using LogLevel = NLog.LogLevel;
@@ -32,6 +31,12 @@ namespace Britetec
         /// collected, its handle would close and a second copy could start.
         /// </summary>
         private System.Threading.Mutex mut;
+        /// <summary>
+        /// Swiss French users get the Swiss German number format (the apostrophe as the thousands
+        /// separator).
+        /// </summary>
+        private const string constLocalGuiStringFrSwiss = "fr-CH";
+        private const string constLocalGuiStringFrSwiss_NumberFormat = "de-CH";
         private static readonly Logger Logger = NLog.LogManager.GetCurrentClassLogger();
         private string _uiLanguage;
         private bool _developmentMode;
@@ -1215,7 +1220,7 @@ namespace Britetec
         /// resources. Returns false when either stored colour fails to parse or when any step
         /// throws; otherwise returns true.
         /// </summary>
-        public bool ApplyDesignColorsFromRegistry()
+        public bool CheckCustomColors()
         {
             bool retValue = true; //Design colors load ok
             Resources.BeginInit(); //this is nessesery to make all resources in Resource.xaml, which are used in this method, available. Especially, when libraries are getting loaded independently, this method is required.

@@ -70,7 +70,7 @@ namespace Britetec
                 mwProxy.Ready -= Proxy_Ready;
             }
             ((MainWindow)Owner).cdm.Visibility = Visibility.Collapsed;
-            (Application.Current.MainWindow as MainWindow).Controller.RetrieveSummaryEcu();
+            (Application.Current.MainWindow as MainWindow).Activate();
         }
 
         // ------------------------------------------------- Event Listeners ---------------------------------------------------

@@ -144,7 +144,7 @@ namespace Britetec
                 mwProxy.Ready -= Proxy_Ready;
             }
             ((MainWindow)Owner).cdm.Visibility = Visibility.Collapsed;
-            (Application.Current.MainWindow as MainWindow).Controller.RetrieveSummaryEcu();
+            (Application.Current.MainWindow as MainWindow).Activate();
         }
 
         /// <summary>x.</summary>

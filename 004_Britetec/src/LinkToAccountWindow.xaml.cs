@@ -100,7 +100,7 @@ namespace Britetec
 
             // Убираем затемнение главного окна
             ((MainWindow)Owner).cdm.Visibility = Visibility.Collapsed;
-            ((MainWindow)Application.Current.MainWindow).Presenter.Refresh();
+            ((MainWindow)Application.Current.MainWindow).Activate();
             // Закрытие всего приложения, если не был произведен вход в ЛК
             if (!closedIntentionally) Application.Current.Shutdown();
         }

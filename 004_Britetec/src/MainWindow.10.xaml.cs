@@ -37,32 +37,13 @@ namespace Britetec
 	{
 		#region Public Properties
 
-		public static string UILanguage
-		{
-			get
-			{
-				string language = null;
-
-				if (( System.Windows.Application.Current as App )?.UILanguage == "" )
-				{
-					language = Settings.Default.uiLanguage;
-				}
-				else
-				{
-					language = ( System.Windows.Application.Current as App )?.UILanguage;
-				}
-
-				return language;
-			}
-		}
-
 		private string DeviceStatusText
 		{
 			set
 			{
-				ATTools.SendToMainThread( Dispatcher, () =>
+				ATTools.InvokeOnDispatcher( Dispatcher, () =>
 				                                      {
-					                                      DeviceStatusLabel.Text = value;
+					                                      deviceStatusTextBlock.Text = value;
 				                                      } );
 			}
 		}
@@ -71,7 +52,7 @@ namespace Britetec
 		{
 			set
 			{
-				ATTools.SendToMainThread( Dispatcher, () =>
+				ATTools.InvokeOnDispatcher( Dispatcher, () =>
 				                                      {
 					                                      NewsPanel.Visibility = value ? Visibility.Visible : Visibility.Hidden;
 				                                      } );
@@ -91,15 +72,15 @@ namespace Britetec
 		{
 			set
 			{
-				ATTools.SendToMainThread( Dispatcher , () =>
+				ATTools.InvokeOnDispatcher( Dispatcher , () =>
 				                                       {
 					                                       if ( value > 0 )
 					                                       {
-						                                       this.NewsBadge.Badge = value;
+						                                       SetValue(UnreadNewsProperty, value);
 					                                       }
 					                                       else
 					                                       {
-						                                       this.NewsBadge.Badge = null;
+						                                       SetValue(UnreadNewsProperty, 0);
 					                                       }
 				                                       }
 				                        );
@@ -109,12 +90,12 @@ namespace Britetec
 		#region Static IsOperatorMode
 		public bool IsOperatorMode
 		{
-			get => (bool)GetValue(bzy);
+			get => (bool)GetValue(IsOperatorModeProperty);
 			private set
 			{
-				ATTools.SendToMainThread(Dispatcher, () =>
+				ATTools.InvokeOnDispatcher(Dispatcher, () =>
 				                                     {
-					                                     this.SetValue(bzy, value);
+					                                     this.SetValue(IsOperatorModeProperty, value);
 				                                     }
 				                        );
 			}
@@ -126,8 +107,8 @@ namespace Britetec
 
 		public LatestVehicleList LatestPreparedVehicles
         {
-			get => (LatestVehicleList)GetValue(bzx);
-            set => SetValue(bzx, value);
+			get => (LatestVehicleList)GetValue(LatestPreparedVehiclesProperty);
+            set => SetValue(LatestPreparedVehiclesProperty, value);
         }
 
         #endregion
@@ -136,8 +117,8 @@ namespace Britetec
 
 		public ObservableCollection< AbstractNewsItem > LatestNews
 		{
-			get => (ObservableCollection< AbstractNewsItem >)GetValue(cab);
-			set => SetValue(cab, value);
+			get => (ObservableCollection< AbstractNewsItem >)GetValue(NewsCollectionProperty);
+			set => SetValue(NewsCollectionProperty, value);
 		}
 
 		#endregion
@@ -148,9 +129,9 @@ namespace Britetec
 		{
 			set
 			{
-				ATTools.SendToMainThread(Dispatcher, () =>
+				ATTools.InvokeOnDispatcher(Dispatcher, () =>
 				                                     {
-					                                     cef.Value = value;
+					                                     progressBar.Value = value;
 				                                     });
 			}
 		}
@@ -161,12 +142,12 @@ namespace Britetec
 
 		public ImageSource CustomLogo
         {
-			get => cdt.Source;
+			get => toolBarImage.Source;
 			private set
             {
-				ATTools.SendToMainThread( Dispatcher, () =>
+				ATTools.InvokeOnDispatcher( Dispatcher, () =>
 				                                      {
-					                                      cdt.Source = value;
+					                                      toolBarImage.Source = value;
 				                                      } );
             }
         }
@@ -177,8 +158,8 @@ namespace Britetec
 
 		public MwProxy MiddleWareProxy
 		{
-			get => (MwProxy)GetValue(bzp);
-			set => SetValue(bzp, value);
+			get => (MwProxy)GetValue(MiddleWareProxyProperty);
+			set => SetValue(MiddleWareProxyProperty, value);
 		}
 
 		#endregion
@@ -189,9 +170,9 @@ namespace Britetec
 		{
 			set
 			{
-				ATTools.SendToMainThread(Dispatcher, () =>
+				ATTools.InvokeOnDispatcher(Dispatcher, () =>
 				                                     {
-					                                     VoltageLabel.Text = value > -1 ? value.ToString("0.0") + "V" : "";
+					                                     statusText.Text = value > -1 ? value.ToString("0.0") + "V" : "";
 				                                     });
 			}
 		}
@@ -204,9 +185,9 @@ namespace Britetec
 		{
 			set
 			{
-				ATTools.SendToMainThread(Dispatcher, () =>
+				ATTools.InvokeOnDispatcher(Dispatcher, () =>
 				                                     {
-					                                     CurrentLabel.Text = value + "mA";
+					                                     connectionText.Text = value + "mA";
 				                                     });
 			}
 		}
@@ -219,15 +200,15 @@ namespace Britetec
 		{
 			set
 			{
-				ATTools.SendToMainThread(Dispatcher, () =>
+				ATTools.InvokeOnDispatcher(Dispatcher, () =>
 				                                     {
 					                                     if (value == null || value == true)
 					                                     {
-						                                     PowerLabel.Visibility = Visibility.Visible;
+						                                     connectionIcon.Visibility = Visibility.Visible;
 					                                     }
 					                                     else
 					                                     {
-						                                     PowerLabel.Visibility = Visibility.Hidden;
+						                                     connectionIcon.Visibility = Visibility.Hidden;
 					                                     }
 				                                     });
 			}
@@ -239,12 +220,12 @@ namespace Britetec
 
 		public bool IsVoltageVisible
 		{
-			get => (bool)GetValue(bzt);
+			get => (bool)GetValue(IsVoltageVisibleProperty);
 			set
 			{
-				ATTools.SendToMainThread(Dispatcher, () =>
+				ATTools.InvokeOnDispatcher(Dispatcher, () =>
 				                                     {
-					                                     SetValue(bzt, value);
+					                                     SetValue(IsVoltageVisibleProperty, value);
 				                                     });
 			}
 		}
@@ -255,12 +236,12 @@ namespace Britetec
 
 		public bool IsCurrentVisible
 		{
-			get => (bool)GetValue(bzu);
+			get => (bool)GetValue(IsCurrentVisibleProperty);
 			set
 			{
-				ATTools.SendToMainThread(Dispatcher, () =>
+				ATTools.InvokeOnDispatcher(Dispatcher, () =>
 				                                     {
-					                                     SetValue(bzu, value);
+					                                     SetValue(IsCurrentVisibleProperty, value);
 				                                     });
 			}
 		}
@@ -271,12 +252,12 @@ namespace Britetec
 
 		public bool IsProgressBarIndeterminate
 		{
-			get => (bool)GetValue(bzv);
+			get => (bool)GetValue(MiddleWareProxyProgressBarIsIndeterminate);
 			set
 			{
-				ATTools.SendToMainThread(Dispatcher, () =>
+				ATTools.InvokeOnDispatcher(Dispatcher, () =>
 				                                     {
-					                                     SetValue(bzv, value);
+					                                     SetValue(MiddleWareProxyProgressBarIsIndeterminate, value);
 				                                     });
 			}
 		}
@@ -287,12 +268,12 @@ namespace Britetec
 
 		public NetworkUsageCounter.NetworkUsageBytes NetworkUsage
 		{
-			get => (NetworkUsageCounter.NetworkUsageBytes)GetValue(bzw);
+			get => (NetworkUsageCounter.NetworkUsageBytes)GetValue(NetworkIndicatorsProperty);
 			private set
 			{
-				ATTools.SendToMainThread(Dispatcher, () =>
+				ATTools.InvokeOnDispatcher(Dispatcher, () =>
 				                                     {
-					                                     SetValue(bzw, value);
+					                                     SetValue(NetworkIndicatorsProperty, value);
 				                                     });
 			}
 		}
@@ -303,8 +284,8 @@ namespace Britetec
 
 		public OperationPanel OperationPanel
 		{
-			get => (OperationPanel)GetValue(cbc);
-			private set => SetValue(cbc, value);
+			get => (OperationPanel)GetValue(OperationPanelProperty);
+			private set => SetValue(OperationPanelProperty, value);
 		}
 
 		#endregion
@@ -336,7 +317,7 @@ namespace Britetec
 
 		private void EnableCloseButtonIfPossible()
 		{
-			WindowCloseButton.SetVisibility ( this , OperationPanel == null || OperationPanel.Writing == false );
+			WindowCloseButton.SetEnabled ( this , OperationPanel == null || OperationPanel.Writing == false );
 		}
 
 		#endregion
@@ -345,8 +326,8 @@ namespace Britetec
 
 		public LogPanel LogPanel
 		{
-			get => (LogPanel)GetValue(cba);
-			private set => SetValue(cba, value);
+			get => (LogPanel)GetValue(LogPanelProperty);
+			private set => SetValue(LogPanelProperty, value);
 		}
 
 		#endregion
@@ -355,15 +336,15 @@ namespace Britetec
 
 		public DTCPanel DTCPanel
 		{
-			get => (DTCPanel)GetValue(cbb);
-			private set => SetValue(cbb, value);
+			get => (DTCPanel)GetValue(DTCPanelProperty);
+			private set => SetValue(DTCPanelProperty, value);
 		}
 
 		#endregion
 
 		#region EcuSelectionPanel
 
-		public EcuSelection EcuSelectionPanel => ccu;
+		public EcuSelection EcuSelectionPanel => EcuSelection;
 
 		#endregion
 
@@ -371,8 +352,8 @@ namespace Britetec
 
 		public SamProxy SamProxy
 		{
-			get => cbv;
-			private set => cbv = value;
+			get => _samProxy;
+			private set => _samProxy = value;
 		}
 
 		#endregion
@@ -381,8 +362,8 @@ namespace Britetec
 
 		public bool IsBetaGUI
 		{
-			get => (bool)GetValue(cbi);
-			set => SetValue(cbi, value);
+			get => (bool)GetValue(IsBetaGUIProperty);
+			set => SetValue(IsBetaGUIProperty, value);
 		}
 
 		#endregion
@@ -395,54 +376,21 @@ namespace Britetec
 
 		public delegate void BackClickCallBackHandler();
 
-		private async void OnPowerModeChanged( object sender, PowerModeChangedEventArgs e )
-		{
-			if ( MiddleWareProxy != null )
-			{
-				await MiddleWareProxy.WaitOnIdle().ConfigureAwait(true);
-				MiddleWareProxy.BrokenReceiveMessageDetected();
-				MiddleWareProxy.ForceDisconnect();
-
-				MiddleWareProxy.Receive<uint>(MiddleWareProxy.Implementation.GetPowerState(), (r, timedOut, e1) =>
-				                                                                              {
-					                                                                              if (MiddleWareProxy.IsReady == false)
-					                                                                              {
-						                                                                              cbm.Warn(
-						                                                                                           "Power State changed but device connection is not IsReady. Expecting a LoadLogicCode operation which gets handled in hotplug.");
-						                                                                              return;
-					                                                                              }
-
-					                                                                              bool bHotPlugOccured = MiddleWareProxy.OnDisconnectDetected(true);
-					                                                                              if (bHotPlugOccured == false || !Dispatcher.CheckAccess())
-					                                                                              {
-						                                                                              Dispatcher.Invoke(new Action(() =>
-						                                                                                                           {
-							                                                                                                           this.OnPowerModeChanged(sender, e);
-						                                                                                                           }));
-						                                                                              return;
-					                                                                              }
-				                                                                              }, ex =>
-				                                                                                 {
-				                                                                                 },
-				                                                                              Properties.Resources.MsgGetPowerState);
-			}
-		}
-
 		#endregion
 
 		#region Construction
 
 		private void LoadWindowImages( App app, bool demoMode )
 		{
-			cfb?.OnWindowFinishedLoading( app, demoMode );
+			SplashScreen?.LoadCustomLogo( app, IsDarkModeEnabled );
 			
 			var mainIconPath = System.IO.Path.Combine( app.DataFolder, Properties.Resources.CustomIconFilename );
 
 			if ( File.Exists( mainIconPath ) )
 			{
-				if ( cbm.IsDebugEnabled )
+				if ( logger.IsDebugEnabled )
 				{
-					cbm.Debug("Custom window icon exists");
+					logger.Debug("Custom window icon exists");
 				}
 				var bitmapLargeImage = new BitmapImage();
 				bitmapLargeImage.BeginInit();
@@ -459,11 +407,11 @@ namespace Britetec
 				}
 				catch (Exception ex)
 				{
-					cbm.Error(ex, "Custom icon could not be loaded. (bitmapLargeImage.UriSource = new Uri(mainIconPath))");
-					SetWindowClosingEvent(string.Format(
+					logger.Error(ex, "Custom icon could not be loaded. (bitmapLargeImage.UriSource = new Uri(mainIconPath))");
+					AddLastCheckedSwFile(string.Format(
 					                     "{0}{1} {2}", Properties.Resources.CustomIconCannotBeLoaded, Environment.NewLine, Properties.Resources.CustomerAdminPage));
 
-					cbm.Info(@"Loading default image .\Images\MainWindow_Icon64x64_transparent.png as application icon.");
+					logger.Info(@"Loading default image .\Images\MainWindow_Icon64x64_transparent.png as application icon.");
 
 					var icon = BitmapFrame.Create(new Uri(@"./Images/MainWindow_Icon64x64.png"));
 					this.Icon = icon;
@@ -471,9 +419,9 @@ namespace Britetec
 			}
 			else
 			{
-				if (cbm.IsDebugEnabled)
+				if (logger.IsDebugEnabled)
 				{
-					cbm.Debug("Custom window icon does not exists. Use default icon.");
+					logger.Debug("Custom window icon does not exists. Use default icon.");
 				}
 
 				var icon = BitmapFrame.Create(new Uri(@"./Images/MainWindow_Icon64x64.png"));
@@ -494,9 +442,9 @@ namespace Britetec
 			var customLogoPath = Path.Combine( app.DataFolder, logoname );
 			if ( File.Exists( customLogoPath ) )
 			{
-				if ( cbm.IsDebugEnabled )
+				if ( logger.IsDebugEnabled )
 				{
-					cbm.Debug( "Custom logo exists: " + logoname );
+					logger.Debug( "Custom logo exists: " + logoname );
 				}
 				CustomLogo = new BitmapImage();
 				( CustomLogo as BitmapImage ).BeginInit();
@@ -515,29 +463,29 @@ namespace Britetec
 		                ( CustomLogo as BitmapImage ).Freeze();
 	                }
 
-	                this.cdt.Source = CustomLogo;
+	                this.toolBarImage.Source = CustomLogo;
                 }
                 catch ( Exception ex )
                 {
-                    cbm.Error( ex, "Custom logo exists: " + logoname + " could not be loaded" );
-                    SetWindowClosingEvent(string.Format(
+                    logger.Error( ex, "Custom logo exists: " + logoname + " could not be loaded" );
+                    AddLastCheckedSwFile(string.Format(
                                          "{0}{1} {2}", Properties.Resources.CustomLargeImageCannotBeLoaded, Environment.NewLine, Properties.Resources.CustomerAdminPage));
 
-                    cbm.Info( "Using default image as custom logo image: " + logoname );
+                    logger.Info( "Using default image as custom logo image: " + logoname );
 					
-					this.cdt.Source = this.FindResource( "EVTADOR_Logo" ) as DrawingImage;
+					this.toolBarImage.Source = this.FindResource( "EVTADOR_Logo" ) as DrawingImage;
                 }
             }
             else
             {
-	            if ( cbm.IsDebugEnabled )
+	            if ( logger.IsDebugEnabled )
 	            {
-		            cbm.Debug( "Custom logo image doesn't exists: " + logoname );
+		            logger.Debug( "Custom logo image doesn't exists: " + logoname );
 	            }
 
 				CustomLogo = this.FindResource( "EVTADOR_Logo" ) as DrawingImage;
 				
-				this.cdt.Source = this.FindResource( "EVTADOR_Logo" ) as DrawingImage;
+				this.toolBarImage.Source = this.FindResource( "EVTADOR_Logo" ) as DrawingImage;
             }
         }
 
@@ -557,33 +505,33 @@ namespace Britetec
 
 		private void BackButton_OnClick( object sender, RoutedEventArgs e )
 		{
-			var callback = new BackClickCallBackHandler( cgr );
-			cbu?.Invoke( callback );
+			var callback = new BackClickCallBackHandler( BackClickCallback );
+			_backClickEventHandler?.Invoke( callback );
 		}
 
 		private void RefreshQuickSearchResults( int count )
 		{
-			ccx?.dph();
+			QuickSearchResults?.Search(QuickSearchResults.LatestQuery);
 		}
 
 		private void App_OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
 		{
-			if (this.cdi != null && this.cdi.Upgrading)
+			if (this._unlockWorker != null && this._unlockWorker.Upgrading)
 			{
 				e.Handled = true;
 
 				return;
 			}
 
-			cbm.Error(e.Exception, "A fatal error appeared.");
+			logger.Error(e.Exception, "A fatal error appeared.");
 
 			if (IsVisible)
 			{
-				ATMessageBox.Error(this, Properties.Resources.ApplicationWillExit, Properties.Resources.FatalError);
+				ATMessageBox.ShowError(this, Properties.Resources.ApplicationWillExit, Properties.Resources.FatalError);
 			}
 			else
 			{
-				ATMessageBox.Error(Properties.Resources.ApplicationWillExit, Properties.Resources.FatalError);
+				ATMessageBox.ShowError(Dispatcher, Properties.Resources.ApplicationWillExit, Properties.Resources.FatalError);
 			}
 
 			e.Handled = true;
@@ -596,8 +544,8 @@ namespace Britetec
 			if (e.Exception.Message.Contains("LevelDesignSize")
 			    || e.Exception.InnerException != null && e.Exception.InnerException.Message.Contains("LevelDesignSize"))
 			{
-				cbm.Error("MainWindow, LevelDesignSize found");
-				ATMessageBox.Error(this, Properties.Resources.ZoomDisplayTooLargeError, Properties.Resources.FatalError);
+				logger.Error("MainWindow, LevelDesignSize found");
+				ATMessageBox.ShowError(this, Properties.Resources.ZoomDisplayTooLargeError, Properties.Resources.FatalError);
 			}
 
 			try
@@ -612,21 +560,21 @@ namespace Britetec
             
                     var exporter = new LogExporter( archive, MiddleWareProxy );
 					
-					exporter.WriteConsole( OperationPanel?.ConsoleContent );
-					exporter.WriteSystemHealth();
-					exporter.WriteSystemInfo();
-					exporter.WritePropertiesAssemblies( e.Exception );
-		            exporter.WriteDeviceInfo();
-		            exporter.lWriteLogs();
-		            exporter.WriteAvailableHardwareInfo( true );
-		            exporter.WriteLogAdapter();
+					exporter.AddActiveErrorReport( OperationPanel?.ConsoleContent );
+					exporter.ExportActiveLogFiles();
+					exporter.ExportLiveProcessLogs();
+					exporter.AddStackTrace( e.Exception );
+		            exporter.ExportTelemetryScreenShot();
+		            exporter.ExportProcessLogsFromLogCarouselAndErrs();
+		            exporter.ExportCANHistory( true );
+		            exporter.ExportErrorLogFiles( DataPackageSizeLimit );
                 }
 
-                cbm.Error("Exception report written to zip archive " + filename);
+                logger.Error("Exception report written to zip archive " + filename);
 			}
 			catch (Exception ex)
 			{
-				cbm.Error(ex, "Could not write exception report to user documents folder.");
+				logger.Error(ex, "Could not write exception report to user documents folder.");
 			}
             
             string exceptionMessage = JsonConvert.SerializeObject( 
@@ -644,12 +592,12 @@ namespace Britetec
 		private void ResetMiddleWareProxyState()
 		{
 			MiddleWareProxy.IsReady = false;
-			cfd( cfb );
+			RenderTarget( SplashScreen );
 
 			DeviceId = 0;
 			HwVersion = null;
 			AppVersion = null;
-			cef.Value = -1;
+			progressBar.Value = -1;
 		}
 
 		private void ReconnectToDevice()
@@ -665,16 +613,16 @@ namespace Britetec
             {
                 try
                 {
-                    serverReachable = ATTools.IsServerReachable(cbx, cby, offline);   
+                    serverReachable = ATTools.IsServerReachable(_samProxyBaseUri, _middleWareProxyBaseUri, offline);   
                 }
                 catch (OutdatedSecurityProtocolException)
                 {
-                    cbm.Info("OutdatedSecurityProtocolException: Server manager cannnot connect to server.");
-                    var result = ATMessageBox.Information(this, string.Format(Properties.Resources.ServerSecurityProtocolsOrCertificatesAreOutdated, Environment.NewLine), Properties.Resources.NetworkConnectivity, MessageBoxButton.OK);
+                    logger.Info("OutdatedSecurityProtocolException: Server manager cannnot connect to server.");
+                    var result = ATMessageBox.ShowInformation(this, string.Format(Properties.Resources.ServerSecurityProtocolsOrCertificatesAreOutdated, Environment.NewLine), Properties.Resources.NetworkConnectivity, MessageBoxButton.OK);
 
                     if (result == MessageBoxResult.OK)
                     {
-                        cbm.Info("Application shutdown upon user decision.");
+                        logger.Info("Application shutdown upon user decision.");
                         Application.Current.Shutdown();
                         return;
                     }
@@ -682,28 +630,28 @@ namespace Britetec
                 catch (WebException)
                 {
                     offline = true;
-                    cbm.Warn("Server manager cannnot connect to server.");
+                    logger.Warn("Server manager cannnot connect to server.");
                     continue;
                 }
 
                 
                 if (serverReachable == false)
                 {
-                    cbm.Info("Can't connect for checking health.");
+                    logger.Info("Can't connect for checking health.");
                     
-                    var result = ATMessageBox.Information(this, Properties.Resources.ServerIsNotReachable, Properties.Resources.NetworkConnectivity,
+                    var result = ATMessageBox.ShowInformation(this, Properties.Resources.ServerIsNotReachable, Properties.Resources.NetworkConnectivity,
                                          MessageBoxButton.YesNo);
 
                     if (result == MessageBoxResult.No)
                     {
-                        cbm.Info("Application shutdown upon user decision.");
+                        logger.Info("Application shutdown upon user decision.");
                         Application.Current.Shutdown();
                         return;
                     }
                 }
             } while (serverReachable == false);
 
-            cbm.Info("Server is reachable again.");
+            logger.Info("Server is reachable again.");
          
             try
             {
@@ -711,17 +659,17 @@ namespace Britetec
                 {
                     devId = amp.GetDeviceId();
 
-                    if ( cbm.IsInfoEnabled )
+                    if ( logger.IsInfoEnabled )
                     {
-                        cbm.Info( "Found britetec with id {Id}.", devId );
+                        logger.Info( "Found britetec with id {Id}.", devId );
                     }
                 }
             }
             catch ( InterfaceException ex )
             {
-                cbm.Fatal(ex, "Could not connect to britetec.");
+                logger.Fatal(ex, "Could not connect to britetec.");
                 
-                ATMessageBox.Error(this, Properties.Resources.InterfaceCommunicationError, Properties.Resources.FatalError);
+                ATMessageBox.ShowError(this, Properties.Resources.InterfaceCommunicationError, Properties.Resources.FatalError);
                 
                 Application.Current.Shutdown();
                 return;
@@ -729,9 +677,9 @@ namespace Britetec
 
             if (( System.Windows.Application.Current as App ).DisableUpdateCheck)
             {
-                if (cbm.IsInfoEnabled )
+                if (logger.IsInfoEnabled )
                 {
-                    cbm.Info("Application update check is disabled.");
+                    logger.Info("Application update check is disabled.");
                 }
             }
             else
@@ -742,8 +690,8 @@ namespace Britetec
                 }
                 catch (Exception ex)
                 {
-                    cbm.Fatal(ex, "Failed to retrieve latest app version.");
-                    ATMessageBox.Error(this, Properties.Resources.LatestAppVersionCouldNotBeRetrieved, Properties.Resources.FatalError);
+                    logger.Fatal(ex, "Failed to retrieve latest app version.");
+                    ATMessageBox.ShowError(this, Properties.Resources.LatestAppVersionCouldNotBeRetrieved, Properties.Resources.FatalError);
                     Application.Current.Shutdown();
                 
                     return;
@@ -751,17 +699,17 @@ namespace Britetec
             
                 var currentVersion = new ATVersion();
             
-                if ( cbm.IsDebugEnabled )
+                if ( logger.IsDebugEnabled )
                 {
-	                cbm.Debug( "Current app version: {Version}", currentVersion.ToString() );
-	                cbm.Debug( "Latest app version: {Version}", latestAppVersion.ToString() );
+	                logger.Debug( "Current app version: {Version}", currentVersion.ToString() );
+	                logger.Debug( "Latest app version: {Version}", latestAppVersion.ToString() );
                 }
 
 				if ( latestAppVersion.CompareTo( currentVersion ) > 0 )
 				{
-					cbm.Info( "Current version {currentAppVersion} out of date. Latest version: {latestAppVersion}", currentVersion, latestAppVersion );
+					logger.Info( "Current version {currentAppVersion} out of date. Latest version: {latestAppVersion}", currentVersion, latestAppVersion );
 
-					var updateAnswer = ATMessageBox.OKCancel( this, string.Format( Properties.Resources.UpdateApplicationAvailableUpdateNow, latestAppVersion ),
+					var updateAnswer = ATMessageBox.Show( this, string.Format( Properties.Resources.UpdateApplicationAvailableUpdateNow, latestAppVersion ),
 					                                          Properties.Resources.UpdateAvailable, MessageBoxButton.YesNo );
 					if ( updateAnswer == MessageBoxResult.Cancel || updateAnswer == MessageBoxResult.No )
 					{
@@ -769,7 +717,7 @@ namespace Britetec
 						return;
 					}
 
-					cbm.Info( "Downloading installer..." );
+					logger.Info( "Downloading installer..." );
 
 					var fileidr = Path.Combine( Path.GetTempPath(), "Britetec" );
 					Directory.CreateDirectory( fileidr );
@@ -781,7 +729,7 @@ namespace Britetec
 
 					if ( downloadDialog.DownloadFinished )
 					{
-						cbm.Info( "Download was finished." );
+						logger.Info( "Download was finished." );
 
 						try
 						{
@@ -789,43 +737,43 @@ namespace Britetec
 						}
 						catch ( Exception ex )
 						{
-							cbm.Error( ex, "Failed to start installer." );
+							logger.Error( ex, "Failed to start installer." );
 						}
 					}
 					return;
 				}
 
-				cbm.Info( "Latest version is installed: {Version}", currentVersion );
+				logger.Info( "Latest version is installed: {Version}", currentVersion );
             }
 
             MiddleWareProxy.IsReady = false;
 
 
             ProgressValue = -1;
-            this.cdi = new UnlockWorker(this, MiddleWareProxy, this.Dispatcher );
+            this._unlockWorker = new UnlockWorker(this, MiddleWareProxy, this.Dispatcher );
 
-            this.cdi.RunWorkerCompleted += InitialUnlockWorkerOnRunWorkerCompleted;
+            this._unlockWorker.RunWorkerCompleted += OnUnlockWorkerCompleted;
 
-			if ( cbm.IsDebugEnabled )
+			if ( logger.IsDebugEnabled )
             {
-                cbm.Debug("Starting InitialUnlockWorker");
+                logger.Debug("Starting InitialUnlockWorker");
             }
 
-			this.cdi.RunWorkerAsync();
+			this._unlockWorker.RunWorkerAsync();
 		}
 
 		private void MiddleWareProxyOnIsReadyChanged(bool r)
 		{
-			if ( cbm.IsDebugEnabled )
+			if ( logger.IsDebugEnabled )
 			{
-				cbm.Debug( "OnIsReady ",  r ? "is ready." : "is not ready" );
+				logger.Debug( "OnIsReady ",  r ? "is ready." : "is not ready" );
 			}
 			
-			if (cdj != null || cdi != null && cdi.Upgrading)
+			if (_upgradeWorker != null || _unlockWorker != null && _unlockWorker.Upgrading)
 			{
-				if (cbm.IsDebugEnabled)
+				if (logger.IsDebugEnabled)
 				{
-					cbm.Debug("Upgrade in progress");
+					logger.Debug("Upgrade in progress");
 				}
 
 				return;
@@ -839,12 +787,12 @@ namespace Britetec
 
             if (IsOfflineMode)
             {
-                cfm();
+                SelectEmulationOfflineMode();
                 
-				this.cfd( cfb );
+				this.RenderTarget( SplashScreen );
             }
                  
-			cfb.OnDeviceOrAdapterFound();
+			SplashScreen.LoadingStatusMessage = Properties.Resources.Initializing;
 			ReconnectToDevice();
 		}
 		
@@ -854,7 +802,7 @@ namespace Britetec
             {
                 try
                 {
-                    cbm.Info("Checking for registry setting ignore_outdated_os");
+                    logger.Info("Checking for registry setting ignore_outdated_os");
                     bool ignoreIntegratedSupportWindowsVersion;
                     using ( RegistryKey key =
                         Registry.CurrentUser.OpenSubKey( Properties.Resources.RegistryPath ) )
@@ -870,7 +818,7 @@ namespace Britetec
                                     ignoreIntegratedSupportWindowsVersion = Convert.ToBoolean( value );
                                     if ( ignoreIntegratedSupportWindowsVersion )
                                     {
-                                        cbm.Info( "ignore_outdated_os = 1" );
+                                        logger.Info( "ignore_outdated_os = 1" );
                                     }
                                 }
                                 catch ( Exception )
@@ -898,12 +846,12 @@ namespace Britetec
 
                             if ( false == wsw.AcceptUseOldWindows )
                             {
-                                cbm.Info("Application shutdown - user declined to use outdated operating system.");
+                                logger.Info("Application shutdown - user declined to use outdated operating system.");
                                 Application.Current.Shutdown();
                                 return;
                             }
                             
-                            cbm.Info("User declined future notification windows - setting registry value ignore_outdated_os = 1");
+                            logger.Info("User declined future notification windows - setting registry value ignore_outdated_os = 1");
                             using ( RegistryKey key = Registry.CurrentUser.CreateSubKey( Properties.Resources.RegistryPath ) )
                             {
                                 key.SetValue( Properties.Resources.RegistryValue, true );
@@ -912,7 +860,7 @@ namespace Britetec
                         }
                         else
                         {
-                            cbm.Info("Application shutdown - user declined to use outdated operating system.");
+                            logger.Info("Application shutdown - user declined to use outdated operating system.");
                             Application.Current.Shutdown();
                             return;
                         }
@@ -921,16 +869,16 @@ namespace Britetec
                 }
                 catch (Exception)
                 {
-                    cbm.Error(" Failed to verify Registry for \\\"IgnoreIntegratedSupportWindowsVersion\\\" .");
+                    logger.Error(" Failed to verify Registry for \\\"IgnoreIntegratedSupportWindowsVersion\\\" .");
                 }
             }
 
            
-            foreach ( var message in this.cdh )
+            foreach ( var message in this.LastCheckedSwFiles )
             {
-                ATMessageBox.Error( this, message, MessageBoxButton.OK );
+                ATMessageBox.ShowError( this, message, MessageBoxButton.OK );
             }
-            this.cdh.Clear();
+            this.LastCheckedSwFiles.Clear();
             
 			MiddleWareProxy.HotPlugEvent += MiddleWareHotPlugEventHandler;
 			MiddleWareProxy.IsReady = StartHotplug();
@@ -938,13 +886,13 @@ namespace Britetec
 
 		private void StartupMessageTimer_Elapsed()
 		{
-			cbm.Info( Properties.Resources.TriggeringStartupMessage , cbn );
-			LatestPreparedVehicles.eku();
+			logger.Info( Properties.Resources.TriggeringStartupMessage , DefaultLatestVehicleLimit );
+			LatestPreparedVehicles.Update();
 		}
 		
 		private void Settings_OnClicked(object sender, RoutedEventArgs e)
 		{
-			cdx.IsQuickSearch = false;
+			QuickSearchBar.IsQuickSearch = false;
 			EnableCloseButtonIfPossible();
 
 			string backupDirectoryPath = null;
@@ -956,79 +904,67 @@ namespace Britetec
 					                              "Britetec Backups"));
 				
 				Directory.CreateDirectory( backupDirectoryPath );
-				cbm.Info("Creating default backup directory under " + backupDirectoryPath);
+				logger.Info("Creating default backup directory under " + backupDirectoryPath);
 			}
 			catch ( Exception ex )
 			{
 				if ( ex is UnauthorizedAccessException )
 				{
-					cbm.Error( ex, "No write access to resolved backup directory path: " + backupDirectoryPath);
+					logger.Error( ex, "No write access to resolved backup directory path: " + backupDirectoryPath);
 				}
 				else if ( ex is ArgumentException )
 				{
-					cbm.Error( ex, "Both path and path2 are empty: " + backupDirectoryPath );
+					logger.Error( ex, "Both path and path2 are empty: " + backupDirectoryPath );
 				}
 				else if ( ex is DirectoryNotFoundException )
 				{
-					cbm.Error( ex, "Resolved directory does not be found: " + backupDirectoryPath);
+					logger.Error( ex, "Resolved directory does not be found: " + backupDirectoryPath);
 				}
 				else if ( ex is PathTooLongException )
 				{
-					cbm.Error( ex, "The specified path or fileName is longer than the system-defined maximum length: " + backupDirectoryPath  );
+					logger.Error( ex, "The specified path or fileName is longer than the system-defined maximum length: " + backupDirectoryPath  );
 				}
 				else 
 				{
-					cbm.Error( ex, "Creating default backup directory failed. Probably no write permissions. Resolved directory path: " + backupDirectoryPath );
+					logger.Error( ex, "Creating default backup directory failed. Probably no write permissions. Resolved directory path: " + backupDirectoryPath );
 				}
 				
-				ATMessageBox.Information( this, string.Format( Properties.Resources.CannotCreateBackupDirectory, backupDirectoryPath ?? @"<empty>"), MessageBoxButton.OK );
+				ATMessageBox.ShowInformation( this, string.Format( Properties.Resources.CannotCreateBackupDirectory, backupDirectoryPath ?? @"<empty>"), MessageBoxButton.OK );
 			}
 
-			this.cdc = new DispatcherTimer
+			if ( !( System.Windows.Application.Current as App ).DisableNewsCheck )
+			{
+				logger.Info( "News update check is enabled in App configuration." );
+
+				this._newsTimer = new DispatcherTimer
+				                        {
+					                        Interval = TimeSpan.FromSeconds( 45 )
+				                        };
+				this._newsTimer.Tick += GetLatestNewsPerJson;
+
+				this._newsTimer.Start();
+			}
+
+			if ( !( System.Windows.Application.Current as App ).NoMaintenance )
+			{
+				StartMaintenanceModeChecker();
+			}
+
+			logger.Info( "Background timers started." );
+		}
+
+		/// <summary>
+		/// The network usage shown in the status bar, measured every 250 ms from the start.
+		/// </summary>
+		private void StartNetworkInterfaceRefreshRate()
+		{
+			this._networkRefreshTimer = new DispatcherTimer
 			                          {
 				                          Interval = TimeSpan.FromMilliseconds( 250 )
 			                          };
 			var networkUsageCounter = new NetworkUsageCounter( false );
-			this.cdc.Tick += ( tickSender , tickArgs ) =>
-			                                {
-				                                this.NetworkUsage = networkUsageCounter.Measure();
-
-				                                if ( this.NetworkUsage.IsValid == false )
-				                                {
-					                                if ( cbm.IsWarnEnabled )
-					                                {
-						                                cbm.Warn( "Invalid NetworkUsage measurement: " + this.NetworkUsage.InterfaceDescription + ": " + this.NetworkUsage.BytesSent + " - "+ this.NetworkUsage.BytesReceived);
-					                                }
-				                                }
-
-				                                if ( this.MiddleWareProxy == null )
-				                                {
-					                                return;
-				                                }
-
-				                                this.mFileDataTransferRateLogger.Log( this.MiddleWareProxy.FileTransferRateItemsPerSecond );
-
-				                                if ( this.MiddleWareProxy.State != MwProxyState.File )
-				                                {
-					                                this.MiddleWareProxy.FileTransferRateItemsPerSecond = new Dictionary<uint, uint[]>();
-				                                }
-			                                };
-			this.cdc.Start();
-
-			if ( !( System.Windows.Application.Current as App ).DisableNewsCheck )
-			{
-				cbm.Info( "News update check is enabled in App configuration." );
-
-				this.ccl = new DispatcherTimer
-				                        {
-					                        Interval = TimeSpan.FromSeconds( 45 )
-				                        };
-				this.ccl.Tick += async ( tickSender , tickArgs ) => { await this.UpdateNewsAsync(); };
-
-				this.ccl.Start();
-			}
-
-			cbm.Info( "Background timers started." );
+			MonitorNetworkUsage( networkUsageCounter , this._networkRefreshTimer );
+			this._networkRefreshTimer.Start();
 		}
 
 		private bool StartHotplug()
@@ -1039,25 +975,25 @@ namespace Britetec
             }
             catch ( DllNotFoundException ex )
             {
-                cbm.Error(ex, "Failed to start hotplug.");
-                ATMessageBox.Information( this, Properties.Resources.DriversNotFoundMsg, MessageBoxButton.OK );
+                logger.Error(ex, "Failed to start hotplug.");
+                ATMessageBox.ShowInformation( this, Properties.Resources.DriversNotFoundMsg, MessageBoxButton.OK );
                 return false;
             }
             catch ( ManagementException ex )
             {
-                cbm.Error(ex, "Failed to start hotplug.");
-                WMIFixer.DoFix(this);
+                logger.Error(ex, "Failed to start hotplug.");
+                WMIFixer.RepairWmi(this);
                 return false;
             }
             catch ( Exception ex )
             {
-                cbm.Error(ex, "Failed to start hotplug.");
+                logger.Error(ex, "Failed to start hotplug.");
 
-				if (ATMessageBox.Information(this, Properties.Resources.DriversNotFoundRetry, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+				if (ATMessageBox.ShowInformation(this, Properties.Resources.DriversNotFoundRetry, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
 				{
-					if (cbm.IsDebugEnabled)
+					if (logger.IsDebugEnabled)
 					{
-						cbm.Debug("Retry hotplug attempt!");
+						logger.Debug("Retry hotplug attempt!");
 					}
 
 					StartHotplug();
@@ -1074,26 +1010,31 @@ namespace Britetec
 			Application.Current.Shutdown();
 		}
 		
-		private void MiddleWareHotPlugEventHandler(int progress)
+		private void MiddleWareHotPlugEventHandler(bool running)
 		{
-			if ( cbm.IsTraceEnabled )
+			if ( logger.IsTraceEnabled )
 			{
-				cbm.Trace("MiddleWareHotPlugEventHandler {progress}", progress);
+				logger.Trace("MiddleWareHotPlugEventHandler {running}", running);
 			}
 
-			ProgressValue = progress;
+			// A device that arrives starts the connection again (MiddleWareProxyOnIsReadyChanged);
+			// the proxy itself turns not ready when it leaves.
+			if ( running )
+			{
+				MiddleWareProxy.IsReady = true;
+			}
 		}
 
 		private void ButtonMoreLogs_OnClick( object sender , RoutedEventArgs e )
 		{
-			this.cfd( ccv );
+			this.RenderTarget( LogPanel );
 		}
 
 		private void UpgradeFile( int operation , string filePath )
 		{
-			if ( cdj != null )
+			if ( _upgradeWorker != null )
 			{
-				cbm.Error( "An upgrade is already running." );
+				logger.Error( "An upgrade is already running." );
 			}
 
 			FileInfo fileInfo;
@@ -1104,7 +1045,7 @@ namespace Britetec
 			}
 			catch ( Exception ex )
 			{
-				cbm.Error( ex, "Invalid upgrade file {File}.", filePath );
+				logger.Error( ex, "Invalid upgrade file {File}.", filePath );
 				return;
 			}
 
@@ -1112,8 +1053,8 @@ namespace Britetec
 			{
 				if ( fileInfo.Length != 40448 )
 				{
-					cbm.Error( "Bootloader update file has size {Length}, expected {Expected}.", fileInfo.Length, 40448 );
-					ATMessageBox.Information( this, Properties.Resources.NotValidBootloaderUpdate, MessageBoxButton.OK );
+					logger.Error( "Bootloader update file has size {Length}, expected {Expected}.", fileInfo.Length, 40448 );
+					ATMessageBox.ShowInformation( this, Properties.Resources.NotValidBootloaderUpdate, MessageBoxButton.OK );
 					return;
 				}
 			}
@@ -1121,21 +1062,21 @@ namespace Britetec
 			{
 				if ( fileInfo.Length != 482816 )
 				{
-					cbm.Error( "Firmware update file has size {Length}, expected {Expected}.", fileInfo.Length, 482816 );
-					ATMessageBox.Information( this, Properties.Resources.NotValidFirmwareUpdate, MessageBoxButton.OK );
+					logger.Error( "Firmware update file has size {Length}, expected {Expected}.", fileInfo.Length, 482816 );
+					ATMessageBox.ShowInformation( this, Properties.Resources.NotValidFirmwareUpdate, MessageBoxButton.OK );
 					return;
 				}
 			}
 			else
 			{
-				cbm.Error( "Unknown upgrade operation {Operation}.", operation );
+				logger.Error( "Unknown upgrade operation {Operation}.", operation );
 				return;
 			}
 
-			cdj = new UpgradeWorker( this, MiddleWareProxy, operation, File.ReadAllBytes( filePath ) );
-			cdj.RunWorkerCompleted += UpgradeWorkerOnRunWorkerCompleted;
+			_upgradeWorker = new UpgradeWorker( this, MiddleWareProxy, operation, File.ReadAllBytes( filePath ) );
+			_upgradeWorker.RunWorkerCompleted += OnUpgradeWorkerCompleted;
 			MiddleWareProxy.IsReady = false;
-			cdj.RunWorkerAsync();
+			_upgradeWorker.RunWorkerAsync();
 		}
 
 		private void UpdateBootloader_OnClicked( object sender , RoutedEventArgs e )

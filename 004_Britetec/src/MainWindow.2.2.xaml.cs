@@ -9,7 +9,7 @@ using System.Windows.Media;
 using Britetec.Controllers;
 using Britetec.Exceptions;
 using Britetec.Hardware;
-using Britetec.Hardware.NetworkUsageCounter;
+using static Britetec.Hardware.NetworkUsageCounter;
 using Britetec.Hardware.Exceptions;
 using Britetec.Models;
 using Britetec.Tools;
@@ -36,10 +36,10 @@ public sealed partial class MainWindow : Window
     /// <param name="e"></param>
     private void MnuSettings_OnClick(object sender, RoutedEventArgs e)
     {
-        ceo.IsExpanded = false;
+        sidePanelExpander.IsExpanded = false;
 
         SaveFileDialog saveLogsDialog;
-        // The save dialog opens again until the user cancels or picks a path no longer than cbt
+        // The save dialog opens again until the user cancels or picks a path no longer than MaxPathLength
         // characters. Cancelling hides the cdm overlay before returning.
         while (true)
         {
@@ -62,9 +62,9 @@ public sealed partial class MainWindow : Window
             }
             // A path that is too long shows an error and the loop goes round again. The overlay
             // stays visible for the next dialog.
-            if (saveLogsDialog.FileName.Length > cbt)
+            if (saveLogsDialog.FileName.Length > MaxPathLength)
             {
-                ATMessageBox.Error(Application.Current.MainWindow, Properties.Resources.FilePathTooLongErrorText, Properties.Resources.FilePathTooLongErrorTitle, MessageBoxButton.OK);
+                ATMessageBox.ShowError(Application.Current.MainWindow, Properties.Resources.FilePathTooLongErrorText, Properties.Resources.FilePathTooLongErrorTitle, MessageBoxButton.OK);
             }
             else
             {
@@ -74,9 +74,9 @@ public sealed partial class MainWindow : Window
         
         cdm.Visibility = Visibility.Collapsed;
 
-        if (cbm.IsDebugEnabled)
+        if (logger.IsDebugEnabled)
         {
-            cbm.Debug("Log saving started: {path}", saveLogsDialog.FileName);
+            logger.Debug("Log saving started: {path}", saveLogsDialog.FileName);
         }
 
         // The return value is thrown away. The call only reads the topmost child.
@@ -97,10 +97,10 @@ public sealed partial class MainWindow : Window
             {
                 var logExporter = new LogExporter(zipWriter, MiddleWareProxy);
                 string consoleData = OperationPanel?.ConsoleContent ?? string.Empty;
-                logExporter.ExportTxtLog(consoleData);
+                logExporter.AddActiveErrorReport(consoleData);
 
-                logExporter.ExportManifest();
-                logExporter.AddProtocolFiles();
+                logExporter.ExportActiveLogFiles();
+                logExporter.ExportLiveProcessLogs();
 
                 // Screenshots are taken only when an operation panel exists. It is made opaque and
                 // brought to the front first, so the capture shows its content.
@@ -108,13 +108,13 @@ public sealed partial class MainWindow : Window
                 {
                     OperationPanel.Opacity = 1;
                     RenderTarget(OperationPanel);
-                    logExporter.AddScreenshotFiles();
+                    logExporter.ExportTelemetryScreenShot();
                 }
 
-                logExporter.AddStatisticFiles();
+                logExporter.ExportProcessLogsFromLogCarouselAndErrs();
                 // Runs inside the using block so the final entries are part of the archive before
                 // it is closed.
-                logExporter.AddFinalEntries(true);
+                logExporter.ExportCANHistory(true);
             }
 
             // append the footer to the written log archive
@@ -127,24 +127,24 @@ public sealed partial class MainWindow : Window
                 // We append the zip file with a closed zip stream
                 using ZipArchive logOutputStream = new(existingLogfile, ZipArchiveMode.Update);
                 var logfileApender = new LogExporter(logOutputStream, MiddleWareProxy);
-                logfileApender.AppendLogfileFooter(finalArchiveFile.Length);
+                logfileApender.ExportErrorLogFiles(finalArchiveFile.Length);
             }
 
-            if (cbm.IsDebugEnabled)
+            if (logger.IsDebugEnabled)
             {
-                cbm.Debug("Log save completed: {path}", saveLogsDialog.FileName);
+                logger.Debug("Log save completed: {path}", saveLogsDialog.FileName);
             }
-            ATMessageBox.Info(this, Properties.Resources.ErrorLogsSaveSuccess, MessageBoxButton.OK);
+            ATMessageBox.ShowInformation(this, Properties.Resources.ErrorLogsSaveSuccess, MessageBoxButton.OK);
         }
         catch (UnauthorizedAccessException ex)
         {
-            cbm.Error(ex, "Cannot save log {fileName} due to file access failure. Most likely the user doesn't have write permissions in this folder.", saveLogsDialog.FileName);
-            ATMessageBox.Error(this, Properties.Resources.ErrorLogsSaveFailPermission, MessageBoxButton.OK);
+            logger.Error(ex, "Cannot save log {fileName} due to file access failure. Most likely the user doesn't have write permissions in this folder.", saveLogsDialog.FileName);
+            ATMessageBox.ShowError(this, Properties.Resources.ErrorLogsSaveFailPermission, MessageBoxButton.OK);
         }
         catch (IOException ex)
         {
-            cbm.Error(ex, "Cannot save log {fileName} due to file access failure.", saveLogsDialog.FileName);
-            ATMessageBox.Error(this, Properties.Resources.ErrorLogsSaveFailIo, MessageBoxButton.OK);
+            logger.Error(ex, "Cannot save log {fileName} due to file access failure.", saveLogsDialog.FileName);
+            ATMessageBox.ShowError(this, Properties.Resources.ErrorLogsSaveFailIo, MessageBoxButton.OK);
         }
         finally
         {
@@ -162,7 +162,7 @@ public sealed partial class MainWindow : Window
     {
         SaveFileDialog saveInterfaceDialog;
         // Same retry loop as the log archive: it repeats until the user cancels or the path fits
-        // within cbt characters.
+        // within MaxPathLength characters.
         while (true)
         {
             saveInterfaceDialog = new()
@@ -181,9 +181,9 @@ public sealed partial class MainWindow : Window
                 cdm.Visibility = Visibility.Collapsed;
                 return;
             }
-            if (saveInterfaceDialog.FileName.Length > cbt)
+            if (saveInterfaceDialog.FileName.Length > MaxPathLength)
             {
-                ATMessageBox.Error(Application.Current.MainWindow, Properties.Resources.FilePathTooLongErrorText, Properties.Resources.FilePathTooLongErrorTitle, MessageBoxButton.OK);
+                ATMessageBox.ShowError(Application.Current.MainWindow, Properties.Resources.FilePathTooLongErrorText, Properties.Resources.FilePathTooLongErrorTitle, MessageBoxButton.OK);
             }
             else
             {
@@ -201,42 +201,42 @@ public sealed partial class MainWindow : Window
             {
                 logWriter.Write(logData);
             }
-            ATMessageBox.Info(this, Properties.Resources.ErrorLogsSaveSuccess, MessageBoxButton.OK);
+            ATMessageBox.ShowInformation(this, Properties.Resources.ErrorLogsSaveSuccess, MessageBoxButton.OK);
         }
         catch (InterfaceCommandException ex)
         {
             // An unknown device gets its own message with the device id. Any other command error
             // shows the command byte in hex and the error code.
-            if (ex.Code == InterfaceErrorCode.UnknownDevice)
+            if (ex.Code == InterfaceCommandException.ErrorCode.UnknownDevice)
             {
-                cbm.Error(ex, "The device {device} is not supported with the current bundle", MiddleWareProxy.DeviceId);
-                ATMessageBox.Show(this, "The device {0} is not supported with the current bundle", MiddleWareProxy.DeviceId);
+                logger.Error(ex, "The device {device} is not supported with the current bundle", MiddleWareProxy.DeviceId);
+                ATMessageBox.ShowFormatted(this, "The device {0} is not supported with the current bundle", MiddleWareProxy.DeviceId);
             }
             else
             {
-                cbm.Error(ex, "Interface command error during log file save");
-                ATMessageBox.Show(this, "Saving of interface log failed!\n{0}\nCommand: 0x{1:X2}, ErrorCode {2}", ex.Message, ex.Command, ex.Code);
+                logger.Error(ex, "Interface command error during log file save");
+                ATMessageBox.ShowFormatted(this, "Saving of interface log failed!\n{0}\nCommand: 0x{1:X2}, ErrorCode {2}", ex.Message, ex.Command, ex.Code);
             }
         }
         catch (InterfaceException ex)
         {
-            cbm.Error(ex, "Interface error during log file save");
+            logger.Error(ex, "Interface error during log file save");
             ATMessageBox.Show(this, Properties.Resources.InterfaceError, ex.Message);
         }
         catch (MiddleWareException ex)
         {
-            cbm.Error(ex, "Middleware error during log file save");
+            logger.Error(ex, "Middleware error during log file save");
             ATMessageBox.Show(this, Properties.Resources.MiddlewareError, ex.Message);
         }
         catch (UnauthorizedAccessException ex)
         {
-            cbm.Error(ex, "Cannot save log file due to file access failure. Most likely the user doesn't have write permissions in this folder.");
-            ATMessageBox.Error(this, Properties.Resources.ErrorLogsSaveFailPermission, MessageBoxButton.OK);
+            logger.Error(ex, "Cannot save log file due to file access failure. Most likely the user doesn't have write permissions in this folder.");
+            ATMessageBox.ShowError(this, Properties.Resources.ErrorLogsSaveFailPermission, MessageBoxButton.OK);
         }
         catch (IOException ex)
         {
-            cbm.Error(ex, "Cannot save log file due to file access failure.");
-            ATMessageBox.Error(this, $"{Properties.Resources.ErrorLogsSaveFailIo}\n{Properties.Resources.TryChangeFileLocation}", MessageBoxButton.OK);
+            logger.Error(ex, "Cannot save log file due to file access failure.");
+            ATMessageBox.ShowError(this, $"{Properties.Resources.ErrorLogsSaveFailIo}\n{Properties.Resources.TryChangeFileLocation}", MessageBoxButton.OK);
         }
         // The overlay is hidden on both the success and the error paths. An exception type not
         // caught above skips this line.
@@ -268,9 +268,9 @@ public sealed partial class MainWindow : Window
                 cdm.Visibility = Visibility.Collapsed;
                 return;
             }
-            if (saveCANFiles.FileName.Length > cbt)
+            if (saveCANFiles.FileName.Length > MaxPathLength)
             {
-                ATMessageBox.Error(Application.Current.MainWindow, Properties.Resources.FilePathTooLongErrorText, Properties.Resources.FilePathTooLongErrorTitle, MessageBoxButton.OK);
+                ATMessageBox.ShowError(Application.Current.MainWindow, Properties.Resources.FilePathTooLongErrorText, Properties.Resources.FilePathTooLongErrorTitle, MessageBoxButton.OK);
             }
             else
             {
@@ -294,40 +294,40 @@ public sealed partial class MainWindow : Window
                 // whatever was returned.
                 logWriter.Write(cANLogData);
             }
-            ATMessageBox.Info(this, Properties.Resources.DebugLogCreated, MessageBoxButton.OK);
+            ATMessageBox.ShowInformation(this, Properties.Resources.DebugLogCreated, MessageBoxButton.OK);
         }
         catch (InterfaceCommandException ex)
         {
-            if (ex.Code == InterfaceErrorCode.UnknownDevice)
+            if (ex.Code == InterfaceCommandException.ErrorCode.UnknownDevice)
             {
-                cbm.Error(ex, "The device {device} is not supported with the current bundle", MiddleWareProxy.DeviceId);
-                ATMessageBox.Show(this, "The device {0} is not supported with the current bundle", MiddleWareProxy.DeviceId);
+                logger.Error(ex, "The device {device} is not supported with the current bundle", MiddleWareProxy.DeviceId);
+                ATMessageBox.ShowFormatted(this, "The device {0} is not supported with the current bundle", MiddleWareProxy.DeviceId);
             }
             else
             {
-                cbm.Error(ex, "Interface command error during debug log file save");
-                ATMessageBox.Show(this, "Saving of interface debug log failed!\n{0}\nCommand: 0x{1:X2}, ErrorCode {2}", ex.Message, ex.Command, ex.Code);
+                logger.Error(ex, "Interface command error during debug log file save");
+                ATMessageBox.ShowFormatted(this, "Saving of interface debug log failed!\n{0}\nCommand: 0x{1:X2}, ErrorCode {2}", ex.Message, ex.Command, ex.Code);
             }
         }
         catch (InterfaceException ex)
         {
-            cbm.Error(ex, "Interface error during debug log file save");
+            logger.Error(ex, "Interface error during debug log file save");
             ATMessageBox.Show(this, Properties.Resources.CANHistoryInterfaceError, ex.Message);
         }
         catch (MiddleWareException ex)
         {
-            cbm.Error(ex, "Middleware error during debug log file save");
+            logger.Error(ex, "Middleware error during debug log file save");
             ATMessageBox.Show(this, Properties.Resources.CANHistoryMiddlewareError, ex.Message);
         }
         catch (UnauthorizedAccessException ex)
         {
-            cbm.Error(ex, "Cannot save debug log file due to file access failure. Most likely the user doesn't have write permissions in this folder.");
-            ATMessageBox.Error(this, Properties.Resources.CANHistoryDebugLogSaveFailPermission, MessageBoxButton.OK);
+            logger.Error(ex, "Cannot save debug log file due to file access failure. Most likely the user doesn't have write permissions in this folder.");
+            ATMessageBox.ShowError(this, Properties.Resources.CANHistoryDebugLogSaveFailPermission, MessageBoxButton.OK);
         }
         catch (IOException ex)
         {
-            cbm.Error(ex, "Cannot save debug log file due to file access failure.");
-            ATMessageBox.Error(this, $"{Properties.Resources.CANHistoryDebugLogSaveFailIO}\n{Properties.Resources.TryChangeFileLocation}", MessageBoxButton.OK);
+            logger.Error(ex, "Cannot save debug log file due to file access failure.");
+            ATMessageBox.ShowError(this, $"{Properties.Resources.CANHistoryDebugLogSaveFailIO}\n{Properties.Resources.TryChangeFileLocation}", MessageBoxButton.OK);
         }
         cdm.Visibility = Visibility.Collapsed;
     }
@@ -338,9 +338,9 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private UIElement? CurrentPanel()
     {
-        if (cez.Children.Count > 0)
+        if (overlayGrid.Children.Count > 0)
         {
-            return cez.Children[cez.Children.Count - 1];
+            return overlayGrid.Children[overlayGrid.Children.Count - 1];
         }
         else
         {
@@ -354,41 +354,41 @@ public sealed partial class MainWindow : Window
     /// <param name="panel">Panel to show</param>
     public void RenderTarget(UIElement? panel)
     {
-        if (cbm.IsTraceEnabled)
+        if (logger.IsTraceEnabled)
         {
-            cbm.Trace("Rendering panel type {type}", panel?.GetType());
+            logger.Trace("Rendering panel type {type}", panel?.GetType());
         }
 
-        cct = panel;
+        _currentPanel = panel;
 
-        if (!cez.Children.Contains(panel))
+        if (!overlayGrid.Children.Contains(panel))
         {
             // Precondition: the host must already hold at least one child, otherwise indexing the
             // last child throws. Only the topmost child is swapped out, so the host keeps the same
             // number of children.
-            UIElement lastPanel = cez.Children[cez.Children.Count - 1];
-            // The outgoing panel is remembered as the previous panel unless it is ccx, so
-            // returning from ccx keeps the panel that was shown before it.
-            if (lastPanel != ccx)
-                ccs = lastPanel;
+            UIElement lastPanel = overlayGrid.Children[overlayGrid.Children.Count - 1];
+            // The outgoing panel is remembered as the previous panel unless it is QuickSearchResults, so
+            // returning from QuickSearchResults keeps the panel that was shown before it.
+            if (lastPanel != QuickSearchResults)
+                _previousPanel = lastPanel;
             // Remove before add, so the new panel takes the last slot, which is where CurrentPanel
             // looks.
-            cez.Children.RemoveAt(cez.Children.Count - 1);
-            cez.Children.Add(panel);
+            overlayGrid.Children.RemoveAt(overlayGrid.Children.Count - 1);
+            overlayGrid.Children.Add(panel);
         }
         else
         {
-            if (cbm.IsTraceEnabled)
+            if (logger.IsTraceEnabled)
             {
-                cbm.Trace("{element} already rendered on screen", panel);
+                logger.Trace("{element} already rendered on screen", panel);
             }
 
-            // Showing ccx again does not re-add it, so its favourites are refreshed here instead.
-            if (panel == ccx)
-                ccx.UpdateFavourites();
+            // Showing QuickSearchResults again does not re-add it, so its favourites are refreshed here instead.
+            if (panel == QuickSearchResults)
+                QuickSearchResults.Search(QuickSearchResults.LatestQuery);
         };
 
-        if (panel == cfb)
+        if (panel == SplashScreen)
         {
             VehicleTypeSelectionCompleted = false;
             BrandSelectionCompleted = false;
@@ -396,12 +396,12 @@ public sealed partial class MainWindow : Window
             EngineSelectionCompleted = false;
             MethodSelectionCompleted = false;
         }
-        else if (panel == ccu)
+        else if (panel == EcuSelection)
         {
-            // Coming back to ccu from an operation, log, diagnostic or ccx panel keeps the vehicle
-            // type, brand, model and engine steps marked as done, unless ccm is set. The method
+            // Coming back to EcuSelection from an operation, log, diagnostic or QuickSearchResults panel keeps the vehicle
+            // type, brand, model and engine steps marked as done, unless _wakeupRefreshCompleted is set. The method
             // step is always reset, so a new method has to be picked.
-            if ((ccs == OperationPanel || ccs == LogPanel || ccs == DTCPanel || ccs == ccx) && !ccm)
+            if ((_previousPanel == OperationPanel || _previousPanel == LogPanel || _previousPanel == DTCPanel || _previousPanel == QuickSearchResults) && !_wakeupRefreshCompleted)
             {
                 VehicleTypeSelectionCompleted = true;
                 BrandSelectionCompleted = true;
@@ -418,7 +418,7 @@ public sealed partial class MainWindow : Window
                 MethodSelectionCompleted = false;
             }
         }
-        else if (panel == ccx)
+        else if (panel == QuickSearchResults)
         {
             VehicleTypeSelectionCompleted = true;
             BrandSelectionCompleted = true;
@@ -438,7 +438,7 @@ public sealed partial class MainWindow : Window
         {
             // Only panels outside the selection flow clear the host background. The branches above
             // keep whatever background is set.
-            cez.ClearValue(Panel.BackgroundProperty);
+            overlayGrid.ClearValue(Panel.BackgroundProperty);
         }
     }
 
@@ -450,15 +450,15 @@ public sealed partial class MainWindow : Window
     /// <param name="id">Id of the selected element</param>
     private void RenderPreviousTarget(AggregatedProtocol protocol, string type, string id)
     {
-        if (cbm.IsDebugEnabled)
+        if (logger.IsDebugEnabled)
         {
-            cbm.Debug("Rendering panel was {brand} {model} {engine} {fuel} {ecu} and {method}", protocol.Brand.Name, protocol.Model.Name, protocol.Engine.FuelName.ToLower(CultureInfo.InvariantCulture), protocol.Engine.Fullname, protocol.Ecu.Name, protocol.Mcu);
+            logger.Debug("Rendering panel was {brand} {model} {engine} {fuel} {ecu} and {method}", protocol.Brand.Name, protocol.Model.Name, protocol.Engine.FuelName.ToLower(CultureInfo.InvariantCulture), protocol.Engine.Fullname, protocol.Ecu.Name, protocol.Mcu);
         }
 
-        // Setting the previous panel to ccx before rendering ccu makes ccu treat the selection as
-        // coming from ccx. RenderTarget then keeps the first four selection steps marked as done.
-        ccs = ccx;
-        RenderTarget(ccu);
+        // Setting the previous panel to QuickSearchResults before rendering EcuSelection makes EcuSelection treat the selection as
+        // coming from QuickSearchResults. RenderTarget then keeps the first four selection steps marked as done.
+        _previousPanel = QuickSearchResults;
+        RenderTarget(EcuSelection);
     }
 
     /// <summary>
@@ -470,13 +470,13 @@ public sealed partial class MainWindow : Window
     {
         if (IsOfflineMode)
         {
-            cbm.Info("Offline mode is selected, skipping device communication...");
+            logger.Info("Offline mode is selected, skipping device communication...");
             return;
         }
 
-        if (cbm.IsDebugEnabled)
+        if (logger.IsDebugEnabled)
         {
-            cbm.Debug("Rendering panel was {brand} {model} {engine} {fuel} {ecu} {mcu} and {method}", protocol.Brand.Name, protocol.Model.Name, protocol.Engine.FuelName.ToLower(CultureInfo.InvariantCulture), protocol.Engine.Fullname, protocol.Ecu.Name, protocol.Method.Mcu, protocol.Method.Name);
+            logger.Debug("Rendering panel was {brand} {model} {engine} {fuel} {ecu} {mcu} and {method}", protocol.Brand.Name, protocol.Model.Name, protocol.Engine.FuelName.ToLower(CultureInfo.InvariantCulture), protocol.Engine.Fullname, protocol.Ecu.Name, protocol.Method.Mcu, protocol.Method.Name);
         }
 
         if (protocol.Method.Name.Equals(ATEcuList.DATALOG_METHOD_NAME))
@@ -487,19 +487,19 @@ public sealed partial class MainWindow : Window
 
             if (LogPanel is null)
             {
-                ATMessageBox.Error(this, Properties.Resources.DeviceInUnsupportedMode, MessageBoxButton.OK);
+                ATMessageBox.ShowError(this, Properties.Resources.DeviceInUnsupportedMode, MessageBoxButton.OK);
                 return;
             }
 
             LogPanel.CurrentProtocol = protocol;
             RenderTarget(LogPanel);
-        } else if (protocol.Method.Name.Equals(ATEcuList.DIAG_METHOD_NAME))
+        } else if (protocol.Method.Name.Equals(ATEcuList.DTC_METHOD_NAME))
         {
             DTCPanel ??= new DTCPanel(this, MiddleWareProxy);
 
             if (DTCPanel is null)
             {
-                ATMessageBox.Error(this, Properties.Resources.DeviceInUnsupportedMode, MessageBoxButton.OK);
+                ATMessageBox.ShowError(this, Properties.Resources.DeviceInUnsupportedMode, MessageBoxButton.OK);
                 return;
             }
 
@@ -511,19 +511,19 @@ public sealed partial class MainWindow : Window
             if (protocol.Method.IsBeta && (Application.Current as App)?.DevelopmentMode != true)
             {
                 var disclaimer = new DisclaimerWindow();
-                if (disclaimer.Show(MiddleWareProxy, this, CurrentPanel(), ref newTarget))
+                if (disclaimer.ShowDisclaimerWindow(MiddleWareProxy, this, CurrentPanel(), ref newTarget))
                 {
-                    cbm.Info(string.Format("Beta disclaimer accepted for protocol: {0}", protocol.ToFullString()));
+                    logger.Info(string.Format("Beta disclaimer accepted for protocol: {0}", protocol.ToFullString()));
                     MiddleWareProxy.SendTelemetry(protocol, string.Empty, "ProtocolBetaAccept");
                 }
                 else
                 {
-                    cbm.Info(string.Format("Beta disclaimer refused for protocol: {0}", protocol.ToFullString()));
+                    logger.Info(string.Format("Beta disclaimer refused for protocol: {0}", protocol.ToFullString()));
                     MiddleWareProxy.SendTelemetry(protocol, string.Empty, "ProtocolBetaRefuse");
                 }
             }
 
-            cbm.Info("Rendering DTC Panel");
+            logger.Info("Rendering DTC Panel");
 
             // Rendering is skipped when the target is already on screen. CurrentPanel must not be
             // null here, or Equals throws.
@@ -538,7 +538,7 @@ public sealed partial class MainWindow : Window
 
             if (OperationPanel is null)
             {
-                ATMessageBox.Error(this, Properties.Resources.DeviceInUnsupportedMode, MessageBoxButton.OK);
+                ATMessageBox.ShowError(this, Properties.Resources.DeviceInUnsupportedMode, MessageBoxButton.OK);
                 return;
             }
 
@@ -551,14 +551,14 @@ public sealed partial class MainWindow : Window
             if (protocol.Method.IsBeta && (Application.Current as App)?.DevelopmentMode != true)
             {
                 var disclaimer = new DisclaimerWindow();
-                if (disclaimer.Show(MiddleWareProxy, this, CurrentPanel(), ref newTarget))
+                if (disclaimer.ShowDisclaimerWindow(MiddleWareProxy, this, CurrentPanel(), ref newTarget))
                 {
-                    cbm.Info(string.Format("Beta disclaimer accepted for protocol: {0}", OperationPanel.CurrentProtocol.ToFullString()));
+                    logger.Info(string.Format("Beta disclaimer accepted for protocol: {0}", OperationPanel.CurrentProtocol.ToFullString()));
                     MiddleWareProxy.SendTelemetry(OperationPanel.CurrentProtocol, string.Empty, "ProtocolBetaAccept");
                 }
                 else
                 {
-                    cbm.Info(string.Format("Beta disclaimer refused for protocol: {0}", OperationPanel.CurrentProtocol.ToFullString()));
+                    logger.Info(string.Format("Beta disclaimer refused for protocol: {0}", OperationPanel.CurrentProtocol.ToFullString()));
                     MiddleWareProxy.SendTelemetry(OperationPanel.CurrentProtocol, string.Empty, "ProtocolBetaRefuse");
                 }
             }
@@ -574,8 +574,8 @@ public sealed partial class MainWindow : Window
                 _ = MiddleWareProxy.SendTelemetryAsync(protocol, "ModuleRender", elementContent, usageAtRender);
 
                 // The quick search query is cleared before the operation panel is shown.
-                cdx.LatestQuery = string.Empty;
-                cbm.Info("Rendering Operation Panel");
+                QuickSearchBar.LatestQuery = string.Empty;
+                logger.Info("Rendering Operation Panel");
                 RenderTarget(newTarget);
             }
         }
@@ -588,9 +588,9 @@ public sealed partial class MainWindow : Window
     /// <param name="e"></param>
     private void ResetEcuSelection_OnClick(object sender, RoutedEventArgs e)
     {
-        ccu.VehicleTypeList.SelectedIndex = 0;
-        ccu.BrandList.SelectedIndex = -1;
-        RenderTarget(ccu);
+        EcuSelection.VehicleTypeList.SelectedIndex = 0;
+        EcuSelection.BrandList.SelectedIndex = -1;
+        RenderTarget(EcuSelection);
     }
 
     /// <summary>
@@ -623,9 +623,9 @@ public sealed partial class MainWindow : Window
             else
             {
                 ecuListPath = EcuListCacheManager.GetEncryptedFilePath(dataFolder);
-                if (!EcuListCacheManager.TryLoadEncrypted(ecuListPath, ref ecuListJson))
+                if (!EcuListCacheManager.TryLoadEncrypted(ecuListPath, out ecuListJson))
                 {
-                    cbm.Warn("No cached ECU list could be loaded");
+                    logger.Warn("No cached ECU list could be loaded");
                     return (null, null);
                 }
             }
@@ -644,12 +644,12 @@ public sealed partial class MainWindow : Window
             // The date comes from the file's last write time, in local time, as for example
             // 2024-03-05 14:07.
             string ecuListDate = File.GetLastWriteTime(ecuListPath).ToString("yyyy-MM-dd HH:mm");
-            cbm.Info("Cached ECU list from {date} loaded", ecuListDate);
+            logger.Info("Cached ECU list from {date} loaded", ecuListDate);
             return (ecuList, ecuListDate);
         }
         catch (Exception ex)
         {
-            cbm.Error(ex, "Cannot load the cached ECU list");
+            logger.Error(ex, "Cannot load the cached ECU list");
             return (null, null);
         }
     }
@@ -659,7 +659,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     public bool IsOfflineEcuListLoaded
     {
-        get { return ccw != null; }
+        get { return _ecuList != null; }
     }
 
     /// <summary>
@@ -667,7 +667,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     public void SetOfflineEcuList(ATEcuList? ecuList, string? ecuListDate)
     {
-        ccw = ecuList;
+        _ecuList = ecuList;
         OfflineEcuListDate = ecuListDate;
     }
 
@@ -677,9 +677,9 @@ public sealed partial class MainWindow : Window
     private void SelectEmulationOfflineMode()
     {
         // This reverses the offline mode button: it turns offline mode off and rebinds the cursor
-        // and the cdy visibility to the operation status.
+        // and the progressBorder visibility to the operation status.
         IsOfflineMode = false;
-        ccu.IsOfflineMode = false;
+        EcuSelection.IsOfflineMode = false;
         SetBinding(CursorProperty, new Binding(nameof(OperationPanel.CurrentStatus))
         {
             Converter = (IValueConverter)FindResource("StateToCursorConverter")
@@ -699,8 +699,8 @@ public sealed partial class MainWindow : Window
         {
             Converter = (IValueConverter)FindResource("qCRUPACXpKlFMLdhfo")
         });
-        cdy.SetBinding(UIElement.VisibilityProperty, bindingToVisibility);
-        cbm.Info("Click on 'EmulationOfflineModeButton' has ended.");
+        progressBorder.SetBinding(UIElement.VisibilityProperty, bindingToVisibility);
+        logger.Info("Click on 'EmulationOfflineModeButton' has ended.");
     }
 
     /// <summary>
@@ -712,21 +712,21 @@ public sealed partial class MainWindow : Window
     {
         // Offline mode needs a loaded ECU list. Without one the click is ignored and only a
         // warning is logged.
-        if (ccw is null)
+        if (_ecuList is null)
         {
-            cbm.Warn("Do not select the offline mode if there is no ECU list!");
+            logger.Warn("Do not select the offline mode if there is no ECU list!");
             return;
         }
 
         IsOfflineMode = true;
-        ccu.IsOfflineMode = true;
+        EcuSelection.IsOfflineMode = true;
         // Clearing the cursor binding means the operation status no longer drives the cursor while
         // offline.
         ClearValue(CursorProperty);
-        cdy.Visibility = Visibility.Visible;
+        progressBorder.Visibility = Visibility.Visible;
 
-        ccu.ShowPreviousEcuList(ccw);
-        cdx.InitializeQuickSearchData(ccw);
+        EcuSelection.ShowPreviousEcuList(_ecuList);
+        QuickSearchResults.InitializeQuickSearchData(_ecuList);
 
         // The logo downloads share the middleware token, so cancelling that token stops the
         // downloads that are still pending.
@@ -734,12 +734,12 @@ public sealed partial class MainWindow : Window
         // Dark mode is read once on the UI thread before the background tasks start.
         bool isDarkMode = IsDarkModeEnabled;
         var logoTasks = new List<Task>();
-        foreach (ATBrand brand in ccw.Brands.Values)
+        foreach (ATBrand brand in _ecuList.Brands.Values)
         {
             if (brand.Logo is null)
             {
                 // fetch the missing logos in parallel
-                logoTasks.Add(Task.Run(() => DownloadBrandLogoAsync(brand, isDarkMode, cancellationToken), cancellationToken));
+                logoTasks.Add(Task.Run(() => ATTools.LoadBrandLogoAsync(Dispatcher, MiddleWareProxy, brand, cancellationToken, isDarkMode, false), cancellationToken));
             }
         }
         if (logoTasks.Count > 0)
@@ -749,10 +749,10 @@ public sealed partial class MainWindow : Window
             _ = Task.WhenAll(logoTasks); // no need to wait for the result
         }
 
-        ccu.VehicleTypeList.SelectedIndex = 0;
-        ccu.BrandList.SelectedIndex = -1;
-        RenderTarget(ccu);
-        cbm.Info("Click on 'EmulationOfflineModeButton' has ended.");
+        EcuSelection.VehicleTypeList.SelectedIndex = 0;
+        EcuSelection.BrandList.SelectedIndex = -1;
+        RenderTarget(EcuSelection);
+        logger.Info("Click on 'EmulationOfflineModeButton' has ended.");
     }
 
     /// <summary>
@@ -813,10 +813,10 @@ public sealed partial class MainWindow : Window
 
             // A stored width or height of zero means no size was saved before maximizing. The
             // window then falls back to the work area instead of collapsing.
-            if (ccr == 0 || ccq == 0)
+            if (_lastWindowWidth == 0 || _lastWindowHeight == 0)
             {
-                cbm.Error("Size of the window, width={width} and height={height} is not valid!", ccr, ccq);
-                cbm.Error("Display fall-back set for maximized window size!");
+                logger.Error("Size of the window, width={width} and height={height} is not valid!", _lastWindowWidth, _lastWindowHeight);
+                logger.Error("Display fall-back set for maximized window size!");
                 Left = SystemParameters.WorkArea.Left;
                 Top = SystemParameters.WorkArea.Top;
                 Height = SystemParameters.WorkArea.Height;
@@ -824,12 +824,12 @@ public sealed partial class MainWindow : Window
             }
             else
             {
-                Left = cco;
-                Top = ccp;
-                Height = ccq;
-                Width = ccr;
+                Left = _lastWindowLeft;
+                Top = _lastWindowTop;
+                Height = _lastWindowHeight;
+                Width = _lastWindowWidth;
             }
-            cdl.CornerRadius = new CornerRadius(20);
+            outerBorder.CornerRadius = new CornerRadius(20);
             cdm.UniformCornerRadius = 20;
         }
         else
@@ -837,10 +837,10 @@ public sealed partial class MainWindow : Window
             WindowMaximized = true;
 
             // The current bounds are saved first, so the restore branch can put them back.
-            cco = Left;
-            ccp = Top;
-            ccq = Height;
-            ccr = Width;
+            _lastWindowLeft = Left;
+            _lastWindowTop = Top;
+            _lastWindowHeight = Height;
+            _lastWindowWidth = Width;
 
             Left = SystemParameters.WorkArea.Left;
             Top = SystemParameters.WorkArea.Top;
@@ -848,7 +848,7 @@ public sealed partial class MainWindow : Window
             Width = SystemParameters.WorkArea.Width;
             // Corners are square while maximized and rounded at 20 when restored, for both the
             // border and the dialog host.
-            cdl.CornerRadius = new CornerRadius(0);
+            outerBorder.CornerRadius = new CornerRadius(0);
             cdm.UniformCornerRadius = 0;
         }
     }
@@ -862,15 +862,12 @@ public sealed partial class MainWindow : Window
     {
         // Timers are stopped and cleanup runs on the dispatcher before the window hides, so
         // nothing keeps updating the UI while it closes.
-        ccz.Stop();
-        cdc?.Stop();
-        Dispatcher.Invoke(CleanUpBeforeClosing);
+        _stopwatch.Stop();
+        _networkRefreshTimer?.Stop();
+        Dispatcher.Invoke(CleanUpOldLogs);
 
-        // The final usage is cloned before shutdown, so the session end reports a fixed set of
-        // counts.
-        NetworkUsageBytes? finalNetworkUsage = NetworkUsage?.Clone() as NetworkUsageBytes;
         Hide();
-        _ = MiddleWareProxy.EndRunningTasks();
+        MiddleWareProxy.EndRunningTasks();
 
         if (OperationPanel.SuccessSoundPlayer != null)
         {
@@ -885,9 +882,8 @@ public sealed partial class MainWindow : Window
         GC.Collect();
         GC.WaitForPendingFinalizers();
 
-        // The session is finished on a background task that is not awaited, so closing is not
-        // blocked by it.
-        _ = Task.Run(() => FinishSessionAsync(finalNetworkUsage));
+        // The session is finished without waiting for it, so closing is not blocked by it.
+        _ = LogoutDevicesAsync();
     }
 
     /// <summary>
@@ -897,8 +893,8 @@ public sealed partial class MainWindow : Window
     /// <param name="e"></param>
     private void MnuReadme_OnClick(object sender, RoutedEventArgs e)
     {
-        ceo.IsExpanded = false;
-        Process.Start(Common.onlineUserManualURL);
+        sidePanelExpander.IsExpanded = false;
+        Process.Start(HelpServerBaseUri);
         
         // Setting it `Handled` so clicking the readme won't open the NavigationMenu again
         e.Handled = true;
@@ -911,7 +907,7 @@ public sealed partial class MainWindow : Window
     /// <param name="e"></param>
     private void LanguageChange_Click(object sender, RoutedEventArgs e)
     {
-        ceo.IsExpanded = false;
+        sidePanelExpander.IsExpanded = false;
         LanguageDialog changeLanguageDialog = new(Application.Current.MainWindow)
         {
             Title = Properties.Resources.LanguageSelection,
@@ -925,6 +921,6 @@ public sealed partial class MainWindow : Window
 
     private void HanldeImmediateQuerySearch()
     {
-        RenderTarget(ccx);
+        RenderTarget(QuickSearchResults);
     }
 }

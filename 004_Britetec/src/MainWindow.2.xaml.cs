@@ -994,5 +994,57 @@ namespace Britetec
             this.cfh.Visibility = Visibility.Collapsed;
             this.StartUpgradeWorker(1, dialog.FileName);
         }
+
+		private async void OnPowerModeChanged( object sender, PowerModeChangedEventArgs e )
+		{
+			if ( MiddleWareProxy != null )
+			{
+				await MiddleWareProxy.WaitOnIdle().ConfigureAwait(true);
+				MiddleWareProxy.BrokenReceiveMessageDetected();
+				MiddleWareProxy.ForceDisconnect();
+
+				MiddleWareProxy.Receive<uint>(MiddleWareProxy.Implementation.GetPowerState(), (r, timedOut, e1) =>
+				                                                                              {
+					                                                                              if (MiddleWareProxy.IsReady == false)
+					                                                                              {
+						                                                                              cbm.Warn(
+						                                                                                           "Power State changed but device connection is not IsReady. Expecting a LoadLogicCode operation which gets handled in hotplug.");
+						                                                                              return;
+					                                                                              }
+
+					                                                                              bool bHotPlugOccured = MiddleWareProxy.OnDisconnectDetected(true);
+					                                                                              if (bHotPlugOccured == false || !Dispatcher.CheckAccess())
+					                                                                              {
+						                                                                              Dispatcher.Invoke(new Action(() =>
+						                                                                                                           {
+							                                                                                                           this.OnPowerModeChanged(sender, e);
+						                                                                                                           }));
+						                                                                              return;
+					                                                                              }
+				                                                                              }, ex =>
+				                                                                                 {
+				                                                                                 },
+				                                                                              Properties.Resources.MsgGetPowerState);
+			}
+		}
+
+		public static string UILanguage
+		{
+			get
+			{
+				string language = null;
+
+				if (( System.Windows.Application.Current as App )?.UILanguage == "" )
+				{
+					language = Settings.Default.uiLanguage;
+				}
+				else
+				{
+					language = ( System.Windows.Application.Current as App )?.UILanguage;
+				}
+
+				return language;
+			}
+		}
     }
 }

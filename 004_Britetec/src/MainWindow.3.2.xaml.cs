@@ -5,6 +5,7 @@ using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -27,23 +28,23 @@ namespace Britetec
     /// <inheritdoc cref="Window" />
     /// <seealso cref="System.Windows.Window" />
     /// <seealso cref="System.Windows.Markup.IComponentConnector" />
-    public sealed partial class MainWindow : Window, IComponentConnector
+    public sealed partial class MainWindow : Window
     {
         // Method voor het genereren van het rapport voor QSB
         private void GenerateQSBReport()
         {
             // Als er geen QSB-sessie is geselecteerd, worden de volgende statements uitgevoerd
-            if (!quickSearchResults.QSBResultSelected)
+            if (!QuickSearchResults.QSBResultSelected)
                 try
                 {
                     // Controleren of er een zoekopdracht heeft plaatsgevonden (mer dan 0 karakters in het zoekveld)
-                    if (quickSearchResults.LatestQuery != null && quickSearchResults.LatestQuery.Length > 0)
+                    if (QuickSearchResults.LatestQuery != null && QuickSearchResults.LatestQuery.Length > 0)
                     {
                         // JSON-object dat wordt gegenereerd bevat de laatst gebruikte zoekterm
                         var jsonString = JsonConvert.SerializeObject(new
                         {
                             selectionUsage = "QuickSearch",
-                            searchTerm = quickSearchResults.LatestQuery ?? string.Empty,
+                            searchTerm = QuickSearchResults.LatestQuery ?? string.Empty,
                             source = "Autotuner",
                         });
 
@@ -63,7 +64,7 @@ namespace Britetec
         /// The initializes state
         /// </summary>
         private void InitializeState() =>
-            LastPanel = GetSelectedPanel();
+            _previousPanel = CurrentPanel();
 
         /// <summary>
         /// The c contextifs operator mode
@@ -79,8 +80,8 @@ namespace Britetec
                 && (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift
                 && (Keyboard.Modifiers & ModifierKeys.Alt) == ModifierKeys.Alt)
             {
-                if (Log.IsDebugEnabled)
-                    Log.Debug("Keyboard was used to change mode");
+                if (logger.IsDebugEnabled)
+                    logger.Debug("Keyboard was used to change mode");
 
                 // Switching mode is refused while a job is identifying, reading, writing or
                 // cancelling. With no operation panel the switch is always allowed.
@@ -105,18 +106,16 @@ namespace Britetec
             MiddleWareProxy.SendTelemetry("Mode changed to: " + (isOperatorModeEnabled ? "Operator" : "Developer"));
             if (isOperatorModeEnabled)
             {
-                MainResults.Style = TryFindResource("MaterialDesignEvenlySpaced") as Style;
-                AutoButton.Visibility = ManualRedoOperationButton.Visibility = IsolatedOpenFileButton.Visibility = Visibility.Visible;
-                QuickSearchAboutButtonsPanel.Visibility = Visibility.Collapsed;
-                LogFileButton.Visibility = Visibility.Visible;
+                mainMenu.Style = TryFindResource("MaterialDesignEvenlySpaced") as Style;
+                mainMenu.Visibility = Visibility.Visible;
+                QuickSearchBar.Visibility = Visibility.Collapsed;
                 Application.Current.Resources["ThemeBorderBrushKey"] = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#B2FFFFFF"));
             }
             else
             {
-                MainResults.Style = TryFindResource("MaterialDesignWrap") as Style;
-                AutoButton.Visibility = ManualRedoOperationButton.Visibility = IsolatedOpenFileButton.Visibility = Visibility.Collapsed;
-                QuickSearchAboutButtonsPanel.Visibility = Visibility.Visible;
-                LogFileButton.Visibility = Visibility.Collapsed;
+                mainMenu.Style = TryFindResource("MaterialDesignWrap") as Style;
+                mainMenu.Visibility = Visibility.Collapsed;
+                QuickSearchBar.Visibility = Visibility.Visible;
 
                 if (IsDarkModeEnabled)
                     Application.Current.Resources["ThemeBorderBrushKey"] = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FF282828"));
@@ -131,7 +130,7 @@ namespace Britetec
             }
         }
 
-        public string GetApplicationVersion(bool showApplicationBuildVersion)
+        public string GetAppVersion(bool showApplicationBuildVersion)
         {
             string applicationVersion = string.Format("{0}.{1}.{2}",
                 Assembly.GetEntryAssembly().GetName().Version.Major,
@@ -142,14 +141,14 @@ namespace Britetec
             // staging suffix and the log line are skipped.
             if (showApplicationBuildVersion) return applicationVersion;
 
-            // Staging builds append BuildVersion. For example, a version of 2.5.14 with a
-            // BuildVersion of "b7" gives "2.5.14 b7".
+            // Staging builds append Assembly.GetEntryAssembly().GetName().Version.Revision. For example, a version of 2.5.14 with a
+            // Assembly.GetEntryAssembly().GetName().Version.Revision of "b7" gives "2.5.14 b7".
             if ((Application.Current as App).Staging)
-                applicationVersion += " " + BuildVersion;
+                applicationVersion += " " + Assembly.GetEntryAssembly().GetName().Version.Revision;
 
-            Log.Info(String.Format(CultureInfo.CurrentCulture, "{0} {1}",
+            logger.Info(String.Format(CultureInfo.CurrentCulture, "{0} {1}",
                 (string)applicationVersion,
-                BackEnd.AutotunerVersion));
+                ATConstants.APP_NAME));
             return applicationVersion;
         }
 
@@ -161,11 +160,11 @@ namespace Britetec
         // ReSharper disable once InconsistentNaming
         private void chkOpensNewsList(object sender, RoutedEventArgs e)
         {
-            OperationPageSelectionPopup.IsExpanded = false;
-            if (transitionerDispatcherTimer == null)
-                Log.Error("Could not retrieve Transitioner dispatcher timer");
+            sidePanelExpander.IsExpanded = false;
+            if (_newsTimer == null)
+                logger.Error("Could not retrieve Transitioner dispatcher timer");
             else
-                transitionerDispatcherTimer.Interval = TimeSpan.FromSeconds(0);
+                _newsTimer.Interval = TimeSpan.FromSeconds(0);
             UnreadNews = 0;
             OnNewsPanel = true;
 
@@ -181,27 +180,27 @@ namespace Britetec
                         // it back as an int.
                         key.SetValue("LatestNewsRead", (int)LatestNews[0].Id);
 
-                        if (Log.IsDebugEnabled)
-                            Log.Debug($"Set LatestNews '{LatestNews[0].Id}' as Id");
+                        if (logger.IsDebugEnabled)
+                            logger.Debug($"Set LatestNews '{LatestNews[0].Id}' as Id");
                     }
                 }
                 catch (Exception ex)
                 {
                     // A registry failure is only logged, and the news page still opens.
-                    Log.Error(ex, "Could not set LatestNewsRead to registry");
+                    logger.Error(ex, "Could not set LatestNewsRead to registry");
                 }
             }
 
-            chkChangePage(NewsPanel);
+            RenderTarget(NewsPanel);
         }
 
-        private void chkChangePage(bool sourceIsQuickSearch, ATEcuList atEcuList = null)
+        private void MiddleWareProxy_EcuListUpdated(bool sourceIsQuickSearch, ATEcuList atEcuList = null)
         {
             if(sourceIsQuickSearch)
             {
-                if (Log.IsDebugEnabled)
-                    Log.Debug("QuickSearch page is currently active");
-                SelectionPanel();
+                if (logger.IsDebugEnabled)
+                    logger.Debug("QuickSearch page is currently active");
+                QuickSearchResults.InitializeQuickSearchData(atEcuList);
             }
         }
 
@@ -225,7 +224,7 @@ namespace Britetec
 
             // The operation page is shown before the file dialog opens, so the loaded job starts
             // on a visible panel.
-            chkChangePage(OperationPanel);
+            RenderTarget(OperationPanel);
             var openFileDialog = new OpenFileDialog
             {
                 Title = Britetec.Properties.Resources.OpenScriptDialogTitle,
@@ -258,19 +257,19 @@ namespace Britetec
             }
             catch (UnauthorizedAccessException uex)
             {
-                Log.Error(uex, "Opening file '{0}' failed due to permissions", file);
+                logger.Error(uex, "Opening file '{0}' failed due to permissions", file);
                 ATMessageBox.Show(this, Britetec.Properties.Resources.CannotOpenFilePermission, MessageBoxButton.OK);
                 scriptContent = null;
             }
             catch (IOException iex)
             {
-                Log.Error(iex, "Opening file '{0}' failed due to an IO exception", file);
+                logger.Error(iex, "Opening file '{0}' failed due to an IO exception", file);
                 ATMessageBox.Show(this, Britetec.Properties.Resources.CannotOpenFileIo, MessageBoxButton.OK);
                 scriptContent = null;
             }
             catch (LuaCompilerException luaEx)
             {
-                Log.Error(luaEx, "Error at compiling the LUA script '{0}': '{1}'", file, luaEx.Message);
+                logger.Error(luaEx, "Error at compiling the LUA script '{0}': '{1}'", file, luaEx.Message);
                 ATMessageBox.Show(this, string.Format(CultureInfo.CurrentCulture, Britetec.Properties.Resources.LuaCannotBeCompiled, luaEx.Message), MessageBoxButton.OK);
                 scriptContent = null;
             }
@@ -455,11 +454,11 @@ namespace Britetec
         private void chk_isDemoMode(object sender, RoutedEventArgs e)
         {
             var isDemoMode = ((App)App.Current).IsDemoMode;
-            Log.Info("Checkbox IsDemoMode is checked: " + (isDemoMode ? "True" : "False"));
+            logger.Info("Checkbox IsDemoMode is checked: " + (isDemoMode ? "True" : "False"));
 
             // The demo panel follows the application's IsDemoMode flag, not the checkbox state
             // passed in the event.
-            DemoModeLeftSidePanel.Visibility = isDemoMode ? Visibility.Visible : Visibility.Collapsed;
+            toolBarText.Visibility = isDemoMode ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private void ChkClickedManualRedoOperation(object sender, RoutedEventArgs e)
@@ -475,10 +474,10 @@ namespace Britetec
             {
                 // The button is disabled before the script is recompiled. It is re-enabled only on
                 // the empty-script path, so it stays disabled once a job has been started again.
-                ManualRedoOperationButton.IsEnabled = false;
+                ((UIElement)sender).IsEnabled = false;
                 if (OperationPanel.RedoOperationWorker is GenericScriptWorker)
                 {
-                    Log.Debug("Load .AL2 operation worker");
+                    logger.Debug("Load .AL2 operation worker");
                     GenericScriptWorker worker = OperationPanel.RedoOperationWorker as GenericScriptWorker;
 
                     // The script is read and compiled again from its stored path, so edits made
@@ -488,7 +487,7 @@ namespace Britetec
 
                     if (scriptContent == null || scriptContent.Length == 0)
                     {
-                        ManualRedoOperationButton.IsEnabled = true;
+                        ((UIElement)sender).IsEnabled = true;
                         return;
                     }
 
@@ -552,13 +551,13 @@ namespace Britetec
                         }
                         catch (FileNotFoundException ex)
                         {
-                            Log.Error("Restore backup error: file " + upload.FilePath + " not found: " + ex.Message);
+                            logger.Error("Restore backup error: file " + upload.FilePath + " not found: " + ex.Message);
                             ATMessageBox.Show(this.Dispatcher, string.Format(CultureInfo.CurrentCulture, "{0}: {1}", Britetec.Properties.Resources.FileCouldNotBeOpened, upload.FilePath), MessageBoxButton.OK);
                             return;
                         }
                         catch (Exception ex)
                         {
-                            Log.Error("Restore backup error: file " + upload.FilePath + " not found: " + ex.Message);
+                            logger.Error("Restore backup error: file " + upload.FilePath + " not found: " + ex.Message);
                             ATMessageBox.Show(this.Dispatcher, Britetec.Properties.Resources.Error, MessageBoxButton.OK);
                             return;
                         }
@@ -582,7 +581,7 @@ namespace Britetec
         {
             try
             {
-                var logs = MiddleWareProxy.Interface.DownloadLogs();
+                var logs = MiddleWareProxy.Interface.GetLogs();
                 // The log archive overwrites any earlier _AutotunerLogs.zip on the desktop.
                 // Failures are only logged.
                 File.WriteAllBytes(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
@@ -590,12 +589,9 @@ namespace Britetec
             }
             catch (Exception ex)
             {
-                Log.Error(ex, "Error saving log to desktop");
+                logger.Error(ex, "Error saving log to desktop");
             }
         }
-
-        // ReSharper disable once InconsistentNaming
-        private void chkClickedLog(object sender, RoutedEventArgs e) => chkChangePage(LogPanel);
 
         // ReSharper disable once InconsistentNaming
         private void chkClickedExecuteLoadAndIdentify_Click(object sender, RoutedEventArgs e)
@@ -620,11 +616,11 @@ namespace Britetec
                     false,
                     false);
 
-                chkChangePage(LogPanel);
+                RenderTarget(LogPanel);
             }
             catch (Exception exception)
             {
-                Log.Error(exception);
+                logger.Error(exception);
             }
         }
 
@@ -662,28 +658,24 @@ namespace Britetec
                 DisableAnimationsIcon = PackIconKind.Motion;
                 // Disabling animations swaps every transition for the no-op effect and clears the
                 // wipe transitions. Targets that are not created yet are skipped.
-                TransitionOpeningEffect = noTransitionEffect;
-                TransitionFadeEffect = noTransitionEffect;
-                if (contentTransitioner != null)
-                    contentTransitioner.TransitionFadeEffect = noTransitionEffect;
-                if (ecuSelectionPage != null)
+                TransitionOpeningEffect = _noTransitionEffect;
+                TransitionFadeEffect = _noTransitionEffect;
+                if (EcuSelection != null)
                 {
-                    ecuSelectionPage.ForwardWipeTransition = null;
-                    ecuSelectionPage.BackwardWipeTransition = null;
+                    EcuSelection.ForwardWipeTransition = null;
+                    EcuSelection.BackwardWipeTransition = null;
                 }
             }
             else
             {
                 EnableAnimationsIcon = PackIconKind.Motion;
                 DisableAnimationsIcon = PackIconKind.MotionOutline;
-                TransitionOpeningEffect = openingTransitionEffect;
-                TransitionFadeEffect = fadeTransitionEffect;
-                if (contentTransitioner != null)
-                    contentTransitioner.TransitionFadeEffect = fadeTransitionEffect;
-                if (ecuSelectionPage != null)
+                TransitionOpeningEffect = _expandInEffect;
+                TransitionFadeEffect = _fadeInEffect;
+                if (EcuSelection != null)
                 {
-                    ecuSelectionPage.ForwardWipeTransition = forwardWipeTransitionEffect;
-                    ecuSelectionPage.BackwardWipeTransition = backwardWipeTransitionEffect;
+                    EcuSelection.ForwardWipeTransition = _slideLeftWipe;
+                    EcuSelection.BackwardWipeTransition = _slideRightWipe;
                 }
             }
         }
@@ -696,7 +688,7 @@ namespace Britetec
             // Anything else, including a non-string Tag, is logged and ignored.
             if (!(tag is string) || !tag.Equals("logs/Operator/${shortdate}.log") && !tag.Equals("logs/Developer/${shortdate}.log"))
             {
-                Log.Error("Unsupported log path selected");
+                logger.Error("Unsupported log path selected");
                 return;
             }
 
@@ -708,12 +700,12 @@ namespace Britetec
 
         private void CleanUpOldLogs()
         {
-            if (Directory.Exists(logDirectory))
+            if (Directory.Exists(LOG_FILES_LOG_D_DIRECTORY))
             {
                 try
                 {
-                    Log.Info(string.Format("Removing log files older than {0} days", logRetentionDays));
-                    foreach (string logFile in Directory.GetFiles(logDirectory))
+                    logger.Info(string.Format("Removing log files older than {0} days", logRetentionDays));
+                    foreach (string logFile in Directory.GetFiles(LOG_FILES_LOG_D_DIRECTORY))
                     {
                         var fileInfo = new FileInfo(logFile);
                         // The age is measured from the file's creation time, not the last write.
@@ -722,44 +714,36 @@ namespace Britetec
                         if (fileInfo.CreationTime < DateTime.Now.AddDays(-logRetentionDays))
                         {
                             fileInfo.Delete();
-                            if (Log.IsDebugEnabled)
-                                Log.Debug(string.Format("Deleted log file '{0}'", fileInfo.FullName));
+                            if (logger.IsDebugEnabled)
+                                logger.Debug(string.Format("Deleted log file '{0}'", fileInfo.FullName));
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    Log.Error(ex, "Error removing old log files");
+                    logger.Error(ex, "Error removing old log files");
                     MiddleWareProxy.SendTelemetry("Removing old log files failed: " + ex.Message);
                 }
             }
             else
             {
-                Log.Warn("Log directory does not exist");
+                logger.Warn("logger directory does not exist");
             }
-        }
-
-        public void chkClickedBack(object sender, RoutedEventArgs e)
-        {
-            // Navigation goes through BackClickRequested subscribers, who receive the callback.
-            // With no subscriber, back does nothing.
-            var handler = new BackClickCallBackHandler(BackClickCallback);
-            BackClickRequested?.Invoke(handler);
         }
 
         private void BackClickCallback()
         {
-            if (Log.IsDebugEnabled)
-                Log.Debug("Back button clicked");
+            if (logger.IsDebugEnabled)
+                logger.Debug("Back button clicked");
 
-            // LastPanel is recorded before any branch runs, including the ones below that decide
+            // _previousPanel is recorded before any branch runs, including the ones below that decide
             // not to move.
-            LastPanel = CurrentPanel;
-            if (CurrentPanel is EcuSelection)
+            _previousPanel = _currentPanel;
+            if (_currentPanel is EcuSelection)
             {
                 if (IsOfflineMode)
                 {
-                    ResetOfflineSearch();
+                    SelectEmulationOfflineMode();
                 }
                 else
                 {
@@ -775,12 +759,12 @@ namespace Britetec
                         null, null, true);
                 }
 
-                CurrentPanel = SearchPage;
-                chkChangePage(SearchPage);
+                _currentPanel = SplashScreen;
+                RenderTarget(SplashScreen);
                 return;
             }
 
-            if (CurrentPanel is Britetec.OperationPanel)
+            if (_currentPanel is Britetec.OperationPanel)
             {
                 // From the operation page, back is ignored while the middleware is busy. This
                 // keeps a running job on screen.
@@ -788,74 +772,74 @@ namespace Britetec
                 {
                     // Returning to ECU selection resets the usage to Manual and checks all four
                     // filters.
-                    ecuSelectionPage.SelectionUsage = "Manual";
-                    ecuSelectionPage.FilterCheckBox1.IsChecked = true;
-                    ecuSelectionPage.FilterCheckBox2.IsChecked = true;
-                    ecuSelectionPage.FilterCheckBox3.IsChecked = true;
-                    ecuSelectionPage.FilterCheckBox4.IsChecked = true;
-                    CurrentPanel = ecuSelectionPage;
-                    chkChangePage(ecuSelectionPage);
+                    EcuSelection.SelectionUsage = "Manual";
+                    EcuSelection.FilterCheckBox1.IsChecked = true;
+                    EcuSelection.FilterCheckBox2.IsChecked = true;
+                    EcuSelection.FilterCheckBox3.IsChecked = true;
+                    EcuSelection.FilterCheckBox4.IsChecked = true;
+                    _currentPanel = EcuSelection;
+                    RenderTarget(EcuSelection);
                 }
                 return;
             }
 
-            if (CurrentPanel is NewsList || CurrentPanel is SettingsPanel)
+            if (_currentPanel is NewsList || _currentPanel is SettingsPanel)
             {
                 if (IsOfflineMode)
                 {
-                    CurrentPanel = ecuSelectionPage;
-                    chkChangePage(ecuSelectionPage);
+                    _currentPanel = EcuSelection;
+                    RenderTarget(EcuSelection);
                     return;
                 }
 
-                CurrentPanel = SearchPage;
-                chkChangePage(SearchPage);
+                _currentPanel = SplashScreen;
+                RenderTarget(SplashScreen);
                 return;
             }
 
-            if (CurrentPanel is Britetec.LogPanel)
+            if (_currentPanel is Britetec.LogPanel)
             {
-                ecuSelectionPage.SelectionUsage = "Manual";
-                ecuSelectionPage.FilterCheckBox1.IsChecked = true;
-                ecuSelectionPage.FilterCheckBox2.IsChecked = true;
-                ecuSelectionPage.FilterCheckBox3.IsChecked = true;
-                ecuSelectionPage.FilterCheckBox4.IsChecked = true;
-                CurrentPanel = ecuSelectionPage;
-                chkChangePage(ecuSelectionPage);
+                EcuSelection.SelectionUsage = "Manual";
+                EcuSelection.FilterCheckBox1.IsChecked = true;
+                EcuSelection.FilterCheckBox2.IsChecked = true;
+                EcuSelection.FilterCheckBox3.IsChecked = true;
+                EcuSelection.FilterCheckBox4.IsChecked = true;
+                _currentPanel = EcuSelection;
+                RenderTarget(EcuSelection);
                 return;
             }
 
-            if (CurrentPanel is DTCPanel)
+            if (_currentPanel is DTCPanel)
             {
-                ecuSelectionPage.SelectionUsage = "Manual";
-                ecuSelectionPage.FilterCheckBox1.IsChecked = true;
-                ecuSelectionPage.FilterCheckBox2.IsChecked = true;
-                ecuSelectionPage.FilterCheckBox3.IsChecked = true;
-                ecuSelectionPage.FilterCheckBox4.IsChecked = true;
-                CurrentPanel = ecuSelectionPage;
-                chkChangePage(ecuSelectionPage);
+                EcuSelection.SelectionUsage = "Manual";
+                EcuSelection.FilterCheckBox1.IsChecked = true;
+                EcuSelection.FilterCheckBox2.IsChecked = true;
+                EcuSelection.FilterCheckBox3.IsChecked = true;
+                EcuSelection.FilterCheckBox4.IsChecked = true;
+                _currentPanel = EcuSelection;
+                RenderTarget(EcuSelection);
                 return;
             }
 
-            if (CurrentPanel is SlaveFilesPanel)
+            if (_currentPanel is SlaveFilesPanel)
             {
-                CurrentPanel = SearchPage;
-                chkChangePage(SearchPage);
+                _currentPanel = SplashScreen;
+                RenderTarget(SplashScreen);
                 return;
             }
 
-            if (CurrentPanel is QuickSearchResults)
+            if (_currentPanel is View.Panel.QuickSearchResults)
             {
-                CurrentPanel = SearchPage;
-                chkChangePage(SearchPage);
+                _currentPanel = SplashScreen;
+                RenderTarget(SplashScreen);
                 return;
             }
 
             // The splash screen has no back target. The request is logged and reported, and
             // nothing else happens.
-            if (CurrentPanel is SplashScreen)
+            if (_currentPanel is Britetec.SplashScreen)
             {
-                Log.Error("Back navigation is not possible from the splash screen");
+                logger.Error("Back navigation is not possible from the splash screen");
                 MiddleWareProxy.SendTelemetry("Back navigation is not possible from the splash screen");
             }
         }
@@ -870,10 +854,10 @@ namespace Britetec
         // ReSharper disable once InconsistentNaming
         private void chkClickedQuickSearch(object sender, RoutedEventArgs e)
         {
-            OperationPageSelectionPopup.IsExpanded = false;
+            sidePanelExpander.IsExpanded = false;
             // A Manual usage is reported only when leaving ECU selection while online. This
             // mirrors the back navigation.
-            if (GetSelectedPanel() == ecuSelectionPage && !IsOfflineMode)
+            if (CurrentPanel() == EcuSelection && !IsOfflineMode)
             {
                 var jsonString = JsonConvert.SerializeObject(new
                 {
@@ -886,29 +870,10 @@ namespace Britetec
             }
 
             if (IsOfflineMode)
-                ResetOfflineSearch();
+                SelectEmulationOfflineMode();
 
-            quickSearchResults.ClearResults();
-            chkChangePage(SearchPage);
-        }
-
-        // ReSharper disable once InconsistentNaming
-        private void chkClosePopupOnClick(object sender, MouseButtonEventArgs e)
-        {
-            // The popup closes only for clicks outside the toggle, the item panel, its five
-            // buttons and the popup itself, so clicks on its own items do not collapse it.
-            if (OperationPageSelectionPopup != null && OperationPageSelectionPopup.IsExpanded
-                && !e.Source.Equals(PopupToggleButton)
-                && !e.Source.Equals(PopupItemsPanel)
-                && !e.Source.Equals(PopupItemButton1)
-                && !e.Source.Equals(PopupItemButton2)
-                && !e.Source.Equals(PopupItemButton3)
-                && !e.Source.Equals(PopupItemButton4)
-                && !e.Source.Equals(PopupItemButton5)
-                && !e.Source.Equals(OperationPageSelectionPopup))
-            {
-                OperationPageSelectionPopup.IsExpanded = false;
-            }
+            QuickSearchResults.ClearResults();
+            RenderTarget(SplashScreen);
         }
 
         // ReSharper disable once InconsistentNaming
@@ -919,26 +884,22 @@ namespace Britetec
             AreAnimationsDisabled = !AreAnimationsDisabled;
             if (AreAnimationsDisabled)
             {
-                TransitionOpeningEffect = noTransitionEffect;
-                TransitionFadeEffect = noTransitionEffect;
-                if (contentTransitioner != null)
-                    contentTransitioner.TransitionFadeEffect = noTransitionEffect;
-                if (ecuSelectionPage != null)
+                TransitionOpeningEffect = _noTransitionEffect;
+                TransitionFadeEffect = _noTransitionEffect;
+                if (EcuSelection != null)
                 {
-                    ecuSelectionPage.ForwardWipeTransition = null;
-                    ecuSelectionPage.BackwardWipeTransition = null;
+                    EcuSelection.ForwardWipeTransition = null;
+                    EcuSelection.BackwardWipeTransition = null;
                 }
             }
             else
             {
-                TransitionOpeningEffect = openingTransitionEffect;
-                TransitionFadeEffect = fadeTransitionEffect;
-                if (contentTransitioner != null)
-                    contentTransitioner.TransitionFadeEffect = fadeTransitionEffect;
-                if (ecuSelectionPage != null)
+                TransitionOpeningEffect = _expandInEffect;
+                TransitionFadeEffect = _fadeInEffect;
+                if (EcuSelection != null)
                 {
-                    ecuSelectionPage.ForwardWipeTransition = forwardWipeTransitionEffect;
-                    ecuSelectionPage.BackwardWipeTransition = backwardWipeTransitionEffect;
+                    EcuSelection.ForwardWipeTransition = _slideLeftWipe;
+                    EcuSelection.BackwardWipeTransition = _slideRightWipe;
                 }
             }
 
@@ -951,8 +912,8 @@ namespace Britetec
         // ReSharper disable once InconsistentNaming
         private void chlDownloadMiddleWareLogButton(object sender, RoutedEventArgs e)
         {
-            if (Log.IsInfoEnabled)
-                Log.Info("Screenshot requested");
+            if (logger.IsInfoEnabled)
+                logger.Info("Screenshot requested");
 
             bool isReady = MiddleWareProxy.IsReady;
 
@@ -970,8 +931,8 @@ namespace Britetec
                 RenderTargetBitmap rtb = ScreenshotHelper.GetScreenshot(window);
                 if (rtb != null)
                 {
-                    if (Log.IsInfoEnabled)
-                        Log.Info($"Image shot with size: {rtb.PixelWidth}x{rtb.PixelHeight}");
+                    if (logger.IsInfoEnabled)
+                        logger.Info($"Image shot with size: {rtb.PixelWidth}x{rtb.PixelHeight}");
                     PngBitmapEncoder png = new PngBitmapEncoder();
                     png.Frames.Add(BitmapFrame.Create(rtb));
                     // The file name holds the device id and a timestamp with second resolution.
@@ -987,13 +948,13 @@ namespace Britetec
                         }
                         catch (Exception exception)
                         {
-                            Log.Error(exception, "Error saving screenshot to desktop");
+                            logger.Error(exception, "Error saving screenshot to desktop");
                         }
                     }
                 }
                 else
                 {
-                    Log.Error("Error creating screenshot");
+                    logger.Error("Error creating screenshot");
                 }
             }
             finally
@@ -1019,12 +980,12 @@ namespace Britetec
             IsVinDecodeRunning = true;
 
             // Loggen van het feit dat de databaseservers zijn benaderd binnen Autotuner.
-            if (Log.IsInfoEnabled)
-                Log.Info(Britetec.Properties.Resources.TryingDatabaseServer);
+            if (logger.IsInfoEnabled)
+                logger.Info(Britetec.Properties.Resources.TryingDatabaseServer);
 
             // OnVinFetched is the callback handed to FetchVin together with this window's
             // Dispatcher.
-            MiddleWareProxy.FetchVin(Dispatcher, OnVinFetched);
+            MiddleWareProxy.FetchVin(Dispatcher, vin => Task.Run(() => DetermineVINCode(vin)));
         }
 
         // ReSharper disable once InconsistentNaming
@@ -1054,13 +1015,13 @@ namespace Britetec
 
                 // The base and production year lookups use the de-duplicated manufacturer list
                 // with their own minimal resource keys.
-                string baseyear = GetBaseYear(manufacturers, Britetec.Properties.Resources.MinimalBase);
-                string prodyear = GetBaseYear(manufacturers, Britetec.Properties.Resources.MinimalProd);
-                Log.Info("baseyear: {0}, prodyear: {1}", baseyear, prodyear);
-                string baseyearval = DetermineYearValue(Britetec.Properties.Resources.MinimalBase, baseyear);
-                string prodyearval = DetermineYearValue(Britetec.Properties.Resources.MinimalProd, prodyear);
+                string baseyear = TryScriptDetectionRequests(manufacturers, Britetec.Properties.Resources.MinimalBase);
+                string prodyear = TryScriptDetectionRequests(manufacturers, Britetec.Properties.Resources.MinimalProd);
+                logger.Info("baseyear: {0}, prodyear: {1}", baseyear, prodyear);
+                string baseyearval = GetEcuName(Britetec.Properties.Resources.MinimalBase, baseyear);
+                string prodyearval = GetEcuName(Britetec.Properties.Resources.MinimalProd, prodyear);
 
-                PrintDecodedData(Britetec.Properties.Resources.ResultYearDefault, decodedVehicles);
+                UpdateDevice(Britetec.Properties.Resources.ResultYearDefault, decodedVehicles);
                 // Extra server lookups run only when a year value was derived. Otherwise the first
                 // decode result is used as is.
                 if (!string.IsNullOrEmpty(baseyearval) || !string.IsNullOrEmpty(prodyearval))
@@ -1071,7 +1032,7 @@ namespace Britetec
                     {
                         // Aanroepen van de server.DecodeVehicle() methode met VIN en bouwjaar.
                         RepeatedField<DecodedVehicle> resultbase = MiddleWareProxy.ServerMgr.DecodeVehicle(vin, baseyear);
-                        PrintDecodedData(Britetec.Properties.Resources.ResultYearMinimal, resultbase);
+                        UpdateDevice(Britetec.Properties.Resources.ResultYearMinimal, resultbase);
                         foreach (DecodedVehicle decodedVehicle in resultbase)
                         {
                             // Each vehicle is cloned before its Ecu is overwritten, so the list
@@ -1086,7 +1047,7 @@ namespace Britetec
                     {
                         // Aanroepen van de server.DecodeVehicle() methode met VIN en productiejaar.
                         RepeatedField<DecodedVehicle> resultprod = MiddleWareProxy.ServerMgr.DecodeVehicle(vin, prodyear);
-                        PrintDecodedData(Britetec.Properties.Resources.ResultYearExtended, resultprod);
+                        UpdateDevice(Britetec.Properties.Resources.ResultYearExtended, resultprod);
                         foreach (DecodedVehicle decodedVehicle in resultprod)
                         {
                             DecodedVehicle clone = decodedVehicle.Clone();
@@ -1100,7 +1061,7 @@ namespace Britetec
                     // example, two base-year hits plus one production-year hit give three entries,
                     // base entries first.
                     decodedVehicles = combined;
-                    PrintDecodedData(Britetec.Properties.Resources.ResultYearCombined, decodedVehicles);
+                    UpdateDevice(Britetec.Properties.Resources.ResultYearCombined, decodedVehicles);
                 }
 
                 // DecodedVehicles and DecodedVINFinished are UI-bound, so they are set through the
@@ -1108,17 +1069,16 @@ namespace Britetec
                 // UI thread.
                 Dispatcher.Invoke(() =>
                 {
-                    DecodedVehicles = decodedVehicles;
-                    DecodedVINFinished();
+                    RequestDecodedVehicleList(decodedVehicles);
                 });
             }
             catch (Exception exception)
             {
-                Log.Error(exception, "Error decoding vehicle '{0}'", vin);
+                logger.Error(exception, "Error decoding vehicle '{0}'", vin);
                 // A failed decode reports through DecodedVINError on the UI thread. The finally
                 // block below still clears IsVinDecodeRunning, so the running flag is reset
                 // whether the decode succeeds or fails.
-                Dispatcher.Invoke(DecodedVINError);
+                Dispatcher.Invoke(() => OnVinDecodeCompleted());
             }
             finally
             {

@@ -7,11 +7,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Britetec.Controllers;
-using Britetec.Hardware.BritetecInterface;
+using static Britetec.Hardware.BritetecInterface;
 using Britetec.Hardware;
 using Britetec.Models;
 using Britetec.Operations;
-using Britetec.Resources;
 using Britetec.Tools;
 using Google.Protobuf;
 using Grpc.Core;
@@ -21,6 +20,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using MaterialDesignThemes.Wpf.Transitions;
+using Britetec.View.Panel;
 using System.Diagnostics;
 using MahApps.Metro.Controls;
 using System.Windows.Documents;
@@ -33,6 +33,56 @@ namespace Britetec
     /// </summary>
     public sealed partial class MainWindow : Window
     {
+        // The elements InitializeComponent builds, as a XAML page's named elements would be.
+        internal MainWindow mainWindow;
+        internal Border outerBorder;
+        internal Card cdm;
+        internal DockPanel rootDockPanel;
+        internal TextBlock _scheduledMaintenanceText;
+        internal DockPanel menuDockPanel;
+        internal Menu mainMenu;
+        internal WrapPanel toolBarPanel;
+        internal Image toolBarImage;
+        internal Button toolBarButton;
+        internal Button secondToolBarButton;
+        internal Button thirdToolBarButton;
+        internal TextBlock toolBarText;
+        internal QuickSearchBar QuickSearchBar;
+        internal Button quickSearchButton;
+        internal Border statusBarBorder;
+        internal System.Windows.Controls.Primitives.StatusBar statusBar;
+        internal PackIcon statusIcon;
+        internal TextBlock statusText;
+        internal Border progressBorder;
+        internal Grid progressGrid;
+        internal ProgressBar progressBar;
+        internal WrapPanel deviceStatusPanel;
+        internal PackIcon deviceStatusIcon;
+        internal TextBlock deviceStatusTextBlock;
+        internal WrapPanel connectionPanel;
+        internal PackIcon connectionIcon;
+        internal TextBlock connectionText;
+        internal Image connectionImage;
+        internal Button connectionButton;
+        internal Expander sidePanelExpander;
+        internal Button sidePanelButton;
+        internal PackIcon firstToggleOnIcon;
+        internal PackIcon firstToggleOffIcon;
+        internal System.Windows.Controls.Primitives.ToggleButton firstToggle;
+        internal PackIcon secondToggleOnIcon;
+        internal PackIcon secondToggleOffIcon;
+        internal System.Windows.Controls.Primitives.ToggleButton secondToggle;
+        internal PackIcon mutedIcon;
+        internal PackIcon unmutedIcon;
+        internal System.Windows.Controls.Primitives.ToggleButton muteToggle;
+        internal Grid overlayGrid;
+        internal Snackbar snackbar;
+        internal SplashScreen SplashScreen;
+
+        private string DetectedECU;
+        private readonly System.Windows.Threading.DispatcherTimer _maintenanceModeChecker = new System.Windows.Threading.DispatcherTimer();
+        private bool _checkedScheduled;
+        private MessageBoxWindow _maintenanceBoxModeDiag;
 
 
         private void UpdateDevice(string resource, IEnumerable<Gui.V1.DecodedVehicle> list)
@@ -40,11 +90,11 @@ namespace Britetec
             // Reuses the incoming list when it already is a List, so no copy is made in that case;
             // any other enumerable is copied once so it can be indexed.
             List<Gui.V1.DecodedVehicle> devices = list is List<Gui.V1.DecodedVehicle> ? (List<Gui.V1.DecodedVehicle>)list : new List<Gui.V1.DecodedVehicle>(list);
-            _logger.Info("Found {0} vehicles for device type {1}", devices.Count, resource);
+            logger.Info("Found {0} vehicles for device type {1}", devices.Count, resource);
             for (int i = 0; i < devices.Count; i++)
             {
                 var device = devices[i];
-                _logger.Info("    Device {0} type {1} '{2}'  {3} {4} {5}  {6}", i,
+                logger.Info("    Device {0} type {1} '{2}'  {3} {4} {5}  {6}", i,
                     device.Type, device.Manufacturer?.Name, device.Model?.Name,
                     device.ModelYear?.Name, device.Engine?.Name, device.Ecu?.Name);
             }
@@ -69,14 +119,14 @@ namespace Britetec
             // no result rather than as 0.
             if (int.TryParse(ecuNumber, out ecuNumberInt) == false)
             {
-                _logger.Warn("Invalid value (ecuNumber) on script detection result {0}: {1}", resource, ecuNumber);
+                logger.Warn("Invalid value (ecuNumber) on script detection result {0}: {1}", resource, ecuNumber);
                 return null;
             }
 
             var protocols = MiddleWareProxy.EcuList?.Protocols;
             if (protocols == null)
             {
-                _logger.Warn("Unable to process script detection result {0}, EcuList not defined or has no Prococols ({1})", resource, ecuNumberInt);
+                logger.Warn("Unable to process script detection result {0}, EcuList not defined or has no Prococols ({1})", resource, ecuNumberInt);
                 return null;
             }
 
@@ -86,12 +136,12 @@ namespace Britetec
             {
                 if (p.Method.Id == ecuNumberInt)
                 {
-                    _logger.Info("Detected ECU number {0} in script detection result {1}: {2}", resource, ecuNumberInt, p.Ecu.Name);
+                    logger.Info("Detected ECU number {0} in script detection result {1}: {2}", resource, ecuNumberInt, p.Ecu.Name);
                     return p.Ecu.Name;
                 }
             }
 
-            _logger.Warn("No Protocol with Method.Id equals to ecuNumber {0} found for script detection result {1}", resource, ecuNumberInt);
+            logger.Warn("No Protocol with Method.Id equals to ecuNumber {0} found for script detection result {1}", resource, ecuNumberInt);
             return null;
         }
 
@@ -110,16 +160,16 @@ namespace Britetec
                     // calling thread waits for it; any failure surfaces wrapped in an
                     // AggregateException and is logged, then the next resource is tried.
                     script = Task.Run(async () =>
-                        await AsyncRunDetectionScript.DoRunDetectionScriptAsync(MiddleWareProxy, resource)).Result;
+                        await MiddleWareProxy.ServerMgr.GetAvailableDetectionScripts(resource)).Result;
                 }
                 catch (Exception e)
                 {
-                    _logger.Error(e, "Failed to run detection script for ECU name/session  {0}:{1}",  session, resource);
+                    logger.Error(e, "Failed to run detection script for ECU name/session  {0}:{1}",  session, resource);
                     continue;
                 }
                 if (script.Scripts == null || script.Scripts.Count == 0)
                 {
-                    _logger.Info("No scripts found in {0} (ECU name/session {1})", session, resource);
+                    logger.Info("No scripts found in {0} (ECU name/session {1})", session, resource);
                     continue;
                 }
                 var result = TryToGetList(resource, session, script);
@@ -131,12 +181,12 @@ namespace Britetec
                 String? ecuName = GetNamedSlot();
                 if (!string.IsNullOrEmpty(ecuName))
                 {
-                    _logger.Info("Successfully detected ECU {0] for session {1} in {2}", session, ecuName, resource);
+                    logger.Info("Successfully detected ECU {0] for session {1} in {2}", session, ecuName, resource);
                     return ecuName;
                 }
             }
 
-            _logger.Info("Unable to detect ECU for session {0} using {1} script detection request(s)", session, resources.Count);
+            logger.Info("Unable to detect ECU for session {0} using {1} script detection request(s)", session, resources.Count);
             return null;
         }
 
@@ -162,7 +212,7 @@ namespace Britetec
 
                     // DetectedECU is assigned here even when FindEcu returns null or empty,
                     // overwriting any earlier value.
-                    String? ecuName = FindEcu(); // For timing problems (only for fastVAG)
+                    String? ecuName = GetNamedSlot(); // For timing problems (only for fastVAG)
 
                     DetectedECU = ecuName;
                     returnstatus = true;
@@ -188,13 +238,13 @@ namespace Britetec
                 // whitespace, so a zero-filled slot ends up empty and is reported as null.
                 string? result = rawResult == null ? null : Encoding.UTF8.GetString(rawResult).Trim('\0').Trim();
 
-                if (_logger.IsInfoEnabled) _logger.Info("Result of detection: {0}", result);
+                if (logger.IsInfoEnabled) logger.Info("Result of detection: {0}", result);
 
                 return String.IsNullOrEmpty(result) ? null : result;
             }
             catch (Exception e)
             {
-                _logger.Error(e, "Failed to retrieve named slot for ecu detection");
+                logger.Error(e, "Failed to retrieve named slot for ecu detection");
                 return null;
             }
 
@@ -202,7 +252,7 @@ namespace Britetec
 
         private void ShowLogPanel(object sender, RoutedEventArgs e)
         {
-            LogPanel.ShowLogPanel();
+            RenderTarget(LogPanel);
         }
 
         private void VagSoftwareSelection(object sender, RoutedEventArgs e)
@@ -281,7 +331,7 @@ namespace Britetec
             var protocol = OperationPanel?.CurrentProtocol;
             if (protocol == null)
             {
-                Britetec.Tools.ATMessageBox.Warning(this, Properties.Resources.SelectEcuHintEcuOperation, MessageBoxButton.OK);
+                Britetec.Tools.ATMessageBox.ShowWarning(this, Properties.Resources.SelectEcuHintEcuOperation, MessageBoxButton.OK);
                 return;
             }
             var actionListDialog = new ActionDialog();
@@ -296,9 +346,9 @@ namespace Britetec
             actionListDialog.Title = Britetec.Properties.Resources.WriteEcu;
             actionListDialog.ActionText = Properties.Resources.WhatToWrite;
             actionListDialog.Owner = Window.GetWindow(this);
-            // Execute runs only when the dialog returns an action; a null result, such as closing
+            // The action runs only when the dialog returns one; a null result, such as closing
             // without a choice, does nothing.
-            actionListDialog.ShowDialog(MiddleWareProxy, Application.Current.MainWindow)?.Execute();
+            actionListDialog.GetSelection(MiddleWareProxy, Application.Current.MainWindow)?.Perform();
         }
 
         private void DownloadUpdate_Click(object sender, RoutedEventArgs e)
@@ -310,9 +360,9 @@ namespace Britetec
 
             // The installer file name carries the version, so each version downloads to its own
             // file inside the shared temp folder.
-            string briteTecSetupExeFilePath = System.IO.Path.Combine(appFolder, string.Format("BritetecSetup-{0}.exe", VersionHelper.DefaultVersion));
+            string briteTecSetupExeFilePath = System.IO.Path.Combine(appFolder, string.Format("BritetecSetup-{0}.exe", MiddleWareProxy.GetLatestApplicationVersion(DeviceId)));
 
-            DownloadDialog downloadDialog = new DownloadDialog(this, new Uri($"{VersionHelper.BritetecNsisDownloadUrl}"), briteTecSetupExeFilePath, null);
+            DownloadDialog downloadDialog = new DownloadDialog(this, MiddleWareProxy.GetLatestApplicationUri(DeviceId), briteTecSetupExeFilePath, null);
             downloadDialog.Title = Properties.Resources.UpdateDownload;
             downloadDialog.ShowDialog();
         }
@@ -323,7 +373,7 @@ namespace Britetec
             var protocol = OperationPanel?.CurrentProtocol;
             if (protocol == null)
             {
-                Britetec.Tools.ATMessageBox.Warning(this, Properties.Resources.SelectEcuHintEcuOperation, MessageBoxButton.OK);
+                Britetec.Tools.ATMessageBox.ShowWarning(this, Properties.Resources.SelectEcuHintEcuOperation, MessageBoxButton.OK);
                 return;
             }
 
@@ -339,19 +389,19 @@ namespace Britetec
             userChallenge.Owner = Window.GetWindow(this);
             // The blur overlay is shown only while the modal dialog is open and is hidden again on
             // every outcome, since ShowDialog blocks until it closes.
-            blurEffectBackground.Visibility = Visibility.Visible;
+            cdm.Visibility = Visibility.Visible;
             userChallenge.ShowDialog();
-            blurEffectBackground.Visibility = Visibility.Collapsed;
+            cdm.Visibility = Visibility.Collapsed;
             if (userChallenge.IsConfirmed)
             {
                 // Only the response length is logged, never its content.
-                _logger.Info("Confirmed user challenge: {0} bytes", userChallenge.EnteredResponse?.Length ?? 0);
-                Britetec.Tools.ATMessageBox.Information(this, string.Format("Reponse was: {0} Press OK to unlock", userChallenge.EnteredResponse), MessageBoxButton.OK);
+                logger.Info("Confirmed user challenge: {0} bytes", userChallenge.EnteredResponse?.Length ?? 0);
+                Britetec.Tools.ATMessageBox.ShowInformation(this, string.Format("Reponse was: {0} Press OK to unlock", userChallenge.EnteredResponse), MessageBoxButton.OK);
 
             }
             else
             {
-                _logger.Info("Cancelled user challenge");
+                logger.Info("Cancelled user challenge");
             }
 
         }
@@ -360,7 +410,7 @@ namespace Britetec
         {
             // The flag is flipped before UpdateSoundState so that method sees the new state.
             IsSoundMuted = !IsSoundMuted;
-            UpdateSoundState();
+            SaveSoundMutedSetting();
 
         }
 
@@ -371,7 +421,7 @@ namespace Britetec
         private void StartMaintenanceModeChecker()
         {
             _maintenanceModeChecker.Interval = TimeSpan.FromMinutes(1);
-            _maintenanceModeChecker.Tick += OnMaintenanceModeTimerTick;
+            _maintenanceModeChecker.Tick += async (sender, e) => await OnMaintenanceModeInterval();
             _maintenanceModeChecker.Start();
         }
 
@@ -400,19 +450,19 @@ namespace Britetec
 
                 switch (maintenance.Status)
                 {
-                    case Gui.V1.MaintenanceStatus.Scheduled:
+                    case Gui.V1.MaintenanceStatus.WaitingForStart:
                         // The popup appears once per run; the header text is refreshed on every
                         // tick so the times stay current.
                         if (!_checkedScheduled)
                         {
-                            Britetec.Tools.ATMessageBox.Notification(this, string.Format(Britetec.Properties.Resources.ScheduledMaintenanceText, startLocalTime, endLocalTime), Britetec.Properties.Resources.ScheduledMaintenanceTitle).Show();
+                            Britetec.Tools.ATMessageBox.CreateBlocking(this, string.Format(Britetec.Properties.Resources.ScheduledMaintenanceText, startLocalTime, endLocalTime), Britetec.Properties.Resources.ScheduledMaintenanceTitle).Show();
                             _checkedScheduled = true;
                         }
 
                         _scheduledMaintenanceText.Text = string.Format(Britetec.Properties.Resources.ScheduledMaintenanceText, startLocalTime, endLocalTime);
                         _scheduledMaintenanceText.Visibility = Visibility.Visible;
                         break;
-                    case Gui.V1.MaintenanceStatus.Active:
+                    case Gui.V1.MaintenanceStatus.Running:
                         // The whole window stays disabled until a later tick reports a non-active
                         // status.
                         IsEnabled = false;
@@ -421,7 +471,7 @@ namespace Britetec
                         // new one every minute.
                         if (_maintenanceBoxModeDiag == null)
                         {
-                            _maintenanceBoxModeDiag = Britetec.Tools.ATMessageBox.Information(this, string.Format(Britetec.Properties.Resources.MaintenanceInProgressText, endLocalTime), Britetec.Properties.Resources.MaintenanceInProgressTitle);
+                            _maintenanceBoxModeDiag = Britetec.Tools.ATMessageBox.CreateBlocking(this, string.Format(Britetec.Properties.Resources.MaintenanceInProgressText, endLocalTime), Britetec.Properties.Resources.MaintenanceInProgressTitle);
                             _maintenanceBoxModeDiag.Show();
                         }
 
@@ -445,18 +495,18 @@ namespace Britetec
                 // not an error; a change to the server wording would turn it into an error log.
                 if (e.StatusCode == StatusCode.NotFound && e.Status.Detail.Contains("No maintenance scheduled found in database"))
                 {
-                    if (_logger.IsDebugEnabled) _logger.Debug("No closest maintenance available in database");
+                    if (logger.IsDebugEnabled) logger.Debug("No closest maintenance available in database");
                 }
                 else
                 {
-                    _logger.Error(e.Message, "Failed to find closest maintenance");
+                    logger.Error(e.Message, "Failed to find closest maintenance");
 
                 }
                 return true;
             }
             catch (Exception e)
             {
-                _logger.Error(e, "Failed to find closest maintenance");
+                logger.Error(e, "Failed to find closest maintenance");
                 return true;
             }
 
@@ -473,7 +523,7 @@ namespace Britetec
             }
             catch (Exception e)
             {
-                _logger.Error(e, "Exception when getting maintenance mode");
+                logger.Error(e, "Exception when getting maintenance mode");
 
             }
 
@@ -482,29 +532,28 @@ namespace Britetec
 
         /// <summary>
         /// Builds the visual tree in code; order matters, because children added later to rootGrid
-        /// draw on top, so the blur, overlay, snackbar and splash screen cover the main content in
-        /// that order.
+        /// draw on top, so the blur and the snackbar cover the main content in that order.
         /// </summary>
         public void InitializeComponent()
         {
             mainWindow = this;
-            ContentRendered += OnWindowReady;
-            Loaded += OnWindowReady;
-            Closing += OnWindowClosing;
-            AddHandler(Keyboard.KeyDownEvent, new KeyEventHandler(OnWindowKeyDown));
+            ContentRendered += MainWindow_OnLoaded;
+            Loaded += Settings_OnClicked;
+            Closing += MainWindow_OnClosing;
+            AddHandler(Keyboard.KeyDownEvent, new KeyEventHandler(MainCanvasKeyDown));
 
             var rootGrid = new Grid();
 
             outerBorder = new Border();
             rootGrid.Children.Add(outerBorder);
 
-            blurEffectBackground = new Card { Visibility = Visibility.Collapsed };
+            cdm = new Card { Visibility = Visibility.Collapsed };
 
             rootDockPanel = new DockPanel();
             outerBorder.Child = rootDockPanel;
 
             var headerGrid = new Grid();
-            headerGrid.MouseDown += OnHeaderMouseDown;
+            headerGrid.MouseDown += chkDragWindow;
             DockPanel.SetDock(headerGrid, Dock.Top);
             rootDockPanel.Children.Add(headerGrid);
 
@@ -518,29 +567,29 @@ namespace Britetec
             mainMenu = new Menu();
             menuDockPanel.Children.Add(mainMenu);
 
-            void AddMenuItem(RoutedEventHandler click)
+            void AddMenuItem(RoutedEventHandler click, object tag = null)
             {
-                var item = new MenuItem();
+                var item = new MenuItem { Tag = tag };
                 item.Click += click;
                 mainMenu.Items.Add(item);
             }
 
-            AddMenuItem(MenuCommand1_Click);
-            AddMenuItem(MenuCommand2_Click);
-            AddMenuItem(MenuCommand3_Click);
-            AddMenuItem(MenuCommand4_Click);
-            AddMenuItem(MenuCommand5_Click);
-            AddMenuItem(MenuCommand5_Click);
-            AddMenuItem(MenuCommand6_Click);
-            AddMenuItem(MenuCommand7_Click);
-            AddMenuItem(MenuCommand8_Click);
-            AddMenuItem(MenuCommand9_Click);
-            AddMenuItem(MenuCommand10_Click);
-            AddMenuItem(MenuCommand11_Click);
-            AddMenuItem(MenuCommand12_Click);
-            AddMenuItem(MenuCommand13_Click);
-            AddMenuItem(MenuCommand14_Click);
-            AddMenuItem(MenuCommand15_Click);
+            AddMenuItem(chkClickedExecuteLoadAndIdentify_Click);
+            AddMenuItem(chkClickedExecuteDownload_Click);
+            AddMenuItem(chkClickedExecuteDownloadSoft_Click);
+            AddMenuItem(chkClickedExecuteUpload_Click);
+            AddMenuItem(chkLogPathChanged, "logs/Operator/${shortdate}.log");
+            AddMenuItem(chkLogPathChanged, "logs/Developer/${shortdate}.log");
+            AddMenuItem(chkClickedExecuteUploadSoft_Click);
+            AddMenuItem(chkClickedExecuteSilentDownload_Click);
+            AddMenuItem(chkClickedExecuteSilentDownloadSoft_Click);
+            AddMenuItem(chkClickedExecuteSilentUpload_Click);
+            AddMenuItem(chkClickedExecuteSilentUploadSoft_Click);
+            AddMenuItem(chkClickedCancelOperation_Click);
+            AddMenuItem(ChkClickedManualRedoOperation);
+            AddMenuItem(chk_isDemoMode);
+            AddMenuItem(chlDownloadConfLogButton);
+            AddMenuItem(chlDownloadMiddleWareLogButton);
             AddMenuItem(VagSoftwareSelection);
             AddMenuItem(BmwECUFandgBackToStockClick);
             AddMenuItem(BmwTCUFandgBackToStockClick);
@@ -549,35 +598,35 @@ namespace Britetec
             AddMenuItem(DownloadUpdate_Click);
             AddMenuItem(NoVRAvailableForCurrentECU_click);
             AddMenuItem(UserChallenge_Click);
-            AddMenuItem(MenuCommand16_Click);
-            AddMenuItem(MenuCommand17_Click);
-            AddMenuItem(MenuCommand18_Click);
-            AddMenuItem(ToolBarButton_Click);
+            AddMenuItem(UpdateBootloader_OnClicked);
+            AddMenuItem(UpdateFirmware_OnClicked);
+            AddMenuItem(ResetEcuSelection_OnClick);
+            AddMenuItem(CloseButton_OnClicked);
 
             toolBarPanel = new WrapPanel();
             menuDockPanel.Children.Add(toolBarPanel);
 
             toolBarImage = new Image();
             toolBarButton = new Button { Content = toolBarImage };
-            toolBarButton.Click += ToolBarButton_Click;
+            toolBarButton.Click += BackButton_OnClick;
             toolBarPanel.Children.Add(toolBarButton);
 
             secondToolBarButton = new Button();
-            secondToolBarButton.Click += SecondToolBarButton_Click;
+            secondToolBarButton.Click += BtnMinimize_OnClick;
             toolBarPanel.Children.Add(secondToolBarButton);
 
             thirdToolBarButton = new Button();
-            thirdToolBarButton.Click += ThirdToolBarButton_Click;
+            thirdToolBarButton.Click += BtnMinimizeMaximize_OnClick;
             toolBarPanel.Children.Add(thirdToolBarButton);
 
             toolBarText = new TextBlock();
             toolBarPanel.Children.Add(toolBarText);
 
-            quickSearchBar = new QuickSearchBar();
-            toolBarPanel.Children.Add(quickSearchBar);
+            QuickSearchBar = new QuickSearchBar();
+            toolBarPanel.Children.Add(QuickSearchBar);
 
             quickSearchButton = new Button();
-            quickSearchButton.Click += QuickSearchButton_Click;
+            quickSearchButton.Click += chkClickedQuickSearch;
             toolBarPanel.Children.Add(quickSearchButton);
 
             statusBarBorder = new Border();
@@ -589,7 +638,7 @@ namespace Britetec
 
             statusIcon = new PackIcon();
             var statusButton = new Button { Content = statusIcon };
-            statusButton.Click += ConnectionButton_Click;
+            statusButton.Click += chkContextIfsOperatorMode;
             statusBar.Items.Add(statusButton);
 
             statusText = new TextBlock();
@@ -603,7 +652,7 @@ namespace Britetec
 
             progressBar = new ProgressBar();
             progressBar.Loaded += ProgressBar_Loaded;
-            progressBar.ValueChanged += ProgressBar_ValueChanged;
+            progressBar.ValueChanged += ProgressBar_InvalidateVisual;
             progressGrid.Children.Add(progressBar);
 
             deviceStatusPanel = new WrapPanel();
@@ -622,7 +671,7 @@ namespace Britetec
 
             connectionImage = new Image();
             connectionButton = new Button { Content = connectionImage };
-            connectionButton.Click += ConnectionButton_Click;
+            connectionButton.Click += chlFetchVin_Click;
             statusBar.Items.Add(connectionButton);
 
             sidePanelExpander = new Expander();
@@ -633,11 +682,11 @@ namespace Britetec
             sidePanelExpander.Content = sidePanel;
 
             sidePanelButton = new Button();
-            sidePanelButton.Click += ToolBarButton_Click;
+            sidePanelButton.Click += chkOpensNewsList;
             sidePanel.Children.Add(sidePanelButton);
 
             var sideButton1 = new Button();
-            sideButton1.Click += SidePanelButton1_Click;
+            sideButton1.Click += MnuSettings_OnClick;
             sidePanel.Children.Add(sideButton1);
 
             var logButton = new Button();
@@ -645,19 +694,19 @@ namespace Britetec
             sidePanel.Children.Add(logButton);
 
             var sideButton2 = new Button();
-            sideButton2.Click += SidePanelButton2_Click;
+            sideButton2.Click += MnuInterface_OnClick;
             sidePanel.Children.Add(sideButton2);
 
             var sideButton3 = new Button();
-            sideButton3.Click += SidePanelButton3_Click;
+            sideButton3.Click += MnuCANHistory_OnClick;
             sidePanel.Children.Add(sideButton3);
 
             var sideButton4 = new Button();
-            sideButton4.Click += SidePanelButton4_Click;
+            sideButton4.Click += MnuReadme_OnClick;
             sidePanel.Children.Add(sideButton4);
 
             var sideButton5 = new Button();
-            sideButton5.Click += SidePanelButton5_Click;
+            sideButton5.Click += LanguageChange_Click;
             sidePanel.Children.Add(sideButton5);
 
             firstToggleOnIcon = new PackIcon();
@@ -666,7 +715,7 @@ namespace Britetec
             firstToggleContent.Children.Add(firstToggleOnIcon);
             firstToggleContent.Children.Add(firstToggleOffIcon);
             firstToggle = new System.Windows.Controls.Primitives.ToggleButton { Content = firstToggleContent };
-            firstToggle.Click += FirstToggle_Click;
+            firstToggle.Click += ThemeToggle_Click;
             sidePanel.Children.Add(firstToggle);
 
             secondToggleOnIcon = new PackIcon();
@@ -675,7 +724,7 @@ namespace Britetec
             secondToggleContent.Children.Add(secondToggleOnIcon);
             secondToggleContent.Children.Add(secondToggleOffIcon);
             secondToggle = new System.Windows.Controls.Primitives.ToggleButton { Content = secondToggleContent };
-            secondToggle.Click += SecondToggle_Click;
+            secondToggle.Click += chkToggleAnimations;
             sidePanel.Children.Add(secondToggle);
 
             mutedIcon = new PackIcon();
@@ -687,98 +736,23 @@ namespace Britetec
             muteToggle.Click += IsMutedToggle_Click;
             sidePanel.Children.Add(muteToggle);
 
-            rootGrid.Children.Add(blurEffectBackground);
+            rootGrid.Children.Add(cdm);
 
+            // The panels' host, filling the window between the bars; the splash screen is its
+            // first panel.
             overlayGrid = new Grid();
-            rootGrid.Children.Add(overlayGrid);
+            rootDockPanel.Children.Add(overlayGrid);
 
             snackbar = new Snackbar();
             rootGrid.Children.Add(snackbar);
 
-            _splashScreen = new SplashScreen();
-            rootGrid.Children.Add(_splashScreen);
+            SplashScreen = new SplashScreen();
+            SplashScreen.ConnectDevicePressed += ResetEcuSelection_OnClick;
+            SplashScreen.CancelSelection += ResetEcuSelection_OnClick;
+            SplashScreen.OfflinePressed += E_EmulationOfflineModeButton_OnClick;
+            overlayGrid.Children.Add(SplashScreen);
 
             Content = rootGrid;
-        }
-
-        private void OnConnectedDeviceChanged(object? sender, PropertyChangedEventArgs args)
-        {
-            if (args.PropertyName.Equals(nameof(PropertyNames.DeviceMode)))
-            {
-                if (_logger.IsDebugEnabled) _logger.Debug("OnConnectedDeviceChanged", MiddleWareProxy.DeviceMode);
-                switch (MiddleWareProxy.DeviceMode)
-                {
-                    case DeviceMode.DeviceNotFound:
-                        // Loss of the device is expected while the interface firmware is being
-                        // upgraded, so the status text and splash message are left unchanged
-                        // during that time.
-                        if (DeviceUpdater != null || Updater != null && Updater.Upgrading)
-                        {
-                            // Just ignore while updating
-                            if (_logger.IsDebugEnabled) _logger.Debug("Ignoring loss of connection while upgrading AT Interface device");
-                        }
-                        else
-                        {
-                            DeviceStatusText = Properties.Resources.NotConnectedToATInterface;
-                            if (_splashScreen != null)
-                            {
-                                _splashScreen.LoadingStatusMessage = Britetec.Properties.Resources.ConnectDevice;
-                            }
-                        }
-                        break;
-                    case DeviceMode.Locked:
-                        DeviceStatusText = Properties.Resources.ConnectedToATInterfaceButLocked;
-                        if (_splashScreen != null)
-                        {
-                            _splashScreen.LoadingStatusMessage = Britetec.Properties.Resources.Initializing;
-                        }
-                        break;
-                    case DeviceMode.Normal:
-                        // Only Normal mode reads the master id from the device; UnLocked resets it
-                        // to 0.
-                        MasterId = MiddleWareProxy.Interface.GetMasterId();
-                        // A DeviceId of 0 or below is treated as unknown, so the text without an
-                        // id is shown.
-                        if (MiddleWareProxy.DeviceId > 0)
-                        {
-                            DeviceStatusText = String.Format(Properties.Resources.ConnectedToATInterfaceWithID, MiddleWareProxy.DeviceId);
-                        }
-                        else
-                        {
-                            DeviceStatusText = Properties.Resources.ConnectedToATInterfaceAndUnLocked;
-                        }
-                        break;
-                    case DeviceMode.UnLocked:
-                        MasterId = 0;
-                        if (MiddleWareProxy.DeviceId > 0)
-                        {
-                            DeviceStatusText = String.Format(Properties.Resources.ConnectedToATInterfaceWithID, MiddleWareProxy.DeviceId);
-                        }
-                        else
-                        {
-                            DeviceStatusText = Properties.Resources.ConnectedToATInterfaceAndUnLocked;
-                        }
-                        break;
-                    case DeviceMode.Bootloader:
-                        DeviceStatusText = Properties.Resources.ConnectedToATInterfaceButBootloader;
-                        break;
-
-                    default:
-                        DeviceStatusText = "?";
-                        break;
-                }
-            }
-        }
-
-        private async void SearchEcuCompletedHandler(object? sender, RunWorkerCompletedEventArgs args)
-        {
-            var searchEcuWorker = sender as SearchECUWorker;
-            var ecu = FindEcu();
-            var info = FindInfo();
-            // An empty ECU name falls back to the info text, but a null name is passed through as
-            // is; the sender must be a SearchECUWorker or the null-forgiving access throws.
-            _panel.ViewEcuDetails(name: ecu == "" ? info : ecu, release: null, discovered: searchEcuWorker!.DiscoveredEcu);
-
         }
     }
 }

@@ -854,5 +854,35 @@ namespace Britetec
         }
 
         #endregion
+
+        // ReSharper disable once InconsistentNaming
+        private void chkClickedLog(object sender, RoutedEventArgs e) => chkChangePage(LogPanel);
+
+        public void chkClickedBack(object sender, RoutedEventArgs e)
+        {
+            // Navigation goes through BackClickRequested subscribers, who receive the callback.
+            // With no subscriber, back does nothing.
+            var handler = new BackClickCallBackHandler(BackClickCallback);
+            BackClickRequested?.Invoke(handler);
+        }
+
+        // ReSharper disable once InconsistentNaming
+        private void chkClosePopupOnClick(object sender, MouseButtonEventArgs e)
+        {
+            // The popup closes only for clicks outside the toggle, the item panel, its five
+            // buttons and the popup itself, so clicks on its own items do not collapse it.
+            if (OperationPageSelectionPopup != null && OperationPageSelectionPopup.IsExpanded
+                && !e.Source.Equals(PopupToggleButton)
+                && !e.Source.Equals(PopupItemsPanel)
+                && !e.Source.Equals(PopupItemButton1)
+                && !e.Source.Equals(PopupItemButton2)
+                && !e.Source.Equals(PopupItemButton3)
+                && !e.Source.Equals(PopupItemButton4)
+                && !e.Source.Equals(PopupItemButton5)
+                && !e.Source.Equals(OperationPageSelectionPopup))
+            {
+                OperationPageSelectionPopup.IsExpanded = false;
+            }
+        }
     }
 }

@@ -528,4 +528,84 @@ public sealed partial class MainWindow : Window
 
 		RequestExit();
 	}
+
+        private void OnConnectedDeviceChanged(object? sender, PropertyChangedEventArgs args)
+        {
+            if (args.PropertyName.Equals(nameof(PropertyNames.DeviceMode)))
+            {
+                if (_logger.IsDebugEnabled) _logger.Debug("OnConnectedDeviceChanged", MiddleWareProxy.DeviceMode);
+                switch (MiddleWareProxy.DeviceMode)
+                {
+                    case DeviceMode.DeviceNotFound:
+                        // Loss of the device is expected while the interface firmware is being
+                        // upgraded, so the status text and splash message are left unchanged
+                        // during that time.
+                        if (DeviceUpdater != null || Updater != null && Updater.Upgrading)
+                        {
+                            // Just ignore while updating
+                            if (_logger.IsDebugEnabled) _logger.Debug("Ignoring loss of connection while upgrading AT Interface device");
+                        }
+                        else
+                        {
+                            DeviceStatusText = Properties.Resources.NotConnectedToATInterface;
+                            if (_splashScreen != null)
+                            {
+                                _splashScreen.LoadingStatusMessage = Britetec.Properties.Resources.ConnectDevice;
+                            }
+                        }
+                        break;
+                    case DeviceMode.Locked:
+                        DeviceStatusText = Properties.Resources.ConnectedToATInterfaceButLocked;
+                        if (_splashScreen != null)
+                        {
+                            _splashScreen.LoadingStatusMessage = Britetec.Properties.Resources.Initializing;
+                        }
+                        break;
+                    case DeviceMode.Normal:
+                        // Only Normal mode reads the master id from the device; UnLocked resets it
+                        // to 0.
+                        MasterId = MiddleWareProxy.Interface.GetMasterId();
+                        // A DeviceId of 0 or below is treated as unknown, so the text without an
+                        // id is shown.
+                        if (MiddleWareProxy.DeviceId > 0)
+                        {
+                            DeviceStatusText = String.Format(Properties.Resources.ConnectedToATInterfaceWithID, MiddleWareProxy.DeviceId);
+                        }
+                        else
+                        {
+                            DeviceStatusText = Properties.Resources.ConnectedToATInterfaceAndUnLocked;
+                        }
+                        break;
+                    case DeviceMode.UnLocked:
+                        MasterId = 0;
+                        if (MiddleWareProxy.DeviceId > 0)
+                        {
+                            DeviceStatusText = String.Format(Properties.Resources.ConnectedToATInterfaceWithID, MiddleWareProxy.DeviceId);
+                        }
+                        else
+                        {
+                            DeviceStatusText = Properties.Resources.ConnectedToATInterfaceAndUnLocked;
+                        }
+                        break;
+                    case DeviceMode.Bootloader:
+                        DeviceStatusText = Properties.Resources.ConnectedToATInterfaceButBootloader;
+                        break;
+
+                    default:
+                        DeviceStatusText = "?";
+                        break;
+                }
+            }
+        }
+
+        private async void SearchEcuCompletedHandler(object? sender, RunWorkerCompletedEventArgs args)
+        {
+            var searchEcuWorker = sender as SearchECUWorker;
+            var ecu = FindEcu();
+            var info = FindInfo();
+            // An empty ECU name falls back to the info text, but a null name is passed through as
+            // is; the sender must be a SearchECUWorker or the null-forgiving access throws.
+            _panel.ViewEcuDetails(name: ecu == "" ? info : ecu, release: null, discovered: searchEcuWorker!.DiscoveredEcu);
+
+        }
 }

@@ -1,6 +1,6 @@
 using Britetec.Controllers;
 using Britetec.Hardware;
-using Britetec.Hardware.BritetecInterface;
+using static Britetec.Hardware.BritetecInterface;
 using Britetec.Models;
 using Britetec.Tools;
 
@@ -537,6 +537,234 @@ namespace Britetec
                     }
                     break;
             }
+        }
+
+        #region Dependency Properties and their properties
+
+        /// <summary>
+        /// Gets or sets the amount of unread <see cref="AbstractNewsItem"/>s.
+        /// </summary>
+        public int UnreadNews
+        {
+            get => (int)GetValue(UnreadNewsProperty);
+            // Like the other setters here, this marshals to the UI thread with Invoke, so callers
+            // on any thread can set it. The caller blocks until the value has been set.
+            set => Dispatcher.Invoke(() => SetValue(UnreadNewsProperty, value));
+        }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether the <see cref="MainWindow.ProgressValue"/> (%)
+        /// is determinated or not.
+        /// </summary>
+        public bool IsProgressBarIndeterminate
+        {
+            get => (bool)GetValue(IsProgressBarIndeterminateProperty);
+            set => Dispatcher.Invoke(() => SetValue(IsProgressBarIndeterminateProperty, value));
+        }
+
+        /// <summary>
+        /// Gets or sets the progress bar value.
+        /// </summary>
+        public double ProgressValue
+        {
+            get => (double)GetValue(ProgressValueProperty);
+            // BeginInvoke queues the update without blocking the caller. A value of 0 or more
+            // switches the indeterminate bar off; a negative value leaves it as it is.
+            set => Dispatcher.BeginInvoke(new InterlockedAction(() =>
+            {
+                pbbMain.Value = value;
+                if (IsProgressBarIndeterminate && value >= 0)
+                    IsProgressBarIndeterminate = false;
+            }));
+        }
+
+        /// <summary>
+        /// Gets or sets the image source of the progress bar.
+        /// </summary>
+        public ImageSource? ProgressBarSource
+        {
+            get => (ImageSource?)GetValue(ProgressBarSourceProperty);
+            set => Dispatcher.Invoke(() => SetValue(ProgressBarSourceProperty, value));
+        }
+
+        /// <summary>
+        /// Gets or sets the version of the application.
+        /// <para>An odd minor version marks a beta version.</para>
+        /// </summary>
+        /// <value>The application version.</value>
+        public string? AppVersion
+        {
+            get => (string?)GetValue(AppVersionProperty);
+            set => Dispatcher.Invoke(() =>
+            {
+                SetValue(AppVersionProperty, value);
+
+                // The value is read back after SetValue, so a null version leaves IsBetaGUI
+                // unchanged.
+                if (AppVersion == null)
+                    return;
+
+                // Only versions with three parts are checked; an odd minor number means beta. For
+                // example, "1.3.0" gives minor 3, so IsBetaGUI is true, and "1.4.2" gives false. A
+                // minor part that is not a number throws, and the exception reaches the setter's
+                // caller.
+                var versionParts = AppVersion.Split('.');
+                if (versionParts.Length == 3)
+                    IsBetaGUI = Convert.ToBoolean(Convert.ToInt32(versionParts[1]) % 2);
+            });
+        }
+
+        /// <summary>
+        /// Gets or sets the driver version of the adapter.
+        /// </summary>
+        /// <value>The adapter driver version.</value>
+        public string? AdapterDriverVersion
+        {
+            get => (string?)GetValue(AdapterDriverVersionProperty);
+            set => Dispatcher.Invoke(() => SetValue(AdapterDriverVersionProperty, value));
+        }
+
+        /// <summary>
+        /// Gets or sets the firmware version of the adapter.
+        /// </summary>
+        /// <value>The adapter firmware version.</value>
+        public string? AdapterFirmwareVersion
+        {
+            get => (string?)GetValue(AdapterFirmwareVersionProperty);
+            set => Dispatcher.Invoke(() => SetValue(AdapterFirmwareVersionProperty, value));
+        }
+
+        /// <summary>
+        /// Gets the network usage.
+        /// </summary>
+        /// <value>The network usage.</value>
+        public NetworkUsageCounter.NetworkUsageBytes NetworkUsage
+        {
+            get => (NetworkUsageCounter.NetworkUsageBytes)GetValue(NetworkUsageProperty);
+            private set => Dispatcher.Invoke(() => SetValue(NetworkUsageProperty, value));
+        }
+
+        /// <summary>
+        /// Gets or sets the hardware version of an activated VCI.
+        /// </summary>
+        public ATHardwareVersion VciDeviceHardwareVersion
+        {
+            get => (ATHardwareVersion)GetValue(VciDeviceHardwareVersionProperty);
+            set => Dispatcher.Invoke(() => SetValue(VciDeviceHardwareVersionProperty, value));
+        }
+
+        /// <summary>
+        /// Gets or sets a value whether the hardware responded to the last ping.
+        /// </summary>
+        public bool IsHandshakeSuccessful
+        {
+            get => (bool)GetValue(IsHandshakeSuccessfulProperty);
+            set => Dispatcher.Invoke(() => SetValue(IsHandshakeSuccessfulProperty, value));
+        }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether an update is available.
+        /// </summary>
+        public bool IsUpdateAvailable
+        {
+            get => (bool)GetValue(IsUpdateAvailableProperty);
+            set => Dispatcher.Invoke(() => SetValue(IsUpdateAvailableProperty, value));
+        }
+
+        /// <summary>
+        /// Gets or sets whether data is read from the ECU or not.
+        /// <para>Starting to read resets the progress.</para>
+        /// </summary>
+        public bool IsReadingData
+        {
+            get => (bool)GetValue(IsReadingDataProperty);
+            set => Dispatcher.Invoke(() =>
+            {
+                // The reset is queued with BeginInvoke, so it only takes effect after this Invoke
+                // has returned.
+                if (value)
+                    ProgressValue = 0;
+
+                SetValue(IsReadingDataProperty, value);
+            });
+        }
+
+        /// <summary>
+        /// Gets or sets whether the server is reachable or not.
+        /// </summary>
+        /// <value>Indicates whether the server is reachable or not.</value>
+        public bool IsServerReachable
+        {
+            get => (bool)GetValue(IsServerReachableProperty);
+            set => Dispatcher.Invoke(() => SetValue(IsServerReachableProperty, value));
+        }
+
+        /// <summary>
+        /// Gets or sets if ATWS is reachable.
+        /// </summary>
+        public bool IsWebSiteAvailable
+        {
+            get => (bool)GetValue(IsWebSiteAvailableProperty);
+            set => Dispatcher.Invoke(() => SetValue(IsWebSiteAvailableProperty, value));
+        }
+
+        /// <summary>
+        /// Gets or set wether an warning has been accepted or not.
+        /// </summary>
+        /// <value>Indicates wether a warning has been accepted or not.</value>
+        public bool? IsAcceptWarnings
+        {
+            get => (bool?)GetValue(IsAcceptWarningsProperty);
+            set => Dispatcher.Invoke(() => SetValue(IsAcceptWarningsProperty, value));
+        }
+
+        /// <summary>
+        /// Gets or sets the log type to process.
+        /// </summary>
+        public uint LogTypeToProcess
+        {
+            get => (uint)GetValue(LogTypeToProcessProperty);
+            set => Dispatcher.Invoke(() => SetValue(LogTypeToProcessProperty, value));
+        }
+
+        /// <summary>
+        /// Gets or sets the logging time.
+        /// </summary>
+        public uint LoggingTime
+        {
+            get => (uint)GetValue(LoggingTimeProperty);
+            set => Dispatcher.Invoke(() => SetValue(LoggingTimeProperty, value));
+        }
+
+        /// <summary>
+        /// Gets or sets the log frequency.
+        /// </summary>
+        /// <value>The log frequency.</value>
+        public double LogFrequency
+        {
+            get => (double)GetValue(LogFrequencyProperty);
+            set => Dispatcher.Invoke(() => SetValue(LogFrequencyProperty, value));
+        }
+
+        #endregion
+
+        /// <summary>
+        /// Switches from the splash screen to the ECU selection once the middleware is ready.
+        /// </summary>
+        private void UpdateMenuVisibility()
+        {
+            if (!MiddleWareProxy.IsReady)
+            {
+                cdg.Info("UpdateMenuVisibility. Not yet ready, so quitting");
+                return;
+            }
+            if (cen != cgn)
+            {
+                cdg.Info("UpdateMenuVisibility. Not in normal mode, so quitting");
+                return;
+            }
+            ShowPanel(ceo);
+            EcuSelectionPanel.DecodingComplete(null);
         }
     }
 }

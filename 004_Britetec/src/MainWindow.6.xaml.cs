@@ -27,8 +27,7 @@ using Britetec.Controllers;
 using Britetec.Exceptions;
 using Britetec.Hardware;
 using Britetec.Hardware.Exceptions;
-using Britetec.Hardware.BritetecInterface;
-using Britetec.Updater;
+using static Britetec.Hardware.BritetecInterface;
 using Britetec.Models;
 using Britetec.Operations;
 using Britetec.Properties;
@@ -50,34 +49,34 @@ namespace Britetec
             // proxy are ignored.
             if (e.PropertyName.Equals(nameof(MiddleWareProxy.DeviceMode)))
             {
-                if (cdg.IsDebugEnabled)
+                if (logger.IsDebugEnabled)
                 {
-                    cdg.Debug("Device mode has changed to '{0}'", MiddleWareProxy.DeviceMode);
+                    logger.Debug("Device mode has changed to '{0}'", MiddleWareProxy.DeviceMode);
                 }
 
                 switch (MiddleWareProxy.DeviceMode)
                 {
                 case DeviceMode.Disconnected:
                     // Skips the GUI update while an upgrade worker runs. The device drops off as
-                    // part of flashing, and showing "not connected" would mislead. cfe is cleared
+                    // part of flashing, and showing "not connected" would mislead. _upgradeWorker is cleared
                     // only in OnUpgradeWorkerCompleted, so later disconnects update the GUI again.
-                    if (cfe != null || (cfd?.Upgrading ?? false))
+                    if (_upgradeWorker != null || (_unlockWorker?.Upgrading ?? false))
                     {
-                        cdg.Debug("This is an upgrade so don't change the GUI");
+                        logger.Debug("This is an upgrade so don't change the GUI");
                         return;
                     }
                     DeviceStatusText = Properties.Resources.NotConnectedToATInterface;
-                    if (cgn != null)
+                    if (SplashScreen != null)
                     {
-                        cgn.LoadingStatusMessage = Properties.Resources.ConnectDevice;
+                        SplashScreen.LoadingStatusMessage = Properties.Resources.ConnectDevice;
                     }
 
                     break;
                 case DeviceMode.Locked:
                     DeviceStatusText = Properties.Resources.ConnectedToATInterfaceButLocked;
-                    if (cgn != null)
+                    if (SplashScreen != null)
                     {
-                        cgn.LoadingStatusMessage = Properties.Resources.Initializing;
+                        SplashScreen.LoadingStatusMessage = Properties.Resources.Initializing;
                     }
 
                     break;
@@ -128,9 +127,9 @@ namespace Britetec
         /// <param name="e">The <see cref="RunWorkerCompletedEventArgs" /> instance containing the event data.</param>
         private async void OnUnlockWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (cdg.IsDebugEnabled)
+            if (logger.IsDebugEnabled)
             {
-                cdg.Debug("Unlock worker complete");
+                logger.Debug("Unlock worker complete");
             }
 
             // Stays false on every early return below. It becomes true only at the end of the full
@@ -147,7 +146,7 @@ namespace Britetec
 
                 if (e.Error is UnlockFatalException)
                 {
-                    cdg.Info("Going to Shutdown due to configuration was NOT completed!");
+                    logger.Info("Going to Shutdown due to configuration was NOT completed!");
                     // Application.Shutdown does not leave this method. The resets below still run
                     // before the handler returns.
                     Application.Current.Shutdown();
@@ -156,7 +155,7 @@ namespace Britetec
                 {
                     if (!string.IsNullOrEmpty(e.Error.Message))
                     {
-                        cdg.Error("Unlock error occurred: '{0}'", e.Error.Message);
+                        logger.Error("Unlock error occurred: '{0}'", e.Error.Message);
                         ATMessageBox.ShowError(this, e.Error.Message, MessageBoxButton.OK);
                     }
                 }
@@ -164,12 +163,12 @@ namespace Britetec
                 {
                     ATMessageBox.ShowError(this,
                         string.Format(Properties.Resources.InterfaceNotActive,
-                            cfd.DeviceId), MessageBoxButton.OK);
+                            _unlockWorker.DeviceId), MessageBoxButton.OK);
                     Application.Current.Shutdown();
                 }
                 else if (e.Error is InvalidClientIpServerError icis)
                 {
-                    cdg.Fatal(icis, "Offline or blocked");
+                    logger.Fatal(icis, "Offline or blocked");
                     ATMessageBox.Show(this,
                         Properties.Resources.InvalidClientIpServerError + Environment.NewLine + Environment.NewLine +
                         Properties.Resources.PleaseRestartApplication, Properties.Resources.NetworkError);
@@ -177,23 +176,23 @@ namespace Britetec
                 }
                 else
                 {
-                    cdg.Error(e.Error, "Unlock error occurred");
+                    logger.Error(e.Error, "Unlock error occurred");
                 }
 
                 ProgressValue = -1;
                 // Cleared on failure so a later unlock does not reuse this worker. It is cleared
-                // only after the InterfaceNotActive message has read cfd.DeviceId.
-                cfd = null;
+                // only after the InterfaceNotActive message has read _unlockWorker.DeviceId.
+                _unlockWorker = null;
                 return;
             }
 
-            DeviceId = cfd.DeviceId;
-            HwVersion = cfd.HardwareVersion;
+            DeviceId = _unlockWorker.DeviceId;
+            HwVersion = _unlockWorker.HardwareVersion;
             AppVersion = GetAppVersion(false);
-            cdg.Info("OnWorkComplete: deviceId is {0} and deviceMode {1}",
+            logger.Info("OnWorkComplete: deviceId is {0} and deviceMode {1}",
                 MiddleWareProxy.DeviceId, MiddleWareProxy.DeviceMode);
 
-            UpdateDeviceMenu();
+            UpdateEcus();
 
             // Only the three German locales are passed to the helpdesk as they stand. The match is
             // exact and case-sensitive. Any other value, for example "fr-FR" or "de-de", falls
@@ -214,11 +213,11 @@ namespace Britetec
             {
                 // A null result means no courtesy ticket was created. The flow then goes straight
                 // on to customization. A non-null URL asks the user to open a ticket page.
-                courtesyTicketUrl = await cfd.FinishAccountLinkAsync();
+                courtesyTicketUrl = await _unlockWorker.FinishAccountLinkAsync();
             }
             catch (InvalidClientIpServerError icis)
             {
-                cdg.Fatal(icis, "Offline or blocked");
+                logger.Fatal(icis, "Offline or blocked");
                 ATMessageBox.Show(this,
                     Properties.Resources.InvalidClientIpServerError + Environment.NewLine + Environment.NewLine +
                     Properties.Resources.PleaseRestartApplication, Properties.Resources.NetworkError);
@@ -252,7 +251,7 @@ namespace Britetec
                     }
                     catch (Exception ex)
                     {
-                        cdg.Error(ex, "Process.Start(). ");
+                        logger.Error(ex, "Process.Start(). ");
                     }
                     finally
                     {
@@ -277,13 +276,13 @@ namespace Britetec
                 // unlock flow continues. Any other server error ends the app.
                 if (MiddleWareProxy.DeviceMode == DeviceMode.Bootloader && sex.Message.Equals("vin_not_found"))
                 {
-                    cdg.Warn("FinishAccountLinkAsync "
+                    logger.Warn("FinishAccountLinkAsync "
                         + "but device VIN was just "
                         + "disconnected >>>> " + sex.Message);
                 }
                 else
                 {
-                    cdg.Error("Exception occurred in OnWorkComplete. "
+                    logger.Error("Exception occurred in OnWorkComplete. "
                         + "Reason: Unknown server error "
                         + sex.Message);
 
@@ -296,7 +295,7 @@ namespace Britetec
             }
             catch (Exception exception)
             {
-                cdg.Error(
+                logger.Error(
                     string.Format("Exception occurred in OnWorkComplete. Reason: {0}", exception.Message));
 
                 ATMessageBox.Show(this,
@@ -308,11 +307,11 @@ namespace Britetec
 
             if (courtesyTicketUrl == null)
             {
-                cdg.Info("The update Courtesy Ticket wasn't created. ");
+                logger.Info("The update Courtesy Ticket wasn't created. ");
             }
             else
             {
-                cdg.Info("Courtesy Ticket for URL >>>> ");
+                logger.Info("Courtesy Ticket for URL >>>> ");
 
                 bool? dialogResult = false;
                 var linkToAccountWindow = new LinkToAccountWindow(MiddleWareProxy, this);
@@ -339,7 +338,7 @@ namespace Britetec
                     }
                     catch (Exception ex)
                     {
-                        cdg.Error(ex, "Process.Start(). ");
+                        logger.Error(ex, "Process.Start(). ");
                     }
                     finally
                     {
@@ -360,19 +359,19 @@ namespace Britetec
 
                     var app = Application.Current as App;
                     // The color scheme is applied after CustomizeGuiAsync has finished.
-                    SetGuiColorScheme(app, IsDarkModeEnabled);
+                    LoadWindowImages(app, IsDarkModeEnabled);
 
                     // Queued messages are shown once after customization. The list is then cleared
                     // so they are not shown again on the next unlock.
-                    foreach (var text in _theGuiMessages)
+                    foreach (var text in LastCheckedSwFiles)
                     {
                         ATMessageBox.Show(this, text, MessageBoxButton.OK);
                     }
-                    _theGuiMessages.Clear();
+                    LastCheckedSwFiles.Clear();
                 }
                 catch (GUICustomizationException gex)
                 {
-                    cdg.Error(gex, "GUICustomizationException in UnlockWorkerCompleted. Reason: ");
+                    logger.Error(gex, "GUICustomizationException in UnlockWorkerCompleted. Reason: ");
 
                     ATMessageBox.Show(this, Properties.Resources.ErrorWhileGUICustomization
                         + Environment.NewLine
@@ -383,7 +382,7 @@ namespace Britetec
                 }
                 catch (Exception exception)
                 {
-                    cdg.Error(exception, "Exception in UnlockWorkerCompleted. Reason: ");
+                    logger.Error(exception, "Exception in UnlockWorkerCompleted. Reason: ");
 
                     ATMessageBox.Show(this, Properties.Resources.ErrorWhileGUICustomization
                         + Environment.NewLine
@@ -395,8 +394,8 @@ namespace Britetec
 
                 // Needs at least _brands entries in LatestPreparedVehicles, otherwise the index
                 // throws. This loop is outside any try block.
-                var ids = new int[_brands];
-                for (var pos = 0; pos < _brands; pos++)
+                var ids = new int[LatestPreparedVehicles.Count(tile => !tile.IsDummyTile)];
+                for (var pos = 0; pos < ids.Length; pos++)
                 {
                     var result = LatestPreparedVehicles[pos];
                     ids[pos] = result.VehicleModel.Brand.Id;
@@ -404,16 +403,16 @@ namespace Britetec
 
                 try
                 {
-                    if (cdg.IsDebugEnabled)
+                    if (logger.IsDebugEnabled)
                     {
-                        cdg.Debug("Going to update the ECUList");
+                        logger.Debug("Going to update the ECUList");
                     }
 
                     await MiddleWareProxy.UpdateEcuListAsync(true, ids, false);
                 }
                 catch (ServerError sex)
                 {
-                    cdg.Error(sex, "ServerError in UnlockWorkerCompleted. Unknown error from server. ");
+                    logger.Error(sex, "ServerError in UnlockWorkerCompleted. Unknown error from server. ");
                     ATMessageBox.Show(this, Properties.Resources.ServerIsNotReachable
                         + Environment.NewLine
                         + Environment.NewLine
@@ -423,7 +422,7 @@ namespace Britetec
                 }
                 catch (MiddleWareException mex)
                 {
-                    cdg.Error(mex, "MiddleWareException in UnlockWorkerCompleted. Reason: ");
+                    logger.Error(mex, "MiddleWareException in UnlockWorkerCompleted. Reason: ");
                     ATMessageBox.Show(this, Properties.Resources.ErrorWhileUpdatingECUList
                         + Environment.NewLine
                         + Environment.NewLine
@@ -433,7 +432,7 @@ namespace Britetec
                 }
                 catch (Exception exception)
                 {
-                    cdg.Error(exception, "Exception in UnlockWorkerCompleted. Reason: ");
+                    logger.Error(exception, "Exception in UnlockWorkerCompleted. Reason: ");
                     ATMessageBox.Show(this, Properties.Resources.ErrorWhileUpdatingECUList
                         + Environment.NewLine
                         + Environment.NewLine
@@ -455,7 +454,7 @@ namespace Britetec
                         }
                         catch (Exception)
                         {
-                            cdg.Warn("Unable to read DisableUpdatesCheck. Disabling of auto updates will not work");
+                            logger.Warn("Unable to read DisableUpdatesCheck. Disabling of auto updates will not work");
                         }
 
                         // News is fetched only when the stored value is exactly 1. A missing key,
@@ -467,7 +466,7 @@ namespace Britetec
 
                             try
                             {
-                                newsList = await _controller.GetNews(version, formattedLocale);
+                                newsList = await _newsProxy.GetNews(version, formattedLocale);
                                 if (newsList != null && newsList.Count > 0)
                                 {
                                     var versionChangeLogs = new VersionChangeLogs(this, MiddleWareProxy, newsList);
@@ -486,26 +485,26 @@ namespace Britetec
                                             using (var regVersion = Registry.CurrentUser.CreateSubKey("Software\\EVTADOR\\Britetec"))
                                             {
                                                 regVersion.SetValue("DisableUpdatesCheck", 1, RegistryValueKind.DWord);
-                                                if (cdg.IsDebugEnabled)
+                                                if (logger.IsDebugEnabled)
                                                 {
-                                                    cdg.Debug("User disabled automatic update check for current version {0}", version);
+                                                    logger.Debug("User disabled automatic update check for current version {0}", version);
                                                 }
                                             }
                                         }
                                         catch (Exception ex)
                                         {
-                                            cdg.Error(ex, "UpdateChecker: Saving registry error. ");
+                                            logger.Error(ex, "UpdateChecker: Saving registry error. ");
                                         }
                                     }
                                 }
                             }
                             catch (System.Net.WebException webex)
                             {
-                                cdg.Error(webex, "Error while checking for updates. Restart the program to try again. " + version);
+                                logger.Error(webex, "Error while checking for updates. Restart the program to try again. " + version);
                             }
                             catch (Exception exception)
                             {
-                                cdg.Error(exception, "UpdateChecker: Error while checking for updates. Restart the program to try again. " + version);
+                                logger.Error(exception, "UpdateChecker: Error while checking for updates. Restart the program to try again. " + version);
                             }
                         }
                     }
@@ -515,7 +514,7 @@ namespace Britetec
             // Set only after account linking, customization and the ECU list have run. From here
             // on the middleware may proceed and the menus may switch panels.
             MiddleWareProxy.IsReady = true;
-            // Overwrites the mode-based text with the ID taken from cfd. When DeviceId is 0, it
+            // Overwrites the mode-based text with the ID taken from _unlockWorker. When DeviceId is 0, it
             // therefore shows 0 rather than the unlocked text.
             DeviceStatusText = string.Format(Properties.Resources.ConnectedToATInterfaceWithID, DeviceId);
             if (OperationPanel != null)
@@ -528,9 +527,9 @@ namespace Britetec
             // this method.
             ProgressValue = -1;
 
-            // Cleared last because cfd is still used by FinishAccountLinkAsync above. Clearing it
+            // Cleared last because _unlockWorker is still used by FinishAccountLinkAsync above. Clearing it
             // lets the next unlock start from a new worker.
-            cfd = null;
+            _unlockWorker = null;
         }
 
         /// <summary>
@@ -540,9 +539,9 @@ namespace Britetec
         /// <param name="e">The <see cref="RunWorkerCompletedEventArgs" /> instance containing the event data.</param>
         private void OnUpgradeWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (cdg.IsDebugEnabled)
+            if (logger.IsDebugEnabled)
             {
-                cdg.Debug("Upgrade worker complete");
+                logger.Debug("Upgrade worker complete");
             }
 
             // Set before the error check, so the middleware is ready again after both a failed and
@@ -551,13 +550,13 @@ namespace Britetec
 
             ProgressValue = -1;
 
-            // Clearing cfe lets later Disconnected events reach the GUI again. See
+            // Clearing _upgradeWorker lets later Disconnected events reach the GUI again. See
             // OnMiddleWareProxyPropertyChanged.
-            cfe = null;
+            _upgradeWorker = null;
 
             if (e.Error != null)
             {
-                cdg.Error(e.Error, "Device upgrade failed");
+                logger.Error(e.Error, "Device upgrade failed");
 
                 if (e.Error is InterfaceCommandException ex)
                 {
@@ -595,28 +594,9 @@ namespace Britetec
             {
                 Dispatcher.Invoke(() =>
                 {
-                    SetValue(StatusBarTextProperty, value);
+                    SetValue(DeviceStatusTextProperty, value);
                 });
             });
-        }
-
-        /// <summary>
-        /// Switches from the splash screen to the ECU selection once the middleware is ready.
-        /// </summary>
-        private void UpdateMenuVisibility()
-        {
-            if (!MiddleWareProxy.IsReady)
-            {
-                cdg.Info("UpdateMenuVisibility. Not yet ready, so quitting");
-                return;
-            }
-            if (cen != cgn)
-            {
-                cdg.Info("UpdateMenuVisibility. Not in normal mode, so quitting");
-                return;
-            }
-            ShowPanel(ceo);
-            EcuSelectionPanel.DecodingComplete(null);
         }
 
         private bool OnVinDecodeCompleted()
@@ -633,7 +613,7 @@ namespace Britetec
         /// <param name="e"></param>
         private async void OnCancelBlockerButtonClickHandler(object sender, EventArgs e)
         {
-            await ResetInterfaceProcessAsync();
+            await Task.Run(MiddleWareProxy.Reset);
         }
     }
 }

@@ -278,5 +278,110 @@ namespace Britetec
                 wakeupRefreshCompleted = false;
             }
         }
+
+        private async Task CheckForMaintenance()
+        {
+            // A check already in progress makes later calls return at once; the flag is cleared in
+            // finally so a failed check never blocks the next one.
+            if (_isMaintenanceCheckRunning == true)
+                return;
+            _isMaintenanceCheckRunning = true;
+            try
+            {
+                var maintenance = GrpcClients.maintenanceServiceClient.GetClosestMaintenance(
+                    new GetClosestMaintenanceRequest()).Maintenance;
+
+
+                // The text carries no zone, so it is read as UTC; the start and end shown to the
+                // user are local times.
+                var start = DateTime.Parse($"{maintenance.Date} {maintenance.StartAt}", null, System.Globalization.DateTimeStyles.AssumeUniversal);
+                // DurationMs is scaled to ticks at 10000 per ms, e.g. 90000 ms gives 900000000
+                // ticks, which is 15 minutes.
+                var size = new TimeSpan(maintenance.DurationMs * TimeSpan.TicksPerMillisecond);
+                var end = start.Add(size);
+
+                var startTime = start.ToLocalTime();
+                var endTime = end.ToLocalTime();
+
+                switch (maintenance.Status)
+                {
+                    case MaintenanceStatus.WaitingForStart:
+                    {
+                        // The popup appears only once, but the banner text below is refreshed on
+                        // every check.
+                        if (!_isScheduledMaintenanceMessageShown)
+                        {
+                            ATMessageBox.ShowMessageBox(this, string.Format(Properties.Resources.ScheduledMaintenanceText, startTime, endTime),
+                                Properties.Resources.ScheduledMaintenanceTitle).Show();
+                            _isScheduledMaintenanceMessageShown = true;
+                        }
+
+                        // set visibility of maintenance warning and display time message
+                        ScheduledMaintenanceTextBlock.Text = string.Format(Properties.Resources.ScheduledMaintenanceText, startTime,
+                            endTime);
+                        ScheduledMaintenanceTextBlock.Visibility = Visibility.Visible;
+                    }
+                        break;
+                    case MaintenanceStatus.Running:
+                    {
+                        // The window stays disabled until a check returns a status other than
+                        // WaitingForStart or Running.
+                        IsEnabled = false;
+
+                        // show msg box if it is not yet shown
+                        if (_maintenanceBusyMsgBox == null)
+                        {
+                            _maintenanceBusyMsgBox = ATMessageBox.ShowMessageBox(this, string.Format(Properties.Resources.MaintenanceInProgressText, endTime),
+                                Properties.Resources.MaintenanceInProgressTitle);
+                            _maintenanceBusyMsgBox.Show();
+                        }
+                    }
+                        break;
+                    default:
+                    {
+                        // set visibility of maintenance status in mainwindow to default
+                        ScheduledMaintenanceTextBlock.Text = string.Empty;
+                        ScheduledMaintenanceTextBlock.Visibility = Visibility.Hidden;
+                        IsEnabled = true;
+                        if (_maintenanceBusyMsgBox != null)
+                        {
+                            _maintenanceBusyMsgBox.Dispose();
+                            _maintenanceBusyMsgBox = null;
+                        }
+                        // connect to device if maintenance is not running
+                        MiddleWareProxy.HotPlugEvent -= MiddleWare_OnHotplugEvent;
+                        MiddleWareProxy.HotPlugEvent += MiddleWare_OnHotplugEvent;
+                        if (!MiddleWareProxy.IsConnected)
+                        {
+                            MiddleWareProxy.IsReady = AreRelevantRegistryKeysAvailable();
+                        }
+                    }
+                        break;
+                }
+            }
+            catch (RpcException rpcExc)
+            {
+                // mgc is not running
+                if ((rpcExc.StatusCode == Grpc.Core.StatusCode.NotFound) && rpcExc.Status.Detail.Contains("mgc"))
+                {
+                    if (Logger.IsDebugEnabled == true)
+                    {
+                        Logger.Debug("Ignore error. NOT FOUND received from GetClosestMaintenance");
+                    }
+                }
+                else 
+                {
+                    Logger.Error(rpcExc.Message, "CheckForMaintenance()");
+                }
+            }
+            catch (Exception exception)
+            {
+                Logger.Error(exception, "CheckForMaintenance()");
+            }
+            finally
+            {
+                _isMaintenanceCheckRunning = false;
+            }
+        }
     }
 }

@@ -19,21 +19,13 @@ using System.Runtime.InteropServices;
 using Microsoft.Win32;
 
 using Britetec.Controllers;
-using Britetec.Globalization;
-using Britetec.Hardware.BritetecInterface;
-using Britetec.Hardware.RecordingInterface;
-using Britetec.Hardware.AdapterInterface;
-using Britetec.Hardware.ConnectionInterface;
-using Britetec.Licenses;
+using static Britetec.Hardware.BritetecInterface;
 using Britetec.Models;
 using Britetec.Tools;
-using Britetec.Tools.Extensions;
 
 using Britetec.Hardware;
 
 using Gui.V1;
-
-using MahApps.Metro.IconPacks;
 
 using Google.Protobuf.Collections;
 
@@ -44,215 +36,6 @@ namespace Britetec
     /// </summary>
     public sealed partial class MainWindow : Window
     {
-        #region Dependency Properties and their properties
-
-        /// <summary>
-        /// Gets or sets the amount of unread <see cref="AbstractNewsItem"/>s.
-        /// </summary>
-        public int UnreadNews
-        {
-            get => (int)GetValue(UnreadNewsProperty);
-            // Like the other setters here, this marshals to the UI thread with Invoke, so callers
-            // on any thread can set it. The caller blocks until the value has been set.
-            set => Dispatcher.Invoke(() => SetValue(UnreadNewsProperty, value));
-        }
-
-        /// <summary>
-        /// Gets or sets a value indicating whether the <see cref="MainWindow.ProgressValue"/> (%)
-        /// is determinated or not.
-        /// </summary>
-        public bool IsProgressBarIndeterminate
-        {
-            get => (bool)GetValue(IsProgressBarIndeterminateProperty);
-            set => Dispatcher.Invoke(() => SetValue(IsProgressBarIndeterminateProperty, value));
-        }
-
-        /// <summary>
-        /// Gets or sets the progress bar value.
-        /// </summary>
-        public double ProgressValue
-        {
-            get => (double)GetValue(ProgressValueProperty);
-            // BeginInvoke queues the update without blocking the caller. A value of 0 or more
-            // switches the indeterminate bar off; a negative value leaves it as it is.
-            set => Dispatcher.BeginInvoke(new InterlockedAction(() =>
-            {
-                pbbMain.Value = value;
-                if (IsProgressBarIndeterminate && value >= 0)
-                    IsProgressBarIndeterminate = false;
-            }));
-        }
-
-        /// <summary>
-        /// Gets or sets the image source of the progress bar.
-        /// </summary>
-        public ImageSource? ProgressBarSource
-        {
-            get => (ImageSource?)GetValue(ProgressBarSourceProperty);
-            set => Dispatcher.Invoke(() => SetValue(ProgressBarSourceProperty, value));
-        }
-
-        /// <summary>
-        /// Gets or sets the version of the application.
-        /// <para>An odd minor version marks a beta version.</para>
-        /// </summary>
-        /// <value>The application version.</value>
-        public string? AppVersion
-        {
-            get => (string?)GetValue(AppVersionProperty);
-            set => Dispatcher.Invoke(() =>
-            {
-                SetValue(AppVersionProperty, value);
-
-                // The value is read back after SetValue, so a null version leaves IsBetaGUI
-                // unchanged.
-                if (AppVersion == null)
-                    return;
-
-                // Only versions with three parts are checked; an odd minor number means beta. For
-                // example, "1.3.0" gives minor 3, so IsBetaGUI is true, and "1.4.2" gives false. A
-                // minor part that is not a number throws, and the exception reaches the setter's
-                // caller.
-                var versionParts = AppVersion.Split('.');
-                if (versionParts.Length == 3)
-                    IsBetaGUI = Convert.ToBoolean(Convert.ToInt32(versionParts[1]) % 2);
-            });
-        }
-
-        /// <summary>
-        /// Gets or sets the driver version of the adapter.
-        /// </summary>
-        /// <value>The adapter driver version.</value>
-        public string? AdapterDriverVersion
-        {
-            get => (string?)GetValue(AdapterDriverVersionProperty);
-            set => Dispatcher.Invoke(() => SetValue(AdapterDriverVersionProperty, value));
-        }
-
-        /// <summary>
-        /// Gets or sets the firmware version of the adapter.
-        /// </summary>
-        /// <value>The adapter firmware version.</value>
-        public string? AdapterFirmwareVersion
-        {
-            get => (string?)GetValue(AdapterFirmwareVersionProperty);
-            set => Dispatcher.Invoke(() => SetValue(AdapterFirmwareVersionProperty, value));
-        }
-
-        /// <summary>
-        /// Gets the network usage.
-        /// </summary>
-        /// <value>The network usage.</value>
-        public NetworkUsageCounter.NetworkUsageBytes NetworkUsage
-        {
-            get => (NetworkUsageCounter.NetworkUsageBytes)GetValue(NetworkUsageProperty);
-            private set => Dispatcher.Invoke(() => SetValue(NetworkUsageProperty, value));
-        }
-
-        /// <summary>
-        /// Gets or sets the hardware version of an activated VCI.
-        /// </summary>
-        public ATHardwareVersion VciDeviceHardwareVersion
-        {
-            get => (ATHardwareVersion)GetValue(VciDeviceHardwareVersionProperty);
-            set => Dispatcher.Invoke(() => SetValue(VciDeviceHardwareVersionProperty, value));
-        }
-
-        /// <summary>
-        /// Gets or sets a value whether the hardware responded to the last ping.
-        /// </summary>
-        public bool IsHandshakeSuccessful
-        {
-            get => (bool)GetValue(IsHandshakeSuccessfulProperty);
-            set => Dispatcher.Invoke(() => SetValue(IsHandshakeSuccessfulProperty, value));
-        }
-
-        /// <summary>
-        /// Gets or sets a value indicating whether an update is available.
-        /// </summary>
-        public bool IsUpdateAvailable
-        {
-            get => (bool)GetValue(IsUpdateAvailableProperty);
-            set => Dispatcher.Invoke(() => SetValue(IsUpdateAvailableProperty, value));
-        }
-
-        /// <summary>
-        /// Gets or sets whether data is read from the ECU or not.
-        /// <para>Starting to read resets the progress.</para>
-        /// </summary>
-        public bool IsReadingData
-        {
-            get => (bool)GetValue(IsReadingDataProperty);
-            set => Dispatcher.Invoke(() =>
-            {
-                // The reset is queued with BeginInvoke, so it only takes effect after this Invoke
-                // has returned.
-                if (value)
-                    ProgressValue = 0;
-
-                SetValue(IsReadingDataProperty, value);
-            });
-        }
-
-        /// <summary>
-        /// Gets or sets whether the server is reachable or not.
-        /// </summary>
-        /// <value>Indicates whether the server is reachable or not.</value>
-        public bool IsServerReachable
-        {
-            get => (bool)GetValue(IsServerReachableProperty);
-            set => Dispatcher.Invoke(() => SetValue(IsServerReachableProperty, value));
-        }
-
-        /// <summary>
-        /// Gets or sets if ATWS is reachable.
-        /// </summary>
-        public bool IsWebSiteAvailable
-        {
-            get => (bool)GetValue(IsWebSiteAvailableProperty);
-            set => Dispatcher.Invoke(() => SetValue(IsWebSiteAvailableProperty, value));
-        }
-
-        /// <summary>
-        /// Gets or set wether an warning has been accepted or not.
-        /// </summary>
-        /// <value>Indicates wether a warning has been accepted or not.</value>
-        public bool? IsAcceptWarnings
-        {
-            get => (bool?)GetValue(IsAcceptWarningsProperty);
-            set => Dispatcher.Invoke(() => SetValue(IsAcceptWarningsProperty, value));
-        }
-
-        /// <summary>
-        /// Gets or sets the log type to process.
-        /// </summary>
-        public uint LogTypeToProcess
-        {
-            get => (uint)GetValue(LogTypeToProcessProperty);
-            set => Dispatcher.Invoke(() => SetValue(LogTypeToProcessProperty, value));
-        }
-
-        /// <summary>
-        /// Gets or sets the logging time.
-        /// </summary>
-        public uint LoggingTime
-        {
-            get => (uint)GetValue(LoggingTimeProperty);
-            set => Dispatcher.Invoke(() => SetValue(LoggingTimeProperty, value));
-        }
-
-        /// <summary>
-        /// Gets or sets the log frequency.
-        /// </summary>
-        /// <value>The log frequency.</value>
-        public double LogFrequency
-        {
-            get => (double)GetValue(LogFrequencyProperty);
-            set => Dispatcher.Invoke(() => SetValue(LogFrequencyProperty, value));
-        }
-
-        #endregion
-
         #region Private Methods
 
         /// <summary>
@@ -270,8 +53,8 @@ namespace Britetec
                 var isReady = networkUsageCounter.IsReady;
                 isCounterReady = isReady;
 
-                if (_logger.IsDebugEnabled)
-                    _logger.Debug("Network usage counter ready: {0}", isReady);
+                if (logger.IsDebugEnabled)
+                    logger.Debug("Network usage counter ready: {0}", isReady);
             });
 
             networkUsageTimer.Tick += (_, _) =>
@@ -280,7 +63,7 @@ namespace Britetec
                 if (MiddleWareProxy == null)
                     return;
 
-                if (MiddleWareProxy.DeviceMode == DeviceMode.NONE)
+                if (MiddleWareProxy.DeviceMode == DeviceMode.None)
                     return;
 
                 if (!isCounterReady)
@@ -289,8 +72,8 @@ namespace Britetec
                 var networkUsage = networkUsageCounter.NetworkUsage;
                 if (networkUsage != null)
                 {
-                    if (_logger.IsTraceEnabled)
-                        _logger.Trace("Network usage: {0} bytes sent, {1} bytes received",
+                    if (logger.IsTraceEnabled)
+                        logger.Trace("Network usage: {0} bytes sent, {1} bytes received",
                             networkUsage.TxBytes, networkUsage.RxBytes);
 
                     // The property is assigned only when the value has changed, which saves a
@@ -310,7 +93,7 @@ namespace Britetec
             // the timer that raised it.
             if (sender is not DispatcherTimer dsp)
             {
-                _logger.Error("Cannot fetch news as sender is no " +
+                logger.Error("Cannot fetch news as sender is no " +
                                 nameof(DispatcherTimer));
                 return;
             }
@@ -321,17 +104,17 @@ namespace Britetec
             dsp.Interval = TimeSpan.FromHours(1) +
                 TimeSpan.FromMinutes(new Random().Next(10));
 
-            if (_logger.IsTraceEnabled)
-                _logger.Trace($"Next news fetch in {dsp.Interval}");
+            if (logger.IsTraceEnabled)
+                logger.Trace($"Next news fetch in {dsp.Interval}");
 
-            if (_onlineController == null)
+            if (_newsProxy == null)
             {
-                _logger.Error("Online Controller not initialized, cannot fetch news");
+                logger.Error("Online Controller not initialized, cannot fetch news");
                 return;
             }
 
-            if (_logger.IsDebugEnabled)
-                _logger.Debug("Fetching latest news...");
+            if (logger.IsDebugEnabled)
+                logger.Debug("Fetching latest news...");
 
             var isNewsFetched = false;
             var locale = UILanguage;
@@ -342,7 +125,7 @@ namespace Britetec
                 !UILanguage.Equals(LanguageConstsImpl.LANGUAGE_DE) &&
                 !UILanguage.Equals(LanguageConstsImpl.LANGUAGE_IT))
             {
-                locale = FallbackLanguage;
+                locale = DefaultUILanguage;
             }
 
             for (var tryCounter = 1; !isNewsFetched && tryCounter <= 5; tryCounter++)
@@ -363,29 +146,29 @@ namespace Britetec
                 // 13,000 ms.
                 if (tryCounter > 3)
                 {
-                    locale = FallbackLanguage;
-                    _logger.Warn($"Could not fetch news pipe for UI language {UILanguage}! " +
-                            $"Falling back to language {FallbackLanguage}");
+                    locale = DefaultUILanguage;
+                    logger.Warn($"Could not fetch news pipe for UI language {UILanguage}! " +
+                            $"Falling back to language {DefaultUILanguage}");
                 }
 
                 var delay = (int)((Math.Pow(2, tryCounter - 1) - 1) * 500);
 
                 if (delay > 0)
                 {
-                    if (_logger.IsDebugEnabled)
-                        _logger.Debug("Waiting {0} ms before next fetch try.", delay);
+                    if (logger.IsDebugEnabled)
+                        logger.Debug("Waiting {0} ms before next fetch try.", delay);
 
                     await Task.Delay(delay);
                 }
 
                 try
                 {
-                    var latestNews = await _onlineController.GetAllNews(locale);
+                    var latestNews = await _newsProxy.GetNews(locale);
                     // Getting a null result is treated differently from an exception: it is not
                     // retried.
                     if (latestNews == null)
                     {
-                        _logger.Error("Getting latest news returned null.");
+                        logger.Error("Getting latest news returned null.");
                         // A null result ends the method at once. No further tries are made and
                         // LatestNews stays unchanged.
                         return;
@@ -445,14 +228,14 @@ namespace Britetec
                             }
                             else
                             {
-                                _logger.Warn($"News with id {news.Id} cannot be processed or " +
+                                logger.Warn($"News with id {news.Id} cannot be processed or " +
                                     $"assigned, because of unknown type {news.Type}");
                             }
                         }
                     }
                     catch (Exception any)
                     {
-                        _logger.Error(any, "Processing fetched news failed.");
+                        logger.Error(any, "Processing fetched news failed.");
                     }
 
                     // Checking the order of the news
@@ -470,14 +253,14 @@ namespace Britetec
                             if (dateOfNextNews < nextDate)
                             {
                                 // Order of given news wrong
-                                _logger.Error("News not in proper order (chronological)!");
+                                logger.Error("News not in proper order (chronological)!");
                             }
                             dateOfNextNews = nextDate;
                         }
                     }
                     catch (Exception any)
                     {
-                        _logger.Error(any, "Checking order of news failed.");
+                        logger.Error(any, "Checking order of news failed.");
                     }
 
                     // Inserting changelog at the right position
@@ -525,17 +308,17 @@ namespace Britetec
                     {
                         // The registry value is used only when it comes back as an int. Any other
                         // stored type is ignored.
-                        if (RegistryUserApp?.GetValue(ATConstants.REGISTRY_LAST_READ_NEWS_ID) is int lastId)
+                        if (Registry.CurrentUser.OpenSubKey(Properties.Settings.Default.RegistryPath)?.GetValue(ATConstants.REGISTRY_LAST_READ_NEWS_ID) is int lastId)
                         {
                             try
                             {
                                 _lastReadNewsId = lastId;
-                                if (_logger.IsTraceEnabled)
-                                    _logger.Trace("Last read news id restored: " + _lastReadNewsId);
+                                if (logger.IsTraceEnabled)
+                                    logger.Trace("Last read news id restored: " + _lastReadNewsId);
                             }
                             catch (FormatException)
                             {
-                                _logger.Error("Converting restored last read news id failed! " +
+                                logger.Error("Converting restored last read news id failed! " +
                                               "Restored id: " + lastId);
                             }
                         }
@@ -563,30 +346,30 @@ namespace Britetec
                     // bindings never see the new list without it.
                     LatestNews = fetchedNews;
 
-                    if (_logger.IsDebugEnabled)
+                    if (logger.IsDebugEnabled)
                     {
-                        _logger.Debug("Processed news:");
+                        logger.Debug("Processed news:");
                         foreach (var newsItem in LatestNews)
-                            _logger.Debug(newsItem);
-                        _logger.Debug("End of processed news.");
+                            logger.Debug(newsItem);
+                        logger.Debug("End of processed news.");
                     }
 
                     isNewsFetched = true;
                 }
                 catch (WebException e)
                 {
-                    _logger.Error(e, "Fetching news from WebServer failed!");
+                    logger.Error(e, "Fetching news from WebServer failed!");
                     isNewsFetched = false;
                 }
                 catch (Exception e)
                 {
-                    _logger.Error(e,
+                    logger.Error(e,
                         "Fetching news from WebServer failed because of an unexpected Exception!");
                     isNewsFetched = false;
                 }
 
                 if (!isNewsFetched)
-                    _logger.Info("Fetching latest news in next try.");
+                    logger.Info("Fetching latest news in next try.");
             }
         }
 
@@ -598,8 +381,8 @@ namespace Britetec
                 // is null, awaiting the null task throws NullReferenceException, and the generic
                 // catch below handles it. Any exception skips the remaining steps.
                 await MiddleWareProxy?.ServerMgr?.SendTelemetryAsync(null, null,
-                    nameof(ATNcConstsImpl.BROKER_LOG_OUT_DEVICES_NETWORK_USAGE),
-                    NetworkUsage, _onlineSessionTime.ElapsedMilliseconds, true)!;
+                    "BROKER_LOG_OUT_DEVICES_NETWORK_USAGE",
+                    NetworkUsage, _stopwatch.ElapsedMilliseconds, true)!;
 
                 await MiddleWareProxy?.ServerMgr?.Logout()!;
 
@@ -607,11 +390,11 @@ namespace Britetec
             }
             catch (TaskCanceledException e)
             {
-                _logger.Error(e, "Logging out due to middleware did not respond:");
+                logger.Error(e, "Logging out due to middleware did not respond:");
             }
             catch (Exception f)
             {
-                _logger.Error(f, $"Exception occured while {nameof(LogoutDevicesAsync)}():");
+                logger.Error(f, $"Exception occured while {nameof(LogoutDevicesAsync)}():");
             }
             finally
             {
@@ -619,9 +402,9 @@ namespace Britetec
                 // thread.
                 Dispatcher.Invoke(() =>
         {
-            if (mibMain.Visibility == Visibility.Visible)
+            if (mainWindow.Visibility == Visibility.Visible)
             {
-                loginRectangleGrid.Visibility = Visibility.Collapsed;
+                cdm.Visibility = Visibility.Collapsed;
             }
         });
             }
@@ -629,7 +412,7 @@ namespace Britetec
 
         private async Task WaitAndSearchForBrand(ATBrand brand, CancellationToken token, bool isLastTry)
         {
-            await ATTools.SearchForBrand(Dispatcher, MiddleWareProxy, brand, token, isLastTry, true);
+            await ATTools.LoadBrandLogoAsync(Dispatcher, MiddleWareProxy, brand, token, isLastTry, true);
         }
 
         private List<Tuple<ATBrand, BitmapSource?>> GetBrandLogos(List<ATBrand> knownLatestBrands,
@@ -664,7 +447,7 @@ namespace Britetec
                     }
                     catch (Exception e)
                     {
-                        _logger.Error(e, "Loading cached manufacturer logo for {0} failed.",
+                        logger.Error(e, "Loading cached manufacturer logo for {0} failed.",
                             brand.Name);
                     }
                 }
@@ -679,9 +462,9 @@ namespace Britetec
         {
             // BeginInvoke returns at once. The discarded operation means the caller never waits
             // for the message to appear.
-            _=Dispatcher.BeginInvoke(DispatcherPriority.Normal, new InterlockedAction(() =>
+            _=Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
-                ShowProgressMessage(text);
+                SplashScreen.LoadingStatusMessage = text;
             }));
         }
 
@@ -694,23 +477,23 @@ namespace Britetec
                 // switched to.
                 if (!MiddleWareProxy.IsReady)
                 {
-                    _logger.Info("Not loading EcuSelectionController (Controller not ready)");
+                    logger.Info("Not loading EcuSelectionController (Controller not ready)");
                     return;
                 }
 
-                if (_logger.IsDebugEnabled)
-                    _logger.Debug("{0}", contentArea);
+                if (logger.IsDebugEnabled)
+                    logger.Debug("{0}", _currentPanel);
 
-                if (contentArea != _detectionContentArea)
+                if (_currentPanel != SplashScreen)
                 {
-                    _logger.Info("Not loading EcuSelectionController because other Controller was loaded in" +
+                    logger.Info("Not loading EcuSelectionController because other Controller was loaded in" +
                                     " the meantime");
                     return;
                 }
 
                 // The detection view is shown first so that the panel is in place before the list
                 // is loaded.
-                ShowDetectionView(_detectionView);
+                RenderTarget(EcuSelection);
 
                 EcuSelectionPanel.LoadDecodedVehicleList(vehicleList);
             });
@@ -739,12 +522,12 @@ namespace Britetec
             {
                 if (e.Error != null)
                 {
-                    _logger.Error(e.Error, "Executing detection script of {0} ({1}) failed.",
+                    logger.Error(e.Error, "Executing detection script of {0} ({1}) failed.",
                         brand, scriptName);
                 }
                 else if (e.Cancelled)
                 {
-                    _logger.Warn("Executing detection script of {0} ({1}) was cancelled.",
+                    logger.Warn("Executing detection script of {0} ({1}) was cancelled.",
                         brand, scriptName);
                 }
                 else
@@ -768,5 +551,6 @@ namespace Britetec
         }
 
         #endregion Private methods
+
     }
 }

@@ -22,223 +22,6 @@ namespace Britetec
     {
         private bool _isMaintenanceCheckRunning;
 
-        /// <summary>
-        /// function to capture key down events for complete application
-        /// </summary>
-        private async void MainCanvasKeyDown(object sender, KeyEventArgs e)
-        {
-            switch (e.Key)
-            {
-                // handle back key
-                case Key.Escape:
-                    if (Logger.IsDebugEnabled)
-                    {
-                        Logger.Debug("Key down event: BACKSPACE key pressed");
-                    }
-                    var backClickHandler = new BackClickCallBackHandler(backButton_Click);
-                    // The key is marked handled even when no back callback is registered.
-                    CallBackHandlers.BackClickCallback?.Invoke(backClickHandler);
-                    e.Handled = true;
-                    break;
-
-                //handle enter key
-                case Key.Return:
-                    if (Logger.IsDebugEnabled)
-                    {
-                        Logger.Debug("Key down event: ENTER key pressed");
-                    }
-                    // Enter acts only on the overview page and only when the proxy is ready.
-                    if ((MainFrame.Content == EcmView) && MiddleWareProxy.IsReady)
-                    {
-                        // we are on overview page
-                        RectangleButton_OnClick(sender, e);
-                        e.Handled = true;
-                    }
-                    break;
-
-                // handle space key
-                case Key.Space:
-                    if (MainFrame.Content == LogPanel)
-                    {
-                        // The restart path runs when an unuploaded log exists and either focus is
-                        // already on the restart button or the user answers No. Every other case,
-                        // including a hidden upload button, uploads the last log.
-                        if (LogPanel.UploadButton.IsVisible
-                            && !LogPanel.HasUploadedLastLog
-                            && (Keyboard.FocusedElement.Equals(LogPanel.RestartButton) || MessageBoxResult.No ==
-                            ATMessageBox.ShowMessageBoxDialog(Dispatcher, string.Format(Properties.Resources.RestartDatalogWarningMsg, Environment.NewLine), MessageBoxButton.YesNo)))
-                        {
-                            LogPanel.RestartButton.Focus();
-                            // Left unhandled so the key press keeps routing after focus moves to
-                            // the restart button.
-                            e.Handled = false;
-                        }
-                        else
-                        {
-                            await LogPanel.UploadLastLog();
-                            e.Handled = true;
-                        }
-                    }
-
-                    break;
-
-                default:
-                {
-                    // handle alt + f4 key. disable close when communication is busy
-                    if (Keyboard.Modifiers.HasFlag(ModifierKeys.Alt) && e.Key == Key.System && e.SystemKey == Key.F4)
-                    {
-                        if (!MiddleWareProxy.IsCloseButtonEnabled)
-                        {
-                            Logger.Info("Ignored to close window");
-                            e.Handled = true;
-                        }
-                    }
-                    // handle ctrl + f key
-                    else if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && e.Key == Key.F)
-                    {
-                        // Only enters quick search once; a repeated Ctrl+F while searching is left
-                        // to other handlers.
-                        if (FilesPanel.IsEnabled && !FilesPanel.IsQuickSearch)
-                        {
-                            FilesPanel.IsQuickSearch = true;
-                            FilesPanel.FocusSearch();
-                            e.Handled = true;
-                        }
-                    }
-                    // handle ctrl + h key
-                    else if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && e.Key == Key.H)
-                    {
-                        if (MiddleWareProxy.IsReady)
-                        {
-                            // Click handlers are called directly with null sender and args, so
-                            // they must not rely on either.
-                            ReadEcuMemory_Click(null, null);
-                        }
-                    }
-                    // handle ctrl + l key
-                    else if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && e.Key == Key.L)
-                    {
-                        if (MiddleWareProxy.IsReady)
-                        {
-                            WriteEcuMemory_Click(null, null);
-                        }
-                    }
-                    // handle ctrl + p key
-                    else if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && e.Key == Key.P && MiddleWareProxy.IsReady)
-                    {
-                        Download25CarFile_Click(null, null);
-                    }
-
-                    break;
-                }
-            }
-        }
-
-        private async Task CheckForMaintenance()
-        {
-            // A check already in progress makes later calls return at once; the flag is cleared in
-            // finally so a failed check never blocks the next one.
-            if (_isMaintenanceCheckRunning == true)
-                return;
-            _isMaintenanceCheckRunning = true;
-            try
-            {
-                var maintenance = GrpcClients.maintenanceServiceClient.GetClosestMaintenance(
-                    new GetClosestMaintenanceRequest()).Maintenance;
-
-
-                // The text carries no zone, so it is read as UTC; the start and end shown to the
-                // user are local times.
-                var start = DateTime.Parse($"{maintenance.Date} {maintenance.StartAt}", null, System.Globalization.DateTimeStyles.AssumeUniversal);
-                // DurationMs is scaled to ticks at 10000 per ms, e.g. 90000 ms gives 900000000
-                // ticks, which is 15 minutes.
-                var size = new TimeSpan(maintenance.DurationMs * TimeSpan.TicksPerMillisecond);
-                var end = start.Add(size);
-
-                var startTime = start.ToLocalTime();
-                var endTime = end.ToLocalTime();
-
-                switch (maintenance.Status)
-                {
-                    case MaintenanceStatus.WaitingForStart:
-                    {
-                        // The popup appears only once, but the banner text below is refreshed on
-                        // every check.
-                        if (!_isScheduledMaintenanceMessageShown)
-                        {
-                            ATMessageBox.ShowMessageBox(this, string.Format(Properties.Resources.ScheduledMaintenanceText, startTime, endTime),
-                                Properties.Resources.ScheduledMaintenanceTitle).Show();
-                            _isScheduledMaintenanceMessageShown = true;
-                        }
-
-                        // set visibility of maintenance warning and display time message
-                        ScheduledMaintenanceTextBlock.Text = string.Format(Properties.Resources.ScheduledMaintenanceText, startTime,
-                            endTime);
-                        ScheduledMaintenanceTextBlock.Visibility = Visibility.Visible;
-                    }
-                        break;
-                    case MaintenanceStatus.Running:
-                    {
-                        // The window stays disabled until a check returns a status other than
-                        // WaitingForStart or Running.
-                        IsEnabled = false;
-
-                        // show msg box if it is not yet shown
-                        if (_maintenanceBusyMsgBox == null)
-                        {
-                            _maintenanceBusyMsgBox = ATMessageBox.ShowMessageBox(this, string.Format(Properties.Resources.MaintenanceInProgressText, endTime),
-                                Properties.Resources.MaintenanceInProgressTitle);
-                            _maintenanceBusyMsgBox.Show();
-                        }
-                    }
-                        break;
-                    default:
-                    {
-                        // set visibility of maintenance status in mainwindow to default
-                        ScheduledMaintenanceTextBlock.Text = string.Empty;
-                        ScheduledMaintenanceTextBlock.Visibility = Visibility.Hidden;
-                        IsEnabled = true;
-                        if (_maintenanceBusyMsgBox != null)
-                        {
-                            _maintenanceBusyMsgBox.Dispose();
-                            _maintenanceBusyMsgBox = null;
-                        }
-                        // connect to device if maintenance is not running
-                        MiddleWareProxy.HotPlugEvent -= MiddleWare_OnHotplugEvent;
-                        MiddleWareProxy.HotPlugEvent += MiddleWare_OnHotplugEvent;
-                        if (!MiddleWareProxy.IsConnected)
-                        {
-                            MiddleWareProxy.IsReady = AreRelevantRegistryKeysAvailable();
-                        }
-                    }
-                        break;
-                }
-            }
-            catch (RpcException rpcExc)
-            {
-                // mgc is not running
-                if ((rpcExc.StatusCode == Grpc.Core.StatusCode.NotFound) && rpcExc.Status.Detail.Contains("mgc"))
-                {
-                    if (Logger.IsDebugEnabled == true)
-                    {
-                        Logger.Debug("Ignore error. NOT FOUND received from GetClosestMaintenance");
-                    }
-                }
-                else 
-                {
-                    Logger.Error(rpcExc.Message, "CheckForMaintenance()");
-                }
-            }
-            catch (Exception exception)
-            {
-                Logger.Error(exception, "CheckForMaintenance()");
-            }
-            finally
-            {
-                _isMaintenanceCheckRunning = false;
-            }
-        }
-
         private async Task<bool> ReloadLogoAsync(bool isTheme)
         {
             var middleWareProxy = MiddleWareProxy;
@@ -253,7 +36,7 @@ namespace Britetec
 
                 foreach (var brand in currentBrands)
                 {
-                    var logo = ATTools.LoadImageFromResource(brand.LogoName);
+                    var logo = GetBrandLogos(new List<ATBrand> { brand }, middleWareProxy, isTheme)[0].Item2;
                     brandsWithLogo.Add(new Tuple<ATBrand, BitmapSource>(brand, logo));
                 }
 
@@ -277,7 +60,7 @@ namespace Britetec
                 }
                 else
                 {
-                    await ATTools.UpdateBrandAsync(Dispatcher, middleWareProxy, brandWithLogo.Item1, middleWareProxy.tokenSource.Token, isTheme, false);
+                    await ATTools.LoadBrandLogoAsync(Dispatcher, middleWareProxy, brandWithLogo.Item1, middleWareProxy.tokenSource.Token, isTheme, false);
                 }
             }
 
@@ -294,7 +77,7 @@ namespace Britetec
             }
             catch (Exception exception)
             {
-                Logger.Warn(exception, "Error in disabling invariant ecus");
+                logger.Warn(exception, "Error in disabling invariant ecus");
             }
         }
 
@@ -302,23 +85,23 @@ namespace Britetec
         {
             if (e.Mode.Equals(PowerModes.Suspend))
             {
-                Logger.Info("Going to sleep mode");
+                logger.Info("Going to sleep mode");
                 // Communication is closed before sleep so it can be rebuilt from scratch on
                 // resume.
-                CloseCommunication();
+                MiddleWareProxy.Close();
             }
             else if (e.Mode.Equals(PowerModes.Resume))
             {
-                Logger.Info("Wakeup from sleep mode");
+                logger.Info("Wakeup from sleep mode");
 
                 try
                 {
                     // Throws when the device is not on the bus yet; the catch below treats that as
                     // a normal post-wakeup state.
-                    var tunerAT = new AutotunerInterface(0x1FC9, 0x0083, 0x361E, 0x0001, null);
+                    var tunerAT = new BritetecInterface(0x1FC9, 0x0083, 0x361E, 0x0001, null);
                     var deviceId = tunerAT.GetDeviceId();
 
-                    Logger.Info("Found device on USB bus, ID={0}", deviceId);
+                    logger.Info("Found device on USB bus, ID={0}", deviceId);
 
                     var isNetworkConnectionAvailable = false;
 
@@ -331,9 +114,9 @@ namespace Britetec
 
                         if (waitTime > 0)
                         {
-                            if (Logger.IsDebugEnabled)
+                            if (logger.IsDebugEnabled)
                             {
-                                Logger.Debug("Network is not available, waiting for {0} ms before retry", waitTime);
+                                logger.Debug("Network is not available, waiting for {0} ms before retry", waitTime);
                             }
 
                             await Task.Delay(waitTime);
@@ -348,16 +131,16 @@ namespace Britetec
 
                     if (!isNetworkConnectionAvailable)
                     {
-                        Logger.Info("Cannot connect to mgc. Network is not available");
+                        logger.Info("Cannot connect to mgc. Network is not available");
                     }
 
                     // Connection is started even when the network never came up, so the device is
                     // still served offline.
-                    InitializeConnection();
+                    ReconnectToDevice();
                 }
                 catch (Exception)
                 {
-                    Logger.Info("No device found yet after wakeup from sleep");
+                    logger.Info("No device found yet after wakeup from sleep");
                 }
             }
         }
@@ -370,8 +153,8 @@ namespace Britetec
 
             var isTheme = IsDarkModeEnabled;
 
-            ThemeSwitcher.SwitchTheme(isTheme);
-            ThemeStyle_OnSwitchRequested(Application.Current as App, isTheme);
+            ThemeSwitcher.SetDarkMode(isTheme);
+            LoadWindowImages(Application.Current as App, isTheme);
 
             if (LogPanel.IsVisible)
             {
@@ -379,16 +162,16 @@ namespace Britetec
             }
 
             // This is a hacky way to update binded resources
-            var dynamicThemeTextbox = BindingOperations.GetMultiBindingExpression(ThemeBindableResource1, Control.ForegroundProperty);
+            var dynamicThemeTextbox = BindingOperations.GetMultiBindingExpression(toolBarButton, Control.ForegroundProperty);
             dynamicThemeTextbox?.UpdateTarget();
 
-            var dynamicThemeTextblock = BindingOperations.GetMultiBindingExpression(ThemeBindableResource2, TextBlock.ForegroundProperty);
+            var dynamicThemeTextblock = BindingOperations.GetMultiBindingExpression(toolBarText, TextBlock.ForegroundProperty);
             dynamicThemeTextblock?.UpdateTarget();
 
-            var dynamicThemeTextbox1 = BindingOperations.GetMultiBindingExpression(ThemeBindableResource3, Control.ForegroundProperty);
+            var dynamicThemeTextbox1 = BindingOperations.GetMultiBindingExpression(quickSearchButton, Control.ForegroundProperty);
             dynamicThemeTextbox1?.UpdateTarget();
 
-            var dynamicThemeTextblock1 = BindingOperations.GetMultiBindingExpression(ThemeBindableResource4, TextBlock.ForegroundProperty);
+            var dynamicThemeTextblock1 = BindingOperations.GetMultiBindingExpression(statusText, TextBlock.ForegroundProperty);
             dynamicThemeTextblock1?.UpdateTarget();
 
             if (OperationPanel != null)
@@ -396,52 +179,52 @@ namespace Britetec
                 OperationPanel.InititalizeTimeLineTimer();
             }
 
-            LatestPreparedVehicles.UpdateUi();
+            LatestPreparedVehicles.Update();
 
-            EcmView.MarkSelectedFilesAsChanged();
+            SplashScreen.CreateVehicleTiles();
 
             // write the value in a Windows registry under HKEY_CURRENT_USER registry hive
-            using (var keyDestination = Registry.CurrentUser.CreateSubKey(ATTools.RegistryHeader))
+            using (var keyDestination = Registry.CurrentUser.CreateSubKey(Constants.RegistryPathAutotunerTopLevel))
             {
-                var themeValue = isTheme ? "DarkMode" : "LightMode";
-                keyDestination.SetValue(ATTools.DisableSelectionImages, themeValue, RegistryValueKind.String);
+                var themeValue = isTheme ? Constants.RegistryPathKey_DarkMode_On : Constants.RegistryPathKey_DarkMode_Off;
+                keyDestination.SetValue(Constants.RegistryPathAutotunerTopLevel_DarkMode, themeValue, RegistryValueKind.String);
             }
 
-            if (SelectBrandPage != null && MiddleWareProxy?.EcuList != null)
+            if (EcuSelection != null && MiddleWareProxy?.EcuList != null)
             {
-                var isCustomerMode = await MiddleWareProxy.SwitchEcuListMode(isTheme);
+                var isCustomerMode = await ReloadLogoAsync(isTheme);
 
                 // List views are refreshed only when SwitchEcuListMode returns true.
                 if (isCustomerMode)
                 {
-                    if (FilterFrame.IsVisible)
+                    if (QuickSearchResults.IsVisible)
                     {
-                        FilterFrame.VehicleList.EcuListBox.Items.Refresh();
+                        QuickSearchResults.ResultList.Items.Refresh();
                     }
 
                     // Only the first visible brand view in this order is refreshed.
-                    if (SelectBrandPage.SelectedListBrands.IsVisible)
+                    if (EcuSelection.BrandList.IsVisible)
                     {
-                        SelectBrandPage.SelectedListBrands.Items.Refresh();
+                        EcuSelection.BrandList.Items.Refresh();
                     }
-                    else if (SelectBrandPage.SelectedGridBrands.IsVisible)
+                    else if (EcuSelection.ModelList.IsVisible)
                     {
-                        SelectBrandPage.SelectedGridBrands.Items.Refresh();
+                        EcuSelection.ModelList.Items.Refresh();
                     }
-                    else if (SelectBrandPage.HoverListBrands.IsVisible)
+                    else if (EcuSelection.EngineList.IsVisible)
                     {
-                        SelectBrandPage.HoverListBrands.Items.Refresh();
+                        EcuSelection.EngineList.Items.Refresh();
                     }
-                    else if (SelectBrandPage.HoverGridBrands.IsVisible)
+                    else if (EcuSelection.MethodList.IsVisible)
                     {
-                        SelectBrandPage.HoverGridBrands.Items.Refresh();
+                        EcuSelection.MethodList.Items.Refresh();
                     }
-                    else if (SelectBrandPage.BrandsComboBox.IsVisible)
+                    else if (EcuSelection.VehicleTypeList.IsVisible)
                     {
-                        SelectBrandPage.BrandsComboBox.Items.Refresh();
+                        EcuSelection.VehicleTypeList.Items.Refresh();
                     }
 
-                    SelectBrandPage.UpdateFileOptions();
+                    EcuSelection.RefreshLogos();
                 }
             }
         }
@@ -467,7 +250,7 @@ namespace Britetec
             }
             catch (Exception exception)
             {
-                Logger.Error(exception, "Error in try invariant ecus");
+                logger.Error(exception, "Error in try invariant ecus");
             }
 
             // don't apply older data on mgr switch
@@ -476,13 +259,125 @@ namespace Britetec
                 return;
             }
 
-            if (Logger.IsInfoEnabled)
+            if (logger.IsInfoEnabled)
             {
-                Logger.Info("Invariant ecus feature is {availability} on device #{deviceId}",
+                logger.Info("Invariant ecus feature is {availability} on device #{deviceId}",
                     isInvariantEcusAvailable ? "available" : "unavailable", deviceId);
             }
 
             IsAutoDetectEnabled = isInvariantEcusAvailable;
+        }
+
+        /// <summary>
+        /// function to capture key down events for complete application
+        /// </summary>
+        private async void MainCanvasKeyDown(object sender, KeyEventArgs e)
+        {
+            switch (e.Key)
+            {
+                // handle back key
+                case Key.Escape:
+                    if (logger.IsDebugEnabled)
+                    {
+                        logger.Debug("Key down event: BACKSPACE key pressed");
+                    }
+                    var backClickHandler = new BackClickCallBackHandler(BackClickCallback);
+                    // The key is marked handled even when no back callback is registered.
+                    _backClickEventHandler?.Invoke(backClickHandler);
+                    e.Handled = true;
+                    break;
+
+                //handle enter key
+                case Key.Return:
+                    if (logger.IsDebugEnabled)
+                    {
+                        logger.Debug("Key down event: ENTER key pressed");
+                    }
+                    // Enter acts only on the overview page and only when the proxy is ready.
+                    if ((CurrentPanel() == SplashScreen) && MiddleWareProxy.IsReady)
+                    {
+                        // we are on overview page
+                        ResetEcuSelection_OnClick(sender, e);
+                        e.Handled = true;
+                    }
+                    break;
+
+                // handle space key
+                case Key.Space:
+                    if (CurrentPanel() == LogPanel)
+                    {
+                        // The restart path runs when an unuploaded log exists and either focus is
+                        // already on the restart button or the user answers No. Every other case,
+                        // including a hidden upload button, uploads the last log.
+                        if (LogPanel.UploadButton.IsVisible
+                            && !LogPanel.HasUploadedLastLog
+                            && (Keyboard.FocusedElement.Equals(LogPanel.RestartButton) || MessageBoxResult.No ==
+                            ATMessageBox.Show(Dispatcher, string.Format(Properties.Resources.RestartDatalogWarningMsg, Environment.NewLine), MessageBoxButton.YesNo)))
+                        {
+                            LogPanel.RestartButton.Focus();
+                            // Left unhandled so the key press keeps routing after focus moves to
+                            // the restart button.
+                            e.Handled = false;
+                        }
+                        else
+                        {
+                            await LogPanel.UploadLastLog();
+                            e.Handled = true;
+                        }
+                    }
+
+                    break;
+
+                default:
+                {
+                    // handle alt + f4 key. disable close when communication is busy
+                    if (Keyboard.Modifiers.HasFlag(ModifierKeys.Alt) && e.Key == Key.System && e.SystemKey == Key.F4)
+                    {
+                        if (!MiddleWareProxy.IsCloseButtonEnabled)
+                        {
+                            logger.Info("Ignored to close window");
+                            e.Handled = true;
+                        }
+                    }
+                    // handle ctrl + f key
+                    else if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && e.Key == Key.F)
+                    {
+                        // Only enters quick search once; a repeated Ctrl+F while searching is left
+                        // to other handlers.
+                        if (QuickSearchBar.IsEnabled && !QuickSearchBar.IsQuickSearch)
+                        {
+                            QuickSearchBar.IsQuickSearch = true;
+                            QuickSearchBar.FocusSearchBox();
+                            e.Handled = true;
+                        }
+                    }
+                    // handle ctrl + h key
+                    else if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && e.Key == Key.H)
+                    {
+                        if (MiddleWareProxy.IsReady)
+                        {
+                            // Click handlers are called directly with null sender and args, so
+                            // they must not rely on either.
+                            MnuCANHistory_OnClick(null, null);
+                        }
+                    }
+                    // handle ctrl + l key
+                    else if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && e.Key == Key.L)
+                    {
+                        if (MiddleWareProxy.IsReady)
+                        {
+                            ShowLogPanel(null, null);
+                        }
+                    }
+                    // handle ctrl + p key
+                    else if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && e.Key == Key.P && MiddleWareProxy.IsReady)
+                    {
+                        chlDownloadMiddleWareLogButton(null, null);
+                    }
+
+                    break;
+                }
+            }
         }
     }
 }

@@ -1,10 +1,7 @@
 using Britetec.Controllers;
 using Britetec.Hardware;
-using Britetec.Hardware.ModifiedJ2534;
-using Britetec.Hardware.SwCAN;
 using Britetec.Models;
 using Britetec.Tools;
-using Autotuner.View.Panel.Settings;
 using MaterialDesignThemes.Wpf;
 using MaterialDesignThemes.Wpf.Transitions;
 using Microsoft.Win32;
@@ -42,7 +39,7 @@ namespace Britetec
             DependencyProperty.Register(nameof(DeviceId), typeof(uint), typeof(MainWindow));
 
         private static readonly DependencyProperty MiddleWareProxyProgressBarIsIndeterminate =
-            DependencyProperty.Register(nameof(_MiddleWareProxyProgressBarIsIndeterminate), typeof(bool?), typeof(MainWindow));
+            DependencyProperty.Register(nameof(IsProgressBarIndeterminate), typeof(bool?), typeof(MainWindow));
 
         private static readonly DependencyProperty OnNewsPanelProperty =
             DependencyProperty.Register(nameof(OnNewsPanel), typeof(bool), typeof(MainWindow));
@@ -51,25 +48,25 @@ namespace Britetec
             DependencyProperty.Register(nameof(OnUserSettingsPanel), typeof(bool), typeof(MainWindow));
 
         private static readonly DependencyProperty OnLogPanelProperty =
-            DependencyProperty.Register(nameof(OnLogPanel), typeof(bool), typeof(MainWindow));
+            DependencyProperty.Register("OnLogPanel", typeof(bool), typeof(MainWindow));
 
         private static readonly DependencyProperty NetworkIndicatorsProperty =
-            DependencyProperty.Register(nameof(NetworkIndicators), typeof(NetworkUsageCounter.NetworkUsageBytes), typeof(MainWindow));
+            DependencyProperty.Register(nameof(NetworkUsage), typeof(NetworkUsageCounter.NetworkUsageBytes), typeof(MainWindow));
 
         private static readonly DependencyProperty LatestPreparedVehiclesProperty =
             DependencyProperty.Register(nameof(LatestPreparedVehicles), typeof(LatestVehicleList), typeof(MainWindow));
 
         private static readonly DependencyProperty OnEcuWaitingPanelProperty =
-            DependencyProperty.Register(nameof(OnEcuWaitingPanel), typeof(bool), typeof(MainWindow));
+            DependencyProperty.Register("OnEcuWaitingPanel", typeof(bool), typeof(MainWindow));
 
         private static readonly DependencyProperty OnShopServiceProperty =
-            DependencyProperty.Register(nameof(OnShopService), typeof(bool), typeof(MainWindow));
+            DependencyProperty.Register("OnShopService", typeof(bool), typeof(MainWindow));
 
         private static readonly DependencyProperty DeviceStatusTextProperty =
             DependencyProperty.Register(nameof(DeviceStatusText), typeof(string), typeof(MainWindow));
 
         private static readonly DependencyProperty NewsCollectionProperty =
-            DependencyProperty.Register(nameof(NewsCollection), typeof(System.Collections.ObjectModel.ObservableCollection<AbstractNewsItem>), typeof(MainWindow));
+            DependencyProperty.Register(nameof(LatestNews), typeof(System.Collections.ObjectModel.ObservableCollection<AbstractNewsItem>), typeof(MainWindow));
 
         private static readonly DependencyProperty UnreadNewsProperty =
             DependencyProperty.Register(nameof(UnreadNews), typeof(int), typeof(MainWindow));
@@ -154,7 +151,7 @@ namespace Britetec
         /// Assigning the same panel again does not trigger it.
         /// </summary>
         private static readonly DependencyProperty OperationPanelProperty =
-            DependencyProperty.Register(nameof(OperationPanel), typeof(OperationPanel), typeof(MainWindow), new PropertyMetadata(OnMainOperationPanelSet));
+            DependencyProperty.Register(nameof(OperationPanel), typeof(OperationPanel), typeof(MainWindow), new PropertyMetadata(OnOperationPanelProperty_Changed));
 
         public static readonly DependencyProperty IsSplashScreenWaitingPanelVisibleProperty =
             DependencyProperty.Register(nameof(IsSplashScreenWaitingPanelVisible), typeof(bool), typeof(MainWindow));
@@ -183,6 +180,15 @@ namespace Britetec
         public static readonly DependencyProperty TransitionFadeEffectProperty =
             DependencyProperty.Register(nameof(TransitionFadeEffectProperty), typeof(TransitionEffectBase), typeof(MainWindow));
 
+        private static readonly DependencyProperty IsVoltageVisibleProperty =
+            DependencyProperty.Register(nameof(IsVoltageVisible), typeof(bool), typeof(MainWindow));
+
+        private static readonly DependencyProperty IsCurrentVisibleProperty =
+            DependencyProperty.Register(nameof(IsCurrentVisible), typeof(bool), typeof(MainWindow));
+
+        private static readonly DependencyProperty IsBetaGUIProperty =
+            DependencyProperty.Register(nameof(IsBetaGUI), typeof(bool), typeof(MainWindow));
+
         public static readonly DependencyProperty SnackbarQueueProperty =
             DependencyProperty.Register(nameof(SnackbarQueue), typeof(SnackbarMessageQueue), typeof(MainWindow));
         #endregion
@@ -210,6 +216,18 @@ namespace Britetec
         public static readonly string LOG_FILES_LOG_D_DIRECTORY = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Constants.REL_PATH_LOG_FILE, "log.d");
         public static readonly int LAST_X_DAYS_TO_EXPORT = 7;
         public static readonly int WindowMinimumHeight = 260;
+        /// <summary>
+        /// The language of the web pages the program opens when the user's language has none.
+        /// </summary>
+        public static readonly string DefaultUILanguage = "en";
+        /// <summary>
+        /// The longest path a file chosen to save to may have (the Windows path limit).
+        /// </summary>
+        public static readonly int MaxPathLength = 260;
+        /// <summary>
+        /// Log files of earlier sessions older than this many days are removed.
+        /// </summary>
+        private const int logRetentionDays = 30;
 
         private BackClickEventHandler _backClickEventHandler;
         private Britetec.Controllers.SamProxy _samProxy;
@@ -238,6 +256,13 @@ namespace Britetec
         private double _lastWindowWidth;
         private double _lastWindowHeight;
         private UIElement _previousPanel;
+        private UIElement _currentPanel;
+        private bool _wakeupRefreshCompleted;
+        /// <summary>
+        /// The newest news item read before this start; -1 when none is known.
+        /// </summary>
+        private int _lastReadNewsId = -1;
+        private System.Windows.Threading.DispatcherTimer _newsTimer;
         private UIElement _splashScreen;
         private Britetec.EcuSelection EcuSelection;
         private SlaveFilesPanel SlaveFilesPanel;
@@ -320,7 +345,7 @@ namespace Britetec
             
             // The handler is attached to the application, not the window, so it stays active for
             // the application's lifetime.
-            Application.Current.DispatcherUnhandledException += MainWindow_DispatcherUnhandledException;
+            Application.Current.DispatcherUnhandledException += App_OnDispatcherUnhandledException;
             
             // The code below dereferences currentApp without a null check, so the running
             // application must be an App.
@@ -369,7 +394,7 @@ namespace Britetec
             // concurrent connections.
             ServicePointManager.DefaultConnectionLimit = 200;
 
-            MiddleWareProxy.PropertyChanged += MainWindow_PropertyChanged;
+            MiddleWareProxy.PropertyChanged += OnMiddleWareProxyPropertyChanged;
             MiddleWareProxy.EcuListUpdated += MiddleWareProxy_EcuListUpdated;
 
             _authServerBaseUri = Britetec.Properties.Settings.Default.AuthenticationUri;
@@ -386,8 +411,8 @@ namespace Britetec
 
             // EcuSelection must exist before QuickSearchResults and the splash screen, which both
             // receive it.
-            EcuSelection = new Britetec.EcuSelection(this, MiddleWareProxy, new BackClickCallBackHandler(BackClickCallBack));
-            EcuSelection.RegisterForATEcuSelectedEvent(MainWindow_ATEcuSelected);
+            EcuSelection = new Britetec.EcuSelection(this, MiddleWareProxy, new BackClickCallBackHandler(BackClickCallback));
+            EcuSelection.RegisterForATEcuSelectedEvent(RenderPanelBasedOnProtocol);
 
             SlaveFilesPanel = new SlaveFilesPanel(this, MiddleWareProxy);
 
@@ -398,12 +423,11 @@ namespace Britetec
             //Adding Errorcode panel
             DTCPanel = new DTCPanel(this, MiddleWareProxy);
             LogPanel = new LogPanel(this, MiddleWareProxy);
-            LogPanel.RegisterForLogCopiedToClipboardEvent(MainWindow_LogCopiedToClipboard);
 
             //Data for QuickSearch Results
             QuickSearchResults = new View.Panel.QuickSearchResults(this, EcuSelection);
 
-            QuickSearchResults.RegisterForAggregatedProtocolSelectedEvent(QuickSearchResults_AggregatedProtocolSelectedEvent);
+            QuickSearchResults.RegisterForAggregatedProtocolSelectedEvent(protocol => RenderPreviousTarget(protocol, null, null));
 
             _authenticationOnGoing = false;
 
@@ -437,7 +461,7 @@ namespace Britetec
             if ((Application.Current as App).DevelopmentMode)
             {
                 IsOperatorMode = true;
-                LogPanel_LogLevelDevelopmentRadioButton_Checked((Application.Current as App).DevelopmentMode);
+                chkChangeModeInternal((Application.Current as App).DevelopmentMode);
             }
 
             // Delete temporally generated Files
@@ -463,13 +487,13 @@ namespace Britetec
 
             // Styling
             AreAnimationsDisabled = currentApp.DisableAnimations;
-            ManageAnimationsIcon(AreAnimationsDisabled);
+            SetAnimationIcons(AreAnimationsDisabled);
             // The theme is switched to dark or light before the changed colors are loaded, because
             // MainWindow_LoadChangedColors receives the same flag.
             IsDarkModeEnabled = currentApp.EnableDarkMode;
             ThemeSwitcher.SetDarkMode(IsDarkModeEnabled);
-            ManageEnableDarkModeIcon(IsDarkModeEnabled);
-            MainWindow_LoadChangedColors(currentApp, IsDarkModeEnabled);
+            SetThemeIcons(IsDarkModeEnabled);
+            LoadWindowImages(currentApp, IsDarkModeEnabled);
             if (!currentApp.CheckCustomColors())
             {
                 // The custom-color failure is recorded through the same de-duplicated list as
@@ -478,16 +502,16 @@ namespace Britetec
             }
 
             // Styling: QuickSearch
-            QuickSearchBar.RegisterForQuickSearchStartedEvent(QuickSearchStarted);
-            QuickSearchBar.RegisterForSavePreviousPanel(SavePreviousPanelOnQuickSearchBar);
-            QuickSearchBar.RegisterForQuickSearchTextChangedEvent(QuickSearchTextChanged);
+            QuickSearchBar.RegisterForQuickSearchStartedEvent(HanldeImmediateQuerySearch);
+            QuickSearchBar.RegisterForSavePreviousPanel(InitializeState);
+            QuickSearchBar.RegisterForQuickSearchTextChangedEvent(QuickSearchResults.Search);
 
             SplashScreen.CustomThemeLoaded = true;
             SplashScreen.EcuSelectionP = EcuSelection;
 
             // Selections made on the splash screen and in EcuSelection both arrive in
             // MainWindow_ATEcuSelected.
-            SplashScreen.RegisterForATEcuSelectedEvent(MainWindow_ATEcuSelected);
+            SplashScreen.AddEcuSelectionHandler(RenderPanelBasedOnProtocol);
 
             this._stopwatch = Stopwatch.StartNew();
 
@@ -509,7 +533,7 @@ namespace Britetec
                 Britetec.OperationPanel.SuccessSoundPlayer.Open(new Uri("Resources/success.mp3", UriKind.Relative));
                 Britetec.OperationPanel.SuccessSoundPlayer.IsMuted = false;
                 Britetec.OperationPanel.IsSuccessSoundLoaded = true;
-                Britetec.OperationPanel.SuccessSoundPlayer.MediaFailed += MainWindow_MediaFailed;
+                Britetec.OperationPanel.SuccessSoundPlayer.MediaFailed += SuccessSound_OnMediaFailed;
             }
             if (Britetec.OperationPanel.FailureSoundPlayer == null)
             {
@@ -521,7 +545,7 @@ namespace Britetec
                 Britetec.OperationPanel.FailureSoundPlayer.Open(new Uri("Resources/failure.mp3", UriKind.Relative));
                 Britetec.OperationPanel.FailureSoundPlayer.IsMuted = false;
                 Britetec.OperationPanel.IsFailureSoundLoaded = true;
-                Britetec.OperationPanel.FailureSoundPlayer.MediaFailed += FailureSoundPlayer_MediaFailed;
+                Britetec.OperationPanel.FailureSoundPlayer.MediaFailed += FailureSound_OnMediaFailed;
             }
 
             // If the key or the value is missing, IsSoundMuted keeps its default of false and the
@@ -570,9 +594,6 @@ namespace Britetec
                     }
                 }
             }
-
-            // Check firmware paths
-            CheckFirmwarePaths();
         }
 
 
@@ -788,6 +809,16 @@ namespace Britetec
             get { return (bool)GetValue(IsSupportAvailableProperty); }
             set { ATTools.InvokeOnDispatcher(this.Dispatcher, () => SetValue(IsSupportAvailableProperty, value)); }
         }
+
+        /// <summary>
+        /// The settings panel's account, settings and help buttons: the account server's page, the
+        /// settings panel, the online help.
+        /// </summary>
+        public void ShowProfilePage() => Process.Start(Britetec.Properties.Settings.Default.AuthenticationUri);
+
+        public void ShowSettingsPage() => RenderTarget(UserSettingsPanel);
+
+        public void ShowHelpPage() => Process.Start(HelpServerBaseUri);
 
         public bool OnUserSettingsPanel
         {

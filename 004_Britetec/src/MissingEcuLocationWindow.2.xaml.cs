@@ -74,7 +74,7 @@ namespace Britetec
                 controller.Ready -= OnReady;
             }
             (Owner as MainWindow)!.cdm.Visibility = Visibility.Hidden;
-            (Application.Current.MainWindow as MainWindow)!.DetailsPanel.Reset();
+            (Application.Current.MainWindow as MainWindow)!.Activate();
         }
 
         private void OnVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)

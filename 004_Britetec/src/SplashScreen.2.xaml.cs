@@ -1,5 +1,4 @@
 using Britetec.Controllers;
-using Britetec.Dialogs;
 using Britetec.Models;
 using Britetec.Tools;
 using MaterialDesignThemes.Wpf.Transitions;
@@ -15,8 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using NLog;
-using Britetec.Controllers.Utils;
-using Britetec.Tools.CollectionControl;
 using Britetec.Properties;
 using Britetec.Hardware;
 
@@ -47,10 +44,10 @@ namespace Britetec
             {
                 switch (MiddleWareProxy.DeviceMode)
                 {
-                    case AutotunerInterface.DeviceMode.Unknown:
+                    case BritetecInterface.DeviceMode.None:
                         LoadingStatusMessage = Properties.Resources.Initializing;
                         break;
-                    case AutotunerInterface.DeviceMode.Unsupported:
+                    case BritetecInterface.DeviceMode.Disconnected:
                         LoadingStatusMessage = Properties.Resources.ConnectDevice;
                         break;
                     default:
@@ -125,7 +122,7 @@ namespace Britetec
                 catch (Exception ex)
                 {
                     Logger.Error(ex, "Failed to set large custom logo `" + filename + "` as main logo");
-                    _mainWindow.ShowErrorMessage(string.Format(Properties.Resources.ErrorLargeLogoNotLoaded, Properties.Resources.CustomLargeImageCannotBeLoaded, Environment.NewLine, Properties.Resources.CustomerAdminPage));
+                    _mainWindow.AddLastCheckedSwFile(string.Format(Properties.Resources.ErrorLargeLogoNotLoaded, Properties.Resources.CustomLargeImageCannotBeLoaded, Environment.NewLine, Properties.Resources.CustomerAdminPage));
 
                     Logger.Info("Cleaning up custom large logo `" + filename + "`");
                     SplashLogo.Source = FindResource("AutoTuner") as DrawingImage;
@@ -189,6 +186,10 @@ namespace Britetec
 
         #region fields
         private CancellationTokenSource CancellationTokenSource;
+        /// <summary>
+        /// The splash screen's id while it holds the main window's panel area (PanelDispatcherStates).
+        /// </summary>
+        public const int SplashPanelDispatcherId = 1;
         #endregion
 
         #region properties
@@ -212,7 +213,7 @@ namespace Britetec
         {
             set
             {
-                Dispatcher.SafeInvoke(() => SetValue(LoadingStatusMessageProperty, value));
+                ATTools.InvokeOnDispatcher(Dispatcher, () => SetValue(LoadingStatusMessageProperty, value));
             }
         }
 
@@ -255,7 +256,7 @@ namespace Britetec
             // Detaches the click handlers and clears the grid first, so the same tile instances
             // are never added twice or subscribed twice.
             UpdateVehicleTiles();
-            for (int i = 0; i < _mainWindow.LatestPreparedVehicles.Count; i++)
+            for (int i = 0; i < _mainWindow.LatestPreparedVehicles.Count(); i++)
             {
                 ATVehicleTile vt = _mainWindow.LatestPreparedVehicles[i];
                 vt.Click += OnVehicleTileClick;
@@ -323,7 +324,7 @@ namespace Britetec
                 BtnConnectReading.Focus();
                 System.Windows.Input.Keyboard.Focus(BtnConnectReading);
                 UpdateVehicleTiles();
-                for (int i = 0; i < _mainWindow.LatestPreparedVehicles.Count; i++)
+                for (int i = 0; i < _mainWindow.LatestPreparedVehicles.Count(); i++)
                 {
                     ATVehicleTile vt = _mainWindow.LatestPreparedVehicles[i];
                     vt.Click += OnVehicleTileClick;
@@ -351,7 +352,7 @@ namespace Britetec
             EcuSelectionP.SelectionUsage = "last modified vehicle";
             // Clears the support-request query so that it does not carry over into the preselected
             // vehicle.
-            _mainWindow.CreateSupportRequestWindow.LatestQuery = String.Empty;
+            _mainWindow.QuickSearchBar.LatestQuery = String.Empty;
 
             if (vt != null && _Handler != null)
             {
@@ -362,11 +363,11 @@ namespace Britetec
                 protocol = vt.VehicleModel;
                 // Clearing every level first forces each combo box to repopulate in order: type,
                 // then brand, then model, then engine, then method.
-                EcuSelectionP.CbZeilen.SelectedItem = null;
-                EcuSelectionP.CbHerstellerGroups.SelectedItem = null;
-                EcuSelectionP.CbModell.SelectedItem = null;
-                EcuSelectionP.CbMotor.SelectedItem = null;
-                EcuSelectionP.CbMethode.SelectedItem = null;
+                EcuSelectionP.VehicleTypeList.SelectedItem = null;
+                EcuSelectionP.BrandList.SelectedItem = null;
+                EcuSelectionP.ModelList.SelectedItem = null;
+                EcuSelectionP.EngineList.SelectedItem = null;
+                EcuSelectionP.MethodList.SelectedItem = null;
 
                 _mainWindow.VehicleTypeSelectionCompleted = true;
                 var vtype = new ATVehicleType { Type = protocol.Brand.VehicleType };
@@ -377,20 +378,20 @@ namespace Britetec
                 // filled. If the item never shows up, the loop does not end.
                 while (!isCorrectValue)
                 {
-                    EcuSelectionP.CbZeilen.UpdateLayout();
+                    EcuSelectionP.VehicleTypeList.UpdateLayout();
                     vtype = new ATVehicleType { Type = protocol.Brand.VehicleType };
-                    EcuSelectionP.CbZeilen.SelectedItem = vtype;
-                    EcuSelectionP.CbZeilen.UpdateLayout();
+                    EcuSelectionP.VehicleTypeList.SelectedItem = vtype;
+                    EcuSelectionP.VehicleTypeList.UpdateLayout();
 
-                    var tmpType = EcuSelectionP.CbZeilen.SelectedItem;
+                    var tmpType = EcuSelectionP.VehicleTypeList.SelectedItem;
                     if (tmpType != null && vtype.Equals(tmpType))
                     {
-                        EcuSelectionP.CbZeilen.ScrollIntoView(vtype);
+                        EcuSelectionP.VehicleTypeList.ScrollIntoView(vtype);
                         isCorrectValue = true;
                     }
                     else
                     {
-                        EcuSelectionP.ShowLoadingScreen(protocol.Ecu.IsTCU, EcuSelectionP.CbZeilen);
+                        EcuSelectionP.ApplyItemPanelState(protocol.Ecu.IsTCU, EcuSelectionP.VehicleTypeList);
                     }
                 }
 
@@ -398,16 +399,16 @@ namespace Britetec
                 bool isCorrectValue2 = false;
                 while (!isCorrectValue2)
                 {
-                    EcuSelectionP.CbHerstellerGroups.SelectedItem = protocol.Brand;
-                    var obj = EcuSelectionP.CbHerstellerGroups.SelectedItem;
+                    EcuSelectionP.BrandList.SelectedItem = protocol.Brand;
+                    var obj = EcuSelectionP.BrandList.SelectedItem;
                     if (obj != null && protocol.Brand.Equals(obj))
                     {
-                        EcuSelectionP.CbHerstellerGroups.ScrollIntoView(protocol.Brand);
+                        EcuSelectionP.BrandList.ScrollIntoView(protocol.Brand);
                         isCorrectValue2 = true;
                     }
                     else
                     {
-                        EcuSelectionP.ShowLoadingScreen(protocol.Ecu.IsTCU, EcuSelectionP.CbHerstellerGroups);
+                        EcuSelectionP.ApplyItemPanelState(protocol.Ecu.IsTCU, EcuSelectionP.BrandList);
                     }
                 }
 
@@ -415,25 +416,25 @@ namespace Britetec
                 bool isCorrectValue3 = false;
                 while (!isCorrectValue3)
                 {
-                    EcuSelectionP.CbModell.SelectedItem = protocol.Model;
-                    var obj2 = EcuSelectionP.CbModell.SelectedItem;
+                    EcuSelectionP.ModelList.SelectedItem = protocol.Model;
+                    var obj2 = EcuSelectionP.ModelList.SelectedItem;
                     if (obj2 != null && protocol.Model.Equals(obj2))
                     {
-                        EcuSelectionP.CbModell.ScrollIntoView(protocol.Model);
+                        EcuSelectionP.ModelList.ScrollIntoView(protocol.Model);
                         isCorrectValue3 = true;
                     }
                     else
                     {
-                        EcuSelectionP.ShowLoadingScreen(protocol.Ecu.IsTCU, EcuSelectionP.CbModell);
+                        EcuSelectionP.ApplyItemPanelState(protocol.Ecu.IsTCU, EcuSelectionP.ModelList);
                     }
                 }
 
                 _mainWindow.EngineSelectionCompleted = true;
                 // The engine box is filled with aggregated protocols rather than engines, so this
                 // waits once before the search below.
-                if (EcuSelectionP.CbMotor.Items.Count == 0)
+                if (EcuSelectionP.EngineList.Items.Count == 0)
                 {
-                    EcuSelectionP.ShowLoadingScreen(protocol.Ecu.IsTCU, null);
+                    EcuSelectionP.ApplyItemPanelState(protocol.Ecu.IsTCU, null);
                 }
 
                 // searching for the aggregated protocol that contains our protocol
@@ -452,39 +453,39 @@ namespace Britetec
                             (itproto.Methods.Contains(protocol.Method))
                             )
                         {
-                            EcuSelectionP.CbMotor.SelectedItem = itproto;
+                            EcuSelectionP.EngineList.SelectedItem = itproto;
                             break;
                         }
                     }
-                    var tmpAggregatedProtocol = (AggregatedProtocol)EcuSelectionP.CbMotor.SelectedItem;
+                    var tmpAggregatedProtocol = (AggregatedProtocol)EcuSelectionP.EngineList.SelectedItem;
                     if (tmpAggregatedProtocol != null && protocol.Engine.Equals(tmpAggregatedProtocol.Engine))
                     {
-                        EcuSelectionP.CbMotor.ScrollIntoView(protocol.Engine);
+                        EcuSelectionP.EngineList.ScrollIntoView(protocol.Engine);
                         isCorrectValue4 = true;
                     }
                     else
                     {
-                        EcuSelectionP.ShowLoadingScreen(protocol.Ecu.IsTCU, EcuSelectionP.CbMotor);
+                        EcuSelectionP.ApplyItemPanelState(protocol.Ecu.IsTCU, EcuSelectionP.EngineList);
                     }
                 }
 
                 // Clearing the method selection first lets the assignment below raise a selection
                 // change even when the same method was already selected.
-                EcuSelectionP.CbMethode.UnselectAll();
+                EcuSelectionP.MethodList.UnselectAll();
                 _mainWindow.MethodSelectionCompleted = true;
                 bool isCorrectValue5 = false;
                 while (!isCorrectValue5)
                 {
-                    EcuSelectionP.CbMethode.SelectedItem = protocol.Method;
-                    var obj3 = EcuSelectionP.CbMethode.SelectedItem;
+                    EcuSelectionP.MethodList.SelectedItem = protocol.Method;
+                    var obj3 = EcuSelectionP.MethodList.SelectedItem;
                     if (obj3 != null && protocol.Method.Equals(obj3))
                     {
-                        EcuSelectionP.CbMethode.ScrollIntoView(protocol.Method);
+                        EcuSelectionP.MethodList.ScrollIntoView(protocol.Method);
                         isCorrectValue5 = true;
                     }
                     else
                     {
-                        EcuSelectionP.ShowLoadingScreen(protocol.Ecu.IsTCU, EcuSelectionP.CbMethode);
+                        EcuSelectionP.ApplyItemPanelState(protocol.Ecu.IsTCU, EcuSelectionP.MethodList);
                     }
                 }
             }
@@ -513,7 +514,7 @@ namespace Britetec
         /// </summary>
         public async void CheckOfflineAvailable()
         {
-            HasOfflineEcuList = _mainWindow.CheckLocalEcuListAvailable();
+            HasOfflineEcuList = _mainWindow.HasOfflineEcuList();
 
             if (!_mainWindow.IsOfflineEcuListLoaded)
             {
@@ -533,7 +534,7 @@ namespace Britetec
                     {
                         if (localEcuList != null)
                         {
-                            _mainWindow.SetEcuListAndErrorMessage(localEcuList, error);
+                            _mainWindow.SetOfflineEcuList(localEcuList, error);
                             IsOfflineAvailable = true;
                         }
                         else
@@ -564,6 +565,6 @@ namespace Britetec
             _mainWindow.IsSplashScreenVisible = (bool?)args.NewValue ?? false;
         }
 
-        private (ATEcuList localEcuList, string error) GetLocalEcuList() => _mainWindow.GetLocalEcuList();
+        private (ATEcuList localEcuList, string error) GetLocalEcuList() => _mainWindow.LoadOfflineEcuList();
     }
 }

@@ -86,7 +86,7 @@ namespace Britetec
         MCs.Ready -= MwProxyReadyHandler;
         }
       (Owner as MainWindow).cdm.Visibility = Visibility.Collapsed;
-      (Application.Current.MainWindow as MainWindow).DetailsPanel.Reset();
+      (Application.Current.MainWindow as MainWindow).Activate();
       }
 
     private void ClickHandlerExit(object sender, RoutedEventArgs e)

@@ -54,7 +54,7 @@ namespace Britetec
 
             // ReSharper disable once PossibleNullReferenceException
             ((UIElement)(Owner as MainWindow).cdm).Visibility = Visibility.Collapsed;
-            (Application.Current.MainWindow as MainWindow).UpdateGraphs();
+            (Application.Current.MainWindow as MainWindow).Activate();
         }
 
         /// <summary>

@@ -11,5 +11,15 @@ namespace MaterialDesignThemes.Wpf
         {
             DefaultStyleKeyProperty.OverrideMetadata(typeof(Card), new FrameworkPropertyMetadata(typeof(Card)));
         }
+
+        public static readonly DependencyProperty UniformCornerRadiusProperty =
+            DependencyProperty.Register(nameof(UniformCornerRadius), typeof(double), typeof(Card), new FrameworkPropertyMetadata(2.0));
+
+        /// <summary>The radius of the background's four corners.</summary>
+        public double UniformCornerRadius
+        {
+            get => (double)GetValue(UniformCornerRadiusProperty);
+            set => SetValue(UniformCornerRadiusProperty, value);
+        }
     }
 }

@@ -14,7 +14,9 @@ namespace Britetec.Hardware.Exceptions
             CMD_STATUS_OPERATION_FAILED = 2,
             DataNotAvailable = 3,
             DEVICE_COMMUNICATION_ERROR = 4,
-            ERROR_COMMUNICATION_ECU = 14
+            ERROR_COMMUNICATION_ECU = 14,
+            /// <summary>The bundle the program runs with doesn't support this device.</summary>
+            UnknownDevice = 170
         }
 
         public InterfaceCommandException(byte command, ErrorCode code, string message) : base(message)

@@ -363,7 +363,7 @@ namespace Britetec.Controllers
                             ATTools.InvokeOnDispatcher(_parent.Dispatcher, () =>
                             {
                                 opPanel.Opacity = 1;
-                                _parent.DispatcherCapture(opPanel);
+                                _parent.RenderTarget(opPanel);
                                 exporter.ExportTelemetryScreenShot();
                             });
                         }

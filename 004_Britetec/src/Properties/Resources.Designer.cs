@@ -6655,5 +6655,302 @@ namespace Britetec.Properties {
                 return ResourceManager.GetString("CancelledOperation", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Select an ECU before choosing this operation..
+        /// </summary>
+        public static string SelectEcuHintEcuOperation {
+            get {
+                return ResourceManager.GetString("SelectEcuHintEcuOperation", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Execute download.
+        /// </summary>
+        public static string ClickedExecuteDownload {
+            get {
+                return ResourceManager.GetString("ClickedExecuteDownload", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Execute identification.
+        /// </summary>
+        public static string ClickedExecuteIdentify {
+            get {
+                return ResourceManager.GetString("ClickedExecuteIdentify", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Execute silent download.
+        /// </summary>
+        public static string ClickedExecuteSilentDownload {
+            get {
+                return ResourceManager.GetString("ClickedExecuteSilentDownload", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Execute silent upload.
+        /// </summary>
+        public static string ClickedExecuteSilentUpload {
+            get {
+                return ResourceManager.GetString("ClickedExecuteSilentUpload", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Execute upload.
+        /// </summary>
+        public static string ClickedExecuteUpload {
+            get {
+                return ResourceManager.GetString("ClickedExecuteUpload", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Verify.
+        /// </summary>
+        public static string Verify {
+            get {
+                return ResourceManager.GetString("Verify", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to custom_ico.ico.
+        /// </summary>
+        public static string CustomIconFilename {
+            get {
+                return ResourceManager.GetString("CustomIconFilename", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to custom.png.
+        /// </summary>
+        public static string CustomLogoFilename {
+            get {
+                return ResourceManager.GetString("CustomLogoFilename", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to custom_demo.png.
+        /// </summary>
+        public static string CustomDemoLogoFilename {
+            get {
+                return ResourceManager.GetString("CustomDemoLogoFilename", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The debug log was saved..
+        /// </summary>
+        public static string DebugLogCreated {
+            get {
+                return ResourceManager.GetString("DebugLogCreated", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to {0}{1}{2}.
+        /// </summary>
+        public static string ErrorLargeLogoNotLoaded {
+            get {
+                return ResourceManager.GetString("ErrorLargeLogoNotLoaded", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Autotuner_Logs_{0}.
+        /// </summary>
+        public static string LogFileName {
+            get {
+                return ResourceManager.GetString("LogFileName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to {0}|{1} (*.*)|*.*.
+        /// </summary>
+        public static string ZipFiles {
+            get {
+                return ResourceManager.GetString("ZipFiles", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to ZIP archives (*.zip)|*.zip.
+        /// </summary>
+        public static string Zip {
+            get {
+                return ResourceManager.GetString("Zip", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The script could not be compiled: {0}.
+        /// </summary>
+        public static string LuaCannotBeCompiled {
+            get {
+                return ResourceManager.GetString("LuaCannotBeCompiled", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to base year.
+        /// </summary>
+        public static string MinimalBase {
+            get {
+                return ResourceManager.GetString("MinimalBase", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to production year.
+        /// </summary>
+        public static string MinimalProd {
+            get {
+                return ResourceManager.GetString("MinimalProd", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Open a script.
+        /// </summary>
+        public static string OpenScriptDialogTitle {
+            get {
+                return ResourceManager.GetString("OpenScriptDialogTitle", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Please select a vehicle before starting an operation..
+        /// </summary>
+        public static string PleaseSelectBeforeAnOperation {
+            get {
+                return ResourceManager.GetString("PleaseSelectBeforeAnOperation", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to SOFTWARE\EVTADOR\EVTADOR.Autotuner\.
+        /// </summary>
+        public static string RegistryPath {
+            get {
+                return ResourceManager.GetString("RegistryPath", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to ignore_outdated_os.
+        /// </summary>
+        public static string RegistryValue {
+            get {
+                return ResourceManager.GetString("RegistryValue", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Decoded vehicles.
+        /// </summary>
+        public static string ResultYearDefault {
+            get {
+                return ResourceManager.GetString("ResultYearDefault", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Decoded vehicles of the base year.
+        /// </summary>
+        public static string ResultYearMinimal {
+            get {
+                return ResourceManager.GetString("ResultYearMinimal", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Decoded vehicles of the production year.
+        /// </summary>
+        public static string ResultYearExtended {
+            get {
+                return ResourceManager.GetString("ResultYearExtended", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Decoded vehicles of the base and production years.
+        /// </summary>
+        public static string ResultYearCombined {
+            get {
+                return ResourceManager.GetString("ResultYearCombined", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Refreshing the latest prepared vehicles ({0})..
+        /// </summary>
+        public static string TriggeringStartupMessage {
+            get {
+                return ResourceManager.GetString("TriggeringStartupMessage", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Asking the vehicle database server..
+        /// </summary>
+        public static string TryingDatabaseServer {
+            get {
+                return ResourceManager.GetString("TryingDatabaseServer", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Select the bootloader update.
+        /// </summary>
+        public static string UpdateSelectBootloader {
+            get {
+                return ResourceManager.GetString("UpdateSelectBootloader", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Bootloader files (*.bin)|*.bin|All files (*.*)|*.*.
+        /// </summary>
+        public static string UpdateBootloaderFilter {
+            get {
+                return ResourceManager.GetString("UpdateBootloaderFilter", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Select the firmware update.
+        /// </summary>
+        public static string UpdateSelectFirmware {
+            get {
+                return ResourceManager.GetString("UpdateSelectFirmware", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Firmware files (*.bin)|*.bin|All files (*.*)|*.*.
+        /// </summary>
+        public static string UpdateFirmwareFilter {
+            get {
+                return ResourceManager.GetString("UpdateFirmwareFilter", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The interface could not be updated. {0}: {1}.
+        /// </summary>
+        public static string UpgradeError {
+            get {
+                return ResourceManager.GetString("UpgradeError", resourceCulture);
+            }
+        }
     }
 }
