@@ -413,7 +413,7 @@ namespace Britetec
 
 					logger.Info(@"Loading default image .\Images\MainWindow_Icon64x64_transparent.png as application icon.");
 
-					var icon = BitmapFrame.Create(new Uri(@"./Images/MainWindow_Icon64x64.png"));
+					var icon = BitmapFrame.Create(new Uri(@"pack://application:,,,/Images/MainWindow_Icon64x64.png"));
 					this.Icon = icon;
 				}
 			}
@@ -424,7 +424,7 @@ namespace Britetec
 					logger.Debug("Custom window icon does not exists. Use default icon.");
 				}
 
-				var icon = BitmapFrame.Create(new Uri(@"./Images/MainWindow_Icon64x64.png"));
+				var icon = BitmapFrame.Create(new Uri(@"pack://application:,,,/Images/MainWindow_Icon64x64.png"));
 				this.Icon = icon;
 			}
 			

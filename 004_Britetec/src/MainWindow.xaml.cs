@@ -519,6 +519,7 @@ namespace Britetec
 
             // Each snackbar message is shown for 1000 ms.
             SnackbarQueue = new SnackbarMessageQueue(TimeSpan.FromMilliseconds(1000));
+            snackbar.MessageQueue = SnackbarQueue;
 
             // The sound players are static, so they are created once per process, and a second
             // MainWindow reuses them. Each player is opened while muted and unmuted only after
