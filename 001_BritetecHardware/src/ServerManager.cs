@@ -103,14 +103,30 @@ namespace Britetec.Hardware
         /// </summary>
         private async Task<MiddlewareReply> RequestAsync(string method, string path, Dictionary<string, string> parameters, byte[] body = null, TimeSpan? timeout = null)
         {
+            return EnsureSuccess(await SendAsync(method, path, parameters, body, timeout), path);
+        }
+
+        private static MiddlewareReply EnsureSuccess(MiddlewareReply reply, string path)
+        {
+            if (reply.StatusCode == HttpStatusCode.Conflict)
+                throw new InvalidClientIpServerError();
+            if ((int)reply.StatusCode < 200 || (int)reply.StatusCode > 299)
+            {
+                Logger.Error("Server answered {Status} to {Path}: {Reply}", (int)reply.StatusCode, path, reply.Text);
+                throw new ServerError(reply.StatusCode);
+            }
+            return reply;
+        }
+
+        private async Task<MiddlewareReply> SendAsync(string method, string path, Dictionary<string, string> parameters, byte[] body, TimeSpan? timeout)
+        {
             CancellationTokenSource cancellation = mRequestsCancellation;
             using (var timeoutSource = new CancellationTokenSource(timeout ?? DefaultTimeout))
             using (var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellation.Token, timeoutSource.Token))
             {
-                MiddlewareReply reply;
                 try
                 {
-                    reply = await mServer.SendAsync(method, path, parameters, body, linked.Token);
+                    return await mServer.SendAsync(method, path, parameters, body, linked.Token);
                 }
                 catch (OperationCanceledException ex)
                 {
@@ -118,15 +134,6 @@ namespace Britetec.Hardware
                         throw new ServerRequestCancelledException(string.Format("Request {0} cancelled", path), ex);
                     throw new ServerRequestTimeoutException(string.Format("Request {0} timed out", path), ex);
                 }
-
-                if (reply.StatusCode == HttpStatusCode.Conflict)
-                    throw new InvalidClientIpServerError();
-                if ((int)reply.StatusCode < 200 || (int)reply.StatusCode > 299)
-                {
-                    Logger.Error("Server answered {Status} to {Path}: {Reply}", (int)reply.StatusCode, path, reply.Text);
-                    throw new ServerError(reply.StatusCode);
-                }
-                return reply;
             }
         }
 
@@ -345,10 +352,19 @@ namespace Britetec.Hardware
 
         #region Device and account
 
-        /// <summary>The server's answer to the device's unlock challenge.</summary>
+        /// <summary>
+        /// The server's answer to the device's unlock challenge. A refusal (403) is UnlockException
+        /// with the server's message, which the program shows.
+        /// </summary>
         public async Task<byte[]> ProcessUnlockChallengeAsync(byte[] challenge)
         {
-            return (await RequestAsync("POST", "v1/devices/unlock", GetDefaultParameters(), challenge)).Content;
+            MiddlewareReply reply = await SendAsync("POST", "v1/devices/unlock", GetDefaultParameters(), challenge, null);
+            if (reply.StatusCode == HttpStatusCode.Forbidden)
+            {
+                Logger.Error("Unlock refused: {Reply}", reply.Text);
+                throw new UnlockException((string)JObject.Parse(reply.Text)["message"]);
+            }
+            return EnsureSuccess(reply, "v1/devices/unlock").Content;
         }
 
         /// <summary>The token of the account the device is linked to; TokenNotFoundException when there is none.</summary>

@@ -71,7 +71,7 @@ namespace Britetec.Servers
                     // No reseller customization is shipped: every customized file is to be removed.
                     return Json(new { manufacturer_customized = false });
                 case "v1/devices/unlock":
-                    return Status(HttpStatusCode.Forbidden, new { error = "device_not_activated" });
+                    return Status(HttpStatusCode.Forbidden, new { error = "device_not_activated", message = "This device has no licence to be unlocked." });
                 case "v1/devices/account/token":
                     return Status(HttpStatusCode.NotFound, new { error = "no_account_linked" });
                 case "v1/devices/logout":

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Threading.Tasks;
 using Britetec.Hardware.Exceptions;
 using Britetec.Models;
@@ -69,8 +68,8 @@ namespace Britetec.Hardware.Tests
         [Fact]
         public async Task TheUnlockChallengeIsRefusedAndNoAccountIsLinked()
         {
-            var refused = await Assert.ThrowsAsync<ServerError>(() => server.ProcessUnlockChallengeAsync(new byte[] { 1, 2, 3 }));
-            Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+            var refused = await Assert.ThrowsAsync<UnlockException>(() => server.ProcessUnlockChallengeAsync(new byte[] { 1, 2, 3 }));
+            Assert.False(string.IsNullOrEmpty(refused.Message));
             await Assert.ThrowsAsync<TokenNotFoundException>(() => server.GetAccountToken());
         }
 
