@@ -52,6 +52,12 @@ namespace Britetec
         public const string SlaveFileExtension = ".slave";
 
         /// <summary>
+        /// A backup kept as a RAR archive: the operation panel writes it back as a recovery that
+        /// skips reading the ECU first.
+        /// </summary>
+        public const string RarExtension = ".rar";
+
+        /// <summary>
         /// The desktop program's start (App): its command-line flags with the descriptions the
         /// resources lack, the registry values it reads under RegistryPathAutotunerTopLevel (the
         /// theme, animations and sound toggles of the main window write the same values), and where

@@ -166,10 +166,18 @@ namespace Britetec
 
 		#region Voltage
 
+		private double _voltage;
+
+		/// <summary>
+		/// The getter (added) gives the value last shown, which the operation panel's monitor
+		/// compares its readings with.
+		/// </summary>
 		public double Voltage
 		{
+			get => _voltage;
 			set
 			{
+				_voltage = value;
 				ATTools.InvokeOnDispatcher(Dispatcher, () =>
 				                                     {
 					                                     statusText.Text = value > -1 ? value.ToString("0.0") + "V" : "";
@@ -181,10 +189,18 @@ namespace Britetec
 
 		#region Current
 
+		private uint _current;
+
+		/// <summary>
+		/// The getter (added) gives the value last shown, which the operation panel's monitor
+		/// compares its readings with.
+		/// </summary>
 		public uint Current
 		{
+			get => _current;
 			set
 			{
+				_current = value;
 				ATTools.InvokeOnDispatcher(Dispatcher, () =>
 				                                     {
 					                                     connectionText.Text = value + "mA";
@@ -196,10 +212,18 @@ namespace Britetec
 
 		#region PowerState
 
+		private bool? _powerState;
+
+		/// <summary>
+		/// The getter (added) gives the value last shown, which the operation panel's monitor
+		/// compares its readings with.
+		/// </summary>
 		public bool? PowerState
 		{
+			get => _powerState;
 			set
 			{
+				_powerState = value;
 				ATTools.InvokeOnDispatcher(Dispatcher, () =>
 				                                     {
 					                                     if (value == null || value == true)

@@ -41,6 +41,10 @@ namespace Britetec
         internal TextBlock _scheduledMaintenanceText;
         internal DockPanel menuDockPanel;
         internal Menu mainMenu;
+        /// <summary>
+        /// The menu's redo of the panel's last operation, enabled by the panel while it keeps one.
+        /// </summary>
+        internal MenuItem ManualRedoOperationButton;
         internal WrapPanel toolBarPanel;
         internal Image toolBarImage;
         internal Button toolBarButton;
@@ -567,11 +571,12 @@ namespace Britetec
             mainMenu = new Menu();
             menuDockPanel.Children.Add(mainMenu);
 
-            void AddMenuItem(RoutedEventHandler click, object tag = null)
+            MenuItem AddMenuItem(RoutedEventHandler click, object tag = null)
             {
                 var item = new MenuItem { Tag = tag };
                 item.Click += click;
                 mainMenu.Items.Add(item);
+                return item;
             }
 
             AddMenuItem(chkClickedExecuteLoadAndIdentify_Click);
@@ -586,7 +591,7 @@ namespace Britetec
             AddMenuItem(chkClickedExecuteSilentUpload_Click);
             AddMenuItem(chkClickedExecuteSilentUploadSoft_Click);
             AddMenuItem(chkClickedCancelOperation_Click);
-            AddMenuItem(ChkClickedManualRedoOperation);
+            ManualRedoOperationButton = AddMenuItem(ChkClickedManualRedoOperation);
             AddMenuItem(chk_isDemoMode);
             AddMenuItem(chlDownloadConfLogButton);
             AddMenuItem(chlDownloadMiddleWareLogButton);

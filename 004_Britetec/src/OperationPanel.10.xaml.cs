@@ -24,12 +24,12 @@ namespace Britetec
     {
         async private void WriteEcuButton_Click(object sender, RoutedEventArgs e)
         {
-            Log.Info("Write to ECU requested");
+            LOG.Info("Write to ECU requested");
             // Demo mode returns here, before the readiness flag, write button or ident state are
             // touched, so a demo run leaves them as they were.
             if ((Application.Current as App).IsDemoMode)
             {
-                await RunDemoWriteAsync();
+                await RunDemoOperationAsync(EcuOperation.OP_FLASH);
                 return;
             }
 
@@ -38,13 +38,13 @@ namespace Britetec
             writeButton.IsEnabled = false;
             IsIdentExported = false;
 
-            if (selectedProtocolItem == null)
+            if (CurrentProtocol == null)
             {
-                Log.Error("No protocol selected for writing");
+                LOG.Error("No protocol selected for writing");
                 return;
             }
             if (CurrentProtocol.Method == null) return;
-            if (!connectionValidator.IsConnected(MiddleWareProxy)) return;
+            if (!ShowMsgBoxProtocolRightsGeneric(MiddleWareProxy)) return;
 
             NetworkUsageCounter networkUsageCounter = new NetworkUsageCounter(true);
             // The operation-times request starts before the dialog is built, so it runs while the
@@ -61,10 +61,10 @@ namespace Britetec
             }
             catch (Exception ex)
             {
-                Log.Error(ex, "Unable to determine the allowed operations");
+                LOG.Error(ex, "Unable to determine the allowed operations");
                 // The same message is passed twice, in the current UI culture and in the invariant
                 // culture.
-                ReportProgress(BritetecInterface.ProgressType.Error,
+                PrintMessage(BritetecInterface.ProgressType.ERROR,
                     string.Concat("[ERROR] ", Properties.Resources.OperationError),
                     string.Concat("[ERROR] ", Properties.Resources.ResourceManager.GetString("OperationError", System.Globalization.CultureInfo.InvariantCulture)),
                     true);
@@ -77,24 +77,24 @@ namespace Britetec
             ATProtocolAction action = new ATProtocolAction("write", Properties.Resources.TunedFile, Properties.Resources.ResourceManager.GetString("TunedFile", System.Globalization.CultureInfo.InvariantCulture), null, CurrentProtocol);
             // All handlers share one network usage counter. The backup permission is captured
             // here, so the write paths see the value read once above.
-            action.AddPerformHandler(new ATAction.ActionPerformHandler(delegate { WriteTunedFile(backupAllowed, networkUsageCounter); }));
+            action.AddActionPerformHandler(new ATAction.ActionPerformHandler(delegate { StartProcess(networkUsageCounter); }));
             dialog.AddAction(action);
 
             action = new ATProtocolAction("read", Properties.Resources.OriginalFromServer, Properties.Resources.ResourceManager.GetString("OriginalFromServer", System.Globalization.CultureInfo.InvariantCulture), null, CurrentProtocol);
-            action.AddPerformHandler(new ATAction.ActionPerformHandler(delegate { WriteOriginalFromServer(backupAllowed, networkUsageCounter); }));
+            action.AddActionPerformHandler(new ATAction.ActionPerformHandler(delegate { WriteOriginal(networkUsageCounter); }));
             dialog.AddAction(action);
 
             if (backupAllowed)
             {
                 action = new ATProtocolAction("backup", Properties.Resources.Backup, Properties.Resources.ResourceManager.GetString("Backup", System.Globalization.CultureInfo.InvariantCulture), null, CurrentProtocol);
-                action.AddPerformHandler(new ATAction.ActionPerformHandler(delegate { WriteBackup(networkUsageCounter); }));
+                action.AddActionPerformHandler(new ATAction.ActionPerformHandler(delegate { StartAlternativeProcess(networkUsageCounter); }));
                 dialog.AddAction(action);
             }
 
             if (CurrentProtocol.Method.IsOperationAllowed("obd_unlock"))
             {
                 action = new ATProtocolAction("obd_unlock", Properties.Resources.ObdUnlockPatch, Properties.Resources.ResourceManager.GetString("ObdUnlockPatch", System.Globalization.CultureInfo.InvariantCulture), null, CurrentProtocol);
-                action.AddPerformHandler(new ATAction.ActionPerformHandler(delegate { WriteObdUnlockPatch(backupAllowed, networkUsageCounter); }));
+                action.AddActionPerformHandler(new ATAction.ActionPerformHandler(delegate { ObdUnlock(networkUsageCounter); }));
                 dialog.AddAction(action);
             }
 
@@ -103,7 +103,7 @@ namespace Britetec
             if (CurrentProtocol.Method.IsOperationAllowed("info") && CurrentProtocol.Method.IsOperationAllowed("read_from_server"))
             {
                 action = new ATProtocolAction("read_from_server", Properties.Resources.FileFromServer, Properties.Resources.ResourceManager.GetString("FileFromServer", System.Globalization.CultureInfo.InvariantCulture), null, CurrentProtocol);
-                action.AddPerformHandler(new ATAction.ActionPerformHandler(delegate { WriteFileFromServer(backupAllowed, networkUsageCounter); }));
+                action.AddActionPerformHandler(new ATAction.ActionPerformHandler(delegate { Identify(networkUsageCounter); }));
                 dialog.AddAction(action);
             }
 
@@ -112,7 +112,7 @@ namespace Britetec
             if (MiddleWareProxy.DeviceMode == BritetecInterface.DeviceMode.Slave && CurrentProtocol.Method.IsOperationAllowed("slave_read"))
             {
                 action = new ATProtocolAction("read_from_server", Properties.Resources.FileFromServer, Properties.Resources.ResourceManager.GetString("FileFromServer", System.Globalization.CultureInfo.InvariantCulture), null, CurrentProtocol);
-                action.AddPerformHandler(new ATAction.ActionPerformHandler(delegate { WriteSlaveFileFromServer(backupAllowed, networkUsageCounter); }));
+                action.AddActionPerformHandler(new ATAction.ActionPerformHandler(delegate { WriteFrf(networkUsageCounter); }));
                 dialog.AddAction(action);
             }
 
@@ -121,7 +121,7 @@ namespace Britetec
             dialog.Owner = Window.GetWindow(this);
             ApplyOperationTimes(operationTimesTask, dialog);
             // A null result from the dialog means nothing was chosen, so nothing is performed.
-            dialog.SelectAction(MiddleWareProxy, Application.Current.MainWindow)?.Perform();
+            dialog.GetSelection(MiddleWareProxy, Application.Current.MainWindow)?.Perform();
         }
     }
 }

@@ -40,29 +40,29 @@ namespace Britetec
         private void PoweringSourcesMonitor(CancellationToken token)
         {
             // Shared fields
-            double oldVoltage = MainWindow.Voltage;
-            uint oldCurrent = MainWindow.Current;
-            bool? oldPowerState = MainWindow.PowerState;
+            double oldVoltage = _mainWindow.Voltage;
+            uint oldCurrent = _mainWindow.Current;
+            bool? oldPowerState = _mainWindow.PowerState;
 
-            if (Logger.IsDebugEnabled) Logger.Debug("PoweringSourcesMonitor started.");
+            if (LOG.IsDebugEnabled) LOG.Debug("PoweringSourcesMonitor started.");
             int retries = 0;
             while (!token.IsCancellationRequested)
             {
                 // The interface flags are read on the UI thread because this loop runs on a
                 // long-running background task.
-                bool isInterfaceReady = Dispatcher.Invoke(() => MainWindow.IsComInitialized && !MainWindow.IsProgrammingMode);
-                if (Logger.IsTraceEnabled)
-                    Logger.Trace("PoweringSourcesMonitor state - interface: {InterfaceState}, panel: {PanelState}.", isInterfaceReady ? "initialized" : "not initialized", IsVisible ? "visible" : "hidden");
+                bool isInterfaceReady = Dispatcher.Invoke(() => MiddleWareProxy.IsConnected && MiddleWareProxy.IsReady);
+                if (LOG.IsTraceEnabled)
+                    LOG.Trace("PoweringSourcesMonitor state - interface: {InterfaceState}, panel: {PanelState}.", isInterfaceReady ? "initialized" : "not initialized", IsVisible ? "visible" : "hidden");
 
                 // When the interface is busy or the panel is hidden, the loop only sleeps. The
                 // last shown values stay as they were, and the retry count is neither reset nor
                 // increased.
                 if (isInterfaceReady && IsVisible)
                 {
-                    if (MiddleWareProxy.DeviceMode == AutotunerInterface.DeviceMode.Service
-                        || MiddleWareProxy.DeviceMode == AutotunerInterface.DeviceMode.Normal)
+                    if (MiddleWareProxy.DeviceMode == BritetecInterface.DeviceMode.Master
+                        || MiddleWareProxy.DeviceMode == BritetecInterface.DeviceMode.Slave)
                     {
-                        if (Logger.IsTraceEnabled) Logger.Trace("CurrentProtocol.VoltageSource: {VoltageSource}", CurrentProtocol?.Method.VoltageSource);
+                        if (LOG.IsTraceEnabled) LOG.Trace("CurrentProtocol.VoltageSource: {VoltageSource}", CurrentProtocol?.Method.VoltageSource);
                         try
                         {
                             // Code within the switch handles three different voltage sources:
@@ -75,13 +75,13 @@ namespace Britetec
                             bool powerState = false;
                             switch (CurrentProtocol?.Method.VoltageSource)
                             {
-                                case "Vbat":
+                                case ATMethod.VOLTAGE_SOURCE_OBD:
                                     // The OBD reading is in millivolts, so a value of 12600
                                     // becomes 12.6 V.
                                     voltage = MiddleWareProxy.Interface.GetOBDVoltage() / 1000.0;
                                     break;
-                                case "BootRel":
-                                    AutotunerInterface.BootVoltageInfo bootVoltage = MiddleWareProxy.Interface.GetBootVoltage();
+                                case ATMethod.VOLTAGE_SOURCE_BOOT:
+                                    BritetecInterface.BootVoltageInfo bootVoltage = MiddleWareProxy.Interface.GetBootVoltage();
                                     voltage = bootVoltage.Voltage / 1000.0;
                                     current = bootVoltage.Current;
                                     powerState = bootVoltage.PowerState;
@@ -110,17 +110,17 @@ namespace Britetec
                             if (voltage != oldVoltage)
                             {
                                 oldVoltage = voltage;
-                                MainWindow.Voltage = voltage;
+                                _mainWindow.Voltage = voltage;
                             }
                             if (current != oldCurrent)
                             {
                                 oldCurrent = current;
-                                MainWindow.Current = current;
+                                _mainWindow.Current = current;
                             }
                             if (powerState != oldPowerState)
                             {
                                 oldPowerState = powerState;
-                                MainWindow.PowerState = powerState;
+                                _mainWindow.PowerState = powerState;
                             }
                             // Reset retries counter
                             retries = 0;
@@ -130,30 +130,30 @@ namespace Britetec
                             // MiddleWareProxy or Interface is null, stop the monitor
                             if (MiddleWareProxy == null)
                             {
-                                Logger.Warn("PoweringSourcesMonitor: MiddleWareProxy == null.");
+                                LOG.Warn("PoweringSourcesMonitor: MiddleWareProxy == null.");
                                 break;
                             }
 
                             if (MiddleWareProxy.Interface == null)
                             {
-                                Logger.Warn("PoweringSourcesMonitor: MiddleWareProxy.Interface == null.");
+                                LOG.Warn("PoweringSourcesMonitor: MiddleWareProxy.Interface == null.");
                                 break;
                             }
 
                             // If the exception persist, set voltage to zero and stop the monitor
                             if (++retries == 5)
                             {
-                                MainWindow.Voltage = 0.0f;
-                                MainWindow.Current = 0;
-                                Logger.Error(ex, "PoweringSourcesMonitor exception when getting voltage {TryCount}.", retries);
+                                _mainWindow.Voltage = 0.0f;
+                                _mainWindow.Current = 0;
+                                LOG.Error(ex, "PoweringSourcesMonitor exception when getting voltage {TryCount}.", retries);
                                 break;
                             }
 
-                            Logger.Error("PoweringSourcesMonitor error when getting voltage {TryCount} -> {Message}.", retries, ex.Message);
+                            LOG.Error("PoweringSourcesMonitor error when getting voltage {TryCount} -> {Message}.", retries, ex.Message);
                         }
                     }
                 }
-                if (Logger.IsTraceEnabled) Logger.Trace("PoweringSourcesMonitor going to sleep.");
+                if (LOG.IsTraceEnabled) LOG.Trace("PoweringSourcesMonitor going to sleep.");
                 // The 300 ms sleep is the polling period. Cancellation is only seen after it ends,
                 // so the monitor can run up to about 300 ms past Cancel.
                 Thread.Sleep(300);
@@ -161,10 +161,10 @@ namespace Britetec
 
             // These run on every exit path: cancellation, a missing proxy or interface, and the
             // fifth failure. The display never keeps a stale reading after the monitor stops.
-            MainWindow.Current = 0;
-            MainWindow.Voltage = 0.0f;
-            MainWindow.PowerState = null;
-            if (Logger.IsDebugEnabled) Logger.Debug("PoweringSourcesMonitor stopped.");
+            _mainWindow.Current = 0;
+            _mainWindow.Voltage = 0.0f;
+            _mainWindow.PowerState = null;
+            if (LOG.IsDebugEnabled) LOG.Debug("PoweringSourcesMonitor stopped.");
         }
 
         #endregion
@@ -173,7 +173,7 @@ namespace Britetec
 
         private void StartDispatcherTimer()
         {
-            // Stopping first also puts BtnWrite back to its default colours before a new blink
+            // Stopping first also puts HelpButton back to its default colours before a new blink
             // cycle starts. The timer is created once and reused, so Tick is subscribed only once.
             StopDispatcherTimer();
             
@@ -192,8 +192,8 @@ namespace Britetec
         private void StopDispatcherTimer()
         {
             // Always reset to default "Unlock" state
-            BtnWrite.SetResourceReference(BackgroundProperty, "HyperlinkColor");
-            BtnWrite.Foreground = Brushes.White;
+            HelpButton.SetResourceReference(BackgroundProperty, "HyperlinkColor");
+            HelpButton.Foreground = Brushes.White;
             
             // Stop the timer
             if (_timer != null && _timer.IsEnabled)
@@ -208,21 +208,21 @@ namespace Britetec
             // both directions, so a new operation never shows data from the previous one.
             VIN = string.Empty;
             SW_ID = string.Empty;
-            _dictionary.Clear();
+            orderedMessages.Clear();
             RedoOperationWorker = null;
-            MainWindow.RedoOperationWorkerButton = string.Empty;
-            MainWindow.BtnRedo.IsEnabled = false;
+            _mainWindow.RedoOperationWorkerButton = string.Empty;
+            _mainWindow.ManualRedoOperationButton.IsEnabled = false;
             IsIdentExported = false;
-            BtnExport.IsEnabled = false;
+            SaveXMLButton.IsEnabled = false;
 
             if (IsVisible)
             {
-                if (Logger.IsDebugEnabled) Logger.Debug("Adding new operation tile, because panel is visible.");
+                if (LOG.IsDebugEnabled) LOG.Debug("Adding new operation tile, because panel is visible.");
                 // Each time the panel becomes visible, a new tile is put at the top of the recent
-                // list, and the list is scrolled to it.
-                MainWindow.LatestPreparedVehicles.Insert(0, new ATVehicleTile(CurrentProtocol, MiddleWareProxy));
-                MainWindow.LatestPreparedListBox.ScrollToHome();
-                RtbConsole.ScrollToEnd();
+                // list, and the list's tiles are laid out again with it first.
+                _mainWindow.LatestPreparedVehicles.Insert(0, new ATVehicleTile(CurrentProtocol, MiddleWareProxy));
+                _mainWindow.SplashScreen.CreateVehicleTiles();
+                DebugBox.ScrollToEnd();
                 IsSendingSupportRequest = false;
                 SupportRequestSent = false;
             }
@@ -231,7 +231,7 @@ namespace Britetec
             {
                 if (CurrentProtocol.Method.IsBlinkingHelp)
                 {
-                    if (Logger.IsDebugEnabled) Logger.Debug("Blink timer started");
+                    if (LOG.IsDebugEnabled) LOG.Debug("Blink timer started");
                     StartDispatcherTimer();
                 }
             }
@@ -242,51 +242,51 @@ namespace Britetec
 
             // The old monitor is cancelled before the new one starts, so at most one
             // PoweringSourcesMonitor is polling the interface at a time.
-            if (_poweringTokenSource != null)
+            if (cancelTokenSource != null)
             {
-                _poweringTokenSource.Cancel();
-                _poweringTokenSource.Dispose();
-                _poweringTokenSource = null;
+                cancelTokenSource.Cancel();
+                cancelTokenSource.Dispose();
+                cancelTokenSource = null;
             }
             
             if (IsVisible)
             {
                 switch (CurrentProtocol.Method.VoltageSource)
                 {
-                    case "Vbat":
-                        MainWindow.IsVoltageVisible = true;
-                        MainWindow.IsCurrentVisible = false;
-                        MainWindow.PowerState = null;
+                    case ATMethod.VOLTAGE_SOURCE_OBD:
+                        _mainWindow.IsVoltageVisible = true;
+                        _mainWindow.IsCurrentVisible = false;
+                        _mainWindow.PowerState = null;
                         break;
-                    case "BootRel":
-                        MainWindow.IsVoltageVisible = true;
-                        MainWindow.IsCurrentVisible = true;
-                        MainWindow.PowerState = false;
+                    case ATMethod.VOLTAGE_SOURCE_BOOT:
+                        _mainWindow.IsVoltageVisible = true;
+                        _mainWindow.IsCurrentVisible = true;
+                        _mainWindow.PowerState = false;
                         break;
                     default:
-                        MainWindow.IsVoltageVisible = false;
-                        MainWindow.IsCurrentVisible = false;
-                        MainWindow.PowerState = null;
+                        _mainWindow.IsVoltageVisible = false;
+                        _mainWindow.IsCurrentVisible = false;
+                        _mainWindow.PowerState = null;
                         break;
                 }
             }
             else
             {
-                MainWindow.IsVoltageVisible = false;
-                MainWindow.IsCurrentVisible = false;
-                MainWindow.PowerState = null;
+                _mainWindow.IsVoltageVisible = false;
+                _mainWindow.IsCurrentVisible = false;
+                _mainWindow.PowerState = null;
             }
 
             // No monitor is started when nothing is displayed, including when the panel is hidden,
             // because every hidden path clears both flags.
-            if (!MainWindow.IsVoltageVisible && !MainWindow.IsCurrentVisible)
+            if (!_mainWindow.IsVoltageVisible && !_mainWindow.IsCurrentVisible)
             {
                 return;
             }
-            _poweringTokenSource = new CancellationTokenSource();
+            cancelTokenSource = new CancellationTokenSource();
             // The lambda reads the field rather than a captured local. It relies on the field not
             // being replaced before the task starts.
-            Task.Factory.StartNew(() => PoweringSourcesMonitor(_poweringTokenSource.Token), _poweringTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+            Task.Factory.StartNew(() => PoweringSourcesMonitor(cancelTokenSource.Token), cancelTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
         }
 
         #endregion
@@ -295,7 +295,7 @@ namespace Britetec
 
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
-            if (BtnWrite != null) Keyboard.Focus(BtnWrite);
+            if (HelpButton != null) Keyboard.Focus(HelpButton);
         }
 
         private void ExportIdentButton_OnClick(object sender, RoutedEventArgs e)
@@ -304,38 +304,38 @@ namespace Britetec
             if (IsIdentExported)
             {
                 IsIdentExported = false;
-                _propertyChanged?.Invoke(this, new PropertyChangedEventArgs("IsIdentExported"));
+                OnPropertyChanged("IsIdentExported");
                 return;
             }
             // If there is no identification data, nothing is written and no telemetry is sent.
             // Without this check, the telemetry call further down would dereference null.
-            if (_operations.IdentificationData == null)
+            if (operations.IdentificationData == null)
             {
-                Logger.Error("Failed to export identification: Identification data is null.");
+                LOG.Error("Failed to export identification: Identification data is null.");
                 return;
             }
             try
             {
-                Directory.CreateDirectory(LogualIdentExport);
+                Directory.CreateDirectory(DesktopPath);
                 // The timestamp in the name goes down to fractions of a second, so repeated
                 // exports of the same protocol do not overwrite each other.
-                string filename = Path.Combine(LogualIdentExport, $"{DateTime.Now:yyyyMMdd.HHmmssfffff} - {CurrentProtocol.Brand.Name} - {CurrentProtocol.Model.Name} - {CurrentProtocol.Engine.Name} - {CurrentProtocol.Method.Name}.ini");
+                string filename = Path.Combine(DesktopPath, $"{DateTime.Now:yyyyMMdd.HHmmssfffff} - {CurrentProtocol.Brand.Name} - {CurrentProtocol.Model.Name} - {CurrentProtocol.Engine.Name} - {CurrentProtocol.Method.Name}.ini");
                 using (FileStream specFile = new FileStream(filename, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
                 {
                     StreamIniDataParser parser = new StreamIniDataParser();
-                    using (StreamWriter streamWriter = new StreamWriter(specFile)) parser.WriteData(streamWriter, _operations.IdentificationData.GetKeyData());
+                    using (StreamWriter streamWriter = new StreamWriter(specFile)) parser.WriteData(streamWriter, operations.IdentificationData.ToIniData());
                 }
-                Logger.Error("Identification was exported to: " + filename);
+                LOG.Error("Identification was exported to: " + filename);
             }
             catch (Exception ex)
             {
-                Logger.Error(ex, "Failed to export ident file.");
+                LOG.Error(ex, "Failed to export ident file.");
             }
             // Telemetry and the exported flag are set even when writing the file failed, because
             // the catch block only logs the error.
-            MiddleWareProxy.SendTelemetryAsync(CurrentProtocol, "Export", _operations.IdentificationData.CreateSupportRequest());
+            MiddleWareProxy.SendTelemetryAsync(CurrentProtocol, "Export", operations.IdentificationData.GetIdentRequestString());
             IsIdentExported = true;
-            _propertyChanged?.Invoke(this, new PropertyChangedEventArgs("IsIdentExported"));
+            OnPropertyChanged("IsIdentExported");
         }
 
         #endregion
@@ -350,20 +350,20 @@ namespace Britetec
             Cancelling = false;
 
             MiddleWareProxy.IsReady = true;
-            MainWindow.ProgressValue = -1;
+            _mainWindow.ProgressValue = -1;
             AbstractEcuOperationWorker worker = sender as AbstractEcuOperationWorker;
             // The name is saved so that GetLogFileName and the support request can use it after
             // the worker is released.
-            _operationName = worker.OperationNameEN;
+            statusTitle = worker.OperationNameEN;
 
             // A cancelled run counts as success here, so it plays the success sound and creates no
             // log archive.
             if (e.Error != null && !e.Cancelled)
             {
                 ScheduleSamAfterFailure();
-                _operationLogMsg = FindMessageLogInWorker(worker.OperationLogMsgs);
+                statusMessage = FindMessageLogInWorker(worker.OperationLogMsgs);
                 // new button to export ident data
-                BtnExport.IsEnabled = MainWindow.IsSupportAvailable;
+                SaveXMLButton.IsEnabled = _mainWindow.IsSupportAvailable;
                 SendTelemetry(worker.OperationNameEN);
                 if (IsFailureSoundLoaded)
                 {
@@ -388,14 +388,14 @@ namespace Britetec
 
         private void BtnPowering_OnLostFocus(object sender, RoutedEventArgs e)
         {
-            // Focus is pulled back to this button unless it moved to BtnWrite, or there is no
+            // Focus is pulled back to this button unless it moved to HelpButton, or there is no
             // target.
-            if (sender == null || BtnWrite == null || Keyboard.FocusedElement == null || Keyboard.FocusedElement.Equals(BtnWrite))
+            if (sender == null || HelpButton == null || Keyboard.FocusedElement == null || Keyboard.FocusedElement.Equals(HelpButton))
             {
                 return;
             }
 
-            // Focus stays on the button, so keyboard navigation leaves it only for BtnWrite.
+            // Focus stays on the button, so keyboard navigation leaves it only for HelpButton.
             Keyboard.Focus(sender as Button);
         }
 
@@ -405,15 +405,15 @@ namespace Britetec
 
         private void RtbLog_OnScrollChanged(object sender, RoutedEventArgs e)
         {
-            RtbConsole.ScrollToEnd();
+            DebugBox.ScrollToEnd();
         }
 
         private string GetLogFileName()
         {
-            string operationName = _operationName ?? string.Empty;
+            string operationName = statusTitle ?? string.Empty;
             // brand is built from the protocol object itself, not from its Brand name.
-            string brand = ReplaceForbiddenChars(CurrentProtocol);
-            string regNo = string.IsNullOrEmpty(VIN) ? string.Empty : $"_{ReplaceForbiddenChars(VIN)}";
+            string brand = GetProtocolFileName(CurrentProtocol);
+            string regNo = string.IsNullOrEmpty(VIN) ? string.Empty : $"_{RemoveDiacritics(VIN)}";
 
             // The order of these checks matters. Names containing "Read_users" or "Special_Tool"
             // would also match the more general "_Read" test below.
@@ -443,16 +443,16 @@ namespace Britetec
 
         private void BtnSaveLog_OnClick(object sender, RoutedEventArgs e)
         {
-            Logger.Info("Saving log.");
+            LOG.Info("Saving log.");
 
             try
             {
                 // If the button is clicked faster than the main window is loaded,
                 // app crashes with: System.NullReferenceException: Object reference not set to an instance of an object.
                 // Therefore, as workaround return if the main window variable is null.
-                if (MainWindow == null)
+                if (_mainWindow == null)
                 {
-                    Logger.Error("Main window variable is null");
+                    LOG.Error("Main window variable is null");
                     return;
                 }
                 MiddleWareProxy.SendTelemetryAsync(CurrentProtocol, "SaveLog", "N/A");
@@ -468,21 +468,21 @@ namespace Britetec
                         Filter = string.Format("Log files (*.logual)|*.logual|{0}|*.*", Properties.Resources.AllFiles),
                         OverwritePrompt = true
                     };
-                    Logger.Info("Showing save file dialog.");
+                    LOG.Info("Showing save file dialog.");
                     // The overlay is shown while the dialog is open and hidden on every exit from
                     // the dialog. An exception thrown inside the loop would leave it visible.
-                    MainWindow.GridTinCan.Visibility = Visibility.Visible;
+                    _mainWindow.cdm.Visibility = Visibility.Visible;
                     bool? result = saveFileDialog.ShowDialog(Application.Current.MainWindow);
-                    Logger.Info("Returned save file dialog result {SaveFileDialog}", result);
+                    LOG.Info("Returned save file dialog result {SaveFileDialog}", result);
                     if (result == null || result == false)
                     {
-                        MainWindow.GridTinCan.Visibility = Visibility.Collapsed;
+                        _mainWindow.cdm.Visibility = Visibility.Collapsed;
                         return;
                     }
 
-                    if (saveFileDialog.FileName.Length > MainWindow.MaximumPath)
+                    if (saveFileDialog.FileName.Length > MainWindow.MaxPathLength)
                     {
-                        Logger.Warn("Chosen path is too long! Path length: {Length}", saveFileDialog.FileName.Length);
+                        LOG.Warn("Chosen path is too long! Path length: {Length}", saveFileDialog.FileName.Length);
                         ATMessageBox.Show(Application.Current.MainWindow, Properties.Resources.FilePathTooLongErrorText, Properties.Resources.FilePathTooLongErrorTitle, MessageBoxButton.OK);
                         continue;
                     }
@@ -490,21 +490,21 @@ namespace Britetec
                     break;
                 }
 
-                MainWindow.GridTinCan.Visibility = Visibility.Collapsed;
+                _mainWindow.cdm.Visibility = Visibility.Collapsed;
                 // Only the last block of the console is saved, not the whole document. An empty
                 // console writes an empty file.
-                TextRange textRange = RtbConsole.Document.Blocks.LastBlock is Block lastBlock ? new TextRange(lastBlock.ElementStart, lastBlock.ElementEnd) : null;
+                TextRange textRange = DebugBox.Document.Blocks.LastBlock is Block lastBlock ? new TextRange(lastBlock.ElementStart, lastBlock.ElementEnd) : null;
                 string textData = textRange?.Text ?? string.Empty;
                 File.WriteAllText(saveFileDialog.FileName, textData);
             }
             catch (IOException ex)
             {
-                Logger.Error(ex, "Cannot save log file.");
+                LOG.Error(ex, "Cannot save log file.");
                 ATMessageBox.Show(Application.Current.MainWindow, Properties.Resources.CannotSaveFileIo, MessageBoxButton.OK);
             }
             catch (Exception ex)
             {
-                Logger.Error(ex, "Cannot save log file due to unexpected exception");
+                LOG.Error(ex, "Cannot save log file due to unexpected exception");
                 ATMessageBox.Show(Application.Current.MainWindow, Properties.Resources.UnexpectedException, MessageBoxButton.OK);
             } 
         }
@@ -516,7 +516,7 @@ namespace Britetec
             {
                 return;
             }
-            RtbClear();
+            ClearDebugBox();
         }
 
         #region User identification methods
@@ -525,18 +525,18 @@ namespace Britetec
         {
             if (operationLogMessage.Count == 0)
             {
-                Logger.Warn("Nothing in working log message.");
+                LOG.Warn("Nothing in working log message.");
                 return;
             }
 
             // An empty log list keeps the previous identification data and does not replace it.
-            _operations.IdentificationData = new IdentData(MiddleWareProxy, operationLogMessage, CurrentProtocol, operationName);
-            if (Logger.IsDebugEnabled) Logger.Debug("Operation log message: " + _operations.IdentificationData.CreateSupportRequest());
+            operations.IdentificationData = new IdentData(MiddleWareProxy, operationLogMessage, CurrentProtocol, operationName);
+            if (LOG.IsDebugEnabled) LOG.Debug("Operation log message: " + operations.IdentificationData.GetIdentRequestString());
         }
 
-        private void OperationWorker_WriteProgressChanged(AutotunerInterface.ProgressType type, string percent, bool canceled)
+        private void OperationWorker_WriteProgressChanged(int percent)
         {
-            Logger.Debug("OperationWorker_WriteProgressChanged: " + percent);
+            LOG.Debug("OperationWorker_WriteProgressChanged: " + percent);
         }
 
         #endregion
@@ -547,12 +547,12 @@ namespace Britetec
         {
             SupportButtonIsIndeterminate = true;
 
-            Logger.Info($"User wants support for: {CurrentProtocol.Brand.Name} - {CurrentProtocol.Model.Name} - {CurrentProtocol.Engine.Fullname} - {CurrentProtocol.Method.FullName} - {_operationName} - {MiddleWareProxy.DeviceId}");
+            LOG.Info($"User wants support for: {CurrentProtocol.Brand.Name} - {CurrentProtocol.Model.Name} - {CurrentProtocol.Engine.Fullname} - {CurrentProtocol.Method.FullName} - {statusTitle} - {MiddleWareProxy.DeviceId}");
             try
             {
                 SupportRequestWindow support = new SupportRequestWindow();
                 support.Focus();
-                if (support.ShowSupportDialog(MiddleWareProxy, this, MainWindow, CurrentProtocol, _operationName, CurrentProtocol.Method.FullName, _operationLogMsg))
+                if (support.ShowSupportDialog(MiddleWareProxy, this, _mainWindow, CurrentProtocol, statusTitle, CurrentProtocol.Method.FullName, statusMessage))
                 {
                     // This result has no effect on anything.
                     support.DialogResult.GetValueOrDefault();
@@ -560,7 +560,7 @@ namespace Britetec
             }
             catch (ArgumentException exception)
             {
-                Logger.Error("Reopening operation failed: " + exception.Message);
+                LOG.Error("Reopening operation failed: " + exception.Message);
             }
         }
 
@@ -598,16 +598,16 @@ namespace Britetec
             // info.
             if (((Application.Current) as App).DisableMiniatures)
             {
-                Logger.Info("Stream miniatures are disabled.");
+                LOG.Info("Stream miniatures are disabled.");
                 return;
             }
 
-            Logger.Error("Stream miniature event subscription");
+            LOG.Error("Stream miniature event subscription");
         }
 
         private void BtnSpecialOperations_OnLostFocus(object sender, RoutedEventArgs e)
         {
-            if (sender == null || BtnWrite == null || Keyboard.FocusedElement == null || Keyboard.FocusedElement.Equals(BtnWrite))
+            if (sender == null || HelpButton == null || Keyboard.FocusedElement == null || Keyboard.FocusedElement.Equals(HelpButton))
             {
                 return;
             }
@@ -620,14 +620,14 @@ namespace Britetec
             // Focus is cleared so that the LostFocus handlers do not pull it back while the dialog
             // is open.
             Keyboard.Focus(null);
-            Logger.Info("Opening special operations.");
+            LOG.Info("Opening special operations.");
             IsIdentExported = false;
             SupportRequestSent = false;
-            BtnExport.IsEnabled = false;
+            SaveXMLButton.IsEnabled = false;
 
-            if (_operations == null)
+            if (operations == null)
             {
-                Logger.Error("Opening special operations failed - operations variable was null - this method should not be called");
+                LOG.Error("Opening special operations failed - operations variable was null - this method should not be called");
                 return;
             }
 
@@ -646,7 +646,7 @@ namespace Britetec
                 if (operationKey.Contains("Special"))
                 {
                     ATProtocolAction action = new ATProtocolAction(operationKey, operationKey, operationKey, CurrentProtocol.Method.Operations[operationKey], CurrentProtocol);
-                    action.SetPerformHandler(delegate { PerformSpecialOperation(operationKey); });
+                    action.AddActionPerformHandler(delegate { PerformSpecialOperation(operationKey); });
                     actionDialog.AddAction(action);
                 }
             }
@@ -654,7 +654,7 @@ namespace Britetec
             actionDialog.ActionText = Properties.Resources.SpecialOpsWindowTitle;
             actionDialog.Owner = Window.GetWindow(this);
             // If the dialog returns null, nothing is performed.
-            actionDialog.SelectAction(MiddleWareProxy, Application.Current.MainWindow)?.Perform();
+            actionDialog.GetSelection(MiddleWareProxy, Application.Current.MainWindow)?.Perform();
         }
 
         private void BtnMissingEcuLocation_OnClick(object sender, RoutedEventArgs e)
@@ -670,7 +670,7 @@ namespace Britetec
             // In development mode no archive is created at all.
             if (((Application.Current) as App).DevelopmentMode)
             {
-                Logger.Info("Development mode - operation log archive is not created.");
+                LOG.Info("Development mode - operation log archive is not created.");
                 return;
             }
 
@@ -680,8 +680,8 @@ namespace Britetec
                 // block always marks it ready again.
                 MiddleWareProxy.IsReady = false;
                 Cursor = Cursors.AppStarting;
-                Directory.CreateDirectory(MainWindow.TelemetryPath);
-                string archivePath = Path.Combine(MainWindow.TelemetryPath, ReplaceForbiddenChars(string.Format("{0:yyyyMMdd-HHmmss}_{1}_{2}_{3}_{4}_{5}_{6}.zip", DateTime.Now, MiddleWareProxy.DeviceId, CurrentProtocol.Brand, CurrentProtocol.Ecu.Name, CurrentProtocol.Method.Mcu, CurrentProtocol.Method.Name.ToLower(CultureInfo.InvariantCulture), operationName)));
+                Directory.CreateDirectory(MainWindow.TempAutotunerDirectory);
+                string archivePath = Path.Combine(MainWindow.TempAutotunerDirectory, RemoveDiacritics(string.Format("{0:yyyyMMdd-HHmmss}_{1}_{2}_{3}_{4}_{5}_{6}.zip", DateTime.Now, MiddleWareProxy.DeviceId, CurrentProtocol.Brand, CurrentProtocol.Ecu.Name, CurrentProtocol.Method.Mcu, CurrentProtocol.Method.Name.ToLower(CultureInfo.InvariantCulture), operationName)));
                 try
                 {
                     // GetFullPath is used only to detect an over-long path. The shorter name drops
@@ -690,8 +690,8 @@ namespace Britetec
                 }
                 catch (PathTooLongException)
                 {
-                    archivePath = Path.Combine(MainWindow.TelemetryPath, ReplaceForbiddenChars(string.Format("{0:yyyyMMdd-HHmmss}_{1}_{2}_{3}.zip", DateTime.Now, MiddleWareProxy.DeviceId, CurrentProtocol.Ecu.Name, operationName)));
-                    Logger.Warn("Operation log archive path too long, using shortened path: " + archivePath);
+                    archivePath = Path.Combine(MainWindow.TempAutotunerDirectory, RemoveDiacritics(string.Format("{0:yyyyMMdd-HHmmss}_{1}_{2}_{3}.zip", DateTime.Now, MiddleWareProxy.DeviceId, CurrentProtocol.Ecu.Name, operationName)));
+                    LOG.Warn("Operation log archive path too long, using shortened path: " + archivePath);
                     MiddleWareProxy.SendTelemetry("Operation log archive path shortened: " + archivePath);
                 }
 
@@ -701,24 +701,24 @@ namespace Britetec
                     using (ZipArchive archive = new ZipArchive(archiveFile, ZipArchiveMode.Create))
                     {
                         LogExporter exporter = new LogExporter(archive, MiddleWareProxy);
-                        exporter.AddApplicationLog();
+                        exporter.ExportActiveLogFiles();
                         // AddConsoleLog is called twice: once with a flag and once with the
                         // console text. A null console becomes an empty string.
-                        exporter.AddConsoleLog(false);
-                        exporter.AddInterfaceLog();
+                        exporter.ExportCANHistory(false);
+                        exporter.ExportLiveProcessLogs();
                         string consoleContent = ConsoleContent ?? string.Empty;
-                        exporter.AddConsoleLog(consoleContent);
-                        exporter.AddSystemInfo();
+                        exporter.AddActiveErrorReport(consoleContent);
+                        exporter.ExportProcessLogsFromLogCarouselAndErrs();
                     }
-                    if (Logger.IsDebugEnabled) Logger.Debug("Operation log archive created: {Path}", archivePath);
+                    if (LOG.IsDebugEnabled) LOG.Debug("Operation log archive created: {Path}", archivePath);
                 }
                 catch (UnauthorizedAccessException ex)
                 {
-                    Logger.Error(ex, "Access denied when creating operation log archive {Path}.", archivePath);
+                    LOG.Error(ex, "Access denied when creating operation log archive {Path}.", archivePath);
                 }
                 catch (IOException ex)
                 {
-                    Logger.Error(ex, "Cannot create operation log archive {Path}.", archivePath);
+                    LOG.Error(ex, "Cannot create operation log archive {Path}.", archivePath);
                 }
             }
             finally
@@ -740,13 +740,13 @@ namespace Britetec
             }
             catch (Exception ex)
             {
-                Logger.Error("Copying VIN to clipboard failed: " + ex.Message);
+                LOG.Error("Copying VIN to clipboard failed: " + ex.Message);
                 MiddleWareProxy.SendTelemetryAsync(CurrentProtocol, "CopyVin", "Copying VIN to clipboard failed: " + ex.Message);
-                MainWindow.SnackbarQueue.Enqueue("Copying to clipboard failed.");
+                _mainWindow.SnackbarQueue.Enqueue("Copying to clipboard failed.");
                 return;
             }
-            Logger.Debug(string.Format("{0} {1}", VIN, Properties.Resources.SentToClipboard));
-            MainWindow.SnackbarQueue.Enqueue(string.Format("{0} {1}", VIN, Properties.Resources.SentToClipboard));
+            LOG.Debug(string.Format("{0} {1}", VIN, Properties.Resources.SentToClipboard));
+            _mainWindow.SnackbarQueue.Enqueue(string.Format("{0} {1}", VIN, Properties.Resources.SentToClipboard));
         }
 
         private void SwId_OnMouseDown(object sender, MouseButtonEventArgs e)
@@ -761,13 +761,13 @@ namespace Britetec
             }
             catch (Exception ex)
             {
-                Logger.Error("Copying SW ID to clipboard failed: " + ex.Message);
+                LOG.Error("Copying SW ID to clipboard failed: " + ex.Message);
                 MiddleWareProxy.SendTelemetryAsync(CurrentProtocol, "CopySwId", "Copying SW ID to clipboard failed: " + ex.Message);
-                MainWindow.SnackbarQueue.Enqueue("Copying to clipboard failed.");
+                _mainWindow.SnackbarQueue.Enqueue("Copying to clipboard failed.");
                 return;
             }
-            Logger.Debug(string.Format("SW ID {0} {1}", SW_ID, Properties.Resources.SentToClipboard));
-            MainWindow.SnackbarQueue.Enqueue(string.Format("{0} {1}", SW_ID, Properties.Resources.SentToClipboard));
+            LOG.Debug(string.Format("SW ID {0} {1}", SW_ID, Properties.Resources.SentToClipboard));
+            _mainWindow.SnackbarQueue.Enqueue(string.Format("{0} {1}", SW_ID, Properties.Resources.SentToClipboard));
         }
 
         private void CheckFirmwareUpgrade(string message)
@@ -782,7 +782,7 @@ namespace Britetec
 
             // The user is asked before the versions are fetched. The answer is checked only after
             // the target versions are known.
-            MessageBoxResult result = ATMessageBox.Show(Dispatcher, MainWindow, Properties.Resources.UpgradeFirmwareNeededDescription, Properties.Resources.UpgradeFirmwareNeeded, MessageBoxButton.OK);
+            MessageBoxResult result = ATMessageBox.Show(Dispatcher, Properties.Resources.UpgradeFirmwareNeededDescription, Properties.Resources.UpgradeFirmwareNeeded, MessageBoxButton.OK);
             ATHardwareVersion latestVersion;
             try
             {
@@ -790,21 +790,21 @@ namespace Britetec
             }
             catch (Exception ex)
             {
-                Logger.Fatal(ex, "Latest hardware version could not be retrieved.");
+                LOG.Fatal(ex, "Latest hardware version could not be retrieved.");
                 throw new UnlockFatalException(Properties.Resources.LatestFirmwareCouldNotBeRetrieved);
             }
 
             ATHardwareVersion currentVersion = MiddleWareProxy.GetHardwareVersion();
             if (currentVersion == null)
             {
-                Logger.Fatal("Interface did not return its hardware version.");
+                LOG.Fatal("Interface did not return its hardware version.");
                 throw new UnlockFatalException(Properties.Resources.InterfaceNotResponding);
             }
 
-            if (Logger.IsDebugEnabled)
+            if (LOG.IsDebugEnabled)
             {
-                Logger.Debug("Current hardware version: {Version}", currentVersion.ToString());
-                Logger.Debug("Latest hardware version: {Version}", latestVersion.ToString());
+                LOG.Debug("Current hardware version: {Version}", currentVersion.ToString());
+                LOG.Debug("Latest hardware version: {Version}", latestVersion.ToString());
             }
 
             if (latestVersion.Equals(currentVersion))
@@ -812,7 +812,7 @@ namespace Britetec
                 return;
             }
 
-            Logger.Info("Interface firmware is not up to date.");
+            LOG.Info("Interface firmware is not up to date.");
             ATHardwareVersionPart bootloaderVersion;
             // A 0.0.0 part in the latest version means no newer part is published, so the current
             // part is kept and that component is not flashed.
@@ -836,15 +836,15 @@ namespace Britetec
 
             if (result != MessageBoxResult.OK)
             {
-                Logger.Info("User declined the firmware upgrade.");
+                LOG.Info("User declined the firmware upgrade.");
                 // Declining is only allowed when the device mode is Unknown. In any other mode it
                 // is fatal.
-                if (MiddleWareProxy.DeviceMode != AutotunerInterface.DeviceMode.Unknown)
+                if (MiddleWareProxy.DeviceMode != BritetecInterface.DeviceMode.None)
                 {
-                    Logger.Fatal("Firmware upgrade declined, interface cannot continue.");
+                    LOG.Fatal("Firmware upgrade declined, interface cannot continue.");
                     throw new UnlockFatalException();
                 }
-                Logger.Info("Firmware upgrade declined, continuing.");
+                LOG.Info("Firmware upgrade declined, continuing.");
                 return;
             }
 
@@ -855,24 +855,24 @@ namespace Britetec
 
             if (!bootloaderVersion.Equals(currentVersion.BootloaderVersion))
             {
-                Logger.Info("Bootloader upgrade is needed.");
+                LOG.Info("Bootloader upgrade is needed.");
                 bootloaderFile = Path.Combine(upgradeDirectory, string.Format("bootloader_{0}.bin", bootloaderVersion));
                 // Downloads run on the UI thread through the Dispatcher. A failed download is
                 // fatal.
                 if (!Dispatcher.Invoke(() => DownloadBootloader(bootloaderFile)))
                 {
-                    Logger.Fatal("Bootloader could not be downloaded.");
+                    LOG.Fatal("Bootloader could not be downloaded.");
                     throw new UnlockFatalException();
                 }
             }
 
             if (!firmwareVersion.Equals(currentVersion.FirmwareVersion))
             {
-                Logger.Info("Firmware upgrade is needed.");
+                LOG.Info("Firmware upgrade is needed.");
                 firmwareFile = Path.Combine(upgradeDirectory, string.Format("firmware_{0}.bin", firmwareVersion));
                 if (!Dispatcher.Invoke(() => DownloadFirmware(firmwareFile)))
                 {
-                    Logger.Fatal("Firmware could not be downloaded.");
+                    LOG.Fatal("Firmware could not be downloaded.");
                     throw new UnlockFatalException();
                 }
             }
@@ -884,11 +884,11 @@ namespace Britetec
                 return;
             }
 
-            MainWindow.ProgressValue = 0;
-            if (Logger.IsDebugEnabled) Logger.Debug("Starting interface upgrade.");
+            _mainWindow.ProgressValue = 0;
+            if (LOG.IsDebugEnabled) LOG.Debug("Starting interface upgrade.");
             try
             {
-                if (Logger.IsDebugEnabled) Logger.Debug("Switching interface to bootloader mode.");
+                if (LOG.IsDebugEnabled) LOG.Debug("Switching interface to bootloader mode.");
                 // The interface is put into bootloader mode before the progress handler is
                 // attached. The bootloader goes to block 0 and the firmware to block 1, in that
                 // order.
@@ -897,24 +897,24 @@ namespace Britetec
 
                 if (bootloaderFile != null)
                 {
-                    MainWindow.ProgressValue = 0;
-                    if (Logger.IsDebugEnabled) Logger.Debug("Flashing bootloader.");
-                    Logger.Info("Upgrading bootloader from {OldVersion} to {NewVersion}.", currentVersion.BootloaderVersion, bootloaderVersion);
+                    _mainWindow.ProgressValue = 0;
+                    if (LOG.IsDebugEnabled) LOG.Debug("Flashing bootloader.");
+                    LOG.Info("Upgrading bootloader from {OldVersion} to {NewVersion}.", currentVersion.BootloaderVersion, bootloaderVersion);
                     MiddleWareProxy.Interface.FlashBlock(0, File.ReadAllBytes(bootloaderFile));
-                    if (Logger.IsDebugEnabled) Logger.Debug("Flashing finished.");
-                    Logger.Info("Bootloader upgraded to {Version}.", bootloaderVersion);
+                    if (LOG.IsDebugEnabled) LOG.Debug("Flashing finished.");
+                    LOG.Info("Bootloader upgraded to {Version}.", bootloaderVersion);
                 }
 
                 if (firmwareFile != null)
                 {
-                    MainWindow.ProgressValue = 0;
-                    if (Logger.IsDebugEnabled) Logger.Debug("Flashing firmware.");
-                    Logger.Info("Upgrading firmware from {OldVersion} to {NewVersion}.", currentVersion.FirmwareVersion, firmwareVersion);
+                    _mainWindow.ProgressValue = 0;
+                    if (LOG.IsDebugEnabled) LOG.Debug("Flashing firmware.");
+                    LOG.Info("Upgrading firmware from {OldVersion} to {NewVersion}.", currentVersion.FirmwareVersion, firmwareVersion);
                     MiddleWareProxy.Interface.FlashBlock(1, File.ReadAllBytes(firmwareFile));
-                    Logger.Info("Firmware upgraded to {Version}.", firmwareVersion);
+                    LOG.Info("Firmware upgraded to {Version}.", firmwareVersion);
                 }
 
-                if (Logger.IsDebugEnabled) Logger.Debug("Flashing finished.");
+                if (LOG.IsDebugEnabled) LOG.Debug("Flashing finished.");
                 // The reset brings the interface back from bootloader mode after flashing.
                 MiddleWareProxy.Reset();
                 ATMessageBox.Show(Dispatcher, Properties.Resources.SuccessfulUpgrade, MessageBoxButton.OK);
@@ -941,7 +941,7 @@ namespace Britetec
                     }
                     catch (Exception ex)
                     {
-                        Logger.Error(ex, "Cannot delete upgrade file {File}.", bootloaderFile);
+                        LOG.Error(ex, "Cannot delete upgrade file {File}.", bootloaderFile);
                     }
                 }
                 if (firmwareFile != null)
@@ -952,7 +952,7 @@ namespace Britetec
                     }
                     catch (Exception ex)
                     {
-                        Logger.Error(ex, "Cannot delete upgrade file {File}.", firmwareFile);
+                        LOG.Error(ex, "Cannot delete upgrade file {File}.", firmwareFile);
                     }
                 }
                 // The handler is detached only if the interface still exists, because the upgrade
@@ -961,23 +961,60 @@ namespace Britetec
                 {
                     MiddleWareProxy.Interface.TransferProgressEvent -= OperationWorker_WriteProgressChanged;
                 }
-                MainWindow.ProgressValue = -1;
+                _mainWindow.ProgressValue = -1;
+            }
+        }
+
+        /// <summary>
+        /// Once the support schedule is fetched, the export button follows whether support is
+        /// available.
+        /// </summary>
+        private void OnSamScheduled()
+        {
+            ATTools.InvokeOnDispatcher(Dispatcher, () => SaveXMLButton.IsEnabled = _mainWindow.IsSupportAvailable);
+        }
+
+        private bool DownloadBootloader(string file) => DownloadToFile(MiddleWareProxy.GetLatestBootloaderUri(), file);
+
+        private bool DownloadFirmware(string file) => DownloadToFile(MiddleWareProxy.GetLatestFirmwareUri(), file);
+
+        private bool DownloadToFile(Uri uri, string file)
+        {
+            var dialog = new DownloadDialog(Window.GetWindow(this), uri, file, Path.GetFileName(file));
+            dialog.ShowDialog();
+            return dialog.DownloadFinished;
+        }
+
+        /// <summary>
+        /// Blinks the help button: white and the theme's colour in turn.
+        /// </summary>
+        private void Timer_Tick(object sender, EventArgs e)
+        {
+            if (HelpButton.Background == Brushes.White)
+            {
+                HelpButton.SetResourceReference(BackgroundProperty, "PrimaryHueMidBrush");
+                HelpButton.Foreground = Brushes.White;
+            }
+            else
+            {
+                HelpButton.Background = Brushes.White;
+                HelpButton.SetResourceReference(ForegroundProperty, "PrimaryHueMidBrush");
             }
         }
 
         private void ScheduleSamAfterFailure()
         {
-            if (MainWindow == null || MainWindow.SamProxy == null)
+            if (_mainWindow == null || _mainWindow.SamProxy == null)
             {
                 return;
             }
             // Only the default schedule is changed after a failure. A custom schedule is left
             // alone.
-            if (MainWindow.SamProxy.IsUsingDefaultSchedule)
+            if (_mainWindow.SamProxy.IsUsingDefaultSchedule)
             {
-                Logger.Info("SAM uses the default schedule, scheduling it after the failed operation.");
+                LOG.Info("SAM uses the default schedule, scheduling it after the failed operation.");
                 Action callback = OnSamScheduled;
-                MainWindow.SamProxy.Schedule(3, callback);
+                _mainWindow.SamProxy.TryFetchSchedule(3, callback);
             }
         }
 

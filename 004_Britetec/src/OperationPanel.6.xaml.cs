@@ -14,7 +14,7 @@ namespace Britetec
 	using Britetec.Controllers;
 	using Britetec.Exceptions;
 	using Britetec.Hardware;
-	using Britetec.Hardware.AutotunerInterface;
+	using static Britetec.Hardware.BritetecInterface;
 	using Britetec.Hardware.Exceptions;
 	using Britetec.Hardware.Models;
 	using Britetec.Models;
@@ -30,7 +30,7 @@ namespace Britetec
 	/// </summary>
 	public sealed partial class OperationPanel : UserControl, INotifyPropertyChanged
 	{
-		private async void WriteEcuImplementation(bool recovery)
+		private async void WriteEcuImplementation(bool recovery, NetworkUsageCounter loggedEcus)
 		{
 			// Blocks other operations for the whole setup. Every early return below restores
 			// IsReady to true; a new exit path must do the same, or the panel stays locked.
@@ -38,21 +38,21 @@ namespace Britetec
 
 			var saveFileDialog = new Microsoft.Win32.OpenFileDialog
 			{
-				Title = Resources.SelectFileToWrite,
+				Title = Properties.Resources.SelectFileToWrite,
 				CheckFileExists = true,
 			};
 
-			// Recovery accepts backup files as well as write files. In OriDevice mode the dialog
+			// Recovery accepts backup files as well as write files. In slave mode the dialog
 			// also starts in the backup folder.
-			if (recovery && this.DeviceMode == DeviceMode.OriDevice)
+			if (recovery && this.MiddleWareProxy.DeviceMode == DeviceMode.Slave)
 			{
 				saveFileDialog.Filter = string.Format(
 					CultureInfo.InvariantCulture,
 					"{0}|{1}|{2}|{3}",
-					this.SerialProvider.WriteFileFilter,
-					this.SerialProvider.BackupExtension,
-					Resources.BackupFiles,
-					Resources.AllFiles);
+					this.operations.WriteFileFilter,
+					this.operations.BackupExtension,
+					Properties.Resources.BackupFiles,
+					Properties.Resources.AllFiles);
 				// Only a folder that exists is set as the start directory.
 				if (Directory.Exists(BackupFolder.CurrentPath))
 				{
@@ -64,45 +64,45 @@ namespace Britetec
 				saveFileDialog.Filter = string.Format(
 					CultureInfo.InvariantCulture,
 					"{0}|{1}|{2}|{3}",
-					this.SerialProvider.WriteFileFilter,
-					this.SerialProvider.BackupExtension,
-					Resources.BackupFiles,
-					Resources.AllFiles);
+					this.operations.WriteFileFilter,
+					this.operations.BackupExtension,
+					Properties.Resources.BackupFiles,
+					Properties.Resources.AllFiles);
 			}
 			else
 			{
 				saveFileDialog.Filter = string.Format(
 					CultureInfo.InvariantCulture,
 					"{0}|{1}",
-					this.SerialProvider.WriteFileFilter,
-					Resources.AllFiles);
+					this.operations.WriteFileFilter,
+					Properties.Resources.AllFiles);
 			}
 
 			// The overlay covers the window while the modal dialog is open and must be collapsed
 			// on both outcomes.
-			this.ownerWindow.FileDialogOverlay.Visibility = Visibility.Visible;
+			this._mainWindow.cdm.Visibility = Visibility.Visible;
 			// ShowDialog returns bool?; comparing with true treats both false and null as a
 			// cancel.
 			if (saveFileDialog.ShowDialog(Application.Current.MainWindow) != true)
 			{
-				this.ownerWindow.FileDialogOverlay.Visibility = Visibility.Collapsed;
+				this._mainWindow.cdm.Visibility = Visibility.Collapsed;
 				this.MiddleWareProxy.IsReady = true;
 				return;
 			}
 
-			this.ownerWindow.FileDialogOverlay.Visibility = Visibility.Collapsed;
+			this._mainWindow.cdm.Visibility = Visibility.Collapsed;
 			if (string.IsNullOrEmpty(saveFileDialog.FileName))
 			{
-				Logger.Error(Resources.SelectedFileNameIsEmpty);
+				LOG.Error(Properties.Resources.SelectedFileNameIsEmpty);
 				this.MiddleWareProxy.SendTelemetry(
 					this.CurrentProtocol,
 					"WriteFileSelectError",
-					Resources.SelectedFileNameIsEmpty);
+					Properties.Resources.SelectedFileNameIsEmpty);
 
 				this.PrintMessage(
-					ProgressType.Error,
-					Resources.GeneralError + Resources.SelectedFileNameIsEmpty,
-					Resources.PleaseSelectAFileToWrite,
+					ProgressType.ERROR,
+					Properties.Resources.GeneralError + Properties.Resources.SelectedFileNameIsEmpty,
+					Properties.Resources.PleaseSelectAFileToWrite,
 					true);
 				this.MiddleWareProxy.IsReady = true;
 
@@ -114,7 +114,7 @@ namespace Britetec
 			{
 				// The result decides whether the data is checked as recovery data further down.
 				// Exceptions here mean the file is rejected or needs the user's consent.
-				isBackupFile = this.SerialProvider.BackupFileVerify(saveFileDialog.FileName);
+				isBackupFile = this.operations.IsSupportedFile(saveFileDialog.FileName);
 			}
 			catch (SupportedButNotExpectedFileFormatException)
 			{
@@ -135,19 +135,19 @@ namespace Britetec
 			}
 			catch (FileFormatException ex)
 			{
-				ATMessageBox.ShowInformation(Application.Current.MainWindow, string.Format(Resources.InvalidBackupFileFormat, ex.Message), MessageBoxButton.OK);
+				ATMessageBox.ShowInformation(Application.Current.MainWindow, string.Format(Properties.Resources.InvalidBackupFileFormat, ex.Message), MessageBoxButton.OK);
 				this.MiddleWareProxy.IsReady = true;
 
 				return;
 			}
 
-			MessageBoxResult messageBoxResult = ATMessageBox.ShowConfirmation(
+			MessageBoxResult messageBoxResult = ATMessageBox.Show(
 				Application.Current.MainWindow,
 				string.Format(
-					Resources.AreYouSureYouWantToWriteEcu,
+					Properties.Resources.AreYouSureYouWantToWriteEcu,
 					Environment.NewLine,
 					Path.GetFileName(saveFileDialog.FileName)),
-				Resources.WriteEcu,
+				Properties.Resources.WriteEcu,
 				MessageBoxButton.YesNo,
 				false);
 			// The confirmation comes before the server call, so declining costs no network
@@ -167,12 +167,12 @@ namespace Britetec
 			}
 			catch (Exception ex)
 			{
-				Logger.Error(ex, "FailedToRetrieveEcuLayoutFromServer");
+				LOG.Error(ex, "FailedToRetrieveEcuLayoutFromServer");
 
 				this.PrintMessage(
-					ProgressType.Error,
-					Resources.GeneralError + Resources.ECULayoutCannotBeRetrievedFromServer,
-					Resources.GeneralError + Resources.ResourceManager.GetString("ECULayoutCannotBeRetrievedFromServer", CultureInfo.InvariantCulture),
+					ProgressType.ERROR,
+					Properties.Resources.GeneralError + Properties.Resources.ECULayoutCannotBeRetrievedFromServer,
+					Properties.Resources.GeneralError + Properties.Resources.ResourceManager.GetString("ECULayoutCannotBeRetrievedFromServer", CultureInfo.InvariantCulture),
 					true);
 				this.MiddleWareProxy.IsReady = true;
 				return;
@@ -186,7 +186,7 @@ namespace Britetec
 			{
 				// Parses the file against the server layout and the current method id. A null
 				// result is handled below as a file that is neither tuned nor recovery data.
-				ecuData = this.SerialProvider.BackupFileLoad(
+				ecuData = this.operations.LoadEcuData(
 					saveFileDialog.FileName,
 					atEcuLayout,
 					this.CurrentProtocol.Method.Id);
@@ -196,16 +196,16 @@ namespace Britetec
 
 				if (string.IsNullOrEmpty(saveFileDialog.FileName))
 				{
-					Logger.Error(Resources.SelectedFileNameIsEmpty);
+					LOG.Error(Properties.Resources.SelectedFileNameIsEmpty);
 					this.MiddleWareProxy.SendTelemetry(
 						this.CurrentProtocol,
 						"WriteFileSelectError",
-						Resources.SelectedFileNameIsEmpty);
+						Properties.Resources.SelectedFileNameIsEmpty);
 
 					this.PrintMessage(
-						ProgressType.Error,
-						Resources.PleaseSelectAFileToWrite,
-						Resources.PleaseSelectAFileToWrite,
+						ProgressType.ERROR,
+						Properties.Resources.PleaseSelectAFileToWrite,
+						Properties.Resources.PleaseSelectAFileToWrite,
 						true);
 					this.MiddleWareProxy.IsReady = true;
 
@@ -214,34 +214,34 @@ namespace Britetec
 			}
 			catch (OperationCanceledException ex)
 			{
-				Logger.Error(ex, "OperationCanceledExceptionWillExit");
+				LOG.Error(ex, "OperationCanceledExceptionWillExit");
 				this.MiddleWareProxy.IsReady = true;
 
 				return;
 			}
 			catch (OperationException ex)
 			{
-				Logger.Error(ex, "OperationError. FilePath: {0}", saveFileDialog.FileName);
+				LOG.Error(ex, "OperationError. FilePath: {0}", saveFileDialog.FileName);
 
-				this.PrintMessage(ProgressType.Error, Resources.GeneralError + ex.Message, Resources.GeneralError + ex.Message, true);
+				this.PrintMessage(ProgressType.ERROR, Properties.Resources.GeneralError + ex.Message, Properties.Resources.GeneralError + ex.Message, true);
 				this.MiddleWareProxy.IsReady = true;
 
 				return;
 			}
 			catch (UnauthorizedAccessException ex)
 			{
-				Logger.Error(ex, "DeniedPermissionFilePath. FilePath: {0}", saveFileDialog.FileName);
+				LOG.Error(ex, "DeniedPermissionFilePath. FilePath: {0}", saveFileDialog.FileName);
 
-				this.PrintMessage(ProgressType.Error, Resources.GeneralError + Resources.CannotOpenFilePermission, Resources.GeneralError + Resources.ResourceManager.GetString("CannotOpenFilePermission", CultureInfo.InvariantCulture), true);
+				this.PrintMessage(ProgressType.ERROR, Properties.Resources.GeneralError + Properties.Resources.CannotOpenFilePermission, Properties.Resources.GeneralError + Properties.Resources.ResourceManager.GetString("CannotOpenFilePermission", CultureInfo.InvariantCulture), true);
 				this.MiddleWareProxy.IsReady = true;
 
 				return;
 			}
 			catch (IOException ex)
 			{
-				Logger.Error(ex, "IOErrorForFilePath. FilePath: {0}", saveFileDialog.FileName);
+				LOG.Error(ex, "IOErrorForFilePath. FilePath: {0}", saveFileDialog.FileName);
 
-				this.PrintMessage(ProgressType.Error, Resources.GeneralError + Resources.CannotOpenFileIo, Resources.GeneralError + Resources.ResourceManager.GetString("CannotOpenFileIo", CultureInfo.InvariantCulture), true);
+				this.PrintMessage(ProgressType.ERROR, Properties.Resources.GeneralError + Properties.Resources.CannotOpenFileIo, Properties.Resources.GeneralError + Properties.Resources.ResourceManager.GetString("CannotOpenFileIo", CultureInfo.InvariantCulture), true);
 				this.MiddleWareProxy.IsReady = true;
 
 				return;
@@ -249,13 +249,13 @@ namespace Britetec
 
 			if (ecuData == null)
 			{
-				this.PrintMessage(ProgressType.Error, Resources.GeneralError + Resources.CouldNotOpenNotTuningNorRecovery, Resources.GeneralError + Resources.ResourceManager.GetString("CouldNotOpenNotTuningNorRecovery", CultureInfo.InvariantCulture), true);
+				this.PrintMessage(ProgressType.ERROR, Properties.Resources.GeneralError + Properties.Resources.CouldNotOpenNotTuningNorRecovery, Properties.Resources.GeneralError + Properties.Resources.ResourceManager.GetString("CouldNotOpenNotTuningNorRecovery", CultureInfo.InvariantCulture), true);
 				this.MiddleWareProxy.IsReady = true;
 				return;
 			}
 
 			// Check data validity
-			if (isBackupFile || saveFileDialog.FileName.ToLower(CultureInfo.InvariantCulture).EndsWith(BackupFileExtensions.GM))
+			if (isBackupFile || saveFileDialog.FileName.ToLower(CultureInfo.InvariantCulture).EndsWith(Constants.RarExtension))
 			{
 				bool isRecoveryData = false;
 				try
@@ -265,15 +265,15 @@ namespace Britetec
 				}
 				catch (InvalidRecoveryDataNameException ex)
 				{
-					Logger.Warn($"Backup file error {ex.Message} (has {atEcuLayout.Name})");
+					LOG.Warn($"Backup file error {ex.Message} (has {atEcuLayout.Name})");
 					this.MiddleWareProxy.SendTelemetry(this.CurrentProtocol, "BackupWriteBlockOnLayoutMismatch", $"Backup file error {ex.Message} (has {atEcuLayout.Name})");
 
-					this.PrintMessage(ProgressType.Warning, string.Format(CultureInfo.InvariantCulture, "{0}{1}", string.Format(Resources.BackupFileNameNotCompatible, ex.Message, atEcuLayout.Name), Environment.NewLine), string.Format(Resources.BackupFileNameNotCompatible, ex.Message, atEcuLayout.Name), true);
-					if (ATMessageBox.ShowConfirmation(Application.Current.MainWindow, string.Format(CultureInfo.InvariantCulture, "{0}{1}{2}", string.Format(Resources.BackupFileNameNotCompatible, ex.Message, atEcuLayout.Name), Environment.NewLine, string.Format(Resources.AreYouSureYouWantToWriteEcu, Path.GetFileName(saveFileDialog.FileName))), Resources.WriteEcu, MessageBoxButton.YesNo, false) == MessageBoxResult.No)
+					this.PrintMessage(ProgressType.WARNING, string.Format(CultureInfo.InvariantCulture, "{0}{1}", string.Format(Properties.Resources.BackupFileNameNotCompatible, ex.Message, atEcuLayout.Name), Environment.NewLine), string.Format(Properties.Resources.BackupFileNameNotCompatible, ex.Message, atEcuLayout.Name), true);
+					if (ATMessageBox.Show(Application.Current.MainWindow, string.Format(CultureInfo.InvariantCulture, "{0}{1}{2}", string.Format(Properties.Resources.BackupFileNameNotCompatible, ex.Message, atEcuLayout.Name), Environment.NewLine, string.Format(Properties.Resources.AreYouSureYouWantToWriteEcu, Path.GetFileName(saveFileDialog.FileName))), Properties.Resources.WriteEcu, MessageBoxButton.YesNo, false) == MessageBoxResult.No)
 					{
-						Logger.Warn($"User declined to write backup file {saveFileDialog.FileName}");
+						LOG.Warn($"User declined to write backup file {saveFileDialog.FileName}");
 						this.MiddleWareProxy.SendTelemetry(this.CurrentProtocol, "BackupWriteBlockOnLayoutMismatch", $"User declined to write backup file {saveFileDialog.FileName}");
-						this.PrintMessage(ProgressType.Warning, string.Format(CultureInfo.InvariantCulture, "{0}{1}{2}", string.Format(Resources.UserDeclinedFlashBackup, saveFileDialog.FileName), Environment.NewLine, Resources.OperationCancelledByUser), string.Format(Resources.UserDeclinedFlashBackup, saveFileDialog.FileName), true);
+						this.PrintMessage(ProgressType.WARNING, string.Format(CultureInfo.InvariantCulture, "{0}{1}{2}", string.Format(Properties.Resources.UserDeclinedFlashBackup, saveFileDialog.FileName), Environment.NewLine, Properties.Resources.OperationCancelledByUser), string.Format(Properties.Resources.UserDeclinedFlashBackup, saveFileDialog.FileName), true);
 
 						this.MiddleWareProxy.IsReady = true;
 						return;
@@ -284,9 +284,9 @@ namespace Britetec
 						// as a recovery.
 						isRecoveryData = true;
 
-						Logger.Info($"User was prompted for mismatched backup file and proceeded ({saveFileDialog.FileName})");
+						LOG.Info($"User was prompted for mismatched backup file and proceeded ({saveFileDialog.FileName})");
 						this.MiddleWareProxy.SendTelemetry(this.CurrentProtocol, "BackupWriteBlockOnLayoutMismatch", $"User was prompted for mismatched backup file and proceeded ({saveFileDialog.FileName})");
-						this.PrintMessage(ProgressType.Important, string.Format(CultureInfo.InvariantCulture, "{0}{1}", string.Format(Resources.UserAcceptedFlashBackup, saveFileDialog.FileName), Environment.NewLine), $"User was prompted for mismatched backup file and proceeded ({saveFileDialog.FileName})", true);
+						this.PrintMessage(ProgressType.INFO, string.Format(CultureInfo.InvariantCulture, "{0}{1}", string.Format(Properties.Resources.UserAcceptedFlashBackup, saveFileDialog.FileName), Environment.NewLine), $"User was prompted for mismatched backup file and proceeded ({saveFileDialog.FileName})", true);
 					}
 				}
 
@@ -296,7 +296,7 @@ namespace Britetec
 					// flash it.
 					if (!recovery)
 					{
-						this.PrintMessage(ProgressType.Error, Resources.GeneralError + Resources.RecoveryNotSupported, Resources.GeneralError + Resources.ResourceManager.GetString("RecoveryNotSupported", CultureInfo.InvariantCulture), true);
+						this.PrintMessage(ProgressType.ERROR, Properties.Resources.GeneralError + Properties.Resources.RecoveryNotSupported, Properties.Resources.GeneralError + Properties.Resources.ResourceManager.GetString("RecoveryNotSupported", CultureInfo.InvariantCulture), true);
 
 						if (OperationPanel.IsFailureSoundLoaded)
 						{
@@ -310,8 +310,8 @@ namespace Britetec
 
 					doRecoveryOperation = true;
 
-					// GM backups set SkipRead, which is passed to the recovery worker.
-					if (saveFileDialog.FileName.ToLower(CultureInfo.InvariantCulture).EndsWith(BackupFileExtensions.GM))
+					// RAR backups set SkipRead, which is passed to the recovery worker.
+					if (saveFileDialog.FileName.ToLower(CultureInfo.InvariantCulture).EndsWith(Constants.RarExtension))
 					{
 						skipReading = true;
 					}
@@ -319,9 +319,9 @@ namespace Britetec
 			}
 			else if (ecuData.ContainsTunedData)
 			{
-				// Only OriDevice mode checks the slave file's timestamp with the server before a
+				// Only slave mode checks the slave file's timestamp with the server before a
 				// tuned write.
-				if (this.MiddleWareProxy.DeviceMode == DeviceMode.OriDevice)
+				if (this.MiddleWareProxy.DeviceMode == DeviceMode.Slave)
 				{
 					long serialUnixTimeStamp = -1L;
 					try
@@ -329,11 +329,11 @@ namespace Britetec
 						// If SerialProvider is not SlaveOperations, the cast yields null. The
 						// resulting exception lands in this catch and ends with the metadata
 						// error.
-						serialUnixTimeStamp = (this.SerialProvider as SlaveOperations).GetSlaveMetadata(saveFileDialog.FileName).TimeStampUnix;
+						serialUnixTimeStamp = (this.operations as SlaveOperations).LoadDescriptor(saveFileDialog.FileName).TimeStampUnix;
 					}
 					catch (Exception ex)
 					{
-						Logger.Error(ex, "CreatingOperationWorkerForTasks");
+						LOG.Error(ex, "CreatingOperationWorkerForTasks");
 
 						if (OperationPanel.IsFailureSoundLoaded)
 						{
@@ -341,7 +341,7 @@ namespace Britetec
 							OperationPanel.FailureSoundPlayer.Play();
 						}
 
-						ATMessageBox.ShowInformation(this.ownerWindow, Resources.CouldNotReadSlaveMetadataError, MessageBoxButton.OK);
+						ATMessageBox.ShowInformation(this._mainWindow, Properties.Resources.CouldNotReadSlaveMetadataError, MessageBoxButton.OK);
 						this.MiddleWareProxy.IsReady = true;
 						return;
 					}
@@ -355,7 +355,7 @@ namespace Britetec
 					}
 					catch (Exception ex)
 					{
-						Logger.Error(ex, "CreatingOperationWorkerForTasks");
+						LOG.Error(ex, "CreatingOperationWorkerForTasks");
 
 						if (OperationPanel.IsFailureSoundLoaded)
 						{
@@ -363,7 +363,7 @@ namespace Britetec
 							OperationPanel.FailureSoundPlayer.Play();
 						}
 
-						ATMessageBox.ShowInformation(this.ownerWindow, Resources.ErrorWhileCheckingSlaveFileValidity, MessageBoxButton.OK);
+						ATMessageBox.ShowInformation(this._mainWindow, Properties.Resources.ErrorWhileCheckingSlaveFileValidity, MessageBoxButton.OK);
 						this.MiddleWareProxy.IsReady = true;
 						return;
 					}
@@ -376,7 +376,7 @@ namespace Britetec
 							OperationPanel.FailureSoundPlayer.Play();
 						}
 
-						ATMessageBox.ShowInformation(this.ownerWindow, Resources.OutOfDateSlaveFile, MessageBoxButton.OK);
+						ATMessageBox.ShowInformation(this._mainWindow, Properties.Resources.OutOfDateSlaveFile, MessageBoxButton.OK);
 						this.MiddleWareProxy.IsReady = true;
 						return;
 					}
@@ -384,7 +384,7 @@ namespace Britetec
 			}
 			else
 			{
-				this.PrintMessage(ProgressType.Error, Resources.GeneralError + Resources.NotTuningNorRecovery, Resources.GeneralError + Resources.ResourceManager.GetString("NotTuningNorRecovery", CultureInfo.InvariantCulture), true);
+				this.PrintMessage(ProgressType.ERROR, Properties.Resources.GeneralError + Properties.Resources.NotTuningNorRecovery, Properties.Resources.GeneralError + Properties.Resources.ResourceManager.GetString("NotTuningNorRecovery", CultureInfo.InvariantCulture), true);
 
 				if (OperationPanel.IsFailureSoundLoaded)
 				{
@@ -400,12 +400,12 @@ namespace Britetec
 			// example, a maps file one byte longer or shorter than MapsFileSize is refused.
 			// RideControlRestore layouts are exempt.
 			if (!doRecoveryOperation
-				&& this.MiddleWareProxy.DeviceMode == DeviceMode.Tuned
+				&& this.MiddleWareProxy.DeviceMode == DeviceMode.Master
 				&& !((App)Application.Current).DisableFilesizeCheck
 				&& !atEcuLayout.Name.Trim().Equals("RideControlRestore") // This doesn't have a fixed filesize
 				&& new FileInfo(saveFileDialog.FileName).Length != atEcuLayout.MapsFileSize)
 			{
-				Logger.Error($"FileSizeOTAMR on Tuned, expectedSize (bytes): {atEcuLayout.MapsFileSize}");
+				LOG.Error($"FileSizeOTAMR on Tuned, expectedSize (bytes): {atEcuLayout.MapsFileSize}");
 
 				if (OperationPanel.IsFailureSoundLoaded)
 				{
@@ -413,7 +413,7 @@ namespace Britetec
 					OperationPanel.FailureSoundPlayer.Play();
 				}
 
-				ATMessageBox.ShowInformation(this.ownerWindow, Resources.InvalidFileSize, MessageBoxButton.OK);
+				ATMessageBox.ShowInformation(this._mainWindow, Properties.Resources.InvalidFileSize, MessageBoxButton.OK);
 				this.MiddleWareProxy.IsReady = true;
 				return;
 			}
@@ -422,18 +422,18 @@ namespace Britetec
 			// without that correction. Recovery skips this prompt.
 			if (doRecoveryOperation == false && atEcuLayout.ChecksumsCorrection == false)
 			{
-				Logger.Info("ECUStatusChecksumsNotCorrecting");
+				LOG.Info("ECUStatusChecksumsNotCorrecting");
 				this.MiddleWareProxy.SendTelemetry(this.CurrentProtocol, "FileWriteError", "ChecksumNotSupported");
 
-				if (ATMessageBox.Show(Application.Current.MainWindow, Resources.ChecksumNotImplemented, Resources.WriteEcu, MessageBoxButton.YesNo) == MessageBoxResult.No)
+				if (ATMessageBox.Show(Application.Current.MainWindow, Properties.Resources.ChecksumNotImplemented, Properties.Resources.WriteEcu, MessageBoxButton.YesNo) == MessageBoxResult.No)
 				{
-					Logger.Info("UserCancelledOperation");
+					LOG.Info("UserCancelledOperation");
 					this.MiddleWareProxy.IsReady = true;
 					return;
 				}
 				else
 				{
-					Logger.Info("UserEnteredUnprotectedShareLevel");
+					LOG.Info("UserEnteredUnprotectedShareLevel");
 					this.MiddleWareProxy.SendTelemetry(this.CurrentProtocol, "FileWriteError", "UserEnteredUnprotectedShareModeDespiteLackOfChecksum");
 				}
 			}
@@ -445,10 +445,10 @@ namespace Britetec
 			if (doRecoveryOperation == false
 				&& atEcuLayout.NeedOriBeforeWrite)
 			{
-				Logger.Info("PrincipleErasing");
-				if (ATMessageBox.ShowWarning(Application.Current.MainWindow, Resources.EcuWriteNeedOri, Resources.WriteEcu, MessageBoxButton.OKCancel) == MessageBoxResult.Cancel)
+				LOG.Info("PrincipleErasing");
+				if (ATMessageBox.ShowWarning(Application.Current.MainWindow, Properties.Resources.EcuWriteNeedOri, Properties.Resources.WriteEcu, MessageBoxButton.OKCancel) == MessageBoxResult.Cancel)
 				{
-					Logger.Info("UserCancelledOperation");
+					LOG.Info("UserCancelledOperation");
 					this.MiddleWareProxy.IsReady = true;
 					return;
 				}
@@ -457,35 +457,35 @@ namespace Britetec
 				// layout and method id as the main file.
 				var fd = new OpenFileDialog()
 				{
-					Title = Resources.SelectOriginalFile,
+					Title = Properties.Resources.SelectOriginalFile,
 					Filter = string.Format(
 						CultureInfo.InvariantCulture,
 						"{0}|{1}",
-						this.SerialProvider.ReadFileFilter,
-						Resources.AllFiles),
+						this.operations.ReadFileFilter,
+						Properties.Resources.AllFiles),
 					CheckFileExists = true
 				};
-				this.ownerWindow.FileDialogOverlay.Visibility = Visibility.Visible;
+				this._mainWindow.cdm.Visibility = Visibility.Visible;
 				if (fd.ShowDialog(Application.Current.MainWindow) != true)
 				{
-					this.ownerWindow.FileDialogOverlay.Visibility = Visibility.Collapsed;
+					this._mainWindow.cdm.Visibility = Visibility.Collapsed;
 					this.MiddleWareProxy.IsReady = true;
 					return;
 				}
 
-				this.ownerWindow.FileDialogOverlay.Visibility = Visibility.Collapsed;
+				this._mainWindow.cdm.Visibility = Visibility.Collapsed;
 				if (string.IsNullOrEmpty(fd.FileName))
 				{
-					Logger.Error(Resources.SelectedFileNameIsEmpty);
+					LOG.Error(Properties.Resources.SelectedFileNameIsEmpty);
 					this.MiddleWareProxy.SendTelemetry(
 						this.CurrentProtocol,
 						"WriteFileSelectError",
-						Resources.SelectedFileNameIsEmpty);
+						Properties.Resources.SelectedFileNameIsEmpty);
 
 					this.PrintMessage(
-						ProgressType.Error,
-						Resources.PleaseSelectAFileToWrite,
-						Resources.PleaseSelectAFileToWrite,
+						ProgressType.ERROR,
+						Properties.Resources.PleaseSelectAFileToWrite,
+						Properties.Resources.PleaseSelectAFileToWrite,
 						true);
 
 					if (OperationPanel.IsFailureSoundLoaded)
@@ -500,7 +500,7 @@ namespace Britetec
 
 				try
 				{
-					writeToEcu = this.SerialProvider.BackupFileLoad(
+					writeToEcu = this.operations.LoadEcuData(
 						fd.FileName,
 						atEcuLayout,
 						this.CurrentProtocol.Method.Id);
@@ -508,7 +508,7 @@ namespace Britetec
 				}
 				catch (OperationCanceledException ex)
 				{
-					Logger.Error(ex, "OperationCanceledExceptionWillExit");
+					LOG.Error(ex, "OperationCanceledExceptionWillExit");
 
 					if (OperationPanel.IsFailureSoundLoaded)
 					{
@@ -521,9 +521,9 @@ namespace Britetec
 				}
 				catch (OperationException ex)
 				{
-					Logger.Error(ex, "OperationError. FilePath: {0}", fd.FileName);
+					LOG.Error(ex, "OperationError. FilePath: {0}", fd.FileName);
 
-					this.PrintMessage(ProgressType.Error, Resources.GeneralError + ex.Message, Resources.GeneralError + ex.Message, true);
+					this.PrintMessage(ProgressType.ERROR, Properties.Resources.GeneralError + ex.Message, Properties.Resources.GeneralError + ex.Message, true);
 
 					if (OperationPanel.IsFailureSoundLoaded)
 					{
@@ -536,9 +536,9 @@ namespace Britetec
 				}
 				catch (UnauthorizedAccessException ex)
 				{
-					Logger.Error(ex, "DeniedPermissionFilePath. FilePath: {0}", fd.FileName);
+					LOG.Error(ex, "DeniedPermissionFilePath. FilePath: {0}", fd.FileName);
 
-					this.PrintMessage(ProgressType.Error, Resources.GeneralError + Resources.CannotOpenFilePermission, Resources.GeneralError + Resources.ResourceManager.GetString("CannotOpenFilePermission", CultureInfo.InvariantCulture), true);
+					this.PrintMessage(ProgressType.ERROR, Properties.Resources.GeneralError + Properties.Resources.CannotOpenFilePermission, Properties.Resources.GeneralError + Properties.Resources.ResourceManager.GetString("CannotOpenFilePermission", CultureInfo.InvariantCulture), true);
 
 					if (OperationPanel.IsFailureSoundLoaded)
 					{
@@ -551,9 +551,9 @@ namespace Britetec
 				}
 				catch (IOException ex)
 				{
-					Logger.Error(ex, "IOErrorForFilePath. FilePath: {0}", fd.FileName);
+					LOG.Error(ex, "IOErrorForFilePath. FilePath: {0}", fd.FileName);
 
-					this.PrintMessage(ProgressType.Error, Resources.GeneralError + Resources.CannotOpenFileIo, Resources.GeneralError + Resources.ResourceManager.GetString("CannotOpenFileIo", CultureInfo.InvariantCulture), true);
+					this.PrintMessage(ProgressType.ERROR, Properties.Resources.GeneralError + Properties.Resources.CannotOpenFileIo, Properties.Resources.GeneralError + Properties.Resources.ResourceManager.GetString("CannotOpenFileIo", CultureInfo.InvariantCulture), true);
 
 					if (OperationPanel.IsFailureSoundLoaded)
 					{
@@ -567,7 +567,7 @@ namespace Britetec
 
 				if (writeToEcu == null)
 				{
-					this.PrintMessage(ProgressType.Error, Resources.GeneralError + Resources.CouldNotOpenNotOriginal, Resources.GeneralError + Resources.ResourceManager.GetString("CouldNotOpenNotOriginal", CultureInfo.InvariantCulture), true);
+					this.PrintMessage(ProgressType.ERROR, Properties.Resources.GeneralError + Properties.Resources.CouldNotOpenNotOriginal, Properties.Resources.GeneralError + Properties.Resources.ResourceManager.GetString("CouldNotOpenNotOriginal", CultureInfo.InvariantCulture), true);
 
 					if (OperationPanel.IsFailureSoundLoaded)
 					{
@@ -588,7 +588,7 @@ namespace Britetec
 			// The worker type decides the argument type passed to RunWorkerAsync below. Recovery
 			// gets RecoveryArgs, and a write gets the EcuData itself.
 			AbstractWriteOperationWorker op = doRecoveryOperation
-				? new RecoveryOperationWorker(this.MiddleWareProxy, this.Dispatcher, this.CurrentProtocol, atEcuLayout, this.SerialProvider)
+				? new RecoveryOperationWorker(this.MiddleWareProxy, this.Dispatcher, this.CurrentProtocol, atEcuLayout, this.operations)
 				: (AbstractWriteOperationWorker)new WriteOperationWorker(this.MiddleWareProxy, this.Dispatcher, this.CurrentProtocol, atEcuLayout, writeToEcu, writeToEcuPath);
 
 			// loggedEcus is shared with the worker, not copied here.
@@ -600,14 +600,14 @@ namespace Britetec
 			op.DoPrintHeader = this.PrintHeader;
 			op.DoPrintMessage = this.PrintMessage;
 			op.DoPrintUri = this.PrintUri;
-			op.ProgressChanged += this.OnOperationProgressChanged;
+			op.ProgressChanged += this.PercentageChanged;
 			// The redo label is computed again after completion, and the shared completion handler
 			// runs afterward.
 			op.RunWorkerCompleted += (s, arg) =>
 			{
-				this.ownerWindow.RedoOperationWorkerButton = string.Format("Perform {0} [{1}]", op.OperationName, op.OperationTarget);
+				this._mainWindow.RedoOperationWorkerButton = string.Format("Perform {0} [{1}]", op.OperationName, op.OperationTarget);
 
-				this.OnOperationCompleted(s, arg);
+				this.WriteFromBinBackgroundWorkerCompleted(s, arg);
 			};
 
 			// Store this worker so we can reperform it later
@@ -615,14 +615,14 @@ namespace Britetec
 			// The same instance is kept for redo, so its settings and handlers carry over to a
 			// repeat run.
 			this.RedoOperationWorker = op;
-			this.ownerWindow.RedoOperationWorkerButton = string.Format("Perform {0} [{1}]", op.OperationName, op.OperationTarget);
+			this._mainWindow.RedoOperationWorkerButton = string.Format("Perform {0} [{1}]", op.OperationName, op.OperationTarget);
 
 			//
 			// Start the task
 			//
 			if (doRecoveryOperation)
 			{
-				// SkipRead comes from the GM extension check and is false for every other recovery
+				// SkipRead comes from the RAR extension check and is false for every other recovery
 				// file.
 				var arguments = new RecoveryOperationWorker.RecoveryArgs()
 				{
@@ -631,12 +631,12 @@ namespace Britetec
 				};
 
 				// UI preparation happens before the worker starts, on both branches.
-				this.PrepareForOperation();
+				this.PrepareOperation();
 				op.RunWorkerAsync(arguments);
 			}
 			else
 			{
-				this.PrepareForOperation();
+				this.PrepareOperation();
 				op.RunWorkerAsync(ecuData);
 			}
 		}

@@ -1,5 +1,7 @@
 using Britetec.Controllers;
 using Britetec.Hardware;
+using Britetec.Hardware.Models;
+using Britetec.Exceptions;
 using Britetec.Models;
 using Britetec.Operations;
 using Britetec.Properties;
@@ -16,12 +18,14 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
+using Microsoft.Win32;
 using Gui.V1;
 
 namespace Britetec
@@ -64,6 +68,11 @@ namespace Britetec
         /// </summary>
         public static readonly DependencyProperty WritingProperty =
             DependencyProperty.Register(nameof(Writing), typeof(bool), typeof(OperationPanel));
+
+        /// <summary>
+        /// The main window's name for Writing: it may not close while the panel writes.
+        /// </summary>
+        public static readonly DependencyProperty IsOperationRunningProperty = WritingProperty;
 
         /// <summary>
         /// Store visibility.
@@ -151,6 +160,19 @@ namespace Britetec
         /// Callbacks registered for back clicks while an operation runs.
         /// </summary>
         private RoutedEventHandler operationWorkerBackClick;
+
+        /// <inheritdoc cref="IsIdentExported"/>
+        private bool isIdentExported;
+
+        /// <summary>
+        /// The file the running operation reads into or writes from, as its sub-header names it.
+        /// </summary>
+        private string headerFileName;
+
+        /// <summary>
+        /// Blinks the help button while a method asks for it.
+        /// </summary>
+        private DispatcherTimer _timer;
         #endregion
 
         #region --- ICommand & INotifyPropertyChanged ---
@@ -176,7 +198,7 @@ namespace Britetec
                 operationWorker = value;
                 Cancellable = (value != null);
                 if (RedoOperationWorker != null) {
-                    _mainWindow.EndianSwapMenuItem.IsEnabled = true;
+                    _mainWindow.ManualRedoOperationButton.IsEnabled = true;
                 }
             }
         }
@@ -300,10 +322,15 @@ namespace Britetec
         /// Shows the export button, enabled when the identification was exported.
         /// </summary>
         public bool IsIdentExported {
+            get {
+                return isIdentExported;
+            }
+
             set {
+                isIdentExported = value;
                 // The export button becomes visible on any assignment. The value controls only
                 // whether it is enabled.
-                ATTools.ExecuteOnGuiThread(Dispatcher, () => {
+                ATTools.InvokeOnDispatcher(Dispatcher, () => {
                     SaveXMLButton.Visibility = Visibility.Visible;
                     SaveXMLButton.IsEnabled = value;
                 });
@@ -358,7 +385,7 @@ namespace Britetec
         /// </summary>
         public bool ShowHelpButton {
             set {
-                ATTools.ExecuteOnGuiThread(Dispatcher, () => {
+                ATTools.InvokeOnDispatcher(Dispatcher, () => {
                     SetValue(ShowHelpButtonProperty, value);
                 });
             }
@@ -366,7 +393,7 @@ namespace Britetec
 
         public bool IsSendingSupportRequest {
             set {
-                ATTools.ExecuteOnGuiThread(Dispatcher, () => {
+                ATTools.InvokeOnDispatcher(Dispatcher, () => {
                     SetValue(IsSendingSupportRequestProperty, value);
                 });
             }
@@ -374,7 +401,7 @@ namespace Britetec
 
         public bool SupportRequestSent {
             set {
-                ATTools.ExecuteOnGuiThread(Dispatcher, () => {
+                ATTools.InvokeOnDispatcher(Dispatcher, () => {
                     SetValue(SupportRequestSentProperty, value);
                 });
             }
@@ -382,7 +409,7 @@ namespace Britetec
 
         public bool SupportButtonIsIndeterminate {
             set {
-                ATTools.ExecuteOnGuiThread(Dispatcher, () => {
+                ATTools.InvokeOnDispatcher(Dispatcher, () => {
                     SetValue(SupportButtonIsIndeterminateProperty, value);
                 });
             }
@@ -514,14 +541,18 @@ namespace Britetec
         /// Vehicle VIN number. Used for checks in some operations.
         /// </summary>
         public string VIN {
+            get {
+                return (string)GetValue(VINProperty);
+            }
+
             set {
                 // Dependency properties may only be set on the dispatcher thread that owns them,
                 // so the setter marshals there and can be called from worker threads.
-                ATTools.ExecuteOnGuiThread(Dispatcher, () => {
+                ATTools.InvokeOnDispatcher(Dispatcher, () => {
                     SetValue(VINProperty, value);
                     // CurrentProtocol must be set before a VIN is assigned. The label is shown
-                    // only for PCM or BCM methods and is enabled only when a VIN is present.
-                    VINLabel.Visibility = (CurrentProtocol.Method.IsPCM || CurrentProtocol.Method.IsBCM) ? Visibility.Visible : Visibility.Collapsed;
+                    // only for an engine ECU (not a TCU) and is enabled only when a VIN is present.
+                    VINLabel.Visibility = !CurrentProtocol.Ecu.IsTCU ? Visibility.Visible : Visibility.Collapsed;
                     VINLabel.IsEnabled = !string.IsNullOrEmpty(value);
                 });
             }
@@ -536,7 +567,7 @@ namespace Britetec
             }
 
             set {
-                ATTools.ExecuteOnGuiThread(Dispatcher, () => {
+                ATTools.InvokeOnDispatcher(Dispatcher, () => {
                     SetValue(SW_IDProperty, value);
                 });
             }
@@ -548,7 +579,7 @@ namespace Britetec
             }
 
             set {
-                ATTools.ExecuteOnGuiThread(Dispatcher, () => {
+                ATTools.InvokeOnDispatcher(Dispatcher, () => {
                     SetValue(IsSWIDExpandedProperty, value);
                 });
             }
@@ -631,20 +662,28 @@ namespace Britetec
         /// <param name="mwProxy">Middleware proxy.</param>
         public OperationPanel(MainWindow mainWindow, MwProxy mwProxy) {
             // Order matters. The proxy must be stored before UpdateAbstractOperations reads its
-            // device mode. SoftButton exists only after InitializeComponent, so its handler is
-            // attached last.
+            // device mode.
             _mainWindow = mainWindow;
             // Bindings in the panel's XAML resolve against this control itself.
             DataContext = this;
             MiddleWareProxy = mwProxy;
             mwProxy.PropertyChanged += MiddleWareProxy_PropertyChanged;
-            _mainWindow.CradleActions(BackClick);
+            _mainWindow.RegisterForBackClickEvent(BackClick);
             // Setting the redo worker to null also clears Cancellable and IsRedoBgWorkerDefined.
             RedoOperationWorker = null;
             IsRedoBgWorkerDefined = false;
             UpdateAbstractOperations();
             InitializeComponent();
-            SoftButton.IsEnabledChanged += SoftButton_IsEnabledChanged;
+        }
+
+        /// <summary>
+        /// The operations follow the device mode, which changes when a device in another mode is
+        /// connected.
+        /// </summary>
+        private void MiddleWareProxy_PropertyChanged(object sender, PropertyChangedEventArgs e) {
+            if (e.PropertyName == nameof(MwProxy.DeviceMode)) {
+                ATTools.InvokeOnDispatcher(Dispatcher, UpdateAbstractOperations);
+            }
         }
 
         /// <summary>
@@ -657,11 +696,11 @@ namespace Britetec
             // Master and slave modes get their own operations. Any other mode leaves operations
             // null, which disables identify, read and write through the capability properties.
             switch (MiddleWareProxy.DeviceMode) {
-                case Hardware.AutotunerInterface.DeviceMode.Master:
+                case BritetecInterface.DeviceMode.Master:
                     operations = new MasterOperations(MiddleWareProxy);
                     break;
 
-                case Hardware.AutotunerInterface.DeviceMode.Slave:
+                case BritetecInterface.DeviceMode.Slave:
                     operations = new SlaveOperations(MiddleWareProxy);
                     break;
 
@@ -739,14 +778,14 @@ namespace Britetec
         /// <param name="message">Message to be presented in a dialog or saved into a log.</param>
         /// <param name="title">Title of the dialog in case the message will be displayed.</param>
         /// <param name="fatal">indicate whether the error is critical  or not</param>
-        protected void BackgroundOperationCompleted(Hardware.AutotunerInterface.ProgressType progressType, string message, string title, Boolean fatal) {
+        protected void BackgroundOperationCompleted(BritetecInterface.ProgressType progressType, string message, string title, Boolean fatal) {
             // A fatal error shows the error report page and then shuts the application down. Other
             // errors show a report dialog with only an OK button.
             if (fatal) {
-                ATMessageBox.ATShowErrorReportPage(Dispatcher, message, title);
+                ATMessageBox.ShowError(Dispatcher, message, title);
                 Application.Current.Shutdown();
             } else {
-                ATMessageBox.ShowErrorReport(Dispatcher, message, MessageBoxButton.OK);
+                ATMessageBox.ShowError(Dispatcher, message, MessageBoxButton.OK);
             }
         }
 
@@ -797,15 +836,6 @@ namespace Britetec
         }
 
         /// <summary>
-        /// Check if last ECU was restarted.
-        /// </summary>
-        public void OnCheckLastEcuStart() {
-            // Queued on the dispatcher, so the check runs later on the GUI thread and this call
-            // returns at once.
-            Dispatcher.BeginInvoke(new Action(CheckLastEcuStart));
-        }
-
-        /// <summary>
         /// Send debug data process.
         /// </summary>
         /// <param name="message">data process</param>
@@ -842,6 +872,980 @@ namespace Britetec
                 DebugBox.CaretPosition = offset;
                 DebugBox.ScrollToHome();
             }));
+        }
+        #endregion
+
+        #region --- Operation output, cancel and redo (added) ---
+        /// <summary>
+        /// The paragraph the operation output goes into; each operation's header starts a new one.
+        /// </summary>
+        private Paragraph OutputParagraph {
+            get {
+                if (!(DebugBox.Document.Blocks.LastBlock is Paragraph paragraph)) {
+                    paragraph = new Paragraph();
+                    DebugBox.Document.Blocks.Add(paragraph);
+                }
+                return paragraph;
+            }
+        }
+
+        /// <summary>
+        /// The text of the operation output, for the log archives.
+        /// </summary>
+        public string ConsoleContent => new TextRange(DebugBox.Document.ContentStart, DebugBox.Document.ContentEnd).Text;
+
+        /// <summary>
+        /// Prints an operation's header as a new section. A sub-header naming a file only records
+        /// the file; another sub-header prints its message.
+        /// </summary>
+        private void PrintHeader(ATOperationHeader header) {
+            ATTools.InvokeOnDispatcher(Dispatcher, () => {
+                if (header.IsSubHeader && !string.IsNullOrEmpty(header.FileName)) {
+                    headerFileName = header.FileName;
+                    return;
+                }
+                if (!header.IsSubHeader) {
+                    DebugBox.Document.Blocks.Add(new Paragraph { Margin = new Thickness(0, 0, 0, 30) });
+                }
+                string text = header.IsSubHeader ? header.Message : string.Join(Environment.NewLine, header.VehicleData,
+                    string.Join(" ", header.EcuData, header.McuData, header.InternationalizedOperation), DateTime.Now);
+                OutputParagraph.Inlines.Add(new Run(text + Environment.NewLine) { FontWeight = header.IsSubHeader ? FontWeights.Normal : FontWeights.ExtraBold });
+                foreach (string line in text.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)) {
+                    LOG.Info(line);
+                }
+                DebugBox.ScrollToEnd();
+            });
+        }
+
+        /// <summary>
+        /// Prints a message of an operation, coloured by its type; the log message goes to the log.
+        /// A VIN or software id in the message is kept for the panel.
+        /// </summary>
+        private void PrintMessage(BritetecInterface.ProgressType type, string message, string logMessage, bool newLine) {
+            ATTools.InvokeOnDispatcher(Dispatcher, () => {
+                var run = new Run(newLine ? message + Environment.NewLine : message);
+                LogLevel level = LogLevel.Info;
+                switch (type) {
+                    case BritetecInterface.ProgressType.ERROR:
+                    case BritetecInterface.ProgressType.FAIL:
+                    case BritetecInterface.ProgressType.FAILED:
+                    case BritetecInterface.ProgressType.OPERATION_ERROR:
+                        level = LogLevel.Error;
+                        run.Foreground = Brushes.Red;
+                        run.FontWeight = FontWeights.Bold;
+                        break;
+                    case BritetecInterface.ProgressType.WARNING:
+                        level = LogLevel.Warn;
+                        run.Foreground = Brushes.Orange;
+                        run.FontWeight = FontWeights.Bold;
+                        break;
+                    case BritetecInterface.ProgressType.SUCCESS:
+                    case BritetecInterface.ProgressType.COMPLETED:
+                    case BritetecInterface.ProgressType.RESULT:
+                    case BritetecInterface.ProgressType.OPERATION_SUCCESS:
+                        run.Foreground = Brushes.Green;
+                        run.FontWeight = FontWeights.Bold;
+                        break;
+                }
+                OutputParagraph.Inlines.Add(run);
+                if (VINHelper.IsValid(message)) {
+                    VIN = VINHelper.ExtractSegment(message);
+                }
+                if (SwIdHelper.MatchesPattern(message)) {
+                    int position = SwIdHelper.GetQueuePosition(message);
+                    string swId = SwIdHelper.GetCore(message);
+                    if (position >= 0 && !string.IsNullOrEmpty(swId)) {
+                        orderedMessages[position] = swId;
+                        SW_ID = string.Join(sepComma[0].ToString(), orderedMessages.Values);
+                    }
+                }
+                if (!string.IsNullOrEmpty(logMessage)) {
+                    LOG.Log(level, logMessage);
+                }
+                DebugBox.ScrollToEnd();
+            });
+        }
+
+        /// <summary>
+        /// Prints a link: a file opens in the explorer with the file selected, any other address in
+        /// its program. Text that is no address shows as a disabled link.
+        /// </summary>
+        private void PrintUri(string uri, string message, bool isFile) {
+            ATTools.InvokeOnDispatcher(Dispatcher, () => {
+                var link = new Hyperlink(new Run(message)) { IsEnabled = Uri.TryCreate(uri, UriKind.RelativeOrAbsolute, out Uri target) };
+                if (link.IsEnabled) {
+                    link.NavigateUri = target;
+                    link.RequestNavigate += (s, e) => Process.Start(isFile ? "explorer.exe" : uri, isFile ? "/select, \"" + uri + "\"" : null);
+                }
+                OutputParagraph.Inlines.Add(link);
+                OutputParagraph.Inlines.Add(new Run(Environment.NewLine));
+                LOG.Info(uri);
+                DebugBox.ScrollToEnd();
+            });
+        }
+
+        /// <summary>
+        /// Shows the progress bar busy before a worker starts.
+        /// </summary>
+        private void PrepareOperation() {
+            _mainWindow.IsProgressBarIndeterminate = true;
+        }
+
+        /// <summary>
+        /// Cancels the running operation: the worker, the device's script and a pending server
+        /// request. The worker's completion clears Cancelling.
+        /// </summary>
+        public void CancelRequestedByUser() {
+            if (OperationWorker == null || !Cancellable) {
+                return;
+            }
+            Cancelling = true;
+            OperationWorker.CancelAsync();
+            if (!MiddleWareProxy.Interface.CancelScript()) {
+                LOG.Error("Problem trying to send cancel to the script executor");
+            }
+            MiddleWareProxy.ServerMgr.CancelServerRequestHwAsync();
+        }
+
+        /// <summary>
+        /// Puts the panel in the state of the kept operation, which the main window runs again.
+        /// </summary>
+        public void ManageControlsEnabledInternal() {
+            OperationWorker = RedoOperationWorker;
+            Identifying = RedoOperationWorker is IdentifyOperationWorker;
+            Reading = RedoOperationWorker is AbstractReadOperationWorker;
+            Writing = RedoOperationWorker is AbstractWriteOperationWorker;
+            PrepareOperation();
+        }
+
+        /// <summary>
+        /// An operation on the ECU needs the device: without one the user is told so.
+        /// </summary>
+        private static bool ShowMsgBoxProtocolRightsGeneric(MwProxy proxy) {
+            if (proxy.IsConnected) {
+                return true;
+            }
+            ATMessageBox.ShowWarning(Application.Current.MainWindow, Properties.Resources.NotConnectedToATInterface, MessageBoxButton.OK);
+            return false;
+        }
+
+        private void IdentifyButton_Click(object sender, RoutedEventArgs e) {
+            IdentifyEcu();
+        }
+
+        private void ReadButton_Click(object sender, RoutedEventArgs e) {
+            ReadEcu();
+        }
+
+        private void CancelButton_Click(object sender, RoutedEventArgs e) {
+            CancelRequestedByUser();
+        }
+        #endregion
+
+        #region --- Identify and read (moved in from OperationPanel.8.2, the identification's completion from OperationPanel.7) ---
+        /// <summary>
+        ///     Spustí identifikaci ECU.
+        /// </summary>
+        private async void IdentifyEcu()
+        {
+            Keyboard.ClearFocus();
+            LOG.Info("Attempt to show management admin dialog.");
+            this.IsIdentExported = false;
+            this.SupportRequestSent = false;
+            // A current value, so the panel's binding enables the actions again once the proxy is
+            // ready.
+            this.ActionsPanel.SetCurrentValue(IsEnabledProperty, false);
+            this.PrepareOperation();
+            // Demo mode returns before the rights check and before any worker is created.
+            if (((App)Application.Current).IsDemoMode)
+            {
+                await this.RunDemoOperationAsync(EcuOperation.OP_IDENT);
+                return;
+            }
+
+            if (this.operations == null)
+            {
+                LOG.Error("Cannot perform identification when VehicleTypeSelector control object is null.");
+                return;
+            }
+
+            // The user must hold rights for this protocol. A refusal returns without starting a
+            // worker.
+            if (!ShowMsgBoxProtocolRightsGeneric(this.MiddleWareProxy))
+                return;
+
+            var worker = new IdentifyOperationWorker(
+                             this.MiddleWareProxy,
+                             this.Dispatcher,
+                             this.CurrentProtocol)
+                             {
+                                 DoPrintHeader = this.PrintHeader,
+                                 DoPrintMessage = this.PrintMessage,
+                                 DoPrintUri = this.PrintUri,
+                                 DoShowMsgBox = this.BackgroundOperationCompleted,
+                                 EcuIsIdentifiable = this.CanIdentify,
+                                 EcuIsReadable = this.IsReadable,
+                                 EcuIsWritable = this.IsWritable
+                             };
+            // IsReady is cleared and Identifying is set before the worker starts, so the UI is
+            // already busy when the worker's first progress callback arrives.
+            this.MiddleWareProxy.IsReady = false;
+            this.Identifying = true;
+            worker.ProgressChanged += this.PercentageChanged;
+            worker.AddOperationCompletedHandler((sender, args) => this.OnFinishedWork(worker, args));
+            this.OperationWorker = worker;
+            this.RedoOperationWorker = worker;
+
+            // Focus is moved to the export button while identification runs.
+            Keyboard.Focus(this.SaveXMLButton);
+
+            worker.RunWorkerAsync();
+        }
+
+        /// <summary>
+        /// Busy flags are cleared and the proxy marked ready before the result is examined, so
+        /// the panel is idle on success, error and cancel alike.
+        /// </summary>
+        private void OnFinishedWork(AbstractEcuOperationWorker worker, RunWorkerCompletedEventArgs e)
+        {
+            statusTitle = worker.OperationNameEN;
+            _mainWindow.RedoOperationWorkerButton = $"{worker.OperationName}：{worker.OperationTarget}";
+            OperationWorker = null;
+            Identifying = false;
+            Cancelling = false;
+            MiddleWareProxy.IsReady = true;
+            _mainWindow.ProgressValue = -1;
+
+            if (e.Error == null && !e.Cancelled)
+            {
+                ReadUsers(worker.OperationLogMsgs, null);
+                // The software id is read on a thread-pool thread.
+                Task.Run(() => SW_ID = MiddleWareProxy.ReadSwIdNamedSlot());
+            }
+            else
+            {
+                // A cancellation skips the failed state and only plays the sound.
+                if (!e.Cancelled)
+                {
+                    ScheduleSamAfterFailure();
+                    statusMessage = FindMessageLogInWorker(worker.OperationLogMsgs);
+                    SaveXMLButton.IsEnabled = _mainWindow.IsSupportAvailable;
+                    SendTelemetry(worker.OperationNameEN);
+                }
+                if (IsFailureSoundLoaded)
+                {
+                    FailureSoundPlayer.Position = new TimeSpan(0);
+                    FailureSoundPlayer.Play();
+                }
+            }
+        }
+
+        /// <summary>
+        ///     Vyvolá menu pro čtení elektrických komponent z centrální jednotky.
+        /// </summary>
+        private async void ReadEcu()
+        {
+            LOG.Info("Request to open ReadEcu dialog.");
+            // The VIN suffix is computed even in demo mode, before the demo branch. An empty or
+            // null VIN gives no suffix.
+            var vinSuffix = string.IsNullOrEmpty(this.VIN) ? string.Empty : "_" + RemoveDiacritics(this.VIN);
+            if (((App)Application.Current).IsDemoMode)
+            {
+                await this.RunDemoOperationAsync(EcuOperation.OP_READFLASH);
+                return;
+            }
+
+            this.MiddleWareProxy.IsReady = false;
+            this.ActionsPanel.SetCurrentValue(IsEnabledProperty, false);
+            this.IsIdentExported = false;
+            if (this.operations == null)
+            {
+                LOG.Error("Cannot open ReadEcu dialog when VehicleTypeSelector control object is null.");
+                this.MiddleWareProxy.IsReady = true;
+                return;
+            }
+
+            // A protocol without a method cannot be read. CurrentProtocol itself is dereferenced
+            // here without a null check.
+            if (this.CurrentProtocol.Method is null)
+            {
+                this.MiddleWareProxy.IsReady = true;
+                return;
+            }
+
+            if (!ShowMsgBoxProtocolRightsGeneric(this.MiddleWareProxy))
+            {
+                this.MiddleWareProxy.IsReady = true;
+                return;
+            }
+
+            // One counter is shared by all three actions, and whichever action the user picks
+            // reports through it.
+            var networkProgress = new NetworkUsageCounter(true);
+            // The layout is fetched once, before the dialog, and is captured by every action.
+            ATEcuLayout ecuLayout = null;
+            try
+            {
+                ecuLayout = await this.MiddleWareProxy.ServerMgr.GetProtocolLayoutAsync(this.CurrentProtocol);
+            }
+            catch (Exception e)
+            {
+                LOG.Error(e, "Cannot retrieve ECU layout from server.");
+                this.PrintMessage(
+                    BritetecInterface.ProgressType.ERROR,
+                    "Error: " + Properties.Resources.ECULayoutCannotBeRetrievedFromServer,
+                    "Error: " + Properties.Resources.ResourceManager.GetString("Tooltip_CannotRetrieveLayout", CultureInfo.InvariantCulture),
+                    true);
+                this.MiddleWareProxy.IsReady = true;
+                return;
+            }
+
+            var dialog = new ActionDialog();
+            var action = new ATProtocolAction(
+                "rwEcu",
+                Properties.Resources.NormalRead,
+                Properties.Resources.ResourceManager.GetString("Tooltip_NormalRead", CultureInfo.InvariantCulture),
+                null,
+                this.CurrentProtocol);
+            action.AddActionPerformHandler(this.CreateReadAction(ecuLayout, networkProgress, vinSuffix).Invoke);
+            dialog.AddAction(action);
+
+            action = new ATProtocolAction(
+                "onlyPswRead",
+                Properties.Resources.OnlyPassword,
+                Properties.Resources.ResourceManager.GetString("Tooltip_ReadOnlyPassword", CultureInfo.InvariantCulture),
+                null,
+                this.CurrentProtocol);
+            action.AddActionPerformHandler(this.ApproveReadPasswordOperation(ecuLayout, networkProgress).Invoke);
+            dialog.AddAction(action);
+
+            action = new ATProtocolAction(
+                "readVitualDriver",
+                Properties.Resources.VirtualRead,
+                Properties.Resources.ResourceManager.GetString("Tooltip_VirtualRead", CultureInfo.InvariantCulture),
+                null,
+                this.CurrentProtocol);
+            action.AddActionPerformHandler(this.CreateVirtualReadAction(ecuLayout, networkProgress, vinSuffix).Invoke);
+            dialog.AddAction(action);
+
+            dialog.Title = Properties.Resources.ReadEcu;
+            dialog.ActionText = Properties.Resources.WhatToRead;
+            dialog.Owner = Window.GetWindow(this);
+            // If the dialog returns no action, nothing is performed.
+            dialog.GetSelection(this.MiddleWareProxy, Application.Current.MainWindow)?.Perform();
+        }
+
+        /// <summary>
+        /// Demo mode (no device): shows the operation's header only.
+        /// </summary>
+        private Task RunDemoOperationAsync(string operation)
+        {
+            PrintHeader(new ATOperationHeader
+            {
+                VehicleData = string.Join(" ", CurrentProtocol?.Brand?.Name, CurrentProtocol?.Model?.Name, CurrentProtocol?.Model?.Version),
+                EcuData = CurrentProtocol?.Ecu?.Fullname ?? string.Empty,
+                McuData = CurrentProtocol?.Method?.Mcu ?? string.Empty,
+                Operation = operation
+            });
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// The write menu's estimated durations, from the operation times the server measured.
+        /// </summary>
+        private async Task<GetProtocolOperationTimesResponse> GetProtocolOperationTimesAsync(int methodId)
+        {
+            try
+            {
+                return await MiddleWareProxy.ServerMgr.GetProtocolOperationTimesAsync(methodId, TimeSpan.FromSeconds(5.0));
+            }
+            catch (Exception ex)
+            {
+                LOG.Warn(ex, "No operation times for method {0}", methodId);
+                return null;
+            }
+        }
+
+        private async void ApplyOperationTimes(Task<GetProtocolOperationTimesResponse> operationTimes, ActionDialog dialog)
+        {
+            GetProtocolOperationTimesResponse response = await operationTimes;
+            if (response == null)
+            {
+                return;
+            }
+            Dictionary<string, OperationTime> times = GetOperationTimesDict(response);
+            foreach (ATProtocolAction action in dialog.ProtocolActions)
+            {
+                if (times.TryGetValue(action.Operation, out OperationTime time))
+                {
+                    action.EstimatedDuration = FormatOperationTime(time);
+                }
+            }
+        }
+        #endregion
+
+        #region --- Completions of the write menu's operations (moved in from OperationPanel.7) ---
+        private void ObdUnlockCompleted(AbstractEcuOperationWorker worker, object sender, RunWorkerCompletedEventArgs e)
+        {
+            _mainWindow.RedoOperationWorkerButton = $"{worker.OperationName}：{worker.OperationTarget}";
+            WriteFromBinBackgroundWorkerCompleted(sender, e);
+        }
+
+        private void WriteFrfCompleted(AbstractEcuOperationWorker worker, object sender, RunWorkerCompletedEventArgs e)
+        {
+            _mainWindow.RedoOperationWorkerButton = $"{worker.OperationName}：{worker.OperationTarget}";
+            WriteFromBinBackgroundWorkerCompleted(sender, e);
+        }
+
+        /// <summary>
+        /// Runs when the identification for a file from the server completes. It offers a stock
+        /// file from the server, confirms it and starts the matching write worker.
+        /// </summary>
+        private async void IdentifyCompleted(AbstractEcuOperationWorker identifyWorker, object sender, RunWorkerCompletedEventArgs e)
+        {
+            string softwareId = null;
+            KeyValuePair<BritetecInterface.VR_TYPE, object> selection = new KeyValuePair<BritetecInterface.VR_TYPE, object>(BritetecInterface.VR_TYPE.NONE, null);
+            string hardwareId = null;
+
+            // Clears progress before any dialog or message box appears.
+            _mainWindow.ProgressValue = -1;
+            statusTitle = identifyWorker.OperationNameEN;
+
+            if (e.Error == null && !e.Cancelled)
+            {
+                try
+                {
+                    // Slots 0, 1 and 2 are read as ASCII. A failure in any read lands in the
+                    // final catch-all and is reported as data not retrieved from the ECU.
+                    hardwareId = Encoding.ASCII.GetString(MiddleWareProxy.Interface.GetInsecureData(0u, 0, 0));
+                    softwareId = Encoding.ASCII.GetString(MiddleWareProxy.Interface.GetInsecureData(1u, 0, 0));
+                    string extraInfo = Encoding.ASCII.GetString(MiddleWareProxy.Interface.GetInsecureData(2u, 0, 0));
+                    AbstractSoftwareSelectionDialog dialog = null;
+
+                    // With no hardware id, no dialog is created, so the flow ends in the NONE
+                    // branch below.
+                    if (string.IsNullOrEmpty(hardwareId))
+                    {
+                        LOG.Error(StringResources.GetString(844289412));
+                    }
+                    else
+                    {
+                        SoftwareSelectionDialogFactory factory = new SoftwareSelectionDialogFactory { SelectedProtocol = CurrentProtocol };
+                        dialog = await factory.CreateDialogAsync(MiddleWareProxy, Dispatcher, extraInfo, hardwareId);
+                    }
+
+                    if (dialog != null)
+                    {
+                        // A null dialog result counts as cancellation.
+                        if (dialog.ShowDialog().GetValueOrDefault())
+                        {
+                            if (dialog is VagSoftwareSelectionDialog || dialog is GenericBackToStockDialog)
+                            {
+                                string software = (string)dialog.GetSelectedValue();
+                                if (!dialog.NeedUserConfirmationBeforeWrite || ConfirmWrite(software))
+                                {
+                                    selection = new KeyValuePair<BritetecInterface.VR_TYPE, object>(BritetecInterface.VR_TYPE.SERVER_FILE, software);
+                                }
+                            }
+                            else if (dialog is BmwECUFandGBackToStockDialog)
+                            {
+                                string[] files = (string[])dialog.GetSelectedValue();
+                                if (!dialog.NeedUserConfirmationBeforeWrite || ConfirmWrite(string.Concat(files[0], StringResources.GetString(844252644), files[1], StringResources.GetString(844252644), files[2])))
+                                {
+                                    selection = new KeyValuePair<BritetecInterface.VR_TYPE, object>(BritetecInterface.VR_TYPE.BMW_ECU_FG, files);
+                                }
+                            }
+                            else if (dialog is BmwTCUFandGBackToStockDialog)
+                            {
+                                string tcuFile = (string)dialog.GetSelectedValue();
+                                if (!dialog.NeedUserConfirmationBeforeWrite || ConfirmWrite(tcuFile))
+                                {
+                                    selection = new KeyValuePair<BritetecInterface.VR_TYPE, object>(BritetecInterface.VR_TYPE.BMW_TCU_FG, tcuFile);
+                                }
+                            }
+                        }
+                        else
+                        {
+                            PrintMessage(BritetecInterface.ProgressType.ERROR, StringResources.GetString(844275616) + Properties.Resources.OperationCancelled, StringResources.GetString(844275616) + Properties.Resources.ResourceManager.GetString(StringResources.GetString(844289488), CultureInfo.InvariantCulture), true);
+                            PlayFailureSound();
+                        }
+                    }
+                }
+                catch (NoBMWFGCompatibleFileFoundOnServer ex)
+                {
+                    string message = string.Format(StringResources.GetString(844289483), ex.Message);
+                    LOG.Error(ex, message);
+                    MiddleWareProxy.SendTelemetry(message, null, true);
+                    ReportFailure(identifyWorker, Properties.Resources.NoFileAvailable, StringResources.GetString(844289546));
+                    ATMessageBox.ShowError(_mainWindow, Properties.Resources.CompatibleFileNotFoundOnServer, MessageBoxButton.OK);
+                }
+                catch (NoCompatibleFileFoundOnServer ex)
+                {
+                    string message = string.Format(StringResources.GetString(844289613), hardwareId, softwareId);
+                    LOG.Error(ex, message);
+                    MiddleWareProxy.SendTelemetry(message, null, true);
+                    ReportFailure(identifyWorker, Properties.Resources.NoFileAvailable, StringResources.GetString(844289546));
+                    ATMessageBox.ShowError(_mainWindow, Properties.Resources.CompatibleFileNotFoundOnServer, MessageBoxButton.OK);
+                }
+                catch (BrandNotSupportedException ex)
+                {
+                    LOG.Error(ex);
+                    MiddleWareProxy.SendTelemetry(StringResources.GetString(844289678) + ex.Message, null, true);
+                    ReportFailure(identifyWorker, Properties.Resources.BrandNotSupported, StringResources.GetString(844289762));
+                }
+                catch (BmwESeriesNoBack2StockException ex)
+                {
+                    LOG.Error(ex);
+                    MiddleWareProxy.SendTelemetry(StringResources.GetString(844289754), null, true);
+                    // This case is shown as a warning only, with no failed state and no failure
+                    // sound.
+                    string notSupported = string.Format(Properties.Resources.Back2StockNotYetSupported, StringResources.GetString(844289834));
+                    ATMessageBox.ShowWarning(_mainWindow, notSupported, MessageBoxButton.OK);
+                    PrintMessage(BritetecInterface.ProgressType.WARNING, StringResources.GetString(844275616) + notSupported, StringResources.GetString(844289798), true);
+                }
+                catch (FormatException ex)
+                {
+                    LOG.Error(ex, StringResources.GetString(844289873));
+                    MiddleWareProxy.SendTelemetry(StringResources.GetString(844289935) + ex.Message, null, true);
+                    ReportFailure(identifyWorker, Properties.Resources.IdentificationInfoCouldNotBeProcessedCorrectly, StringResources.GetString(844288039));
+                }
+                catch (Exception ex)
+                {
+                    LOG.Error(ex, StringResources.GetString(844288114));
+                    MiddleWareProxy.SendTelemetry(StringResources.GetString(844288180) + ex.Message, null, true);
+                    ReportFailure(identifyWorker, Properties.Resources.IdentificationDataCouldNotBeRetrievedFromECU, StringResources.GetString(844288246));
+                }
+            }
+            else
+            {
+                // A cancelled identification only plays the sound. An error also shows the failed
+                // state, using the identification worker's log.
+                if (e.Error != null && !e.Cancelled)
+                {
+                    ShowFailedState(identifyWorker);
+                }
+                PlayFailureSound();
+            }
+
+            // selection stays NONE unless a dialog returned a value and any required confirmation
+            // was accepted; that branch returns the panel to idle.
+            AbstractEcuOperationWorker writeWorker = null;
+            switch (selection.Key)
+            {
+                case BritetecInterface.VR_TYPE.SERVER_FILE:
+                    writeWorker = new WriteServerFileOperationWorker(MiddleWareProxy, Dispatcher, CurrentProtocol, softwareId, (string)selection.Value);
+                    break;
+                case BritetecInterface.VR_TYPE.BMW_ECU_FG:
+                    string[] ids = (string[])selection.Value;
+                    // The ECU write starts only with exactly three non-null ids.
+                    if (ids != null && ids.Length == 3 && ids[0] != null && ids[1] != null && ids[2] != null)
+                    {
+                        writeWorker = new WriteServerECUBackToStockFileOperationWorker(MiddleWareProxy, Dispatcher, CurrentProtocol, softwareId, ids);
+                    }
+                    break;
+                case BritetecInterface.VR_TYPE.BMW_TCU_FG:
+                    string tcuId = (string)selection.Value;
+                    if (tcuId != null)
+                    {
+                        writeWorker = new Operations.Ecu.WriteServerTCUBackToStockFileOperationWorker(MiddleWareProxy, Dispatcher, CurrentProtocol, softwareId, tcuId);
+                    }
+                    break;
+            }
+            if (writeWorker == null)
+            {
+                LOG.Error(StringResources.GetString(844288195));
+                OperationWorker = null;
+                Writing = false;
+                Cancelling = false;
+                MiddleWareProxy.IsReady = true;
+                return;
+            }
+
+            // The write worker also becomes the redo worker, so redo repeats the write rather
+            // than the identification.
+            writeWorker.DoPrintHeader = PrintHeader;
+            writeWorker.DoPrintMessage = PrintMessage;
+            writeWorker.DoPrintUri = PrintUri;
+            writeWorker.PrintOperationHeader = false;
+            writeWorker.ProgressChanged += PercentageChanged;
+            writeWorker.AddOperationCompletedHandler((s, args) =>
+            {
+                _mainWindow.RedoOperationWorkerButton = $"{writeWorker.OperationName}：{writeWorker.OperationTarget}";
+                WriteFromBinBackgroundWorkerCompleted(s, args);
+            });
+            OperationWorker = writeWorker;
+            RedoOperationWorker = writeWorker;
+            PrepareOperation();
+            writeWorker.RunWorkerAsync();
+        }
+
+        /// <summary>
+        /// Returns true only when the user answers Yes. Any other result counts as a refusal.
+        /// </summary>
+        private bool ConfirmWrite(string target)
+        {
+            return ATMessageBox.Show(Application.Current.MainWindow, string.Format(Properties.Resources.AreYouSureYouWantToWriteEcu, target), Properties.Resources.WriteEcu, MessageBoxButton.YesNo, false) == MessageBoxResult.Yes;
+        }
+
+        private void ShowFailedState(AbstractEcuOperationWorker worker)
+        {
+            ScheduleSamAfterFailure();
+            statusMessage = FindMessageLogInWorker(worker.OperationLogMsgs);
+            SaveXMLButton.IsEnabled = _mainWindow.IsSupportAvailable;
+            SendTelemetry(worker.OperationNameEN);
+        }
+
+        /// <summary>
+        /// Shows the failed state, then prints the specific error and the "completed with errors"
+        /// line, each paired with its invariant-culture resource.
+        /// </summary>
+        private void ReportFailure(AbstractEcuOperationWorker worker, string message, string messageKey)
+        {
+            ShowFailedState(worker);
+            PrintMessage(BritetecInterface.ProgressType.ERROR, StringResources.GetString(844275616) + message, StringResources.GetString(844275616) + Properties.Resources.ResourceManager.GetString(messageKey, CultureInfo.InvariantCulture), true);
+            PrintMessage(BritetecInterface.ProgressType.ERROR, StringResources.GetString(844275616) + Properties.Resources.OperationCompletedWithErrors, StringResources.GetString(844275616) + Properties.Resources.ResourceManager.GetString(StringResources.GetString(844289632), CultureInfo.InvariantCulture), true);
+            PlayFailureSound();
+        }
+
+        private static void PlayFailureSound()
+        {
+            if (IsFailureSoundLoaded)
+            {
+                FailureSoundPlayer.Position = new TimeSpan(0);
+                FailureSoundPlayer.Play();
+            }
+        }
+
+        /// <summary>
+        /// Added (the special operations menu calls it): runs the protocol's operation of that name
+        /// on the ECU.
+        /// </summary>
+        private void PerformSpecialOperation(string operation)
+        {
+            MiddleWareProxy.IsReady = false;
+            SpecialOperating = true;
+            var worker = new GenericOperationWorker(MiddleWareProxy, Dispatcher, operation, CurrentProtocol)
+            {
+                DoPrintHeader = PrintHeader,
+                DoPrintMessage = PrintMessage,
+                DoPrintUri = PrintUri,
+                DoShowMsgBox = BackgroundOperationCompleted
+            };
+            worker.ProgressChanged += PercentageChanged;
+            worker.AddOperationCompletedHandler((s, e) =>
+            {
+                SpecialOperating = false;
+                WriteFromBinBackgroundWorkerCompleted(s, e);
+            });
+            OperationWorker = worker;
+            RedoOperationWorker = worker;
+            PrepareOperation();
+            worker.RunWorkerAsync();
+        }
+        #endregion
+
+        #region --- Help (moved in from OperationPanel.2) ---
+        private void AboutEdgeHelpButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (!((App)Application.Current).IsWebView2RuntileInstalled)
+            {
+                LOG.Error("WebView2 Runtime is missing! Cannot launch html help!");
+                ATMessageBox.Show(Application.Current.MainWindow.Dispatcher, Properties.Resources.WebView2RuntimeNotFound, MessageBoxButton.OK);
+                return;
+            }
+            try
+            {
+                // IsReady is false only around the unlock call and is restored before the help
+                // window opens.
+                MiddleWareProxy.IsReady = false; //setting negative value so the method does not fetch the values
+                MiddleWareProxy.UnlockIfNeeded(0);
+                MiddleWareProxy.IsReady = true;
+                // The help button goes back to its normal colours before the modal window opens.
+                StopDispatcherTimer();
+                EdgeRendererHelpWindow help = new EdgeRendererHelpWindow(Application.Current.MainWindow, MiddleWareProxy, CurrentProtocol, _mainWindow.HelpServerBaseUri, _mainWindow.IsDarkModeEnabled);
+                if (LOG.IsDebugEnabled)
+                {
+                    LOG.Debug("----- HTML Help Window launched -----");
+                }
+                // ShowDialog blocks until the help window closes, so the next log line marks the
+                // close.
+                help.ShowDialog();
+                if (LOG.IsDebugEnabled)
+                {
+                    LOG.Debug("----- HTML Help Window closed -----");
+                }
+            }
+            catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException)
+            {
+                LOG.Error("WebView2 Runtime is missing! Cannot launch html help!");
+                ATMessageBox.Show(Application.Current.MainWindow.Dispatcher, Properties.Resources.WebView2RuntimeNotFound, MessageBoxButton.OK);
+            }
+
+            catch (Exception ex)
+            {
+                LOG.Error(ex, "AboutButton_Click");
+            }
+        }
+        #endregion
+
+        #region --- Called by the main window (added) ---
+        /// <summary>
+        /// The running operation's state, null when idle.
+        /// </summary>
+        public string CurrentStatus =>
+            Cancelling ? nameof(Cancelling) : Writing ? nameof(Writing) : Reading ? nameof(Reading) : Identifying ? nameof(Identifying) : null;
+
+        /// <summary>
+        /// After a theme change, the help button's blinking starts again in the new colours.
+        /// </summary>
+        public void InititalizeTimeLineTimer() {
+            if (IsVisible && CurrentProtocol?.Method.IsBlinkingHelp == true) {
+                StartDispatcherTimer();
+            } else {
+                StopDispatcherTimer();
+            }
+        }
+
+        /// <summary>
+        /// Runs a script of the operator's menu: an upload first sends a file the user picks, a
+        /// download (and a verify) reads the result back into a file the user picks, a silent run
+        /// keeps no result.
+        /// </summary>
+        public void LogToPanel(string operation, string scriptFilePath, byte[] script, bool isSilent, bool isUpload, bool isVerify, bool withLoader) {
+            RunGenericScript(!isSilent && (!isUpload || isVerify), script, operation, withLoader, scriptFilePath, isUpload, false);
+        }
+
+        /// <summary>
+        /// A script's result goes to the file chosen for it before the panel is made idle.
+        /// </summary>
+        private void GenericScriptCompleted(GenericScriptWorker worker, RunWorkerCompletedEventArgs e) {
+            if (e.Error == null && !e.Cancelled && !string.IsNullOrEmpty(worker.ReadFilePath) && e.Result is byte[] data) {
+                File.WriteAllBytes(worker.ReadFilePath, data);
+                PrintUri(worker.ReadFilePath, worker.ReadFilePath, true);
+            }
+            OnFinishedWork(worker, e);
+        }
+
+        /// <summary>
+        /// Runs a script-driven operation. When selectInputFile is set, it first loads the server
+        /// layout, then an optional original, then the file to write, and asks for confirmation.
+        /// When saveResult is set, it asks for a destination path. Any failure or cancellation
+        /// returns before the proxy is marked busy. A null script returns at once with no message.
+        /// </summary>
+        private async void RunGenericScript(
+            bool saveResult,
+            byte[] script,
+            string operation,
+            bool scriptOption,
+            string scriptPath,
+            bool selectInputFile,
+            bool isBackup)
+        {
+            if (script == null)
+                return;
+
+            var worker = new GenericScriptWorker(
+                             this.MiddleWareProxy,
+                             this.Dispatcher,
+                             operation,
+                             script,
+                             saveResult,
+                             this.CurrentProtocol,
+                             scriptOption)
+                             {
+                                 DoPrintMessage = this.PrintMessage,
+                                 DoShowMsgBox = this.BackgroundOperationCompleted,
+                                 ScriptFilePath = scriptPath
+                             };
+
+            if (selectInputFile)
+            {
+                ATEcuLayout ecuLayout;
+                try
+                {
+                    // The layout decides whether an original image must be supplied before
+                    // writing. Without it nothing can proceed, so any failure aborts after an
+                    // error message.
+                    ecuLayout = await this.MiddleWareProxy.ServerMgr.GetProtocolLayoutAsync(this.CurrentProtocol);
+                }
+                catch (Exception e)
+                {
+                    LOG.Error(e, "Cannot retrieve ECU layout from server.");
+                    this.PrintMessage(
+                        BritetecInterface.ProgressType.ERROR,
+                        "Error: " + Properties.Resources.ECULayoutCannotBeRetrievedFromServer,
+                        "Error: " + Properties.Resources.ResourceManager.GetString("Tooltip_CannotRetrieveLayout", CultureInfo.InvariantCulture),
+                        true);
+                    return;
+                }
+
+                // Stays null unless the layout demands an original and this is not a backup write.
+                byte[] originalData = null;
+                if (ecuLayout.NeedOriBeforeWrite && !isBackup)
+                {
+                    LOG.Info("Original file is required before write.");
+                    var originalFileDialog = new OpenFileDialog
+                                                 {
+                                                     Title = Properties.Resources.SelectOriginalFile,
+                                                     CheckFileExists = true,
+                                                     Filter = string.Format(
+                                                         "{0}|{1}",
+                                                         this.operations.WriteFileFilter,
+                                                         Properties.Resources.AllFiles)
+                                                 };
+                    // A cancelled dialog, where ShowDialog returns false or null, ends the
+                    // operation silently.
+                    if (!originalFileDialog.ShowDialog(Application.Current.MainWindow).GetValueOrDefault())
+                        return;
+                    try
+                    {
+                        originalData = File.ReadAllBytes(originalFileDialog.FileName);
+                    }
+                    catch (UnauthorizedAccessException exception)
+                    {
+                        LOG.Error(exception, "Cannot open file {0} - missing read permissions.", originalFileDialog.FileName);
+                        this.PrintMessage(
+                            BritetecInterface.ProgressType.ERROR,
+                            "Error: " + Properties.Resources.CannotOpenFilePermission,
+                            "Error: " + Properties.Resources.ResourceManager.GetString("Tooltip_CannotOpenFilePermission", CultureInfo.InvariantCulture),
+                            true);
+                        return;
+                    }
+                    catch (IOException exception)
+                    {
+                        LOG.Error(exception, "Cannot open file {0} - file is used by another process.", originalFileDialog.FileName);
+                        this.PrintMessage(
+                            BritetecInterface.ProgressType.ERROR,
+                            "Error: " + Properties.Resources.CannotOpenSlaveFileIo,
+                            "Error: " + Properties.Resources.ResourceManager.GetString("Tooltip_CannotOpenSlaveFile", CultureInfo.InvariantCulture),
+                            true);
+                        return;
+                    }
+                }
+
+                var openFileDialog = new OpenFileDialog
+                                         {
+                                             Title = Properties.Resources.SelectFileToWrite,
+                                             CheckFileExists = true,
+                                             Filter = isBackup
+                                                          ? string.Format(
+                                                              "{0}|{2}|*{1}|{3}",
+                                                              this.operations.WriteFileFilter,
+                                                              this.operations.BackupExtension,
+                                                              Properties.Resources.BackupFiles,
+                                                              Properties.Resources.AllFiles)
+                                                          : string.Format(
+                                                              "{0}|{1}",
+                                                              this.operations.WriteFileFilter,
+                                                              Properties.Resources.AllFiles)
+                                         };
+                if (!openFileDialog.ShowDialog(Application.Current.MainWindow).GetValueOrDefault())
+                    return;
+                // Declining the confirmation aborts before any file is read, so no data reaches
+                // the worker.
+                if (ATMessageBox.Show(
+                        Application.Current.MainWindow,
+                        string.Format(
+                            Properties.Resources.AreYouSureYouWantToWriteEcu,
+                            Path.GetFileName(openFileDialog.FileName)),
+                        Properties.Resources.WriteEcu,
+                        MessageBoxButton.YesNo,
+                        false) == MessageBoxResult.No)
+                    return;
+
+                try
+                {
+                    // A backup file is parsed against the server layout, starting at offset 0. Any
+                    // other file is taken raw as a flash image, after the optional original.
+                    if (isBackup)
+                    {
+                        worker.DataIn = this.operations.LoadEcuData(openFileDialog.FileName, ecuLayout, 0);
+                    }
+                    else
+                    {
+                        worker.DataIn = new EcuData(this.CurrentProtocol.Ecu.Name);
+                        var data = File.ReadAllBytes(openFileDialog.FileName);
+                        // Index 0 goes to the original image when one was chosen, so the file to
+                        // write then sits at index 1; without an original it sits at index 0.
+                        byte index = 0;
+                        if (originalData != null)
+                            worker.DataIn.AddIFlashData(originalData, index++);
+                        worker.DataIn.AddIFlashData(data, index);
+                    }
+                }
+                catch (UnauthorizedAccessException exception)
+                {
+                    LOG.Error(exception, "Cannot open file {0} - missing read permissions.", openFileDialog.FileName);
+                    this.PrintMessage(
+                        BritetecInterface.ProgressType.ERROR,
+                        "Error: " + Properties.Resources.CannotOpenFilePermission,
+                        "Error: " + Properties.Resources.ResourceManager.GetString("Tooltip_CannotOpenFilePermission", CultureInfo.InvariantCulture),
+                        true);
+                    return;
+                }
+                catch (IOException exception)
+                {
+                    LOG.Error(exception, "Cannot open file {0} - file is used by another process.", openFileDialog.FileName);
+                    this.PrintMessage(
+                        BritetecInterface.ProgressType.ERROR,
+                        "Error: " + Properties.Resources.CannotOpenSlaveFileIo,
+                        "Error: " + Properties.Resources.ResourceManager.GetString("Tooltip_CannotOpenSlaveFile", CultureInfo.InvariantCulture),
+                        true);
+                    return;
+                }
+            }
+
+            SaveFileDialog saveFileDialog = null;
+            if (saveResult)
+            {
+                var accepted = false;
+                // The save dialog is shown again until the chosen path fits
+                // MainWindow.MaxPathLength. Cancelling the dialog at any point ends the whole
+                // operation with nothing started.
+                while (!accepted)
+                {
+                    saveFileDialog = new SaveFileDialog
+                                         {
+                                             Filter = isBackup
+                                                          ? this.operations.BackupFileFilter
+                                                          : string.Format(
+                                                              "{0}|{1}",
+                                                              this.operations.ReadFileFilter,
+                                                              Properties.Resources.AllFiles),
+                                             OverwritePrompt = true
+                                         };
+                    if (!saveFileDialog.ShowDialog(Application.Current.MainWindow).GetValueOrDefault())
+                        return;
+                    if (saveFileDialog.FileName.Length > MainWindow.MaxPathLength)
+                    {
+                        ATMessageBox.Show(
+                            Application.Current.MainWindow,
+                            Properties.Resources.FilePathTooLongErrorText,
+                            Properties.Resources.FilePathTooLongErrorTitle,
+                            MessageBoxButton.OK);
+                    }
+                    else
+                    {
+                        accepted = true;
+                    }
+                }
+
+                worker.ReadFilePath = saveFileDialog.FileName;
+            }
+
+            // The proxy is marked busy only here, after every dialog and file read has succeeded.
+            // Each early return above therefore leaves IsReady untouched.
+            this.MiddleWareProxy.IsReady = false;
+            worker.ProgressChanged += this.PercentageChanged;
+            // The completion handler receives the worker itself, so it always sees the worker
+            // that just finished, not whatever OperationWorker points to by then.
+            worker.AddOperationCompletedHandler((sender, args) => this.GenericScriptCompleted(worker, args));
+            this.OperationWorker = worker;
+            // RedoOperationWorker keeps the same worker instance, so a repeat runs with the DataIn
+            // and ReadFilePath set above.
+            this.RedoOperationWorker = worker;
+            this.PrepareOperation();
+            worker.RunWorkerAsync();
         }
         #endregion
 

@@ -6,15 +6,13 @@ using System.Windows.Threading;
 using Britetec.Exceptions;
 using Britetec.Hardware;
 using Britetec.Hardware.Exceptions;
-using Britetec.Hardware.Exceptions.CmdClient;
 using Britetec.Models;
-using Britetec.Models.TCPClient.Commands.CmdClient;
 using NLog;
 
 namespace Britetec.Operations
 {   
     /// <summary>
-    /// Connects to the ECU and reports a configurable success message; callers can override both
+    /// Runs the protocol's operation on the ECU and reports a configurable success message; callers can override both
     /// texts after construction.
     /// </summary>
     sealed class GenericOperationWorker : AbstractEcuOperationWorker
@@ -37,17 +35,17 @@ namespace Britetec.Operations
         public string OperationSuccessfulMessage { get { return operationSuccessfulMessage; } set { operationSuccessfulMessage = value; } }
         public string OperationSuccessfulMessageCultureInvariant { get { return operationSuccessfulMessageCultureInvariant; } set { operationSuccessfulMessageCultureInvariant = value; } }
 
-        protected override void DoWorkCore(object sender, DoWorkEventArgs e)
+        protected override void OnDoWork(object sender, DoWorkEventArgs e)
         {
-            // Success is reported only if the connect call returns without throwing.
-            ConnectUncritical();
-            this.AddUpdateClusterAction(
-                BritetecInterface.ProgressType.Information,
+            // Success is reported only if the operation returns without throwing.
+            ExecuteEcuOperation();
+            this.UpdateProgress(
+                BritetecInterface.ProgressType.OPERATION_SUCCESS,
                 OperationSuccessfulMessage,
                 OperationSuccessfulMessageCultureInvariant, true);
 
-            this.AddUpdateClusterAction(
-                BritetecInterface.ProgressType.Information,
+            this.AddMsgToLog(
+                BritetecInterface.ProgressType.OPERATION_SUCCESS,
                 OperationSuccessfulMessageCultureInvariant);
         }
     }

@@ -30,6 +30,7 @@ namespace Britetec.Operations
 
         private readonly ATEcuLayout ecuLayout;
         private readonly AbstractOperations operations;
+        private RecoveryArgs lastArgs;
 
         public RecoveryOperationWorker(MwProxy middleWareProxy, Dispatcher dispatcher, ATProtocol protocol, ATEcuLayout ecuLayout, AbstractOperations operations)
             : base(middleWareProxy, dispatcher, "recovery", protocol)
@@ -40,7 +41,10 @@ namespace Britetec.Operations
 
         protected override void OnDoWork(object sender, DoWorkEventArgs e)
         {
-            var args = e.Argument as RecoveryArgs;
+            // A redo from the main window passes the panel's data instead: the arguments of the
+            // first run are used again.
+            var args = e.Argument as RecoveryArgs ?? lastArgs;
+            lastArgs = args;
             if (args?.EcuData == null)
             {
                 return;

@@ -4900,6 +4900,33 @@ namespace Britetec.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Error: .
+        /// </summary>
+        public static string GeneralError {
+            get {
+                return ResourceManager.GetString("GeneralError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Please select a file to write..
+        /// </summary>
+        public static string PleaseSelectAFileToWrite {
+            get {
+                return ResourceManager.GetString("PleaseSelectAFileToWrite", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to No file selected to write..
+        /// </summary>
+        public static string NoFileSelectedToWrite {
+            get {
+                return ResourceManager.GetString("NoFileSelectedToWrite", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Selected file name is empty..
         /// </summary>
         public static string SelectedFileNameIsEmpty {

@@ -58,6 +58,11 @@ namespace Britetec.Tools
         public new ImageSource CustomLogo { get => customLogo; private set => customLogo = value; }
 
         /// <summary>
+        /// The time the operation takes, as the server measured it; null while unknown.
+        /// </summary>
+        public string EstimatedDuration { get; set; }
+
+        /// <summary>
         /// Sets up the ATT protocol action for the specified operation.
         /// </summary>
         /// <param name="operation">Operation name.</param>
