@@ -5,7 +5,7 @@ namespace Britetec.Tools
     public static class VINHelper
     {
         // constants
-        private static string EXTRACT_PATTERN = "(.*?)";
+        private static string EXTRACT_PATTERN = "&(.*?)&";
 
         // check for vin match
         public static bool IsValid(string name)
