@@ -17,13 +17,15 @@ namespace Britetec.Tools
     ///   ApplyWarningMessageBox, ApplyImportantMessageBox);
     /// - information: ShowInformation (for Information, Info, ShowInfo, ShowInfoDialog,
     ///   Notification, CreateInfo, ApplyInfoMessageBox);
+    /// - a box its caller shows without waiting and closes (Dispose) when it no longer applies:
+    ///   CreateBlocking (for Notification, Information and CreateInfo whose box the caller shows);
     /// - a format with its arguments: ShowFormatted (for DisplayFormatted, and Show or Error called
     ///   with a format and arguments);
     /// - from a worker thread without waiting: ShowAsync.
     /// The owner is a window, or the dispatcher of the thread that must show the box.
     /// showCancel false drops the Cancel button from OKCancel and YesNoCancel.
-    /// ShowMsgBoxProtocolRightsGeneric, showAndShutDownIfPowerSupply and CreateBlocking do more
-    /// than show a box: they come with their callers.
+    /// ShowMsgBoxProtocolRightsGeneric and showAndShutDownIfPowerSupply do more than show a box:
+    /// they come with their callers.
     /// </summary>
     public static class ATMessageBox
     {
@@ -77,6 +79,14 @@ namespace Britetec.Tools
         /// </summary>
         public static Task<MessageBoxResult> ShowAsync(Dispatcher dispatcher, string message, MessageBoxButton buttons)
             => dispatcher.InvokeAsync(() => Box(null, message, null, buttons, MessageBoxImage.None, true)).Task;
+
+        public static MessageBoxWindow CreateBlocking(Window owner, string message, string title)
+        {
+            var box = new MessageBoxWindow { Owner = owner, Title = title };
+            box.TitleText.Text = title;
+            box.MessageText.Text = message;
+            return box;
+        }
 
         private static MessageBoxResult Box(Window owner, string message, string title, MessageBoxButton buttons, MessageBoxImage image, bool showCancel)
         {
