@@ -904,7 +904,7 @@ namespace Britetec
             }
             this.LastCheckedSwFiles.Clear();
             
-			MiddleWareProxy.HotPlugEvent += MiddleWareHotPlugEventHandler;
+			MiddleWareProxy.HotPlugEvent += MiddleWareProxyOnIsReadyChanged;
 			MiddleWareProxy.IsReady = StartHotplug();
         }
 
@@ -1034,19 +1034,14 @@ namespace Britetec
 			Application.Current.Shutdown();
 		}
 		
-		private void MiddleWareHotPlugEventHandler(bool running)
+		private void MiddleWareHotPlugEventHandler(int progress)
 		{
 			if ( logger.IsTraceEnabled )
 			{
-				logger.Trace("MiddleWareHotPlugEventHandler {running}", running);
+				logger.Trace("MiddleWareHotPlugEventHandler {progress}", progress);
 			}
 
-			// A device that arrives starts the connection again (MiddleWareProxyOnIsReadyChanged);
-			// the proxy itself turns not ready when it leaves.
-			if ( running )
-			{
-				MiddleWareProxy.IsReady = true;
-			}
+			ProgressValue = progress;
 		}
 
 		private void ButtonMoreLogs_OnClick( object sender , RoutedEventArgs e )

@@ -682,22 +682,22 @@ public sealed partial class MainWindow : Window
         EcuSelection.IsOfflineMode = false;
         SetBinding(CursorProperty, new Binding(nameof(OperationPanel.CurrentStatus))
         {
-            Converter = (IValueConverter)FindResource("StateToCursorConverter")
+            Converter = new BooleanToBusyCursorConverter()
         });
 
-        var bindingToVisibility = new MultiBinding() { Converter = (IMultiValueConverter)FindResource("MratlmAoWqOoIlrvW") };
+        var bindingToVisibility = new MultiBinding() { Converter = new BooleanOrToVisibilityConverter() };
         bindingToVisibility.Bindings.Add(new Binding(nameof(OperationPanel.CurrentStatus)));
         bindingToVisibility.Bindings.Add(new Binding(nameof(OperationPanel.CurrentStatus))
         {
-            Converter = (IValueConverter)FindResource("GalcqsZdwKLgneqyHD"),
+            Converter = new IsNotNullToBooleanConverter(),
         });
         bindingToVisibility.Bindings.Add(new Binding(nameof(OperationPanel.CurrentStatus))
         {
-            Converter = (IValueConverter)FindResource("RChboSIBEIMXQnVLio")
+            Converter = new IsNotNullToBooleanConverter()
         });
         bindingToVisibility.Bindings.Add(new Binding(nameof(OperationPanel.CurrentStatus))
         {
-            Converter = (IValueConverter)FindResource("qCRUPACXpKlFMLdhfo")
+            Converter = new IsNotNullToBooleanConverter()
         });
         progressBorder.SetBinding(UIElement.VisibilityProperty, bindingToVisibility);
         logger.Info("Click on 'EmulationOfflineModeButton' has ended.");

@@ -880,7 +880,7 @@ namespace Britetec
         private void chkToggleAnimations(object sender, RoutedEventArgs e)
         {
             // Flips the setting and applies the same transition effects as SetAnimationIcons. The
-            // result is stored in the registry as the "enabled" value, the inverse of the flag.
+            // result is stored where App reads it at start.
             AreAnimationsDisabled = !AreAnimationsDisabled;
             if (AreAnimationsDisabled)
             {
@@ -903,9 +903,9 @@ namespace Britetec
                 }
             }
 
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\EVTADOR\\EVTADOR.Autotuner\\"))
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Constants.RegistryPathAutotunerTopLevel))
             {
-                key.SetValue("AnimationsEnabled", (!AreAnimationsDisabled).ToString(), RegistryValueKind.String);
+                key.SetValue(Constants.RegistryPathAutotunerTopLevel_MasqotMenuAnimation, AreAnimationsDisabled ? Constants.RegistryPathKey_MasqotMenuAnimation_Off : Constants.RegistryPathKey_MasqotMenuAnimation_On, RegistryValueKind.String);
             }
         }
 

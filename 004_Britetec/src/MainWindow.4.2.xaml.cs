@@ -568,7 +568,8 @@ namespace Britetec
             DockPanel.SetDock(menuDockPanel, Dock.Top);
             rootDockPanel.Children.Add(menuDockPanel);
 
-            mainMenu = new Menu();
+            // The developer menu, shown in operator mode (chkChangeModeInternal).
+            mainMenu = new Menu { Visibility = Visibility.Collapsed };
             menuDockPanel.Children.Add(mainMenu);
 
             MenuItem AddMenuItem(RoutedEventHandler click, object tag = null)
