@@ -362,6 +362,7 @@ namespace Britetec
             {
                 ScheduleSamAfterFailure();
                 statusMessage = FindMessageLogInWorker(worker.OperationLogMsgs);
+                CheckFirmwareUpgrade(statusMessage);
                 // new button to export ident data
                 SaveXMLButton.IsEnabled = _mainWindow.IsSupportAvailable;
                 SendTelemetry(worker.OperationNameEN);
@@ -577,13 +578,12 @@ namespace Britetec
             for (int i = operationLogMessage.Count - 1; i >= 0; --i)
             {
                 string[] strings = operationLogMessage.ElementAt(i).Split(new[] { '[', ']' }, StringSplitOptions.RemoveEmptyEntries);
-                // Each entry is expected in a "[..][..][ MES ][message]" shape, where index 2 is
-                // the level tag; a shorter entry would throw IndexOutOfRangeException. The scan
-                // runs from the newest entry back, so the last MES message wins, and null comes
-                // back when there is none.
-                if (strings[2].Equals(" MES "))
+                // Each entry reads "[time] TYPE message", as AbstractOperationWorker.AddMsgToLog
+                // writes it. The scan runs from the newest entry back, so the last MESSAGE entry
+                // wins, and null comes back when there is none.
+                if (strings.Length > 1 && strings[1].StartsWith(" MESSAGE ", StringComparison.Ordinal))
                 {
-                    return strings[3].Trim();
+                    return strings[1].Substring(" MESSAGE ".Length).Trim();
                 }
             }
             return null;

@@ -1129,6 +1129,7 @@ namespace Britetec
                 {
                     ScheduleSamAfterFailure();
                     statusMessage = FindMessageLogInWorker(worker.OperationLogMsgs);
+                    CheckFirmwareUpgrade(statusMessage);
                     SaveXMLButton.IsEnabled = _mainWindow.IsSupportAvailable;
                     SendTelemetry(worker.OperationNameEN);
                 }
@@ -1491,6 +1492,7 @@ namespace Britetec
         {
             ScheduleSamAfterFailure();
             statusMessage = FindMessageLogInWorker(worker.OperationLogMsgs);
+            CheckFirmwareUpgrade(statusMessage);
             SaveXMLButton.IsEnabled = _mainWindow.IsSupportAvailable;
             SendTelemetry(worker.OperationNameEN);
         }
