@@ -1,6 +1,6 @@
 // Stands in for the WPF types that the catalogue and the issue 12 dialogs name in their fields and
 // bases, which Mono lacks: PresentationCore's ImageSource and BitmapSource (ATBrand's logo) and
-// PresentationFramework's Window (the software selection dialogs). A test class that reaches them
+// PresentationFramework's Window (the software selection dialogs, the workers' download box). A test class that reaches them
 // calls WpfStandIn.Use() first.
 using System;
 using System.Reflection;
@@ -28,7 +28,28 @@ namespace System.Windows
 {
     public class Window : DependencyObject
     {
+        public void Close()
+        {
+        }
+
+        // No test opens a window.
+        public bool? ShowDialog() => throw new NotSupportedException();
     }
+}
+
+namespace System.Windows.Controls
+{
+    // The controls the workers' dialogs (ATMessageBoxDownloadWindow, NoVRAvailableDialog,
+    // UserChallengeDialog) hold in their fields.
+    public class Control : DependencyObject { }
+    public class Border : DependencyObject { }
+    public class Button : Control { }
+    public class Grid : DependencyObject { }
+    public class ProgressBar : Control { }
+    public class ScrollViewer : Control { }
+    public class TextBlock : DependencyObject { }
+    public class TextBox : Control { }
+    public class StackPanel : DependencyObject { }
 }
 
 namespace Britetec.Tests
