@@ -11,7 +11,10 @@ using Britetec.Hardware;
 using Britetec.Hardware.Exceptions;
 using Britetec.Hardware.Models;
 using Britetec.Models;
+using Britetec.Exceptions;
 using Britetec.Operations;
+using Britetec.Tools;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Britetec.Tests
@@ -106,6 +109,44 @@ namespace Britetec.Tests
                 Assert.IsType<InterfaceCommandException>(error);
                 Assert.NotEmpty(run.Errors);
                 Assert.Equal(BritetecInterface.DeviceMode.Locked, run.Device.GetDeviceMode());
+            }
+        }
+
+        // Job 2: the read data is saved as the layout's maps (the rest of the file 0xFF) and the
+        // hash shown is the saved file's; a calibration shorter than its area is refused.
+        [Fact]
+        public void ReadIsSavedAsTheLayoutsMapsWithTheFilesHash()
+        {
+            using (var run = new Run())
+            {
+                var layout = JsonConvert.DeserializeObject<ATEcuLayout>(@"{ ""name"": ""EDC17"", ""iflash_count"": 1, ""iflash_size"": 16,
+                    ""maps_file_size"": 12, ""default_maps_areas"": [
+                    { ""location_type"": ""IFLASH"", ""location_index"": 0, ""start_address"": 4, ""size"": 8, ""destination_offset"": 2 } ] }");
+                var operations = (AbstractOperations)Activator.CreateInstance(
+                    typeof(AbstractOperations).Assembly.GetType("Britetec.Controllers.MasterOperations"), run.Proxy);
+                var read = new EcuData("EDC17");
+                read.AddIFlashData(new byte[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15 });
+                string file = Path.GetTempFileName();
+                try
+                {
+                    string hash;
+                    using (var fs = new FileStream(file, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
+                    {
+                        operations.WriteEcuData(run.Protocol, fs, layout, read, false);
+                        hash = HashComputeHelper.Hash(fs);
+                    }
+                    Assert.Equal(new byte[] { 255, 255, 4, 5, 6, 7, 8, 9, 10, 11, 255, 255 }, File.ReadAllBytes(file));
+                    Assert.Equal(HashComputeHelper.HashAsString(file), hash);
+
+                    var shortRead = new EcuData("EDC17");
+                    shortRead.AddIFlashData(new byte[10]);
+                    using (var fs = new FileStream(file, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
+                        Assert.Throws<InvalidSparseMapsFileSize>(() => operations.WriteEcuData(run.Protocol, fs, layout, shortRead, false));
+                }
+                finally
+                {
+                    File.Delete(file);
+                }
             }
         }
 
