@@ -28,8 +28,8 @@ namespace MaterialDesignThemes.Wpf
     /// <summary>The icon kinds Britetec names, in C# and in XAML.</summary>
     public enum PackIconKind
     {
-        Account, AccountGroup, ApplicationImport, Autorenew, Backup, BatteryPositiveNegative, Checkmark,
-        ClipboardCheck, Clock, CloudUpload, Cog, ContentCopy, ContentSave, DataMatrixFilter, Delete,
+        Account, AccountGroup, Alert, AlertCircle, ApplicationImport, Autorenew, Backup,
+        BatteryPositiveNegative, Checkmark, ClipboardCheck, Clock, CloudUpload, Cog, ContentCopy, ContentSave, DataMatrixFilter, Delete,
         DownloadOutline, FileDocumentBoxCheck, FileDownload, FilterVariant, FloppyOutline, Folder, FolderOpen,
         Help, HelpCircle, InformationOutline, Lock, LockOpen, Motion, MotionOutline, Note, OpenInNew,
         PlayCircleOutline, Plus, Refresh, Restore, Run, RunFast, Select, Send, Star, StarOff, StarOutline,

@@ -1,6 +1,8 @@
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
+using Britetec.Properties;
+using MaterialDesignThemes.Wpf;
 
 namespace Britetec.Tools
 {
@@ -22,6 +24,7 @@ namespace Britetec.Tools
     /// - a format with its arguments: ShowFormatted (for DisplayFormatted, and Show or Error called
     ///   with a format and arguments);
     /// - from a worker thread without waiting: ShowAsync.
+    /// Each box is the program's MessageBoxWindow, but for Yes/No/Cancel, which needs three buttons.
     /// The owner is a window, or the dispatcher of the thread that must show the box.
     /// showCancel false drops the Cancel button from OKCancel and YesNoCancel.
     /// ShowMsgBoxProtocolRightsGeneric and showAndShutDownIfPowerSupply do more than show a box:
@@ -91,9 +94,26 @@ namespace Britetec.Tools
         private static MessageBoxResult Box(Window owner, string message, string title, MessageBoxButton buttons, MessageBoxImage image, bool showCancel)
         {
             buttons = WithoutCancel(buttons, showCancel);
-            return owner == null
-                ? MessageBox.Show(message, title ?? string.Empty, buttons, image)
-                : MessageBox.Show(owner, message, title ?? string.Empty, buttons, image);
+            if (buttons == MessageBoxButton.YesNoCancel)
+            {
+                // MessageBoxWindow has two buttons.
+                return owner == null
+                    ? MessageBox.Show(message, title ?? string.Empty, buttons, image)
+                    : MessageBox.Show(owner, message, title ?? string.Empty, buttons, image);
+            }
+            bool yesNo = buttons == MessageBoxButton.YesNo;
+            var box = CreateBlocking(owner, message, title ?? string.Empty);
+            box.MessageIcon.Kind = image == MessageBoxImage.Error ? PackIconKind.AlertCircle
+                : image == MessageBoxImage.Warning ? PackIconKind.Alert : PackIconKind.InformationOutline;
+            box.MessageIcon.Visibility = image == MessageBoxImage.None ? Visibility.Collapsed : Visibility.Visible;
+            box.OkButton.Content = yesNo ? Resources.Yes : Resources.OK;
+            box.AcceptButton.Content = yesNo ? Resources.No : Resources.Cancel;
+            box.AcceptButton.Visibility = buttons == MessageBoxButton.OK ? Visibility.Collapsed : Visibility.Visible;
+            box.ShowDialog();
+            // Closing the box counts as its right button; a box with OK alone only gives OK.
+            return buttons == MessageBoxButton.OK ? MessageBoxResult.OK
+                : yesNo ? (box.Result == MessageBoxResult.OK ? MessageBoxResult.Yes : MessageBoxResult.No)
+                : box.Result;
         }
 
         private static MessageBoxButton WithoutCancel(MessageBoxButton buttons, bool showCancel)
