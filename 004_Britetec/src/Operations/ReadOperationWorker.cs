@@ -45,9 +45,9 @@ namespace Britetec.Operations
             if (ecuLayout.CreateBackup || Protocol.Method.CreateBackup)
             {
                 string backupPath = operations.BuildFileName(Protocol, ecuLayout, ecuData);
-                UpdateProgress(ProgressType.INFO, Resources.BackupCreatedAtLocation + " " + backupPath,
-                    Resources.ResourceManager.GetString("BackupCreatedAtLocation", CultureInfo.InvariantCulture) + " " + backupPath, true);
-                AddMsgToLog(ProgressType.INFO, Resources.ResourceManager.GetString("BackupCreatedAtLocation", CultureInfo.InvariantCulture) + " " + backupPath);
+                string backupMessage = string.Format(Resources.ResourceManager.GetString("BackupCreatedAtLocation", CultureInfo.InvariantCulture), backupPath);
+                UpdateProgress(ProgressType.INFO, string.Format(Resources.BackupCreatedAtLocation, backupPath), backupMessage, true);
+                AddMsgToLog(ProgressType.INFO, backupMessage);
             }
 
             string success = Protocol.Ecu.IsTCU ? "TcuSuccessfulRead" : "EcuSuccessfulRead";
