@@ -13,7 +13,7 @@ namespace Britetec.Hardware.Tests
 {
     public class DatalogTests : IDisposable
     {
-        static DatalogTests() => PresentationCoreStandIn.Use();
+        static DatalogTests() => Britetec.Models.Tests.PresentationCoreStandIn.Use();
 
         private readonly string folder = Path.Combine(Path.GetTempPath(), "DatalogTests-" + Guid.NewGuid().ToString("N"));
 

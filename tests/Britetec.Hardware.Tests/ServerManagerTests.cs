@@ -12,7 +12,7 @@ namespace Britetec.Hardware.Tests
 {
     public class ServerManagerTests : IDisposable
     {
-        static ServerManagerTests() => PresentationCoreStandIn.Use();
+        static ServerManagerTests() => Britetec.Models.Tests.PresentationCoreStandIn.Use();
 
         private readonly string folder = Path.Combine(Path.GetTempPath(), "ServerManagerTests-" + Guid.NewGuid().ToString("N"));
         private readonly ServerManager server;
