@@ -81,9 +81,10 @@ namespace PWLib.Hardware.Elmo
         {
             var pending = _requests.ToList();
             _requests.Clear();
-            for (int i = 0; i < pending.Count; i += Math.Max(1, MaxRequestsToBundle))
+            int bundle = Math.Max(1, MaxRequestsToBundle);
+            for (int i = 0; i < pending.Count; i += bundle)
             {
-                Exchange(pending.Skip(i).Take(Math.Max(1, MaxRequestsToBundle)));
+                Exchange(pending.Skip(i).Take(bundle));
             }
         }
 
@@ -93,16 +94,16 @@ namespace PWLib.Hardware.Elmo
             foreach (var r in requests) r.Response = Device.Execute(r.Command);
         }
 
-        string Query(string command)
+        ElmoRequest Query(string command)
         {
             var request = new ElmoRequest(command);
             Exchange(new[] { request });
-            return request.Response;
+            return request;
         }
 
-        public int GetInt(string command) => new ElmoRequest(command) { Response = Query(command) }.ResponseAsInt;
+        public int GetInt(string command) => Query(command).ResponseAsInt;
 
-        public double GetDouble(string command) => new ElmoRequest(command) { Response = Query(command) }.ResponseAsDouble;
+        public double GetDouble(string command) => Query(command).ResponseAsDouble;
 
         public void SetValue(string name, int value) => SendCommand($"{name}={value}");
 
