@@ -57,6 +57,15 @@ namespace PWLib.Hardware.Elmo
             ReportStatus?.Invoke(message);
         }
 
+        /// <summary>Fails the search once the axis has gone further than distDegs from start or searched longer than timeoutSec.</summary>
+        bool SearchFailed(string what, int start, Stopwatch timer, double distDegs, double timeoutSec, double countsPerDeg)
+        {
+            if (Math.Abs(_axis.GetInt("PX") - start) > distDegs * countsPerDeg) Fail($"{what} not found within {distDegs}°");
+            else if (timer.Elapsed.TotalSeconds > timeoutSec) Fail($"{what} not found within {timeoutSec:0.0} s");
+            else return false;
+            return true;
+        }
+
         protected override IEnumerator Main()
         {
             AddCancelHandler(() =>
@@ -80,16 +89,7 @@ namespace PWLib.Hardware.Elmo
             }
             while (!InRegion())
             {
-                if (Math.Abs(_axis.GetInt("PX") - start) > RegionSensorPositiveSearchDistDegs * countsPerDeg)
-                {
-                    Fail($"Region sensor not found within {RegionSensorPositiveSearchDistDegs}°");
-                    yield break;
-                }
-                if (timer.Elapsed.TotalSeconds > RegionSensorSearchTimeoutSec)
-                {
-                    Fail($"Region sensor not found within {RegionSensorSearchTimeoutSec:0.0} s");
-                    yield break;
-                }
+                if (SearchFailed("Region sensor", start, timer, RegionSensorPositiveSearchDistDegs, RegionSensorSearchTimeoutSec, countsPerDeg)) yield break;
                 yield return null;
             }
 
@@ -106,16 +106,7 @@ namespace PWLib.Hardware.Elmo
             timer.Restart();
             while (_axis.GetInt("HM[1]") != 0)
             {
-                if (Math.Abs(_axis.GetInt("PX") - start) > IndexMarkSearchDistDegs * countsPerDeg)
-                {
-                    Fail($"Index mark not found within {IndexMarkSearchDistDegs}°");
-                    yield break;
-                }
-                if (timer.Elapsed.TotalSeconds > IndexMarkSearchTimeoutSec)
-                {
-                    Fail($"Index mark not found within {IndexMarkSearchTimeoutSec:0.0} s");
-                    yield break;
-                }
+                if (SearchFailed("Index mark", start, timer, IndexMarkSearchDistDegs, IndexMarkSearchTimeoutSec, countsPerDeg)) yield break;
                 yield return null;
             }
             while (_axis.GetInt("DV[2]") != 0)
