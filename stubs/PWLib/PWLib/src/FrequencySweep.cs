@@ -128,6 +128,7 @@ namespace PWLib.ControlSystems
             {
                 CurrentPointIndex = index;
                 CurrentFrequencyHz = queue[index];
+                double laterSec = queue.Skip(index + 1).Sum(PointSeconds);
                 PlantSample sample = null;
                 for (int attempt = 0; attempt <= LowQualityRetryCount; attempt++)
                 {
@@ -143,7 +144,7 @@ namespace PWLib.ControlSystems
                         var end = DateTime.UtcNow.AddSeconds(seconds);
                         while (DateTime.UtcNow < end)
                         {
-                            EstimatedTimeRemainingSeconds = queue.Skip(index + 1).Sum(PointSeconds) + (end - DateTime.UtcNow).TotalSeconds;
+                            EstimatedTimeRemainingSeconds = laterSec + (end - DateTime.UtcNow).TotalSeconds;
                             yield return null;
                         }
                         record = _axis.Device.StopInjection();
@@ -154,7 +155,7 @@ namespace PWLib.ControlSystems
                 }
                 SweepData.Samples.Add(sample);
                 SampleMeasured?.Invoke(sample);
-                EstimatedTimeRemainingSeconds = queue.Skip(index + 1).Sum(PointSeconds);
+                EstimatedTimeRemainingSeconds = laterSec;
 
                 if (CurrentLevelMethod == CurrentLevelType.Pingpong)
                 {
