@@ -15,7 +15,6 @@ namespace PWLib.Scripting
         readonly List<Action> _cancelHandlers = new List<Action>();
 
         public bool IsCancelled { get; private set; }
-        public bool IsFinished => _finished;
 
         protected abstract IEnumerator Main();
 
