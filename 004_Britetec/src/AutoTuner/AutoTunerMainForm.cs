@@ -41,11 +41,12 @@ namespace AutoTuner
 
             foreach (var field in typeof(Experiment).GetFields())
             {
-                gridExperiments.Columns.Add(field.FieldType == typeof(bool)
+                var column = field.FieldType == typeof(bool)
                     ? (DataGridViewColumn)new DataGridViewCheckBoxColumn()
-                    : new DataGridViewTextBoxColumn());
-                gridExperiments.Columns[gridExperiments.Columns.Count - 1].Name = field.Name;
-                gridExperiments.Columns[field.Name].ValueType = field.FieldType;
+                    : new DataGridViewTextBoxColumn();
+                column.Name = field.Name;
+                column.ValueType = field.FieldType;
+                gridExperiments.Columns.Add(column);
             }
             gridExperiments.DefaultValuesNeeded += (s, e) =>
             {
