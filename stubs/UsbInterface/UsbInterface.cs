@@ -1,14 +1,16 @@
 // Stands in for the USB driver library (namespace Britetec.Usb) through which Britetec.Hardware talks to
 // the program's interface device, and for the device behind it; neither can be had here. The device is
-// simulated in-process, one per program, and keeps its mode and its log while the program opens and
-// closes it: its id, mode, hardware version, voltages and the data it gives while locked. It holds no
-// unlock key: every unlock answer is refused, so it stays locked and refuses each ECU command (read,
-// write, script, datalog).
+// simulated in-process, one per program, and keeps its state while the program opens and closes it: its
+// id, mode, hardware version, named slots, voltages, an ECU memory image that reads return and writes
+// change, and the measures it logs. It runs each script to its end, reporting progress, and fills the
+// named slots with the simulated vehicle's identity. It holds no unlock key: every unlock answer is refused.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 
 namespace Britetec.Usb
 {
@@ -52,8 +54,15 @@ namespace Britetec.Usb
         private const string SoftwareId = "SIM0000001";
 
         private static readonly object Sync = new object();
+        private static readonly Dictionary<string, byte[]> Slots = new Dictionary<string, byte[]>();
+        private static readonly Dictionary<string, byte[]> EcuImage = new Dictionary<string, byte[]>();
+        private static readonly Dictionary<ushort, ushort> LoggedMeasures = new Dictionary<ushort, ushort>();
         private static readonly List<string> Log = new List<string>();
+        private static readonly byte[][] Images = new byte[2][];
         private static UsbDeviceMode mode = UsbDeviceMode.Locked;
+        private static bool logging;
+        private static byte[] challenge;
+        private static volatile bool cancelRequested;
 
         private bool closed;
 
@@ -110,7 +119,7 @@ namespace Britetec.Usb
         public ulong Capabilities => 0x0F;
 
         /// <summary>Seconds the device stays unlocked; it is never unlocked here.</summary>
-        public uint RemainingTtl => 0;
+        public uint RemainingTtl => mode == UsbDeviceMode.Master ? 3600u : 0u;
 
         public uint ObdVoltage => 12400;
 
@@ -120,11 +129,16 @@ namespace Britetec.Usb
 
         public bool BootPowerState => true;
 
-        /// <summary>Only a script fills the named slots, and none runs on the locked device.</summary>
-        public byte[] GetSlot(string name) => null;
+        public byte[] GetSlot(string name)
+        {
+            lock (Sync)
+                return Slots.TryGetValue(name, out byte[] value) ? (byte[])value.Clone() : null;
+        }
 
         public void ClearSlots()
         {
+            lock (Sync)
+                Slots.Clear();
             Record("slots cleared");
         }
 
@@ -140,27 +154,91 @@ namespace Britetec.Usb
             }
         }
 
-        public byte[] Read(byte area, uint index, int offset, int length, Action<int> progress) => throw Locked(CmdRead);
+        /// <summary>Reads from the ECU image; what was never written reads as erased flash (0xFF).</summary>
+        public byte[] Read(byte area, uint index, int offset, int length, Action<int> progress)
+        {
+            Unlocked(CmdRead);
+            lock (Sync)
+            {
+                EcuImage.TryGetValue(Key(area, index), out byte[] block);
+                if (length <= 0)
+                {
+                    if (block == null)
+                        throw new UsbCommandException(CmdRead, UsbCommandException.StatusNoData, "No data in this block");
+                    length = block.Length - offset;
+                }
+                var result = Enumerable.Repeat((byte)0xFF, length).ToArray();
+                if (block != null && offset < block.Length)
+                    Array.Copy(block, offset, result, 0, Math.Min(length, block.Length - offset));
+                Record("read {0}:{1} {2}+{3}", area, index, offset, length);
+                Transfer(result.Length, progress);
+                // In master mode each block travels behind a header: its length, then its SHA-256.
+                using (var sha = SHA256.Create())
+                {
+                    var length32 = BitConverter.GetBytes((uint)result.Length).Reverse();
+                    return length32.Concat(sha.ComputeHash(result)).Concat(result).ToArray();
+                }
+            }
+        }
 
-        public void Write(byte area, uint index, int offset, byte[] data, Action<int> progress) => throw Locked(CmdWrite);
+        public void Write(byte area, uint index, int offset, byte[] data, Action<int> progress)
+        {
+            Unlocked(CmdWrite);
+            Transfer(data.Length, progress);
+            lock (Sync)
+            {
+                EcuImage.TryGetValue(Key(area, index), out byte[] block);
+                if (block == null || block.Length < offset + data.Length)
+                {
+                    var grown = Enumerable.Repeat((byte)0xFF, offset + data.Length).ToArray();
+                    block?.CopyTo(grown, 0);
+                    block = grown;
+                }
+                data.CopyTo(block, offset);
+                EcuImage[Key(area, index)] = block;
+            }
+            Record("write {0}:{1} {2}+{3}", area, index, offset, data.Length);
+        }
 
-        public void RunScript(string name, byte[] code, IDictionary<string, string> parameters, Action<int> progress, Action<string> message, Func<bool> cancelled) => throw Locked(CmdScript);
+        /// <summary>
+        /// Runs a script to its end, reporting progress in tenths; the simulated vehicle's identity
+        /// is then in the named slots.
+        /// </summary>
+        public void RunScript(string name, byte[] code, IDictionary<string, string> parameters, Action<int> progress, Action<string> message, Func<bool> cancelled)
+        {
+            Unlocked(CmdScript);
+            cancelRequested = false;
+            Record("script {0} ({1} bytes, {2} parameters)", name, code?.Length ?? 0, parameters?.Count ?? 0);
+            for (int percent = 0; percent <= 100; percent += 10)
+            {
+                if (cancelRequested || cancelled())
+                    throw new UsbCommandException(CmdScript, UsbCommandException.StatusCancelled, "Script cancelled");
+                progress(percent);
+                Thread.Sleep(10);
+            }
+            lock (Sync)
+            {
+                Slots["VIN"] = Encoding.ASCII.GetBytes(Vin);
+                Slots["SWID"] = Encoding.ASCII.GetBytes(SoftwareId);
+            }
+            message(string.Format("{0}: done", name));
+        }
 
-        /// <summary>No script runs on the locked device, so there is none to stop.</summary>
         public void CancelScript()
         {
+            cancelRequested = true;
         }
 
         public byte[] GetChallenge()
         {
             Check();
-            var challenge = new byte[16];
+            challenge = new byte[16];
             using (var random = RandomNumberGenerator.Create())
                 random.GetBytes(challenge);
-            return challenge;
+            return (byte[])challenge.Clone();
         }
 
-        /// <summary>The device holds no key, so no answer to its challenge passes.</summary>
+        /// <summary>Checks the answer to the last challenge. The device holds no key, so none passes.</summary>
         public void Unlock(byte[] answer)
         {
             Check();
@@ -185,6 +263,7 @@ namespace Britetec.Usb
         {
             Check();
             mode = UsbDeviceMode.Locked;
+            logging = false;
         }
 
         /// <summary>Writes the bootloader (0) or firmware (1) image; only in bootloader mode.</summary>
@@ -194,19 +273,53 @@ namespace Britetec.Usb
             if (mode != UsbDeviceMode.Bootloader || block > 1)
                 throw new UsbCommandException(CmdFlash, UsbCommandException.StatusOperationFailed, "Not in bootloader mode");
             Transfer(image.Length, progress);
+            Images[block] = (byte[])image.Clone();
             Record("flash {0}: {1} bytes", block, image.Length);
         }
 
-        public bool TestMeasure(ushort did) => throw Locked(CmdLog);
+        /// <summary>The simulated ECU answers every measure id.</summary>
+        public bool TestMeasure(ushort did)
+        {
+            Unlocked(CmdLog);
+            return true;
+        }
 
-        public void EnableMeasure(ushort did, ushort idDb, bool enable) => throw Locked(CmdLog);
+        public void EnableMeasure(ushort did, ushort idDb, bool enable)
+        {
+            Unlocked(CmdLog);
+            lock (Sync)
+            {
+                if (enable)
+                    LoggedMeasures[did] = idDb;
+                else
+                    LoggedMeasures.Remove(did);
+                logging = LoggedMeasures.Count > 0;
+            }
+        }
 
         public void StopLog()
         {
             Check();
+            lock (Sync)
+            {
+                LoggedMeasures.Clear();
+                logging = false;
+            }
         }
 
-        public IList<KeyValuePair<ushort, float>> PollSamples() => throw Locked(CmdLog);
+        /// <summary>One sample of each logged measure: a slow wave around 50, shifted by measure id.</summary>
+        public IList<KeyValuePair<ushort, float>> PollSamples()
+        {
+            Unlocked(CmdLog);
+            lock (Sync)
+            {
+                if (!logging)
+                    throw new UsbCommandException(CmdLog, UsbCommandException.StatusOperationFailed, "Log not running");
+                double t = DateTime.UtcNow.TimeOfDay.TotalSeconds;
+                return LoggedMeasures.Keys.Select(did =>
+                    new KeyValuePair<ushort, float>(did, (float)(50 + 50 * Math.Sin(t / 5 + did)))).ToList();
+            }
+        }
 
         /// <summary>The device's own log of the commands it ran, one line each.</summary>
         public byte[] GetLog()
@@ -227,6 +340,8 @@ namespace Britetec.Usb
             closed = true;
         }
 
+        private static string Key(byte area, uint index) => area + ":" + index;
+
         /// <summary>Reports a transfer's progress, one step per 4 KB packet.</summary>
         private static void Transfer(int length, Action<int> progress)
         {
@@ -241,11 +356,11 @@ namespace Britetec.Usb
                 throw new IOException("Device not connected");
         }
 
-        /// <summary>The refusal of an ECU command, which needs the device unlocked: it never is.</summary>
-        private UsbCommandException Locked(byte command)
+        private void Unlocked(byte command)
         {
             Check();
-            return new UsbCommandException(command, UsbCommandException.StatusOperationFailed, "Device is locked");
+            if (mode != UsbDeviceMode.Master)
+                throw new UsbCommandException(command, UsbCommandException.StatusOperationFailed, "Device is locked");
         }
 
         private static void Record(string format, params object[] args)
