@@ -15,12 +15,9 @@ namespace Britetec.Operations
     /// </summary>
     public sealed class ReadPasswordOperationWorker : AbstractReadOperationWorker
     {
-        private readonly ATEcuLayout ecuLayout;
-
         public ReadPasswordOperationWorker(MwProxy middleWareProxy, Dispatcher dispatcher, ATProtocol protocol, ATEcuLayout ecuLayout)
             : base(middleWareProxy, dispatcher, "readpassword", protocol)
         {
-            this.ecuLayout = ecuLayout;
         }
 
         protected override void OnDoWork(object sender, DoWorkEventArgs e)
