@@ -1127,17 +1127,9 @@ namespace Britetec
                 // A cancellation skips the failed state and only plays the sound.
                 if (!e.Cancelled)
                 {
-                    ScheduleSamAfterFailure();
-                    statusMessage = FindMessageLogInWorker(worker.OperationLogMsgs);
-                    CheckFirmwareUpgrade(statusMessage);
-                    SaveXMLButton.IsEnabled = _mainWindow.IsSupportAvailable;
-                    SendTelemetry(worker.OperationNameEN);
+                    ShowFailedState(worker);
                 }
-                if (IsFailureSoundLoaded)
-                {
-                    FailureSoundPlayer.Position = new TimeSpan(0);
-                    FailureSoundPlayer.Play();
-                }
+                PlayFailureSound();
             }
         }
 
