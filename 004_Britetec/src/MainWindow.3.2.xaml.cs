@@ -141,8 +141,7 @@ namespace Britetec
             // staging suffix and the log line are skipped.
             if (showApplicationBuildVersion) return applicationVersion;
 
-            // Staging builds append Assembly.GetEntryAssembly().GetName().Version.Revision. For example, a version of 2.5.14 with a
-            // Assembly.GetEntryAssembly().GetName().Version.Revision of "b7" gives "2.5.14 b7".
+            // Staging builds append the revision. For example, version 2.5.14.7 gives "2.5.14 7".
             if ((Application.Current as App).Staging)
                 applicationVersion += " " + Assembly.GetEntryAssembly().GetName().Version.Revision;
 
@@ -727,7 +726,7 @@ namespace Britetec
             }
             else
             {
-                logger.Warn("logger directory does not exist");
+                logger.Warn("Log directory does not exist");
             }
         }
 
