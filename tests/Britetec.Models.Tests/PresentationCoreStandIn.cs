@@ -1,7 +1,7 @@
 // Stands in for WPF's PresentationCore, which Mono lacks. ATBrand, ATModel and ATSlaveFile have
 // fields of type BitmapSource or ImageSource, so Mono must find these types to load those classes;
-// a test class calls PresentationCoreStandIn.Use() before it reads a catalogue (the Hardware tests
-// build this file too).
+// a test class calls PresentationCoreStandIn.Use() before it reads a catalogue (the Hardware and the
+// desktop program tests build this file too).
 using System;
 using System.Reflection;
 

@@ -1,28 +1,9 @@
 // Stands in for the WPF types that the catalogue and the issue 12 dialogs name in their fields and
-// bases, which Mono lacks: PresentationCore's ImageSource and BitmapSource (ATBrand's logo) and
-// PresentationFramework's Window (the software selection dialogs, the workers' download box). A test class that reaches them
-// calls WpfStandIn.Use() first.
+// bases, which Mono lacks: PresentationCore's ImageSource and BitmapSource (ATBrand's logo; the
+// Models tests' PresentationCoreStandIn.cs, built here too) and PresentationFramework's Window (the
+// software selection dialogs, the workers' download box). A test class that reaches them calls
+// WpfStandIn.Use() first.
 using System;
-using System.Reflection;
-
-namespace System.Windows.Media
-{
-    public abstract class ImageSource
-    {
-    }
-}
-
-namespace System.Windows.Media.Imaging
-{
-    public abstract class BitmapSource : ImageSource
-    {
-        public bool CanFreeze => false;
-
-        public void Freeze()
-        {
-        }
-    }
-}
 
 namespace System.Windows
 {
@@ -59,8 +40,7 @@ namespace Britetec.Tests
         static WpfStandIn()
         {
             PresentationFrameworkStandIn.Use();
-            AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
-                new AssemblyName(args.Name).Name == "PresentationCore" ? typeof(WpfStandIn).Assembly : null;
+            Britetec.Models.Tests.PresentationCoreStandIn.Use();
         }
 
         internal static void Use()
