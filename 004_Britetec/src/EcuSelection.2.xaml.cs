@@ -2751,34 +2751,5 @@ namespace Britetec
                            () => whiteWindow.ModelSelectionCompleted = true,
                            () => listBoxModels_SelectionChanged(ModelList, null));
         }
-
-        /// <summary>
-        /// The ECU detection's decoded vehicles; false when there is nothing to populate from.
-        /// </summary>
-        public bool PopulateEcusFromDecodedProtocol(RepeatedField<DecodedVehicle> decodedProtocols)
-        {
-            if (decodedProtocols == null || AggregatedProtocolsList.Count == 0)
-            {
-                return false;
-            }
-            LoadDecodedVehicleList(decodedProtocols);
-            return true;
-        }
-
-        /// <summary>
-        /// Drops an earlier detection's vehicles and selection.
-        /// </summary>
-        public void ClearEcuPopulation()
-        {
-            ResetVehicleSelection();
-        }
-
-        /// <summary>
-        /// Called once the middleware is ready; null starts the selection from the vehicle type.
-        /// </summary>
-        public void UpdateControlState(RepeatedField<DecodedVehicle> decodedVehicles)
-        {
-            LoadDecodedVehicleList(decodedVehicles);
-        }
     }
 }

@@ -746,13 +746,10 @@ namespace Britetec
         #region "Members MainWindow calls"
 
         // Added: the names under which MainWindow's key and theme handlers reach this panel's
-        // upload button, record button, summary, upload, restart and redraw.
+        // upload button, record button and redraw.
         internal Button UploadButton => QueryButton;
         internal Button RestartButton => RunImage;
-        internal StackPanel DatalogView => SummaryPanel;
-        public Task<bool> RestartDatalogAsync() => RunLogAsync();
         public void SetFileGraphView() => RefreshGauges();
-        public void RefreshEntries() => RefreshGauges();
 
         #endregion
 

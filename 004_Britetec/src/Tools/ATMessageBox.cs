@@ -1,4 +1,3 @@
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using Britetec.Properties;
@@ -22,8 +21,7 @@ namespace Britetec.Tools
     /// - a box its caller shows without waiting and closes (Dispose) when it no longer applies:
     ///   CreateBlocking (for Notification, Information and CreateInfo whose box the caller shows);
     /// - a format with its arguments: ShowFormatted (for DisplayFormatted, and Show or Error called
-    ///   with a format and arguments);
-    /// - from a worker thread without waiting: ShowAsync.
+    ///   with a format and arguments).
     /// Each box is the program's MessageBoxWindow, but for Yes/No/Cancel, which needs three buttons.
     /// The owner is a window, or the dispatcher of the thread that must show the box.
     /// showCancel false drops the Cancel button from OKCancel and YesNoCancel.
@@ -76,12 +74,6 @@ namespace Britetec.Tools
 
         public static MessageBoxResult ShowFormatted(Window owner, string format, params object[] args)
             => Box(owner, string.Format(format, args), null, MessageBoxButton.OK, MessageBoxImage.None, true);
-
-        /// <summary>
-        /// Queues the box on the dispatcher and returns at once; the task ends when it is closed.
-        /// </summary>
-        public static Task<MessageBoxResult> ShowAsync(Dispatcher dispatcher, string message, MessageBoxButton buttons)
-            => dispatcher.InvokeAsync(() => Box(null, message, null, buttons, MessageBoxImage.None, true)).Task;
 
         public static MessageBoxWindow CreateBlocking(Window owner, string message, string title)
         {

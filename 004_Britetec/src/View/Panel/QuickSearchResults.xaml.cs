@@ -34,8 +34,6 @@ namespace Britetec.View.Panel
 
         public ObservableCollection<AggregatedProtocol> Results { get; } = new ObservableCollection<AggregatedProtocol>();
 
-        public int ResultCount => Results.Count;
-
         /// <summary>The text searched last; null once the results are cleared.</summary>
         public string LatestQuery { get; private set; }
 
