@@ -3,17 +3,8 @@ using System.Windows;
 
 namespace MahApps.Metro.Controls
 {
-    /// <summary>A window whose title bar can be switched off with <see cref="ShowTitleBar"/>.</summary>
+    /// <summary>The base of Britetec's help and support windows, which use only Window's members.</summary>
     public class MetroWindow : Window
     {
-        public static readonly DependencyProperty ShowTitleBarProperty = DependencyProperty.Register(
-            nameof(ShowTitleBar), typeof(bool), typeof(MetroWindow),
-            new PropertyMetadata(true, (d, e) => ((Window)d).WindowStyle = (bool)e.NewValue ? WindowStyle.SingleBorderWindow : WindowStyle.None));
-
-        public bool ShowTitleBar
-        {
-            get => (bool)GetValue(ShowTitleBarProperty);
-            set => SetValue(ShowTitleBarProperty, value);
-        }
     }
 }
