@@ -17,7 +17,7 @@ namespace Britetec
 
 		public GenericBackToStockDialog(ATVrId id) : base(false)
 		{
-			// A null id is rejected here because GetIdentifier and the XAML binding on VrId.Id
+			// A null id is rejected here because GetSelectedValue and the XAML binding on VrId.Id
 			// both dereference it.
 			VrId = id ?? throw new Exception(Properties.Resources.InternalError);
 			// The dialog is its own DataContext, so the XAML's VrId.Id binding resolves against

@@ -1015,7 +1015,7 @@ namespace Britetec
                                 else
                                 {//We're starting
                                     // Set to false before the UI update and again after
-                                    // StartDatalogging, so the proxy stays not ready while
+                                    // StartRecording, so the proxy stays not ready while
                                     // recording.
                                     MiddleWareProxy.IsReady = false;
                                     ATTools.InvokeOnDispatcher(Dispatcher, () =>

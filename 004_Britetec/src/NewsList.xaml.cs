@@ -19,7 +19,7 @@ namespace Britetec
 
 
         /// <summary>
-        /// The main window is the DataContext, so the NewsItems binding resolves on MainWindow.
+        /// The main window is the DataContext, so the LatestNews binding resolves on MainWindow.
         /// This control also subscribes to its back click.
         /// </summary>
         public NewsList(MainWindow mainWindow, MwProxy middleWareProxy)

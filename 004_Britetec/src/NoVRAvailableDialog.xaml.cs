@@ -29,7 +29,7 @@ namespace Britetec
         private string remap_swpartId;
 
         /// <summary>
-        /// The owner must be a MainWindow, because its pMainPanel is shown while this dialog is
+        /// The owner must be a MainWindow, because its overlay (cdm) is shown while this dialog is
         /// open and collapsed when it closes. The e-mail address and part ids passed in are kept
         /// for the notification request.
         /// </summary>

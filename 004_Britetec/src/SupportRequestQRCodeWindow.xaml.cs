@@ -75,8 +75,8 @@ namespace Britetec
 
     /// <summary>
     /// This runs on every close path: the Close button, a failed Ready, or a system close. It
-    /// detaches from the proxy, hides the overlay shown in WakeMeUpModal and resets the main
-    /// window's details panel, as the missing-location window does on closing.
+    /// detaches from the proxy, hides the overlay shown in WakeMeUpModal and activates the main
+    /// window, as the missing-location window does on closing.
     /// </summary>
     private void PWClosingHandler(object sender, EventArgs e)
       {
