@@ -4,13 +4,19 @@
 // id, mode, hardware version, named slots, voltages, an ECU memory image that reads return and writes
 // change, and the measures it logs. It runs each script to its end, reporting progress, and fills the
 // named slots with the simulated vehicle's identity. It holds no unlock key: every unlock answer is refused.
+// Only a test's own call (UnlockForTest, internal, seen by the test assemblies alone) puts it in its
+// unlocked state.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Runtime.CompilerServices;
 using System.Threading;
+
+[assembly: InternalsVisibleTo("Britetec.Tests")]
+[assembly: InternalsVisibleTo("Britetec.Hardware.Tests")]
 
 namespace Britetec.Usb
 {
@@ -244,6 +250,12 @@ namespace Britetec.Usb
             Check();
             Record("unlock refused");
             throw new UsbCommandException(CmdUnlock, UsbCommandException.StatusOperationFailed, "Unlock answer refused");
+        }
+
+        /// <summary>The unlocked state, for a test's own call only: no answer of the program reaches it.</summary>
+        internal static void UnlockForTest()
+        {
+            mode = UsbDeviceMode.Master;
         }
 
         public void Lock()
