@@ -581,17 +581,7 @@ namespace Britetec
             {
                 foreach (ATMethod method in aggregatedProtocol.Methods)
                 {
-                    ATFilterCapability filter;
-                    try
-                    {
-                        filter = new ATFilterCapability(aggregatedProtocol.Ecu.IsTCU ? TcuFilter : EcuFilter, method.Name, aggregatedProtocol.Engine.FuelName);
-                    }
-                    catch (Britetec.Exceptions.FailureException ex)
-                    {
-                        // A method whose capability cannot be built is logged and skipped.
-                        logger.Warn(ex, "Unable to build the filter capability of method {0}", method.Name);
-                        continue;
-                    }
+                    ATFilterCapability filter = new ATFilterCapability(aggregatedProtocol.Ecu.IsTCU ? TcuFilter : EcuFilter, method.Name, aggregatedProtocol.Engine.FuelName);
                     ATVehicleType atVehicleType = new ATVehicleType() { Type = aggregatedProtocol.Brand.VehicleType };
                     // A new key gets its list and first entry at once. Later combinations are
                     // added only when Contains finds no equal entry.
@@ -2016,7 +2006,7 @@ namespace Britetec
             }
             if (list_filters.Contains(MethodTypeDatalogs))
             {
-                methodTypes.Add(MethodType.DATALOGS);
+                methodTypes.Add(MethodType.DATALOG);
             }
             if (list_filters.Contains(MethodTypeDtc))
             {

@@ -2058,7 +2058,7 @@ namespace Britetec
             if (usage.Contains(filterBoot))
                 fTypes.Add(MethodType.BOOT);
             if (usage.Contains(filterDatalogs))
-                fTypes.Add(MethodType.DATALOGS);
+                fTypes.Add(MethodType.DATALOG);
             if (usage.Contains(filterDtcDelete))
                 fTypes.Add(MethodType.DTC);
             // UNLOCK capabilities pass regardless of the method toggles. With no method toggle

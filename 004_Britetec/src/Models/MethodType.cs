@@ -8,7 +8,7 @@ namespace Britetec.Models
         BOOT = 0,
         BENCH = 1,
         OBD = 2,
-        DATALOGS = 3,
+        DATALOG = 3,
         DTC = 4,
         UNLOCK = 5,
     }
