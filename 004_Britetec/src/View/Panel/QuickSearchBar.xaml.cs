@@ -11,8 +11,9 @@ namespace Britetec.View.Panel
 {
     /// <summary>
     /// Added: the quick search box that MainWindow puts in its tool bar. The first text typed
-    /// asks MainWindow to keep the panel it leaves and starts the search; each change of the text
-    /// is handed to MainWindow, which shows it in QuickSearchResults. Escape ends the search.
+    /// (also after Ctrl+F, which sets IsQuickSearch and focuses the box) asks MainWindow to keep
+    /// the panel it leaves and starts the search; each change of the text is handed to MainWindow,
+    /// which shows it in QuickSearchResults. Escape ends the search.
     /// </summary>
     public sealed partial class QuickSearchBar : UserControl
     {
@@ -26,12 +27,15 @@ namespace Britetec.View.Panel
         private event SavePreviousPanelEventHandler SavePreviousPanel;
         private event QuickSearchTextChangedEventHandler QuickSearchTextChanged;
 
+        /// <summary>Whether the results were asked for since the search was last reset.</summary>
+        private bool searchStarted;
+
         public QuickSearchBar()
         {
             InitializeComponent();
         }
 
-        /// <summary>True from the first text typed until the search is reset.</summary>
+        /// <summary>True from Ctrl+F or the first text typed until the search is reset.</summary>
         public bool IsQuickSearch { get; set; }
 
         /// <summary>The text searched last, trimmed; null before any search.</summary>
@@ -53,6 +57,7 @@ namespace Britetec.View.Panel
         public void ResetQuickSearch()
         {
             IsQuickSearch = false;
+            searchStarted = false;
             LatestQuery = null;
             SearchBox.TextChanged -= SearchBox_TextChanged;
             SearchBox.Text = string.Empty;
@@ -66,10 +71,11 @@ namespace Britetec.View.Panel
             {
                 return;
             }
-            if (!IsQuickSearch)
+            if (!IsQuickSearch || !searchStarted)
             {
                 SavePreviousPanel?.Invoke();
                 IsQuickSearch = true;
+                searchStarted = true;
                 QuickSearchStarted?.Invoke();
             }
             LatestQuery = query;
