@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using Britetec.Servers;
 using Google.Protobuf.Collections;
@@ -73,27 +74,57 @@ namespace Britetec.Hardware
 
         public sealed class DtcServiceClient
         {
-            private readonly Dictionary<string, DTCScan> scans = new Dictionary<string, DTCScan>();
+            // Each registered scan with the device data it was read from; for each device data, the
+            // codes (module index and code) that a clear removed from the vehicle.
+            private readonly Dictionary<string, KeyValuePair<string, DTCScan>> scans = new Dictionary<string, KeyValuePair<string, DTCScan>>();
+            private readonly Dictionary<string, HashSet<string>> cleared = new Dictionary<string, HashSet<string>>();
 
-            /// <summary>Registers the scan of the device data read from the vehicle: the codes in ServerData/dtc_scans.json.</summary>
+            /// <summary>
+            /// Registers the scan of the device data read from the vehicle: the codes that
+            /// ServerData/dtc_scans.json holds for that data (none for data it doesn't know), less
+            /// those a clear of an earlier scan of the same data removed.
+            /// </summary>
             public DTCScan RegisterDTCScan(byte[] deviceData, string deviceId, string methodId, string modelYearEngineId, string vin)
             {
                 EnsureChannel();
                 if (deviceData == null || deviceData.Length == 0)
                     throw new RpcException(new Status(StatusCode.InvalidArgument, "no device data"));
-                DTCScan scan = DTCScan.Parser.ParseJson(JObject.Parse(ServerData.ReadText("dtc_scans.json"))["scan"].ToString());
+                string data = Encoding.UTF8.GetString(deviceData);
+                JToken stored = JObject.Parse(ServerData.ReadText("dtc_scans.json"))["scans"][data];
+                DTCScan scan = stored == null ? new DTCScan() : DTCScan.Parser.ParseJson(stored.ToString());
                 scan.Id = Guid.NewGuid().ToString();
                 lock (scans)
-                    scans[scan.Id] = scan;
+                {
+                    if (cleared.TryGetValue(data, out HashSet<string> gone))
+                    {
+                        foreach (DTCModule module in scan.Modules.ToList())
+                        {
+                            foreach (DTC dtc in module.Dtcs.Where(d => gone.Contains(module.Index + "-" + d.Code)).ToList())
+                                module.Dtcs.Remove(dtc);
+                            if (module.Dtcs.Count == 0)
+                                scan.Modules.Remove(module);
+                        }
+                    }
+                    scans[scan.Id] = new KeyValuePair<string, DTCScan>(data, scan);
+                }
                 return scan;
             }
 
+            /// <summary>Clears a registered scan: its codes are gone from the vehicle it was read from.</summary>
             public void ClearDTCScan(string scanId)
             {
                 EnsureChannel();
                 lock (scans)
-                    if (scanId == null || !scans.Remove(scanId))
+                {
+                    if (scanId == null || !scans.TryGetValue(scanId, out KeyValuePair<string, DTCScan> entry))
                         throw new RpcException(new Status(StatusCode.NotFound, "unknown scan " + scanId));
+                    scans.Remove(scanId);
+                    if (!cleared.TryGetValue(entry.Key, out HashSet<string> gone))
+                        cleared[entry.Key] = gone = new HashSet<string>();
+                    foreach (DTCModule module in entry.Value.Modules)
+                        foreach (DTC dtc in module.Dtcs)
+                            gone.Add(module.Index + "-" + dtc.Code);
+                }
             }
 
             public RepeatedField<Translation> GetTranslations(IEnumerable<string> keys, string language)

@@ -36,13 +36,13 @@ namespace Britetec.Hardware.Tests
         {
             var fetched = await server.GetEcuListAsync(false, "en", false);
             Assert.False(fetched.Value);
-            Assert.Equal(new[] { "Audi", "Yamaha" }, fetched.Key.Brands.Values.Select(b => b.Name));
+            Assert.Equal(new[] { "Audi", "Yamaha", "VW", "BMW", "Kawasaki" }, fetched.Key.Brands.Values.Select(b => b.Name));
             Assert.NotNull(fetched.Key.GetProtocol(100, 1, 10));
 
             string cache = EcuListCacheManager.GetEncryptedFilePath(folder);
             Assert.DoesNotContain("Audi", File.ReadAllText(cache));
             Assert.True(EcuListCacheManager.TryLoadEncrypted(cache, out string json));
-            Assert.Equal(2, JsonConvert.DeserializeObject<ATEcuList>(json).Brands.Count);
+            Assert.Equal(5, JsonConvert.DeserializeObject<ATEcuList>(json).Brands.Count);
 
             EcuListCacheManager.SaveEncrypted(cache, OneBrandList("Cached"));
             Assert.Equal("Cached", (await server.GetEcuListAsync(true, "en", false)).Key.Brands[7].Name);
