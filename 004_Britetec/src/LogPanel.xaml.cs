@@ -506,7 +506,7 @@ namespace Britetec
                     // The loop ends as soon as the state leaves GAUGES or the panel is hidden. The
                     // hidden branch of OnVisibleChanged sets QUERYING, which ends the animation
                     // too.
-                    while (LogPanelState == LOGPANEL_STATE.GAUGES && IsVisible)
+                    while (await Dispatcher.InvokeAsync(() => LogPanelState == LOGPANEL_STATE.GAUGES && IsVisible))
                     {
                         foreach (var (gauge, baseVal, amp, freq, phase) in infoGauges)
                         {

@@ -156,10 +156,13 @@ namespace Britetec
 
 		#region MiddleWareProxy
 
+		// Kept in a plain field too: the VIN decode, logo and script tasks read it off the window's thread.
+		private MwProxy _middleWareProxy;
+
 		public MwProxy MiddleWareProxy
 		{
-			get => (MwProxy)GetValue(MiddleWareProxyProperty);
-			set => SetValue(MiddleWareProxyProperty, value);
+			get => _middleWareProxy;
+			set { _middleWareProxy = value; SetValue(MiddleWareProxyProperty, value); }
 		}
 
 		#endregion

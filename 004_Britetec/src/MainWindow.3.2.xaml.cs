@@ -995,7 +995,7 @@ namespace Britetec
                 // An empty VIN resets the vehicle selection, but execution still continues to the
                 // server decode with that VIN.
                 if (string.IsNullOrEmpty(vin))
-                    EcuSelectionPanel.ResetVehicleSelection();
+                    Dispatcher.Invoke(EcuSelectionPanel.ResetVehicleSelection);
 
                 // Aanroepen van de server.DecodeVehicle() methode met als parameter de VIN-code.
                 RepeatedField<DecodedVehicle> decodedVehicles = MiddleWareProxy.ServerMgr.DecodeVehicle(vin, null);

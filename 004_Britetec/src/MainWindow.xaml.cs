@@ -807,7 +807,7 @@ namespace Britetec
 
         public bool IsSupportAvailable
         {
-            get { return (bool)GetValue(IsSupportAvailableProperty); }
+            get { bool value = false; ATTools.InvokeOnDispatcher(this.Dispatcher, () => value = (bool)GetValue(IsSupportAvailableProperty)); return value; }
             set { ATTools.InvokeOnDispatcher(this.Dispatcher, () => SetValue(IsSupportAvailableProperty, value)); }
         }
 

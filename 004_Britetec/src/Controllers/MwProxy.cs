@@ -1696,14 +1696,19 @@ namespace Britetec.Controllers
 
         #region Dependency Properties
 
+        // Workers and timers read these too: read on the dispatcher, as the setters write.
         private bool GetReady()
         {
-            return (bool) GetValue(ReadyProperty);
+            bool value = false;
+            ATTools.InvokeOnDispatcher(Dispatcher, () => { value = (bool) GetValue(ReadyProperty); });
+            return value;
         }
 
         private bool GetMaster()
         {
-            return (bool) GetValue(MasterProperty);
+            bool value = false;
+            ATTools.InvokeOnDispatcher(Dispatcher, () => { value = (bool) GetValue(MasterProperty); });
+            return value;
         }
 
         private bool GetMasterHasSlave()
