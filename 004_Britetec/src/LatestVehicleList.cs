@@ -20,10 +20,8 @@ namespace Britetec
         private readonly MwProxy proxy;
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
-        // Раздел реестра, в который сохраняются тайлы
+        // Раздел реестра, в который сохраняются и из которого читаются тайлы
         private const string textForRegistry = @"Software\Autotuner\LatestVehicles\Tile";
-        // Раздел реестра, из которого читаются сохраненные тайлы
-        private const string textForRegistryToLoad = @"Software\Autotuner\Tiles\Tile";
 
         #region Constructors
 
@@ -358,7 +356,7 @@ namespace Britetec
 
                 try
                 {
-                    using (RegistryKey rKey = Registry.CurrentUser.OpenSubKey(textForRegistryToLoad + i.ToString()))
+                    using (RegistryKey rKey = Registry.CurrentUser.OpenSubKey(textForRegistry + i.ToString()))
                     {
                         // A missing slot key is skipped; its slot is later filled with a dummy,
                         // and no deletion is attempted.

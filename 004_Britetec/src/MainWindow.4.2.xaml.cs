@@ -757,6 +757,8 @@ namespace Britetec
             SplashScreen.CancelSelection += ResetEcuSelection_OnClick;
             SplashScreen.OfflinePressed += E_EmulationOfflineModeButton_OnClick;
             overlayGrid.Children.Add(SplashScreen);
+            // RenderTarget swaps the host's last child, so the host holds the splash screen first.
+            RenderTarget(SplashScreen);
 
             Content = rootGrid;
         }

@@ -409,6 +409,9 @@ namespace Britetec
                     }
 
                     await MiddleWareProxy.UpdateEcuListAsync(true, ids, false);
+                    // The recent vehicles are read back from the registry against the catalogue.
+                    LatestPreparedVehicles.Clear2();
+                    SplashScreen.CreateVehicleTiles();
                 }
                 catch (ServerError sex)
                 {

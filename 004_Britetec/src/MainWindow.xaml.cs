@@ -423,6 +423,8 @@ namespace Britetec
             //Adding Errorcode panel
             DTCPanel = new DTCPanel(this, MiddleWareProxy);
             LogPanel = new LogPanel(this, MiddleWareProxy);
+            // Its error and refusal paths go back as the toolbar's back button does.
+            LogPanel.Back += BackButton_OnClick;
 
             //Data for QuickSearch Results
             QuickSearchResults = new View.Panel.QuickSearchResults(this, EcuSelection);
