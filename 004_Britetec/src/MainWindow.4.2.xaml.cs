@@ -572,42 +572,45 @@ namespace Britetec
             mainMenu = new Menu { Visibility = Visibility.Collapsed };
             menuDockPanel.Children.Add(mainMenu);
 
-            MenuItem AddMenuItem(RoutedEventHandler click, object tag = null)
+            // Each item's header is the resource string naming its job, where one names it.
+            MenuItem AddMenuItem(RoutedEventHandler click, object header = null, object tag = null)
             {
-                var item = new MenuItem { Tag = tag };
+                var item = new MenuItem { Header = header, Tag = tag };
                 item.Click += click;
                 mainMenu.Items.Add(item);
                 return item;
             }
 
-            AddMenuItem(chkClickedExecuteLoadAndIdentify_Click);
-            AddMenuItem(chkClickedExecuteDownload_Click);
-            AddMenuItem(chkClickedExecuteDownloadSoft_Click);
-            AddMenuItem(chkClickedExecuteUpload_Click);
-            AddMenuItem(chkLogPathChanged, "logs/Operator/${shortdate}.log");
-            AddMenuItem(chkLogPathChanged, "logs/Developer/${shortdate}.log");
-            AddMenuItem(chkClickedExecuteUploadSoft_Click);
-            AddMenuItem(chkClickedExecuteSilentDownload_Click);
-            AddMenuItem(chkClickedExecuteSilentDownloadSoft_Click);
-            AddMenuItem(chkClickedExecuteSilentUpload_Click);
-            AddMenuItem(chkClickedExecuteSilentUploadSoft_Click);
-            AddMenuItem(chkClickedCancelOperation_Click);
+            AddMenuItem(chkClickedExecuteLoadAndIdentify_Click, Properties.Resources.ClickedExecuteIdentify);
+            AddMenuItem(chkClickedExecuteDownload_Click, Properties.Resources.ClickedExecuteDownload);
+            AddMenuItem(chkClickedExecuteDownloadSoft_Click, Properties.Resources.ClickedExecuteDownload);
+            AddMenuItem(chkClickedExecuteUpload_Click, Properties.Resources.ClickedExecuteUpload);
+            AddMenuItem(chkLogPathChanged, tag: "logs/Operator/${shortdate}.log");
+            AddMenuItem(chkLogPathChanged, tag: "logs/Developer/${shortdate}.log");
+            AddMenuItem(chkClickedExecuteUploadSoft_Click, Properties.Resources.ClickedExecuteUpload);
+            AddMenuItem(chkClickedExecuteSilentDownload_Click, Properties.Resources.ClickedExecuteSilentDownload);
+            AddMenuItem(chkClickedExecuteSilentDownloadSoft_Click, Properties.Resources.ClickedExecuteSilentDownload);
+            AddMenuItem(chkClickedExecuteSilentUpload_Click, Properties.Resources.ClickedExecuteSilentUpload);
+            AddMenuItem(chkClickedExecuteSilentUploadSoft_Click, Properties.Resources.ClickedExecuteSilentUpload);
+            AddMenuItem(chkClickedCancelOperation_Click, Properties.Resources.Cancel);
+            // The redo item names the operation it repeats (RedoOperationWorkerButton).
             ManualRedoOperationButton = AddMenuItem(ChkClickedManualRedoOperation);
+            ManualRedoOperationButton.SetBinding(HeaderedItemsControl.HeaderProperty, new System.Windows.Data.Binding(nameof(RedoOperationWorkerButton)) { Source = this });
             AddMenuItem(chk_isDemoMode);
             AddMenuItem(chlDownloadConfLogButton);
-            AddMenuItem(chlDownloadMiddleWareLogButton);
+            AddMenuItem(chlDownloadMiddleWareLogButton, Properties.Resources.Screenshot);
             AddMenuItem(VagSoftwareSelection);
-            AddMenuItem(BmwECUFandgBackToStockClick);
-            AddMenuItem(BmwTCUFandgBackToStockClick);
+            AddMenuItem(BmwECUFandgBackToStockClick, Properties.Resources.EcuBackToStock);
+            AddMenuItem(BmwTCUFandgBackToStockClick, Properties.Resources.TcuBackToStock);
             AddMenuItem(GenericBackToStockClick);
-            AddMenuItem(WriteECU);
-            AddMenuItem(DownloadUpdate_Click);
-            AddMenuItem(NoVRAvailableForCurrentECU_click);
+            AddMenuItem(WriteECU, Properties.Resources.WriteEcu);
+            AddMenuItem(DownloadUpdate_Click, Properties.Resources.UpdateDownload);
+            AddMenuItem(NoVRAvailableForCurrentECU_click, Properties.Resources.NoVirturalReadAvailable);
             AddMenuItem(UserChallenge_Click);
-            AddMenuItem(UpdateBootloader_OnClicked);
-            AddMenuItem(UpdateFirmware_OnClicked);
-            AddMenuItem(ResetEcuSelection_OnClick);
-            AddMenuItem(CloseButton_OnClicked);
+            AddMenuItem(UpdateBootloader_OnClicked, Properties.Resources.Bootloader);
+            AddMenuItem(UpdateFirmware_OnClicked, Properties.Resources.MenuUpgrade);
+            AddMenuItem(ResetEcuSelection_OnClick, Properties.Resources.SelectAnOtherEcu);
+            AddMenuItem(CloseButton_OnClicked, Properties.Resources.MenuExit);
 
             toolBarPanel = new WrapPanel();
             menuDockPanel.Children.Add(toolBarPanel);
@@ -631,7 +634,7 @@ namespace Britetec
             QuickSearchBar = new QuickSearchBar();
             toolBarPanel.Children.Add(QuickSearchBar);
 
-            quickSearchButton = new Button();
+            quickSearchButton = new Button { Content = Properties.Resources.SearchButton };
             quickSearchButton.Click += chkClickedQuickSearch;
             toolBarPanel.Children.Add(quickSearchButton);
 
@@ -687,11 +690,11 @@ namespace Britetec
             var sidePanel = new StackPanel();
             sidePanelExpander.Content = sidePanel;
 
-            sidePanelButton = new Button();
+            sidePanelButton = new Button { Content = Properties.Resources.News };
             sidePanelButton.Click += chkOpensNewsList;
             sidePanel.Children.Add(sidePanelButton);
 
-            var sideButton1 = new Button();
+            var sideButton1 = new Button { Content = Properties.Resources.ExportErrorLogs };
             sideButton1.Click += MnuSettings_OnClick;
             sidePanel.Children.Add(sideButton1);
 
@@ -703,24 +706,36 @@ namespace Britetec
             sideButton2.Click += MnuInterface_OnClick;
             sidePanel.Children.Add(sideButton2);
 
-            var sideButton3 = new Button();
+            var sideButton3 = new Button { Content = Properties.Resources.SaveDebugLogs };
             sideButton3.Click += MnuCANHistory_OnClick;
             sidePanel.Children.Add(sideButton3);
 
-            var sideButton4 = new Button();
+            var sideButton4 = new Button { Content = Properties.Resources.MenuViewGeneralHelp };
             sideButton4.Click += MnuReadme_OnClick;
             sidePanel.Children.Add(sideButton4);
 
-            var sideButton5 = new Button();
+            var sideButton5 = new Button { Content = Properties.Resources.MenuLanguage };
             sideButton5.Click += LanguageChange_Click;
             sidePanel.Children.Add(sideButton5);
+
+            // A toggle shows the icon of the state set at start while unchecked and the other one
+            // while checked (MainWindow's SetThemeIcons, SetAnimationIcons and the sound setting).
+            void BindToggleIcons(System.Windows.Controls.Primitives.ToggleButton toggle, PackIcon offIcon, PackIcon onIcon, string offKind, string onKind)
+            {
+                offIcon.SetBinding(PackIcon.KindProperty, new System.Windows.Data.Binding(offKind) { Source = this });
+                onIcon.SetBinding(PackIcon.KindProperty, new System.Windows.Data.Binding(onKind) { Source = this });
+                var isChecked = nameof(System.Windows.Controls.Primitives.ToggleButton.IsChecked);
+                offIcon.SetBinding(VisibilityProperty, new System.Windows.Data.Binding(isChecked) { Source = toggle, Converter = new BooleanToVisibilityCollapseConverterInverted() });
+                onIcon.SetBinding(VisibilityProperty, new System.Windows.Data.Binding(isChecked) { Source = toggle, Converter = new BooleanToVisibilityCollapseConverter() });
+            }
 
             firstToggleOnIcon = new PackIcon();
             firstToggleOffIcon = new PackIcon();
             var firstToggleContent = new Grid();
             firstToggleContent.Children.Add(firstToggleOnIcon);
             firstToggleContent.Children.Add(firstToggleOffIcon);
-            firstToggle = new System.Windows.Controls.Primitives.ToggleButton { Content = firstToggleContent };
+            firstToggle = new System.Windows.Controls.Primitives.ToggleButton { Content = firstToggleContent, ToolTip = Properties.Resources.DarkMode };
+            BindToggleIcons(firstToggle, firstToggleOffIcon, firstToggleOnIcon, nameof(ThemeBaseIcon), nameof(ThemeAlternativeIcon));
             firstToggle.Click += ThemeToggle_Click;
             sidePanel.Children.Add(firstToggle);
 
@@ -729,7 +744,8 @@ namespace Britetec
             var secondToggleContent = new Grid();
             secondToggleContent.Children.Add(secondToggleOnIcon);
             secondToggleContent.Children.Add(secondToggleOffIcon);
-            secondToggle = new System.Windows.Controls.Primitives.ToggleButton { Content = secondToggleContent };
+            secondToggle = new System.Windows.Controls.Primitives.ToggleButton { Content = secondToggleContent, ToolTip = Properties.Resources.Animations };
+            BindToggleIcons(secondToggle, secondToggleOffIcon, secondToggleOnIcon, nameof(EnableAnimationsIcon), nameof(DisableAnimationsIcon));
             secondToggle.Click += chkToggleAnimations;
             sidePanel.Children.Add(secondToggle);
 
@@ -738,7 +754,8 @@ namespace Britetec
             var muteToggleContent = new Grid();
             muteToggleContent.Children.Add(mutedIcon);
             muteToggleContent.Children.Add(unmutedIcon);
-            muteToggle = new System.Windows.Controls.Primitives.ToggleButton { Content = muteToggleContent };
+            muteToggle = new System.Windows.Controls.Primitives.ToggleButton { Content = muteToggleContent, ToolTip = Properties.Resources.MuteSound };
+            BindToggleIcons(muteToggle, mutedIcon, unmutedIcon, nameof(MuteSoundIcon), nameof(UnmuteSoundIcon));
             muteToggle.Click += IsMutedToggle_Click;
             sidePanel.Children.Add(muteToggle);
 
