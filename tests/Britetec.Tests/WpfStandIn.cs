@@ -22,7 +22,7 @@ namespace System.Windows.Controls
 {
     // The controls the workers' dialogs (ATMessageBoxDownloadWindow, NoVRAvailableDialog,
     // UserChallengeDialog) hold in their fields.
-    public class Control : DependencyObject { }
+    public class Control : FrameworkElement { }
     public class Border : DependencyObject { }
     public class Button : Control { }
     public class Grid : DependencyObject { }
@@ -47,4 +47,63 @@ namespace Britetec.Tests
         {
         }
     }
+}
+
+// Issue 21 (StartJobTests): what the recent-vehicle tiles (Models/ATVehicleTile, a UserControl)
+// need to load and be built: the element bases with the members their constructors set, the
+// routed event they register, the types of their named parts, and LoadComponent, which builds no
+// view here.
+namespace System.Windows
+{
+    public class UIElement : DependencyObject
+    {
+        public bool IsHitTestVisible { get; set; }
+
+        protected virtual void OnMouseLeftButtonUp(System.Windows.Input.MouseButtonEventArgs e)
+        {
+        }
+    }
+
+    public class FrameworkElement : UIElement
+    {
+        public object DataContext { get; set; }
+    }
+
+    public class RoutedEventArgs : EventArgs { }
+    public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
+    public enum RoutingStrategy { Tunnel, Bubble, Direct }
+    public sealed class RoutedEvent { }
+
+    public static class EventManager
+    {
+        public static RoutedEvent RegisterRoutedEvent(string name, RoutingStrategy routingStrategy, Type handlerType, Type ownerType) => new RoutedEvent();
+    }
+
+    public class Application
+    {
+        public static void LoadComponent(object component, Uri resourceLocator)
+        {
+        }
+    }
+}
+
+namespace System.Windows.Input
+{
+    public class MouseButtonEventArgs : RoutedEventArgs { }
+}
+
+namespace System.Windows.Media
+{
+    public sealed class ScaleTransform { }
+}
+
+namespace System.Windows.Media.Animation
+{
+    public sealed class BeginStoryboard { }
+}
+
+namespace System.Windows.Controls
+{
+    public class UserControl : Control { }
+    public class Image : FrameworkElement { }
 }

@@ -56,6 +56,9 @@ namespace Britetec.Controllers
         protected ServerManager mServerMgr;
         private uint _deviceId;
         private BritetecInterface.DeviceMode _deviceMode;
+        // IsReady's and IsMaster's values, which any thread may read (GetReady, GetMaster).
+        private volatile bool _ready;
+        private volatile bool _master;
 
         private PropertyChangedEventHandler hPropertyChanged;
         private EcuListUpdatedEventHandler hEcuListUpdated;
@@ -228,6 +231,7 @@ namespace Britetec.Controllers
                 ATTools.InvokeOnDispatcher(Dispatcher, () =>
                 {
                     SetValue(ReadyProperty, newValue);
+                    _ready = newValue;
                     hReady?.Invoke(newValue);
                 });
 
@@ -238,7 +242,7 @@ namespace Britetec.Controllers
         public bool IsMaster
         {
             get { return GetMaster(); }
-            private set { ATTools.InvokeOnDispatcher(Dispatcher, () => { SetValue(MasterProperty, value); }); }
+            private set { ATTools.InvokeOnDispatcher(Dispatcher, () => { SetValue(MasterProperty, value); _master = value; }); }
         }
 
         public bool MasterHasSlave
@@ -1696,19 +1700,15 @@ namespace Britetec.Controllers
 
         #region Dependency Properties
 
-        // Workers and timers read these too: read on the dispatcher, as the setters write.
+        // Workers and timers read these too: the plain fields the setters keep in step.
         private bool GetReady()
         {
-            bool value = false;
-            ATTools.InvokeOnDispatcher(Dispatcher, () => { value = (bool) GetValue(ReadyProperty); });
-            return value;
+            return _ready;
         }
 
         private bool GetMaster()
         {
-            bool value = false;
-            ATTools.InvokeOnDispatcher(Dispatcher, () => { value = (bool) GetValue(MasterProperty); });
-            return value;
+            return _master;
         }
 
         private bool GetMasterHasSlave()
