@@ -2206,6 +2206,15 @@ namespace Britetec.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to {0} hp ({1} kW).
+        /// </summary>
+        public static string EnginePowerFormat {
+            get {
+                return ResourceManager.GetString("EnginePowerFormat", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Encrypt.
         /// </summary>
         public static string Encrypt {
@@ -4163,6 +4172,15 @@ namespace Britetec.Properties {
         public static string OnlyPassword {
             get {
                 return ResourceManager.GetString("OnlyPassword", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Only one-way conversion is supported..
+        /// </summary>
+        public static string OneWayConvertOnly {
+            get {
+                return ResourceManager.GetString("OneWayConvertOnly", resourceCulture);
             }
         }
         
