@@ -381,7 +381,7 @@ namespace Britetec
                 return;
             }
 
-            NoVRAvailableDialog noVR = new NoVRAvailableDialog(protocol, "C:\\Britetec\\NewVRFolder\\", "NoVRAvailableHeaderText", "NoVRAvailableInfoText");
+            NoVRAvailableDialog noVR = new NoVRAvailableDialog(protocol, "C:\\Britetec\\NewVRFolder\\", "NoVRAvailableHeaderText", "NoVRAvailableInfoText") { MiddlewareProxy = MiddleWareProxy };
             noVR.Show();
 
         }

@@ -33,9 +33,10 @@ namespace Britetec
                 return;
             }
 
-            // The proxy is marked busy and the button disabled before any check below can return.
+            // The proxy is marked busy and the button disabled before any check below can return;
+            // a current value, which the proxy's return to ready replaces (see the constructor).
             MiddleWareProxy.IsReady = false;
-            writeButton.IsEnabled = false;
+            writeButton.SetCurrentValue(IsEnabledProperty, false);
             IsIdentExported = false;
 
             if (CurrentProtocol == null)

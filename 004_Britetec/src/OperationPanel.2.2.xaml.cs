@@ -48,9 +48,15 @@ namespace Britetec
             int retries = 0;
             while (!token.IsCancellationRequested)
             {
-                // The interface flags are read on the UI thread because this loop runs on a
+                // The interface flags and the protocol's voltage source (CurrentProtocol is a
+                // dependency property) are read on the UI thread because this loop runs on a
                 // long-running background task.
-                bool isInterfaceReady = Dispatcher.Invoke(() => MiddleWareProxy.IsConnected && MiddleWareProxy.IsReady);
+                string voltageSource = null;
+                bool isInterfaceReady = Dispatcher.Invoke(() =>
+                {
+                    voltageSource = CurrentProtocol?.Method.VoltageSource;
+                    return MiddleWareProxy.IsConnected && MiddleWareProxy.IsReady;
+                });
                 if (LOG.IsTraceEnabled)
                     LOG.Trace("PoweringSourcesMonitor state - interface: {InterfaceState}, panel: {PanelState}.", isInterfaceReady ? "initialized" : "not initialized", IsVisible ? "visible" : "hidden");
 
@@ -62,7 +68,7 @@ namespace Britetec
                     if (MiddleWareProxy.DeviceMode == BritetecInterface.DeviceMode.Master
                         || MiddleWareProxy.DeviceMode == BritetecInterface.DeviceMode.Slave)
                     {
-                        if (LOG.IsTraceEnabled) LOG.Trace("CurrentProtocol.VoltageSource: {VoltageSource}", CurrentProtocol?.Method.VoltageSource);
+                        if (LOG.IsTraceEnabled) LOG.Trace("CurrentProtocol.VoltageSource: {VoltageSource}", voltageSource);
                         try
                         {
                             // Code within the switch handles three different voltage sources:
@@ -73,7 +79,7 @@ namespace Britetec
                             double voltage;
                             uint current = 0;
                             bool powerState = false;
-                            switch (CurrentProtocol?.Method.VoltageSource)
+                            switch (voltageSource)
                             {
                                 case ATMethod.VOLTAGE_SOURCE_OBD:
                                     // The OBD reading is in millivolts, so a value of 12600
@@ -222,6 +228,7 @@ namespace Britetec
                 // list, and the list's tiles are laid out again with it first.
                 _mainWindow.LatestPreparedVehicles.Insert(0, new ATVehicleTile(CurrentProtocol, MiddleWareProxy));
                 _mainWindow.SplashScreen.CreateVehicleTiles();
+                LoadMiniature();
                 DebugBox.ScrollToEnd();
                 IsSendingSupportRequest = false;
                 SupportRequestSent = false;

@@ -46,13 +46,7 @@ namespace Britetec
 			// also starts in the backup folder.
 			if (recovery && this.MiddleWareProxy.DeviceMode == DeviceMode.Slave)
 			{
-				saveFileDialog.Filter = string.Format(
-					CultureInfo.InvariantCulture,
-					"{0}|{1}|{2}|{3}",
-					this.operations.WriteFileFilter,
-					this.operations.BackupExtension,
-					Properties.Resources.BackupFiles,
-					Properties.Resources.AllFiles);
+				saveFileDialog.Filter = AbstractOperations.DialogFilter(this.operations.WriteFileFilter, this.operations.BackupFileFilter);
 				// Only a folder that exists is set as the start directory.
 				if (Directory.Exists(BackupFolder.CurrentPath))
 				{
@@ -61,21 +55,11 @@ namespace Britetec
 			}
 			else if (recovery)
 			{
-				saveFileDialog.Filter = string.Format(
-					CultureInfo.InvariantCulture,
-					"{0}|{1}|{2}|{3}",
-					this.operations.WriteFileFilter,
-					this.operations.BackupExtension,
-					Properties.Resources.BackupFiles,
-					Properties.Resources.AllFiles);
+				saveFileDialog.Filter = AbstractOperations.DialogFilter(this.operations.WriteFileFilter, this.operations.BackupFileFilter);
 			}
 			else
 			{
-				saveFileDialog.Filter = string.Format(
-					CultureInfo.InvariantCulture,
-					"{0}|{1}",
-					this.operations.WriteFileFilter,
-					Properties.Resources.AllFiles);
+				saveFileDialog.Filter = AbstractOperations.DialogFilter(this.operations.WriteFileFilter);
 			}
 
 			// The overlay covers the window while the modal dialog is open and must be collapsed
@@ -458,11 +442,7 @@ namespace Britetec
 				var fd = new OpenFileDialog()
 				{
 					Title = Properties.Resources.SelectOriginalFile,
-					Filter = string.Format(
-						CultureInfo.InvariantCulture,
-						"{0}|{1}",
-						this.operations.ReadFileFilter,
-						Properties.Resources.AllFiles),
+					Filter = AbstractOperations.DialogFilter(this.operations.ReadFileFilter),
 					CheckFileExists = true
 				};
 				this._mainWindow.cdm.Visibility = Visibility.Visible;

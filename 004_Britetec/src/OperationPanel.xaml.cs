@@ -376,6 +376,7 @@ namespace Britetec
                 OnPropertyChanged(nameof(CanIdentify));
                 OnPropertyChanged(nameof(IsReadable));
                 OnPropertyChanged(nameof(HasSpecialOperations));
+                OnPropertyChanged(nameof(HasEcuInfoOperations));
                 OnPropertyChanged(nameof(IsWritable));
             }
         }
@@ -438,6 +439,18 @@ namespace Britetec
                 // that case.
                 if (operations != null && CurrentProtocol?.Method != null) {
                     return CurrentProtocol.Method.HasSpecialOps;
+                }
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Whether the protocol has ECU info operations, for the ECU info button.
+        /// </summary>
+        public bool HasEcuInfoOperations {
+            get {
+                if (operations != null && CurrentProtocol?.Method?.Operations != null) {
+                    return CurrentProtocol.Method.Operations.Keys.Any(key => key.Contains(EcuInfoOperationMarker));
                 }
                 return false;
             }
@@ -668,6 +681,12 @@ namespace Britetec
             DataContext = this;
             MiddleWareProxy = mwProxy;
             mwProxy.PropertyChanged += MiddleWareProxy_PropertyChanged;
+            // The write button, disabled by its click, follows IsWritable again once the proxy is ready.
+            mwProxy.Ready += ready => {
+                if (ready) {
+                    writeButton?.SetCurrentValue(IsEnabledProperty, IsWritable);
+                }
+            };
             _mainWindow.RegisterForBackClickEvent(BackClick);
             // Setting the redo worker to null also clears Cancellable and IsRedoBgWorkerDefined.
             RedoOperationWorker = null;
@@ -1119,6 +1138,8 @@ namespace Britetec
             if (e.Error == null && !e.Cancelled)
             {
                 ReadUsers(worker.OperationLogMsgs, null);
+                // The identification data now exists: it can be exported.
+                SaveXMLButton.IsEnabled = operations.IdentificationData != null;
                 // The software id is read on a thread-pool thread.
                 Task.Run(() => SW_ID = MiddleWareProxy.ReadSwIdNamedSlot());
             }
@@ -1538,6 +1559,76 @@ namespace Britetec
         }
         #endregion
 
+        #region --- ECU info (moved in from OperationPanel.2) and the model's picture (from OperationPanel.8.2) ---
+        /// <summary>
+        /// Operation keys containing this text are ECU info operations (OperationPanel.2's
+        /// DiagOps.ECUinfo, a class that exists nowhere).
+        /// </summary>
+        private const string EcuInfoOperationMarker = "ECUinfo";
+
+        /// <summary>
+        /// Offers the protocol's ECU info operations; the chosen one runs on the ECU as an operation
+        /// of the protocol, through the worker of the special operations.
+        /// </summary>
+        private void EcuInfoButton_Click(object sender, RoutedEventArgs e)
+        {
+            Keyboard.Focus(null);
+            LOG.Info("Opening ECU info.");
+            // Export and support state is reset before any check that could return early.
+            IsIdentExported = false;
+            SupportRequestSent = false;
+            SaveXMLButton.IsEnabled = false;
+
+            if (operations == null)
+            {
+                LOG.Error("Opening ECU info failed - operations variable was null");
+                return;
+            }
+
+            if (!_batteryManager.CheckBatteryVoltage(MiddleWareProxy))
+            {
+                return;
+            }
+
+            ActionDialog actionDialog = new ActionDialog();
+            foreach (string operationKey in CurrentProtocol.Method.Operations.Keys)
+            {
+                if (operationKey.Contains(EcuInfoOperationMarker))
+                {
+                    ATProtocolAction action = new ATProtocolAction(operationKey, operationKey, operationKey, CurrentProtocol.Method.Operations[operationKey], CurrentProtocol);
+                    action.AddActionPerformHandler(delegate { PerformSpecialOperation(operationKey); });
+                    actionDialog.AddAction(action);
+                }
+            }
+            actionDialog.Title = Properties.Resources.SpecialOpsWindowTitle;
+            actionDialog.ActionText = Properties.Resources.SpecialOpsWindowTitle;
+            actionDialog.Owner = Window.GetWindow(this);
+            // If the dialog returns null, nothing is performed.
+            actionDialog.GetSelection(MiddleWareProxy, Application.Current.MainWindow)?.Perform();
+        }
+
+        /// <summary>
+        /// Loads the model picture unless miniatures are disabled or the model or its name is
+        /// missing. Every error, including cancellation through the proxy token, is logged and
+        /// swallowed, because this method is async void.
+        /// </summary>
+        private async void LoadMiniature()
+        {
+            try
+            {
+                if (!((App)Application.Current).DisableMiniatures && !(CurrentProtocol.Model is null)
+                                                                   && CurrentProtocol.Model.Name != null)
+                {
+                    await ATTools.LoadModelMiniatureAsync(Dispatcher, MiddleWareProxy, CurrentProtocol.Model, MiddleWareProxy.tokenSource.Token);
+                }
+            }
+            catch (Exception e)
+            {
+                LOG.Error(e, "Cannot load model miniature.");
+            }
+        }
+        #endregion
+
         #region --- Help (moved in from OperationPanel.2) ---
         private void AboutEdgeHelpButton_Click(object sender, RoutedEventArgs e)
         {
@@ -1682,10 +1773,7 @@ namespace Britetec
                                                  {
                                                      Title = Properties.Resources.SelectOriginalFile,
                                                      CheckFileExists = true,
-                                                     Filter = string.Format(
-                                                         "{0}|{1}",
-                                                         this.operations.WriteFileFilter,
-                                                         Properties.Resources.AllFiles)
+                                                     Filter = AbstractOperations.DialogFilter(this.operations.WriteFileFilter)
                                                  };
                     // A cancelled dialog, where ShowDialog returns false or null, ends the
                     // operation silently.
@@ -1722,16 +1810,8 @@ namespace Britetec
                                              Title = Properties.Resources.SelectFileToWrite,
                                              CheckFileExists = true,
                                              Filter = isBackup
-                                                          ? string.Format(
-                                                              "{0}|{2}|*{1}|{3}",
-                                                              this.operations.WriteFileFilter,
-                                                              this.operations.BackupExtension,
-                                                              Properties.Resources.BackupFiles,
-                                                              Properties.Resources.AllFiles)
-                                                          : string.Format(
-                                                              "{0}|{1}",
-                                                              this.operations.WriteFileFilter,
-                                                              Properties.Resources.AllFiles)
+                                                          ? AbstractOperations.DialogFilter(this.operations.WriteFileFilter, this.operations.BackupFileFilter)
+                                                          : AbstractOperations.DialogFilter(this.operations.WriteFileFilter)
                                          };
                 if (!openFileDialog.ShowDialog(Application.Current.MainWindow).GetValueOrDefault())
                     return;
@@ -1802,10 +1882,7 @@ namespace Britetec
                                          {
                                              Filter = isBackup
                                                           ? this.operations.BackupFileFilter
-                                                          : string.Format(
-                                                              "{0}|{1}",
-                                                              this.operations.ReadFileFilter,
-                                                              Properties.Resources.AllFiles),
+                                                          : AbstractOperations.DialogFilter(this.operations.ReadFileFilter),
                                              OverwritePrompt = true
                                          };
                     if (!saveFileDialog.ShowDialog(Application.Current.MainWindow).GetValueOrDefault())

@@ -690,7 +690,7 @@ namespace Britetec
 				{
 					var dialog = new SaveFileDialog()
 					{
-						Filter = string.Format("{0}|{1}", masterOperations.WriteFileFilter, Properties.Resources.AllFiles),
+						Filter = AbstractOperations.DialogFilter(masterOperations.WriteFileFilter),
 						OverwritePrompt = true,
 						FileName = prefillFilenameWithoutExtension
 					};
@@ -787,7 +787,7 @@ namespace Britetec
 				{
 					var dialog = new SaveFileDialog()
 					{
-						Filter = string.Format("{0}|{1}", masterOperations.BackupFileFilter, Properties.Resources.AllFiles),
+						Filter = AbstractOperations.DialogFilter(masterOperations.BackupFileFilter),
 						OverwritePrompt = true,
 						FileName = prefillFilenameWithoutExtension
 					};
@@ -947,7 +947,7 @@ namespace Britetec
 					var openFileDialog = new OpenFileDialog
 					{
 						Title = Properties.Resources.SelectFileToEncrypt,
-						Filter = string.Format("{0}|{1}", masterOperations.WriteFileFilter, Properties.Resources.AllFiles),
+						Filter = AbstractOperations.DialogFilter(masterOperations.WriteFileFilter),
 						CheckFileExists = true
 					};
 
@@ -1016,7 +1016,7 @@ namespace Britetec
 
 							saveFileDialog = new SaveFileDialog()
 							{
-								Filter = string.Format("{0}|{1}", slaveOperations.ReadFileFilter, Properties.Resources.AllFiles),
+								Filter = AbstractOperations.DialogFilter(slaveOperations.ReadFileFilter),
 								OverwritePrompt = true,
 								FileName = prefillFilenameWithoutExtension
 							};
@@ -1080,7 +1080,7 @@ namespace Britetec
 					var openFileDialog = new OpenFileDialog
 					{
 						Title = Properties.Resources.SelectFileToEncrypt,
-						Filter = string.Format("{0}|{1}", masterOperations.BackupFileFilter, Properties.Resources.AllFiles),
+						Filter = AbstractOperations.DialogFilter(masterOperations.BackupFileFilter),
 						CheckFileExists = true
 					};
 
@@ -1150,7 +1150,7 @@ namespace Britetec
 
 							saveFileDialog = new SaveFileDialog()
 							{
-								Filter = string.Format("{0}|{1}", slaveOperations.BackupFileFilter, Properties.Resources.AllFiles),
+								Filter = AbstractOperations.DialogFilter(slaveOperations.BackupFileFilter),
 								OverwritePrompt = true,
 								FileName = prefillFilenameWithoutExtension
 							};

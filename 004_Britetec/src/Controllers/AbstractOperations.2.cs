@@ -20,9 +20,18 @@ namespace Britetec.Controllers
         private MwProxy middleWareProxy;
         public abstract string ReadFileExtension { get; }
         public abstract string ReadFileFilter { get; }
-        public string BackupFileFilter { get => string.Format("{0} (*.{1})|*.{1}", Resources.BackupFiles, BackupExtension); }
+        public string BackupFileFilter { get => string.Format("{0} (*.{1})|*.{1}", Resources.BackupFiles, BackupExtension.TrimStart('.')); }
         public abstract string WriteFileFilter { get; }
         public abstract string BackupExtension { get; }
+        /// <summary>
+        /// A file dialog's filter: the given filters (each "label|patterns"), less those that are
+        /// empty, as a filter taken from a hidden string is here, then all files.
+        /// </summary>
+        public static string DialogFilter(params string[] filters)
+        {
+            return string.Join("|", filters.Where(filter => !string.IsNullOrEmpty(filter))
+                .Concat(new[] { string.Format("{0} (*.*)|*.*", Resources.AllFiles) }));
+        }
         public IdentData IdentificationData { get => identificationData; set => identificationData = value; }
         protected MwProxy MiddleWareProxy { get => middleWareProxy; private set => middleWareProxy = value; }
 

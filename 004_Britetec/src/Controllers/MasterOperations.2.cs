@@ -295,11 +295,14 @@ namespace Britetec.Controllers
                     // Declared after the entry stream, so it is disposed first, flushing its text
                     // before the entry is closed.
                     using var siw = new StreamWriter(metaDataFileStream);
-                    // IdentificationData, when set, replaces the metadata built above. In that
-                    // case the layout name is only written if that data carries it.
+                    // IdentificationData, when set, replaces the metadata built above; the ECU
+                    // type that LoadEcuData needs to write the backup back is added to it.
                     if (IdentificationData != null)
                     {
-                        parser.WriteData(siw, IdentificationData.ToIniData());
+                        var identMetaData = IdentificationData.ToIniData();
+                        identMetaData.Sections.AddSection(METADATA_ECU_SECTION);
+                        identMetaData[METADATA_ECU_SECTION][METADATA_ECU_TYPE_KEY] = layout.Name;
+                        parser.WriteData(siw, identMetaData);
                     }
                     else
                     {
