@@ -48,3 +48,10 @@ namespace Britetec.Tests
         }
     }
 }
+
+namespace System.Windows
+{
+    // Named by the calls of MasterOperations.LoadEcuData that show a message box (issue 25's test).
+    public enum MessageBoxButton { OK = 0, OKCancel = 1, YesNoCancel = 3, YesNo = 4 }
+    public enum MessageBoxResult { None = 0, OK = 1, Cancel = 2, Yes = 6, No = 7 }
+}

@@ -295,14 +295,11 @@ namespace Britetec.Controllers
                     // Declared after the entry stream, so it is disposed first, flushing its text
                     // before the entry is closed.
                     using var siw = new StreamWriter(metaDataFileStream);
-                    // IdentificationData, when set, replaces the metadata built above; the ECU
-                    // type that LoadEcuData needs to write the backup back is added to it.
+                    // IdentificationData, when set, replaces the metadata built above; it carries
+                    // the ECU type too (the protocol's ECU, whose name the layout has).
                     if (IdentificationData != null)
                     {
-                        var identMetaData = IdentificationData.ToIniData();
-                        identMetaData.Sections.AddSection(METADATA_ECU_SECTION);
-                        identMetaData[METADATA_ECU_SECTION][METADATA_ECU_TYPE_KEY] = layout.Name;
-                        parser.WriteData(siw, identMetaData);
+                        parser.WriteData(siw, IdentificationData.ToIniData());
                     }
                     else
                     {

@@ -26,6 +26,7 @@ namespace Britetec.Models
 		readonly int m_year;
 		readonly string m_ecu_name;
 		readonly string m_ecu_brand;
+		readonly string m_ecu_type;
 		readonly string m_assigned_id;
 		readonly int m_power;
 		readonly int m_power_hp;
@@ -156,6 +157,7 @@ namespace Britetec.Models
 			#endregion
 			m_ecu_name = vehicle.Ecu.ManufacturerName ?? string.Empty;
 			m_assigned_id = id ?? vehicle.Ecu.Name ?? string.Empty;
+			m_ecu_type = vehicle.Ecu.Name;
 			// A null Power converts to 0, which ToIniData writes as an empty value.
 			m_power = Convert.ToInt32(vehicle.Engine.Power);
 			m_power_hp = EnginePower.KwToHp(m_power);
@@ -411,6 +413,10 @@ namespace Britetec.Models
 			iniBuilder["Identification"]["Power"] = m_power <= 0 ? string.Empty : Convert.ToString(m_power);
 			iniBuilder["Identification"]["PowerHp"] = m_power_hp <= 0 ? string.Empty : Convert.ToString(m_power_hp);
 			iniBuilder["Identification"]["Software"] = APP_NAME;
+			// The ECU type a backup's metadata needs to be written back (MasterOperations.LoadEcuData):
+			// the ECU's name, which its layout and the data read from it have.
+			iniBuilder.Sections.AddSection("ECU");
+			iniBuilder["ECU"]["Type"] = m_ecu_type;
 			return iniBuilder;
 		}
 		/// <summary>
