@@ -63,7 +63,9 @@ namespace Britetec.Tests
             const BindingFlags hidden = BindingFlags.Instance | BindingFlags.NonPublic;
             var proxy = (MwProxy)FormatterServices.GetUninitializedObject(typeof(MwProxy));
             typeof(DependencyObject).GetConstructor(hidden | BindingFlags.Public, null, Type.EmptyTypes, null).Invoke(proxy, null);
-            var server = new ServerManager("http://127.0.0.1:5101/", Path.GetTempPath(), "1.0");
+            // Its own cache folder: the other test classes run alongside with theirs.
+            string cache = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), nameof(OperationPanelJobTests))).FullName;
+            var server = new ServerManager("http://127.0.0.1:5101/", cache, "1.0");
             typeof(MwProxy).GetField("mServerMgr", hidden).SetValue(proxy, server);
             ATProtocol protocol = server.GetEcuListAsync(false, "en", false).Result.Key.GetProtocol(100, 1, 10);
             // An ECU type whose maker the identification knows.
