@@ -295,8 +295,8 @@ namespace Britetec.Controllers
                     // Declared after the entry stream, so it is disposed first, flushing its text
                     // before the entry is closed.
                     using var siw = new StreamWriter(metaDataFileStream);
-                    // IdentificationData, when set, replaces the metadata built above. In that
-                    // case the layout name is only written if that data carries it.
+                    // IdentificationData, when set, replaces the metadata built above; it carries
+                    // the ECU type too (the protocol's ECU, whose name the layout has).
                     if (IdentificationData != null)
                     {
                         parser.WriteData(siw, IdentificationData.ToIniData());
