@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Text;
 using Britetec.Hardware.Exceptions;
 using Britetec.Hardware.Logs;
 using Britetec.Hardware.Models;
@@ -27,6 +29,13 @@ namespace Britetec.Hardware
 	/// </summary>
 	public class BritetecInterface : IDisposable
 	{
+		/// <summary>
+		/// The device's mode, and the mode a block is read or written in (a master's blocks come
+		/// behind a header, a slave's bare). An unlocked device is a master or a slave; the start
+		/// (MainWindow) names the same two modes by what it does in them: Operation, a slave at
+		/// work for the master it is bound to (whose id it reads), and ProgrammingWait, a master
+		/// waiting for the ECU programming (no master).
+		/// </summary>
 		public enum DeviceMode
 		{
 			None,
@@ -35,8 +44,8 @@ namespace Britetec.Hardware
 			Bootloader,
 			Master,
 			Slave,
-			Operation,
-			ProgrammingWait
+			Operation = Slave,
+			ProgrammingWait = Master
 		}
 
 		/// <summary>The memory areas of an ECU; the value is the area number the device uses.</summary>
@@ -122,6 +131,7 @@ namespace Britetec.Hardware
 				case UsbDeviceMode.Locked: return DeviceMode.Locked;
 				case UsbDeviceMode.Master: return DeviceMode.Master;
 				case UsbDeviceMode.Bootloader: return DeviceMode.Bootloader;
+				case UsbDeviceMode.Slave: return DeviceMode.Slave;
 				default: return DeviceMode.None;
 			}
 		}
@@ -171,6 +181,27 @@ namespace Britetec.Hardware
 		/// <summary>The device's log of its commands.</summary>
 		public byte[] GetLogs() => Call(() => mDevice.GetLog());
 
+		/// <summary>
+		/// Added (the desktop-log menu item saves it as a .zip): a ZIP archive of the device's
+		/// command log and its CAN history.
+		/// </summary>
+		public byte[] DownloadLogs()
+		{
+			byte[] log = GetLogs(), canHistory = GetCanHistory();
+			using (var zip = new MemoryStream())
+			{
+				using (var archive = new ZipArchive(zip, ZipArchiveMode.Create))
+				{
+					foreach (var file in new[] { Tuple.Create("interface.log", log), Tuple.Create("can_history.bin", canHistory) })
+					{
+						using (Stream entry = archive.CreateEntry(file.Item1).Open())
+							entry.Write(file.Item2, 0, file.Item2.Length);
+					}
+				}
+				return zip.ToArray();
+			}
+		}
+
 		public byte[] GetCanHistory() => Call(() => mDevice.GetCanHistory());
 
 		#endregion
@@ -186,16 +217,21 @@ namespace Britetec.Hardware
 			return DownloadData(mode, type, index, offset, length > 0 ? length : layout.GetAreaSize(type));
 		}
 
-		/// <summary>Reads block index of an area, length bytes from offset; length 0 reads all the device holds.</summary>
+		/// <summary>
+		/// Reads block index of an area, length bytes from offset; length 0 reads all the device holds.
+		/// In slave mode the block comes bare, else behind the master's 36-byte header (MasterEcuData).
+		/// </summary>
 		public byte[] DownloadData(DeviceMode mode, DataType type, uint index, int offset = 0, int length = 0)
 		{
-			return Call(() => mDevice.Read((byte)type, index, offset, length, OnTransferProgress));
+			return Call(() => mDevice.Read((byte)type, index, offset, length, TransferMode(mode), OnTransferProgress));
 		}
 
 		public void SendEcuData(DeviceMode mode, DataType type, uint index, byte[] data)
 		{
-			Call(() => mDevice.Write((byte)type, index, 0, data, OnTransferProgress));
+			Call(() => mDevice.Write((byte)type, index, 0, data, TransferMode(mode), OnTransferProgress));
 		}
+
+		private static UsbDeviceMode TransferMode(DeviceMode mode) => mode == DeviceMode.Slave ? UsbDeviceMode.Slave : UsbDeviceMode.Master;
 
 		/// <summary>Writes the bootloader (block 0) or the firmware (block 1); in bootloader mode.</summary>
 		public void FlashBlock(uint block, byte[] image)
@@ -210,7 +246,7 @@ namespace Britetec.Hardware
 		public void ExecuteScript(ATEcuScript script, BackgroundWorker worker, ScriptExecutor.UserFeedbackHandler userFeedback,
 			ATProtocol protocol, string operation, ScriptExecutor.UserChallengeHandler userChallenge = null)
 		{
-			RunScripts(new[] { script }, ScriptParameters(protocol, operation), worker);
+			RunScripts(new[] { script }, ScriptParameters(protocol, operation), worker, userFeedback, userChallenge);
 		}
 
 		/// <summary>
@@ -222,33 +258,38 @@ namespace Britetec.Hardware
 		{
 			List<ATScriptParameter> parameters = ScriptParameters(protocol, operation);
 			parameters.Add(new ATScriptParameter("withLoader", 1));
-			RunScripts(new[] { script }, parameters, worker);
+			RunScripts(new[] { script }, parameters, worker, userFeedback, userChallenge);
 		}
 
 		public void ExecuteScriptList(ATEcuScriptList scripts, BackgroundWorker worker, ScriptExecutor.UserFeedbackHandler userFeedback,
 			ATProtocol protocol, string operation, ScriptExecutor.UserChallengeHandler userChallenge = null)
 		{
-			RunScripts(scripts.Scripts, ScriptParameters(protocol, operation), worker);
+			RunScripts(scripts.Scripts, ScriptParameters(protocol, operation), worker, userFeedback, userChallenge);
 		}
 
 		public void ExecuteDetectionScript(ATDetectionScriptList scripts, List<ATScriptParameter> parameters, BackgroundWorker worker,
 			ScriptExecutor.UserFeedbackHandler userFeedback, ScriptExecutor.UserChallengeHandler userChallenge = null)
 		{
-			RunScripts(scripts.Scripts, parameters, worker);
+			RunScripts(scripts.Scripts, parameters, worker, userFeedback, userChallenge);
 		}
 
-		/// <summary>Runs an operation (read, write, identify, ...) of the protocol's method on the device.</summary>
+		/// <summary>
+		/// Runs an operation (read, write, identify, ...) of the protocol's method on the device: the
+		/// script the device is handed for that operation, with the protocol and the caller's parameters.
+		/// </summary>
 		public void ExecuteEcuOperation(ATProtocol protocol, string operation, List<ATScriptParameter> parameters, BackgroundWorker worker,
 			ScriptExecutor.UserFeedbackHandler userFeedback, ScriptExecutor.UserChallengeHandler userChallenge)
 		{
-			Run(new ScriptExecutor(operation, null, parameters), worker, 0, 1, 1);
+			List<ATScriptParameter> all = ScriptParameters(protocol, operation);
+			all.AddRange(parameters ?? Enumerable.Empty<ATScriptParameter>());
+			Run(new ScriptExecutor(operation, null, all, userFeedback, userChallenge), worker, 0, 1, 1);
 		}
 
 		/// <summary>Runs a script the device holds, by its name.</summary>
 		public void ExecuteGenericScript(string scriptName, List<ATScriptParameter> parameters, BackgroundWorker worker,
 			ScriptExecutor.UserFeedbackHandler userFeedback)
 		{
-			Run(new ScriptExecutor(scriptName, null, parameters), worker, 0, 1, 1);
+			Run(new ScriptExecutor(scriptName, null, parameters, userFeedback), worker, 0, 1, 1);
 		}
 
 		/// <summary>Asks the running script to stop; false when none runs.</summary>
@@ -265,17 +306,22 @@ namespace Britetec.Hardware
 			var parameters = new List<ATScriptParameter> { new ATScriptParameter("operation", operation ?? string.Empty) };
 			if (protocol?.Method != null)
 				parameters.Add(new ATScriptParameter("methodId", protocol.Method.Id));
+			if (protocol?.Ecu != null)
+				parameters.Add(new ATScriptParameter("ecuId", protocol.Ecu.Id));
+			if (protocol != null)
+				parameters.Add(new ATScriptParameter("modelYearEngineId", protocol.ModelYearEngineId));
 			return parameters;
 		}
 
 		/// <summary>Runs the scripts in position order; progress is weighted by each script's share.</summary>
-		private void RunScripts(IEnumerable<ATEcuScript> scripts, List<ATScriptParameter> parameters, BackgroundWorker worker)
+		private void RunScripts(IEnumerable<ATEcuScript> scripts, List<ATScriptParameter> parameters, BackgroundWorker worker,
+			ScriptExecutor.UserFeedbackHandler userFeedback, ScriptExecutor.UserChallengeHandler userChallenge)
 		{
 			List<ATEcuScript> ordered = scripts.OrderBy(s => s.Position).ToList();
 			int total = Math.Max(1, ordered.Sum(s => s.ProgressWeight)), done = 0;
 			foreach (ATEcuScript script in ordered)
 			{
-				Run(new ScriptExecutor("script " + script.Position, script.ByteCode, parameters), worker, done, script.ProgressWeight, total);
+				Run(new ScriptExecutor("script " + script.Position, script.ByteCode, parameters, userFeedback, userChallenge), worker, done, script.ProgressWeight, total);
 				done += script.ProgressWeight;
 			}
 		}
@@ -287,7 +333,7 @@ namespace Britetec.Hardware
 			{
 				Call(() => executor.Run(mDevice, worker,
 					percent => ProgressEvent?.Invoke((done + percent * weight / 100) * 100 / total),
-					message => MessageEvent?.Invoke(ProgressType.INFO, message)));
+					(type, message) => MessageEvent?.Invoke(type, message)));
 			}
 			finally
 			{
@@ -394,6 +440,11 @@ namespace Britetec.Hardware
 			catch (UsbCommandException ex) when (ex.Status == UsbCommandException.StatusCancelled)
 			{
 				throw new ScriptCancelledException();
+			}
+			catch (UsbVrMissingException ex)
+			{
+				byte[] vin = mDevice.GetSlot("VIN");
+				throw new ScriptVrMissingException(ex.VrType, ex.VrId, vin == null ? null : Encoding.UTF8.GetString(vin));
 			}
 			catch (UsbCommandException ex)
 			{

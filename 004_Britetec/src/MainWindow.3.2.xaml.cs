@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
@@ -580,7 +581,7 @@ namespace Britetec
         {
             try
             {
-                var logs = MiddleWareProxy.Interface.GetLogs();
+                var logs = MiddleWareProxy.Interface.DownloadLogs();
                 // The log archive overwrites any earlier _AutotunerLogs.zip on the desktop.
                 // Failures are only logged.
                 File.WriteAllBytes(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
@@ -987,6 +988,21 @@ namespace Britetec
             MiddleWareProxy.FetchVin(Dispatcher, vin => Task.Run(() => DetermineVINCode(vin)));
         }
 
+        /// <summary>
+        /// Added (the VIN decode calls it): the model year of the vehicle the device detects, the
+        /// detection run for the decoded manufacturers under that year's name: the earliest start
+        /// year of the models whose protocols have the detected ECU number as their method; null
+        /// when nothing is detected or no protocol has it.
+        /// </summary>
+        private string GetBaseYear(List<string> manufacturers, string session)
+        {
+            if (!int.TryParse(TryScriptDetectionRequests(manufacturers, session), out int methodId))
+                return null;
+            List<int> years = (MiddleWareProxy.EcuList?.Protocols ?? new List<ATProtocol>())
+                .Where(p => p.Method.Id == methodId && p.Model.YearStart > 0).Select(p => p.Model.YearStart).ToList();
+            return years.Count == 0 ? null : years.Min().ToString(CultureInfo.InvariantCulture);
+        }
+
         // ReSharper disable once InconsistentNaming
         private void DetermineVINCode(string vin)
         {
@@ -1014,11 +1030,13 @@ namespace Britetec
 
                 // The base and production year lookups use the de-duplicated manufacturer list
                 // with their own minimal resource keys.
-                string baseyear = TryScriptDetectionRequests(manufacturers, Britetec.Properties.Resources.MinimalBase);
-                string prodyear = TryScriptDetectionRequests(manufacturers, Britetec.Properties.Resources.MinimalProd);
+                // Each year's detection leaves the detected ECU number in DetectedECU; the year is
+                // its protocol's, the value its ECU's name.
+                string baseyear = GetBaseYear(manufacturers, Britetec.Properties.Resources.MinimalBase);
+                string baseyearval = baseyear == null ? null : GetEcuName(Britetec.Properties.Resources.MinimalBase, DetectedECU);
+                string prodyear = GetBaseYear(manufacturers, Britetec.Properties.Resources.MinimalProd);
+                string prodyearval = prodyear == null ? null : GetEcuName(Britetec.Properties.Resources.MinimalProd, DetectedECU);
                 logger.Info("baseyear: {0}, prodyear: {1}", baseyear, prodyear);
-                string baseyearval = GetEcuName(Britetec.Properties.Resources.MinimalBase, baseyear);
-                string prodyearval = GetEcuName(Britetec.Properties.Resources.MinimalProd, prodyear);
 
                 UpdateDevice(Britetec.Properties.Resources.ResultYearDefault, decodedVehicles);
                 // Extra server lookups run only when a year value was derived. Otherwise the first

@@ -2,10 +2,21 @@
 // the program's interface device, and for the device behind it; neither can be had here. The device is
 // simulated in-process, one per program, and keeps its state while the program opens and closes it: its
 // id, mode, hardware version, named slots, voltages, an ECU memory image that reads return and writes
-// change, and the measures it logs. It runs each script to its end, reporting progress, and fills the
-// named slots with the simulated vehicle's identity. It holds no unlock key: every unlock answer is refused.
-// Only a test's own call (UnlockForTest, internal, seen by the test assemblies alone) puts it in its
-// unlocked state.
+// change, and the measures it logs. It runs each script to its end, reporting progress, and does what
+// the script's code says: a script's code is text, one command a line (a line it doesn't know, or code
+// that isn't such text, it passes over):
+//   message <TYPE> <text>                 reports a message of that type (INFO, MESSAGE, WARNING, ...)
+//   slot <NAME> <value>                   fills a named slot (VIN, SWID, ECU_INFO, ...)
+//   ask <TYPE> <BUTTONS> <REQUEST> <text> asks the program; an answer NO or LEFT_RIGHT (Cancel) stops the
+//                                         script as cancelled
+//   challenge <SLOT> <title>|<message>|<caption>  asks the user for a response, kept in the slot; one not
+//                                         confirmed stops the script as cancelled
+//   vr_missing <TYPE> <ID>                ends the script: the VR it needs is missing
+//   fail <text>                           ends the script with that error
+// A script run by name (an ECU operation, readvin) is the one ServerData/scripts.json holds under
+// "operations" for that name, as the server hands it to the driver; a name it doesn't hold runs no command.
+// It holds no unlock key: every unlock answer is refused. Only a test's own call (UnlockForTest, internal,
+// seen by the test assemblies alone) puts it in its unlocked state, as a master or as a slave device.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,6 +25,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 
 [assembly: InternalsVisibleTo("Britetec.Tests")]
 [assembly: InternalsVisibleTo("Britetec.Hardware.Tests")]
@@ -25,15 +37,17 @@ namespace Britetec.Usb
     {
         Locked = 1,
         Master = 2,
-        Bootloader = 3
+        Bootloader = 3,
+        Slave = 4
     }
 
     /// <summary>A command the device refused or could not carry out: the command and its status.</summary>
-    public sealed class UsbCommandException : IOException
+    public class UsbCommandException : IOException
     {
         public const int StatusCancelled = 1;
         public const int StatusOperationFailed = 2;
         public const int StatusNoData = 3;
+        public const int StatusVrMissing = 4;
 
         public UsbCommandException(byte command, int status, string message) : base(message)
         {
@@ -44,6 +58,37 @@ namespace Britetec.Usb
         public byte Command { get; }
 
         public int Status { get; }
+    }
+
+    /// <summary>A script ended because the VR it needs is missing: its type and id.</summary>
+    public sealed class UsbVrMissingException : UsbCommandException
+    {
+        public UsbVrMissingException(string vrType, string vrId)
+            : base(UsbInterface.CmdScript, StatusVrMissing, "VR missing")
+        {
+            VrType = vrType;
+            VrId = vrId;
+        }
+
+        public string VrType { get; }
+
+        public string VrId { get; }
+    }
+
+    /// <summary>What a running script asks of the program, and how it tells its progress.</summary>
+    public interface IScriptHost
+    {
+        bool Cancelled { get; }
+
+        void Progress(int percent);
+
+        void Message(string type, string text);
+
+        /// <summary>A question or notice; gives the answer's name (NONE, LEFT, RIGHT, NO, LEFT_RIGHT).</summary>
+        string Ask(string type, string buttons, string request, int timeoutMs, string text);
+
+        /// <summary>The user's response; null when it was not confirmed.</summary>
+        byte[] Challenge(string title, string message, string caption, int timeoutMs);
     }
 
     /// <summary>An open connection to the device.</summary>
@@ -58,6 +103,7 @@ namespace Britetec.Usb
 
         private const string Vin = "SIMULATEDVEHICLE1";
         private const string SoftwareId = "SIM0000001";
+        private const string SoftwareVersion = "0001";
 
         private static readonly object Sync = new object();
         private static readonly Dictionary<string, byte[]> Slots = new Dictionary<string, byte[]>();
@@ -66,6 +112,7 @@ namespace Britetec.Usb
         private static readonly List<string> Log = new List<string>();
         private static readonly byte[][] Images = new byte[2][];
         private static UsbDeviceMode mode = UsbDeviceMode.Locked;
+        private static uint masterId;
         private static bool logging;
         private static byte[] challenge;
         private static volatile bool cancelRequested;
@@ -119,13 +166,13 @@ namespace Britetec.Usb
 
         public string Driver => "drv1";
 
-        /// <summary>The master a slave device is bound to; this device is a master.</summary>
-        public uint MasterId => 0;
+        /// <summary>The master a slave device is bound to; 0 for a master.</summary>
+        public uint MasterId => mode == UsbDeviceMode.Slave ? masterId : 0;
 
         public ulong Capabilities => 0x0F;
 
-        /// <summary>Seconds the device stays unlocked; it is never unlocked here.</summary>
-        public uint RemainingTtl => mode == UsbDeviceMode.Master ? 3600u : 0u;
+        /// <summary>Seconds the device stays unlocked; only a test's own call unlocks it.</summary>
+        public uint RemainingTtl => IsUnlocked ? 3600u : 0u;
 
         public uint ObdVoltage => 12400;
 
@@ -148,20 +195,26 @@ namespace Britetec.Usb
             Record("slots cleared");
         }
 
-        /// <summary>Data the device gives while locked: 0 the VIN, 1 the software id, 2 the device id.</summary>
+        /// <summary>
+        /// Data the device gives while locked: 0 the VIN, 1 the software id, 2 the running software
+        /// version as id_version (the form the VAG versions dialog reads).
+        /// </summary>
         public byte[] GetInsecureData(uint index)
         {
             switch (index)
             {
                 case 0: return Encoding.ASCII.GetBytes(Vin);
                 case 1: return Encoding.ASCII.GetBytes(SoftwareId);
-                case 2: return Encoding.ASCII.GetBytes(DeviceId.ToString("X8"));
+                case 2: return Encoding.ASCII.GetBytes(SoftwareId + "_" + SoftwareVersion);
                 default: throw new UsbCommandException(CmdRead, UsbCommandException.StatusNoData, "No such data");
             }
         }
 
-        /// <summary>Reads from the ECU image; what was never written reads as erased flash (0xFF).</summary>
-        public byte[] Read(byte area, uint index, int offset, int length, Action<int> progress)
+        /// <summary>
+        /// Reads from the ECU image; what was never written reads as erased flash (0xFF). A block
+        /// read in master mode travels behind its header, one read in slave mode bare.
+        /// </summary>
+        public byte[] Read(byte area, uint index, int offset, int length, UsbDeviceMode transferMode, Action<int> progress)
         {
             Unlocked(CmdRead);
             lock (Sync)
@@ -176,8 +229,10 @@ namespace Britetec.Usb
                 var result = Enumerable.Repeat((byte)0xFF, length).ToArray();
                 if (block != null && offset < block.Length)
                     Array.Copy(block, offset, result, 0, Math.Min(length, block.Length - offset));
-                Record("read {0}:{1} {2}+{3}", area, index, offset, length);
+                Record("read {0}:{1} {2}+{3} ({4})", area, index, offset, length, transferMode);
                 Transfer(result.Length, progress);
+                if (transferMode == UsbDeviceMode.Slave)
+                    return result;
                 // In master mode each block travels behind a header: its length, then its SHA-256.
                 using (var sha = SHA256.Create())
                 {
@@ -187,7 +242,8 @@ namespace Britetec.Usb
             }
         }
 
-        public void Write(byte area, uint index, int offset, byte[] data, Action<int> progress)
+        /// <summary>Writes a block to the ECU image, as sent in either mode (no header).</summary>
+        public void Write(byte area, uint index, int offset, byte[] data, UsbDeviceMode transferMode, Action<int> progress)
         {
             Unlocked(CmdWrite);
             Transfer(data.Length, progress);
@@ -203,31 +259,84 @@ namespace Britetec.Usb
                 data.CopyTo(block, offset);
                 EcuImage[Key(area, index)] = block;
             }
-            Record("write {0}:{1} {2}+{3}", area, index, offset, data.Length);
+            Record("write {0}:{1} {2}+{3} ({4})", area, index, offset, data.Length, transferMode);
         }
 
         /// <summary>
-        /// Runs a script to its end, reporting progress in tenths; the simulated vehicle's identity
-        /// is then in the named slots.
+        /// Runs a script to its end: the commands of its code (or, with no code, of the script
+        /// ServerData/scripts.json holds under that name), then its progress in tenths.
         /// </summary>
-        public void RunScript(string name, byte[] code, IDictionary<string, string> parameters, Action<int> progress, Action<string> message, Func<bool> cancelled)
+        public void RunScript(string name, byte[] code, IDictionary<string, string> parameters, IScriptHost host)
         {
             Unlocked(CmdScript);
             cancelRequested = false;
+            code = code ?? HeldScript(name);
             Record("script {0} ({1} bytes, {2} parameters)", name, code?.Length ?? 0, parameters?.Count ?? 0);
+            foreach (string line in Encoding.UTF8.GetString(code ?? new byte[0]).Split('\n'))
+            {
+                CheckCancelled(host);
+                Execute(line.Trim(), host);
+            }
             for (int percent = 0; percent <= 100; percent += 10)
             {
-                if (cancelRequested || cancelled())
-                    throw new UsbCommandException(CmdScript, UsbCommandException.StatusCancelled, "Script cancelled");
-                progress(percent);
+                CheckCancelled(host);
+                host.Progress(percent);
                 Thread.Sleep(10);
             }
-            lock (Sync)
+            host.Message("INFO", string.Format("{0}: done", name));
+        }
+
+        private void CheckCancelled(IScriptHost host)
+        {
+            if (cancelRequested || host.Cancelled)
+                throw new UsbCommandException(CmdScript, UsbCommandException.StatusCancelled, "Script cancelled");
+        }
+
+        /// <summary>One command of a script; see the top of this file.</summary>
+        private void Execute(string line, IScriptHost host)
+        {
+            string[] words = line.Split(new[] { ' ' }, 5);
+            string Rest(int from) => string.Join(" ", words.Skip(from));
+            switch (words[0])
             {
-                Slots["VIN"] = Encoding.ASCII.GetBytes(Vin);
-                Slots["SWID"] = Encoding.ASCII.GetBytes(SoftwareId);
+                case "message" when words.Length > 2:
+                    host.Message(words[1], Rest(2));
+                    break;
+                case "slot" when words.Length > 2:
+                    lock (Sync)
+                        Slots[words[1]] = Encoding.UTF8.GetBytes(Rest(2));
+                    break;
+                case "ask" when words.Length > 4:
+                    string answer = host.Ask(words[1], words[2], words[3], 0, words[4]);
+                    Record("answer {0}", answer);
+                    if (answer == "NO" || answer == "LEFT_RIGHT")
+                        throw new UsbCommandException(CmdScript, UsbCommandException.StatusCancelled, "Refused by the user");
+                    break;
+                case "challenge" when words.Length > 2:
+                    string[] texts = Rest(2).Split('|');
+                    byte[] response = host.Challenge(texts[0], texts.ElementAtOrDefault(1), texts.ElementAtOrDefault(2), 0);
+                    if (response == null)
+                        throw new UsbCommandException(CmdScript, UsbCommandException.StatusCancelled, "Challenge not confirmed");
+                    lock (Sync)
+                        Slots[words[1]] = response;
+                    break;
+                case "fail" when words.Length > 1:
+                    throw new UsbCommandException(CmdScript, UsbCommandException.StatusOperationFailed, Rest(1));
+                case "vr_missing" when words.Length > 2:
+                    Record("VR {0} {1} missing", words[1], words[2]);
+                    throw new UsbVrMissingException(words[1], words[2]);
             }
-            message(string.Format("{0}: done", name));
+        }
+
+        /// <summary>The code of the script held under this name (its parts in position order); null when none.</summary>
+        private static byte[] HeldScript(string name)
+        {
+            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServerData", "scripts.json");
+            JToken held = File.Exists(file) && name != null ? JObject.Parse(File.ReadAllText(file))["operations"]?[name] : null;
+            if (held == null)
+                return null;
+            return held["scripts"].OrderBy(part => (int)part["position"])
+                .SelectMany(part => Convert.FromBase64String((string)part["data"]).Concat(new[] { (byte)'\n' })).ToArray();
         }
 
         public void CancelScript()
@@ -252,10 +361,14 @@ namespace Britetec.Usb
             throw new UsbCommandException(CmdUnlock, UsbCommandException.StatusOperationFailed, "Unlock answer refused");
         }
 
-        /// <summary>The unlocked state, for a test's own call only: no answer of the program reaches it.</summary>
-        internal static void UnlockForTest()
+        /// <summary>
+        /// The unlocked state, for a test's own call only: no answer of the program reaches it. With
+        /// a master's id, the device is a slave bound to that master.
+        /// </summary>
+        internal static void UnlockForTest(uint boundToMaster = 0)
         {
-            mode = UsbDeviceMode.Master;
+            masterId = boundToMaster;
+            mode = boundToMaster == 0 ? UsbDeviceMode.Master : UsbDeviceMode.Slave;
         }
 
         public void Lock()
@@ -368,10 +481,12 @@ namespace Britetec.Usb
                 throw new IOException("Device not connected");
         }
 
+        private static bool IsUnlocked => mode == UsbDeviceMode.Master || mode == UsbDeviceMode.Slave;
+
         private void Unlocked(byte command)
         {
             Check();
-            if (mode != UsbDeviceMode.Master)
+            if (!IsUnlocked)
                 throw new UsbCommandException(command, UsbCommandException.StatusOperationFailed, "Device is locked");
         }
 
