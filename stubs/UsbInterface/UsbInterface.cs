@@ -242,7 +242,10 @@ namespace Britetec.Usb
             }
         }
 
-        /// <summary>Writes a block to the ECU image, as sent in either mode (no header).</summary>
+        /// <summary>
+        /// Writes to a block of the ECU image, as sent in either mode (no header); data sent from
+        /// offset 0 is the whole block.
+        /// </summary>
         public void Write(byte area, uint index, int offset, byte[] data, UsbDeviceMode transferMode, Action<int> progress)
         {
             Unlocked(CmdWrite);
@@ -250,10 +253,11 @@ namespace Britetec.Usb
             lock (Sync)
             {
                 EcuImage.TryGetValue(Key(area, index), out byte[] block);
-                if (block == null || block.Length < offset + data.Length)
+                if (block == null || offset == 0 || block.Length < offset + data.Length)
                 {
                     var grown = Enumerable.Repeat((byte)0xFF, offset + data.Length).ToArray();
-                    block?.CopyTo(grown, 0);
+                    if (offset > 0)
+                        block?.CopyTo(grown, 0);
                     block = grown;
                 }
                 data.CopyTo(block, offset);

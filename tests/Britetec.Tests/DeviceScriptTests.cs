@@ -1,0 +1,226 @@
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Text;
+using System.Windows;
+using System.Windows.Threading;
+using Britetec.Controllers;
+using Britetec.Hardware;
+using Britetec.Hardware.Exceptions;
+using Britetec.Hardware.Models;
+using Britetec.Models;
+using Britetec.Operations;
+using Britetec.Operations.Master;
+using Britetec.Usb;
+using Newtonsoft.Json;
+using Xunit;
+using static Britetec.Hardware.BritetecInterface;
+
+namespace Britetec.Tests
+{
+    /// <summary>The tests that unlock the simulated device run one at a time, after the others.</summary>
+    [CollectionDefinition("Unlocked device", DisableParallelization = true)]
+    public class UnlockedDeviceCollection
+    {
+    }
+
+    /// <summary>
+    /// Device jobs from behind the unlock (UsbInterface.UnlockForTest): the program's own workers,
+    /// as the panels create them, on the simulated device. The proxy gets only its device and
+    /// server clients (its constructor needs the running App); each worker's work runs on this
+    /// thread (HandleDoWork), as the workers' tests do. The windows a script's question, challenge
+    /// and missing VR open are WPF's, which Mono can't show: the tests stop at what opens them.
+    /// </summary>
+    [Collection("Unlocked device")]
+    public class DeviceScriptTests
+    {
+        static DeviceScriptTests() => WpfStandIn.Use();
+
+        private const BindingFlags Hidden = BindingFlags.Instance | BindingFlags.NonPublic;
+        private const uint MasterId = 0x1E241;
+
+        private static readonly ATEcuLayout Layout = JsonConvert.DeserializeObject<ATEcuLayout>(
+            @"{ ""name"": ""EDC17"", ""iflash_count"": 1, ""iflash_size"": 16, ""dflash_count"": 1, ""dflash_size"": 8 }");
+
+        private sealed class Run : IDisposable
+        {
+            public readonly BritetecInterface Device = new BritetecInterface(8137, 131, 13854, 1, null);
+            public readonly ServerManager Server = new ServerManager("http://127.0.0.1:5101/", Path.GetTempPath(), "1.0");
+            public readonly MwProxy Proxy;
+            public readonly ATProtocol Protocol;
+
+            public Run(uint masterId = 0)
+            {
+                Proxy = (MwProxy)FormatterServices.GetUninitializedObject(typeof(MwProxy));
+                typeof(DependencyObject).GetConstructor(Hidden | BindingFlags.Public, null, Type.EmptyTypes, null).Invoke(Proxy, null);
+                // Mono's dependency properties have no default value: the proxy's flags are set.
+                foreach (string flag in new[] { "ReadyProperty", "MasterProperty" })
+                    Proxy.SetValue((DependencyProperty)typeof(MwProxy).GetField(flag, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null), false);
+                typeof(MwProxy).GetField("mServerMgr", Hidden).SetValue(Proxy, Server);
+                typeof(MwProxy).GetField("mInterface", Hidden).SetValue(Proxy, Device);
+                typeof(MwProxy).GetField("_deviceId", Hidden).SetValue(Proxy, Device.GetDeviceId());
+                Protocol = Server.GetEcuListAsync(false, "en", false).Result.Key.GetProtocol(100, 1, 10);
+                // Unlocked as a master, or as a slave of masterId; the proxy reads its mode as the unlock does.
+                UsbInterface.UnlockForTest(masterId);
+                typeof(MwProxy).GetField("_deviceMode", Hidden).SetValue(Proxy, Device.GetDeviceMode());
+            }
+
+            /// <summary>
+            /// The worker's work as RunWorkerAsync starts it (HandleDoWork); gives what it threw, the
+            /// result in e. An ECU operation's HandleDoWork ends through Dispatcher.Invoke(Action),
+            /// which Mono lacks: its OnDoWork runs, with the device's messages handed to the worker
+            /// as HandleDoWork subscribes them.
+            /// </summary>
+            public Exception Work(AbstractOperationWorker worker, DoWorkEventArgs e)
+            {
+                try
+                {
+                    if (worker is AbstractEcuOperationWorker)
+                    {
+                        Device.MessageEvent += (BritetecMessageEventHandler)Delegate.CreateDelegate(typeof(BritetecMessageEventHandler), worker, "HandleInterfaceMessage");
+                        typeof(AbstractOperationWorker).GetMethod("OnDoWork", Hidden, null, new[] { typeof(object), typeof(DoWorkEventArgs) }, null).Invoke(worker, new object[] { worker, e });
+                    }
+                    else
+                        worker.GetType().GetMethod("HandleDoWork", Hidden).Invoke(worker, new object[] { worker, e });
+                    return null;
+                }
+                catch (TargetInvocationException ex)
+                {
+                    return ex.InnerException;
+                }
+            }
+
+            public AbstractEcuOperationWorker Script(string code) =>
+                new GenericScriptWorker(Proxy, Dispatcher.CurrentDispatcher, "test script", Encoding.UTF8.GetBytes(code), false, Protocol);
+
+            public void Dispose()
+            {
+                Device.Lock();
+                Device.Dispose();
+            }
+        }
+
+        // Issue 23: a slave device's read is saved without the master header: the .slave file
+        // holds the blocks as the device's memory holds them.
+        [Fact]
+        public void ASlaveReadIsSavedWithoutTheHeader()
+        {
+            using (var run = new Run(MasterId))
+            {
+                Assert.Equal(DeviceMode.Slave, run.Proxy.DeviceMode);
+                byte[] iflash = Enumerable.Range(0, 16).Select(i => (byte)i).ToArray(), dflash = { 9, 8, 7, 6, 5, 4, 3, 2 };
+                run.Device.SendEcuData(DeviceMode.Slave, DataType.IFLASH, 0, iflash);
+                run.Device.SendEcuData(DeviceMode.Slave, DataType.DFLASH, 0, dflash);
+                var operations = new SlaveOperations(run.Proxy);
+
+                var e = new DoWorkEventArgs(null);
+                Assert.Null(run.Work(new ReadOperationWorker(run.Proxy, Dispatcher.CurrentDispatcher, run.Protocol, Layout, operations), e));
+                string file = Path.GetTempFileName();
+                try
+                {
+                    using (var fs = new FileStream(file, FileMode.Create, FileAccess.ReadWrite))
+                        operations.WriteEcuData(run.Protocol, fs, Layout, (EcuData)e.Result, false);
+                    EcuData saved = operations.LoadEcuData(file, Layout);
+                    Assert.Equal(iflash, saved.GetIFlashData(0));
+                    Assert.Equal(dflash, saved.GetDFlashData(0));
+                    Assert.Equal(MasterId, operations.LoadDescriptor(file).To);
+                }
+                finally
+                {
+                    File.Delete(file);
+                }
+            }
+        }
+
+        // Issue 20: a slave file's blocks, sent in slave mode, come back decrypted in master form;
+        // maps sent in master mode come back for the slave bare, as its file keeps them.
+        [Fact]
+        public void DecryptAndEncryptSendInOneModeAndReadInTheOther()
+        {
+            using (var run = new Run())
+            {
+                var slaveData = new SlaveEcuData(Layout);
+                slaveData.AddIFlashData(Enumerable.Repeat((byte)0xA5, 16).ToArray());
+                slaveData.AddDFlashData(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });
+                var e = new DoWorkEventArgs(null);
+                Assert.Null(run.Work(new DecryptOperationWorker(run.Proxy, Dispatcher.CurrentDispatcher, 7, slaveData, Layout, false), e));
+                var decrypted = Assert.IsType<MasterEcuData>(e.Result);
+                Assert.Equal(slaveData.GetIFlashData(0), decrypted.GetIFlashData(0));
+                Assert.Equal(slaveData.GetDFlashData(0), decrypted.GetDFlashData(0));
+
+                byte[] maps = { 0x10, 0x20, 0x30, 0x40 };
+                e = new DoWorkEventArgs(null);
+                Assert.Null(run.Work(new EncryptMapsOperationWorker(run.Proxy, Dispatcher.CurrentDispatcher, 7, maps), e));
+                Assert.Equal(maps, e.Result);
+            }
+        }
+
+        // Issue 23: a MESSAGE naming FIRMWARE_UPGRADE_NEEDED, then the script's failure: when the
+        // panel's completion runs, the worker's last MESSAGE entry (what the panel hands to
+        // CheckFirmwareUpgrade) names it.
+        [Fact]
+        public void AFirmwareUpgradeMessageIsTheLastMessageEntryOfTheFailedOperation()
+        {
+            using (var run = new Run())
+            {
+                AbstractEcuOperationWorker worker = run.Script("message MESSAGE FIRMWARE_UPGRADE_NEEDED\nmessage WARNING Interface firmware 3.4.0\nfail Unsupported firmware");
+                string lastMessage = null;
+                worker.AddOperationCompletedHandler((sender, args) => lastMessage = worker.OperationLogMsgs.LastOrDefault(
+                    entry => entry.Split(new[] { '[', ']' }, StringSplitOptions.RemoveEmptyEntries)[1].StartsWith(" MESSAGE ", StringComparison.Ordinal)));
+                Exception error = run.Work(worker, new DoWorkEventArgs(null));
+                Assert.IsType<InterfaceCommandException>(error);
+                typeof(AbstractOperationWorker).GetMethod("HandleRunWorkerCompleted", Hidden)
+                    .Invoke(worker, new object[] { worker, new RunWorkerCompletedEventArgs(null, error, false) });
+                Assert.EndsWith(" MESSAGE FIRMWARE_UPGRADE_NEEDED", lastMessage);
+            }
+        }
+
+        // Issue 23: a missing VR ends the operation with the ScriptVrMissingException on which
+        // the completion opens NoVRAvailableDialog (its VR and the VIN the script read).
+        [Fact]
+        public void AMissingVrEndsTheOperationWithTheVrForTheDialog()
+        {
+            using (var run = new Run())
+            {
+                var e = new DoWorkEventArgs(null);
+                var missing = Assert.IsType<ScriptVrMissingException>(run.Work(run.Script("slot VIN WAUZZZ8W0JA000001\nvr_missing SERVER_FILE 03L906018JL_0003"), e));
+                Assert.Equal(new[] { "SERVER_FILE", "03L906018JL_0003", "WAUZZZ8W0JA000001" }, new[] { missing.MissingVrType, missing.MissingVrId, missing.Vin });
+            }
+        }
+
+        // Issue 20, VIN read: the chain of MwProxy.FetchVin (the readvin script, then the VIN
+        // slot) gives a VIN that the decoder knows.
+        [Fact]
+        public void TheVinReadIsDecodedToItsVehicle()
+        {
+            using (var run = new Run())
+            {
+                Assert.Null(run.Work(new GenericScriptByNameWorker(run.Proxy, Dispatcher.CurrentDispatcher, "readvin"), new DoWorkEventArgs(null)));
+                string vin = run.Proxy.ReadVinNamedSlot();
+                Assert.Equal("wauzzz8w0ja000001", vin);
+                GrpcClients.SetHost("localhost");
+                var vehicle = Assert.Single(run.Server.DecodeVehicle(vin, null));
+                Assert.Equal(new[] { "Audi", "A4", "EDC17" }, new[] { vehicle.Manufacturer.Name, vehicle.Model.Name, vehicle.Ecu.Name });
+            }
+        }
+
+        // Issue 20, ECU detection: the server's detection script for a manufacturer leaves the
+        // detected ECU number in ECU_INFO, the method of a catalogue protocol, whose ECU and model
+        // year MainWindow's GetEcuName and GetBaseYear take.
+        [Fact]
+        public void DetectionLeavesTheEcuNumberOfACatalogueProtocol()
+        {
+            using (var run = new Run())
+            {
+                ATDetectionScriptList scripts = run.Server.GetAvailableDetectionScripts("audi").Result;
+                Assert.Null(run.Work(new DetectionScriptWorker(run.Proxy, Dispatcher.CurrentDispatcher, "audi", "base year", scripts), new DoWorkEventArgs(null)));
+                string ecuNumber = Encoding.UTF8.GetString(run.Device.GetNamedSlot("ECU_INFO")).Trim('\0').Trim();
+                ATProtocol detected = run.Server.GetEcuListAsync(false, "en", false).Result.Key.Protocols.First(p => p.Method.Id.ToString() == ecuNumber);
+                Assert.Equal(new object[] { "EDC17", 2015 }, new object[] { detected.Ecu.Name, detected.Model.YearStart });
+            }
+        }
+    }
+}
