@@ -13,6 +13,7 @@ using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using Britetec.Controllers;
 using Britetec.Models;
 using Britetec.Operations;
 using Britetec.Tools;
@@ -989,6 +990,12 @@ namespace Britetec
         }
 
         /// <summary>
+        /// Added: the proxy as the VIN decode reads it on its pool thread (MiddleWareProxy is a
+        /// dependency property, which WPF lets only the window's thread read).
+        /// </summary>
+        private MwProxy VinDecodeProxy => Dispatcher.Invoke(() => MiddleWareProxy);
+
+        /// <summary>
         /// Added (the VIN decode calls it): the model year of the vehicle the device detects, the
         /// detection run for the decoded manufacturers under that year's name: the earliest start
         /// year of the models whose protocols have the detected ECU number as their method; null
@@ -998,7 +1005,7 @@ namespace Britetec
         {
             if (!int.TryParse(TryScriptDetectionRequests(manufacturers, session), out int methodId))
                 return null;
-            List<int> years = (MiddleWareProxy.EcuList?.Protocols ?? new List<ATProtocol>())
+            List<int> years = (VinDecodeProxy.EcuList?.Protocols ?? new List<ATProtocol>())
                 .Where(p => p.Method.Id == methodId && p.Model.YearStart > 0).Select(p => p.Model.YearStart).ToList();
             return years.Count == 0 ? null : years.Min().ToString(CultureInfo.InvariantCulture);
         }
@@ -1011,10 +1018,10 @@ namespace Britetec
                 // An empty VIN resets the vehicle selection, but execution still continues to the
                 // server decode with that VIN.
                 if (string.IsNullOrEmpty(vin))
-                    EcuSelectionPanel.ResetVehicleSelection();
+                    Dispatcher.Invoke(() => EcuSelectionPanel.ResetVehicleSelection());
 
                 // Aanroepen van de server.DecodeVehicle() methode met als parameter de VIN-code.
-                RepeatedField<DecodedVehicle> decodedVehicles = MiddleWareProxy.ServerMgr.DecodeVehicle(vin, null);
+                RepeatedField<DecodedVehicle> decodedVehicles = VinDecodeProxy.ServerMgr.DecodeVehicle(vin, null);
 
                 List<string> manufacturers = new List<string>();
                 // Manufacturer refs are de-duplicated ignoring case, and the first spelling seen
@@ -1048,7 +1055,7 @@ namespace Britetec
                     if (!string.IsNullOrEmpty(baseyearval))
                     {
                         // Aanroepen van de server.DecodeVehicle() methode met VIN en bouwjaar.
-                        RepeatedField<DecodedVehicle> resultbase = MiddleWareProxy.ServerMgr.DecodeVehicle(vin, baseyear);
+                        RepeatedField<DecodedVehicle> resultbase = VinDecodeProxy.ServerMgr.DecodeVehicle(vin, baseyear);
                         UpdateDevice(Britetec.Properties.Resources.ResultYearMinimal, resultbase);
                         foreach (DecodedVehicle decodedVehicle in resultbase)
                         {
@@ -1063,7 +1070,7 @@ namespace Britetec
                     if (!string.IsNullOrEmpty(prodyearval))
                     {
                         // Aanroepen van de server.DecodeVehicle() methode met VIN en productiejaar.
-                        RepeatedField<DecodedVehicle> resultprod = MiddleWareProxy.ServerMgr.DecodeVehicle(vin, prodyear);
+                        RepeatedField<DecodedVehicle> resultprod = VinDecodeProxy.ServerMgr.DecodeVehicle(vin, prodyear);
                         UpdateDevice(Britetec.Properties.Resources.ResultYearExtended, resultprod);
                         foreach (DecodedVehicle decodedVehicle in resultprod)
                         {

@@ -127,7 +127,7 @@ namespace Britetec
                 return null;
             }
 
-            var protocols = MiddleWareProxy.EcuList?.Protocols;
+            var protocols = VinDecodeProxy.EcuList?.Protocols;
             if (protocols == null)
             {
                 logger.Warn("Unable to process script detection result {0}, EcuList not defined or has no Prococols ({1})", resource, ecuNumberInt);
@@ -164,7 +164,7 @@ namespace Britetec
                     // calling thread waits for it; any failure surfaces wrapped in an
                     // AggregateException and is logged, then the next resource is tried.
                     script = Task.Run(async () =>
-                        await MiddleWareProxy.ServerMgr.GetAvailableDetectionScripts(resource)).Result;
+                        await VinDecodeProxy.ServerMgr.GetAvailableDetectionScripts(resource)).Result;
                 }
                 catch (Exception e)
                 {
@@ -203,7 +203,7 @@ namespace Britetec
             using (var resetEvent = new ManualResetEventSlim(false))
             {
                 Boolean returnstatus = false;
-                var worker = new DetectionScriptWorker(MiddleWareProxy, Dispatcher, resource, session, script);
+                var worker = new DetectionScriptWorker(VinDecodeProxy, Dispatcher, resource, session, script);
                 // Every path through this handler must call Set, otherwise Wait below never
                 // returns.
                 worker.RunWorkerCompleted += (sender, args) =>
@@ -236,7 +236,7 @@ namespace Britetec
         {
             try
             {
-                var rawResult = MiddleWareProxy.Interface.GetNamedSlot("ECU_INFO");
+                var rawResult = VinDecodeProxy.Interface.GetNamedSlot("ECU_INFO");
 
                 // The slot bytes are decoded as UTF-8 and trailing NUL padding is stripped before
                 // whitespace, so a zero-filled slot ends up empty and is reported as null.
