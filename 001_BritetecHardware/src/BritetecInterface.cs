@@ -286,7 +286,7 @@ namespace Britetec.Hardware
 			try
 			{
 				Call(() => executor.Run(mDevice, worker,
-					percent => ProgressEvent?.Invoke((done + percent * weight / 100) * 100 / total),
+					percent => ProgressEvent?.Invoke((done * 100 + percent * weight) / total),
 					message => MessageEvent?.Invoke(ProgressType.INFO, message)));
 			}
 			finally

@@ -193,7 +193,10 @@ namespace Britetec.Usb
             Transfer(data.Length, progress);
             lock (Sync)
             {
+                // A block written from its start is replaced: what it held before is gone.
                 EcuImage.TryGetValue(Key(area, index), out byte[] block);
+                if (offset == 0)
+                    block = null;
                 if (block == null || block.Length < offset + data.Length)
                 {
                     var grown = Enumerable.Repeat((byte)0xFF, offset + data.Length).ToArray();

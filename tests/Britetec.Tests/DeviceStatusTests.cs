@@ -9,6 +9,7 @@ using static Britetec.Hardware.BritetecInterface;
 
 namespace Britetec.Tests
 {
+    [Collection("Simulated device")]
     public class DeviceStatusTests
     {
         public DeviceStatusTests()

@@ -48,3 +48,49 @@ namespace Britetec.Tests
         }
     }
 }
+
+// The types App and MainWindow name in their bases and fields, so that MainWindow.UILanguage (the
+// language of the backups the device jobs keep) can be read: the running App is Application.Current.
+namespace System.Windows
+{
+    public class UIElement : DependencyObject { }
+
+    public class Application : System.Windows.Threading.DispatcherObject
+    {
+        public static Application Current { get; set; }
+
+        protected virtual void OnExit(ExitEventArgs e)
+        {
+        }
+    }
+
+    public class ExitEventArgs : EventArgs { }
+
+    public enum MessageBoxButton { OK = 0, OKCancel = 1, YesNoCancel = 3, YesNo = 4 }
+
+    public enum MessageBoxResult { None = 0, OK = 1, Cancel = 2, Yes = 6, No = 7 }
+}
+
+namespace System.Windows.Controls
+{
+    public class ContentControl : Control { }
+    public class UserControl : ContentControl { }
+    public class WrapPanel : DependencyObject { }
+    public class DockPanel : DependencyObject { }
+    public class Image : DependencyObject { }
+    public class Menu : Control { }
+    public class MenuItem : Control { }
+    public class Expander : ContentControl { }
+    public class Viewbox : DependencyObject { }
+}
+
+namespace System.Windows.Controls.Primitives
+{
+    public class ToggleButton : Control { }
+    public class StatusBar : Control { }
+}
+
+namespace System.Windows.Markup
+{
+    public interface IStyleConnector { }
+}

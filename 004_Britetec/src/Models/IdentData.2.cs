@@ -139,18 +139,18 @@ namespace Britetec.Models
 			m_engine = vehicle.Engine.Name ?? string.Empty;
 			m_year = vehicle.Model.YearStart;
 			#region Manufacturer of identification
-			// Only these two ECU types are accepted. Any other type throws after logging, so no
-			// object is built.
-			switch (vehicle.Ecu.Type)
+			// Only these two ECU makers are accepted (the ECU's type is ECU or TCU). Any other maker
+			// throws after logging, so no object is built.
+			switch ((vehicle.Ecu.ManufacturerName ?? string.Empty).Replace(" ", string.Empty).ToUpperInvariant())
 			{
-				case "EDC16":
+				case "BOSCH":
 					m_ecu_brand = "BOSCH";
 					break;
-				case "MEDC17":
+				case "NXPSEMICONDUCTORS":
 					m_ecu_brand = "NXPSEMICONDUCTORS";
 					break;
 				default:
-					logger.Error("Failed to determine ecu manufacturer for ECU:" + vehicle.Ecu.Type + ".");
+					logger.Error("Failed to determine ecu manufacturer for ECU:" + vehicle.Ecu.ManufacturerName + ".");
 					throw new FailureException();
 			}
 			#endregion

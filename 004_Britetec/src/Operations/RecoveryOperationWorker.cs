@@ -66,13 +66,14 @@ namespace Britetec.Operations
                 {
                     operations.WriteDataBlock(DataType.DFLASH, (byte)i, data.GetDFlashData(i));
                 }
+                // EEPROM and E-Flash go where a read finds them: after the D-Flash and I-Flash blocks.
                 if (data.HasEepromData && ecuLayout.EepromSize > 0)
                 {
-                    operations.WriteDataBlock(DataType.EEPROM, 0, data.EepromData);
+                    operations.WriteDataBlock(DataType.EEPROM, (byte)ecuLayout.DFlashCount, data.EepromData);
                 }
                 if (data.HasEFlashData && ecuLayout.EFlashSize > 0)
                 {
-                    operations.WriteDataBlock(DataType.EFLASH, 0, data.EFlashData);
+                    operations.WriteDataBlock(DataType.EFLASH, (byte)ecuLayout.IFlashCount, data.EFlashData);
                 }
             }
             finally

@@ -93,9 +93,9 @@ namespace Britetec.Operations
                     string md5ForOriginalBin = HashComputeHelper.HashAsString(oriFileDataMD5);
                     if (md5ForOriginalBin != null)
                     {
-                        UpdateProgress(ProgressType.LOG, "• " + string.Format(Properties.Resources.FileHash, md5ForOriginalBin), "• " + string.Format(Properties.Resources.ResourceManager.GetString("FileHashWithVar", CultureInfo.InvariantCulture), md5ForOriginalBin), true);
-                        AddMsgToLog(ProgressType.LOG, "• " + string.Format(Properties.Resources.ResourceManager.GetString("FileHashWithVar", CultureInfo.InvariantCulture), md5ForOriginalBin));
-                        logger.Info("• " + string.Format(Properties.Resources.ResourceManager.GetString("FileHashWithVar", CultureInfo.InvariantCulture), md5ForOriginalBin));
+                        UpdateProgress(ProgressType.LOG, "• " + string.Format(Properties.Resources.FileHash, md5ForOriginalBin), "• " + string.Format(Properties.Resources.ResourceManager.GetString("FileHash", CultureInfo.InvariantCulture), md5ForOriginalBin), true);
+                        AddMsgToLog(ProgressType.LOG, "• " + string.Format(Properties.Resources.ResourceManager.GetString("FileHash", CultureInfo.InvariantCulture), md5ForOriginalBin));
+                        logger.Info("• " + string.Format(Properties.Resources.ResourceManager.GetString("FileHash", CultureInfo.InvariantCulture), md5ForOriginalBin));
                     }
                     else
                     {

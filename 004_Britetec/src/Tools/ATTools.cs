@@ -28,7 +28,8 @@ namespace Britetec.Tools
     {
         /// <summary>
         /// Runs the action at once when called on the dispatcher's thread, else on that thread,
-        /// returning when it has run (so a value read inside it can be used after).
+        /// returning when it has run (so a value read inside it can be used after). The overload with
+        /// the priority (Send, Invoke(Action)'s own) is the one Mono's WindowsBase has too.
         /// </summary>
         public static void InvokeOnDispatcher(Dispatcher dispatcher, Action action)
         {
@@ -37,7 +38,7 @@ namespace Britetec.Tools
                 action();
                 return;
             }
-            dispatcher.Invoke(action);
+            dispatcher.Invoke(DispatcherPriority.Send, action);
         }
 
         /// <summary>

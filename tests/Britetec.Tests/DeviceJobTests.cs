@@ -1,0 +1,381 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Text;
+using System.Windows;
+using System.Windows.Threading;
+using Britetec.Controllers;
+using Britetec.Hardware;
+using Britetec.Hardware.Models;
+using Britetec.Models;
+using Britetec.Operations;
+using Britetec.Tools;
+using Xunit;
+using static Britetec.Hardware.BritetecInterface;
+
+namespace Britetec.Tests
+{
+    /// <summary>The tests that change the one simulated device (stubs/UsbInterface) run one at a time.</summary>
+    [CollectionDefinition("Simulated device", DisableParallelization = true)]
+    public sealed class SimulatedDeviceCollection
+    {
+    }
+
+    /// <summary>
+    /// The device unlocked by the test's own call (UsbInterface.UnlockForTest; the unlock server
+    /// refuses every answer), a proxy connected to it as UnlockWorker connects it, the catalogue's
+    /// first protocol with its layout from the server stand-in. The proxy's constructor needs the
+    /// running App, so it gets only its device and server clients. Workers run as BackgroundWorker
+    /// runs them, their work on this thread (the UI dispatcher's): the work's end closes the
+    /// download box through Dispatcher.Invoke(Action), which Mono lacks off the dispatcher's thread.
+    /// (Signatures name no WPF type: the runner reads them before the stand-ins are in place.)
+    /// </summary>
+    internal sealed class Bench : IDisposable
+    {
+        private const BindingFlags Hidden = BindingFlags.Instance | BindingFlags.NonPublic;
+
+        /// <summary>This thread's, made first: Mono's dependency objects find theirs by their thread.</summary>
+        public readonly Dispatcher Dispatcher = Dispatcher.CurrentDispatcher;
+        public readonly MwProxy Proxy;
+        public readonly ServerManager Server;
+        public readonly ATProtocol Protocol;
+        public readonly ATEcuLayout Layout;
+        public readonly AbstractOperations Operations;
+        /// <summary>What the workers print on the panel, each with its kind.</summary>
+        public readonly List<KeyValuePair<ProgressType, string>> Printed = new List<KeyValuePair<ProgressType, string>>();
+
+        public Bench()
+        {
+            Usb.UsbInterface.UnlockForTest();
+            // The running App, which the backups' language is read from (MainWindow.UILanguage).
+            if (!((object)Application.Current is App))
+                Application.Current = (Application)FormatterServices.GetUninitializedObject(typeof(App));
+            ((App)(object)Application.Current).UILanguage = "en";
+            Proxy = (MwProxy)FormatterServices.GetUninitializedObject(typeof(MwProxy));
+            typeof(DependencyObject).GetConstructor(Hidden | BindingFlags.Public, null, Type.EmptyTypes, null).Invoke(Proxy, null);
+            // Mono's dependency properties have no default value: the proxy's flags are set.
+            foreach (string flag in new[] { "ReadyProperty", "MasterProperty" })
+                Proxy.SetValue((DependencyProperty)typeof(MwProxy).GetField(flag, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null), false);
+            Server = new ServerManager("http://127.0.0.1:5101/", Path.GetTempPath(), "1.0");
+            typeof(MwProxy).GetField("mServerMgr", Hidden).SetValue(Proxy, Server);
+            Assert.True(Proxy.Connect());
+            Protocol = Server.GetEcuListAsync(false, "en", false).Result.Key.GetProtocol(100, 1, 10);
+            Layout = Server.GetProtocolLayoutAsync(Protocol).Result;
+            Operations = (AbstractOperations)Activator.CreateInstance(
+                typeof(AbstractOperations).Assembly.GetType("Britetec.Controllers.MasterOperations"), Proxy);
+        }
+
+        public BritetecInterface Device => Proxy.Interface;
+
+
+        /// <summary>The handlers the panels give their workers: here, what is printed is kept.</summary>
+        public T Panel<T>(T worker) where T : AbstractOperationWorker
+        {
+            worker.DoPrintMessage = (type, message, log, newLine) =>
+            {
+                lock (Printed)
+                    Printed.Add(new KeyValuePair<ProgressType, string>(type, message));
+            };
+            return worker;
+        }
+
+        public bool PrintedAny(ProgressType type, string text) => Printed.Any(p => p.Key == type && p.Value.Contains(text));
+
+        /// <summary>
+        /// Runs the worker as BackgroundWorker.RunWorkerAsync does (DoWork, then RunWorkerCompleted
+        /// with the result, the error or the cancel), here on this thread; gives the completion.
+        /// </summary>
+        public RunWorkerCompletedEventArgs Run(BackgroundWorker worker, object argument = null)
+        {
+            var e = new DoWorkEventArgs(argument);
+            Exception error = null;
+            try
+            {
+                typeof(BackgroundWorker).GetMethod("OnDoWork", Hidden, null, new[] { typeof(DoWorkEventArgs) }, null).Invoke(worker, new object[] { e });
+            }
+            catch (TargetInvocationException ex)
+            {
+                error = ex.InnerException;
+            }
+            var completed = new RunWorkerCompletedEventArgs(error == null && !e.Cancel ? e.Result : null, error, error == null && e.Cancel);
+            typeof(BackgroundWorker).GetMethod("OnRunWorkerCompleted", Hidden).Invoke(worker, new object[] { completed });
+            return completed;
+        }
+
+        /// <summary>Block index of the area as the device holds it, without its header.</summary>
+        public byte[] Image(DataType type, uint index) =>
+            Device.DownloadData(DeviceMode.Master, type, index).Skip(MasterEcuData.HEADER_SIZE).ToArray();
+
+        /// <summary>Puts a known image in the device (I-Flash, D-Flash, EEPROM); gives its I-Flash.</summary>
+        public byte[] Seed()
+        {
+            byte[] flash = Pattern(Layout.IFlashSize, 11);
+            Device.SendEcuData(DeviceMode.Master, DataType.IFLASH, 0, flash);
+            Device.SendEcuData(DeviceMode.Master, DataType.DFLASH, 0, Pattern(Layout.DFlashSize, 12));
+            Device.SendEcuData(DeviceMode.Master, DataType.EEPROM, (uint)Layout.DFlashCount, Pattern(Layout.EepromSize, 13));
+            return flash;
+        }
+
+        /// <summary>What the read panel does with a read's result: the maps to the file, the hash shown.</summary>
+        public string SaveAsThePanel(EcuData data, string file, bool virtualRead)
+        {
+            using (var fs = new FileStream(file, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
+            {
+                Operations.IdentificationData = new IdentData(Proxy, new List<string> { "read" }, Protocol, Layout.Name);
+                Operations.WriteEcuData(Protocol, fs, Layout, data, virtualRead);
+                return HashComputeHelper.Hash(fs);
+            }
+        }
+
+        public static byte[] Pattern(int length, int seed) => Enumerable.Range(0, length).Select(i => (byte)(i * 7 + seed)).ToArray();
+
+        public void Dispose()
+        {
+            Device.Lock();
+            Proxy.Interface.Close();
+        }
+    }
+
+    /// <summary>The device jobs' tests: one simulated device, and the WPF stand-ins in place first.</summary>
+    [Collection("Simulated device")]
+    public abstract class DeviceJobs
+    {
+        static DeviceJobs() => WpfStandIn.Use();
+    }
+
+    public class IdentifyAndReadTests : DeviceJobs
+    {
+        // Identification: the panel's worker runs the ECU's operation on the unlocked device; the
+        // panel then keeps the identification from the worker's log and the SW id from the slot.
+        [Fact]
+        public void IdentificationKeepsTheIdentificationAndTheSwId()
+        {
+            using (var bench = new Bench())
+            {
+                var worker = bench.Panel(new IdentifyOperationWorker(bench.Proxy, bench.Dispatcher, bench.Protocol));
+                IdentData kept = null;
+                worker.AddOperationCompletedHandler((s, e) => kept = new IdentData(bench.Proxy, worker.OperationLogMsgs, bench.Protocol, null));
+                RunWorkerCompletedEventArgs done = bench.Run(worker);
+
+                Assert.Null(done.Error);
+                Assert.Contains(Properties.Resources.Operation_Identify + ": done", bench.Printed.Select(p => p.Value));
+                var identification = kept.ToIniData()["Identification"];
+                Assert.Equal(new[] { "Audi", "A4", "BOSCH" }, new[] { identification["Brand"], identification["Model"], identification["EcuBrand"] });
+                Assert.Equal("sim0000001", bench.Proxy.ReadSwIdNamedSlot());
+            }
+        }
+
+        // Read: the device's image comes back through the worker; the panel saves the layout's
+        // maps from it and shows the saved file's hash; the layout asks for a backup of all of it.
+        // Virtual read: the maps alone, saved the same way. Password read: the script's answer.
+        [Fact]
+        public void ReadSavesTheImagesMapsWithTheFilesHashAndKeepsABackup()
+        {
+            using (var bench = new Bench())
+            using (var files = new TempFiles())
+            {
+                byte[] flash = bench.Seed();
+                var read = bench.Panel(new ReadOperationWorker(bench.Proxy, bench.Dispatcher, bench.Protocol, bench.Layout, bench.Operations) { FilePath = files.Path("read.bin") });
+                RunWorkerCompletedEventArgs done = bench.Run(read);
+
+                Assert.Null(done.Error);
+                string hash = bench.SaveAsThePanel((EcuData)done.Result, read.FilePath, false);
+                Assert.Equal(flash.Skip(32768).ToArray(), File.ReadAllBytes(read.FilePath));
+                Assert.Equal(HashComputeHelper.HashAsString(read.FilePath), hash);
+                EcuData backup = bench.Operations.LoadEcuData(files.Backup(bench.Printed), bench.Layout, bench.Protocol.Method.Id);
+                Assert.Equal(flash, backup.GetIFlashData(0));
+                Assert.True(backup.IsValidRecoveryData(bench.Layout));
+
+                var virtualRead = bench.Panel(new VirtualReadOperationWorker(bench.Proxy, bench.Dispatcher, bench.Protocol, bench.Layout) { FilePath = files.Path("maps.bin") });
+                done = bench.Run(virtualRead);
+                bench.SaveAsThePanel((EcuData)done.Result, virtualRead.FilePath, true);
+                Assert.Equal(File.ReadAllBytes(read.FilePath), File.ReadAllBytes(virtualRead.FilePath));
+
+                bench.Printed.Clear();
+                Assert.Null(bench.Run(bench.Panel(new ReadPasswordOperationWorker(bench.Proxy, bench.Dispatcher, bench.Protocol, bench.Layout))).Error);
+                Assert.Contains("readpassword: done", bench.Printed.Select(p => p.Value));
+            }
+        }
+
+        // Cancel: the panel's cancel (CancelRequestedByUser) while the script runs stops it on the
+        // device, and the operation is reported cancelled, not failed.
+        [Fact]
+        public void CancelStopsTheScriptAndIsReportedCancelled()
+        {
+            using (var bench = new Bench())
+            {
+                var worker = bench.Panel(new IdentifyOperationWorker(bench.Proxy, bench.Dispatcher, bench.Protocol));
+                int last = 0;
+                worker.ProgressChanged += (s, e) =>
+                {
+                    last = e.ProgressPercentage;
+                    if (last == 30)
+                    {
+                        worker.CancelAsync();
+                        Assert.True(bench.Device.CancelScript());
+                        bench.Server.CancelServerRequestHwAsync();
+                    }
+                };
+                RunWorkerCompletedEventArgs done = bench.Run(worker);
+
+                Assert.Null(done.Error);
+                Assert.True(done.Cancelled);
+                Assert.Equal(30, last);
+                Assert.True(bench.PrintedAny(ProgressType.ERROR, Properties.Resources.OperationCancelled));
+                Assert.DoesNotContain(Properties.Resources.Operation_Identify + ": done", bench.Printed.Select(p => p.Value));
+            }
+        }
+    }
+
+    public class WriteTests : DeviceJobs
+    {
+        // Tuned file: the layout needs the original first; the worker sends it, then the tuned
+        // file, which the device holds afterwards. Without the original nothing reaches the device.
+        [Fact]
+        public void TunedFileIsWrittenAfterTheOriginal()
+        {
+            using (var bench = new Bench())
+            using (var files = new TempFiles())
+            {
+                byte[] original = Bench.Pattern(bench.Layout.MapsFileSize, 1), tuned = Bench.Pattern(bench.Layout.MapsFileSize, 2);
+                EcuData tunedData = bench.Operations.LoadEcuData(files.Write("tuned.bin", tuned), bench.Layout, bench.Protocol.Method.Id);
+                EcuData originalData = bench.Operations.LoadEcuData(files.Write("original.bin", original), bench.Layout, bench.Protocol.Method.Id);
+
+                var noOriginal = bench.Panel(new WriteOperationWorker(bench.Proxy, bench.Dispatcher, bench.Protocol, bench.Layout));
+                Assert.Equal("Exception_writeOriDataEmpty", bench.Run(noOriginal, tunedData).Error.Message);
+                Assert.DoesNotContain("write ", Encoding.UTF8.GetString(bench.Device.GetLogs()).Split('\n').Last());
+
+                var write = bench.Panel(new WriteOperationWorker(bench.Proxy, bench.Dispatcher, bench.Protocol, bench.Layout, originalData, files.Path("original.bin")));
+                Assert.Null(bench.Run(write, tunedData).Error);
+                Assert.Equal(original, bench.Image(DataType.IFLASH, 0));
+                Assert.Equal(tuned, bench.Image(DataType.IFLASH, 1));
+                Assert.True(bench.PrintedAny(ProgressType.RESULT, Properties.Resources.EcuSuccessfulWrite));
+            }
+        }
+
+        // Backup: the backup file a read kept goes back to the device as a recovery; the device
+        // then holds every block of it where a read finds them.
+        [Fact]
+        public void BackupIsWrittenBackAsARecovery()
+        {
+            using (var bench = new Bench())
+            using (var files = new TempFiles())
+            {
+                var data = new EcuData(bench.Layout.Name) { EepromData = Bench.Pattern(bench.Layout.EepromSize, 5) };
+                data.AddIFlashData(Bench.Pattern(bench.Layout.IFlashSize, 3));
+                data.AddDFlashData(Bench.Pattern(bench.Layout.DFlashSize, 4));
+                string file = files.Add(bench.Operations.BuildFileName(bench.Protocol, bench.Layout, data));
+                EcuData backup = bench.Operations.LoadEcuData(file, bench.Layout, bench.Protocol.Method.Id);
+                Assert.True(backup.IsValidRecoveryData(bench.Layout));
+
+                var recovery = bench.Panel(new RecoveryOperationWorker(bench.Proxy, bench.Dispatcher, bench.Protocol, bench.Layout, bench.Operations));
+                Assert.Null(bench.Run(recovery, new RecoveryOperationWorker.RecoveryArgs { EcuData = backup }).Error);
+
+                EcuData readBack = (EcuData)bench.Run(bench.Panel(new ReadOperationWorker(bench.Proxy, bench.Dispatcher, bench.Protocol, bench.Layout, bench.Operations))).Result;
+                files.Backup(bench.Printed);
+                Assert.Equal(data.GetIFlashData(0), readBack.GetIFlashData(0));
+                Assert.Equal(data.GetDFlashData(0), readBack.GetDFlashData(0));
+                Assert.Equal(data.EepromData, readBack.EepromData);
+            }
+        }
+
+        // The original, a file from the server and a special operation: the ECU's operation runs
+        // on the device with the worker's parameters, and its success is reported.
+        [Fact]
+        public void OriginalServerFileAndSpecialOperationRunOnTheDevice()
+        {
+            using (var bench = new Bench())
+            {
+                Assert.Null(bench.Run(bench.Panel(new WriteOriginalOperationWorker(bench.Proxy, bench.Dispatcher, bench.Protocol))).Error);
+                Assert.Null(bench.Run(bench.Panel(new WriteServerFileOperationWorker(bench.Proxy, bench.Dispatcher, bench.Protocol, "SIM0000001", "ABCDEF"))).Error);
+                Assert.Null(bench.Run(bench.Panel(new GenericOperationWorker(bench.Proxy, bench.Dispatcher, "checkpsn", bench.Protocol))).Error);
+
+                string log = Encoding.UTF8.GetString(bench.Device.GetLogs());
+                foreach (string operation in new[] { ATOperation.Write_Origin, ATOperation.Write_Server, "checkpsn" })
+                    Assert.Contains(operation + ": done", bench.Printed.Select(p => p.Value));
+                Assert.Equal(2, bench.Printed.Count(p => p.Key == ProgressType.RESULT && p.Value == Properties.Resources.EcuSuccessfulWrite));
+                Assert.True(bench.PrintedAny(ProgressType.OPERATION_SUCCESS, Properties.Resources.OperationSuccessful));
+            }
+        }
+
+        // OBD unlock: the device's image, read before the patch, is the result and is kept as a
+        // backup.
+        [Fact]
+        public void ObdUnlockKeepsWhatWasReadAsABackup()
+        {
+            using (var bench = new Bench())
+            using (var files = new TempFiles())
+            {
+                byte[] flash = bench.Seed();
+                var worker = bench.Panel(new ObdUnlockOperationWorker(bench.Proxy, bench.Dispatcher, bench.Protocol, bench.Layout, bench.Operations));
+                RunWorkerCompletedEventArgs done = bench.Run(worker);
+
+                Assert.Null(done.Error);
+                Assert.Equal(flash, ((EcuData)done.Result).GetIFlashData(0));
+                EcuData backup = bench.Operations.LoadEcuData(files.Backup(bench.Printed), bench.Layout, bench.Protocol.Method.Id);
+                Assert.Equal(flash, backup.GetIFlashData(0));
+                Assert.True(bench.PrintedAny(ProgressType.RESULT, Properties.Resources.ObdUnlockSuccessful));
+            }
+        }
+
+        // FRF: the file is converted on the server; the device holds the converted data afterwards.
+        [Fact]
+        public void FrfIsConvertedOnTheServerAndWritten()
+        {
+            using (var bench = new Bench())
+            using (var files = new TempFiles())
+            {
+                byte[] flash = Bench.Pattern(4096, 9);
+                string frf = files.Path("tune.frf");
+                using (var archive = new System.IO.Compression.ZipArchive(File.Create(frf), System.IO.Compression.ZipArchiveMode.Create))
+                using (Stream entry = archive.CreateEntry("flash.bin").Open())
+                    entry.Write(flash, 0, flash.Length);
+
+                var worker = bench.Panel(new WriteFrfOperationWorker(bench.Proxy, bench.Dispatcher, bench.Protocol) { FilePath = frf });
+                Assert.Null(bench.Run(worker).Error);
+                Assert.Equal(flash, bench.Image(DataType.IFLASH, 0));
+            }
+        }
+    }
+
+    /// <summary>Files a test makes, removed after it; backups go to the backup folder.</summary>
+    internal sealed class TempFiles : IDisposable
+    {
+        private readonly string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "DeviceJobTests-" + Guid.NewGuid().ToString("N"));
+        private readonly List<string> made = new List<string>();
+
+        public TempFiles() => Directory.CreateDirectory(folder);
+
+        public string Path(string name) => System.IO.Path.Combine(folder, name);
+
+        public string Write(string name, byte[] data)
+        {
+            File.WriteAllBytes(Path(name), data);
+            return Path(name);
+        }
+
+        public string Add(string file)
+        {
+            made.Add(file);
+            return file;
+        }
+
+        /// <summary>The backup the worker told the panel it made (BackupCreatedAtLocation).</summary>
+        public string Backup(IEnumerable<KeyValuePair<ProgressType, string>> printed)
+        {
+            string prefix = string.Format(Properties.Resources.BackupCreatedAtLocation, "\u0001").Split('\u0001')[0];
+            string message = printed.Last(p => p.Key == ProgressType.INFO && p.Value.StartsWith(prefix)).Value;
+            return Add(message.Substring(prefix.Length, message.Length - string.Format(Properties.Resources.BackupCreatedAtLocation, string.Empty).Length));
+        }
+
+        public void Dispose()
+        {
+            made.ForEach(File.Delete);
+            Directory.Delete(folder, true);
+        }
+    }
+}
