@@ -342,6 +342,70 @@ namespace Britetec.Tests
         }
     }
 
+    public class DevelopmentAndDiagnosticTests : DeviceJobs
+    {
+        // Development mode (the main window's script download and upload, through the operation
+        // panel's LogToPanel): a compiled Lua script runs on the device; the download saves what
+        // the device then holds, the upload first sends the file (after the original the layout
+        // asks for), which the device holds afterwards.
+        [Fact]
+        public void LuaDownloadSavesTheDevicesDataAndUploadSendsTheFile()
+        {
+            using (var bench = new Bench())
+            using (var files = new TempFiles())
+            {
+                byte[] script = new LuaCompiler().Compile("return 1");
+                byte[] flash = bench.Seed();
+                var download = bench.Panel(new GenericScriptWorker(bench.Proxy, bench.Dispatcher, nameof(Properties.Resources.ClickedExecuteDownload), script, true, bench.Protocol)
+                {
+                    ReadFilePath = files.Path("download.bin")
+                });
+                RunWorkerCompletedEventArgs done = bench.Run(download);
+                Assert.Null(done.Error);
+                File.WriteAllBytes(download.ReadFilePath, (byte[])done.Result);
+                Assert.Equal(flash, File.ReadAllBytes(download.ReadFilePath));
+
+                byte[] original = Bench.Pattern(bench.Layout.MapsFileSize, 6), file = Bench.Pattern(bench.Layout.MapsFileSize, 7);
+                var upload = bench.Panel(new GenericScriptWorker(bench.Proxy, bench.Dispatcher, nameof(Properties.Resources.ClickedExecuteUpload), script, false, bench.Protocol)
+                {
+                    DataIn = new EcuData(bench.Protocol.Ecu.Name)
+                });
+                upload.DataIn.AddIFlashData(original, 0);
+                upload.DataIn.AddIFlashData(file, 1);
+                Assert.Null(bench.Run(upload).Error);
+                Assert.Equal(file, bench.Image(DataType.IFLASH, 1));
+                Assert.True(bench.PrintedAny(ProgressType.OPERATION_SUCCESS, Properties.Resources.OperationSuccessful));
+            }
+        }
+
+        // DTCs (DTCPanel): the server's read scripts run on the device; the panel registers the
+        // scan with the device's VIN and software id and lists its codes. Clearing runs the clear
+        // scripts, then removes the scan on the server.
+        [Fact]
+        public void DtcsAreReadFromTheScanAndCleared()
+        {
+            using (var bench = new Bench())
+            {
+                GrpcClients.SetHost("localhost");
+                ATDTCScripts scripts = bench.Server.DownloadDTCScriptsAsync(bench.Protocol).Result;
+                var read = bench.Panel(new Diagnostic.ReadDtcOperationWorker(bench.Proxy, bench.Dispatcher, bench.Protocol, scripts.readDTCScripts));
+                Assert.Null(bench.Run(read).Error);
+
+                string vin = Encoding.UTF8.GetString(bench.Device.GetInsecureData(0, 0, 0));
+                var scan = new Diagnostic.DTCScan(bench.Server.RegisterDTCScan(bench.Device.GetInsecureData(1, 0, 0),
+                    bench.Proxy.DeviceId.ToString(), bench.Protocol.Method.Id.ToString(), bench.Protocol.ModelYearEngineId.ToString(), vin));
+                Assert.Equal("SIMULATEDVEHICLE1", vin);
+                Assert.Equal(new[] { "P0101", "P0299" }, scan.Modules.SelectMany(m => m.Dtcs).Select(d => d.Code));
+
+                var clear = bench.Panel(new Diagnostic.ClearDtcOperationWorker(bench.Proxy, bench.Dispatcher, bench.Protocol, scripts.clearDTCScripts));
+                Assert.Null(bench.Run(clear).Error);
+                bench.Server.ClearDTCScan(scan.Id);
+                Assert.Throws<Grpc.Core.RpcException>(() => bench.Server.ClearDTCScan(scan.Id));
+                Assert.Equal(2, Encoding.UTF8.GetString(bench.Device.GetLogs()).Split('\n').Count(l => l.Contains("script 1 (3 bytes")));
+            }
+        }
+    }
+
     /// <summary>Files a test makes, removed after it; backups go to the backup folder.</summary>
     internal sealed class TempFiles : IDisposable
     {

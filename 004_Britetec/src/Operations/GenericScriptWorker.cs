@@ -104,7 +104,14 @@ namespace Britetec.Operations
             MiddleWareProxy.Interface.TransferProgressEvent += MiddleWareProxy_TransferProgressEvent;
             try
             {
-                return MiddleWareProxy.Interface.DownloadData(aDevice, aDataType, aDataNumber, 0, 0);
+                byte[] data = MiddleWareProxy.Interface.DownloadData(aDevice, aDataType, aDataNumber, 0, 0);
+                if (aDevice != DeviceMode.Master)
+                    return data;
+                // In master mode the block comes behind its header (length, hash), which
+                // MasterEcuData checks and takes off.
+                var block = new MasterEcuData(Protocol.Ecu.Name);
+                block.AddIFlashData(data);
+                return block.GetIFlashData(0);
             }
             finally
             {
