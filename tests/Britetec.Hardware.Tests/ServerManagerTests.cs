@@ -64,12 +64,11 @@ namespace Britetec.Hardware.Tests
             Assert.Null(json);
         }
 
-        // Job 2: the device unlock is a licence check that the server refuses; no account is linked.
+        // Job 2: no account is linked (the unlock's refusal is tested through the program's
+        // UnlockWorker, tests/Britetec.Tests/DeviceJobTests.cs).
         [Fact]
-        public async Task TheUnlockChallengeIsRefusedAndNoAccountIsLinked()
+        public async Task NoAccountIsLinked()
         {
-            var refused = await Assert.ThrowsAsync<UnlockException>(() => server.ProcessUnlockChallengeAsync(new byte[] { 1, 2, 3 }));
-            Assert.False(string.IsNullOrEmpty(refused.Message));
             await Assert.ThrowsAsync<TokenNotFoundException>(() => server.GetAccountToken());
         }
 

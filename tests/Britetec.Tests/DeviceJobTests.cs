@@ -406,6 +406,48 @@ namespace Britetec.Tests
         }
     }
 
+    public class DeviceUpdateAndUnlockTests : DeviceJobs
+    {
+        // Firmware and bootloader updates (the main window's menu, UpgradeFile): the worker puts the
+        // device in its bootloader, which flashes the file's image; the device restarts locked.
+        [Fact]
+        public void FirmwareAndBootloaderAreFlashedAndTheDeviceRestarts()
+        {
+            using (var bench = new Bench())
+            {
+                var window = (MainWindow)FormatterServices.GetUninitializedObject(typeof(MainWindow));
+                typeof(DependencyObject).GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null).Invoke(window, null);
+                typeof(MainWindow).GetField("progressBar", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(window, new System.Windows.Controls.ProgressBar());
+
+                foreach (var (block, size) in new[] { (1, 482816), (0, 40448) })
+                {
+                    Assert.Null(bench.Run(new UpgradeWorker(window, bench.Proxy, block, Bench.Pattern(size, block))).Error);
+                    Assert.EndsWith(string.Format("flash {0}: {1} bytes", block, size), Encoding.UTF8.GetString(bench.Device.GetLogs()).Split('\n').Where(l => l.Contains(" flash ")).Last().TrimEnd());
+                    Assert.Equal(DeviceMode.Locked, bench.Device.GetDeviceMode());
+                }
+            }
+        }
+
+        // The unlock itself (UnlockWorker, which the main window starts when a device arrives): the
+        // server refuses the answer, and the program shows the server's message; the device stays
+        // locked.
+        [Fact]
+        public void TheUnlockIsRefusedWithTheServersMessage()
+        {
+            using (var bench = new Bench())
+            {
+                bench.Device.Lock();
+                string serverMessage = Assert.ThrowsAsync<Hardware.Exceptions.UnlockException>(() => bench.Server.ProcessUnlockChallengeAsync(new byte[16])).Result.Message;
+
+                RunWorkerCompletedEventArgs done = bench.Run(new UnlockWorker(null, bench.Proxy, bench.Dispatcher));
+
+                Assert.IsType<Hardware.Exceptions.UnlockException>(done.Error);
+                Assert.Equal(serverMessage, done.Error.Message);
+                Assert.Equal(DeviceMode.Locked, bench.Device.GetDeviceMode());
+            }
+        }
+    }
+
     /// <summary>Files a test makes, removed after it; backups go to the backup folder.</summary>
     internal sealed class TempFiles : IDisposable
     {

@@ -26,7 +26,7 @@ namespace System.Windows.Controls
     public class Border : DependencyObject { }
     public class Button : Control { }
     public class Grid : DependencyObject { }
-    public class ProgressBar : Control { }
+    public class ProgressBar : Primitives.RangeBase { }
     public class ScrollViewer : Control { }
     public class TextBlock : DependencyObject { }
     public class TextBox : Control { }
@@ -88,6 +88,12 @@ namespace System.Windows.Controls.Primitives
 {
     public class ToggleButton : Control { }
     public class StatusBar : Control { }
+
+    // The main window's progress bar value (MainWindow.ProgressValue).
+    public class RangeBase : Control
+    {
+        public double Value { get; set; }
+    }
 }
 
 namespace System.Windows.Markup
