@@ -106,6 +106,16 @@ namespace Britetec.Tests
             return completed;
         }
 
+        /// <summary>
+        /// The device's own log of the commands it ran since the last operation began (each
+        /// begins by emptying the slots).
+        /// </summary>
+        public string[] DeviceLogOfLastOperation()
+        {
+            string[] lines = Encoding.UTF8.GetString(Device.GetLogs()).Split('\n');
+            return lines.Skip(Array.FindLastIndex(lines, l => l.Contains("slots cleared")) + 1).ToArray();
+        }
+
         /// <summary>Block index of the area as the device holds it, without its header.</summary>
         public byte[] Image(DataType type, uint index) =>
             Device.DownloadData(DeviceMode.Master, type, index).Skip(MasterEcuData.HEADER_SIZE).ToArray();
@@ -120,12 +130,15 @@ namespace Britetec.Tests
             return flash;
         }
 
-        /// <summary>What the read panel does with a read's result: the maps to the file, the hash shown.</summary>
-        public string SaveAsThePanel(EcuData data, string file, bool virtualRead)
+        /// <summary>
+        /// What the read panel does with a read's result (OperationPanel.4.2): the identification
+        /// from the worker's log, the maps to the file, the saved file's hash shown.
+        /// </summary>
+        public string SaveAsThePanel(AbstractReadOperationWorker worker, EcuData data, bool virtualRead)
         {
-            using (var fs = new FileStream(file, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
+            using (var fs = new FileStream(worker.FilePath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
             {
-                Operations.IdentificationData = new IdentData(Proxy, new List<string> { "read" }, Protocol, Layout.Name);
+                Operations.IdentificationData = new IdentData(Proxy, worker.OperationLogMsgs, Protocol, Layout.Name);
                 Operations.WriteEcuData(Protocol, fs, Layout, data, virtualRead);
                 return HashComputeHelper.Hash(fs);
             }
@@ -180,10 +193,9 @@ namespace Britetec.Tests
             {
                 byte[] flash = bench.Seed();
                 var read = bench.Panel(new ReadOperationWorker(bench.Proxy, bench.Dispatcher, bench.Protocol, bench.Layout, bench.Operations) { FilePath = files.Path("read.bin") });
-                RunWorkerCompletedEventArgs done = bench.Run(read);
-
-                Assert.Null(done.Error);
-                string hash = bench.SaveAsThePanel((EcuData)done.Result, read.FilePath, false);
+                string hash = null;
+                read.AddOperationCompletedHandler((s, e) => hash = bench.SaveAsThePanel(read, (EcuData)e.Result, false));
+                Assert.Null(bench.Run(read).Error);
                 Assert.Equal(flash.Skip(32768).ToArray(), File.ReadAllBytes(read.FilePath));
                 Assert.Equal(HashComputeHelper.HashAsString(read.FilePath), hash);
                 EcuData backup = bench.Operations.LoadEcuData(files.Backup(bench.Printed), bench.Layout, bench.Protocol.Method.Id);
@@ -191,8 +203,8 @@ namespace Britetec.Tests
                 Assert.True(backup.IsValidRecoveryData(bench.Layout));
 
                 var virtualRead = bench.Panel(new VirtualReadOperationWorker(bench.Proxy, bench.Dispatcher, bench.Protocol, bench.Layout) { FilePath = files.Path("maps.bin") });
-                done = bench.Run(virtualRead);
-                bench.SaveAsThePanel((EcuData)done.Result, virtualRead.FilePath, true);
+                virtualRead.AddOperationCompletedHandler((s, e) => bench.SaveAsThePanel(virtualRead, (EcuData)e.Result, true));
+                Assert.Null(bench.Run(virtualRead).Error);
                 Assert.Equal(File.ReadAllBytes(read.FilePath), File.ReadAllBytes(virtualRead.FilePath));
 
                 bench.Printed.Clear();
@@ -247,7 +259,7 @@ namespace Britetec.Tests
 
                 var noOriginal = bench.Panel(new WriteOperationWorker(bench.Proxy, bench.Dispatcher, bench.Protocol, bench.Layout));
                 Assert.Equal("Exception_writeOriDataEmpty", bench.Run(noOriginal, tunedData).Error.Message);
-                Assert.DoesNotContain("write ", Encoding.UTF8.GetString(bench.Device.GetLogs()).Split('\n').Last());
+                Assert.DoesNotContain(bench.DeviceLogOfLastOperation(), l => l.Contains(" write "));
 
                 var write = bench.Panel(new WriteOperationWorker(bench.Proxy, bench.Dispatcher, bench.Protocol, bench.Layout, originalData, files.Path("original.bin")));
                 Assert.Null(bench.Run(write, tunedData).Error);
@@ -294,7 +306,6 @@ namespace Britetec.Tests
                 Assert.Null(bench.Run(bench.Panel(new WriteServerFileOperationWorker(bench.Proxy, bench.Dispatcher, bench.Protocol, "SIM0000001", "ABCDEF"))).Error);
                 Assert.Null(bench.Run(bench.Panel(new GenericOperationWorker(bench.Proxy, bench.Dispatcher, "checkpsn", bench.Protocol))).Error);
 
-                string log = Encoding.UTF8.GetString(bench.Device.GetLogs());
                 foreach (string operation in new[] { ATOperation.Write_Origin, ATOperation.Write_Server, "checkpsn" })
                     Assert.Contains(operation + ": done", bench.Printed.Select(p => p.Value));
                 Assert.Equal(2, bench.Printed.Count(p => p.Key == ProgressType.RESULT && p.Value == Properties.Resources.EcuSuccessfulWrite));
@@ -390,6 +401,7 @@ namespace Britetec.Tests
                 ATDTCScripts scripts = bench.Server.DownloadDTCScriptsAsync(bench.Protocol).Result;
                 var read = bench.Panel(new Diagnostic.ReadDtcOperationWorker(bench.Proxy, bench.Dispatcher, bench.Protocol, scripts.readDTCScripts));
                 Assert.Null(bench.Run(read).Error);
+                Assert.Contains(bench.DeviceLogOfLastOperation(), l => l.Contains("script 1 (3 bytes"));
 
                 string vin = Encoding.UTF8.GetString(bench.Device.GetInsecureData(0, 0, 0));
                 var scan = new Diagnostic.DTCScan(bench.Server.RegisterDTCScan(bench.Device.GetInsecureData(1, 0, 0),
@@ -399,9 +411,49 @@ namespace Britetec.Tests
 
                 var clear = bench.Panel(new Diagnostic.ClearDtcOperationWorker(bench.Proxy, bench.Dispatcher, bench.Protocol, scripts.clearDTCScripts));
                 Assert.Null(bench.Run(clear).Error);
+                Assert.Contains(bench.DeviceLogOfLastOperation(), l => l.Contains("script 1 (3 bytes"));
                 bench.Server.ClearDTCScan(scan.Id);
                 Assert.Throws<Grpc.Core.RpcException>(() => bench.Server.ClearDTCScan(scan.Id));
-                Assert.Equal(2, Encoding.UTF8.GetString(bench.Device.GetLogs()).Split('\n').Count(l => l.Contains("script 1 (3 bytes")));
+            }
+        }
+    }
+
+    public class DatalogJobTests : DeviceJobs
+    {
+        // Datalog (LogPanel): the setup script runs, the measures the ECU answers are enabled on the
+        // device; a recording keeps the samples the device logs (as LogViewModel keeps them in its
+        // session; its gauges need WPF), and the stopped recording is the file that is uploaded;
+        // the teardown script ends it.
+        [Fact]
+        public void MeasuresAreEnabledSamplesRecordedAndTheFileUploaded()
+        {
+            using (var bench = new Bench())
+            {
+                ATEcuDatalog datalog = bench.Server.GetAvailableDataLogsAsync(bench.Protocol).Result;
+                var setup = bench.Panel(new Operations.Datalog.DatalogSetupWorker(bench.Proxy, bench.Dispatcher, datalog.SetupScript, bench.Protocol, ATEcuList.DATALOG_OPERATION_NAME));
+                Assert.Null(bench.Run(setup).Error);
+                var enabling = bench.Panel(new Operations.Datalog.DatalogMeasureEnablingWorker(bench.Proxy, bench.Dispatcher, datalog.Measures, ATEcuList.DATALOG_OPERATION_NAME));
+                var enabled = (List<ATDatalogMeasure>)bench.Run(enabling).Result;
+                Assert.Equal(new ushort[] { 1, 2 }, enabled.Select(m => m.Did));
+
+                var session = new Hardware.Logs.RecordSession(bench.Device);
+                enabled.ForEach(session.AddMeasure);
+                bench.Device.ResetMemorySlots();
+                session.Start(true);
+                for (int tick = 0; tick < 3; tick++)
+                    Assert.True(bench.Device.PollLogs(session, 50));
+                session.Stop();
+                Hardware.Logs.SamplesDescriptor recording = Hardware.Logs.SamplesDescriptor.FromSamples(session.RecordedSamples());
+                Assert.Equal(new ushort[] { 1, 2, 1, 2, 1, 2 }, recording.Sample.Select(x => x.MeasureId));
+
+                using (MemoryStream file = recording.ToStream())
+                {
+                    var uploaded = (Hardware.Logs.SamplesDescriptor)new System.Xml.Serialization.XmlSerializer(typeof(Hardware.Logs.SamplesDescriptor)).Deserialize(new MemoryStream(file.ToArray()));
+                    Assert.Equal(recording.Sample.Select(x => x.Value), uploaded.Sample.Select(x => x.Value));
+                    bench.Proxy.UploadDatalogs(bench.Protocol, file, datalog.Measures.Count, enabled.Count, 1000, "Third gear pull").Wait();
+                }
+                var teardown = bench.Panel(new Operations.Datalog.DatalogTearDownWorker(bench.Proxy, bench.Dispatcher, datalog.TeardownScript, bench.Protocol, ATEcuList.DATALOG_OPERATION_NAME));
+                Assert.Null(bench.Run(teardown).Error);
             }
         }
     }
