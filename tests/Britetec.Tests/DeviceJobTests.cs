@@ -31,7 +31,7 @@ namespace Britetec.Tests
     /// first protocol with its layout from the server stand-in. The proxy's constructor needs the
     /// running App, so it gets only its device and server clients. Workers run as BackgroundWorker
     /// runs them, their work on this thread (the UI dispatcher's): the work's end closes the
-    /// download box through Dispatcher.Invoke(Action), which Mono lacks off the dispatcher's thread.
+    /// download box on the UI dispatcher, which nothing here pumps.
     /// (Signatures name no WPF type: the runner reads them before the stand-ins are in place.)
     /// </summary>
     internal sealed class Bench : IDisposable
@@ -65,12 +65,10 @@ namespace Britetec.Tests
             Assert.True(Proxy.Connect());
             Protocol = Server.GetEcuListAsync(false, "en", false).Result.Key.GetProtocol(100, 1, 10);
             Layout = Server.GetProtocolLayoutAsync(Protocol).Result;
-            Operations = (AbstractOperations)Activator.CreateInstance(
-                typeof(AbstractOperations).Assembly.GetType("Britetec.Controllers.MasterOperations"), Proxy);
+            Operations = new MasterOperations(Proxy);
         }
 
         public BritetecInterface Device => Proxy.Interface;
-
 
         /// <summary>The handlers the panels give their workers: here, what is printed is kept.</summary>
         public T Panel<T>(T worker) where T : AbstractOperationWorker
@@ -153,13 +151,13 @@ namespace Britetec.Tests
         }
     }
 
-    /// <summary>The device jobs' tests: one simulated device, and the WPF stand-ins in place first.</summary>
-    [Collection("Simulated device")]
+    /// <summary>The device jobs' tests (each in the "Simulated device" collection): the WPF stand-ins in place first.</summary>
     public abstract class DeviceJobs
     {
         static DeviceJobs() => WpfStandIn.Use();
     }
 
+    [Collection("Simulated device")]
     public class IdentifyAndReadTests : DeviceJobs
     {
         // Identification: the panel's worker runs the ECU's operation on the unlocked device; the
@@ -243,6 +241,7 @@ namespace Britetec.Tests
         }
     }
 
+    [Collection("Simulated device")]
     public class WriteTests : DeviceJobs
     {
         // Tuned file: the layout needs the original first; the worker sends it, then the tuned
@@ -353,6 +352,7 @@ namespace Britetec.Tests
         }
     }
 
+    [Collection("Simulated device")]
     public class DevelopmentAndDiagnosticTests : DeviceJobs
     {
         // Development mode (the main window's script download and upload, through the operation
@@ -418,6 +418,7 @@ namespace Britetec.Tests
         }
     }
 
+    [Collection("Simulated device")]
     public class DatalogJobTests : DeviceJobs
     {
         // Datalog (LogPanel): the setup script runs, the measures the ECU answers are enabled on the
@@ -458,6 +459,7 @@ namespace Britetec.Tests
         }
     }
 
+    [Collection("Simulated device")]
     public class DeviceUpdateAndUnlockTests : DeviceJobs
     {
         // Firmware and bootloader updates (the main window's menu, UpgradeFile): the worker puts the
