@@ -194,7 +194,7 @@ namespace Britetec.Tests
                 string hash = null;
                 read.AddOperationCompletedHandler((s, e) => hash = bench.SaveAsThePanel(read, (EcuData)e.Result, false));
                 Assert.Null(bench.Run(read).Error);
-                Assert.Equal(flash.Skip(32768).ToArray(), File.ReadAllBytes(read.FilePath));
+                Assert.Equal(flash.Skip(bench.Layout.DefaultMapsAreas[0].StartAddress).ToArray(), File.ReadAllBytes(read.FilePath));
                 Assert.Equal(HashComputeHelper.HashAsString(read.FilePath), hash);
                 EcuData backup = bench.Operations.LoadEcuData(files.Backup(bench.Printed), bench.Layout, bench.Protocol.Method.Id);
                 Assert.Equal(flash, backup.GetIFlashData(0));
