@@ -332,7 +332,7 @@ namespace Britetec.Hardware
 			try
 			{
 				Call(() => executor.Run(mDevice, worker,
-					percent => ProgressEvent?.Invoke((done + percent * weight / 100) * 100 / total),
+					percent => ProgressEvent?.Invoke((done * 100 + percent * weight) / total),
 					(type, message) => MessageEvent?.Invoke(type, message)));
 			}
 			finally

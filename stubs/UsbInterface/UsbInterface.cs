@@ -252,6 +252,7 @@ namespace Britetec.Usb
             Transfer(data.Length, progress);
             lock (Sync)
             {
+                // A block written from its start is replaced: what it held before is gone.
                 EcuImage.TryGetValue(Key(area, index), out byte[] block);
                 if (block == null || offset == 0 || block.Length < offset + data.Length)
                 {

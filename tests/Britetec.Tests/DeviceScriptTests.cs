@@ -21,12 +21,6 @@ using static Britetec.Hardware.BritetecInterface;
 
 namespace Britetec.Tests
 {
-    /// <summary>The tests that unlock the simulated device run one at a time, after the others.</summary>
-    [CollectionDefinition("Unlocked device", DisableParallelization = true)]
-    public class UnlockedDeviceCollection
-    {
-    }
-
     /// <summary>
     /// Device jobs from behind the unlock (UsbInterface.UnlockForTest): the program's own workers,
     /// as the panels create them, on the simulated device. The proxy gets only its device and
@@ -34,7 +28,7 @@ namespace Britetec.Tests
     /// thread (HandleDoWork), as the workers' tests do. The windows a script's question, challenge
     /// and missing VR open are WPF's, which Mono can't show: the tests stop at what opens them.
     /// </summary>
-    [Collection("Unlocked device")]
+    [Collection("Simulated device")]
     public class DeviceScriptTests
     {
         static DeviceScriptTests() => WpfStandIn.Use();
