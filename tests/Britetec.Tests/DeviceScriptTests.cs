@@ -48,6 +48,10 @@ namespace Britetec.Tests
 
             public Run(uint masterId = 0)
             {
+                // The running App, which the backups' language is read from (MainWindow.UILanguage).
+                if (!((object)Application.Current is App))
+                    Application.Current = (Application)FormatterServices.GetUninitializedObject(typeof(App));
+                ((App)(object)Application.Current).UILanguage = "en";
                 Proxy = (MwProxy)FormatterServices.GetUninitializedObject(typeof(MwProxy));
                 typeof(DependencyObject).GetConstructor(Hidden | BindingFlags.Public, null, Type.EmptyTypes, null).Invoke(Proxy, null);
                 // Mono's dependency properties have no default value: the proxy's flags are set.

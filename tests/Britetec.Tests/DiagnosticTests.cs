@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Britetec.Diagnostic;
 using Britetec.Hardware;
 using Britetec.Models;
-using Grpc.Core;
 using Xunit;
 
 namespace Britetec.Tests
@@ -22,11 +21,11 @@ namespace Britetec.Tests
             return module;
         }
 
-        // Jobs 1 and 2, their server side as DTCPanel runs it: the DTC scripts come from the server, the
-        // scan of the device data is registered, its codes get their translated descriptions, and
-        // clearing removes the registered scan from the server.
+        // Job 1, its server side as DTCPanel runs it: the DTC scripts come from the server, the scan of
+        // the device data is registered and its codes get their translated descriptions (the clear is
+        // DeviceJobTests', which the cleared codes of this device data would otherwise leave empty).
         [Fact]
-        public async Task ScanIsRegisteredTranslatedAndClearedOnTheServer()
+        public async Task ScanIsRegisteredAndTranslatedOnTheServer()
         {
             string folder = Path.Combine(Path.GetTempPath(), "DiagnosticTests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -53,9 +52,6 @@ namespace Britetec.Tests
                 }
                 Assert.Equal(new[] { "P0101", "P0299" }, dtcs.Select(d => d.Code));
                 Assert.Equal("Turbocharger underboost", dtcs[1].Description);
-
-                server.ClearDTCScan(scan.Id);
-                Assert.Throws<RpcException>(() => server.ClearDTCScan(scan.Id));
             }
             finally
             {
