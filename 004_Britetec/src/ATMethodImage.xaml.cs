@@ -9,7 +9,7 @@ using Britetec.Tools;
 
 namespace Britetec
 {
-    public sealed class ATMethodImage : Image
+    public sealed partial class ATMethodImage : Image
     {
         private static readonly NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
         private ATMethod currentMethod;
@@ -20,13 +20,14 @@ namespace Britetec
         /// </summary>
         public ATMethodImage(ATMethod method)
         {
+            InitializeComponent();
             if (method == null)
             {
-                throw new ArgumentNullException(am.st(-495321311));
+                throw new ArgumentNullException(StringResources.GetString(-495321311));
             }
 
             currentMethod = method;
-            StringMethodToLogoConverter converter = new StringMethodToLogoConverter();
+            StringDictionaryEntryToLogoConverter converter = new StringDictionaryEntryToLogoConverter();
 
             try
             {
@@ -36,8 +37,8 @@ namespace Britetec
             {
                 // A failed conversion is logged and replaced by an application resource, which may
                 // itself be missing and leave the source null.
-                logger.Error(ex, am.st(-495321298));
-                logoSource = Application.Current.TryFindResource(am.st(-495321101)) as ImageSource;
+                logger.Error(ex, StringResources.GetString(-495321298));
+                logoSource = Application.Current.TryFindResource(StringResources.GetString(-495321101)) as ImageSource;
             }
 
             Source = logoSource;

@@ -875,115 +875,498 @@ namespace Britetec
         }
         #endregion
 
-        #region --- Operation output, cancel and redo (added) ---
+        #region --- The console (moved in from OperationPanel.3.2 and .4) ---
         /// <summary>
-        /// The paragraph the operation output goes into; each operation's header starts a new one.
+        /// Added (OperationPanel.3.2 names it cts and sets it nowhere): marks a message that offers
+        /// the protocols compatible with the ECU; the rest of the message is the text searched for.
         /// </summary>
-        private Paragraph OutputParagraph {
-            get {
-                if (!(DebugBox.Document.Blocks.LastBlock is Paragraph paragraph)) {
-                    paragraph = new Paragraph();
-                    DebugBox.Document.Blocks.Add(paragraph);
+        private static readonly string CompatibleProtocolsMarker = "COMPATIBLE_PROTOCOLS";
+
+        /// <summary>
+        /// Added (OperationPanel.3.2 names it ctr, .4 cwb; neither sets it): a message holding it is
+        /// written from the line after the console's last line holding it, over what follows.
+        /// </summary>
+        private static readonly string ProgressLineMarker = "PROGRESS_LINE";
+
+        /// <summary>
+        /// The console's export, for the log archives.
+        /// </summary>
+        public string ConsoleContent => GetOutputText();
+
+        /// <summary>
+        /// Writes an operation's header; one that is no sub-header starts a new section.
+        /// </summary>
+        private void PrintHeader(ATOperationHeader header) {
+            ATTools.InvokeOnDispatcher(Dispatcher, () => {
+                if (!header.IsSubHeader) {
+                    AppendSeparatorParagraph();
                 }
-                return paragraph;
+                new HeaderWriter { Header = header, Panel = this }.WriteHeader();
+            });
+        }
+
+        /// <summary>
+        /// Writes a message of an operation: one holding CompatibleProtocolsMarker as the compatible
+        /// protocols button, any other as text of its type.
+        /// </summary>
+        private void PrintMessage(BritetecInterface.ProgressType type, string message, string logMessage, bool newLine) {
+            var writer = new MessageWriter { Panel = this, Message = message, Progress = type, LogMessage = logMessage, AddLineBreak = newLine };
+            if (message != null && message.Contains(CompatibleProtocolsMarker)) {
+                ATTools.InvokeOnDispatcher(Dispatcher, writer.AppendCompatibleButton);
+            } else {
+                ATTools.InvokeOnDispatcher(Dispatcher, writer.AppendProgressMessage);
             }
         }
 
         /// <summary>
-        /// The text of the operation output, for the log archives.
-        /// </summary>
-        public string ConsoleContent => new TextRange(DebugBox.Document.ContentStart, DebugBox.Document.ContentEnd).Text;
-
-        /// <summary>
-        /// Prints an operation's header as a new section. A sub-header naming a file only records
-        /// the file; another sub-header prints its message.
-        /// </summary>
-        private void PrintHeader(ATOperationHeader header) {
-            ATTools.InvokeOnDispatcher(Dispatcher, () => {
-                if (header.IsSubHeader && !string.IsNullOrEmpty(header.FileName)) {
-                    headerFileName = header.FileName;
-                    return;
-                }
-                if (!header.IsSubHeader) {
-                    DebugBox.Document.Blocks.Add(new Paragraph { Margin = new Thickness(0, 0, 0, 30) });
-                }
-                string text = header.IsSubHeader ? header.Message : string.Join(Environment.NewLine, header.VehicleData,
-                    string.Join(" ", header.EcuData, header.McuData, header.InternationalizedOperation), DateTime.Now);
-                OutputParagraph.Inlines.Add(new Run(text + Environment.NewLine) { FontWeight = header.IsSubHeader ? FontWeights.Normal : FontWeights.ExtraBold });
-                foreach (string line in text.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)) {
-                    LOG.Info(line);
-                }
-                DebugBox.ScrollToEnd();
-            });
-        }
-
-        /// <summary>
-        /// Prints a message of an operation, coloured by its type; the log message goes to the log.
-        /// A VIN or software id in the message is kept for the panel.
-        /// </summary>
-        private void PrintMessage(BritetecInterface.ProgressType type, string message, string logMessage, bool newLine) {
-            ATTools.InvokeOnDispatcher(Dispatcher, () => {
-                var run = new Run(newLine ? message + Environment.NewLine : message);
-                LogLevel level = LogLevel.Info;
-                switch (type) {
-                    case BritetecInterface.ProgressType.ERROR:
-                    case BritetecInterface.ProgressType.FAIL:
-                    case BritetecInterface.ProgressType.FAILED:
-                    case BritetecInterface.ProgressType.OPERATION_ERROR:
-                        level = LogLevel.Error;
-                        run.Foreground = Brushes.Red;
-                        run.FontWeight = FontWeights.Bold;
-                        break;
-                    case BritetecInterface.ProgressType.WARNING:
-                        level = LogLevel.Warn;
-                        run.Foreground = Brushes.Orange;
-                        run.FontWeight = FontWeights.Bold;
-                        break;
-                    case BritetecInterface.ProgressType.SUCCESS:
-                    case BritetecInterface.ProgressType.COMPLETED:
-                    case BritetecInterface.ProgressType.RESULT:
-                    case BritetecInterface.ProgressType.OPERATION_SUCCESS:
-                        run.Foreground = Brushes.Green;
-                        run.FontWeight = FontWeights.Bold;
-                        break;
-                }
-                OutputParagraph.Inlines.Add(run);
-                if (VINHelper.IsValid(message)) {
-                    VIN = VINHelper.ExtractSegment(message);
-                }
-                if (SwIdHelper.MatchesPattern(message)) {
-                    int position = SwIdHelper.GetQueuePosition(message);
-                    string swId = SwIdHelper.GetCore(message);
-                    if (position >= 0 && !string.IsNullOrEmpty(swId)) {
-                        orderedMessages[position] = swId;
-                        SW_ID = string.Join(sepComma[0].ToString(), orderedMessages.Values);
-                    }
-                }
-                if (!string.IsNullOrEmpty(logMessage)) {
-                    LOG.Log(level, logMessage);
-                }
-                DebugBox.ScrollToEnd();
-            });
-        }
-
-        /// <summary>
-        /// Prints a link: a file opens in the explorer with the file selected, any other address in
-        /// its program. Text that is no address shows as a disabled link.
+        /// Writes a link: a file opens in the explorer with the file selected, any other address in
+        /// its program.
         /// </summary>
         private void PrintUri(string uri, string message, bool isFile) {
-            ATTools.InvokeOnDispatcher(Dispatcher, () => {
-                var link = new Hyperlink(new Run(message)) { IsEnabled = Uri.TryCreate(uri, UriKind.RelativeOrAbsolute, out Uri target) };
-                if (link.IsEnabled) {
-                    link.NavigateUri = target;
-                    link.RequestNavigate += (s, e) => Process.Start(isFile ? "explorer.exe" : uri, isFile ? "/select, \"" + uri + "\"" : null);
-                }
-                OutputParagraph.Inlines.Add(link);
-                OutputParagraph.Inlines.Add(new Run(Environment.NewLine));
-                LOG.Info(uri);
-                DebugBox.ScrollToEnd();
-            });
+            ATTools.InvokeOnDispatcher(Dispatcher, new LinkWriter { Panel = this, Url = uri, Label = message, UseInternalNavigation = isFile }.AppendLink);
         }
 
+        private string GetOutputText() {
+            StringBuilder stringBuilder = new StringBuilder();
+
+            foreach (var block in DebugBox.Document.Blocks) {
+                if (block is Paragraph p) {
+                    foreach (var inline in p.Inlines) {
+                        if (inline is LineBreak) {
+                            stringBuilder.Append(Environment.NewLine);
+                        } else if (inline is Run run) {
+                            var t = new StringBuilder(run.Text);
+                            t = t.Replace("\r", Environment.NewLine);
+                            stringBuilder.Append(t.ToString());
+                        } else if (inline is Hyperlink link) {
+                            // A link is exported as its URL, not its label.
+                            stringBuilder.Append(link.NavigateUri.OriginalString);
+                        } else if (inline is InlineUIContainer container) {
+                            if (container.Child is WrapPanel imgTxt) {
+                                foreach (var c in imgTxt.Children) {
+                                    // Handle images
+                                    if (c is ATMethodImage img) {
+                                        //Adding separate line for image
+                                        stringBuilder.Append(Environment.NewLine + Environment.NewLine);
+                                        stringBuilder.Append("INFO\t");
+                                        stringBuilder.Append(Environment.NewLine + Environment.NewLine);
+                                        // The operation's method (its format, OperationListLoggingText,
+                                        // is missing from the resources).
+                                        stringBuilder.Append(img.Method.FullName);
+                                    }
+                                    // Handle Text
+                                    if (c is TextBlock txt) {
+                                        // The TextBlock's first inline must be a Run, as
+                                        // HeaderWriter builds it. Any other first inline makes
+                                        // this cast throw.
+                                        Run r = (Run)txt.Inlines.First();
+                                        stringBuilder.Append((r).Text ?? String.Empty);
+                                    }
+                                }
+                            }
+                        } else if (LOG.IsDebugEnabled) {
+                            LOG.Debug($"Inline ingnored: {inline.GetType()}");
+                        }
+                    }
+                }
+            }
+
+            // Every line end in the export ends up as a lone "\r". A LineBreak adds "\r\n", which
+            // collapses here to "\r". A Run "a\rb" becomes "a\r\nb" in the loop and "a\rb" again
+            // here.
+            stringBuilder = stringBuilder.Replace("\r\n", "\r");
+            return stringBuilder.ToString();
+        }
+
+        private void AppendSeparatorParagraph() {
+            // When the document holds only one block and it is empty or just "\r", that block is
+            // dropped so the first section doesn't start under a blank paragraph. With two or more
+            // blocks nothing is removed.
+            if (DebugBox.Document.Blocks.LastBlock != null) {
+                var txt = new TextRange(DebugBox.Document.Blocks.LastBlock.ElementStart, DebugBox.Document.Blocks.LastBlock.ElementEnd);
+                if (txt.Text.Length == 0 || txt.Text.Equals("\r")) {
+                    if (DebugBox.Document.Blocks.Count == 1) {
+                        DebugBox.Document.Blocks.Remove(DebugBox.Document.Blocks.LastBlock);
+                    }
+                }
+            }
+
+            // The new paragraph becomes LastBlock, which the header, link and message writers
+            // append to. Its bottom border, with 30 of padding above it and 30 of margin below,
+            // marks the end of the section.
+            var p = new Paragraph();
+            p.BorderBrush = (Brush)TryFindResource("MaterialDesign.Brush.ATBlack");
+            // Adding mergins if need for VISUAL purpose
+            var margin = p.Margin;
+            margin.Bottom = 30;
+            p.Margin = margin;
+            var thickness = p.BorderThickness;
+            thickness.Bottom = 1;
+            p.BorderThickness = thickness;
+            // Being sure to enough space between lower line of content
+            var padding = p.Padding;
+            padding.Bottom = 30;
+
+            p.Padding = padding;
+            //Attaching a new empty paragraph
+            DebugBox.Document.Blocks.Add(p);
+        }
+
+        private void AppendProgressText(string text, bool newLine, BritetecInterface.ProgressType type, string logMessage) {
+            // Setting range.Text replaces everything from the returned pointer to the end of
+            // the document, so text after that pointer is overwritten, not appended to. With
+            // an empty text and no line break the existing text stays and only the styling
+            // below is applied to it.
+            TextRange range = new TextRange(getCursorPosition(ProgressLineMarker, text), DebugBox.Document.ContentEnd);
+            if (!string.IsNullOrEmpty(text)) {
+                range.Text = text;
+            }
+            if (newLine) {
+                range.Text += "\r";
+            }
+
+            // VIN and software id detection runs on every message whatever its type, so an
+            // identifier printed as trace or error is picked up too.
+            if (VINHelper.IsValid(text)) {
+                VIN = VINHelper.ExtractSegment(text);
+            }
+
+            if (SwIdHelper.MatchesPattern(text)) {
+                int index = SwIdHelper.GetQueuePosition(text);
+                string swId = SwIdHelper.GetCore(text);
+                if (index >= 0 && !string.IsNullOrEmpty(swId)) {
+                    // A repeated index overwrites the ID stored for it, so each index keeps
+                    // one entry. SW_ID is rebuilt from all stored values on every match.
+                    orderedMessages[index] = swId;
+                    SW_ID = string.Join(sepComma[0].ToString(), orderedMessages.Values);
+                }
+            }
+
+            LogLevel level = LogLevel.Info;
+            Brush brush = null;
+            // Info, Highlight (MESSAGE) and Success keep LogLevel.Info. A value not listed leaves
+            // the range's style unchanged and still logs at Info. Missing theme resources fall back
+            // to fixed brushes.
+            switch (type) {
+                case BritetecInterface.ProgressType.LOG:
+                    level = LogLevel.Debug;
+                    brush = TryFindResource(StringResources.GetString(-495377325)) as Brush ?? Brushes.Black;
+                    range.ApplyPropertyValue(TextElement.ForegroundProperty, brush);
+                    range.ApplyPropertyValue(TextElement.FontWeightProperty, FontWeights.Normal);
+                    range.ApplyPropertyValue(TextElement.FontStyleProperty, FontStyles.Italic);
+                    break;
+                case BritetecInterface.ProgressType.INFO:
+                    brush = TryFindResource(StringResources.GetString(-495377325)) as Brush ?? Brushes.Black;
+                    range.ApplyPropertyValue(TextElement.ForegroundProperty, brush);
+                    range.ApplyPropertyValue(TextElement.FontWeightProperty, FontWeights.Normal);
+                    range.ApplyPropertyValue(TextElement.FontStyleProperty, FontStyles.Normal);
+                    break;
+                case BritetecInterface.ProgressType.MESSAGE:
+                    brush = TryFindResource(StringResources.GetString(-495376908)) as Brush ?? Brushes.Blue;
+                    range.ApplyPropertyValue(TextElement.ForegroundProperty, brush);
+                    range.ApplyPropertyValue(TextElement.FontWeightProperty, FontWeights.Bold);
+                    range.ApplyPropertyValue(TextElement.FontStyleProperty, FontStyles.Normal);
+                    break;
+                case BritetecInterface.ProgressType.ERROR:
+                case BritetecInterface.ProgressType.FAIL:
+                case BritetecInterface.ProgressType.FAILED:
+                case BritetecInterface.ProgressType.OPERATION_ERROR:
+                    level = LogLevel.Error;
+                    brush = TryFindResource(StringResources.GetString(-495376935)) as Brush ?? Brushes.Red;
+                    range.ApplyPropertyValue(TextElement.ForegroundProperty, brush);
+                    range.ApplyPropertyValue(TextElement.FontWeightProperty, FontWeights.Bold);
+                    range.ApplyPropertyValue(TextElement.FontStyleProperty, FontStyles.Normal);
+                    break;
+                case BritetecInterface.ProgressType.WARNING:
+                    level = LogLevel.Warn;
+                    brush = TryFindResource(StringResources.GetString(-495376966)) as Brush ?? Brushes.Orange;
+                    range.ApplyPropertyValue(TextElement.ForegroundProperty, brush);
+                    range.ApplyPropertyValue(TextElement.FontWeightProperty, FontWeights.Bold);
+                    range.ApplyPropertyValue(TextElement.FontStyleProperty, FontStyles.Italic);
+                    break;
+                case BritetecInterface.ProgressType.SUCCESS:
+                case BritetecInterface.ProgressType.COMPLETED:
+                case BritetecInterface.ProgressType.RESULT:
+                case BritetecInterface.ProgressType.OPERATION_SUCCESS:
+                    brush = TryFindResource(StringResources.GetString(-495376999)) as Brush ?? Brushes.Green;
+                    range.ApplyPropertyValue(TextElement.ForegroundProperty, brush);
+                    range.ApplyPropertyValue(TextElement.FontWeightProperty, FontWeights.Bold);
+                    range.ApplyPropertyValue(TextElement.FontStyleProperty, FontStyles.Normal);
+                    break;
+            }
+
+            // Only logMessage reaches the file log, while text is what is shown. An empty
+            // logMessage logs nothing.
+            if (!string.IsNullOrEmpty(logMessage)) {
+                LOG.Log(level, logMessage);
+            }
+            DebugBox.ScrollToEnd();
+        }
+
+        /// <summary>
+        /// The compatible protocols button's click: the quick search for the text; with no result,
+        /// NotSupportedGenericMessage.
+        /// </summary>
+        private void ShowSearchResults(string text, DynamicColorButton button) {
+            TextBox searchBox = _mainWindow.QuickSearchBar.SearchBox;
+            View.Panel.QuickSearchResults results = _mainWindow.QuickSearchResults;
+            // The box stays hidden while the search runs. Both exits below show it again.
+            searchBox.Opacity = 0;
+            results.Search(text);
+
+            Dictionary<string, string> properties = new Dictionary<string, string> {
+                { StringResources.GetString(-495376776), results.ResultCount.ToString() }
+            };
+            // The result count is reported before the zero check, so empty results are
+            // recorded too.
+            string telemetry = JSONTelemetryMsg.GetPlainJSON(StringResources.GetString(-495377065), StringResources.GetString(-495376820), properties);
+            MiddleWareProxy.SendTelemetry(button.ATProtocolProperty, string.Empty, telemetry, null, true);
+
+            if (results.ResultCount == 0) {
+                searchBox.Opacity = 1;
+                results.ClearResults();
+                ATMessageBox.Show(Dispatcher,
+                    string.Format(Properties.Resources.NotSupportedGenericMessage, button.ATProtocolProperty.Ecu.IsTCU ? StringResources.GetString(-495348748) : StringResources.GetString(-495348754)),
+                    MessageBoxButton.OK);
+                return;
+            }
+
+            // The text in the quick search box starts its search, and the main window shows the
+            // results.
+            searchBox.Text = text;
+            searchBox.Opacity = 1;
+        }
+
+        /// <summary>
+        /// The links' handlers, each created once and shared by every link.
+        /// </summary>
+        [Serializable]
+        private sealed class LinkHandlers {
+            public static readonly LinkHandlers Shared = new LinkHandlers();
+
+            public static System.Windows.Navigation.RequestNavigateEventHandler OpenLinkHandler;
+
+            public static System.Windows.Navigation.RequestNavigateEventHandler OpenShellHandler;
+
+            internal void OpenLinkInApp(object s, System.Windows.Navigation.RequestNavigateEventArgs args) {
+                // With /select, Explorer opens with the item selected. Quotes are stripped so the
+                // path stays one quoted argument.
+                Process.Start("explorer.exe", @"/select, " + "\"" + args.Uri.ToString().Replace("\"", string.Empty) + "\"");
+            }
+
+            internal void OpenLinkInShell(object s, System.Windows.Navigation.RequestNavigateEventArgs args) {
+                // On .NET Framework, Process.Start with a single string goes through the shell, so
+                // the URL opens in its default handler.
+                Process.Start(args.Uri.ToString());
+            }
+        }
+
+        private sealed class HeaderWriter {
+            public ATOperationHeader Header;
+
+            public OperationPanel Panel;
+
+            internal void WriteHeader() {
+                // Expects the last block to be a Paragraph, as AppendSeparatorParagraph leaves it.
+                Paragraph paragraph = Panel.DebugBox.Document.Blocks.LastBlock as Paragraph;
+                if (Header.IsSubHeader) {
+                    // A sub-header with a file name only records the name and adds a line break.
+                    // Its message is neither shown nor logged.
+                    if (!string.IsNullOrEmpty(Header.FileName)) {
+                        Panel.headerFileName = Header.FileName;
+                        paragraph.Inlines.Add(new LineBreak());
+                    } else {
+                        Run message = new Run(Header.Message);
+                        message.FontWeight = FontWeights.Normal;
+                        message.Foreground = Panel.TryFindResource(StringResources.GetString(-495377325)) as Brush ?? Brushes.Black;
+                        paragraph.Inlines.Add(new LineBreak());
+                        paragraph.Inlines.Add(message);
+                        paragraph.Inlines.Add(new LineBreak());
+                        paragraph.Inlines.Add(new LineBreak());
+                        // The message is logged one line at a time, split on "\r", with blank
+                        // lines skipped.
+                        foreach (string line in Header.Message.Split('\r')) {
+                            if (!string.IsNullOrWhiteSpace(line)) {
+                                LOG.Log(LogLevel.Info, line);
+                            }
+                        }
+                    }
+                } else {
+                    WrapPanel wrap = null;
+                    ATMethodImage image = new ATMethodImage(Panel.CurrentProtocol.Method);
+                    if (image != null) {
+                        image.Height = image.Width = 20;
+                        image.Stretch = Stretch.Uniform;
+                        image.Focusable = false;
+                        Thickness imageMargin = image.Margin;
+                        imageMargin.Right = 5;
+                        image.Margin = imageMargin;
+                        wrap = new WrapPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+                        wrap.Children.Add(image);
+                        paragraph.Inlines.Add(wrap);
+                    }
+
+                    Run run = new Run(Header.VehicleData);
+                    run.FontWeight = FontWeights.ExtraBold;
+                    run.Foreground = Panel.TryFindResource(StringResources.GetString(-495377325)) as Brush ?? Brushes.Black;
+                    wrap.Children.Add(new TextBlock(run) { VerticalAlignment = VerticalAlignment.Center });
+
+                    var icon = Header.MethodIcon;
+                    if (icon != null) {
+                        icon.Height = 20;
+                        icon.Width = 20;
+                        Thickness iconMargin = icon.Margin;
+                        iconMargin.Right = 5;
+                        icon.Margin = iconMargin;
+                        icon.VerticalAlignment = VerticalAlignment.Bottom;
+                        icon.Foreground = Panel.TryFindResource(StringResources.GetString(-495349626)) as Brush ?? Brushes.Black;
+                    }
+                    paragraph.Inlines.Add(new LineBreak());
+
+                    // The ECU line's run goes into its TextBlock only: an inline has one parent.
+                    wrap = new WrapPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+                    wrap.Children.Add(icon);
+                    run = new Run(string.Concat(Header.EcuData,
+                        !string.IsNullOrEmpty(Header.McuData) ? string.Concat(StringResources.GetString(-495377357), Header.McuData) : string.Empty,
+                        StringResources.GetString(-495377346),
+                        Header.InternationalizedOperation));
+                    run.FontWeight = FontWeights.ExtraBold;
+                    run.Foreground = Panel.TryFindResource(StringResources.GetString(-495377325)) as Brush ?? Brushes.Black;
+                    wrap.Children.Add(new TextBlock(run) { VerticalAlignment = VerticalAlignment.Center });
+                    paragraph.Inlines.Add(wrap);
+                    paragraph.Inlines.Add(new LineBreak());
+                    paragraph.Inlines.Add(new LineBreak());
+
+                    // Two empty lines in the log separate this operation from the previous one.
+                    LOG.Log(LogLevel.Info, string.Concat(Environment.NewLine, Environment.NewLine));
+                    // The log summary uses Operation and the method name, while the on-screen line
+                    // uses InternationalizedOperation.
+                    string summary = string.Concat(new string[]
+                    {
+                        Header.VehicleData,
+                        StringResources.GetString(-495377346),
+                        Header.EcuData,
+                        !string.IsNullOrEmpty(Header.McuData) ? string.Concat(StringResources.GetString(-495377357), Header.McuData) : string.Empty,
+                        StringResources.GetString(-495377346),
+                        Header.Operation,
+                        StringResources.GetString(-495377346),
+                        Panel.CurrentProtocol.Method.Name
+                    });
+                    LOG.Log(LogLevel.Info, summary);
+                    // The underline is as long as the summary, so a 30-character summary gets 30
+                    // '=' characters.
+                    LOG.Log(LogLevel.Info, new string('=', summary.Length));
+
+                    run = new Run(DateTime.Now.ToString());
+                    run.Foreground = Panel.TryFindResource(StringResources.GetString(-495349626)) as Brush ?? Brushes.Black;
+                    paragraph.Inlines.Add(run);
+                    paragraph.Inlines.Add(new LineBreak());
+                    LOG.Log(LogLevel.Info, DateTime.Now.ToString());
+                }
+                Panel.DebugBox.ScrollToEnd();
+            }
+        }
+
+        private sealed class LinkWriter {
+            public OperationPanel Panel;
+
+            public string Url;
+
+            public string Label;
+
+            public bool UseInternalNavigation;
+
+            internal void AppendLink() {
+                Paragraph paragraph = Panel.DebugBox.Document.Blocks.LastBlock as Paragraph;
+                if (paragraph == null) {
+                    LOG.Warn(StringResources.GetString(-495377404));
+                    return;
+                }
+
+                // An invalid URL still produces a hyperlink showing the label, but it is disabled
+                // and has no handler. The failure is logged and sent as telemetry.
+                bool isValid = Uri.TryCreate(Url, UriKind.RelativeOrAbsolute, out Uri uri);
+                Hyperlink link = new Hyperlink();
+                link.IsEnabled = isValid;
+                link.Inlines.Add(Label);
+                if (isValid) {
+                    link.NavigateUri = uri;
+                    if (UseInternalNavigation) {
+                        // Each handler is created once and cached in a static field, so every link
+                        // shares the same delegate instance.
+                        link.RequestNavigate += LinkHandlers.OpenLinkHandler ?? (LinkHandlers.OpenLinkHandler = new System.Windows.Navigation.RequestNavigateEventHandler(LinkHandlers.Shared.OpenLinkInApp));
+                    } else {
+                        link.RequestNavigate += LinkHandlers.OpenShellHandler ?? (LinkHandlers.OpenShellHandler = new System.Windows.Navigation.RequestNavigateEventHandler(LinkHandlers.Shared.OpenLinkInShell));
+                    }
+                } else {
+                    LOG.Warn(StringResources.GetString(-495377200), Url);
+                    Panel.MiddleWareProxy.SendTelemetry(string.Format(StringResources.GetString(-495377200), Url), null, true);
+                }
+                paragraph.Inlines.Add(link);
+                // The "\r" run ends the line after the link, and the export keeps it as a line
+                // end.
+                paragraph.Inlines.Add("\r");
+                Panel.DebugBox.ScrollToEnd();
+                LOG.Log(LogLevel.Info, Url);
+            }
+        }
+
+        private sealed class MessageWriter {
+            public string Message;
+
+            public OperationPanel Panel;
+
+            public bool AddLineBreak;
+
+            public BritetecInterface.ProgressType Progress;
+
+            public string LogMessage;
+
+            internal void AppendCompatibleButton() {
+                ResultButtonHandler handler = new ResultButtonHandler();
+                handler.Owner = this;
+                // The marker is removed first, so a message holding only the marker counts as
+                // empty. In that case no button is added and only telemetry is sent.
+                Message = Message.Replace(CompatibleProtocolsMarker, string.Empty);
+                Paragraph paragraph = Panel.DebugBox.Document.Blocks.LastBlock as Paragraph;
+                if (paragraph == null) {
+                    LOG.Warn(StringResources.GetString(-495377226));
+                    return;
+                }
+
+                handler.Text = Message;
+                if (string.IsNullOrEmpty(handler.Text.Trim())) {
+                    string telemetry = JSONTelemetryMsg.GetPlainJSON(StringResources.GetString(-495377065), StringResources.GetString(-495377119));
+                    Panel.MiddleWareProxy.SendTelemetry(Panel.CurrentProtocol, string.Empty, telemetry, null, true);
+                } else {
+                    handler.Button = new DynamicColorButton(Properties.Resources.CompatibleProtocolsBtn, Panel.CurrentProtocol);
+                    handler.Button.AddHandler(new RoutedEventHandler(handler.OnResultButtonClick));
+                    paragraph.Inlines.Add(handler.Button);
+                    paragraph.Inlines.Add("\r");
+                    Panel.MiddleWareProxy.SendTelemetry(handler.Button.ATProtocolProperty, string.Empty, string.Format(StringResources.GetString(-495377147), handler.Text), null, true);
+                }
+                Panel.DebugBox.ScrollToEnd();
+            }
+
+            internal void AppendProgressMessage() {
+                Panel.AppendProgressText(Message, AddLineBreak, Progress, LogMessage);
+            }
+        }
+
+        private sealed class ResultButtonHandler {
+            public string Text;
+
+            public DynamicColorButton Button;
+
+            public MessageWriter Owner;
+
+            internal void OnResultButtonClick(object sender, RoutedEventArgs e) {
+                Owner.Panel.ShowSearchResults(Text, Button);
+            }
+        }
+        #endregion
+
+        #region --- Cancel and redo (added) ---
         /// <summary>
         /// Shows the progress bar busy before a worker starts.
         /// </summary>

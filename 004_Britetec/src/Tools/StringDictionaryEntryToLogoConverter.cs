@@ -11,6 +11,7 @@ namespace Britetec.Tools
     /// Added: EcuSelection shows a vehicle type's logo from its name (ATVehicleType.TypeAsString,
     /// e.g. "CAR"). Like VehicleTypeEnumDictionaryEntryToLogoConverter, the logo is the application
     /// resource of that name; an unknown or missing name gives the "unitNoManufacturerLogo" resource.
+    /// ATMethodImage shows a method's picto (ATMethod.Picto) through it.
     /// </summary>
     public sealed class StringDictionaryEntryToLogoConverter : IValueConverter
     {

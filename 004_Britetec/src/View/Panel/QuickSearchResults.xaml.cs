@@ -133,5 +133,8 @@ namespace Britetec.View.Panel
                 e.Handled = true;
             }
         }
+
+        /// <summary>The number of protocols found for the latest text (the compatible protocols button asks it).</summary>
+        public int ResultCount => Results.Count;
     }
 }
