@@ -22,13 +22,13 @@ namespace System.Windows.Controls
 {
     // The controls the workers' dialogs (ATMessageBoxDownloadWindow, NoVRAvailableDialog,
     // UserChallengeDialog) hold in their fields.
-    public class Control : DependencyObject { }
+    public partial class Control : FrameworkElement { }
     public class Border : DependencyObject { }
     public class Button : Control { }
     public class Grid : DependencyObject { }
     public class ProgressBar : Control { }
     public class ScrollViewer : Control { }
-    public class TextBlock : DependencyObject { }
+    public partial class TextBlock : FrameworkElement { }
     public class TextBox : Control { }
     public class StackPanel : DependencyObject { }
 }
@@ -45,6 +45,400 @@ namespace Britetec.Tests
 
         internal static void Use()
         {
+        }
+    }
+}
+
+
+// Issue 26, the operation console: the elements, flow document and text ranges that OperationPanel
+// writes its console with, so that its writers and its export run under Mono. The document holds
+// blocks of inlines; a text range runs from a position in the last paragraph (or the document's end)
+// to the end, and setting its text replaces what follows that position. Application loads a
+// component by creating its named elements (the fields its XAML fills), without their attributes.
+namespace System.Windows
+{
+    using System.Reflection;
+    using System.Windows.Media;
+
+    public enum VerticalAlignment { Top, Center, Bottom, Stretch }
+
+    public struct Thickness
+    {
+        public double Right { get; set; }
+        public double Bottom { get; set; }
+    }
+
+    public struct FontWeight
+    {
+        internal int Weight;
+    }
+
+    public static class FontWeights
+    {
+        public static FontWeight Normal => new FontWeight { Weight = 400 };
+        public static FontWeight Bold => new FontWeight { Weight = 700 };
+        public static FontWeight ExtraBold => new FontWeight { Weight = 800 };
+    }
+
+    public struct FontStyle
+    {
+        internal bool Italic;
+    }
+
+    public static class FontStyles
+    {
+        public static FontStyle Normal => new FontStyle();
+        public static FontStyle Italic => new FontStyle { Italic = true };
+    }
+
+    public class FrameworkPropertyMetadata : PropertyMetadata
+    {
+        public FrameworkPropertyMetadata(object defaultValue) : base(defaultValue) { }
+    }
+
+    public class RoutedEventArgs : EventArgs { }
+    public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
+
+    public class ContentElement : DependencyObject
+    {
+        public bool IsEnabled { get; set; } = true;
+    }
+
+    public class FrameworkContentElement : ContentElement { }
+
+    public class UIElement : Visual
+    {
+        public bool Focusable { get; set; }
+    }
+
+    public class FrameworkElement : UIElement
+    {
+        protected static readonly DependencyProperty DefaultStyleKeyProperty = DependencyProperty.Register("DefaultStyleKey", typeof(object), typeof(FrameworkElement));
+
+        public double Height { get; set; }
+        public double Width { get; set; }
+        public Thickness Margin { get; set; }
+        public VerticalAlignment VerticalAlignment { get; set; }
+        public event RoutedEventHandler Loaded;
+
+        // An element holds no resources of its own here: the application's are looked up.
+        public object TryFindResource(object resourceKey) => Application.Current?.TryFindResource(resourceKey);
+    }
+
+    public class Application : System.Windows.Threading.DispatcherObject
+    {
+        // No application runs in the tests.
+        public static Application Current { get; private set; }
+
+        public object TryFindResource(object resourceKey) => null;
+
+        public static void LoadComponent(object component, Uri resourceLocator)
+        {
+            foreach (FieldInfo field in component.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            {
+                if (field.FieldType.Assembly == typeof(Application).Assembly && typeof(DependencyObject).IsAssignableFrom(field.FieldType)
+                    && field.GetValue(component) == null && field.FieldType.GetConstructor(Type.EmptyTypes) != null)
+                {
+                    field.SetValue(component, Activator.CreateInstance(field.FieldType));
+                }
+            }
+        }
+    }
+}
+
+namespace System.Windows.Media
+{
+    public abstract class Visual : DependencyObject { }
+    public class MediaPlayer { }
+    public enum Stretch { None, Fill, Uniform, UniformToFill }
+    public abstract class Brush { }
+    public sealed class SolidColorBrush : Brush { }
+
+    public static class Brushes
+    {
+        public static SolidColorBrush Black { get; } = new SolidColorBrush();
+        public static SolidColorBrush Blue { get; } = new SolidColorBrush();
+        public static SolidColorBrush Green { get; } = new SolidColorBrush();
+        public static SolidColorBrush Orange { get; } = new SolidColorBrush();
+        public static SolidColorBrush Red { get; } = new SolidColorBrush();
+    }
+}
+
+namespace System.Windows.Navigation
+{
+    public class RequestNavigateEventArgs : RoutedEventArgs { }
+    public delegate void RequestNavigateEventHandler(object sender, RequestNavigateEventArgs e);
+}
+
+namespace System.Windows.Controls
+{
+    using System.Collections;
+    using System.Collections.Generic;
+    using System.Windows.Documents;
+    using System.Windows.Media;
+
+    public enum Orientation { Horizontal, Vertical }
+
+    public partial class Control
+    {
+        public Brush Foreground { get; set; }
+    }
+
+    public class ContentControl : Control { }
+    public class UserControl : ContentControl { }
+
+    public class Image : FrameworkElement
+    {
+        public ImageSource Source { get; set; }
+        public Stretch Stretch { get; set; }
+    }
+
+    public partial class TextBlock
+    {
+        public TextBlock() { }
+        public TextBlock(Inline inline) => Inlines.Add(inline);
+        public InlineCollection Inlines { get; } = new InlineCollection();
+        public string Text { get; set; }
+    }
+
+    public class UIElementCollection : IEnumerable
+    {
+        private readonly List<UIElement> elements = new List<UIElement>();
+
+        public int Add(UIElement element)
+        {
+            elements.Add(element);
+            return elements.Count - 1;
+        }
+
+        public IEnumerator GetEnumerator() => elements.GetEnumerator();
+    }
+
+    public class Panel : FrameworkElement
+    {
+        public UIElementCollection Children { get; } = new UIElementCollection();
+    }
+
+    public class WrapPanel : Panel
+    {
+        public Orientation Orientation { get; set; }
+    }
+
+    public class RichTextBox : Primitives.TextBoxBase
+    {
+        // As in WPF, a new box holds a document of one empty paragraph.
+        public FlowDocument Document { get; } = new FlowDocument(new Paragraph());
+    }
+}
+
+namespace System.Windows.Controls.Primitives
+{
+    public class TextBoxBase : Control
+    {
+        // Nothing is drawn here: scrolling leaves the document as it is.
+        public void ScrollToEnd() { }
+    }
+}
+
+namespace System.Windows.Documents
+{
+    using System.Collections;
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Windows.Media;
+
+    public enum LogicalDirection { Backward, Forward }
+
+    public abstract class TextElement : FrameworkContentElement
+    {
+        public static readonly DependencyProperty ForegroundProperty = DependencyProperty.Register("Foreground", typeof(Brush), typeof(TextElement));
+        public static readonly DependencyProperty FontWeightProperty = DependencyProperty.Register("FontWeight", typeof(FontWeight), typeof(TextElement));
+        public static readonly DependencyProperty FontStyleProperty = DependencyProperty.Register("FontStyle", typeof(FontStyle), typeof(TextElement));
+
+        public Brush Foreground { get; set; }
+        public FontWeight FontWeight { get; set; }
+        public FontStyle FontStyle { get; set; }
+
+        // The element's text (a line break gives "\r\n").
+        internal abstract string PlainText { get; }
+
+        public TextPointer ElementStart => new TextPointer((Paragraph)this, 0);
+        public TextPointer ElementEnd => new TextPointer((Paragraph)this, PlainText.Length);
+    }
+
+    public abstract class Inline : TextElement { }
+
+    public class Run : Inline
+    {
+        public Run(string text) => Text = text;
+        public string Text { get; set; }
+        internal override string PlainText => Text ?? string.Empty;
+    }
+
+    public class LineBreak : Inline
+    {
+        internal override string PlainText => "\r\n";
+    }
+
+    public class Span : Inline
+    {
+        public InlineCollection Inlines { get; } = new InlineCollection();
+        internal override string PlainText => string.Concat(Inlines.Select(i => i.PlainText));
+    }
+
+    public class Hyperlink : Span
+    {
+        public Uri NavigateUri { get; set; }
+        public event Navigation.RequestNavigateEventHandler RequestNavigate;
+    }
+
+    public class InlineUIContainer : Inline
+    {
+        public InlineUIContainer(UIElement childUIElement) => Child = childUIElement;
+        public UIElement Child { get; }
+        internal override string PlainText => " ";
+    }
+
+    public abstract class Block : TextElement
+    {
+        public Thickness Margin { get; set; }
+        public Thickness Padding { get; set; }
+        public Thickness BorderThickness { get; set; }
+        public Brush BorderBrush { get; set; }
+    }
+
+    public class Paragraph : Block
+    {
+        public InlineCollection Inlines { get; } = new InlineCollection();
+        internal override string PlainText => string.Concat(Inlines.Select(i => i.PlainText));
+    }
+
+    public class TextElementCollection<TextElementType> : IEnumerable<TextElementType> where TextElementType : TextElement
+    {
+        internal readonly List<TextElementType> Items = new List<TextElementType>();
+
+        public int Count => Items.Count;
+
+        public void Add(TextElementType item) => Items.Add(item);
+
+        // By reference: Mono's DependencyObject.Equals throws.
+        public bool Remove(TextElementType item)
+        {
+            int index = Items.FindIndex(element => ReferenceEquals(element, item));
+            if (index >= 0)
+            {
+                Items.RemoveAt(index);
+            }
+            return index >= 0;
+        }
+
+        public IEnumerator<TextElementType> GetEnumerator() => Items.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => Items.GetEnumerator();
+    }
+
+    public class InlineCollection : TextElementCollection<Inline>
+    {
+        public void Add(string text) => Add(new Run(text));
+        public void Add(UIElement uiElement) => Add(new InlineUIContainer(uiElement));
+    }
+
+    public class BlockCollection : TextElementCollection<Block>
+    {
+        public Block LastBlock => Items.LastOrDefault();
+    }
+
+    public class FlowDocument : FrameworkContentElement
+    {
+        public FlowDocument(Block block) => Blocks.Add(block);
+        public BlockCollection Blocks { get; } = new BlockCollection();
+        public TextPointer ContentEnd => new TextPointer(null, 0) { Document = this };
+    }
+
+    /// <summary>
+    /// A position in a paragraph (an offset in its text), or the document's end.
+    /// </summary>
+    public class TextPointer
+    {
+        internal readonly Paragraph Paragraph;
+        internal readonly int Offset;
+        internal FlowDocument Document;
+
+        internal TextPointer(Paragraph paragraph, int offset)
+        {
+            Paragraph = paragraph;
+            Offset = offset;
+        }
+
+        public TextPointer GetPositionAtOffset(int offset, LogicalDirection direction)
+            => offset <= Paragraph.PlainText.Length ? new TextPointer(Paragraph, offset) : null;
+
+        public bool IsAtLineStartPosition => Offset == 0 || Paragraph.PlainText[Offset - 1] == '\n';
+    }
+
+    /// <summary>
+    /// The text from a position to the document's end; one from the document's end is in its last
+    /// paragraph (a new one when the last block is none).
+    /// </summary>
+    public class TextRange
+    {
+        private readonly Paragraph paragraph;
+        private readonly int offset;
+        private Run written;
+
+        public TextRange(TextPointer position1, TextPointer position2)
+        {
+            paragraph = position1.Paragraph;
+            offset = position1.Offset;
+            if (position1.Document != null)
+            {
+                paragraph = position1.Document.Blocks.LastBlock as Paragraph;
+                if (paragraph == null)
+                {
+                    paragraph = new Paragraph();
+                    position1.Document.Blocks.Add(paragraph);
+                }
+                offset = paragraph.PlainText.Length;
+            }
+        }
+
+        public string Text
+        {
+            get => paragraph.PlainText.Substring(offset);
+            set
+            {
+                // Keeps the inlines (and the part of a run) before the start, drops the rest.
+                var kept = new List<Inline>();
+                int length = 0;
+                foreach (Inline inline in paragraph.Inlines.ToList())
+                {
+                    string text = inline.PlainText;
+                    if (length + text.Length <= offset)
+                    {
+                        kept.Add(inline);
+                    }
+                    else if (length < offset)
+                    {
+                        kept.Add(new Run(text.Substring(0, offset - length)));
+                    }
+                    length += text.Length;
+                }
+                paragraph.Inlines.Items.Clear();
+                paragraph.Inlines.Items.AddRange(kept);
+                written = new Run(value);
+                paragraph.Inlines.Add(written);
+            }
+        }
+
+        public void ApplyPropertyValue(DependencyProperty formattingProperty, object value)
+        {
+            if (written == null)
+            {
+                return;
+            }
+            if (formattingProperty == TextElement.ForegroundProperty) written.Foreground = (Brush)value;
+            else if (formattingProperty == TextElement.FontWeightProperty) written.FontWeight = (FontWeight)value;
+            else if (formattingProperty == TextElement.FontStyleProperty) written.FontStyle = (FontStyle)value;
         }
     }
 }
