@@ -1131,8 +1131,9 @@ namespace Britetec
                 return;
             }
 
-            // The text in the quick search box starts its search, and the main window shows the
-            // results.
+            // The quick search starts anew with the text: the main window keeps this panel to go
+            // back to and shows the results.
+            _mainWindow.QuickSearchBar.ResetQuickSearch();
             searchBox.Text = text;
             searchBox.Opacity = 1;
         }
