@@ -24,6 +24,9 @@ namespace Britetec
     /// </summary>
     public sealed partial class SplashScreen : UserControl
     {
+        /// <summary>The custom logos in the data folder, light and dark (MwProxy.CustomizeGuiAsync writes them).</summary>
+        public const string CustomLargeLogoFilename = "customlargelogo.png", CustomLargeLogoDarkFilename = "customlargelogodark.png";
+
         public SplashScreen()
         {
             // Later members dereference _mainWindow without a null check, so this control assumes
@@ -87,11 +90,11 @@ namespace Britetec
 
             if (darkMode)
             {
-                filename = "customlargelogodark.png";
+                filename = CustomLargeLogoDarkFilename;
             }
             else
             {
-                filename = "customlargelogo.png";
+                filename = CustomLargeLogoFilename;
             }
 
             if (System.IO.File.Exists(Path.Combine(a.DataFolder, filename)))

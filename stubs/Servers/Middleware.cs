@@ -1,6 +1,8 @@
 // Stands in for the middleware web API that Britetec.Hardware.ServerManager calls (the server can't
 // be had here): an in-process server with no network. It answers each request from what the request
-// carries and from the data files in ServerData/. The device unlock (a licence check) is always refused.
+// carries and from the data files in ServerData/. The device unlock (a licence check) is always refused;
+// the account link (a sign-in) answers as for a device linked to an account. StandInServer hands it the
+// requests of these routes that reach it over HTTP.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -68,12 +70,12 @@ namespace Britetec.Servers
                 case "v1/ecus":
                     return Ok(ServerData.ReadText("ecu_list.json"));
                 case "gui/customization":
-                    // No reseller customization is shipped: every customized file is to be removed.
-                    return Json(new { manufacturer_customized = false });
+                    return Customization(p);
                 case "v1/devices/unlock":
                     return Status(HttpStatusCode.Forbidden, new { error = "device_not_activated", message = "This device has no licence to be unlocked." });
                 case "v1/devices/account/token":
-                    return Status(HttpStatusCode.NotFound, new { error = "no_account_linked" });
+                    // The device is linked to an account: no courtesy ticket is left to finish the link.
+                    return Json(new { token = (string)null });
                 case "v1/devices/logout":
                     return Json(new { });
                 case "v1/telemetry":
@@ -155,6 +157,26 @@ namespace Britetec.Servers
             return Json(new { supported, files = supported && files != null ? files.Values<string>() : Enumerable.Empty<string>() });
         }
 
+        /// <summary>
+        /// The reseller's customization (customization.json): its colours, and each of its files
+        /// (ServerData/customization/, named by the reply's field) in base64; a file whose hash the
+        /// program sent unchanged is answered empty (kept), one the data lacks is left out (removed).
+        /// </summary>
+        private static MiddlewareReply Customization(IDictionary<string, string> p)
+        {
+            JObject data = JObject.Parse(ServerData.ReadText("customization.json"));
+            var reply = (JObject)data["values"].DeepClone();
+            foreach (string file in Directory.GetFiles(ServerData.PathOf("customization")))
+            {
+                string field = Path.GetFileNameWithoutExtension(file);
+                byte[] content = File.ReadAllBytes(file);
+                string hashParameter = (string)data["hash_parameters"][field];
+                bool unchanged = hashParameter != null && string.Equals(Get(p, hashParameter), ServerData.Sha256(content), StringComparison.OrdinalIgnoreCase);
+                reply[field] = unchanged ? string.Empty : Convert.ToBase64String(content);
+            }
+            return Ok(reply.ToString());
+        }
+
         private static JObject ScriptList(string name, IDictionary<string, string> p, params JProperty[] extra)
         {
             var list = (JObject)JObject.Parse(ServerData.ReadText("scripts.json"))[name].DeepClone();
@@ -214,5 +236,11 @@ namespace Britetec.Servers
         internal static string PathOf(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServerData", name);
 
         internal static string ReadText(string name) => File.ReadAllText(PathOf(name));
+
+        internal static string Sha256(byte[] content)
+        {
+            using (SHA256 sha = SHA256.Create())
+                return BitConverter.ToString(sha.ComputeHash(content)).Replace("-", string.Empty);
+        }
     }
 }

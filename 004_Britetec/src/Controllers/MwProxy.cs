@@ -8,6 +8,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
@@ -162,20 +163,23 @@ namespace Britetec.Controllers
 
         /// <summary>
         /// Added (the constructor that MainWindow and DesignProxy call): serverAddress is the
-        /// middleware that ServerManager calls, serverUri the API that the update check, the brand
-        /// logos and the version queries ask over HTTP. The stand-in servers ask for no JWT, so
+        /// middleware that ServerManager calls and that the version queries ask over HTTP at the API
+        /// path mServerUri; serverUri is the API that the brand logos ask (the HTTP client's base
+        /// address). The client asks for JSON: a version query's address is also the one that
+        /// DownloadDialog downloads the file from. The stand-in servers ask for no JWT, so
         /// useJwtAuthentication changes nothing here.
         /// </summary>
         public MwProxy(MainWindow owner, string serverAddress, string serverUri, bool useJwtAuthentication)
         {
             mOwner = owner;
             mServerAddress = serverAddress;
-            mServerUri = serverUri;
+            mServerUri = "api";
             tokenSource = new CancellationTokenSource();
             hModelMiniatureRefreshLimit = 7;
             hBrandLogosLightCachePath = Path.Combine("BrandLogos", "Light");
             hBrandLogosDarkCachePath = Path.Combine("BrandLogos", "Dark");
-            hHttpClient = new HttpClient();
+            hHttpClient = new HttpClient { BaseAddress = new Uri(serverUri) };
+            hHttpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             mServerMgr = new ServerManager(serverAddress, (Application.Current as App).DataFolder, Assembly.GetEntryAssembly().GetName().Version.ToString(3));
             hUsb = new UsbNotifier(8137, 131, 13854, 1);
         }
@@ -674,27 +678,30 @@ namespace Britetec.Controllers
                 WriteAllBytesOrDelete(reply, "xml_colors", customXMLColorsPath);
                 WriteAllBytesOrDelete(reply, "theme_colors", customThemePath);
                 WriteAllBytesOrDelete(reply, "theme_colors_json", customThemeJsonPath);
+                WriteAllBytesOrDelete(reply, "manufacturer_logo_light", Path.Combine(app.DataFolder, SplashScreen.CustomLargeLogoFilename));
+                WriteAllBytesOrDelete(reply, "manufacturer_logo_dark", Path.Combine(app.DataFolder, SplashScreen.CustomLargeLogoDarkFilename));
 
                 mOwner.SplashScreen.CustomLogoLoaded = true;
 
-                using (var key = Registry.CurrentUser.CreateSubKey("Software\\Britetec"))
+                // The colours App.CheckCustomColors reads below.
+                using (var key = Registry.CurrentUser.CreateSubKey(Constants.RegistryPathAutotunerTopLevel))
                 {
-                    if (reply.ContainsKey("manufacturer_logo_light"))
+                    if (reply.ContainsKey("accent_color_brush"))
                     {
-                        key.SetValue("ManufacturerLogoLight", reply["manufacturer_logo_light"]);
+                        key.SetValue(Constants.RegistryPathAutotunerTopLevel_DarkMode_AccentColorBrushString, reply["accent_color_brush"]);
                     }
                     else
                     {
-                        key.DeleteValue("ManufacturerLogoLight", false);
+                        key.DeleteValue(Constants.RegistryPathAutotunerTopLevel_DarkMode_AccentColorBrushString, false);
                     }
 
-                    if (reply.ContainsKey("manufacturer_logo_dark"))
+                    if (reply.ContainsKey("normal_red_brush"))
                     {
-                        key.SetValue("ManufacturerLogoDark", reply["manufacturer_logo_dark"]);
+                        key.SetValue(Constants.RegistryPathAutotunerTopLevel_DarkMode_NormalRedBrushString, reply["normal_red_brush"]);
                     }
                     else
                     {
-                        key.DeleteValue("ManufacturerLogoDark", false);
+                        key.DeleteValue(Constants.RegistryPathAutotunerTopLevel_DarkMode_NormalRedBrushString, false);
                     }
                 }
 

@@ -123,12 +123,13 @@ namespace Britetec.Controllers
             }
         }
 
-        public async Task<List<News>> GetNews(string howManyArticles, string language)
+        /// <summary>The changelog of an application version (MainWindow's VersionChangeLogs), in the language.</summary>
+        public async Task<List<News>> GetNews(string version, string language)
         {
             string reasonPhrase = null;
             // The client id sits in the path and no key is in the query, so the plain URL is
             // logged.
-            var url = string.Format("{0}{1}?lang={2}&limit={3}", new Uri(_odinApiUrlRoot), _odinClientId, language, howManyArticles);
+            var url = string.Format("{0}{1}?lang={2}&version={3}", new Uri(_odinApiUrlRoot), _odinClientId, language, version);
             if(_logger.IsDebugEnabled)
                 _logger.Debug("Http Get Url=" + url);
 

@@ -58,13 +58,13 @@ namespace Britetec.Operations
         }
 
         /// <summary>
-        /// The address of the courtesy ticket to link the device to an account; null when the
-        /// device is linked already. TokenNotFoundException when the server knows no account of it.
+        /// The token the server gives to finish linking the device to an account (the courtesy
+        /// ticket); null when the device is linked already. TokenNotFoundException when the server
+        /// knows no account of it.
         /// </summary>
-        public async Task<string> FinishAccountLinkAsync()
+        public Task<string> FinishAccountLinkAsync()
         {
-            await proxy.GetAccountToken();
-            return null;
+            return proxy.GetAccountToken();
         }
     }
 }
