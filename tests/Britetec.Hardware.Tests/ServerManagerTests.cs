@@ -64,13 +64,14 @@ namespace Britetec.Hardware.Tests
             Assert.Null(json);
         }
 
-        // Job 2: the device unlock is a licence check that the server refuses; no account is linked.
+        // Job 2: the device unlock is a licence check that the server refuses; the account link (a
+        // sign-in) answers as for a device linked to an account: no courtesy ticket.
         [Fact]
-        public async Task TheUnlockChallengeIsRefusedAndNoAccountIsLinked()
+        public async Task TheUnlockChallengeIsRefusedAndTheAccountIsLinked()
         {
             var refused = await Assert.ThrowsAsync<UnlockException>(() => server.ProcessUnlockChallengeAsync(new byte[] { 1, 2, 3 }));
             Assert.False(string.IsNullOrEmpty(refused.Message));
-            await Assert.ThrowsAsync<TokenNotFoundException>(() => server.GetAccountToken());
+            Assert.Null(await server.GetAccountToken());
         }
 
         // The program casts the values of a JSON reply (MwProxy.CustomizeGuiAsync, GetSlaveFileIsValid).

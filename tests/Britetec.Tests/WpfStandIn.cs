@@ -48,3 +48,54 @@ namespace Britetec.Tests
         }
     }
 }
+
+namespace System.Windows
+{
+    // The application whose data folder MwProxy's server clients read (Application.Current as App):
+    // a test sets Current to an App it made without running its start.
+    public class Application : System.Windows.Threading.DispatcherObject
+    {
+        public static Application Current { get; set; }
+
+        protected virtual void OnExit(ExitEventArgs e)
+        {
+        }
+    }
+
+    public class ExitEventArgs : EventArgs
+    {
+    }
+}
+
+namespace System.Windows
+{
+    // PresentationCore's UIElement and PresentationFramework's controls that MainWindow and its
+    // panels hold in their fields, so that MainWindow's type loads (its clients' methods name it).
+    public class UIElement : DependencyObject { }
+}
+
+namespace System.Windows.Controls
+{
+    public class ContentControl : Control { }
+    public class UserControl : ContentControl { }
+    public class DockPanel : DependencyObject { }
+    public class WrapPanel : DependencyObject { }
+    public class Image : DependencyObject { }
+    public class Menu : Control { }
+    public class MenuItem : Control { }
+    public class Expander : ContentControl { }
+}
+
+namespace System.Windows.Controls.Primitives
+{
+    public class ToggleButton : Control { }
+    public class StatusBar : Control { }
+}
+
+namespace System.Windows.Markup
+{
+    public interface IStyleConnector
+    {
+        void Connect(int connectionId, object target);
+    }
+}

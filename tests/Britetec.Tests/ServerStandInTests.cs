@@ -1,0 +1,188 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Runtime.Serialization;
+using System.Threading.Tasks;
+using System.Windows;
+using Britetec.Controllers;
+using Britetec.Hardware;
+using Britetec.Hardware.Exceptions;
+using Britetec.Operations;
+using Britetec.Models;
+using Britetec.Servers;
+using Britetec.Tools;
+using Xunit;
+
+namespace Britetec.Tests
+{
+    /// <summary>
+    /// Issue 22: the program's own HTTP clients against the stand-in server (stubs/Servers,
+    /// StandInServer), started here on the settings' addresses.
+    /// (Signatures name no WPF type: the test runner reads them before the stand-ins are in place.)
+    /// </summary>
+    public class ServerStandInTests : IDisposable
+    {
+        private const BindingFlags Hidden = BindingFlags.Instance | BindingFlags.NonPublic;
+        private static readonly Properties.Settings Settings = Properties.Settings.Default;
+        private readonly string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+
+        static ServerStandInTests()
+        {
+            WpfStandIn.Use();
+            RunProgramMain();
+        }
+
+        /// <summary>
+        /// The program's entry assembly is Autotuner.exe (the version queries send its version):
+        /// running its Main in this domain makes it so; the Main stops at its first WPF call.
+        /// </summary>
+        private static void RunProgramMain()
+        {
+            try
+            {
+                AppDomain.CurrentDomain.ExecuteAssembly(typeof(App).Assembly.Location);
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        public ServerStandInTests()
+        {
+            StandInServer.Start();
+            Directory.CreateDirectory(folder);
+        }
+
+        public void Dispose() => Directory.Delete(folder, true);
+
+        /// <summary>
+        /// MainWindow's proxy, made by its constructor (called with no main window: the runner can't
+        /// load MainWindow's WPF types), and the App whose data folder it uses.
+        /// </summary>
+        private static MwProxy Proxy(string dataFolder)
+        {
+            var app = (App)FormatterServices.GetUninitializedObject(typeof(App));
+            typeof(App).GetField("_dataFolder", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(app, dataFolder);
+            Application.Current = (Application)(object)app;
+
+            var call = new DynamicMethod("NewProxy", typeof(MwProxy), new[] { typeof(string), typeof(string) }, typeof(ServerStandInTests), true);
+            ILGenerator il = call.GetILGenerator();
+            il.Emit(OpCodes.Ldnull);
+            il.Emit(OpCodes.Ldarg_0);
+            il.Emit(OpCodes.Ldarg_1);
+            il.Emit(OpCodes.Ldc_I4_1);
+            il.Emit(OpCodes.Newobj, typeof(MwProxy).GetConstructors()[0]);
+            il.Emit(OpCodes.Ret);
+            return ((Func<string, string, MwProxy>)call.CreateDelegate(typeof(Func<string, string, MwProxy>)))(Settings.ApiProdNoJwtUri, Settings.ApiProdUri);
+        }
+
+        // Job 1: the device's arrival checks that the server answers (MainWindow.ReconnectToDevice).
+        [Fact]
+        public void TheServerCheckFindsTheServerOnItsAddresses()
+        {
+            Assert.True(ATTools.IsServerReachable(Settings.ApiProdUri, Settings.ApiProdNoJwtUri, false));
+            Assert.True(ATTools.IsServerReachable(Settings.ApiProdUri, Settings.ApiProdNoJwtUri, true));
+        }
+
+        // Job 2: the update check and the update menu item (DownloadUpdate_Click): the latest version,
+        // read without throwing, and its installer downloaded from the address the proxy gives.
+        [Fact]
+        public void TheLatestVersionAndItsInstallerComeFromTheUpdateServer()
+        {
+            MwProxy proxy = Proxy(folder);
+            ATVersion latest = proxy.GetLatestApplicationVersion(7);
+            Assert.Equal("v2.36.1", latest.ToString());
+
+            Uri installer = proxy.GetLatestApplicationUri(7);
+            Assert.Equal(new Uri(Settings.ApiProdNoJwtUri).Authority, installer.Authority);
+            string file = Path.Combine(folder, string.Format("BritetecSetup-{0}.exe", latest));
+            using (var client = new WebClient())
+                client.DownloadFile(installer, file);
+            Assert.StartsWith("Stand-in installer of Autotuner 2.36.1", File.ReadAllText(file));
+        }
+
+        // Job 3: a brand's logos come into the cache, light and dark; asked again, the server finds
+        // them unchanged (304). A brand without logos is refused and nothing is cached.
+        [Fact]
+        public async Task TheBrandLogosComeIntoTheCacheOnce()
+        {
+            MwProxy proxy = Proxy(folder);
+            var audi = new ATBrand { Id = 1, Name = "Audi" };
+            Assert.True(await proxy.UpdateManufacturerLogo(audi));
+            Uri light = proxy.GetCachedManufacturerLogoUri(1, false), dark = proxy.GetCachedManufacturerLogoUri(1, true);
+            Assert.NotEqual(File.ReadAllBytes(light.LocalPath), File.ReadAllBytes(dark.LocalPath));
+            Assert.False(await proxy.UpdateManufacturerLogo(audi));
+
+            Assert.False(await proxy.UpdateManufacturerLogo(new ATBrand { Id = 2, Name = "Yamaha" }));
+            Assert.Null(proxy.GetCachedManufacturerLogoUri(2, false));
+        }
+
+        // Job 4: the news in the user's language (the side panel's feed), and after an update the
+        // changelog of the application's version (MainWindow.6's call), from the news server.
+        [Fact]
+        public async Task TheNewsAndTheChangelogOfTheVersionComeInTheLanguageAsked()
+        {
+            string version = typeof(App).Assembly.GetName().Version.ToString(3);
+            var mainWindow = (MainWindow)FormatterServices.GetUninitializedObject(typeof(MainWindow));
+            var news = new NewsProxy(mainWindow, Settings.NewsHubUri, Settings.NewsApiKey, Settings.NewsServerPath, version);
+
+            List<News> german = await news.GetNews("de-DE");
+            Assert.Contains(german, n => n.Type == "news");
+            Assert.All(german, n => Assert.Equal("de", n.LangCode));
+
+            List<News> changelog = await news.GetNews(version, "en-GB");
+            Assert.Equal(2, changelog.Count);
+            Assert.All(changelog, n => Assert.Equal(News.NewsType.changelog.ToString(), n.Type));
+        }
+
+        // Job 5: the support hours come from the sign-in server (SamProxy), not the default ones. The
+        // proxy's constructor needs the main window, which shows the hours through its dispatcher
+        // (Mono's lacks Invoke(Action)): the proxy gets the address and client its constructor makes.
+        [Fact]
+        public async Task TheSupportScheduleComesFromTheSignInServer()
+        {
+            var sam = (SamProxy)FormatterServices.GetUninitializedObject(typeof(SamProxy));
+            typeof(SamProxy).GetField("_url", Hidden).SetValue(sam, Settings.AuthenticationUri);
+            typeof(SamProxy).GetField("_httpLocation", Hidden).SetValue(sam, Settings.AuthenticationClientId);
+            typeof(SamProxy).GetField("_httpClient", Hidden).SetValue(sam, new HttpClient { BaseAddress = new Uri(Settings.AuthenticationUri) });
+
+            Assert.True(await sam.TryFetchSchedule(1));
+            Assert.False(sam.IsUsingDefaultSchedule);
+            Assert.NotEqual(string.Empty, sam.Schedule.ToString());
+        }
+
+        // Job 6: after the unlock (refused here: the licence check stays) the start finishes the
+        // account link; the device is linked to an account, so there is no courtesy ticket and the
+        // start goes on.
+        [Fact]
+        public async Task TheAccountLinkOfALinkedDeviceLetsTheStartGoOn()
+        {
+            MwProxy proxy = Proxy(folder);
+            Assert.Null(await new UnlockWorker(null, proxy, null).FinishAccountLinkAsync());
+            await Assert.ThrowsAsync<UnlockException>(() => proxy.ServerMgr.ProcessUnlockChallengeAsync(new byte[] { 1, 2, 3 }));
+        }
+
+        // Job 7: the help page of the selected protocol (ServerManager.GetHelpUrl on the help
+        // server's address) names it, in the language and theme asked.
+        [Fact]
+        public async Task TheHelpPageNamesTheProtocolInTheLanguageAsked()
+        {
+            var server = new ServerManager(Settings.ApiProdNoJwtUri, folder, "2.36.1");
+            ATProtocol protocol = (await server.GetEcuListAsync(false, "en", false)).Key.GetProtocol(100, 1, 10);
+            string url = await server.GetHelpUrl(7, protocol, new CultureInfo("de-DE"), true, Settings.AirtableHelpProdUri, true);
+            using (var client = new HttpClient())
+            {
+                string page = await client.GetStringAsync(url);
+                Assert.Contains("Bosch EDC17 (OBD)", page);
+                Assert.Contains("Zündung", page);
+                Assert.Contains("#1e1e1e", page);
+            }
+        }
+    }
+}
