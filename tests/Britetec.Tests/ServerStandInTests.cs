@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -183,6 +184,27 @@ namespace Britetec.Tests
                 Assert.Contains("Zündung", page);
                 Assert.Contains("#1e1e1e", page);
             }
+        }
+
+        // Job 8: the customization that CustomizeGuiAsync asks through the middleware client brings
+        // the splash screen's logos and the colours App reads; a file the program holds unchanged
+        // (its hash sent) is answered empty, which keeps it. (CustomizeGuiAsync itself marks the
+        // proxy through the dispatcher, which Mono can't run.)
+        [Fact]
+        public async Task TheCustomizationBringsTheLogosAndColoursItsReadersRead()
+        {
+            ServerManager server = Proxy(folder).ServerMgr;
+            Dictionary<string, dynamic> reply = await server.ServerRequestMwJsonAsync("gui/customization", server.GetDefaultParameters());
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, Convert.FromBase64String((string)reply["manufacturer_logo_light"]).Take(4));
+            Assert.NotEqual((string)reply["manufacturer_logo_light"], (string)reply["manufacturer_logo_dark"]);
+            Assert.Matches("^#[0-9A-F]{8}$", (string)reply["accent_color_brush"]);
+            Assert.False(reply.ContainsKey("xml_colors"));
+
+            string theme = Path.Combine(folder, "CustomTheme.json");
+            File.WriteAllBytes(theme, Convert.FromBase64String((string)reply["theme_colors_json"]));
+            Dictionary<string, string> parameters = server.GetDefaultParameters();
+            typeof(MwProxy).GetMethod("ComputeFileSha256", Hidden).Invoke(Proxy(folder), new object[] { theme, "hThemeJsonHash", parameters });
+            Assert.Equal(string.Empty, (string)(await server.ServerRequestMwJsonAsync("gui/customization", parameters))["theme_colors_json"]);
         }
     }
 }
