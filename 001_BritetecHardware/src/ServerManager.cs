@@ -367,7 +367,10 @@ namespace Britetec.Hardware
             return EnsureSuccess(reply, "v1/devices/unlock").Content;
         }
 
-        /// <summary>The token of the account the device is linked to; TokenNotFoundException when there is none.</summary>
+        /// <summary>
+        /// The account link's token: the courtesy ticket to finish linking the device, null when it is
+        /// linked already; TokenNotFoundException when the server knows no account of the device.
+        /// </summary>
         public async Task<string> GetAccountToken()
         {
             try
