@@ -64,12 +64,13 @@ namespace Britetec.Hardware.Tests
             Assert.Null(json);
         }
 
-        // Job 2: no account is linked (the unlock's refusal is tested through the program's
-        // UnlockWorker, tests/Britetec.Tests/DeviceJobTests.cs).
+        // Job 2: the account link (a sign-in) answers as for a device linked to an account: no
+        // courtesy ticket (the unlock's refusal is tested through the program's UnlockWorker,
+        // tests/Britetec.Tests/DeviceJobTests.cs).
         [Fact]
-        public async Task NoAccountIsLinked()
+        public async Task TheAccountIsLinked()
         {
-            await Assert.ThrowsAsync<TokenNotFoundException>(() => server.GetAccountToken());
+            Assert.Null(await server.GetAccountToken());
         }
 
         // The program casts the values of a JSON reply (MwProxy.CustomizeGuiAsync, GetSlaveFileIsValid).

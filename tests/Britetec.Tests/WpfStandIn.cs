@@ -513,5 +513,8 @@ namespace System.Windows.Controls.Primitives
 
 namespace System.Windows.Markup
 {
-    public interface IStyleConnector { }
+    public interface IStyleConnector
+    {
+        void Connect(int connectionId, object target);
+    }
 }
