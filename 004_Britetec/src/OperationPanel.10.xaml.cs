@@ -33,8 +33,9 @@ namespace Britetec
                 return;
             }
 
-            // The proxy is marked busy and the button disabled before any check below can return;
-            // a current value, which the proxy's return to ready replaces (see the constructor).
+            // The proxy is marked busy and the button disabled before the checks below; a current
+            // value, which the proxy's return to ready replaces (see the constructor), as a check
+            // that stops the write does.
             MiddleWareProxy.IsReady = false;
             writeButton.SetCurrentValue(IsEnabledProperty, false);
             IsIdentExported = false;
@@ -42,10 +43,14 @@ namespace Britetec
             if (CurrentProtocol == null)
             {
                 LOG.Error("No protocol selected for writing");
+                MiddleWareProxy.IsReady = true;
                 return;
             }
-            if (CurrentProtocol.Method == null) return;
-            if (!ShowMsgBoxProtocolRightsGeneric(MiddleWareProxy)) return;
+            if (CurrentProtocol.Method == null || !ShowMsgBoxProtocolRightsGeneric(MiddleWareProxy))
+            {
+                MiddleWareProxy.IsReady = true;
+                return;
+            }
 
             NetworkUsageCounter networkUsageCounter = new NetworkUsageCounter(true);
             // The operation-times request starts before the dialog is built, so it runs while the
