@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -8,8 +9,10 @@ using System.Net.Http;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.Serialization;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Threading;
 using Britetec.Controllers;
 using Britetec.Hardware;
 using Britetec.Hardware.Exceptions;
@@ -17,6 +20,8 @@ using Britetec.Operations;
 using Britetec.Models;
 using Britetec.Servers;
 using Britetec.Tools;
+using Microsoft.Win32;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Britetec.Tests
@@ -185,25 +190,135 @@ namespace Britetec.Tests
             }
         }
 
-        // Job 8: the customization that CustomizeGuiAsync asks through the middleware client brings
-        // the splash screen's logos and the colours App reads; a file the program holds unchanged
-        // (its hash sent) is answered empty, which keeps it. (CustomizeGuiAsync itself marks the
-        // proxy through the dispatcher, which Mono can't run.)
-        [Fact]
-        public async Task TheCustomizationBringsTheLogosAndColoursItsReadersRead()
+        /// <summary>
+        /// Runs the job as the window's thread runs it (MainWindow.6 and the datalog error window
+        /// await it there): its continuations come back to this thread's dispatcher, which
+        /// dispatches them until the job ends. (Mono's Dispatcher.Invoke from another thread never
+        /// returns, so the proxy's setters must run here, as on the window's thread.)
+        /// </summary>
+        private static void OnWindowThread(Func<Task> job)
         {
-            ServerManager server = Proxy(folder).ServerMgr;
-            Dictionary<string, dynamic> reply = await server.ServerRequestMwJsonAsync("gui/customization", server.GetDefaultParameters());
-            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, Convert.FromBase64String((string)reply["manufacturer_logo_light"]).Take(4));
-            Assert.NotEqual((string)reply["manufacturer_logo_light"], (string)reply["manufacturer_logo_dark"]);
-            Assert.Matches("^#[0-9A-F]{8}$", (string)reply["accent_color_brush"]);
-            Assert.False(reply.ContainsKey("xml_colors"));
+            Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
+            SynchronizationContext previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new WindowThreadContext(dispatcher));
+            try
+            {
+                var frame = new DispatcherFrame();
+                Task task = job();
+                Task.WhenAny(task, Task.Delay(TimeSpan.FromMinutes(1))).ContinueWith(
+                    _ => dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => frame.Continue = false)), TaskScheduler.Default);
+                Dispatcher.PushFrame(frame);
+                Assert.True(task.IsCompleted, "the job did not end");
+                task.GetAwaiter().GetResult();
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
 
-            string theme = Path.Combine(folder, "CustomTheme.json");
-            File.WriteAllBytes(theme, Convert.FromBase64String((string)reply["theme_colors_json"]));
-            Dictionary<string, string> parameters = server.GetDefaultParameters();
-            typeof(MwProxy).GetMethod("ComputeFileSha256", Hidden).Invoke(Proxy(folder), new object[] { theme, "hThemeJsonHash", parameters });
-            Assert.Equal(string.Empty, (string)(await server.ServerRequestMwJsonAsync("gui/customization", parameters))["theme_colors_json"]);
+        private sealed class WindowThreadContext : SynchronizationContext
+        {
+            private readonly Dispatcher dispatcher;
+
+            public WindowThreadContext(Dispatcher dispatcher) => this.dispatcher = dispatcher;
+
+            public override void Post(SendOrPostCallback callback, object state)
+                => dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => callback(state)));
+        }
+
+        /// <summary>The answers the program's client got, kept to read after the program read them.</summary>
+        private sealed class Answers : DelegatingHandler
+        {
+            public readonly List<HttpResponseMessage> Received = new List<HttpResponseMessage>();
+
+            public Answers() : base(new HttpClientHandler()) { }
+
+            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                HttpResponseMessage answer = await base.SendAsync(request, cancellationToken);
+                Received.Add(answer);
+                return answer;
+            }
+        }
+
+        // Job 8: MainWindow.6's CustomizeGuiAsync (on the window's thread) brings the logos to the files
+        // the splash screen's LoadCustomLogo looks for and the colours to the registry values that
+        // App.CheckCustomColors puts in the application's resources; asked again with the hash of the
+        // file it keeps, the server answers that file empty, which keeps it.
+        [Fact]
+        public void TheCustomizationBringsTheLogosAndColoursItsReadersRead()
+        {
+            try
+            {
+                OnWindowThread(async () =>
+                {
+                    MwProxy proxy = Proxy(folder);
+                    Application application = Application.Current;
+                    application.Resources = new ResourceDictionary { { "AccentColorBrush", System.Windows.Media.Brushes.Black }, { "ClassicalNormalRedColor", System.Windows.Media.Brushes.Red } };
+                    var window = (MainWindow)FormatterServices.GetUninitializedObject(typeof(MainWindow));
+                    window.SplashScreen = (SplashScreen)FormatterServices.GetUninitializedObject(typeof(SplashScreen));
+                    typeof(System.Windows.Controls.UserControl).GetConstructor(Type.EmptyTypes).Invoke(window.SplashScreen, null);
+                    typeof(MwProxy).GetField("mOwner", Hidden).SetValue(proxy, window);
+
+                    await proxy.CustomizeGuiAsync();
+                    Assert.True(window.SplashScreen.CustomLogoLoaded && window.SplashScreen.CustomThemeLoaded);
+                    byte[] light = File.ReadAllBytes(Path.Combine(folder, SplashScreen.CustomLargeLogoFilename));
+                    Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, light.Take(4));
+                    Assert.NotEqual(light, File.ReadAllBytes(Path.Combine(folder, SplashScreen.CustomLargeLogoDarkFilename)));
+                    var accent = (System.Windows.Media.SolidColorBrush)application.Resources["AccentColorBrush"];
+                    Assert.Equal(System.Windows.Media.Color.FromArgb(0xFF, 0x0A, 0x6E, 0xBD), accent.Color);
+                    Assert.Equal(System.Windows.Media.Color.FromArgb(0xFF, 0xC6, 0x28, 0x28), ((System.Windows.Media.SolidColorBrush)application.Resources["ClassicalNormalRedColor"]).Color);
+
+                    string theme = Path.Combine(folder, "CustomTheme.json");
+                    Dictionary<string, string> parameters = proxy.ServerMgr.GetDefaultParameters();
+                    typeof(MwProxy).GetMethod("ComputeFileSha256", Hidden).Invoke(proxy, new object[] { theme, "hThemeJsonHash", parameters });
+                    Assert.Equal(string.Empty, (string)(await proxy.ServerMgr.ServerRequestMwJsonAsync("gui/customization", parameters))["theme_colors_json"]);
+                });
+            }
+            finally
+            {
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Constants.RegistryPathAutotunerTopLevel))
+                {
+                    key.DeleteValue(Constants.RegistryPathAutotunerTopLevel_DarkMode_AccentColorBrushString, false);
+                    key.DeleteValue(Constants.RegistryPathAutotunerTopLevel_DarkMode_NormalRedBrushString, false);
+                }
+            }
+        }
+
+        // Job 9: the datalog error window's support button (GenericErrorDatalog, on the window's thread)
+        // sends the request with its log archive; the sign-in server accepts it and answers with the
+        // page of the request, which the program opens in the browser, and the proxy is ready again.
+        // (Mono opens no address: its Process.Start finds no program for it and throws
+        // Win32Exception, the one failure let by.)
+        [Fact]
+        public void TheSupportRequestIsAcceptedAndItsPageShowsIt()
+        {
+            var answers = new Answers();
+            OnWindowThread(async () =>
+            {
+                MwProxy proxy = Proxy(folder);
+                // Mono's dependency properties have no default value: the proxy's flag gets WPF's.
+                proxy.SetValue((DependencyProperty)typeof(MwProxy).GetField("ReadyProperty", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null), false);
+                ((App)(object)Application.Current).UILanguage = "de-DE";
+                ATProtocol protocol = (await proxy.ServerMgr.GetEcuListAsync(false, "en", false)).Key.GetProtocol(100, 1, 10);
+                var window = (MainWindow)FormatterServices.GetUninitializedObject(typeof(MainWindow));
+                typeof(MainWindow).GetField("_middleWareProxy", Hidden).SetValue(window, proxy);
+                var sam = (SamProxy)FormatterServices.GetUninitializedObject(typeof(SamProxy));
+                typeof(SamProxy).GetField("_parent", Hidden).SetValue(sam, window);
+                typeof(SamProxy).GetField("_url", Hidden).SetValue(sam, Settings.AuthenticationUri);
+                typeof(SamProxy).GetField("_authorization", Hidden).SetValue(sam, Settings.AuthenticationAudience);
+                typeof(SamProxy).GetField("_httpClient", Hidden).SetValue(sam, new HttpClient(answers) { BaseAddress = new Uri(Settings.AuthenticationUri) });
+
+                Exception shown = await Record.ExceptionAsync(() => sam.TrySendSupportRequestAsync("SERIAL_7", protocol, "Datalog stopped", string.Empty));
+                Assert.True(shown == null || shown is Win32Exception, shown?.ToString());
+                Assert.True(proxy.IsReady);
+                Assert.Equal(HttpStatusCode.Created, answers.Received.Single().StatusCode);
+                string page = JsonConvert.DeserializeObject<SupportRequestURL>(await answers.Received.Single().Content.ReadAsStringAsync()).url;
+                Assert.Contains(string.Format("lang=de-DE&method_id={0}&files=", protocol.Method.Id), page);
+                using (var client = new HttpClient())
+                    Assert.Contains(string.Format("Datalog stopped ({0} {1})", ATConstants.APP_NAME, ATConstants.APP_VERSION), WebUtility.HtmlDecode(await client.GetStringAsync(page)));
+            });
         }
     }
 }

@@ -131,7 +131,7 @@ namespace System.Windows
         public object TryFindResource(object resourceKey) => Application.Current?.TryFindResource(resourceKey);
     }
 
-    public class Application : System.Windows.Threading.DispatcherObject
+    public partial class Application : System.Windows.Threading.DispatcherObject
     {
         // The running App, where a test sets one.
         public static Application Current { get; set; }
@@ -162,7 +162,7 @@ namespace System.Windows.Media
     public class MediaPlayer { }
     public enum Stretch { None, Fill, Uniform, UniformToFill }
     public abstract class Brush { }
-    public sealed class SolidColorBrush : Brush { }
+    public sealed partial class SolidColorBrush : Brush { }
 
     public static class Brushes
     {
@@ -516,5 +516,73 @@ namespace System.Windows.Markup
     public interface IStyleConnector
     {
         void Connect(int connectionId, object target);
+    }
+}
+
+// Issue 22 (ServerStandInTests): what App.CheckCustomColors reads and writes, so that the colours
+// MwProxy.CustomizeGuiAsync keeps are put in the application's resources: the resources, a colour,
+// a brush of one colour and the converter of "#AARRGGBB" or "#RRGGBB" text.
+namespace System.Windows
+{
+    using System.Collections;
+    using System.Collections.Generic;
+
+    public partial class Application
+    {
+        public ResourceDictionary Resources { get; set; }
+    }
+
+    public class ResourceDictionary : IEnumerable
+    {
+        private readonly Dictionary<object, object> entries = new Dictionary<object, object>();
+
+        public object this[object key] => entries.TryGetValue(key, out object value) ? value : null;
+
+        // As in WPF: an existing key is refused.
+        public void Add(object key, object value) => entries.Add(key, value);
+
+        public void Remove(object key) => entries.Remove(key);
+
+        public void BeginInit() { }
+
+        public void EndInit() { }
+
+        public IEnumerator GetEnumerator() => entries.GetEnumerator();
+    }
+}
+
+namespace System.Windows.Media
+{
+    using System.ComponentModel;
+    using System.Globalization;
+
+    public struct Color
+    {
+        public byte A { get; set; }
+        public byte R { get; set; }
+        public byte G { get; set; }
+        public byte B { get; set; }
+
+        public static Color FromArgb(byte a, byte r, byte g, byte b) => new Color { A = a, R = r, G = g, B = b };
+    }
+
+    public sealed partial class SolidColorBrush
+    {
+        public SolidColorBrush() { }
+        public SolidColorBrush(Color color) => Color = color;
+        public Color Color { get; set; }
+    }
+
+    public sealed class BrushConverter : TypeConverter
+    {
+        public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+        {
+            string text = ((string)value).Trim();
+            if (!text.StartsWith("#") || (text.Length != 7 && text.Length != 9) || !uint.TryParse(text.Substring(1), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint argb))
+                throw new FormatException("Token is not valid.");
+            if (text.Length == 7)
+                argb |= 0xFF000000;
+            return new SolidColorBrush(Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb));
+        }
     }
 }
