@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Text;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using Britetec.Controllers;
@@ -19,10 +20,12 @@ namespace Britetec.Tests
     /// constructor registers it with the main window, whose fields Mono can't load, so the panel gets
     /// its base's construction, its proxy, the SW ids' store, the elements its XAML names and the
     /// read protocol of the server stand-in's ECU list. PrintHeader, PrintMessage and PrintUri hand
-    /// their writers to the panel's dispatcher through Dispatcher.Invoke(Action), which Mono lacks,
-    /// so each writer is run here as the dispatcher runs it. (Signatures and fields name no WPF
-    /// type: the runner reads them before the stand-ins are in place.)
+    /// their writers to the panel's dispatcher, which runs them at once on its own thread: the
+    /// writers are run here as it runs them, and a worker on the panel's thread (the simulated
+    /// device's tests, one at a time) prints through PrintMessage. (Signatures and fields name no
+    /// WPF type: the runner reads them before the stand-ins are in place.)
     /// </summary>
+    [Collection("Simulated device")]
     public class OperationConsoleTests
     {
         static OperationConsoleTests() => WpfStandIn.Use();
@@ -97,6 +100,30 @@ namespace Britetec.Tests
             Assert.Equal(new[] { "INFO\t", ((ATProtocol)protocol).Method.FullName + "Golf 2.0 TDI", "EDC17C46" + header.InternationalizedOperation }, lines.Take(3));
             Assert.Equal(new[] { "Reading the ECU", "Read refused", @"C:\Reads\golf.bin" }, lines.Skip(4));
             Assert.DoesNotContain("COMPATIBLE_PROTOCOLS", export);
+        }
+
+        // A worker's messages (a script run on the device, as the development mode's run) go through
+        // its UpdateProgress to the panel's PrintMessage, which the panel hands its workers, and its
+        // writers; the VIN and the software ids (by their place) among them become the panel's.
+        [Fact]
+        public void AWorkersMessagesReachTheConsoleWithTheVinAndSoftwareIdsTheyGive()
+        {
+            using (var bench = new Bench())
+            {
+                // This thread's panel, as the worker's dispatcher is this thread's.
+                Build(out object onThisThread, out _);
+                var operationPanel = (OperationPanel)onThisThread;
+                byte[] script = Encoding.UTF8.GetBytes("message INFO Vehicle &WVWZZZ1KZAW000001&\nmessage INFO SW ID: 2.0281017\nmessage INFO SW ID: 1.03L906018AB\nmessage WARNING Battery low");
+                var worker = new GenericScriptWorker(bench.Proxy, bench.Dispatcher, nameof(Properties.Resources.ClickedExecuteDownload), script, false, bench.Protocol);
+                worker.DoPrintMessage = (AbstractOperationWorker.PrintMessageDelegate)Delegate.CreateDelegate(
+                    typeof(AbstractOperationWorker.PrintMessageDelegate), operationPanel, typeof(OperationPanel).GetMethod("PrintMessage", Hidden));
+                Assert.Null(bench.Run(worker).Error);
+
+                Assert.Equal("WVWZZZ1KZAW000001", operationPanel.VIN);
+                Assert.Equal("03L906018AB,0281017", operationPanel.SW_ID);
+                string[] lines = operationPanel.ConsoleContent.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                Assert.Equal(new[] { "Vehicle &WVWZZZ1KZAW000001&", "SW ID: 2.0281017", "SW ID: 1.03L906018AB", "Battery low" }, lines.Take(4));
+            }
         }
     }
 }

@@ -106,7 +106,7 @@ namespace System.Windows
 
     public class FrameworkContentElement : ContentElement { }
 
-    public class UIElement : Visual
+    public partial class UIElement : Visual
     {
         public bool Focusable { get; set; }
         public bool IsHitTestVisible { get; set; }
@@ -584,5 +584,17 @@ namespace System.Windows.Media
                 argb |= 0xFF000000;
             return new SolidColorBrush(Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb));
         }
+    }
+}
+
+// Issue 26 (OperationConsoleTests): the VIN label the console shows when a message gives a VIN.
+namespace System.Windows
+{
+    public enum Visibility { Visible, Hidden, Collapsed }
+
+    public partial class UIElement
+    {
+        public Visibility Visibility { get; set; }
+        public bool IsEnabled { get; set; } = true;
     }
 }
