@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Text;
 using System.Threading.Tasks;
 using Britetec.Diagnostic;
@@ -13,12 +15,14 @@ namespace Britetec.Tests
 {
     /// <summary>
     /// Issue 24: the ECU selection over the stand-in catalogue as the program fetches it (ServerManager
-    /// and the middleware stand-in), and the DTC scan after a clear. (The quick search lives in
-    /// QuickSearchBar and QuickSearchResults, panels whose fields need WPF, which Mono lacks.)
+    /// and the middleware stand-in), the quick search (its bar and results under the WPF stand-ins of
+    /// WpfStandIn.cs) and the DTC scan after a clear.
     /// </summary>
     public class SelectionJobTests : IDisposable
     {
         static SelectionJobTests() => WpfStandIn.Use();
+
+        private const BindingFlags Hidden = BindingFlags.Instance | BindingFlags.NonPublic;
 
         private readonly string folder = Path.Combine(Path.GetTempPath(), "SelectionJobTests-" + Guid.NewGuid().ToString("N"));
         private readonly ServerManager server;
@@ -59,6 +63,43 @@ namespace Britetec.Tests
             // The gearbox of the same car is a TCU, a capability of its own.
             AggregatedProtocol gearbox = vehicles.Single(v => v.ModelYearEngineId == golf.ModelYearEngineId && v.Ecu.IsTCU);
             Assert.Equal(ControllerUnitType.TCU, new ATFilterCapability("TCU", gearbox.Methods[0].Name, gearbox.Engine.FuelName).ECUType);
+        }
+
+        // The quick search: the catalogue the proxy hands on (EcuListUpdated) is the results' list;
+        // after Ctrl+F (IsQuickSearch set before anything is typed) the first text typed starts the
+        // search (MainWindow shows the results) and goes to QuickSearchResults.Search, as MainWindow
+        // joins them, which lists each vehicle holding every word; a text none holds lists none.
+        [Fact]
+        public async Task TheQuickSearchListsTheVehiclesHoldingEveryWordTyped()
+        {
+            ATEcuList catalogue = (await server.GetEcuListAsync(false, "en", false)).Key;
+            // This thread's dispatcher first: Mono's dependency objects find theirs by their thread.
+            _ = System.Windows.Threading.Dispatcher.CurrentDispatcher;
+            var proxy = (Controllers.MwProxy)FormatterServices.GetUninitializedObject(typeof(Controllers.MwProxy));
+            typeof(System.Windows.DependencyObject).GetConstructor(Type.EmptyTypes).Invoke(proxy, null);
+            var window = (MainWindow)FormatterServices.GetUninitializedObject(typeof(MainWindow));
+            typeof(MainWindow).GetField("_middleWareProxy", Hidden).SetValue(window, proxy);
+            var results = new View.Panel.QuickSearchResults(window, null);
+            typeof(Controllers.MwProxy).GetMethod("OnEcuListUpdated", Hidden).Invoke(proxy, new object[] { catalogue });
+
+            var bar = new View.Panel.QuickSearchBar();
+            bool shown = false;
+            bar.RegisterForQuickSearchStartedEvent(() => shown = true);
+            bar.RegisterForQuickSearchTextChangedEvent(results.Search);
+            bar.IsQuickSearch = true;
+            void TypeText(string text)
+            {
+                bar.SearchBox.Text = text;
+                typeof(View.Panel.QuickSearchBar).GetMethod("SearchBox_TextChanged", Hidden).Invoke(bar, new object[] { bar.SearchBox, new System.Windows.Controls.TextChangedEventArgs() });
+            }
+
+            TypeText("golf tdi ");
+            Assert.True(shown);
+            Assert.Equal("golf tdi", results.LatestQuery);
+            Assert.NotEmpty(results.Results);
+            Assert.Equal(catalogue.AggregatedProtocolsList.Where(v => v.Model.Fullname.Contains("Golf") && v.Engine.Fullname.Contains("TDI")), results.Results);
+            TypeText("golf yamaha");
+            Assert.Empty(results.Results);
         }
 
         // The DTC scan is read from the data the device gave; once cleared, a new scan of the same

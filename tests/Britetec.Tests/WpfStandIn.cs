@@ -29,7 +29,7 @@ namespace System.Windows.Controls
     public class ProgressBar : Primitives.RangeBase { }
     public class ScrollViewer : Control { }
     public partial class TextBlock : FrameworkElement { }
-    public class TextBox : Control { }
+    public partial class TextBox : Control { }
     public class StackPanel : DependencyObject { }
 }
 
@@ -597,4 +597,18 @@ namespace System.Windows
         public Visibility Visibility { get; set; }
         public bool IsEnabled { get; set; } = true;
     }
+}
+
+// Issue 24 (SelectionJobTests): the quick search's box and results list, and the text change that
+// the box hands on.
+namespace System.Windows.Controls
+{
+    public class ListBox : Control { }
+
+    public partial class TextBox
+    {
+        public string Text { get; set; }
+    }
+
+    public class TextChangedEventArgs : RoutedEventArgs { }
 }
