@@ -148,7 +148,8 @@ namespace Britetec.Tests
 
         // Job 5: the support hours come from the sign-in server (SamProxy), not the default ones. The
         // proxy's constructor needs the main window, which shows the hours through its dispatcher
-        // (Mono's lacks Invoke(Action)): the proxy gets the address and client its constructor makes.
+        // from a pool thread (Mono's Dispatcher.Invoke from there never returns): the proxy gets the address
+        // and client its constructor makes.
         [Fact]
         public async Task TheSupportScheduleComesFromTheSignInServer()
         {
