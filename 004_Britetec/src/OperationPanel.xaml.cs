@@ -896,14 +896,16 @@ namespace Britetec
 
         #region --- The console (moved in from OperationPanel.3.2 and .4) ---
         /// <summary>
-        /// Added (OperationPanel.3.2 names it cts and sets it nowhere): marks a message that offers
-        /// the protocols compatible with the ECU; the rest of the message is the text searched for.
+        /// Added (the writers moved in from OperationPanel.3.2 named it cts and set it nowhere):
+        /// marks a message that offers the protocols compatible with the ECU; the rest of the
+        /// message is the text searched for.
         /// </summary>
         private static readonly string CompatibleProtocolsMarker = "COMPATIBLE_PROTOCOLS";
 
         /// <summary>
-        /// Added (OperationPanel.3.2 names it ctr, .4 cwb; neither sets it): a message holding it is
-        /// written from the line after the console's last line holding it, over what follows.
+        /// Added (the writers moved in from OperationPanel.3.2 named it ctr, those from .4 cwb;
+        /// neither set it): a message holding it is written from the line after the console's
+        /// last line holding it, over what follows.
         /// </summary>
         private static readonly string ProgressLineMarker = "PROGRESS_LINE";
 
