@@ -646,51 +646,6 @@ namespace Britetec
             }
         }
 
-        private void EcuInfoButton_Click(object sender, RoutedEventArgs e)
-        {
-            Keyboard.Focus(null);
-            _Logger.Info("Showing ECU location picture 1");
-            // Export and support state is reset before any check that could return early.
-            IsIdentExported = false;
-            SupportRequestSent = false;
-            ExportIdentButton.IsEnabled = false;
-
-            //get needed controller
-            if (_OperationsController == null)
-            {
-                _Logger.Error("_operationscontroller is null");
-                return;
-            }
-
-            //=========>check battery manager============
-            if (!_bManager.checkBManager(this.MiddleWareProxy))
-            {
-                return;
-            }
-
-            ActionDialog cd = new ActionDialog();
-            foreach (string s in CurrentProtocol.Method.Operations.Keys)
-            {
-                // Only operations whose key contains the ECU-info marker are offered.
-                if (s.Contains(DiagOps.ECUinfo))
-                {
-                    Britetec.Tools.ATProtocolAction ataction = new Britetec.Tools.ATProtocolAction(s, s, s, CurrentProtocol.Method.Operations[s], CurrentProtocol);
-                    ataction.AddActionPerformHandler((actionSender, actionArgs) =>
-                    {
-                        // The chosen operation runs with the stored identification bytes as the
-                        // primary unit. PerformOperation does nothing if those bytes are null.
-                        PerformOperation(((actionSender as ATAction).Result as ATOperation).ResultCode, null, _OperationsController.Identification, true);
-                    });
-                    cd.AddAction(ataction);
-                }
-            }
-            cd.Title = Britetec.Properties.Resources.SpecialOpsWindowTitle;
-            cd.ActionText = Britetec.Properties.Resources.SpecialOpsWindowTitle;
-            cd.Owner = Window.GetWindow(this);
-            // If StartDialog returns null, nothing is performed.
-            cd.StartDialog(MiddleWareProxy, Application.Current.MainWindow)?.PerformAction();
-        }
-
         private void ShowEcuMissingLocationClick(object sender, RoutedEventArgs e)
         {
             // The telemetry call finishes before the window opens.

@@ -525,31 +525,6 @@ namespace Britetec
         }
 
         /// <summary>
-        /// Loads the model picture unless miniatures are disabled or the model or its name is
-        /// missing. Every error, including cancellation through the proxy token, is logged and
-        /// swallowed, because this method is async void.
-        /// </summary>
-        private async void LoadMiniature()
-        {
-            try
-            {
-                if (!((App)Application.Current).DisableMiniatures && !(this.CurrentProtocol.Model is null)
-                                                                   && this.CurrentProtocol.Model.Name != null)
-                {
-                    await ATTools.LoadModelMiniatureAsync(
-                        this.Dispatcher,
-                        this.MiddleWareProxy,
-                        this.CurrentProtocol.Model,
-                        this.MiddleWareProxy.tokenSource.Token);
-                }
-            }
-            catch (Exception e)
-            {
-                logger.Error(e, "Cannot load model miniature.");
-            }
-        }
-
-        /// <summary>
         ///     Vyvolá menu pro zápis elektrických komponent do centrální jednotky.
         /// </summary>
         private async void WriteEcu()

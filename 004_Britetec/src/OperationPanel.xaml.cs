@@ -1947,8 +1947,8 @@ namespace Britetec
 
         #region --- ECU info (moved in from OperationPanel.2) and the model's picture (from OperationPanel.8.2) ---
         /// <summary>
-        /// Operation keys containing this text are ECU info operations (OperationPanel.2's
-        /// DiagOps.ECUinfo, a class that exists nowhere).
+        /// Operation keys containing this text are ECU info operations (DiagOps.ECUinfo in the
+        /// handler as OperationPanel.2 held it; DiagOps is a class that exists nowhere).
         /// </summary>
         private const string EcuInfoOperationMarker = "ECUinfo";
 
