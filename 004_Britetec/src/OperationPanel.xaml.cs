@@ -896,14 +896,16 @@ namespace Britetec
 
         #region --- The console (moved in from OperationPanel.3.2 and .4) ---
         /// <summary>
-        /// Added (OperationPanel.3.2 names it cts and sets it nowhere): marks a message that offers
-        /// the protocols compatible with the ECU; the rest of the message is the text searched for.
+        /// Added (the writers moved in from OperationPanel.3.2 named it cts and set it nowhere):
+        /// marks a message that offers the protocols compatible with the ECU; the rest of the
+        /// message is the text searched for.
         /// </summary>
         private static readonly string CompatibleProtocolsMarker = "COMPATIBLE_PROTOCOLS";
 
         /// <summary>
-        /// Added (OperationPanel.3.2 names it ctr, .4 cwb; neither sets it): a message holding it is
-        /// written from the line after the console's last line holding it, over what follows.
+        /// Added (the writers moved in from OperationPanel.3.2 named it ctr, those from .4 cwb;
+        /// neither set it): a message holding it is written from the line after the console's
+        /// last line holding it, over what follows.
         /// </summary>
         private static readonly string ProgressLineMarker = "PROGRESS_LINE";
 
@@ -1945,8 +1947,8 @@ namespace Britetec
 
         #region --- ECU info (moved in from OperationPanel.2) and the model's picture (from OperationPanel.8.2) ---
         /// <summary>
-        /// Operation keys containing this text are ECU info operations (OperationPanel.2's
-        /// DiagOps.ECUinfo, a class that exists nowhere).
+        /// Operation keys containing this text are ECU info operations (DiagOps.ECUinfo in the
+        /// handler as OperationPanel.2 held it; DiagOps is a class that exists nowhere).
         /// </summary>
         private const string EcuInfoOperationMarker = "ECUinfo";
 
