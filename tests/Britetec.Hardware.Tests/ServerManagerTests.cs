@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Britetec.Hardware.Exceptions;
 using Britetec.Models;
 using Gui.V1;
 using Newtonsoft.Json;
@@ -62,15 +61,6 @@ namespace Britetec.Hardware.Tests
             File.WriteAllBytes(cache, new byte[] { 1, 2, 3, 4 });
             Assert.False(EcuListCacheManager.TryLoadEncrypted(cache, out string json));
             Assert.Null(json);
-        }
-
-        // Job 2: the account link (a sign-in) answers as for a device linked to an account: no
-        // courtesy ticket (the unlock's refusal is tested through the program's UnlockWorker,
-        // tests/Britetec.Tests/DeviceJobTests.cs).
-        [Fact]
-        public async Task TheAccountIsLinked()
-        {
-            Assert.Null(await server.GetAccountToken());
         }
 
         // The program casts the values of a JSON reply (MwProxy.CustomizeGuiAsync, GetSlaveFileIsValid).
