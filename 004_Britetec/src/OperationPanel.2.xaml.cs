@@ -36,48 +36,6 @@ namespace Britetec
     /// </summary>
     public sealed partial class OperationPanel : UserControl, INotifyPropertyChanged
     {
-        private void AboutEdgeHelpButton_Click(object sender, RoutedEventArgs e)
-        {
-            if (!((App)Application.Current).IsWebView2RuntileInstalled)
-            {
-                _Logger.Error("WebView2 Runtime is missing! Cannot launch html help!");
-                ATMessageBox.Show(Application.Current.MainWindow.Dispatcher, Properties.Resources.WebView2RuntimeNotFound, MessageBoxButton.OK);
-                return;
-            }
-            try
-            {
-                // IsReady is false only around the unlock call and is restored before the help
-                // window opens.
-                MiddleWareProxy.IsReady = false; //setting negative value so the method does not fetch the values
-                MiddleWareProxy.UnlockIfNeeded(0);
-                MiddleWareProxy.IsReady = true;
-                // The help button goes back to its normal colours before the modal window opens.
-                StopFlashingLightOnHelp();
-                EdgeRendererHelpWindow help = new EdgeRendererHelpWindow(Application.Current.MainWindow, MiddleWareProxy, CurrentProtocol, _MainWindow.HelpServerBaseUri, _MainWindow.IsDarkModeEnabled);
-                if (_Logger.IsDebugEnabled)
-                {
-                    _Logger.Debug("----- HTML Help Window launched -----");
-                }
-                // ShowDialog blocks until the help window closes, so the next log line marks the
-                // close.
-                help.ShowDialog();
-                if (_Logger.IsDebugEnabled)
-                {
-                    _Logger.Debug("----- HTML Help Window closed -----");
-                }
-            }
-            catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException)
-            {
-                _Logger.Error("WebView2 Runtime is missing! Cannot launch html help!");
-                ATMessageBox.Show(Application.Current.MainWindow.Dispatcher, Properties.Resources.WebView2RuntimeNotFound, MessageBoxButton.OK);
-            }
-
-            catch (Exception ex)
-            {
-                _Logger.Error(ex, "AboutButton_Click");
-            }
-        }
-
         private void OnCreateSupportRequestClick(object sender, RoutedEventArgs e)
         {
             _CreateSupportRequest?.Invoke(this, e);

@@ -235,14 +235,6 @@ namespace Britetec
             }
 
             /// <summary>
-            /// Returns true only when the user answers Yes. Any other result counts as a refusal.
-            /// </summary>
-            private bool ConfirmWrite(string target)
-            {
-                return ATMessageBox.Show(Application.Current.MainWindow, string.Format(Properties.Resources.AreYouSureYouWantToWriteEcu, target), Properties.Resources.WriteEcu, MessageBoxButton.YesNo, false) == MessageBoxResult.Yes;
-            }
-
-            /// <summary>
             /// Handlers are attached before RunWorkerAsync so no progress or completion event is
             /// missed. The write worker also becomes the redo worker, so redo repeats the write
             /// rather than the identification.
@@ -296,18 +288,6 @@ namespace Britetec
                 PlayFailureSound();
             }
 
-            /// <summary>
-            /// Rewinds before playing so that a repeated failure plays from the start. Nothing
-            /// plays if the sound was not loaded.
-            /// </summary>
-            private static void PlayFailureSound()
-            {
-                if (IsFailureSoundLoaded)
-                {
-                    FailureSoundPlayer.Position = new TimeSpan(0);
-                    FailureSoundPlayer.Play();
-                }
-            }
         }
 
         /// <summary>
