@@ -225,6 +225,35 @@ namespace Britetec.Operations
         }
 
         /// <summary>
+        /// Added (the read and OBD unlock workers): after the ECU operation, the layout's areas
+        /// from the device as the worker's result; null when the download failed, which it has
+        /// reported already.
+        /// </summary>
+        protected EcuData RetrieveLayoutData(ATEcuLayout ecuLayout, System.ComponentModel.DoWorkEventArgs e)
+        {
+            ShowMsgBox(Properties.Resources.RetrievingDataFromATDevice, Properties.Resources.ResourceManager.GetString("RetrievingDataFromATDevice", CultureInfo.InvariantCulture), true);
+            AddMsgToLog(ProgressType.LOG, Properties.Resources.ResourceManager.GetString("RetrievingDataFromATDevice", CultureInfo.InvariantCulture));
+
+            var ecuData = DownloadTotalMemory(ecuLayout, MiddleWareProxy.DeviceMode);
+            if (ecuData != null)
+            {
+                e.Result = ecuData;
+            }
+            return ecuData;
+        }
+
+        /// <summary>
+        /// Added (the read and OBD unlock workers): keeps the data as a backup file and reports where.
+        /// </summary>
+        protected void KeepBackup(AbstractOperations operations, ATEcuLayout ecuLayout, EcuData ecuData)
+        {
+            string backupPath = operations.BuildFileName(Protocol, ecuLayout, ecuData);
+            string backupMessage = string.Format(Properties.Resources.ResourceManager.GetString("BackupCreatedAtLocation", CultureInfo.InvariantCulture), backupPath);
+            UpdateProgress(ProgressType.INFO, string.Format(Properties.Resources.BackupCreatedAtLocation, backupPath), backupMessage, true);
+            AddMsgToLog(ProgressType.INFO, backupMessage);
+        }
+
+        /// <summary>
         /// Download only Maps area for operation.
         /// In this circustances for certain ECU's we don't need to download the entire layout
         /// which can save a lot of bandwidth.

@@ -33,21 +33,13 @@ namespace Britetec.Operations
             AddMsgToLog(ProgressType.LOG, Resources.ResourceManager.GetString("ObdUnlockPatch", CultureInfo.InvariantCulture));
             ExecuteEcuOperation();
 
-            ShowMsgBox(Resources.RetrievingDataFromATDevice, Resources.ResourceManager.GetString("RetrievingDataFromATDevice", CultureInfo.InvariantCulture), true);
-            AddMsgToLog(ProgressType.LOG, Resources.ResourceManager.GetString("RetrievingDataFromATDevice", CultureInfo.InvariantCulture));
-
             // A failed download has already reported its error and leaves the result unset.
-            var ecuData = DownloadTotalMemory(ecuLayout, MiddleWareProxy.DeviceMode);
+            var ecuData = RetrieveLayoutData(ecuLayout, e);
             if (ecuData == null)
             {
                 return;
             }
-            e.Result = ecuData;
-
-            string backupPath = operations.BuildFileName(Protocol, ecuLayout, ecuData);
-            string backupMessage = string.Format(Resources.ResourceManager.GetString("BackupCreatedAtLocation", CultureInfo.InvariantCulture), backupPath);
-            UpdateProgress(ProgressType.INFO, string.Format(Resources.BackupCreatedAtLocation, backupPath), backupMessage, true);
-            AddMsgToLog(ProgressType.INFO, backupMessage);
+            KeepBackup(operations, ecuLayout, ecuData);
 
             UpdateProgress(ProgressType.RESULT, Resources.ObdUnlockSuccessful, Resources.ResourceManager.GetString("ObdUnlockSuccessful", CultureInfo.InvariantCulture), true);
             AddMsgToLog(ProgressType.RESULT, Resources.ResourceManager.GetString("ObdUnlockSuccessful", CultureInfo.InvariantCulture));

@@ -31,23 +31,16 @@ namespace Britetec.Operations
         {
             ExecuteEcuOperation();
 
-            ShowMsgBox(Resources.RetrievingDataFromATDevice, Resources.ResourceManager.GetString("RetrievingDataFromATDevice", CultureInfo.InvariantCulture), true);
-            AddMsgToLog(ProgressType.LOG, Resources.ResourceManager.GetString("RetrievingDataFromATDevice", CultureInfo.InvariantCulture));
-
             // A failed download has already reported its error and leaves the result unset.
-            var ecuData = DownloadTotalMemory(ecuLayout, MiddleWareProxy.DeviceMode);
+            var ecuData = RetrieveLayoutData(ecuLayout, e);
             if (ecuData == null)
             {
                 return;
             }
-            e.Result = ecuData;
 
             if (ecuLayout.CreateBackup || Protocol.Method.CreateBackup)
             {
-                string backupPath = operations.BuildFileName(Protocol, ecuLayout, ecuData);
-                string backupMessage = string.Format(Resources.ResourceManager.GetString("BackupCreatedAtLocation", CultureInfo.InvariantCulture), backupPath);
-                UpdateProgress(ProgressType.INFO, string.Format(Resources.BackupCreatedAtLocation, backupPath), backupMessage, true);
-                AddMsgToLog(ProgressType.INFO, backupMessage);
+                KeepBackup(operations, ecuLayout, ecuData);
             }
 
             string success = Protocol.Ecu.IsTCU ? "TcuSuccessfulRead" : "EcuSuccessfulRead";
