@@ -51,21 +51,30 @@ namespace Britetec.Tests
         public Bench()
         {
             Usb.UsbInterface.UnlockForTest();
-            // The running App, which the backups' language is read from (MainWindow.UILanguage).
-            if (!((object)Application.Current is App))
-                Application.Current = (Application)FormatterServices.GetUninitializedObject(typeof(App));
-            ((App)(object)Application.Current).UILanguage = "en";
-            Proxy = (MwProxy)FormatterServices.GetUninitializedObject(typeof(MwProxy));
-            typeof(DependencyObject).GetConstructor(Hidden | BindingFlags.Public, null, Type.EmptyTypes, null).Invoke(Proxy, null);
-            // Mono's dependency properties have no default value: the proxy's flags are set.
-            foreach (string flag in new[] { "ReadyProperty", "MasterProperty" })
-                Proxy.SetValue((DependencyProperty)typeof(MwProxy).GetField(flag, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null), false);
             Server = new ServerManager("http://127.0.0.1:5101/", Path.GetTempPath(), "1.0");
-            typeof(MwProxy).GetField("mServerMgr", Hidden).SetValue(Proxy, Server);
+            Proxy = NewProxy(Server);
             Assert.True(Proxy.Connect());
             Protocol = Server.GetEcuListAsync(false, "en", false).Result.Key.GetProtocol(100, 1, 10);
             Layout = Server.GetProtocolLayoutAsync(Protocol).Result;
             Operations = new MasterOperations(Proxy);
+        }
+
+        /// <summary>
+        /// A proxy with only its server client, beside the running App (which the backups'
+        /// language is read from, MainWindow.UILanguage).
+        /// </summary>
+        public static MwProxy NewProxy(ServerManager server)
+        {
+            if (!((object)Application.Current is App))
+                Application.Current = (Application)FormatterServices.GetUninitializedObject(typeof(App));
+            ((App)(object)Application.Current).UILanguage = "en";
+            var proxy = (MwProxy)FormatterServices.GetUninitializedObject(typeof(MwProxy));
+            typeof(DependencyObject).GetConstructor(Hidden | BindingFlags.Public, null, Type.EmptyTypes, null).Invoke(proxy, null);
+            // Mono's dependency properties have no default value: the proxy's flags are set.
+            foreach (string flag in new[] { "ReadyProperty", "MasterProperty" })
+                proxy.SetValue((DependencyProperty)typeof(MwProxy).GetField(flag, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null), false);
+            typeof(MwProxy).GetField("mServerMgr", Hidden).SetValue(proxy, server);
+            return proxy;
         }
 
         public BritetecInterface Device => Proxy.Interface;
@@ -482,14 +491,17 @@ namespace Britetec.Tests
             }
         }
 
-        // The unlock itself (UnlockWorker, which the main window starts when a device arrives): the
-        // server refuses the answer, and the program shows the server's message; the device stays
-        // locked.
+        // The unlock itself (UnlockWorker, which the main window starts when a device arrives): a
+        // device whose unlock period runs is not asked again, so the start goes on; a locked one
+        // is, the server refuses the answer, and the program shows the server's message; the
+        // device stays locked.
         [Fact]
-        public void TheUnlockIsRefusedWithTheServersMessage()
+        public void TheUnlockIsAskedOfALockedDeviceAndRefusedWithTheServersMessage()
         {
             using (var bench = new Bench())
             {
+                Assert.Null(bench.Run(new UnlockWorker(null, bench.Proxy, bench.Dispatcher)).Error);
+
                 bench.Device.Lock();
                 string serverMessage = Assert.ThrowsAsync<Hardware.Exceptions.UnlockException>(() => bench.Server.ProcessUnlockChallengeAsync(new byte[16])).Result.Message;
 

@@ -48,16 +48,7 @@ namespace Britetec.Tests
 
             public Run(uint masterId = 0)
             {
-                // The running App, which the backups' language is read from (MainWindow.UILanguage).
-                if (!((object)Application.Current is App))
-                    Application.Current = (Application)FormatterServices.GetUninitializedObject(typeof(App));
-                ((App)(object)Application.Current).UILanguage = "en";
-                Proxy = (MwProxy)FormatterServices.GetUninitializedObject(typeof(MwProxy));
-                typeof(DependencyObject).GetConstructor(Hidden | BindingFlags.Public, null, Type.EmptyTypes, null).Invoke(Proxy, null);
-                // Mono's dependency properties have no default value: the proxy's flags are set.
-                foreach (string flag in new[] { "ReadyProperty", "MasterProperty" })
-                    Proxy.SetValue((DependencyProperty)typeof(MwProxy).GetField(flag, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null), false);
-                typeof(MwProxy).GetField("mServerMgr", Hidden).SetValue(Proxy, Server);
+                Proxy = Bench.NewProxy(Server);
                 typeof(MwProxy).GetField("mInterface", Hidden).SetValue(Proxy, Device);
                 typeof(MwProxy).GetField("_deviceId", Hidden).SetValue(Proxy, Device.GetDeviceId());
                 Protocol = Server.GetEcuListAsync(false, "en", false).Result.Key.GetProtocol(100, 1, 10);

@@ -140,6 +140,13 @@ namespace Britetec.Tests
             List<News> german = await news.GetNews("de-DE");
             Assert.Contains(german, n => n.Type == "news");
             Assert.All(german, n => Assert.Equal("de", n.LangCode));
+            // The feed's news items show their banner and open their page (MainWindow.7's NewsItem).
+            using (var client = new HttpClient())
+                foreach (News item in german.Where(n => n.Type == "news"))
+                {
+                    Assert.Equal("image/png", (await client.GetAsync(item.BannerFullPath)).Content.Headers.ContentType.MediaType);
+                    Assert.Contains(item.Title, await client.GetStringAsync(item.AbsoluteUri));
+                }
 
             List<News> changelog = await news.GetNews(version, "en-GB");
             Assert.Equal(2, changelog.Count);
@@ -188,6 +195,8 @@ namespace Britetec.Tests
                 Assert.Contains("Bosch EDC17 (OBD)", page);
                 Assert.Contains("Zündung", page);
                 Assert.Contains("#1e1e1e", page);
+                // The side panel's help opens the help server's index of these pages.
+                Assert.Contains("Bosch EDC17 (OBD)", await client.GetStringAsync(Settings.AirtableHelpProdUri));
             }
         }
 

@@ -50,10 +50,11 @@ namespace Britetec.Operations
             HardwareVersion = proxy.GetHardwareVersion();
             Logger.Info("Unlocking device {DeviceId} in mode {DeviceMode}", DeviceId, proxy.DeviceMode);
 
-            // A device in its bootloader has no application to unlock; it can only be flashed.
+            // A device in its bootloader has no application to unlock; it can only be flashed. One
+            // whose unlock period still runs is not asked again (MwProxy.UnlockIfNeeded).
             if (proxy.DeviceMode != BritetecInterface.DeviceMode.Bootloader)
             {
-                proxy.Unlock();
+                proxy.UnlockIfNeeded();
             }
         }
 
