@@ -991,17 +991,19 @@ namespace Britetec
 
         /// <summary>
         /// Added (the VIN decode calls it): the model year of the vehicle the device detects, the
-        /// detection run for the decoded manufacturers under that year's name: the earliest start
-        /// year of the models whose protocols have the detected ECU number as their method; null
-        /// when nothing is detected or no protocol has it.
+        /// detection run for the decoded manufacturers under that year's name: the latest start year
+        /// of those manufacturers' models whose protocols have the detected ECU number as their
+        /// method, so that a decode in that year (vehicles built from their start year on) holds
+        /// each of them; null when nothing is detected or no protocol has it.
         /// </summary>
         private string GetBaseYear(List<string> manufacturers, string session)
         {
             if (!int.TryParse(TryScriptDetectionRequests(manufacturers, session), out int methodId))
                 return null;
             List<int> years = (MiddleWareProxy.EcuList?.Protocols ?? new List<ATProtocol>())
-                .Where(p => p.Method.Id == methodId && p.Model.YearStart > 0).Select(p => p.Model.YearStart).ToList();
-            return years.Count == 0 ? null : years.Min().ToString(CultureInfo.InvariantCulture);
+                .Where(p => p.Method.Id == methodId && p.Model.YearStart > 0 && manufacturers.Contains(p.Brand.Name, StringComparer.OrdinalIgnoreCase))
+                .Select(p => p.Model.YearStart).ToList();
+            return years.Count == 0 ? null : years.Max().ToString(CultureInfo.InvariantCulture);
         }
 
         // ReSharper disable once InconsistentNaming

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -196,19 +197,24 @@ namespace Britetec.Tests
             }
         }
 
-        // Issue 20, ECU detection: the server's detection script for a manufacturer leaves the
-        // detected ECU number in ECU_INFO, the method of a catalogue protocol, whose ECU and model
-        // year MainWindow's GetEcuName and GetBaseYear take.
+        // Issue 20, ECU detection, as the VIN decode runs it (MainWindow.GetBaseYear, which runs the
+        // server's detection scripts for the decoded manufacturer on the device): the detected ECU
+        // number gives the model year in which a second decode of the VIN still holds its vehicle.
         [Fact]
-        public void DetectionLeavesTheEcuNumberOfACatalogueProtocol()
+        public void DetectionGivesTheYearTheVinIsDecodedInAgain()
         {
             using (var run = new Run())
             {
-                ATDetectionScriptList scripts = run.Server.GetAvailableDetectionScripts("audi").Result;
-                Assert.Null(run.Work(new DetectionScriptWorker(run.Proxy, Dispatcher.CurrentDispatcher, "audi", "base year", scripts), new DoWorkEventArgs(null)));
-                string ecuNumber = Encoding.UTF8.GetString(run.Device.GetNamedSlot("ECU_INFO")).Trim('\0').Trim();
-                ATProtocol detected = run.Server.GetEcuListAsync(false, "en", false).Result.Key.Protocols.First(p => p.Method.Id.ToString() == ecuNumber);
-                Assert.Equal(new object[] { "EDC17", 2015 }, new object[] { detected.Ecu.Name, detected.Model.YearStart });
+                typeof(MwProxy).GetProperty("EcuList").SetValue(run.Proxy, run.Server.GetEcuListAsync(false, "en", false).Result.Key);
+                var window = (MainWindow)FormatterServices.GetUninitializedObject(typeof(MainWindow));
+                typeof(DependencyObject).GetConstructor(Hidden | BindingFlags.Public, null, Type.EmptyTypes, null).Invoke(window, null);
+                typeof(MainWindow).GetField("_middleWareProxy", Hidden).SetValue(window, run.Proxy);
+
+                string year = (string)typeof(MainWindow).GetMethod("GetBaseYear", Hidden).Invoke(window, new object[] { new List<string> { "audi" }, "base year" });
+
+                Assert.Equal("2015", year);
+                GrpcClients.SetHost("localhost");
+                Assert.Equal("A4", Assert.Single(run.Server.DecodeVehicle("wauzzz8w0ja000001", year)).Model.Name);
             }
         }
     }
