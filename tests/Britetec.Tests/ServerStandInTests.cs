@@ -330,5 +330,30 @@ namespace Britetec.Tests
                     Assert.Contains(string.Format("Datalog stopped ({0} {1})", ATConstants.APP_NAME, ATConstants.APP_VERSION), WebUtility.HtmlDecode(await client.GetStringAsync(page)));
             });
         }
+
+        // Job 10: the firmware fix (OperationPanel.2.2's CheckFirmwareUpgrade) asks the latest hardware
+        // version about the device's firmware (its parts and variant, compared with the device's), then
+        // downloads the newer parts' images from the addresses the proxy gives, not the installer.
+        [Fact]
+        public void TheLatestHardwareVersionAndItsImagesComeFromTheUpdateServer()
+        {
+            // Mono's dependency objects find their dispatcher by their thread: this thread's is made first.
+            _ = Dispatcher.CurrentDispatcher;
+            MwProxy proxy = Proxy(folder);
+            Assert.True(proxy.Connect());
+            ATHardwareVersion latest = proxy.GetLatestHardwareVersion();
+            // The panel's comparison (Equals: the numbers and the device's variant).
+            string variant = proxy.Interface.GetDriver();
+            Assert.True(new ATHardwareVersion(new ATHardwareVersionPart(1, 3, 0, variant), new ATHardwareVersionPart(3, 5, 0, variant)).Equals(latest), latest.ToString());
+
+            string file = Path.Combine(folder, "image.bin");
+            using (var client = new WebClient())
+            {
+                client.DownloadFile(proxy.GetLatestFirmwareUri(), file);
+                Assert.StartsWith("Stand-in firmware 3.5.0", File.ReadAllText(file));
+                client.DownloadFile(proxy.GetLatestBootloaderUri(), file);
+                Assert.StartsWith("Stand-in bootloader 1.3.0", File.ReadAllText(file));
+            }
+        }
     }
 }
