@@ -48,22 +48,24 @@ namespace Britetec
             int retries = 0;
             while (!token.IsCancellationRequested)
             {
-                // The interface flags and the protocol's voltage source (CurrentProtocol is a
-                // dependency property) are read on the UI thread because this loop runs on a
-                // long-running background task.
+                // The interface flags, the panel's visibility and the protocol's voltage source
+                // (IsVisible and CurrentProtocol are dependency properties) are read on the UI
+                // thread because this loop runs on a long-running background task.
                 string voltageSource = null;
+                bool isVisible = false;
                 bool isInterfaceReady = Dispatcher.Invoke(() =>
                 {
                     voltageSource = CurrentProtocol?.Method.VoltageSource;
+                    isVisible = IsVisible;
                     return MiddleWareProxy.IsConnected && MiddleWareProxy.IsReady;
                 });
                 if (LOG.IsTraceEnabled)
-                    LOG.Trace("PoweringSourcesMonitor state - interface: {InterfaceState}, panel: {PanelState}.", isInterfaceReady ? "initialized" : "not initialized", IsVisible ? "visible" : "hidden");
+                    LOG.Trace("PoweringSourcesMonitor state - interface: {InterfaceState}, panel: {PanelState}.", isInterfaceReady ? "initialized" : "not initialized", isVisible ? "visible" : "hidden");
 
                 // When the interface is busy or the panel is hidden, the loop only sleeps. The
                 // last shown values stay as they were, and the retry count is neither reset nor
                 // increased.
-                if (isInterfaceReady && IsVisible)
+                if (isInterfaceReady && isVisible)
                 {
                     if (MiddleWareProxy.DeviceMode == BritetecInterface.DeviceMode.Master
                         || MiddleWareProxy.DeviceMode == BritetecInterface.DeviceMode.Slave)

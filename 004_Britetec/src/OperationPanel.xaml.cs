@@ -1457,10 +1457,6 @@ namespace Britetec
             LOG.Info("Attempt to show management admin dialog.");
             this.IsIdentExported = false;
             this.SupportRequestSent = false;
-            // A current value, so the panel's binding enables the actions again once the proxy is
-            // ready.
-            this.ActionsPanel.SetCurrentValue(IsEnabledProperty, false);
-            this.PrepareOperation();
             // Demo mode returns before the rights check and before any worker is created.
             if (((App)Application.Current).IsDemoMode)
             {
@@ -1479,6 +1475,11 @@ namespace Britetec
             if (!ShowMsgBoxProtocolRightsGeneric(this.MiddleWareProxy))
                 return;
 
+            // The actions are disabled once the identification starts (not before a check that
+            // stops it, which would leave them so): a current value, so the panel's binding
+            // enables them again once the proxy is ready.
+            this.ActionsPanel.SetCurrentValue(IsEnabledProperty, false);
+            this.PrepareOperation();
             var worker = new IdentifyOperationWorker(
                              this.MiddleWareProxy,
                              this.Dispatcher,
