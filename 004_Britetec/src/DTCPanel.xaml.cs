@@ -415,6 +415,13 @@ namespace Britetec
 
 			DTCList.Clear();
 
+			// The scripts are loaded by a read; a clear pressed first loads them the same way.
+			if (_scripts == null && !await LoadDtcScriptsAsync())
+			{
+				ATMessageBox.Show(_mainWindow.Dispatcher, Properties.Resources.CannotInitializeDTC, MessageBoxButton.OK);
+				return;
+			}
+
 			try
 			{
 				var clearDtcWorker =
@@ -729,8 +736,12 @@ namespace Britetec
 			try
 			{
 
-				// The server-side clear uses the scan id registered by the last read.
-				_middleWareProxy.ServerMgr.ClearDTCScan(_currentDtcScan.Id);
+				// The server-side clear uses the scan id registered by the last read; with none
+				// registered (no read yet, or a failed one) there is no scan to clear.
+				if (_currentDtcScan != null)
+				{
+					_middleWareProxy.ServerMgr.ClearDTCScan(_currentDtcScan.Id);
+				}
 
 			}
 			catch (RpcException exp)
@@ -799,6 +810,13 @@ namespace Britetec
 		/// <param name="isError">The isError<see cref="bool"/></param>
 		private void PerformPrintMessage(ProgressType progressInd, string message, string logMessage, bool isError)
 		{
+			// The workers print from their own thread; Vin and CurrentProtocolForDiag are read on
+			// the panel's.
+			if (!Dispatcher.CheckAccess())
+			{
+				ATTools.InvokeOnDispatcher(Dispatcher, () => PerformPrintMessage(progressInd, message, logMessage, isError));
+				return;
+			}
 			if (_logger.IsDebugEnabled)
 			{
 				_logger.Debug("Received message: " + message);
