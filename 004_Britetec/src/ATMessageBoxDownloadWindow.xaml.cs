@@ -178,10 +178,13 @@ namespace Britetec
 
                     // With a one second interval, speed text appears from the third tick, three
                     // seconds after the timer starts.
-                    if (this.Message != null && x >= 3)
+                    // A separator whose hidden text is empty here splits nothing: the message
+                    // stays as it was shown.
+                    string separator = StringResources.GetString(-495321580);
+                    if (this.Message != null && x >= 3 && !string.IsNullOrEmpty(separator))
                     {
                         // parse string, after download are mb/s
-                        string[] tempStrings = Regex.Split(this.Message, StringResources.GetString(-495321580)); 
+                        string[] tempStrings = Regex.Split(this.Message, separator); 
                         // Only the part after the first match is used; no match gives one element
                         // and the fallback text.
                         if (tempStrings != null && tempStrings.Count() > 1)

@@ -329,6 +329,12 @@ namespace Britetec.Operations
                         {
                             ATMessageBoxDownloadWindow.Sound();
                             this.dmbw = downloadMessageBoxDelegate(this.UIDispatcher, this.HandleUserMessageEventWindow, this.Protocol, this.MiddleWareProxy, this.Operation);
+                            // The window shows the question's text, as it shows an update's.
+                            if (this.dmbw != null)
+                            {
+                                this.dmbw.Message = message;
+                                this.dmbw.Updated = true;
+                            }
                         }
 
                         break;
