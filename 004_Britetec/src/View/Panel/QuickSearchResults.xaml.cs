@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Britetec.Models;
@@ -15,7 +16,7 @@ namespace Britetec.View.Panel
     /// hold each word of the text is listed; choosing one preselects it in the ECU selection
     /// (down to its methods) and tells MainWindow, which then shows the ECU selection.
     /// </summary>
-    public sealed partial class QuickSearchResults : UserControl
+    public sealed partial class QuickSearchResults : UserControl, INotifyPropertyChanged
     {
         public delegate void AggregatedProtocolSelectedEventHandler(AggregatedProtocol protocol);
 
@@ -34,8 +35,20 @@ namespace Britetec.View.Panel
 
         public ObservableCollection<AggregatedProtocol> Results { get; } = new ObservableCollection<AggregatedProtocol>();
 
-        /// <summary>The text searched last; null once the results are cleared.</summary>
-        public string LatestQuery { get; private set; }
+        private string latestQuery;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        /// <summary>The text searched last (the results' heading binds it); null once the results are cleared.</summary>
+        public string LatestQuery
+        {
+            get => latestQuery;
+            private set
+            {
+                latestQuery = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(LatestQuery)));
+            }
+        }
 
         /// <summary>True once a result was chosen for the latest text.</summary>
         public bool QSBResultSelected { get; private set; }
