@@ -512,6 +512,32 @@ namespace Britetec.Tests
                 Assert.Equal(DeviceMode.Locked, bench.Device.GetDeviceMode());
             }
         }
+
+        // A device unplugged (MwProxy.DisableGui marks it disconnected) and plugged in again: the
+        // arrival's UnlockWorker opens it afresh and reads its mode, so the start goes on.
+        [Fact]
+        public void ARepluggedDeviceIsOpenedAfreshAndItsModeRead()
+        {
+            using (var bench = new Bench())
+            {
+                BritetecInterface first = bench.Device;
+                Usb.UsbInterface.Present = false;
+                try
+                {
+                    typeof(MwProxy).GetMethod("DisableGui", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(bench.Proxy, null);
+                }
+                finally
+                {
+                    Usb.UsbInterface.Present = true;
+                }
+                Assert.Equal(DeviceMode.Disconnected, bench.Proxy.DeviceMode);
+
+                Assert.Null(bench.Run(new UnlockWorker(null, bench.Proxy, bench.Dispatcher)).Error);
+
+                Assert.NotSame(first, bench.Device);
+                Assert.Equal(DeviceMode.Master, bench.Proxy.DeviceMode);
+            }
+        }
     }
 
     /// <summary>Files a test makes, removed after it; backups go to the backup folder.</summary>

@@ -188,13 +188,14 @@ namespace Britetec.Controllers
         }
 
         /// <summary>
-        /// Added: opens the device (the ids DisableGui looks for) and reads its id and mode; false
-        /// when no device answers.
+        /// Added: opens the device (the ids DisableGui looks for), closing the one opened before, and
+        /// reads its id and mode; false when no device answers.
         /// </summary>
         public bool Connect()
         {
             try
             {
+                mInterface?.Close();
                 mInterface = new BritetecInterface(8137, 131, 13854, 1);
                 DeviceId = mInterface.GetDeviceId();
                 DeviceMode = mInterface.GetDeviceMode();

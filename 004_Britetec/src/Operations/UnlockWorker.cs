@@ -41,7 +41,8 @@ namespace Britetec.Operations
 
         protected override void OnDoWork(DoWorkEventArgs e)
         {
-            if (proxy.Interface == null && !proxy.Connect())
+            // Each arrival opens the device afresh, so a re-plugged one's mode is read again.
+            if (!proxy.Connect())
             {
                 throw new InterfaceNotActiveException(Properties.Resources.InterfaceNotActive);
             }
