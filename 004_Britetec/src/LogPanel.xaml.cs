@@ -751,6 +751,20 @@ namespace Britetec
         internal Button RestartButton => RunImage;
         public void SetFileGraphView() => RefreshGauges();
 
+        /// <summary>
+        /// The side log button and Ctrl+L: shows this panel for the datalog vehicle it holds (demo
+        /// mode needs none); before one is chosen, the window's warning for the same case.
+        /// </summary>
+        public void ShowLogPanel()
+        {
+            if (CurrentProtocol == null && !(Application.Current as App).IsDemoMode)
+            {
+                ATMessageBox.ShowWarning(associatedWindow, Properties.Resources.SelectEcuHintEcuOperation, MessageBoxButton.OK);
+                return;
+            }
+            associatedWindow.RenderTarget(this);
+        }
+
         #endregion
 
         /// <summary>

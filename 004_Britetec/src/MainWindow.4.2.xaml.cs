@@ -256,7 +256,7 @@ namespace Britetec
 
         private void ShowLogPanel(object sender, RoutedEventArgs e)
         {
-            RenderTarget(LogPanel);
+            LogPanel.ShowLogPanel();
         }
 
         private void VagSoftwareSelection(object sender, RoutedEventArgs e)

@@ -13,8 +13,17 @@ namespace System.Windows
         {
         }
 
-        // No test opens a window.
-        public bool? ShowDialog() => throw new NotSupportedException();
+        public Window Owner { get; set; }
+        public string Title { get; set; }
+
+        // The last window a test's code opened; it closes at once.
+        public static Window LastShown { get; private set; }
+
+        public bool? ShowDialog()
+        {
+            LastShown = this;
+            return false;
+        }
     }
 }
 
@@ -24,7 +33,7 @@ namespace System.Windows.Controls
     // UserChallengeDialog) hold in their fields.
     public partial class Control : FrameworkElement { }
     public class Border : DependencyObject { }
-    public class Button : Control { }
+    public class Button : ContentControl { }
     public class Grid : DependencyObject { }
     public class ProgressBar : Primitives.RangeBase { }
     public class ScrollViewer : Control { }
@@ -144,9 +153,9 @@ namespace System.Windows
 
         public static void LoadComponent(object component, Uri resourceLocator)
         {
-            foreach (FieldInfo field in component.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            foreach (FieldInfo field in component.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
             {
-                if (field.FieldType.Assembly == typeof(Application).Assembly && typeof(DependencyObject).IsAssignableFrom(field.FieldType)
+                if ((field.FieldType.Assembly == typeof(Application).Assembly || field.FieldType == typeof(MaterialDesignThemes.Wpf.PackIcon)) && typeof(DependencyObject).IsAssignableFrom(field.FieldType)
                     && field.GetValue(component) == null && field.FieldType.GetConstructor(Type.EmptyTypes) != null)
                 {
                     field.SetValue(component, Activator.CreateInstance(field.FieldType));
@@ -194,7 +203,10 @@ namespace System.Windows.Controls
         public Brush Foreground { get; set; }
     }
 
-    public class ContentControl : Control { }
+    public class ContentControl : Control
+    {
+        public object Content { get; set; }
+    }
     public class UserControl : ContentControl { }
 
     public class Image : FrameworkElement
@@ -473,6 +485,15 @@ namespace System.Windows
     public enum MessageBoxButton { OK = 0, OKCancel = 1, YesNoCancel = 3, YesNo = 4 }
 
     public enum MessageBoxResult { None = 0, OK = 1, Cancel = 2, Yes = 6, No = 7 }
+
+    // Issue 30: ATMessageBox's boxes (the three-button one is the system's, which no test opens).
+    public enum MessageBoxImage { None = 0, Error = 16, Warning = 48, Information = 64 }
+
+    public static class MessageBox
+    {
+        public static MessageBoxResult Show(string message, string title, MessageBoxButton buttons, MessageBoxImage image) => throw new NotSupportedException();
+        public static MessageBoxResult Show(Window owner, string message, string title, MessageBoxButton buttons, MessageBoxImage image) => throw new NotSupportedException();
+    }
 }
 
 namespace System.Windows.Input
