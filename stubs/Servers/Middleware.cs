@@ -82,7 +82,7 @@ namespace Britetec.Servers
                     return AddTelemetry(p);
                 case "v1/datalogs":
                     bool gzip = body.Length > 2 && body[0] == 0x1f && body[1] == 0x8b;
-                    return gzip && !string.IsNullOrEmpty(Get(p, "title")) ? Status(HttpStatusCode.Created, new { size = body.Length }) : Status(HttpStatusCode.BadRequest, new { error = "invalid_datalog" });
+                    return gzip ? Status(HttpStatusCode.Created, new { size = body.Length }) : Status(HttpStatusCode.BadRequest, new { error = "invalid_datalog" });
                 case "v1/scripts/detection":
                     return Ok(ScriptList("detection", p, new JProperty("operation_uuid", Guid.NewGuid().ToString()), new JProperty("name", Get(p, "ref") ?? Get(p, "brand"))).ToString());
                 case "v1/scripts/dtc":
