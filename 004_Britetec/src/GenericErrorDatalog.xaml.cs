@@ -118,7 +118,8 @@ namespace Britetec
 
             // Any failure of the telemetry call or the support request is logged, reported with a
             // second telemetry event and shown to the user; the finally block closes the dialog in
-            // every case.
+            // every case. The request marks the proxy busy, which must not close the dialog first.
+            middlewareProxy.Ready -= OnMiddlewareReady;
             try
             {
                 //Telemetry collection
