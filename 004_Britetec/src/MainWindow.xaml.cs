@@ -401,13 +401,13 @@ namespace Britetec
             _authClientId = Britetec.Properties.Settings.Default.AuthenticationClientId;
             _authAudience = Britetec.Properties.Settings.Default.AuthenticationAudience;
 
-            _samProxy = new Britetec.Controllers.SamProxy(this, _authServerBaseUri, _authClientId, _authAudience, AppVersion);
+            _samProxy = new Britetec.Controllers.SamProxy(this, _authServerBaseUri, _authClientId, _authAudience, GetAppVersion(true));
 
             _newsServerBaseUri = Britetec.Properties.Settings.Default.NewsHubUri;
             _newsServerNewsPath = Britetec.Properties.Settings.Default.NewsServerPath;
             _newsServerApiKey = Britetec.Properties.Settings.Default.NewsApiKey;
 
-            _newsProxy = new Britetec.Controllers.NewsProxy(this, _newsServerBaseUri, _newsServerApiKey, _newsServerNewsPath, AppVersion);
+            _newsProxy = new Britetec.Controllers.NewsProxy(this, _newsServerBaseUri, _newsServerApiKey, _newsServerNewsPath, GetAppVersion(true));
 
             // EcuSelection must exist before QuickSearchResults and the splash screen, which both
             // receive it.
