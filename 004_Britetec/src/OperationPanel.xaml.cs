@@ -1059,7 +1059,7 @@ namespace Britetec
                     // A repeated index overwrites the ID stored for it, so each index keeps
                     // one entry. SW_ID is rebuilt from all stored values on every match.
                     orderedMessages[index] = swId;
-                    SW_ID = string.Join(sepComma[0].ToString(), orderedMessages.Values);
+                    SW_ID = string.Join(StringResources.GetString(-495331349), orderedMessages.Values);
                 }
             }
 

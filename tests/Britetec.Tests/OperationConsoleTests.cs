@@ -120,7 +120,7 @@ namespace Britetec.Tests
                 Assert.Null(bench.Run(worker).Error);
 
                 Assert.Equal("WVWZZZ1KZAW000001", operationPanel.VIN);
-                Assert.Equal("03L906018AB,0281017", operationPanel.SW_ID);
+                Assert.Equal(string.Join(StringResources.GetString(-495331349), "03L906018AB", "0281017"), operationPanel.SW_ID);
                 string[] lines = operationPanel.ConsoleContent.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 Assert.Equal(new[] { "Vehicle &WVWZZZ1KZAW000001&", "SW ID: 2.0281017", "SW ID: 1.03L906018AB", "Battery low" }, lines.Take(4));
             }
