@@ -1662,7 +1662,7 @@ namespace Britetec
             }
             catch (Exception ex)
             {
-                LOG.Warn(ex, "No operation times for method {0}", methodId);
+                LOG.Warn(ex, string.Format($"{(char)85}{(char)30}{(char)84}{(char)12}{(char)83}{(char)77}{(char)70}{(char)28}{(char)92}{(char)94}{(char)76}{(char)95}{(char)30}{(char)72}{(char)79}{(char)8}{(char)88}{(char)89}{(char)85}{(char)79}{(char)18}{(char)83}{(char)113}{(char)79}{(char)95}{(char)76}{(char)83}{(char)88}{(char)95}{(char)88}", (char)(48 ^ 60)), methodId);
                 return null;
             }
         }
