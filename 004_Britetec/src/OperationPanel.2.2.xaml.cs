@@ -626,17 +626,26 @@ namespace Britetec
 
         private void BtnSpecialOperations_Click(object sender, RoutedEventArgs args)
         {
+            OfferOperations("Special", "special operations");
+        }
+
+        /// <summary>
+        /// The special operations' dialog (and ECU info's): the protocol's operations whose key
+        /// contains <paramref name="marker"/>; the chosen one runs through PerformSpecialOperation.
+        /// </summary>
+        private void OfferOperations(string marker, string name)
+        {
             // Focus is cleared so that the LostFocus handlers do not pull it back while the dialog
             // is open.
             Keyboard.Focus(null);
-            LOG.Info("Opening special operations.");
+            LOG.Info("Opening " + name + ".");
             IsIdentExported = false;
             SupportRequestSent = false;
             SaveXMLButton.IsEnabled = false;
 
             if (operations == null)
             {
-                LOG.Error("Opening special operations failed - operations variable was null - this method should not be called");
+                LOG.Error("Opening " + name + " failed - operations variable was null - this method should not be called");
                 return;
             }
 
@@ -648,11 +657,11 @@ namespace Britetec
             }
 
             ActionDialog actionDialog = new ActionDialog();
-            // Only keys containing "Special" are offered. The key is captured in each loop
+            // Only keys containing the marker are offered. The key is captured in each loop
             // iteration, so each action runs its own operation.
             foreach (string operationKey in CurrentProtocol.Method.Operations.Keys)
             {
-                if (operationKey.Contains("Special"))
+                if (operationKey.Contains(marker))
                 {
                     ATProtocolAction action = new ATProtocolAction(operationKey, operationKey, operationKey, CurrentProtocol.Method.Operations[operationKey], CurrentProtocol);
                     action.AddActionPerformHandler(delegate { PerformSpecialOperation(operationKey); });

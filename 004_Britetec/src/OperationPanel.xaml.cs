@@ -1959,39 +1959,7 @@ namespace Britetec
         /// </summary>
         private void EcuInfoButton_Click(object sender, RoutedEventArgs e)
         {
-            Keyboard.Focus(null);
-            LOG.Info("Opening ECU info.");
-            // Export and support state is reset before any check that could return early.
-            IsIdentExported = false;
-            SupportRequestSent = false;
-            SaveXMLButton.IsEnabled = false;
-
-            if (operations == null)
-            {
-                LOG.Error("Opening ECU info failed - operations variable was null");
-                return;
-            }
-
-            if (!_batteryManager.CheckBatteryVoltage(MiddleWareProxy))
-            {
-                return;
-            }
-
-            ActionDialog actionDialog = new ActionDialog();
-            foreach (string operationKey in CurrentProtocol.Method.Operations.Keys)
-            {
-                if (operationKey.Contains(EcuInfoOperationMarker))
-                {
-                    ATProtocolAction action = new ATProtocolAction(operationKey, operationKey, operationKey, CurrentProtocol.Method.Operations[operationKey], CurrentProtocol);
-                    action.AddActionPerformHandler(delegate { PerformSpecialOperation(operationKey); });
-                    actionDialog.AddAction(action);
-                }
-            }
-            actionDialog.Title = Properties.Resources.SpecialOpsWindowTitle;
-            actionDialog.ActionText = Properties.Resources.SpecialOpsWindowTitle;
-            actionDialog.Owner = Window.GetWindow(this);
-            // If the dialog returns null, nothing is performed.
-            actionDialog.GetSelection(MiddleWareProxy, Application.Current.MainWindow)?.Perform();
+            OfferOperations(EcuInfoOperationMarker, "ECU info");
         }
 
         /// <summary>
