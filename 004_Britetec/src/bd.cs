@@ -56,7 +56,7 @@ namespace Britetec
         [System.Diagnostics.DebuggerHidden]
         public override string ToString()
         {
-            string format = am.st(-495321490);
+            string format = StringResources.GetString(-495321490);
             object[] values = new object[]
             {
                 this.originValue?.ToString(),

@@ -30,7 +30,7 @@ namespace Britetec
         {
             // Must read the same key that GetObjectData writes, or the details are lost when the
             // exception is deserialized.
-            details = info.GetString(am.st(-495431782)); 
+            details = info.GetString(StringResources.GetString(-495431782)); 
         }
 
         public string tt()
@@ -44,7 +44,7 @@ namespace Britetec
             // The base data is written first so the message and inner exception survive alongside
             // the details.
             base.GetObjectData(info, context);
-            info.AddValue(am.st(-495431782), details); 
+            info.AddValue(StringResources.GetString(-495431782), details); 
         }
     }
 }
