@@ -221,7 +221,7 @@ namespace Britetec.Servers
             }
         }
 
-        private static string Get(IDictionary<string, string> p, string key) => p.TryGetValue(key, out string value) ? value : null;
+        internal static string Get(IDictionary<string, string> p, string key) => p.TryGetValue(key, out string value) ? value : null;
 
         private static MiddlewareReply Ok(string text) => new MiddlewareReply(HttpStatusCode.OK, Encoding.UTF8.GetBytes(text));
 
