@@ -68,8 +68,7 @@ namespace Britetec.Tests
             if (!((object)Application.Current is App))
                 Application.Current = (Application)FormatterServices.GetUninitializedObject(typeof(App));
             ((App)(object)Application.Current).UILanguage = "en";
-            var proxy = (MwProxy)FormatterServices.GetUninitializedObject(typeof(MwProxy));
-            typeof(DependencyObject).GetConstructor(Hidden | BindingFlags.Public, null, Type.EmptyTypes, null).Invoke(proxy, null);
+            var proxy = WpfStandIn.Uninitialized<MwProxy>();
             // Mono's dependency properties have no default value: the proxy's flags are set.
             foreach (string flag in new[] { "ReadyProperty", "MasterProperty" })
                 proxy.SetValue((DependencyProperty)typeof(MwProxy).GetField(flag, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null), false);
@@ -478,8 +477,7 @@ namespace Britetec.Tests
         {
             using (var bench = new Bench())
             {
-                var window = (MainWindow)FormatterServices.GetUninitializedObject(typeof(MainWindow));
-                typeof(DependencyObject).GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null).Invoke(window, null);
+                var window = WpfStandIn.Uninitialized<MainWindow>();
                 typeof(MainWindow).GetField("progressBar", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(window, new System.Windows.Controls.ProgressBar());
 
                 foreach (var (block, size) in new[] { (1, 482816), (0, 40448) })

@@ -206,8 +206,7 @@ namespace Britetec.Tests
             using (var run = new Run())
             {
                 typeof(MwProxy).GetProperty("EcuList").SetValue(run.Proxy, run.Server.GetEcuListAsync(false, "en", false).Result.Key);
-                var window = (MainWindow)FormatterServices.GetUninitializedObject(typeof(MainWindow));
-                typeof(DependencyObject).GetConstructor(Hidden | BindingFlags.Public, null, Type.EmptyTypes, null).Invoke(window, null);
+                var window = WpfStandIn.Uninitialized<MainWindow>();
                 typeof(MainWindow).GetField("_middleWareProxy", Hidden).SetValue(window, run.Proxy);
 
                 string year = (string)typeof(MainWindow).GetMethod("GetBaseYear", Hidden).Invoke(window, new object[] { new List<string> { "audi" }, "base year" });

@@ -41,8 +41,7 @@ namespace Britetec.Tests
                     MwProxy proxy = Bench.NewProxy(bench.Server);
                     Assert.True(proxy.Connect());
                     proxy.Interface.Close();
-                    var window = (MainWindow)FormatterServices.GetUninitializedObject(typeof(MainWindow));
-                    typeof(DependencyObject).GetConstructor(Hidden | BindingFlags.Public, null, Type.EmptyTypes, null).Invoke(window, null);
+                    var window = WpfStandIn.Uninitialized<MainWindow>();
                     typeof(MainWindow).GetField("progressBar", Hidden).SetValue(window, new System.Windows.Controls.ProgressBar());
                     var panel = new DTCPanel(window, proxy) { CurrentProtocolForDiag = bench.Protocol };
 

@@ -13,13 +13,6 @@ namespace Britetec.Tests
 
         static LogPanelTests() => WpfStandIn.Use();
 
-        private static T Uninitialized<T>() where T : DependencyObject
-        {
-            var made = (T)FormatterServices.GetUninitializedObject(typeof(T));
-            typeof(DependencyObject).GetConstructor(Hidden | BindingFlags.Public, null, Type.EmptyTypes, null).Invoke(made, null);
-            return made;
-        }
-
         // Before a datalog vehicle is chosen the button gives the window's warning and shows no
         // panel (the panel's start needs the vehicle).
         [Fact]
@@ -27,8 +20,8 @@ namespace Britetec.Tests
         {
             if (!((object)Application.Current is App))
                 Application.Current = (Application)FormatterServices.GetUninitializedObject(typeof(App));
-            var window = Uninitialized<MainWindow>();
-            var panel = Uninitialized<LogPanel>();
+            var window = WpfStandIn.Uninitialized<MainWindow>();
+            var panel = WpfStandIn.Uninitialized<LogPanel>();
             typeof(LogPanel).GetField("associatedWindow", Hidden).SetValue(panel, window);
             typeof(MainWindow).GetProperty(nameof(MainWindow.LogPanel)).SetValue(window, panel);
 

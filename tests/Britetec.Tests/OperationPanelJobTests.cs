@@ -61,8 +61,7 @@ namespace Britetec.Tests
         public void BackupAfterIdentificationIsLoadedBackForItsLayout()
         {
             const BindingFlags hidden = BindingFlags.Instance | BindingFlags.NonPublic;
-            var proxy = (MwProxy)FormatterServices.GetUninitializedObject(typeof(MwProxy));
-            typeof(DependencyObject).GetConstructor(hidden | BindingFlags.Public, null, Type.EmptyTypes, null).Invoke(proxy, null);
+            var proxy = WpfStandIn.Uninitialized<MwProxy>();
             // Its own cache folder: the other test classes run alongside with theirs.
             string cache = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), nameof(OperationPanelJobTests))).FullName;
             var server = new ServerManager("http://127.0.0.1:5101/", cache, "1.0");

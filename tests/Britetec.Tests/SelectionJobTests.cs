@@ -75,8 +75,7 @@ namespace Britetec.Tests
             ATEcuList catalogue = (await server.GetEcuListAsync(false, "en", false)).Key;
             // This thread's dispatcher first: Mono's dependency objects find theirs by their thread.
             _ = System.Windows.Threading.Dispatcher.CurrentDispatcher;
-            var proxy = (Controllers.MwProxy)FormatterServices.GetUninitializedObject(typeof(Controllers.MwProxy));
-            typeof(System.Windows.DependencyObject).GetConstructor(Type.EmptyTypes).Invoke(proxy, null);
+            var proxy = WpfStandIn.Uninitialized<Controllers.MwProxy>();
             var window = (MainWindow)FormatterServices.GetUninitializedObject(typeof(MainWindow));
             typeof(MainWindow).GetField("_middleWareProxy", Hidden).SetValue(window, proxy);
             var results = new View.Panel.QuickSearchResults(window, null);

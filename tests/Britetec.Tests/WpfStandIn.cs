@@ -55,6 +55,14 @@ namespace Britetec.Tests
         internal static void Use()
         {
         }
+
+        /// <summary>A WPF object of the program without its own constructor: only its DependencyObject base is made.</summary>
+        internal static T Uninitialized<T>() where T : System.Windows.DependencyObject
+        {
+            var made = (T)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(T));
+            typeof(System.Windows.DependencyObject).GetConstructor(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null).Invoke(made, null);
+            return made;
+        }
     }
 }
 
