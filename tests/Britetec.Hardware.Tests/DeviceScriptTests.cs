@@ -113,7 +113,7 @@ namespace Britetec.Hardware.Tests
         [Fact]
         public void AnEcuOperationRunsItsScriptAndFillsTheSlotsTheProgramReads()
         {
-            var protocol = new ServerManager("http://127.0.0.1:5101/", Path.GetTempPath(), "1.0").GetEcuListAsync(false, "en", false).Result.Key.GetProtocol(100, 1, 10);
+            var protocol = new ServerManager("http://127.0.0.1:5101/", Path.Combine(Path.GetTempPath(), "Britetec.Hardware.Tests"), "1.0").GetEcuListAsync(false, "en", false).Result.Key.GetProtocol(100, 1, 10);
             device.ExecuteEcuOperation(protocol, "identify", new List<Britetec.Hardware.Models.ATScriptParameter>(), null, null, null);
             Assert.Equal("WAUZZZ8W0JA000001", Slot("VIN"));
             Assert.Equal("SIM0000001", Slot("SWID"));

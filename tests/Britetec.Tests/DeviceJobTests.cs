@@ -51,7 +51,7 @@ namespace Britetec.Tests
         public Bench()
         {
             Usb.UsbInterface.UnlockForTest();
-            Server = new ServerManager("http://127.0.0.1:5101/", Path.GetTempPath(), "1.0");
+            Server = new ServerManager("http://127.0.0.1:5101/", Path.Combine(Path.GetTempPath(), "Britetec.Tests"), "1.0");
             Proxy = NewProxy(Server);
             Assert.True(Proxy.Connect());
             Protocol = Server.GetEcuListAsync(false, "en", false).Result.Key.GetProtocol(100, 1, 10);

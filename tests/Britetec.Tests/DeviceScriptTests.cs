@@ -43,7 +43,7 @@ namespace Britetec.Tests
         private sealed class Run : IDisposable
         {
             public readonly BritetecInterface Device = new BritetecInterface(8137, 131, 13854, 1, null);
-            public readonly ServerManager Server = new ServerManager("http://127.0.0.1:5101/", Path.GetTempPath(), "1.0");
+            public readonly ServerManager Server = new ServerManager("http://127.0.0.1:5101/", Path.Combine(Path.GetTempPath(), "Britetec.Tests"), "1.0");
             public readonly MwProxy Proxy;
             public readonly ATProtocol Protocol;
 

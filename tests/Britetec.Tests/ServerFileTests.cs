@@ -34,7 +34,7 @@ namespace Britetec.Tests
         {
             var proxy = (MwProxy)FormatterServices.GetUninitializedObject(typeof(MwProxy));
             typeof(MwProxy).GetField("mServerMgr", BindingFlags.Instance | BindingFlags.NonPublic)
-                .SetValue(proxy, new ServerManager("http://127.0.0.1:5101/", Path.GetTempPath(), "1.0"));
+                .SetValue(proxy, new ServerManager("http://127.0.0.1:5101/", Path.Combine(Path.GetTempPath(), "Britetec.Tests"), "1.0"));
             return new SoftwareSelectionDialogFactory { SelectedProtocol = (ATProtocol)protocol }.CreateDialogAsync(proxy, null, extraInfo, hardwareId);
         }
 

@@ -57,10 +57,10 @@ namespace PWLib.Hardware.Elmo
             ReportStatus?.Invoke(message);
         }
 
-        /// <summary>Fails the search once the axis has gone further than distDegs from start or searched longer than timeoutSec.</summary>
-        bool SearchFailed(string what, int start, Stopwatch timer, double distDegs, double timeoutSec, double countsPerDeg)
+        /// <summary>Fails the search once the axis, at position, has gone further than distDegs from start or searched longer than timeoutSec.</summary>
+        bool SearchFailed(string what, int position, int start, Stopwatch timer, double distDegs, double timeoutSec, double countsPerDeg)
         {
-            if (Math.Abs(_axis.GetInt("PX") - start) > distDegs * countsPerDeg) Fail($"{what} not found within {distDegs}°");
+            if (Math.Abs(position - start) > distDegs * countsPerDeg) Fail($"{what} not found within {distDegs}°");
             else if (timer.Elapsed.TotalSeconds > timeoutSec) Fail($"{what} not found within {timeoutSec:0.0} s");
             else return false;
             return true;
@@ -89,7 +89,7 @@ namespace PWLib.Hardware.Elmo
             }
             while (!InRegion())
             {
-                if (SearchFailed("Region sensor", start, timer, RegionSensorPositiveSearchDistDegs, RegionSensorSearchTimeoutSec, countsPerDeg)) yield break;
+                if (SearchFailed("Region sensor", _axis.GetInt("PX"), start, timer, RegionSensorPositiveSearchDistDegs, RegionSensorSearchTimeoutSec, countsPerDeg)) yield break;
                 yield return null;
             }
 
@@ -104,9 +104,10 @@ namespace PWLib.Hardware.Elmo
             _axis.SendCommand("BG");
             start = _axis.GetInt("PX");
             timer.Restart();
-            while (_axis.GetInt("HM[1]") != 0)
+            // PX is read before HM[1]: a mark captured in between ends the search as found, not judged from the redefined PX
+            for (int position = start; _axis.GetInt("HM[1]") != 0; position = _axis.GetInt("PX"))
             {
-                if (SearchFailed("Index mark", start, timer, IndexMarkSearchDistDegs, IndexMarkSearchTimeoutSec, countsPerDeg)) yield break;
+                if (SearchFailed("Index mark", position, start, timer, IndexMarkSearchDistDegs, IndexMarkSearchTimeoutSec, countsPerDeg)) yield break;
                 yield return null;
             }
             while (_axis.GetInt("DV[2]") != 0)
