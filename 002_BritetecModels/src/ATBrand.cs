@@ -116,15 +116,7 @@ namespace Britetec.Models
 
     public override int GetHashCode()
     {
-      int hash = 19;
-      hash = hash * 37 + Id;
-      if (Name != null)
-        hash = hash * 37 + Name.GetHashCode();
-      if (LogoHash != null)
-        hash = hash * 37 + LogoHash.GetHashCode();
-      if (LogoDarkHash != null)
-        hash = hash * 37 + LogoDarkHash.GetHashCode();
-      return hash;
+      return Id.GetHashCode();
     }
 
     // ==================================== //
