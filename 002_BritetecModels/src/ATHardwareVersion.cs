@@ -85,17 +85,17 @@ namespace Britetec.Models {
         /// Make objects comparable
         /// </summary>
         /// <param name="o">another object</param>
-        /// <returns>The bootloader comparison if the first bootloader is newer, otherwise the firmware comparison</returns>
+        /// <returns>The bootloader comparison if the bootloaders differ, otherwise the firmware comparison</returns>
         public int CompareTo(ATHardwareVersion o) {
-            // A newer bootloader decides the result alone. Otherwise the firmware comparison
+            // A differing bootloader decides the result alone. Otherwise the firmware comparison
             // decides.
             int c = BootloaderVersion.CompareTo(o.BootloaderVersion);
-            // Example: bootloader older (-1) and firmware newer (1) gives 1. Bootloader equal (0)
+            // Example: bootloader older (-1) and firmware newer (1) gives -1. Bootloader equal (0)
             // and firmware older (-1) gives -1.
-            if (c <= 0) {
+            if (c == 0) {
                 int c2 = FirmwareVersion.CompareTo(o.FirmwareVersion);
                 if (c2 != c)
-                    c = c2; //if bootloader is newer, use that, otherwise use firmware
+                    c = c2; //if bootloaders differ, use that, otherwise use firmware
             }
             return c;
         }
