@@ -274,7 +274,7 @@ namespace Britetec.Models
     }
 
     /// <summary>
-    /// Equality uses Name only, while GetHashCode mixes in every field.
+    /// Equality and GetHashCode both use Name only.
     /// </summary>
     public bool Equals(ATMethod that)
     {
@@ -293,57 +293,7 @@ namespace Britetec.Models
 
     public override int GetHashCode()
     {
-      var hash = 19;
-      // Each step multiplies by 37 and adds, and int arithmetic wraps on overflow by default.
-      hash = (hash * 37) + Id;
-
-      if (Name != null)
-      {
-        hash = (hash * 37) + Name.GetHashCode();
-      }
-
-      if (Subtitle != null)
-      {
-        hash = (hash * 37) + Subtitle.GetHashCode();
-      }
-
-      if (Picto != null)
-      {
-        hash = (hash * 37) + Picto.GetHashCode();
-      }
-
-      if (VoltageSource != null)
-      {
-        hash = (hash * 37) + VoltageSource.GetHashCode();
-      }
-
-      hash = (hash * 37) + (IsBeta ? 1 : 0);
-
-      hash = (hash * 37) + Difficulty;
-
-      hash = (hash * 37) + (HasHelp ? 1 : 0);
-
-      hash = (hash * 37) + (CreateBackup ? 1 : 0);
-
-      hash = (hash * 37) + (ChecksumsCorrection ? 1 : 0);
-
-      hash = (hash * 37) + (IsBlinkingHelp ? 1 : 0);
-
-      if (Operations != null)
-      {
-        // Dictionary hash is reference-based, so the result depends on the instance, not its
-        // contents.
-        hash = (hash * 37) + Operations.GetHashCode();
-      }
-
-      if (Mcu != null)
-      {
-        hash = (hash * 37) + Mcu.GetHashCode();
-      }
-
-      hash = (hash * 37) + (IsDiagnostic ? 1 : 0);
-
-      return hash;
+      return Name != null ? Name.GetHashCode() : 0;
     }
   }
 }
