@@ -150,6 +150,7 @@ namespace Britetec {
                         navigated = true;
                     }
                     contentGrid.Visibility = Visibility.Collapsed;
+                    browser.Visibility = Visibility.Visible;
                 };
                 browser.Navigate(await GetHelpUriAsync());
             } catch (Exception ex) {
