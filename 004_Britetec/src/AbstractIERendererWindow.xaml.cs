@@ -109,10 +109,15 @@ namespace Britetec
 
         private async void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            // Both events are hooked before navigating so the first page is also seen. Each one
-            // collapses the browser and shows mainGrid.
+            // Both events are hooked before navigating so the first page is also seen. Navigating
+            // collapses the browser and shows mainGrid; LoadCompleted shows the browser again.
             webBrowser.Navigating += (s, args) => WebBrowser_Navigate(args.Uri);
-            webBrowser.LoadCompleted += (s, args) => WebBrowser_Navigate(args.Uri);
+            webBrowser.LoadCompleted += (s, args) =>
+            {
+                WebBrowser_Navigate(args.Uri);
+                webBrowser.Visibility = Visibility.Visible;
+                mainGrid.Visibility = Visibility.Collapsed;
+            };
 
             // This is async void, so any failure from GenerateLoadUri must be caught here or it
             // would escape to the dispatcher.
