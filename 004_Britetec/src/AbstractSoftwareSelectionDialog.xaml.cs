@@ -16,7 +16,7 @@ namespace Britetec
         public MwProxy MiddlewareProxy
         {
             get { return (MwProxy)GetValue(MwProperty); }
-            set { MwProxy oldMw = value; if (null != oldMw) { oldMw.Ready -= OnMiddlewareProxyReady; } SetValue(MwProperty, value); MwProxy newMw = oldMw; newMw.Ready += OnMiddlewareProxyReady; }
+            set { MwProxy oldMw = MiddlewareProxy; if (null != oldMw) { oldMw.Ready -= OnMiddlewareProxyReady; } SetValue(MwProperty, value); MwProxy newMw = value; if (null != newMw) { newMw.Ready += OnMiddlewareProxyReady; } }
         }
 
         public abstract bool NeedUserConfirmationBeforeWrite { get; }
