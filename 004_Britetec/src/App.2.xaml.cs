@@ -1036,15 +1036,14 @@ namespace Britetec
         }
 
         /// <summary>
-        /// The override is async void, so WPF continues shutting down as soon as the first await
-        /// yields. ShutdownAsync may therefore still be running when the process ends.
+        /// The override waits for ShutdownAsync, so it has finished before the process ends.
         /// </summary>
-        protected override async void OnExit(ExitEventArgs e)
+        protected override void OnExit(ExitEventArgs e)
         {
             try
             {
-                await Britetec.Hardware.GrpcClients.ShutdownAsync();
-                // base.OnExit is inside the try after the await. If ShutdownAsync throws,
+                Task.Run(() => Britetec.Hardware.GrpcClients.ShutdownAsync()).GetAwaiter().GetResult();
+                // base.OnExit is inside the try after the wait. If ShutdownAsync throws,
                 // base.OnExit is skipped and only a warning is logged.
                 base.OnExit(e);
             }
@@ -1070,7 +1069,7 @@ namespace Britetec
             try
             {
                 SolidColorBrush? defaultBackgroundColor = Application.Current.Resources["WindowBackground"] as SolidColorBrush;
-                SolidColorBrush? defaultAnotherColor = Application.Current.Resources["StandardBlack"] as SolidColorBrush;
+                SolidColorBrush? defaultAnotherColor = Application.Current.Resources["StandardRed"] as SolidColorBrush;
                 if (logger.IsTraceEnabled)
                 {
                     logger.Trace("Application Window background: {background}", defaultBackgroundColor);
@@ -1131,7 +1130,7 @@ namespace Britetec
                 Application.Current.Resources.Add("DarkenWindowBackground", new SolidColorBrush(darkenWindowBackground));
 
                 Application.Current.Resources.Remove("StandardRed");
-                // The registry value AnotherColor, or the current StandardBlack brush, is stored
+                // The registry value AnotherColor, or the current StandardRed brush, is stored
                 // under the StandardRed key.
                 Application.Current.Resources.Add("StandardRed", defaultAnotherColor);
 
