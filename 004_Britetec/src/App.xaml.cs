@@ -1206,11 +1206,11 @@ namespace Britetec
         /// <summary>
         /// Shuts down the gRPC clients before the application exits.
         /// </summary>
-        protected override async void OnExit(ExitEventArgs e)
+        protected override void OnExit(ExitEventArgs e)
         {
             // Runs before base.OnExit, so gRPC clients are shut down before the Exit event
             // handlers run.
-            await GrpcClients.ShutdownAsync();
+            Task.Run(() => GrpcClients.ShutdownAsync()).GetAwaiter().GetResult();
             base.OnExit(e);
         }
 
