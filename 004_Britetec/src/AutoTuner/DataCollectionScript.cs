@@ -85,11 +85,10 @@ namespace AutoTuner
         public ProgressReport ProgressReport;
         public void InitProgressReport()
         {
-            // Without a ProgressReport, the item fields stay null.
-            if (this.ProgressReport == null) return;
+            // Without a ProgressReport, the items are kept in a private report that is not shown.
 
             // Create progress report items
-            var pr = this.ProgressReport;
+            var pr = this.ProgressReport ?? new ProgressReport();
             pr.Clear();
             this.prBackup = pr.Add("Back up existing parameters");
             this.prHoming0 = pr.Add("Find " + App.Mount.AxisName(0) + " home position");
