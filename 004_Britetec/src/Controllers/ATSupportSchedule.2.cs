@@ -156,7 +156,7 @@ namespace Britetec.Controllers
         {
             // Only the date from the first string and the time from the second are kept; the
             // result has no DateTimeKind set.
-            DateTime date = DateTime.Parse(SplittetDate);
+            DateTime date = DateTimeOffset.Parse(SplittetDate).DateTime;
             TimeSpan time = TimeSpan.Parse(SplittetTime);
             return new DateTime(date.Year, date.Month, date.Day, time.Hours, time.Minutes, time.Seconds);
         }
