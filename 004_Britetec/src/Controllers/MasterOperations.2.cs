@@ -418,7 +418,7 @@ namespace Britetec.Controllers
                 {
                     // The ZipArchive constructor throws InvalidDataException on a malformed
                     // archive, which sends the file to the raw loader below.
-                    using var archive = new ZipArchive(dataFileStream, ZipArchiveMode.Read);
+                    using var archive = new ZipArchive(dataFileStream, ZipArchiveMode.Read, true);
                     // first, search for not-allowed names : only ecu file archives allowed
                     foreach (var innerEntry in archive.Entries)
                     {
@@ -575,6 +575,7 @@ namespace Britetec.Controllers
                             }
                             else if(archive.Entry.Key.Contains(FILE_WITHIN_MAP_FILE_NAME))
                             {
+                                EnsureEcuTypeKnown(dataContentBuilder);
                                 archive.WriteEntryTo(entryStream);
                                 entryStream.Seek(0, SeekOrigin.Begin);
                                 using var br = new BinaryReader(entryStream);
@@ -582,6 +583,7 @@ namespace Britetec.Controllers
                             }
                             else if(archive.Entry.Key.Contains(DFLASH_WITHIN_MAP_FILE_NAME))
                             {
+                                EnsureEcuTypeKnown(dataContentBuilder);
                                 archive.WriteEntryTo(entryStream);
                                 entryStream.Seek(0, SeekOrigin.Begin);
                                 using var br = new BinaryReader(entryStream);
@@ -589,6 +591,7 @@ namespace Britetec.Controllers
                             }
                             else if (archive.Entry.Key.Contains("EFlash.data"))
                             {
+                                EnsureEcuTypeKnown(dataContentBuilder);
                                 archive.WriteEntryTo(entryStream);
                                 entryStream.Seek(0, SeekOrigin.Begin);
                                 using var br = new BinaryReader(entryStream);
@@ -596,6 +599,7 @@ namespace Britetec.Controllers
                             }
                             else if (archive.Entry.Key.Contains("EEPROM.data"))
                             {
+                                EnsureEcuTypeKnown(dataContentBuilder);
                                 archive.WriteEntryTo(entryStream);
                                 entryStream.Seek(0, SeekOrigin.Begin);
                                 using var br = new BinaryReader(entryStream);
@@ -618,6 +622,14 @@ namespace Britetec.Controllers
             return dataContentBuilder;
         }
         
+        
+        private static void EnsureEcuTypeKnown(EcuData dataContentBuilder)
+        {
+            if (dataContentBuilder == null)
+            {
+                throw new OperationException(String.Format(Resources.ErrorF, Resources.Error, Resources.CouldNotFindWhichEcuFileIsForError));
+            }
+        }
         
         #endregion
         
