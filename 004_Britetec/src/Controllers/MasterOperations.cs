@@ -230,7 +230,7 @@ namespace Britetec.Controllers
                 {
                     try
                     {
-                        using (var zipArchive = new ZipArchive(fileStream, ZipArchiveMode.Read))
+                        using (var zipArchive = new ZipArchive(fileStream, ZipArchiveMode.Read, true))
                         {
                             string dirName = null;
 
@@ -445,6 +445,7 @@ namespace Britetec.Controllers
                                     }
                                     else if (reader.Entry.Key.Contains("RAW_IFLA0"))
                                     {
+                                        if (ecuData == null) throw new OperationException(string.Format("{0}: {1}", Resources.Error, Resources.CouldNotFindWhichEcuFileIsForError));
                                         reader.WriteEntryTo(memoryStream);
                                         memoryStream.Seek(0, SeekOrigin.Begin);
                                         using (var binaryReader = new BinaryReader(memoryStream))
@@ -454,6 +455,7 @@ namespace Britetec.Controllers
                                     }
                                     else if (reader.Entry.Key.Contains("RAW_DFLA0"))
                                     {
+                                        if (ecuData == null) throw new OperationException(string.Format("{0}: {1}", Resources.Error, Resources.CouldNotFindWhichEcuFileIsForError));
                                         reader.WriteEntryTo(memoryStream);
                                         memoryStream.Seek(0, SeekOrigin.Begin);
                                         using (var binaryReader = new BinaryReader(memoryStream))
@@ -463,6 +465,7 @@ namespace Britetec.Controllers
                                     }
                                     else if (reader.Entry.Key.Contains("RAW_EFLA.BIN"))
                                     {
+                                        if (ecuData == null) throw new OperationException(string.Format("{0}: {1}", Resources.Error, Resources.CouldNotFindWhichEcuFileIsForError));
                                         reader.WriteEntryTo(memoryStream);
                                         memoryStream.Seek(0, SeekOrigin.Begin);
                                         using (var binaryReader = new BinaryReader(memoryStream))
@@ -472,6 +475,7 @@ namespace Britetec.Controllers
                                     }
                                     else if (reader.Entry.Key.Contains("RAW_EEPR.BIN"))
                                     {
+                                        if (ecuData == null) throw new OperationException(string.Format("{0}: {1}", Resources.Error, Resources.CouldNotFindWhichEcuFileIsForError));
                                         reader.WriteEntryTo(memoryStream);
                                         memoryStream.Seek(0, SeekOrigin.Begin);
                                         using (var binaryReader = new BinaryReader(memoryStream))
