@@ -143,8 +143,8 @@ namespace Britetec.Controllers
 		}
 
 		/// <summary>
-		/// Both BannerPath and BannerFileName must be non-null when this is read, and ToString
-		/// reads it, so that call has the same requirement.
+		/// Both BannerPath and BannerFileName must be non-null when this is read; ToString
+		/// reads it only when both are set.
 		/// </summary>
 		public string BannerFullPath
 		{
@@ -243,7 +243,7 @@ namespace Britetec.Controllers
 			       "\"uri\":\"" + URI?.ToString() + "\",\n\t" +
 			       "\"date\":\"" + ShortDate + "\",\n\t" +
 			       "\"isread\":\"" + IsRead + "\",\n\t" +
-			       "\"bannerfile\":\"" + (string.IsNullOrEmpty(BannerFullPath) ? string.Empty : BannerFullPath) + "\"" +
+			       "\"bannerfile\":\"" + (BannerPath == null || BannerFileName == null || string.IsNullOrEmpty(BannerFullPath) ? string.Empty : BannerFullPath) + "\"" +
 			       "\n}";
 		}
 	}
