@@ -855,6 +855,7 @@ namespace Britetec.Controllers
             } catch (Exception ex) {
                 _logger.Error(ex, "Unexpected error while getting protocol list");
                 SendTelemetry(String.Format("EcuList failed to update : {0}", ex.Message), sw.ElapsedMilliseconds, false);
+                IsReady = oldReady;
                 throw new MiddleWareException("Unexpected error while getting protocol list", ex);
             }
 
@@ -893,7 +894,7 @@ namespace Britetec.Controllers
                     Boolean isCached = GetCachedManufacturerLogoUri(brand.Id, this.mOwner.IsDarkModeEnabled) != null;
                     Task t = System.Threading.Tasks.Task.Factory.StartNew(async () => {
                         await Britetec.Tools.ATTools.UpdateBrandLogoAsync(dispatcher, this, brand, taskToken, darkMode, true);
-                    }, taskToken);
+                    }, taskToken).Unwrap();
                     if (!isCached)
                         CollectionOfBrandPicturesTask.Add(t);
                 }
@@ -902,7 +903,7 @@ namespace Britetec.Controllers
                     Boolean isCached = GetCachedManufacturerLogoUri(brand.Id, this.mOwner.IsDarkModeEnabled) != null;
                     Task t = System.Threading.Tasks.Task.Factory.StartNew(async () => {
                         await Britetec.Tools.ATTools.UpdateBrandLogoAsync(dispatcher, this, brand, taskToken, darkMode, true);
-                    }, taskToken);
+                    }, taskToken).Unwrap();
 
                     if (!isCached)
                         CollectionOfBrandPicturesTask.Add(t);
