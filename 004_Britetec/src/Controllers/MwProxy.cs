@@ -1209,6 +1209,7 @@ namespace Britetec.Controllers
             {
                 Logger.Error(ex, "Unexpected error while updating ECU list");
                 SendTelemetry("Unexpected error while updating ECU list : " + ex.Message, miniaturesWatch.ElapsedMilliseconds, false);
+                IsReady = currentState;
                 throw new MiddleWareException("Unexpected error while updating ECU list", ex);
             }
 
@@ -1259,7 +1260,7 @@ namespace Britetec.Controllers
                         var tuner = Task.Factory.StartNew(async () =>
                         {
                             await ATTools.LoadBrandLogoAsync(dispatcher, this, model, tk, isDarkModeEnabled, true);
-                        }, tk);
+                        }, tk).Unwrap();
 
                         if (!cacheHit)
                             hTasks.Add(tuner);
@@ -1272,7 +1273,7 @@ namespace Britetec.Controllers
                     var task = Task.Factory.StartNew(async () =>
                     {
                         await ATTools.LoadBrandLogoAsync(dispatcher, this, brand, tk, isDarkModeEnabled, true);
-                    }, tk);
+                    }, tk).Unwrap();
 
                     if (!cacheHit)
                         hTasks.Add(task);
