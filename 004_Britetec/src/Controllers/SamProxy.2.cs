@@ -424,7 +424,7 @@ namespace Britetec.Controllers {
         public async Task<bool> SubmitSupportRequestAsync(OperationPanel panel, string subject, ATProtocol protocol, string contactName, string email, string phone, string description) {
             try {
                 try {
-                    var response = await SendSupportRequest(panel, subject, protocol, contactName, email, phone, description);
+                    var response = await SendSupportRequest(panel, subject, protocol, contactName, description, email, phone);
                     string jsonContent = await response.Content.ReadAsStringAsync();
                     SupportRequestURL url = JsonConvert.DeserializeObject<SupportRequestURL>(jsonContent);
 
@@ -455,7 +455,7 @@ namespace Britetec.Controllers {
         /// <returns>Task that send the support request, returning the image as <see cref="BitmapSource"/>, or raising an exception.</returns>
         public async Task<BitmapSource> CreateQrCodeAsync(OperationPanel panel, string subject, ATProtocol protocol, string contactName, string email, string phone, string description) {
             try {
-                var response = await SendSupportRequest(panel, subject, protocol, contactName, email, phone, description);
+                var response = await SendSupportRequest(panel, subject, protocol, contactName, description, email, phone);
                 string jsonContent = await response.Content.ReadAsStringAsync();
                 SupportRequestURL url = JsonConvert.DeserializeObject<SupportRequestURL>(jsonContent);
 
