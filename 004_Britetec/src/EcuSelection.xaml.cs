@@ -627,15 +627,18 @@ namespace Britetec
                 }
             }
 
-            if (!foundSelectable && !IsOfflineMode)
+            if (!foundSelectable && !Dispatcher.Invoke(() => IsOfflineMode))
             {
-                middleWareProxy.SendTelemetry(
-                  $"EcuListIssue_NoSelectableProtocol_deviceId={mainWindow.DeviceId}", saveLog: true);
+                Dispatcher.Invoke(() =>
+                {
+                    middleWareProxy.SendTelemetry(
+                      $"EcuListIssue_NoSelectableProtocol_deviceId={mainWindow.DeviceId}", saveLog: true);
 
-                ATMessageBox.Show(mainWindow.Dispatcher, string.Format(Properties.Resources.EcuListNoSelectableProtocol, Environment.NewLine), Properties.Resources.EcuListError);
+                    ATMessageBox.Show(mainWindow.Dispatcher, string.Format(Properties.Resources.EcuListNoSelectableProtocol, Environment.NewLine), Properties.Resources.EcuListError);
 
-                Process.Start("https://support.example/faq");
-                System.Windows.Application.Current.Shutdown();
+                    Process.Start("https://support.example/faq");
+                    System.Windows.Application.Current.Shutdown();
+                });
             }
 
             FillProtocolsFilterCapabilities();
