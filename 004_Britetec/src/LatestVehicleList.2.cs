@@ -280,6 +280,11 @@ namespace Britetec
 		/// </summary>
 		private void SaveList()
 		{
+			for (int i = 0; i < this._windowsSize; i++)
+			{
+				Registry.CurrentUser.DeleteSubKey("Software\\Pribenor\\Britetec\\Latest\\No" + i.ToString(), false);
+			}
+
 			for (int i = 0; i < this.Count; i++)
 			{
 				using (RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("Software\\Pribenor\\Britetec\\Latest\\No" + i.ToString()))
