@@ -74,7 +74,7 @@ namespace Britetec
                   });
             }
 
-            get => (MwProxy)this.GetValue(MiddleWareProxyProperty);
+            get => this.Dispatcher.Invoke(() => (MwProxy)this.GetValue(MiddleWareProxyProperty));
         }
 
         public string LogTitle
@@ -100,7 +100,7 @@ namespace Britetec
                   });
             }
 
-            private get => (LogViewModel)this.GetValue(LogVMProperty);
+            private get => this.Dispatcher.Invoke(() => (LogViewModel)this.GetValue(LogVMProperty));
         }
 
         public MaterialDesignThemes.Wpf.PackIconKind RunLogIconKind
@@ -152,7 +152,7 @@ namespace Britetec
                       });
             }
 
-            private get => (ATProtocol)this.GetValue(CurrentProtocolProperty);
+            private get => this.Dispatcher.Invoke(() => (ATProtocol)this.GetValue(CurrentProtocolProperty));
         }
 
         public LOGPANEL_STATE LogPanelState
@@ -165,7 +165,7 @@ namespace Britetec
                       });
             }
 
-            private get => (LOGPANEL_STATE)this.GetValue(LogPanelStateProperty);
+            private get => this.Dispatcher.Invoke(() => (LOGPANEL_STATE)this.GetValue(LogPanelStateProperty));
         }
 
         private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
