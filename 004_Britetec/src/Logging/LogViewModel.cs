@@ -907,9 +907,12 @@ namespace Britetec.Logging
             {
                 bld.Append(string.Format("{0}, ", measure.Did));
             }
-            // Trims the trailing separator, e.g. "12, 34, " becomes "12, 34". Both lists have to
-            // be non-empty for this to work.
-            bld = bld.Remove(bld.Length - 2, 2);
+            // Trims the trailing separator, e.g. "12, 34, " becomes "12, 34". An empty list
+            // gives an empty string.
+            if (bld.Length >= 2)
+            {
+                bld = bld.Remove(bld.Length - 2, 2);
+            }
             string respondingMeasureString = bld.ToString();
 
             bld.Clear();
@@ -917,7 +920,10 @@ namespace Britetec.Logging
             {
                 bld.Append(string.Format("{0}, ", kvp.Value.DID));
             }
-            bld = bld.Remove(bld.Length - 2, 2);
+            if (bld.Length >= 2)
+            {
+                bld = bld.Remove(bld.Length - 2, 2);
+            }
             string configuredMeasureString = bld.ToString();
 
             string infos = JsonConvert.SerializeObject(new
