@@ -43,9 +43,9 @@ namespace Britetec
             }
         }
 
-        public string DeviceStatusText
+        private string DeviceStatusText
         {
-            private set => ATTools.DispatcherInvoke(this.Dispatcher, () => this.xTbDevice.ToolTip = value);
+            set => ATTools.DispatcherInvoke(this.Dispatcher, () => this.xTbDevice.ToolTip = value);
         }
 
         public bool OnNewsPanel
