@@ -518,6 +518,7 @@ namespace Britetec
                                 break;
                             case nameof(Britetec.Properties.Resources.Verify):
                                 isSilent = true;
+                                isUpload = true;
                                 isVerify = true;
                                 break;
                             default:
