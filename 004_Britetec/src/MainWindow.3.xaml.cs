@@ -339,7 +339,10 @@ namespace Britetec
                 using (FileStream file = new FileStream(dialog.FileName, FileMode.Create))
                 using (var writer = new BinaryWriter(file))
                 {
-                    writer.Write(logData);
+                    if (logData != null)
+                    {
+                        writer.Write(logData);
+                    }
                 }
 
                 ATMessageBox.Information(this, Properties.Resources.CANHistoryLogSaveSuccess, MessageBoxButton.OK);
@@ -881,11 +884,13 @@ namespace Britetec
                     this.Height = SystemParameters.WorkArea.Height;
                     this.Width = SystemParameters.WorkArea.Width;
                 }
-
-                this.Left = cei;
-                this.Top = cej;
-                this.Height = cek;
-                this.Width = cel;
+                else
+                {
+                    this.Left = cei;
+                    this.Top = cej;
+                    this.Height = cek;
+                    this.Width = cel;
+                }
 
                 // Border will be visible.
                 cfg.CornerRadius = new CornerRadius(20d);
