@@ -403,7 +403,7 @@ namespace Britetec
                         else if (operationName == f.pe(844297507))
                         {
                             proceedCarTypeDetection = true;
-                            allowGuidedFlash = false;
+                            allowGuidedFlash = true;
                             read = true;
                         }
                         else if (operationName == f.pe(844297500))
