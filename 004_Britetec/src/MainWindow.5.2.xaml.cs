@@ -223,6 +223,13 @@ namespace Britetec
                             MiddleWareProxy.Dispatcher.Invoke(() => { Application.Current.Shutdown(); });
                         }
                     }
+                    else
+                    {
+                        MiddleWareProxy.IsReady = false;
+                        Application.Current.Shutdown();
+                    }
+
+                    return;
                 }
                 catch (BadImageFormatException)
                 {
@@ -329,12 +336,14 @@ namespace Britetec
                         cbm.Error(exception, Constants.MW_CUSTOMIZEGUIERROR);
                         ATMessageBox.Display(this, Properties.Resources.ErrorWhileGUICustomization + Environment.NewLine + Environment.NewLine + Properties.Resources.PleaseRestartApplication, Properties.Resources.NetworkError);
                         Application.Current.Shutdown();
+                        return;
                     }
                     catch (Exception exception)
                     {
                         cbm.Error(exception, Constants.MW_CUSTOMIZEGUIERROR);
                         ATMessageBox.Display(this, Properties.Resources.ErrorWhileGUICustomization + Environment.NewLine + Environment.NewLine + Properties.Resources.PleaseRestartApplication, Properties.Resources.FatalError);
                         Application.Current.Shutdown();
+                        return;
                     }
 
                     // One brand id per tracked ECU, taken from the first userTrackedPhysicalEcus
@@ -356,8 +365,8 @@ namespace Britetec
                             cbm.Debug(Constants.MW_ALLOW_ALL_ONLINE_A);
                         }
 
-                        // Customization errors above call Shutdown without returning, so this
-                        // update is still attempted after them.
+                        // Customization errors above call Shutdown and return, so this
+                        // update is not attempted after them.
                         await MiddleWareProxy.UpdateEcuListAsync(true, userOwnedManufacturerIds, false);
                     }
                     catch (Hardware.Exceptions.ServerError serverError)
@@ -389,8 +398,8 @@ namespace Britetec
                             try
                             {
                                 // The unboxing cast throws when the value is missing or is not a
-                                // DWord. beta then stays 0 and no news is requested. News is
-                                // fetched only when the stored value is exactly 1.
+                                // DWord. beta then stays 0 and news is requested. News is
+                                // fetched unless the stored value is exactly 1.
                                 beta = (int)subkey.GetValue(Contents.DisableNewsRegistryValueName);
                             }
                             catch (Exception)
@@ -398,7 +407,7 @@ namespace Britetec
                                 cbm.Warn(@"User has not disabled news");
                             }
 
-                            if (beta == 1)
+                            if (beta != 1)
                             {
                                 string newsURL = GetAppVersion(true);
                                 List<News> news = null;
