@@ -448,6 +448,9 @@ public sealed partial class MainWindow : Window
 			switch (maintenance.Status)
 			{
 				case MaintenanceStatus.Scheduled:
+					this.IsEnabled = true;
+					blockingMessageBox?.Dispose();
+					blockingMessageBox = null;
 					if (!maintenanceScheduledShow)
 					{
 						ATMessageBox.Warning(this, string.Format(Properties.Resources.ScheduledMaintenanceText, maintenanceStart, maintenanceEnds), Properties.Resources.ScheduledMaintenanceTitle).Show();
@@ -482,6 +485,9 @@ public sealed partial class MainWindow : Window
 			if (ex.StatusCode == Grpc.Core.StatusCode.NotFound && ex.Status.Detail.Contains("Maintenance not found"))
 			{
 				logger.Debug("No maintenance records found in database. Ignoring.");
+				this.IsEnabled = true;
+				blockingMessageBox?.Dispose();
+				blockingMessageBox = null;
 			}
 			else
 			{
