@@ -226,8 +226,8 @@ namespace Britetec
             }
             catch (TokenNotFoundException)
             {
-                // The ticket page opens and the app shuts down only when the dialog returns OK.
-                // Otherwise the flow continues with courtesyTicketUrl still null.
+                // The ticket page opens and the app shuts down when the dialog returns OK. The
+                // flow stops here either way.
                 if (ATMessageBox.Show(this,
                         string.Format(
                             "{0}{1}{2}{3}"
@@ -261,6 +261,8 @@ namespace Britetec
                         MiddleWareProxy.Dispatcher.Invoke(() => Application.Current.Shutdown());
                     }
                 }
+
+                return;
             }
             catch (BadImageFormatException)
             {
@@ -379,6 +381,7 @@ namespace Britetec
                         + Properties.Resources.PleaseRestartApplication
                         , Properties.Resources.NetworkError);
                     Application.Current.Shutdown();
+                    return;
                 }
                 catch (Exception exception)
                 {
@@ -390,6 +393,7 @@ namespace Britetec
                         + Properties.Resources.PleaseRestartApplication
                         , Properties.Resources.FatalError);
                     Application.Current.Shutdown();
+                    return;
                 }
 
                 // Needs at least _brands entries in LatestPreparedVehicles, otherwise the index
@@ -460,9 +464,9 @@ namespace Britetec
                             logger.Warn("Unable to read DisableUpdatesCheck. Disabling of auto updates will not work");
                         }
 
-                        // News is fetched only when the stored value is exactly 1. A missing key,
-                        // a missing value or any other number skips it.
-                        if (updatesCheckFlag == 1)
+                        // News is fetched unless the stored value is exactly 1. A missing value
+                        // or any other number fetches it.
+                        if (updatesCheckFlag != 1)
                         {
                             var version = GetAppVersion(true);
                             List<News> newsList = null;
