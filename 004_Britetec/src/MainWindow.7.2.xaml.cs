@@ -105,7 +105,7 @@ namespace Britetec
             try
             {
                 GetClosestMaintenanceRequest request = new GetClosestMaintenanceRequest();
-                Maintenance maintenance = GrpcClients.maintenanceServiceClient.GetClosestMaintenance(request).Maintenance;
+                Maintenance maintenance = (await GrpcClients.maintenanceServiceClient.GetClosestMaintenanceAsync(request)).Maintenance;
                 // Date and StartAt are joined into one ISO-style string and read as UTC, so the
                 // later ToLocalTime calls shift both ends of the window into the user's zone.
                 DateTime dateTime = DateTime.Parse(maintenance.Date + "T" + maintenance.StartAt, null, System.Globalization.DateTimeStyles.AssumeUniversal);
@@ -118,6 +118,9 @@ namespace Britetec
                 switch (maintenance.Status)
                 {
                     case MaintenanceStatus.Scheduled:
+                        IsEnabled = true;
+                        maintenanceMessageBox?.Dispose();
+                        maintenanceMessageBox = null;
                         // The scheduled notice pops up only once per window lifetime, but the
                         // banner text is refreshed on every check.
                         if (!maintenanceNoticeShown)
@@ -166,6 +169,9 @@ namespace Britetec
                     {
                         log.Debug("cancelled, no upcoming maintenance");
                     }
+                    IsEnabled = true;
+                    maintenanceMessageBox?.Dispose();
+                    maintenanceMessageBox = null;
                 }
                 else
                 {
@@ -236,7 +242,14 @@ namespace Britetec
 
         private async void ReloadEcuList()
         {
-            await MiddleWareProxy.UpdateEcuListAsync(true, null, true);
+            try
+            {
+                await MiddleWareProxy.UpdateEcuListAsync(true, null, true);
+            }
+            catch (Exception ex)
+            {
+                log.Error(ex, "Could not update ECU list after resume");
+            }
         }
 
         private async void PrepareForSuspend()
@@ -307,6 +320,9 @@ namespace Britetec
                 {
                     case MaintenanceStatus.WaitingForStart:
                     {
+                        IsEnabled = true;
+                        _maintenanceBusyMsgBox?.Dispose();
+                        _maintenanceBusyMsgBox = null;
                         // The popup appears only once, but the banner text below is refreshed on
                         // every check.
                         if (!_isScheduledMaintenanceMessageShown)
@@ -368,6 +384,9 @@ namespace Britetec
                     {
                         Logger.Debug("Ignore error. NOT FOUND received from GetClosestMaintenance");
                     }
+                    IsEnabled = true;
+                    _maintenanceBusyMsgBox?.Dispose();
+                    _maintenanceBusyMsgBox = null;
                 }
                 else 
                 {
