@@ -271,10 +271,11 @@ namespace Britetec
                         {
                             var newsDate = ChangelogItem.GetDate(news.ShortDate);
                             // The changelog goes before the first item whose year and month are
-                            // both not later than its own. That item may also be a changelog
+                            // together not later than its own. That item may also be a changelog
                             // inserted earlier. The break is required because Insert changes the
                             // collection being enumerated.
-                            if (changelog.Year >= newsDate[0] && changelog.Month >= newsDate[1])
+                            if (changelog.Year > newsDate[0] ||
+                                (changelog.Year == newsDate[0] && changelog.Month >= newsDate[1]))
                             {
                                 fetchedNews.Insert(fetchedNews.IndexOf(news), changelog);
                                 inserted = true;
