@@ -196,7 +196,7 @@ namespace Britetec.Models
 
         public override bool Equals(object obj)
         {
-            return base.Equals(obj);
+            return Equals(obj as IdentData);
         }
 
         /// <summary>
