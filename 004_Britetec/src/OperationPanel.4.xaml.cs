@@ -359,6 +359,8 @@ namespace Britetec
                 {
                     // The same FileMode.Create, ReadWrite and FileShare.Read rules apply as in
                     // ReadEcu, because the hash is read back from this stream.
+                    try
+                    {
                     using (FileStream stream = new FileStream(dialog.FileName, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
                     {
                         if (cuz.IsDebugEnabled)
@@ -384,6 +386,21 @@ namespace Britetec
                         {
                             SuccessSoundPlayer.Position = TimeSpan.Zero;
                             SuccessSoundPlayer.Play();
+                        }
+                    }
+                    }
+                    catch (Exception ex)
+                    {
+                        cuz.Error(ex, f.pe(844291676));
+                        cxq();
+                        cvx = cxl(worker.OperationLogMsgs);
+                        cxi.IsEnabled = cvt.IsSupportAvailable;
+                        cxn(worker.OperationNameEN);
+                        cxm(ProgressType.Error, f.pe(844275616) + Properties.Resources.UnexpectedExceptionDuringOperation, f.pe(844275616) + Properties.Resources.ResourceManager.GetString(f.pe(844291764), CultureInfo.InvariantCulture), true);
+                        if (IsFailureSoundLoaded)
+                        {
+                            FailureSoundPlayer.Position = TimeSpan.Zero;
+                            FailureSoundPlayer.Play();
                         }
                     }
                 }
