@@ -545,7 +545,9 @@ namespace Britetec
 				var operation = o as AbstractOperationWorker;
 				// Result is null when the worker was cancelled or failed, so the history record
 				// falls back to Constants.Unknown in those cases.
-				var arguments = eventArgs.Result as AbstractOperationWorker.AbstractOperationResult;
+				var arguments = (eventArgs.Cancelled || eventArgs.Error != null)
+					? null
+					: eventArgs.Result as AbstractOperationWorker.AbstractOperationResult;
 				operationsHistoryViewModel.AddRecord(new OperationsHistoryViewModel.OperationRecord
 				{
 				    SomeString = operation.Name + @" - " + ((arguments != null) ? arguments.SucceedGreen : Constants.Unknown)
