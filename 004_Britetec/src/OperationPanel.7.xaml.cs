@@ -308,19 +308,19 @@ namespace Britetec
             {
                 // The label has the form "<name>：<target>", using a full-width colon.
                 Owner.Scope.Panel.ParentWindow.RedoOperationWorkerButton = $"{Owner.Worker.OperationName}：{Owner.Worker.OperationTarget}";
-                Owner.Scope.Panel.OnOperationCompleted(Sender, Args);
+                Owner.Scope.Panel.OnOperationCompleted(sender, e);
             }
 
             internal void OnEcuBackToStockWritten(object sender, RunWorkerCompletedEventArgs e)
             {
                 Owner.Scope.Panel.ParentWindow.RedoOperationWorkerButton = $"{Owner.Worker.OperationName}：{Owner.Worker.OperationTarget}";
-                Owner.Scope.Panel.OnOperationCompleted(Sender, Args);
+                Owner.Scope.Panel.OnOperationCompleted(sender, e);
             }
 
             internal void OnTcuBackToStockWritten(object sender, RunWorkerCompletedEventArgs e)
             {
                 Owner.Scope.Panel.ParentWindow.RedoOperationWorkerButton = $"{Owner.Worker.OperationName}：{Owner.Worker.OperationTarget}";
-                Owner.Scope.Panel.OnOperationCompleted(Sender, Args);
+                Owner.Scope.Panel.OnOperationCompleted(sender, e);
             }
         }
 
