@@ -72,19 +72,26 @@ namespace Britetec
             }
 
             this.MiddleWareProxy.IsReady = false;
-            this.ActionsPanel.IsEnabled = false;
+            this.ActionsPanel.SetCurrentValue(IsEnabledProperty, false);
             this.IsIdentExported = false;
             if (this.VehicleTypeSelector == null)
             {
                 logger.Error("Cannot perform identification when VehicleTypeSelector control object is null.");
+                this.MiddleWareProxy.IsReady = true;
                 return;
             }
 
             if (this.CurrentProtocol.Method is null)
+            {
+                this.MiddleWareProxy.IsReady = true;
                 return;
+            }
 
             if (!this.ATMessageBox.ShowMsgBoxProtocolRightsGeneric(this.MiddleWareProxy))
+            {
+                this.MiddleWareProxy.IsReady = true;
                 return;
+            }
 
             var networkProgress = new NetworkUsageCounter(true);
             var dialog = new ActionDialog();
@@ -92,7 +99,7 @@ namespace Britetec
             try
             {
                 // If the permission lookup throws, writing is abandoned entirely rather than
-                // assuming tuning is not allowed. This is the only early return here that restores
+                // assuming tuning is not allowed. Like the other early returns here, it restores
                 // IsReady.
                 isTuneAllowed = this.CurrentProtocol.Method.IsOperationAllowed("writeTune");
             }
