@@ -66,7 +66,7 @@ namespace Britetec
                     {
                         this.AddStatusMessage(type, txt, txt, true);
 
-                        if (txt.Contains("progress:") && int.TryParse(txt.Substring(txt.LastIndexOf(' ') + 1).TrimEnd('%'), out var percent))
+                        if (txt.Contains("progress:") && int.TryParse(txt.Substring(txt.LastIndexOf(' ') + 1).Trim('(', ')', '%'), out var percent))
                         {
                             progressBar.IsProgressBarIndeterminate = false;
                             progressBar.ProgressValue = percent;
@@ -145,7 +145,7 @@ namespace Britetec
                     {
                         this.AddStatusMessage(type, txt, txt, true);
 
-                        if (txt.Contains("progress:") && int.TryParse(txt.Substring(txt.LastIndexOf(' ') + 1).TrimEnd('%'), out var percent))
+                        if (txt.Contains("progress:") && int.TryParse(txt.Substring(txt.LastIndexOf(' ') + 1).Trim('(', ')', '%'), out var percent))
                         {
                             progressBar.IsProgressBarIndeterminate = false;
                             progressBar.ProgressValue = percent;
