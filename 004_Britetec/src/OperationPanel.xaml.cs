@@ -836,8 +836,11 @@ namespace Britetec
                     int i = 1;
                     // The marker can sit mid-line, so the position moves forward one symbol at a
                     // time until it reaches a line start.
-                    while (!returnInsertPosition.IsAtLineStartPosition) {
+                    while (returnInsertPosition != null && !returnInsertPosition.IsAtLineStartPosition) {
                         returnInsertPosition = DebugBox.Document.Blocks.LastBlock.ElementStart.GetPositionAtOffset(offset + i++, LogicalDirection.Forward);
+                    }
+                    if (returnInsertPosition == null) {
+                        returnInsertPosition = DebugBox.Document.ContentEnd;
                     }
                 }
             }
