@@ -319,7 +319,7 @@ namespace Britetec.Operations
             }
             else
             {
-                elapsedTime = string.Format("{0:s\\.fff}s", _stopWatch.ElapsedMilliseconds / 1000.0);
+                elapsedTime = string.Format("{0:s\\.fff}s", _stopWatch.Elapsed);
             }
             return elapsedTime;
         }
