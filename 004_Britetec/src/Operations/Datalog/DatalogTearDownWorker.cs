@@ -120,7 +120,7 @@ namespace Britetec.Operations.Datalog
                 }
                 else if (e.Error is InvalidClientIpServerError)
                 {
-                    // This is the only error branch that also reports to progress.
+                    // This branch reports to progress itself, with its own title.
                     resultMessage = Properties.Resources.InvalidClientIpServerError + Environment.NewLine + Environment.NewLine + Properties.Resources.PleaseRestartApplication;
                     LOGGER.Error("Network issue", resultMessage);
 
@@ -165,6 +165,14 @@ namespace Britetec.Operations.Datalog
                 {
                     resultMessage = Properties.Resources.OperationCompletedWithErrors;
                     LOGGER.Error("Operation completed with errors.");
+                }
+
+                if (!(e.Error is InvalidClientIpServerError))
+                {
+                    /*
+                     * Report error status to progress.
+                     */
+                    OnProgress(ProgressType.Error, DEVICEID_FAIL_PREFIX + resultMessage, DEVICEID_FAIL_PREFIX + resultMessage, showMessageBox);
                 }
             }
             else if (e.Cancelled)
