@@ -182,6 +182,15 @@ namespace Britetec.Operations.Datalog
                     Log.Error(
                         $"No dedicated error message is available, using lowlighted generic one instead.");
                 }
+
+                if (!(e.Error is InvalidClientIpServerError))
+                {
+                    this.UpdateProgress(
+                        ProgressType.ERROR,
+                        errorMessage,
+                        errorMessage,
+                        true);
+                }
             }
             else
             {
