@@ -1195,6 +1195,7 @@ namespace Britetec
 							{
 								LogHandler.Error(e2, "Cannot open Path {0} for writing, unknown exception", openFileDialog.FileName);
 								ATMessageBox.Show(front, Properties.Resources.UnexpectedException, MessageBoxButton.OK);
+								MiddleWareProxy.IsReady = true;
 								return;
 							}
 
@@ -1260,16 +1261,19 @@ namespace Britetec
 
 			// The item keeps its metadata; only its path and its cache key change. A rename whose
 			// old path is not in the list changes nothing until the next refresh.
-			foreach (ATSlaveFile file in slaveFiles)
+			Dispatcher.InvokeAsync(() =>
 			{
-				if (file.Path == e.OldFullPath)
+				foreach (ATSlaveFile file in slaveFiles)
 				{
-					file.Path = e.FullPath;
+					if (file.Path == e.OldFullPath)
+					{
+						file.Path = e.FullPath;
 
-					slaveFileCache.TryRemove(e.OldFullPath, out _);
-					slaveFileCache.TryAdd(e.FullPath, file);
+						slaveFileCache.TryRemove(e.OldFullPath, out _);
+						slaveFileCache.TryAdd(e.FullPath, file);
+					}
 				}
-			}
+			});
 		}
 
 		/// <summary>
@@ -1344,6 +1348,12 @@ namespace Britetec
 							}
 							IOFile.Move(path, System.IO.Path.Combine(slaveFolderPath, System.IO.Path.GetFileName(path)));
 						}
+					}
+					catch (UnauthorizedAccessException ex)
+					{
+						LogHandler.Error(ex, "Could not move file {0} into slave file directory, no permission.", path);
+						ATMessageBox.Show(Window.GetWindow(this), string.Format(Properties.Resources.CouldNotBeAddedToSlaveFileDirectory,
+						System.IO.Path.GetFileName(path), ex.Message), MessageBoxButton.OK);
 					}
 					catch (IOException ex)
 					{
