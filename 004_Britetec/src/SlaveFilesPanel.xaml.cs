@@ -1048,15 +1048,18 @@ namespace Britetec
                 Logger.Trace(Resources.SlaveFileRenamed, e.OldName, e.Name);
             }
 
-            foreach (ATSlaveFile file in _files)
+            Dispatcher.InvokeAsync(delegate
             {
-                if (file.Path == e.OldFullPath)
+                foreach (ATSlaveFile file in _files)
                 {
-                    file.Path = e.FullPath;
-                    _filesMap.TryRemove(e.OldFullPath, out _);
-                    _filesMap.TryAdd(e.FullPath, file);
+                    if (file.Path == e.OldFullPath)
+                    {
+                        file.Path = e.FullPath;
+                        _filesMap.TryRemove(e.OldFullPath, out _);
+                        _filesMap.TryAdd(e.FullPath, file);
+                    }
                 }
-            }
+            });
         }
 
         private void OpenSlaveFilesDirectoryButtonClickHandler(object sender, RoutedEventArgs e)
@@ -1131,6 +1134,11 @@ namespace Britetec
                             File.Move(droppedFilePath, Path.Combine(_slaveFilesDirectory, Path.GetFileName(droppedFilePath)));
                         }
 
+                    }
+                    catch (UnauthorizedAccessException exception)
+                    {
+                        Logger.Error(exception, Resources.FailedToImportSlaveFile, droppedFilePath);
+                        ATMessageBox.Show(Window.GetWindow(this), string.Format(Resources.CouldNotBeAddedToSlaveFileDirectory, Path.GetFileName(droppedFilePath),exception.Message), MessageBoxButton.OK);
                     }
                     catch (IOException exception)
                     {
