@@ -584,9 +584,17 @@ namespace Britetec {
         laodEcuListToken = new CancellationTokenSource();
         CancellationToken cancellationToken = laodEcuListToken.Token;
 
-        (ATEcuList ecuList, string base64) = await Task.Run(() => {
-          return MainWindow.LoadEcuList();
-        }, cancellationToken);
+        ATEcuList ecuList;
+        string base64;
+
+        try {
+          (ecuList, base64) = await Task.Run(() => {
+            return MainWindow.LoadEcuList();
+          }, cancellationToken);
+        }
+        catch(OperationCanceledException) {
+          return;
+        }
 
         // The token can stop the task only before it starts. A load that is already running
         // completes and its result is dropped here.
