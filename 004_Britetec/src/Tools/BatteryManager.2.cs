@@ -23,7 +23,7 @@ namespace Britetec.Tools {
 				}
 
 				int    batteryChargeTotal   = 0;
-				double batteryChargePercent = 0;
+				double batteryChargePercent = -1;
 				int    batteryIndex         = 1;
 				foreach (var o in batteryCollection) {
 					UInt16 batteryStatus = Convert.ToUInt16(o["BatteryStatus"]);
@@ -40,12 +40,12 @@ namespace Britetec.Tools {
 					}
 
 					batteryChargeTotal += Convert.ToInt32(o["EstimatedChargeRemaining"]);
-					var perc = Convert.ToDouble(o["DesignCapacity"]);
+					var perc = o["EstimatedChargeRemaining"] == null ? -1 : Convert.ToDouble(o["EstimatedChargeRemaining"]);
 					if (_LOG.IsDebugEnabled) {
 						_LOG.Debug($"Battery {batteryIndex} charge {perc}%");
 					}
 
-					// Keeps the maximum DesignCapacity across batteries, not the sum.
+					// Keeps the maximum charge percentage across batteries, not the sum.
 					if (perc > batteryChargePercent) {
 						batteryChargePercent = perc;
 					}
@@ -76,9 +76,12 @@ namespace Britetec.Tools {
 					}
 				} else {
 					// This branch runs only when the summed EstimatedChargeRemaining is 0. The
-					// limits then apply to the largest DesignCapacity value instead, with a block
+					// limits then apply to the largest per-battery charge percentage instead, with a block
 					// below 10 and a question below 15.
 					proxy.SendTelemetry("Battery find returned 0 batteries?, There were: " + batteryCollection.Count + " batteries detected");
+					if (batteryChargePercent < 0) {
+						return ATMessageBox.Show(Application.Current.MainWindow, Resources.BatteryLevelCannotBeChecked, MessageBoxButton.YesNo) == MessageBoxResult.Yes;
+					}
 					if (batteryChargePercent < 10) {
 						ATMessageBox.Show(
 							Application.Current.MainWindow,
