@@ -28,6 +28,7 @@ namespace Britetec.Tools
 					return true;
 				int batteryLife = 0;
 				double maxFullBattery = 0;
+				int maxChargePercent = -1;
 				int i = 1;
 				// as we can have more than one battery, we iterate through the battery list to get all battery life as well as full battery charge 
 				foreach (var batteryObject in objectList)
@@ -51,6 +52,8 @@ namespace Britetec.Tools
 						logger.Debug("Battery " + i.ToString() + " full capacity = " + currentFullBattery.ToString() + "mWH");
 					if (currentFullBattery > maxFullBattery)
 						maxFullBattery = currentFullBattery;
+					if (batteryObject["EstimatedChargeRemaining"] != null)
+						maxChargePercent = Math.Max(maxChargePercent, Convert.ToInt32(batteryObject["EstimatedChargeRemaining"]));
 					i++;
 				}
 				logger.Info("# of batteries on this system = " + objectList.Count.ToString());
@@ -74,16 +77,18 @@ namespace Britetec.Tools
 				else
 				{
 					// This branch is reached when the summed run time is 0 or negative. The
-					// largest DesignCapacity seen then decides: below 10 stops, below 15 asks, and
-					// anything else goes on.
+					// largest EstimatedChargeRemaining percentage seen then decides: below 10 stops,
+					// below 15 asks, and anything else goes on.
 					mwProxy.SendTelemetry("Batteries detected but has no charge estimate, might be charging; battery count: " + objectList.Count.ToString() + ".", null, true);
-					// without a run time estimate, fall back to the full battery capacity
-					if (maxFullBattery < 10)
+					// without a run time estimate, fall back to the remaining charge percentage
+					if (maxChargePercent < 0)
+						return (ATMessageBox.Show(Application.Current.MainWindow, Resources.BatteryLevelCannotBeChecked, MessageBoxButton.YesNo)) == MessageBoxResult.Yes;
+					if (maxChargePercent < 10)
 					{
 						ATMessageBox.ShowFormatted(Application.Current.MainWindow, Resources.BatteryChargeTooLowPercent, 10);
 						return false;
 					}
-					if (maxFullBattery < 15)
+					if (maxChargePercent < 15)
 					{
 						return (ATMessageBox.Show(Application.Current.MainWindow, string.Format(Resources.BatteryChargeTooLowPercent, 20) + Resources.DoYouWantToContinue, MessageBoxButton.YesNo)) == MessageBoxResult.Yes;
 					}
