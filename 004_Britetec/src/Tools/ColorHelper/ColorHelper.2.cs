@@ -34,7 +34,7 @@ namespace Britetec.Tools.ColorHelper
                 var x = source.ToLab();
                 // Each unit of amount shifts L* by 18, so amount 2 adds 36; out-of-gamut results
                 // are clamped to 0–255 per channel by ToByte.
-                return new Lab(x.L - 18 * amount, x.A, x.B)
+                return new Lab(x.L + 18 * amount, x.A, x.B)
                         .ToColor();
             }
             public static Color Lighter(this Color source, int amount)
