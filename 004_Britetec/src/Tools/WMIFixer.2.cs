@@ -60,9 +60,15 @@ namespace Britetec.Tools
                             // UseShellExecute defaults to true on .NET Framework. WaitForExit
                             // blocks until the tool ends.
                             proc.StartInfo.Verb = "runas";
-                            proc.Start();
-                            proc.WaitForExit();
-                            WMIFixer.Wow64RevertWow64FsRedirection(@oldValue);
+                            try
+                            {
+                                proc.Start();
+                                proc.WaitForExit();
+                            }
+                            finally
+                            {
+                                WMIFixer.Wow64RevertWow64FsRedirection(@oldValue);
+                            }
                             ATMessageBox.ShowInformation(myWindow, string.Format(Resources.WmiFixerRestartComputer, Environment.NewLine), MessageBoxButton.OK);
                             // The level is advanced only after the step ran and the user confirmed
                             // the dialog. If the run stops earlier, step 1 repeats on the next
@@ -78,7 +84,7 @@ namespace Britetec.Tools
                             ATMessageBox.Show(myWindow, string.Format(Resources.WmiFixerErrorMsg, Environment.NewLine, "Running step 2: Register DCOM services"), MessageBoxButton.OK);
                             Log.Info("Running step 2: Register DCOM services.");
                             proc.StartInfo.FileName = @"regsvr32.exe";
-                            proc.StartInfo.Arguments = @"/S /N /U /I:""wbemdisp.dll""";
+                            proc.StartInfo.Arguments = @"/S ""wbemdisp.dll""";
                             proc.StartInfo.Verb = "runas";
                             proc.Start();
                             proc.WaitForExit();
