@@ -1,6 +1,7 @@
 using NLog;
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows;
@@ -71,10 +72,16 @@ namespace Britetec.Tools
                         // "runas" needs shell execute, which is the .NET Framework default, and
                         // triggers an elevation prompt. If the user declines, Start throws.
                         process.StartInfo.Verb = @"runas";
-                        process.Start();
-                        // Blocks the calling thread until the tool exits.
-                        process.WaitForExit();
-                        Wow64RevertWow64FsRedirection(preValue);
+                        try
+                        {
+                            process.Start();
+                            // Blocks the calling thread until the tool exits.
+                            process.WaitForExit();
+                        }
+                        finally
+                        {
+                            Wow64RevertWow64FsRedirection(preValue);
+                        }
                         ATMessageBox.Information(parent,
                             string.Format(Properties.Resources.WmiFixerRestartComputer, Environment.NewLine),
                             MessageBoxButton.OK);
@@ -93,8 +100,8 @@ namespace Britetec.Tools
                             Properties.Resources.WmiFixerErrorMsg, Environment.NewLine,
                             Properties.Resources.WmiFixerButton02), MessageBoxButton.OK);
                         Logger.Info($@"Error message to User OK , 2nd attempt");
-                        process.StartInfo.FileName = @"mof\IPMIProv.mof";
-                        process.StartInfo.Arguments = @"/B";
+                        process.StartInfo.FileName = @"mofcomp.exe";
+                        process.StartInfo.Arguments = $"\"{Path.GetFullPath(@"mof\IPMIProv.mof")}\"";
                         process.StartInfo.Verb = @"runas";
                         process.Start();
                         process.WaitForExit();
