@@ -84,27 +84,11 @@ namespace Britetec.Models
         }
 
         /// <summary>
-        /// The hash mixes in Id and Type, which Equals ignores. Two ECUs that are equal can
-        /// therefore hash differently, which breaks lookups in hash-based collections. The int
-        /// arithmetic can overflow, which wraps silently in an unchecked context.
+        /// The hash uses Fullname alone, as Equals does.
         /// </summary>
         public override int GetHashCode()
         {
-            int result = 19;
-            result = result * 37 + Id;
-            if (ManufacturerName != null)
-            {
-                result = result * 37 + ManufacturerName.GetHashCode();
-            }
-            if (Name != null)
-            {
-                result = result * 37 + Name.GetHashCode();
-            }
-            if (Type != null)
-            {
-                result = result * 37 + Type.GetHashCode();
-            }
-            return result;
+            return Fullname.GetHashCode();
         }
     }
 }

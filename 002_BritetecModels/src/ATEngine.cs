@@ -164,9 +164,8 @@ namespace Britetec.Models
         /// <returns></returns>
         public override int GetHashCode()
         {
-            // The hash also mixes in Id and Torque, which Equals ignores, so two equal engines can
-            // hash differently.
-            return this.GetHashCode(this);
+            // The hash uses the full name and fuel, as Equals does.
+            return Fullname.GetHashCode() * 37 + Fuel.GetHashCode();
         }
 
         /// <summary>
