@@ -201,7 +201,7 @@ namespace Britetec.Models
 		#region Override functions
 		public override bool Equals(object obj)
 		{
-			return base.Equals(obj);
+			return Equals(obj as IdentData);
 		}
 		public bool Equals(IdentData obj)
 		{
