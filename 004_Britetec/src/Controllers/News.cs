@@ -109,7 +109,7 @@ namespace Britetec.Controllers
 
 
         /// <summary>
-        /// Reads BannerFullPath, so its non-null requirement applies here too.
+        /// Reads BannerFullPath only when BannerPath and BannerFileName are set.
         /// </summary>
         public override string ToString()
         {
@@ -123,7 +123,7 @@ namespace Britetec.Controllers
                 "\"URI\":\"" + URI?.ToString() + "\", " +
                 "\"ShortDate\":\"" + ShortDate + "\", " +
                 "\"IsRead\":\"" + IsRead.ToString() + "\", " +
-                "\"BannerFilename\":\"" + (string.IsNullOrEmpty(BannerFullPath) ? string.Empty : BannerFullPath) + "\"" +
+                "\"BannerFilename\":\"" + (BannerPath == null || BannerFileName == null ? string.Empty : BannerFullPath) + "\"" +
                 "}";
         }
 
