@@ -63,8 +63,8 @@ namespace Britetec.Controllers
             // "-05:30" gives -5, with minutes dropped.
             int timezoneTimeDiff = this.TimeZoneStringToInt(AT_HQ_datetime);
 
-            // DateTime.Parse converts a string carrying an offset to machine-local time, so the
-            // date used is the local one. Only the time of day comes from open_on and close_on.
+            // The date is the headquarters one, as written in AT_HQ_datetime. Only the time of day
+            // comes from open_on and close_on.
             DateTime openOnDT = this.DateTimeToLocal(AT_HQ_datetime, open_on);
             DateTime closeOnDT = this.DateTimeToLocal(AT_HQ_datetime, close_on);
 
@@ -210,7 +210,7 @@ namespace Britetec.Controllers
         /// </summary>
         public DateTime DateTimeToLocal(string dtdate, string dttime)
         {
-            DateTime dtDt = System.DateTime.Parse(dtdate);
+            DateTime dtDt = System.DateTimeOffset.Parse(dtdate).DateTime;
             TimeSpan dtTs = System.TimeSpan.Parse(dttime);
 
             return new DateTime(dtDt.Year, dtDt.Month, dtDt.Day, dtTs.Hours, dtTs.Minutes, dtTs.Seconds);
