@@ -433,11 +433,11 @@ namespace Britetec
         /// Returns false only while a maintenance window is active; every other status and every
         /// failure returns true, so a server error never blocks the window.
         /// </summary>
-        private bool CheckMaintenanceMode()
+        private async Task<bool> CheckMaintenanceMode()
         {
             try
             {
-                var maintenanceResponse = GrpcClients.maintenanceServiceClient.GetClosestMaintenance(new Gui.V1.GetClosestMaintenanceRequest() { });
+                var maintenanceResponse = await Task.Run(() => GrpcClients.maintenanceServiceClient.GetClosestMaintenance(new Gui.V1.GetClosestMaintenanceRequest() { }));
                 Gui.V1.Maintenance maintenance = maintenanceResponse.Maintenance;
 
                 // Date and start time are joined into an ISO-like "date T time" string and read as
@@ -455,6 +455,9 @@ namespace Britetec
                 switch (maintenance.Status)
                 {
                     case Gui.V1.MaintenanceStatus.WaitingForStart:
+                        IsEnabled = true;
+                        _maintenanceBoxModeDiag?.Dispose();
+                        _maintenanceBoxModeDiag = null;
                         // The popup appears once per run; the header text is refreshed on every
                         // tick so the times stay current.
                         if (!_checkedScheduled)
@@ -500,6 +503,9 @@ namespace Britetec
                 if (e.StatusCode == StatusCode.NotFound && e.Status.Detail.Contains("No maintenance scheduled found in database"))
                 {
                     if (logger.IsDebugEnabled) logger.Debug("No closest maintenance available in database");
+                    IsEnabled = true;
+                    _maintenanceBoxModeDiag?.Dispose();
+                    _maintenanceBoxModeDiag = null;
                 }
                 else
                 {
@@ -523,7 +529,7 @@ namespace Britetec
         {
             try
             {
-                CheckMaintenanceMode();
+                await CheckMaintenanceMode();
             }
             catch (Exception e)
             {
