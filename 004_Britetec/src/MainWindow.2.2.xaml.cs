@@ -290,9 +290,11 @@ public sealed partial class MainWindow : Window
             using (var interfaceFile = new FileStream(saveCANFiles.FileName, FileMode.Create))
             using (var logWriter = new BinaryWriter(interfaceFile))
             {
-                // This runs even when the history is null or empty, so the file is written
-                // whatever was returned.
-                logWriter.Write(cANLogData);
+                // A null history leaves the file empty.
+                if (cANLogData != null)
+                {
+                    logWriter.Write(cANLogData);
+                }
             }
             ATMessageBox.ShowInformation(this, Properties.Resources.DebugLogCreated, MessageBoxButton.OK);
         }
