@@ -910,9 +910,13 @@ namespace Britetec
                 int i = 1;
                 // Advances one character at a time from the found type until the pointer sits at a
                 // line start.
-                while (!caretNextPosition.IsAtLineStartPosition)
+                while (caretNextPosition != null && !caretNextPosition.IsAtLineStartPosition)
                 {
                     caretNextPosition = results.Document.Blocks.LastBlock.ElementStart.GetPositionAtOffset(lastIndexOfMsgType + (i++), LogicalDirection.Forward);
+                }
+                if (caretNextPosition == null)
+                {
+                    caretNextPosition = results.Document.ContentEnd;
                 }
             }
 
