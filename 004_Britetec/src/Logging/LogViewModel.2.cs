@@ -629,14 +629,20 @@ namespace Britetec.Logging {
             {
                 stringBuilder.Append($"{measure.Did}, ");
             }
-            stringBuilder = stringBuilder.Remove(stringBuilder.Length - 2, 2);
+            if (stringBuilder.Length >= 2)
+            {
+                stringBuilder = stringBuilder.Remove(stringBuilder.Length - 2, 2);
+            }
             string didMeasureList = stringBuilder.ToString();
             stringBuilder.Clear();
             foreach (KeyValuePair<ushort, Gauge> pair in this.mGauges)
             {
                 stringBuilder.Append($"{pair.Value.DID}, ");
             }
-            stringBuilder = stringBuilder.Remove(stringBuilder.Length - 2, 2);
+            if (stringBuilder.Length >= 2)
+            {
+                stringBuilder = stringBuilder.Remove(stringBuilder.Length - 2, 2);
+            }
             string didGaugeList = stringBuilder.ToString();
             var message = JsonConvert.SerializeObject(new
             {
