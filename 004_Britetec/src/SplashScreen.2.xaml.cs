@@ -529,7 +529,16 @@ namespace Britetec
                     CancellationTokenSource = new CancellationTokenSource();
                     CancellationToken token = CancellationTokenSource.Token;
 
-                    (ATEcuList localEcuList, string error) = await Task.Run(GetLocalEcuList, token);
+                    ATEcuList localEcuList;
+                    string error;
+                    try
+                    {
+                        (localEcuList, error) = await Task.Run(GetLocalEcuList, token);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        return;
+                    }
 
                     // Task.Run only uses the token before the work starts, so GetLocalEcuList
                     // still runs to the end. This check discards the stale result after a cancel.
