@@ -82,6 +82,7 @@ namespace Britetec.Models.Tests
             Assert.False(hw.Equals(new ATHardwareVersion(new ATHardwareVersionPart(1, 2, 0, "Drv2"), new ATHardwareVersionPart(2, 0, 5, "Drv2"))));
             Assert.Equal(-1, hw.CompareTo(sameBootloader));
             Assert.Equal(1, newerBootloader.CompareTo(hw));
+            Assert.Equal(-1, hw.CompareTo(newerBootloader));
             Assert.Throws<ArgumentException>(() => new ATHardwareVersionPart(1, 0, 0, "drv3"));
 
             var version = new ATVersion(Version.Parse("1.2.3"));
@@ -90,6 +91,16 @@ namespace Britetec.Models.Tests
             Assert.Equal(-1, version.CompareTo(new Version(1, 10, 0)));
             Assert.Equal("v1.2.3", version.ToString());
             Assert.Equal("invalid", new ATVersion(0, 0, 0).ToString());
+        }
+
+        [Fact]
+        public void CatalogueItemsThatAreEqualHashAlike()
+        {
+            var brands = JsonConvert.DeserializeObject<ATBrand[]>("[ { 'id': 3, 'name': 'Audi' }, { 'id': 3, 'name': 'AUDI' } ]");
+            var methods = JsonConvert.DeserializeObject<ATMethod[]>("[ { 'id': 1, 'name': 'EGR', 'subtitle': 'Off' }, { 'id': 2, 'name': 'EGR' } ]");
+
+            Assert.Contains(brands[1], new HashSet<ATBrand> { brands[0] });
+            Assert.Contains(methods[1], new HashSet<ATMethod> { methods[0] });
         }
 
         [Fact]

@@ -463,6 +463,11 @@ namespace Britetec.Tests
                 }
                 var teardown = bench.Panel(new Operations.Datalog.DatalogTearDownWorker(bench.Proxy, bench.Dispatcher, datalog.TeardownScript, bench.Protocol, ATEcuList.DATALOG_OPERATION_NAME));
                 Assert.Null(bench.Run(teardown).Error);
+
+                // A teardown that fails says so on the console.
+                var failing = bench.Panel(new Operations.Datalog.DatalogTearDownWorker(bench.Proxy, bench.Dispatcher, new ATDatalogScript(Encoding.UTF8.GetBytes("fail No answer")), bench.Protocol, ATEcuList.DATALOG_OPERATION_NAME));
+                Assert.NotNull(bench.Run(failing).Error);
+                Assert.Equal(ProgressType.ERROR, bench.Printed.Last().Key);
             }
         }
     }

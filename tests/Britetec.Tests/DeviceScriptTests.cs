@@ -178,6 +178,9 @@ namespace Britetec.Tests
                 var e = new DoWorkEventArgs(null);
                 var missing = Assert.IsType<ScriptVrMissingException>(run.Work(run.Script("slot VIN WAUZZZ8W0JA000001\nvr_missing SERVER_FILE 03L906018JL_0003"), e));
                 Assert.Equal(new[] { "SERVER_FILE", "03L906018JL_0003", "WAUZZZ8W0JA000001" }, new[] { missing.MissingVrType, missing.MissingVrId, missing.Vin });
+                // The dialog's send button takes the address the user types, capitals and all.
+                object dialog = FormatterServices.GetUninitializedObject(typeof(NoVRAvailableDialog));
+                Assert.True((bool)typeof(NoVRAvailableDialog).GetMethod("isValidEmail", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(dialog, new object[] { "Jane.Doe@Example.com" }));
             }
         }
 

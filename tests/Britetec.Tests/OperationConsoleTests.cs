@@ -102,6 +102,17 @@ namespace Britetec.Tests
             Assert.DoesNotContain("COMPATIBLE_PROTOCOLS", export);
         }
 
+        // A progress line's text holds the marker; when no line starts after the last one, the next
+        // goes at the console's end.
+        [Fact]
+        public void AProgressLineAfterOneThatEndsTheConsoleGoesAtItsEnd()
+        {
+            Message("AppendProgressMessage", "Reading PROGRESS_LINE 10%");
+            Message("AppendProgressMessage", "Reading PROGRESS_LINE 20%");
+
+            Assert.Contains("Reading PROGRESS_LINE 20%", ((OperationPanel)panel).ConsoleContent);
+        }
+
         // A worker's messages (a script run on the device, as the development mode's run) go through
         // its UpdateProgress to the panel's PrintMessage, which the panel hands its workers, and its
         // writers; the VIN and the software ids (by their place) among them become the panel's.

@@ -26,6 +26,10 @@ namespace Britetec.Tests
             Assert.False(schedule.IsOpenNow(Local(15, 15, 0)));
             Assert.False(schedule.IsOpenNow(Local(18, 10, 0)));
             Assert.NotEqual(string.Empty, schedule.ToString());
+
+            // The headquarters date stays the date, near midnight and whatever this machine's zone.
+            Assert.Equal(new DateTime(2024, 5, 15, 9, 0, 0), schedule.DateTimeToLocal("2024-05-15T00:30:00+14:00", "09:00:00"));
+            Assert.Equal(new DateTime(2024, 5, 15, 9, 0, 0), schedule.DateTimeToLocal("2024-05-15T23:30:00-12:00", "09:00:00"));
         }
 
         [Fact]
