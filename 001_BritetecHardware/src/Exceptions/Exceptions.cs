@@ -361,7 +361,7 @@ namespace Britetec.Hardware.Exceptions
     public class ScriptCancelledException : ScriptException
     {
         public ScriptCancelledException() : base(
-            Optimize_Shared.S.ScriptWasCancelled
+            SharedMessages.ScriptWasCancelled
         )
         {
         }

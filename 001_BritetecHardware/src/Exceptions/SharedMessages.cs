@@ -1,9 +1,9 @@
-namespace Optimize_Shared
+namespace Britetec.Hardware.Exceptions
 {
     /// <summary>
     /// Messages shared by the exceptions of this assembly.
     /// </summary>
-    internal static class S
+    internal static class SharedMessages
     {
         internal const string ScriptWasCancelled = "Script was cancelled.";
     }
