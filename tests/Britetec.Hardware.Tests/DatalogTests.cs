@@ -21,7 +21,7 @@ namespace Britetec.Hardware.Tests
 
         public void Dispose() => Directory.Delete(folder, true);
 
-        // Datalog job 2: the samples a stopped recording kept become the XML file that is uploaded,
+        // Datalog: the samples a stopped recording kept become the XML file that is uploaded,
         // gzipped as MwProxy.UploadDatalogs sends it, with the note as its title.
         [Fact]
         public async Task ARecordingIsTheFileUploadedWithItsNote()

@@ -28,7 +28,7 @@ namespace Britetec.Hardware.Tests
         private static string OneBrandList(string name) =>
             "{ 'manufacturers': { '7': { 'name': '" + name + "', 'type': 'CAR' } }, 'models': {}, 'engines': {}, 'ecus': {}, 'methods': {}, 'protocols': [] }";
 
-        // Job 3: the ECU catalogue is refreshed from the server into the encrypted local cache, which
+        // The ECU catalogue is refreshed from the server into the encrypted local cache, which
         // answers when updates are disabled; the plain-text list of earlier versions overrides it.
         [Fact]
         public async Task TheEcuListIsRefreshedIntoTheEncryptedCacheThatAnswersWhenUpdatesAreOff()
@@ -77,7 +77,7 @@ namespace Britetec.Hardware.Tests
             Assert.False(masterHasSlave);
         }
 
-        // Job 7: the telemetry of one run of an operation travels under one token; the next run,
+        // The telemetry of one run of an operation travels under one token; the next run,
         // after ResetTelemetryToken, under another (the server counts a run per token).
         [Fact]
         public async Task TelemetryOfOneOperationRunTravelsUnderOneToken()

@@ -93,7 +93,7 @@ namespace Britetec.Tests
             }
         }
 
-        // Issue 23: a slave device's read is saved without the master header: the .slave file
+        // A slave device's read is saved without the master header: the .slave file
         // holds the blocks as the device's memory holds them.
         [Fact]
         public void ASlaveReadIsSavedWithoutTheHeader()
@@ -125,7 +125,7 @@ namespace Britetec.Tests
             }
         }
 
-        // Issue 20: a slave file's blocks, sent in slave mode, come back decrypted in master form;
+        // A slave file's blocks, sent in slave mode, come back decrypted in master form;
         // maps sent in master mode come back for the slave bare, as its file keeps them.
         [Fact]
         public void DecryptAndEncryptSendInOneModeAndReadInTheOther()
@@ -148,7 +148,7 @@ namespace Britetec.Tests
             }
         }
 
-        // Issue 23: a MESSAGE naming FIRMWARE_UPGRADE_NEEDED, then the script's failure: when the
+        // A MESSAGE naming FIRMWARE_UPGRADE_NEEDED, then the script's failure: when the
         // panel's completion runs, the worker's last MESSAGE entry (what the panel hands to
         // CheckFirmwareUpgrade) names it.
         [Fact]
@@ -168,7 +168,7 @@ namespace Britetec.Tests
             }
         }
 
-        // Issue 23: a missing VR ends the operation with the ScriptVrMissingException on which
+        // A missing VR ends the operation with the ScriptVrMissingException on which
         // the completion opens NoVRAvailableDialog (its VR and the VIN the script read).
         [Fact]
         public void AMissingVrEndsTheOperationWithTheVrForTheDialog()
@@ -184,7 +184,7 @@ namespace Britetec.Tests
             }
         }
 
-        // Issue 20, VIN read: the chain of MwProxy.FetchVin (the readvin script, then the VIN
+        // VIN read: the chain of MwProxy.FetchVin (the readvin script, then the VIN
         // slot) gives a VIN that the decoder knows.
         [Fact]
         public void TheVinReadIsDecodedToItsVehicle()
@@ -200,7 +200,7 @@ namespace Britetec.Tests
             }
         }
 
-        // Issue 20, ECU detection, as the VIN decode runs it (MainWindow.GetBaseYear, which runs the
+        // ECU detection, as the VIN decode runs it (MainWindow.GetBaseYear, which runs the
         // server's detection scripts for the decoded manufacturer on the device): the detected ECU
         // number gives the model year in which a second decode of the VIN still holds its vehicle.
         [Fact]

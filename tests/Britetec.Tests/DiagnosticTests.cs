@@ -21,7 +21,7 @@ namespace Britetec.Tests
             return module;
         }
 
-        // Job 1, its server side as DTCPanel runs it: the DTC scripts come from the server, the scan of
+        // The DTC scan, its server side as DTCPanel runs it: the DTC scripts come from the server, the scan of
         // the device data is registered and its codes get their translated descriptions (the clear is
         // DeviceJobTests', which the cleared codes of this device data would otherwise leave empty).
         [Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Britetec.Tests
 {
-    /// <summary>Issue 30: the side log button and Ctrl+L (MainWindow.ShowLogPanel).</summary>
+    /// <summary>The side log button and Ctrl+L (MainWindow.ShowLogPanel).</summary>
     public class LogPanelTests
     {
         private const BindingFlags Hidden = BindingFlags.Instance | BindingFlags.NonPublic;

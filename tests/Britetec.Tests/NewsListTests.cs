@@ -5,7 +5,7 @@ namespace Britetec.Tests
 {
     public class NewsListTests
     {
-        // Job 3: the news list shows one changelog item per month of the feed's changelog entries
+        // The news list shows one changelog item per month of the feed's changelog entries
         // (MainWindow's news fetch); the month takes the id and date of its newest entry.
         [Fact]
         public void AChangelogMonthGathersItsEntriesAndFollowsTheNewest()

@@ -16,7 +16,7 @@ using Xunit;
 namespace Britetec.Tests
 {
     /// <summary>
-    /// The operation panel's console (issue 26) under the WPF stand-ins of WpfStandIn.cs. The panel's
+    /// The operation panel's console under the WPF stand-ins of WpfStandIn.cs. The panel's
     /// constructor registers it with the main window, whose fields Mono can't load, so the panel gets
     /// its base's construction, its proxy, the SW ids' store, the elements its XAML names and the
     /// read protocol of the server stand-in's ECU list. PrintHeader, PrintMessage and PrintUri hand

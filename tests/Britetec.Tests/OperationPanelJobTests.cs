@@ -16,7 +16,7 @@ using Xunit;
 namespace Britetec.Tests
 {
     /// <summary>
-    /// Issue 25's jobs of the operation panel that run without a window: its file dialogs' filters
+    /// The jobs of the operation panel that run without a window: its file dialogs' filters
     /// and the backup it writes after an identification. (The write button, the export button, the
     /// voltage monitor's thread, the VR notice and the view's elements are WPF's and are not run here;
     /// the build checks that the view's handlers and the names its code behind uses exist.)
@@ -38,7 +38,7 @@ namespace Britetec.Tests
             Assert.DoesNotContain(parts, string.IsNullOrWhiteSpace);
         }
 
-        // Job 2: the read's save dialog, the write's and recovery's open dialogs and the slave
+        // The read's save dialog, the write's and recovery's open dialogs and the slave
         // panel's dialogs get a valid filter, also where the master's filters (hidden strings) are
         // empty; a backup filter names its extension once, whether or not it starts with a dot.
         [Fact]
@@ -54,7 +54,7 @@ namespace Britetec.Tests
             Assert.EndsWith("|*.slave", slave.BackupFileFilter);
         }
 
-        // Job 8: a backup made after an identification has the identification's ini as its
+        // A backup made after an identification has the identification's ini as its
         // metadata (MasterOperations.WriteZipBackup, which needs the running App for its help page);
         // that ini names the ECU type, so the backup is loaded back as recovery data for its layout.
         [Fact]

@@ -5,7 +5,7 @@ namespace Britetec.Tests
 {
     public class OperationPanelTests
     {
-        // Job 7, copying the VIN: the operation panel takes the VIN from the message that carries
+        // Copying the VIN: the operation panel takes the VIN from the message that carries
         // it between two '&'; a message without that pair gives none.
         [Fact]
         public void MessageCarryingTheVinGivesTheVin()

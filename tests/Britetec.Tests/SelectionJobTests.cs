@@ -14,7 +14,7 @@ using Xunit;
 namespace Britetec.Tests
 {
     /// <summary>
-    /// Issue 24: the ECU selection over the stand-in catalogue as the program fetches it (ServerManager
+    /// The ECU selection over the stand-in catalogue as the program fetches it (ServerManager
     /// and the middleware stand-in), the quick search (its bar and results under the WPF stand-ins of
     /// WpfStandIn.cs) and the DTC scan after a clear.
     /// </summary>

@@ -11,7 +11,7 @@ namespace Britetec.Tests
         private static DateTime Local(int day, int hour, int minute) =>
             TimeZoneInfo.ConvertTimeFromUtc(new DateTime(2024, 5, day, hour, minute, 0, DateTimeKind.Utc), TimeZoneInfo.Local);
 
-        // Job 6: the support schedule the sign-in server sends (headquarters hours at +02:00) tells
+        // The support schedule the sign-in server sends (headquarters hours at +02:00) tells
         // when support is open, in the user's time.
         [Fact]
         public void TheSupportScheduleIsOpenOnItsDaysBetweenItsHours()
@@ -38,7 +38,7 @@ namespace Britetec.Tests
             Assert.Throws<ArgumentException>(() => new ATSupportSchedule("09:00:00", "17:00:00", "1", "2024-05-15T12:00:00Z"));
         }
 
-        // Job 6: a support request goes out under the server's field names; its answer names the page to open.
+        // A support request goes out under the server's field names; its answer names the page to open.
         [Fact]
         public void ASupportRequestCarriesTheProtocolAndItsAnswerThePage()
         {
@@ -50,7 +50,7 @@ namespace Britetec.Tests
             Assert.Equal("http://127.0.0.1/price", JsonConvert.DeserializeObject<SupportRequestURL>("{ 'url': 'http://127.0.0.1/price' }").url);
         }
 
-        // Job 5: the changelog shown after an update comes from the news feed, in its current and older formats.
+        // The changelog shown after an update comes from the news feed, in its current and older formats.
         [Fact]
         public void AChangelogEntryGivesItsTypeAndDateInBothFeedFormats()
         {

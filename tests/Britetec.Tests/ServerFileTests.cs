@@ -12,7 +12,7 @@ using Xunit;
 namespace Britetec.Tests
 {
     /// <summary>
-    /// Job 1 of issue 12: after an identification the server's files decide the answer. The
+    /// After an identification the server's files decide the answer. The
     /// answers that need no window (BMW E series, no compatible file, brand not served, bad
     /// identification data) are checked through SoftwareSelectionDialogFactory and the middleware
     /// stand-in.

@@ -27,7 +27,7 @@ using Xunit;
 namespace Britetec.Tests
 {
     /// <summary>
-    /// Issue 22: the program's own HTTP clients against the stand-in server (stubs/Servers,
+    /// The program's own HTTP clients against the stand-in server (stubs/Servers,
     /// StandInServer), started here on the settings' addresses.
     /// (Signatures name no WPF type: the test runner reads them before the stand-ins are in place.)
     /// </summary>
@@ -87,7 +87,7 @@ namespace Britetec.Tests
             return ((Func<string, string, MwProxy>)call.CreateDelegate(typeof(Func<string, string, MwProxy>)))(Settings.ApiProdNoJwtUri, Settings.ApiProdUri);
         }
 
-        // Job 1: the device's arrival checks that the server answers (MainWindow.ReconnectToDevice).
+        // The device's arrival checks that the server answers (MainWindow.ReconnectToDevice).
         [Fact]
         public void TheServerCheckFindsTheServerOnItsAddresses()
         {
@@ -95,7 +95,7 @@ namespace Britetec.Tests
             Assert.True(ATTools.IsServerReachable(Settings.ApiProdUri, Settings.ApiProdNoJwtUri, true));
         }
 
-        // Job 2: the update check and the update menu item (DownloadUpdate_Click): the latest version,
+        // The update check and the update menu item (DownloadUpdate_Click): the latest version,
         // read without throwing, and its installer downloaded from the address the proxy gives.
         [Fact]
         public void TheLatestVersionAndItsInstallerComeFromTheUpdateServer()
@@ -112,7 +112,7 @@ namespace Britetec.Tests
             Assert.StartsWith("Stand-in installer of Autotuner 2.36.1", File.ReadAllText(file));
         }
 
-        // Job 3: a brand's logos come into the cache, light and dark; asked again, the server finds
+        // A brand's logos come into the cache, light and dark; asked again, the server finds
         // them unchanged (304). A brand without logos is refused and nothing is cached.
         [Fact]
         public async Task TheBrandLogosComeIntoTheCacheOnce()
@@ -128,7 +128,7 @@ namespace Britetec.Tests
             Assert.Null(proxy.GetCachedManufacturerLogoUri(2, false));
         }
 
-        // Job 4: the news in the user's language (the side panel's feed), and after an update the
+        // The news in the user's language (the side panel's feed), and after an update the
         // changelog of the application's version (MainWindow.6's call), from the news server.
         [Fact]
         public async Task TheNewsAndTheChangelogOfTheVersionComeInTheLanguageAsked()
@@ -153,7 +153,7 @@ namespace Britetec.Tests
             Assert.All(changelog, n => Assert.Equal(News.NewsType.changelog.ToString(), n.Type));
         }
 
-        // Job 5: the support hours come from the sign-in server (SamProxy), not the default ones. The
+        // The support hours come from the sign-in server (SamProxy), not the default ones. The
         // proxy's constructor needs the main window, which shows the hours through its dispatcher
         // from a pool thread (Mono's Dispatcher.Invoke from there never returns): the proxy gets the address
         // and client its constructor makes.
@@ -170,7 +170,7 @@ namespace Britetec.Tests
             Assert.NotEqual(string.Empty, sam.Schedule.ToString());
         }
 
-        // Job 6: after the unlock (refused here: the licence check stays) the start finishes the
+        // After the unlock (refused here: the licence check stays) the start finishes the
         // account link; the device is linked to an account, so there is no courtesy ticket and the
         // start goes on.
         [Fact]
@@ -181,7 +181,7 @@ namespace Britetec.Tests
             await Assert.ThrowsAsync<UnlockException>(() => proxy.ServerMgr.ProcessUnlockChallengeAsync(new byte[] { 1, 2, 3 }));
         }
 
-        // Job 7: the help page of the selected protocol (ServerManager.GetHelpUrl on the help
+        // The help page of the selected protocol (ServerManager.GetHelpUrl on the help
         // server's address) names it, in the language and theme asked.
         [Fact]
         public async Task TheHelpPageNamesTheProtocolInTheLanguageAsked()
@@ -252,7 +252,7 @@ namespace Britetec.Tests
             }
         }
 
-        // Job 8: MainWindow.6's CustomizeGuiAsync (on the window's thread) brings the logos to the files
+        // MainWindow.6's CustomizeGuiAsync (on the window's thread) brings the logos to the files
         // the splash screen's LoadCustomLogo looks for and the colours to the registry values that
         // App.CheckCustomColors puts in the application's resources; asked again with the hash of the
         // file it keeps, the server answers that file empty, which keeps it.
@@ -296,7 +296,7 @@ namespace Britetec.Tests
             }
         }
 
-        // Job 9: the datalog error window's support button (GenericErrorDatalog, on the window's thread)
+        // The datalog error window's support button (GenericErrorDatalog, on the window's thread)
         // sends the request with its log archive; the sign-in server accepts it and answers with the
         // page of the request, which the program opens in the browser, and the proxy is ready again.
         // (Mono opens no address: its Process.Start finds no program for it and throws
@@ -331,7 +331,7 @@ namespace Britetec.Tests
             });
         }
 
-        // Job 10: the firmware fix (OperationPanel.2.2's CheckFirmwareUpgrade) asks the latest hardware
+        // The firmware fix (OperationPanel.2.2's CheckFirmwareUpgrade) asks the latest hardware
         // version about the device's firmware (its parts and variant, compared with the device's), then
         // downloads the newer parts' images from the addresses the proxy gives, not the installer.
         [Fact]

@@ -19,7 +19,7 @@ namespace Britetec.Tests
             return SlaveFileDescriptorFactory.Read(new MemoryStream(stream.ToArray()));
         }
 
-        // Job 1: a slave file is listed from the descriptor it carries (sender, recipient, protocol,
+        // A slave file is listed from the descriptor it carries (sender, recipient, protocol,
         // blocks with their hashes), in each of its three versions.
         [Fact]
         public void ASlaveFileDescriptorIsReadBackInItsVersion()

@@ -5,7 +5,7 @@ using Xunit;
 namespace Britetec.Tests
 {
     /// <summary>
-    /// Issue 27: the converters brought into the build with their small mends.
+    /// The converters brought into the build with their small mends.
     /// </summary>
     public class SmallMendsTests
     {

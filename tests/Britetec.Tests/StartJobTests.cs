@@ -15,7 +15,7 @@ using Xunit;
 namespace Britetec.Tests
 {
     /// <summary>
-    /// Issue 21, the desktop start: recent vehicles come back once the catalogue is there, and the
+    /// The desktop start: recent vehicles come back once the catalogue is there, and the
     /// logging configuration shipped beside Autotuner.exe writes the logs the program reads. (The
     /// splash screen's RenderTarget, LogPanel's Back and the dispatcher reads need a WPF window.)
     /// </summary>

@@ -5,7 +5,7 @@ namespace Britetec.Tests
 {
     public class StartTests
     {
-        // Job 1, the command-line flags App reads at start: a flag given turns its switch on, one
+        // The command-line flags App reads at start: a flag given turns its switch on, one
         // switched off ("-flag-") gives null, and an unknown one stops the parse after the flags before it.
         [Fact]
         public void FlagsAreAppliedInOrderAndAnUnknownOneStopsTheParse()

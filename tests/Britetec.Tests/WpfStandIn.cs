@@ -1,4 +1,4 @@
-// Stands in for the WPF types that the catalogue and the issue 12 dialogs name in their fields and
+// Stands in for the WPF types that the catalogue and the server-file dialogs name in their fields and
 // bases, which Mono lacks: PresentationCore's ImageSource and BitmapSource (ATBrand's logo; the
 // Models tests' PresentationCoreStandIn.cs, built here too) and PresentationFramework's Window (the
 // software selection dialogs, the workers' download box). A test class that reaches them calls
@@ -67,7 +67,7 @@ namespace Britetec.Tests
 }
 
 
-// Issue 26, the operation console: the elements, flow document and text ranges that OperationPanel
+// The operation console: the elements, flow document and text ranges that OperationPanel
 // writes its console with, so that its writers and its export run under Mono. The document holds
 // blocks of inlines; a text range runs from a position in the last paragraph (or the document's end)
 // to the end, and setting its text replaces what follows that position. Application loads a
@@ -473,10 +473,10 @@ namespace System.Windows.Documents
     }
 }
 
-// Issue 21 (StartJobTests): what the recent-vehicle tiles (Models/ATVehicleTile, a UserControl) need to
-// load: the routed event they register and the types of their named parts. Issue 20 (DeviceJobTests):
+// StartJobTests: what the recent-vehicle tiles (Models/ATVehicleTile, a UserControl) need to
+// load: the routed event they register and the types of their named parts. DeviceJobTests:
 // the types App and MainWindow name in their bases and fields, so that MainWindow.UILanguage (the
-// language of the backups the device jobs keep) can be read. Issue 25: the message box answers that
+// language of the backups the device jobs keep) can be read. The message box answers that
 // MasterOperations.LoadEcuData names.
 namespace System.Windows
 {
@@ -494,7 +494,7 @@ namespace System.Windows
 
     public enum MessageBoxResult { None = 0, OK = 1, Cancel = 2, Yes = 6, No = 7 }
 
-    // Issue 30: ATMessageBox's boxes (the three-button one is the system's, which no test opens).
+    // ATMessageBox's boxes (the three-button one is the system's, which no test opens).
     public enum MessageBoxImage { None = 0, Error = 16, Warning = 48, Information = 64 }
 
     public static class MessageBox
@@ -548,7 +548,7 @@ namespace System.Windows.Markup
     }
 }
 
-// Issue 22 (ServerStandInTests): what App.CheckCustomColors reads and writes, so that the colours
+// ServerStandInTests: what App.CheckCustomColors reads and writes, so that the colours
 // MwProxy.CustomizeGuiAsync keeps are put in the application's resources: the resources, a colour,
 // a brush of one colour and the converter of "#AARRGGBB" or "#RRGGBB" text.
 namespace System.Windows
@@ -616,7 +616,7 @@ namespace System.Windows.Media
     }
 }
 
-// Issue 26 (OperationConsoleTests): the VIN label the console shows when a message gives a VIN.
+// OperationConsoleTests: the VIN label the console shows when a message gives a VIN.
 namespace System.Windows
 {
     public enum Visibility { Visible, Hidden, Collapsed }
@@ -628,7 +628,7 @@ namespace System.Windows
     }
 }
 
-// Issue 24 (SelectionJobTests): the quick search's box and results list, and the text change that
+// SelectionJobTests: the quick search's box and results list, and the text change that
 // the box hands on.
 namespace System.Windows.Controls
 {
