@@ -137,7 +137,7 @@ namespace Britetec.Tests
         }
 
         /// <summary>
-        /// What the read panel does with a read's result (OperationPanel.4.2): the identification
+        /// What the read panel does with a read's result (OperationPanel.Read): the identification
         /// from the worker's log, the maps to the file, the saved file's hash shown.
         /// </summary>
         public string SaveAsThePanel(AbstractReadOperationWorker worker, EcuData data, bool virtualRead)

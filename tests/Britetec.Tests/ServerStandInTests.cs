@@ -129,7 +129,7 @@ namespace Britetec.Tests
         }
 
         // The news in the user's language (the side panel's feed), and after an update the
-        // changelog of the application's version (MainWindow.6's call), from the news server.
+        // changelog of the application's version (MainWindow.WorkerCompletion's call), from the news server.
         [Fact]
         public async Task TheNewsAndTheChangelogOfTheVersionComeInTheLanguageAsked()
         {
@@ -140,7 +140,7 @@ namespace Britetec.Tests
             List<News> german = await news.GetNews("de-DE");
             Assert.Contains(german, n => n.Type == "news");
             Assert.All(german, n => Assert.Equal("de", n.LangCode));
-            // The feed's news items show their banner and open their page (MainWindow.7's NewsItem).
+            // The feed's news items show their banner and open their page (MainWindow.NewsAndDetection's NewsItem).
             using (var client = new HttpClient())
                 foreach (News item in german.Where(n => n.Type == "news"))
                 {
@@ -201,7 +201,7 @@ namespace Britetec.Tests
         }
 
         /// <summary>
-        /// Runs the job as the window's thread runs it (MainWindow.6 and the datalog error window
+        /// Runs the job as the window's thread runs it (MainWindow.WorkerCompletion and the datalog error window
         /// await it there): its continuations come back to this thread's dispatcher, which
         /// dispatches them until the job ends. (Mono's Dispatcher.Invoke from another thread never
         /// returns, so the proxy's setters must run here, as on the window's thread.)
@@ -252,7 +252,7 @@ namespace Britetec.Tests
             }
         }
 
-        // MainWindow.6's CustomizeGuiAsync (on the window's thread) brings the logos to the files
+        // MainWindow.WorkerCompletion's CustomizeGuiAsync (on the window's thread) brings the logos to the files
         // the splash screen's LoadCustomLogo looks for and the colours to the registry values that
         // App.CheckCustomColors puts in the application's resources; asked again with the hash of the
         // file it keeps, the server answers that file empty, which keeps it.
@@ -331,7 +331,7 @@ namespace Britetec.Tests
             });
         }
 
-        // The firmware fix (OperationPanel.2.2's CheckFirmwareUpgrade) asks the latest hardware
+        // The firmware fix (OperationPanel.Tools's CheckFirmwareUpgrade) asks the latest hardware
         // version about the device's firmware (its parts and variant, compared with the device's), then
         // downloads the newer parts' images from the addresses the proxy gives, not the installer.
         [Fact]

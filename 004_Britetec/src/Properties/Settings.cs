@@ -5,7 +5,7 @@ namespace Britetec.Properties
     /// <summary>
     /// Added: the program's settings that its files read. Every server URI points at this machine
     /// (the stand-ins of the servers answer there); the stage URIs are the same addresses. The
-    /// registry names are those the program writes (MainWindow.3.2.xaml.cs, SaveSoundMutedSetting).
+    /// registry names are those the program writes (MainWindow.Scripts.xaml.cs, SaveSoundMutedSetting).
     /// </summary>
     internal sealed class Settings : ApplicationSettingsBase
     {
