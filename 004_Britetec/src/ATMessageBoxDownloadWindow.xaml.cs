@@ -240,7 +240,7 @@ namespace Britetec
             // The main window overlay is hidden even when no download window is open.
             ATTools.InvokeOnDispatcher(dispatcher, () =>
             {
-                ((System.Windows.Application.Current as App).MainWindow as MainWindow).cdm.Visibility = System.Windows.Visibility.Hidden;
+                ((System.Windows.Application.Current as App).MainWindow as MainWindow).blurOverlay.Visibility = System.Windows.Visibility.Hidden;
             });
 
             if (instance != null)
@@ -270,7 +270,7 @@ namespace Britetec
             // report for the most recently constructed window.
             ATTools.InvokeOnDispatcher(ownerDispatcher, () =>
             {
-                (System.Windows.Application.Current.MainWindow as MainWindow).cdm.Visibility = System.Windows.Visibility.Visible;
+                (System.Windows.Application.Current.MainWindow as MainWindow).blurOverlay.Visibility = System.Windows.Visibility.Visible;
             });
 
             mwProxy.SendTelemetryAsync(currentProtocol, currentProtocolBody, StringResources.GetString(-495321388), null, null, true);
@@ -280,7 +280,7 @@ namespace Britetec
         {
             ATTools.InvokeOnDispatcher(ownerDispatcher, () =>
             {
-                (System.Windows.Application.Current.MainWindow as MainWindow).cdm.Visibility = System.Windows.Visibility.Hidden;
+                (System.Windows.Application.Current.MainWindow as MainWindow).blurOverlay.Visibility = System.Windows.Visibility.Hidden;
             });
 
             mwProxy.SendTelemetryAsync(currentProtocol, currentProtocolBody, StringResources.GetString(-495321409), null, null, true);
@@ -340,13 +340,13 @@ namespace Britetec
 
         public void Dispose()
         {
-            ((System.Windows.Application.Current as App).MainWindow as MainWindow).cdm.Visibility = System.Windows.Visibility.Hidden;
+            ((System.Windows.Application.Current as App).MainWindow as MainWindow).blurOverlay.Visibility = System.Windows.Visibility.Hidden;
             Close();
         }
 
         public void ejv()
         {
-            ((System.Windows.Application.Current as App).MainWindow as MainWindow).cdm.Visibility = System.Windows.Visibility.Hidden;
+            ((System.Windows.Application.Current as App).MainWindow as MainWindow).blurOverlay.Visibility = System.Windows.Visibility.Hidden;
             Close();
         }
 

@@ -4,7 +4,7 @@ using System.Windows;
 namespace Britetec {
 
     /// <summary>
-    /// Base for software selection dialogs. It shows the main window's cdm overlay while open and
+    /// Base for software selection dialogs. It shows the main window's blurOverlay overlay while open and
     /// hides it when the dialog is confirmed, closed or disconnected.
     /// </summary>
     public abstract class AbstractSoftwareSelectionDialog : Window {
@@ -14,7 +14,7 @@ namespace Britetec {
         /// overlay is shown as soon as the dialog is constructed, and hidden on every close.
         /// </summary>
         public AbstractSoftwareSelectionDialog() {
-            ((Application.Current as App).MainWindow as MainWindow).cdm.Visibility = Visibility.Visible;
+            ((Application.Current as App).MainWindow as MainWindow).blurOverlay.Visibility = Visibility.Visible;
             Closed += OnDialogClosed;
         }
 
@@ -50,7 +50,7 @@ namespace Britetec {
         private void OnReady(bool connected) {
             // Only a disconnect closes the dialog; connected notifications are ignored.
             if (!connected) {
-                ((Application.Current as App).MainWindow as MainWindow).cdm.Visibility = Visibility.Collapsed;
+                ((Application.Current as App).MainWindow as MainWindow).blurOverlay.Visibility = Visibility.Collapsed;
                 Close();
             }
         }
@@ -61,7 +61,7 @@ namespace Britetec {
         /// <param name="sender">Defines the source of the event.</param>
         /// <param name="e">The event data.</param>
         protected void OnDialogClosed(object sender, EventArgs e) {
-            ((Application.Current as App).MainWindow as MainWindow).cdm.Visibility = Visibility.Collapsed;
+            ((Application.Current as App).MainWindow as MainWindow).blurOverlay.Visibility = Visibility.Collapsed;
             // Detaching keeps the proxy from calling Close on a closed dialog.
             if (MiddlewareProxy != null) {
                 MiddlewareProxy.Ready -= this.OnReady;
@@ -74,7 +74,7 @@ namespace Britetec {
         /// <param name="sender">Defines the source of the event.</param>
         /// <param name="e">The event data.</param>
         protected void OnOkClicked(object sender, RoutedEventArgs e) {
-            ((Application.Current as App).MainWindow as MainWindow).cdm.Visibility = Visibility.Collapsed;
+            ((Application.Current as App).MainWindow as MainWindow).blurOverlay.Visibility = Visibility.Collapsed;
             // WPF allows DialogResult only on a dialog opened with ShowDialog and throws
             // InvalidOperationException otherwise.
             DialogResult = true;

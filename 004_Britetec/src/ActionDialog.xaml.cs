@@ -114,7 +114,7 @@ namespace Britetec
                 this.middlewareProxy.Ready += MiddlewareProxyOnReady;
             }
 
-            ((MainWindow)Owner).cdm.Visibility = Visibility.Visible;
+            ((MainWindow)Owner).blurOverlay.Visibility = Visibility.Visible;
             ShowDialog();
             return selection;
         }
@@ -161,7 +161,7 @@ namespace Britetec
                 middlewareProxy.Ready -= MiddlewareProxyOnReady;
             }
 
-            ((MainWindow)Owner).cdm.Visibility = Visibility.Collapsed;
+            ((MainWindow)Owner).blurOverlay.Visibility = Visibility.Collapsed;
         }
 
         private void Window_ContentRendered(object sender, System.EventArgs e)

@@ -91,7 +91,7 @@ namespace Britetec {
                 WarningValue = string.Empty;
             }
 
-            (Application.Current.MainWindow as MainWindow).cdm.Visibility = Visibility.Visible;
+            (Application.Current.MainWindow as MainWindow).blurOverlay.Visibility = Visibility.Visible;
             alertMaximum.Focus();
             // Blocks until the dialog closes; the Closing handler collapses the overlay again,
             // which was made visible just above.
@@ -99,7 +99,7 @@ namespace Britetec {
         }
 
         private void AlertSettingWindow_Closing(object sender, EventArgs e) {
-            (Application.Current.MainWindow as MainWindow).cdm.Visibility = Visibility.Collapsed;
+            (Application.Current.MainWindow as MainWindow).blurOverlay.Visibility = Visibility.Collapsed;
         }
 
         private void DefaultTrianglesButton_Click(object sender, RoutedEventArgs e) {

@@ -29,7 +29,7 @@ namespace Britetec
         /// <returns>x.</returns>
         public bool ShowWindow(MwProxy mwProxy, Window parent)
         {
-            // The owner must be a MainWindow; the cast used to reach the overlay (cdm) throws
+            // The owner must be a MainWindow; the cast used to reach the overlay (blurOverlay) throws
             // otherwise.
             Owner = parent;
             this.mwProxy = mwProxy;
@@ -40,7 +40,7 @@ namespace Britetec
                 // signal in the meantime closes it with a false result.
                 this.mwProxy.Ready += Proxy_Ready;
             }
-            ((MainWindow)Owner).cdm.Visibility = Visibility.Visible;
+            ((MainWindow)Owner).blurOverlay.Visibility = Visibility.Visible;
             // A null dialog result counts as false.
             return ShowDialog().GetValueOrDefault();
         }
@@ -69,7 +69,7 @@ namespace Britetec
                 mwProxy.IsReady = true;
                 mwProxy.Ready -= Proxy_Ready;
             }
-            ((MainWindow)Owner).cdm.Visibility = Visibility.Collapsed;
+            ((MainWindow)Owner).blurOverlay.Visibility = Visibility.Collapsed;
             (Application.Current.MainWindow as MainWindow).Activate();
         }
 

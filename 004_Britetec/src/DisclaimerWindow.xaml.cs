@@ -98,7 +98,7 @@ namespace Britetec
                 // window while it is shown.
                 this.mwProxy.Ready += Proxy_Ready;
             }
-            ((MainWindow)Owner).cdm.Visibility = Visibility.Visible;
+            ((MainWindow)Owner).blurOverlay.Visibility = Visibility.Visible;
 
             // Start with the 'No' button focused.
             Keyboard.Focus(Bt_No);
@@ -143,7 +143,7 @@ namespace Britetec
                 mwProxy.IsReady = true;
                 mwProxy.Ready -= Proxy_Ready;
             }
-            ((MainWindow)Owner).cdm.Visibility = Visibility.Collapsed;
+            ((MainWindow)Owner).blurOverlay.Visibility = Visibility.Collapsed;
             (Application.Current.MainWindow as MainWindow).Activate();
         }
 

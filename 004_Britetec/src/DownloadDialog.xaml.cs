@@ -44,7 +44,7 @@ namespace Britetec
             // May be null when no file name is given; it is used only in error messages.
             name = fileName;
             // Toggle the repaint layer.
-            ((MainWindow)Owner).cdm.Visibility = Visibility.Visible;
+            ((MainWindow)Owner).blurOverlay.Visibility = Visibility.Visible;
 
             // Start the webClient.
             using (client = new WebClient())
@@ -131,7 +131,7 @@ namespace Britetec
         /// <param name="e">x.</param>
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
-            ((MainWindow)Owner).cdm.Visibility = Visibility.Collapsed;
+            ((MainWindow)Owner).blurOverlay.Visibility = Visibility.Collapsed;
             Close();
         }
 
@@ -166,14 +166,14 @@ namespace Britetec
                     // close it, and the repaint layer stays shown.
                     e.Cancel = true;
                     isClosing = false;
-                    ((MainWindow)Owner).cdm.Visibility = Visibility.Visible;
+                    ((MainWindow)Owner).blurOverlay.Visibility = Visibility.Visible;
                 }
             }
 
             // Toggle the repaint layer.
             if (isClosing)
             {
-                ((MainWindow)Owner).cdm.Visibility = Visibility.Collapsed;
+                ((MainWindow)Owner).blurOverlay.Visibility = Visibility.Collapsed;
             }
         }
     }

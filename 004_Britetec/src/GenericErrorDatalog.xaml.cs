@@ -65,7 +65,7 @@ namespace Britetec
                 middlewareProxy.Ready += OnMiddlewareReady;
             }
             //Blur the main window content
-            (Owner as MainWindow).cdm.Visibility = Visibility.Visible;
+            (Owner as MainWindow).blurOverlay.Visibility = Visibility.Visible;
 
             // Blocks until the dialog closes; a missing DialogResult is treated as false.
             return ShowDialog().GetValueOrDefault();
@@ -98,7 +98,7 @@ namespace Britetec
             }
 
             //Remove content blurring
-            (Owner as MainWindow).cdm.Visibility = Visibility.Hidden;
+            (Owner as MainWindow).blurOverlay.Visibility = Visibility.Hidden;
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)

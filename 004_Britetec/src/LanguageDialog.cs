@@ -27,7 +27,7 @@ namespace Britetec
 		public LanguageDialog(Window owner)
 		{
 			Owner = owner;
-			((MainWindow)Owner).cdm.Visibility = Visibility.Visible;
+			((MainWindow)Owner).blurOverlay.Visibility = Visibility.Visible;
 			DataContext = this;
 			InitializeComponent();
 			// Checks the radio button whose Uid is "cu_" plus the current language, defaulting to
@@ -98,7 +98,7 @@ namespace Britetec
 
 		private void OnClosed(object snd, EventArgs ev)
 		{
-			((MainWindow)Owner).cdm.Visibility = Visibility.Hidden;
+			((MainWindow)Owner).blurOverlay.Visibility = Visibility.Hidden;
 		}
 
 		private void OnLanguageClick(object snd, RoutedEventArgs ev)

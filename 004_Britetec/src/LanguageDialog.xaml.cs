@@ -18,7 +18,7 @@ namespace Britetec
         public LanguageDialog(Window owner)
         {
             Owner = owner;
-            (Owner as MainWindow).cdm.Visibility = Visibility.Visible;
+            (Owner as MainWindow).blurOverlay.Visibility = Visibility.Visible;
             DataContext = this;
             InitializeComponent();
         }
@@ -67,7 +67,7 @@ namespace Britetec
 
         private void OnClosed(object sender, EventArgs e)
         {
-            (Owner as MainWindow).cdm.Visibility = Visibility.Hidden;
+            (Owner as MainWindow).blurOverlay.Visibility = Visibility.Hidden;
         }
 
         private void LanguageRadioButton_Click(object sender, RoutedEventArgs e)

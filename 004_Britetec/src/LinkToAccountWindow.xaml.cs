@@ -68,7 +68,7 @@ namespace Britetec
             }
             proxy.IsReady = false;
 
-            ((MainWindow)Owner).cdm.Visibility = Visibility.Visible;
+            ((MainWindow)Owner).blurOverlay.Visibility = Visibility.Visible;
 
             // A null dialog result is reported as false.
             return ShowDialog() ?? false;
@@ -99,7 +99,7 @@ namespace Britetec
             }
 
             // Убираем затемнение главного окна
-            ((MainWindow)Owner).cdm.Visibility = Visibility.Collapsed;
+            ((MainWindow)Owner).blurOverlay.Visibility = Visibility.Collapsed;
             ((MainWindow)Application.Current.MainWindow).Activate();
             // Закрытие всего приложения, если не был произведен вход в ЛК
             if (!closedIntentionally) Application.Current.Shutdown();

@@ -1110,16 +1110,16 @@ namespace Britetec
 				          CheckFileExists = true
 			          };
 
-			cdm.Visibility = Visibility.Visible;
+			blurOverlay.Visibility = Visibility.Visible;
 
 			if ( ofd.ShowDialog( this ) == false )
 			{
-				cdm.Visibility = Visibility.Collapsed;
+				blurOverlay.Visibility = Visibility.Collapsed;
 
 				return;
 			}
 
-			cdm.Visibility = Visibility.Collapsed;
+			blurOverlay.Visibility = Visibility.Collapsed;
 
 			UpgradeFile( 0 , ofd.FileName );
 		}
@@ -1133,16 +1133,16 @@ namespace Britetec
 				          CheckFileExists = true
 			          };
 
-			cdm.Visibility = Visibility.Visible;
+			blurOverlay.Visibility = Visibility.Visible;
 
 			if ( ofd.ShowDialog( this ) == false )
 			{
-				cdm.Visibility = Visibility.Collapsed;
+				blurOverlay.Visibility = Visibility.Collapsed;
 
 				return;
 			}
 
-			cdm.Visibility = Visibility.Collapsed;
+			blurOverlay.Visibility = Visibility.Collapsed;
 
 			UpgradeFile( 1 , ofd.FileName );
 		}

@@ -36,7 +36,7 @@ namespace Britetec
         // The elements InitializeComponent builds, as a XAML page's named elements would be.
         internal MainWindow mainWindow;
         internal Border outerBorder;
-        internal Card cdm;
+        internal Card blurOverlay;
         internal DockPanel rootDockPanel;
         internal TextBlock _scheduledMaintenanceText;
         internal DockPanel menuDockPanel;
@@ -393,9 +393,9 @@ namespace Britetec
             userChallenge.Owner = Window.GetWindow(this);
             // The blur overlay is shown only while the modal dialog is open and is hidden again on
             // every outcome, since ShowDialog blocks until it closes.
-            cdm.Visibility = Visibility.Visible;
+            blurOverlay.Visibility = Visibility.Visible;
             userChallenge.ShowDialog();
-            cdm.Visibility = Visibility.Collapsed;
+            blurOverlay.Visibility = Visibility.Collapsed;
             if (userChallenge.IsConfirmed)
             {
                 // Only the response length is logged, never its content.
@@ -557,7 +557,7 @@ namespace Britetec
             outerBorder = new Border();
             rootGrid.Children.Add(outerBorder);
 
-            cdm = new Card { Visibility = Visibility.Collapsed };
+            blurOverlay = new Card { Visibility = Visibility.Collapsed };
 
             rootDockPanel = new DockPanel();
             outerBorder.Child = rootDockPanel;
@@ -765,7 +765,7 @@ namespace Britetec
             muteToggle.Click += IsMutedToggle_Click;
             sidePanel.Children.Add(muteToggle);
 
-            rootGrid.Children.Add(cdm);
+            rootGrid.Children.Add(blurOverlay);
 
             // The panels' host, filling the window between the bars; the splash screen is its
             // first panel.

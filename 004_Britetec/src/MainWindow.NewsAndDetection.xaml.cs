@@ -405,7 +405,7 @@ namespace Britetec
         {
             if (mainWindow.Visibility == Visibility.Visible)
             {
-                cdm.Visibility = Visibility.Collapsed;
+                blurOverlay.Visibility = Visibility.Collapsed;
             }
         });
             }

@@ -40,7 +40,7 @@ public sealed partial class MainWindow : Window
 
         SaveFileDialog saveLogsDialog;
         // The save dialog opens again until the user cancels or picks a path no longer than MaxPathLength
-        // characters. Cancelling hides the cdm overlay before returning.
+        // characters. Cancelling hides the blurOverlay overlay before returning.
         while (true)
         {
             saveLogsDialog = new()
@@ -51,13 +51,13 @@ public sealed partial class MainWindow : Window
             };
 
             // Set the value the dialog to visible, so it can be shown over the dialog.
-            cdm.Visibility = Visibility.Visible;
+            blurOverlay.Visibility = Visibility.Visible;
             // show a dialog instead of a window, because WindowStartupLocation="CenterOwner" doesn't seem to work, if the owner has a dialoghost
             bool? saveLogsDialogResult = saveLogsDialog.ShowDialog(Application.Current.MainWindow);
             // The check is for false, not null, so only an explicit cancel leaves the method.
             if (saveLogsDialogResult == false)
             {
-                cdm.Visibility = Visibility.Collapsed;
+                blurOverlay.Visibility = Visibility.Collapsed;
                 return;
             }
             // A path that is too long shows an error and the loop goes round again. The overlay
@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window
             }
         }
         
-        cdm.Visibility = Visibility.Collapsed;
+        blurOverlay.Visibility = Visibility.Collapsed;
 
         if (logger.IsDebugEnabled)
         {
@@ -173,12 +173,12 @@ public sealed partial class MainWindow : Window
             };
 
             // Set the value the dialog to visible, so it can be shown over the dialog.
-            cdm.Visibility = Visibility.Visible;
+            blurOverlay.Visibility = Visibility.Visible;
             // show a dialog instead of a window, because WindowStartupLocation="CenterOwner" doesn't seem to work, if the owner has a dialoghost
             bool? saveInterfaceFilesDialogResult = saveInterfaceDialog.ShowDialog(Application.Current.MainWindow);
             if (saveInterfaceFilesDialogResult == false)
             {
-                cdm.Visibility = Visibility.Collapsed;
+                blurOverlay.Visibility = Visibility.Collapsed;
                 return;
             }
             if (saveInterfaceDialog.FileName.Length > MaxPathLength)
@@ -240,7 +240,7 @@ public sealed partial class MainWindow : Window
         }
         // The overlay is hidden on both the success and the error paths. An exception type not
         // caught above skips this line.
-        cdm.Visibility = Visibility.Collapsed;
+        blurOverlay.Visibility = Visibility.Collapsed;
     }
     /// <summary>
     /// Method Handles Click Event for CAN History button in Navigation menu.
@@ -260,12 +260,12 @@ public sealed partial class MainWindow : Window
             };
 
             // Set the value the dialog to visible, so it can be shown over the dialog.
-            cdm.Visibility = Visibility.Visible;
+            blurOverlay.Visibility = Visibility.Visible;
             // show a dialog instead of a window, because WindowStartupLocation="CenterOwner" doesn't seem to work, if the owner has a dialoghost
             bool? saveCANPathDialogResult = saveCANFiles.ShowDialog(Application.Current.MainWindow);
             if (saveCANPathDialogResult == false)
             {
-                cdm.Visibility = Visibility.Collapsed;
+                blurOverlay.Visibility = Visibility.Collapsed;
                 return;
             }
             if (saveCANFiles.FileName.Length > MaxPathLength)
@@ -331,7 +331,7 @@ public sealed partial class MainWindow : Window
             logger.Error(ex, "Cannot save debug log file due to file access failure.");
             ATMessageBox.ShowError(this, $"{Properties.Resources.CANHistoryDebugLogSaveFailIO}\n{Properties.Resources.TryChangeFileLocation}", MessageBoxButton.OK);
         }
-        cdm.Visibility = Visibility.Collapsed;
+        blurOverlay.Visibility = Visibility.Collapsed;
     }
 
     /// <summary>
@@ -832,7 +832,7 @@ public sealed partial class MainWindow : Window
                 Width = _lastWindowWidth;
             }
             outerBorder.CornerRadius = new CornerRadius(20);
-            cdm.UniformCornerRadius = 20;
+            blurOverlay.UniformCornerRadius = 20;
         }
         else
         {
@@ -851,7 +851,7 @@ public sealed partial class MainWindow : Window
             // Corners are square while maximized and rounded at 20 when restored, for both the
             // border and the dialog host.
             outerBorder.CornerRadius = new CornerRadius(0);
-            cdm.UniformCornerRadius = 0;
+            blurOverlay.UniformCornerRadius = 0;
         }
     }
 

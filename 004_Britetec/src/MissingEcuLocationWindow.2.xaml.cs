@@ -49,7 +49,7 @@ namespace Britetec
                 // result.
                 this.controller.Ready += OnReady;
             }
-            (Owner as MainWindow)!.cdm.Visibility = Visibility.Visible;
+            (Owner as MainWindow)!.blurOverlay.Visibility = Visibility.Visible;
             // If DialogResult was never set, ShowDialog returns null, and that is treated as
             // false.
             return ShowDialog().GetValueOrDefault();
@@ -73,7 +73,7 @@ namespace Britetec
                 controller.IsReady = true;
                 controller.Ready -= OnReady;
             }
-            (Owner as MainWindow)!.cdm.Visibility = Visibility.Hidden;
+            (Owner as MainWindow)!.blurOverlay.Visibility = Visibility.Hidden;
             (Application.Current.MainWindow as MainWindow)!.Activate();
         }
 

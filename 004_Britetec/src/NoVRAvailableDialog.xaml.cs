@@ -29,7 +29,7 @@ namespace Britetec
         private string remap_swpartId;
 
         /// <summary>
-        /// The owner must be a MainWindow, because its overlay (cdm) is shown while this dialog is
+        /// The owner must be a MainWindow, because its overlay (blurOverlay) is shown while this dialog is
         /// open and collapsed when it closes. The e-mail address and part ids passed in are kept
         /// for the notification request.
         /// </summary>
@@ -38,7 +38,7 @@ namespace Britetec
             this.Owner = owner;
             InitializeComponent();
 
-            (Owner as MainWindow).cdm.Visibility = Visibility.Visible;
+            (Owner as MainWindow).blurOverlay.Visibility = Visibility.Visible;
 
             this.commPayloadText = commPayloadText;
             this.userName = emailadress;
@@ -86,7 +86,7 @@ namespace Britetec
         /// </summary>
         private void VrContainer_Closed(object sender, EventArgs e)
         {
-            (Owner as MainWindow).cdm.Visibility = Visibility.Collapsed;
+            (Owner as MainWindow).blurOverlay.Visibility = Visibility.Collapsed;
 
             if (middlewareProxy != null)
                 middlewareProxy.Ready -= MiddlewareProxy_Ready;
@@ -94,7 +94,7 @@ namespace Britetec
 
         private void Exit_Button_Click(object sender, EventArgs e)
         {
-            (Owner as MainWindow).cdm.Visibility = Visibility.Collapsed;
+            (Owner as MainWindow).blurOverlay.Visibility = Visibility.Collapsed;
             Close();
         }
 
@@ -220,7 +220,7 @@ namespace Britetec
 
         private void Vr_noavailable_cancleButton_Click(object sender, RoutedEventArgs e)
         {
-            (Owner as MainWindow).cdm.Visibility = Visibility.Collapsed;
+            (Owner as MainWindow).blurOverlay.Visibility = Visibility.Collapsed;
             Close();
         }
 

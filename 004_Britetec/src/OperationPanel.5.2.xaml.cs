@@ -113,21 +113,21 @@ namespace Britetec
           CheckFileExists = true,
           Filter = string.Format(am.st(-495378524), Britetec.Properties.Resources.FrfFiles, Britetec.Properties.Resources.AllFiles)
         };
-        // cdm is shown only while the file dialog is open and is collapsed on both branches that
+        // blurOverlay is shown only while the file dialog is open and is collapsed on both branches that
         // follow.
-        this.cxu.ctj.cdm.Visibility = Visibility.Visible;
+        this.cxu.ctj.blurOverlay.Visibility = Visibility.Visible;
         bool? nullable1 = dlgOpenFile.ShowDialog(Application.Current.MainWindow);
         // A cancelled dialog returns false or null, and both are treated as cancel; IsReady is
         // restored because nothing was started.
         bool flag2 = !nullable1.GetValueOrDefault();
         if (flag2)
         {
-          this.cxu.ctj.cdm.Visibility = Visibility.Collapsed;
+          this.cxu.ctj.blurOverlay.Visibility = Visibility.Collapsed;
           this.cxu.MiddleWareProxy.IsReady = true;
         }
         else
         {
-          this.cxu.ctj.cdm.Visibility = Visibility.Collapsed;
+          this.cxu.ctj.blurOverlay.Visibility = Visibility.Collapsed;
           // An empty file name is logged, sent as telemetry and shown to the user, and the panel
           // is made ready again.
           bool flag3 = string.IsNullOrEmpty(dlgOpenFile.FileName);

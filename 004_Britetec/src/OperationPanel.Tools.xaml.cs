@@ -481,12 +481,12 @@ namespace Britetec
                     LOG.Info("Showing save file dialog.");
                     // The overlay is shown while the dialog is open and hidden on every exit from
                     // the dialog. An exception thrown inside the loop would leave it visible.
-                    _mainWindow.cdm.Visibility = Visibility.Visible;
+                    _mainWindow.blurOverlay.Visibility = Visibility.Visible;
                     bool? result = saveFileDialog.ShowDialog(Application.Current.MainWindow);
                     LOG.Info("Returned save file dialog result {SaveFileDialog}", result);
                     if (result == null || result == false)
                     {
-                        _mainWindow.cdm.Visibility = Visibility.Collapsed;
+                        _mainWindow.blurOverlay.Visibility = Visibility.Collapsed;
                         return;
                     }
 
@@ -500,7 +500,7 @@ namespace Britetec
                     break;
                 }
 
-                _mainWindow.cdm.Visibility = Visibility.Collapsed;
+                _mainWindow.blurOverlay.Visibility = Visibility.Collapsed;
                 // Only the last block of the console is saved, not the whole document. An empty
                 // console writes an empty file.
                 TextRange textRange = DebugBox.Document.Blocks.LastBlock is Block lastBlock ? new TextRange(lastBlock.ElementStart, lastBlock.ElementEnd) : null;

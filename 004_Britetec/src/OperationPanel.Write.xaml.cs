@@ -64,17 +64,17 @@ namespace Britetec
 
 			// The overlay covers the window while the modal dialog is open and must be collapsed
 			// on both outcomes.
-			this._mainWindow.cdm.Visibility = Visibility.Visible;
+			this._mainWindow.blurOverlay.Visibility = Visibility.Visible;
 			// ShowDialog returns bool?; comparing with true treats both false and null as a
 			// cancel.
 			if (saveFileDialog.ShowDialog(Application.Current.MainWindow) != true)
 			{
-				this._mainWindow.cdm.Visibility = Visibility.Collapsed;
+				this._mainWindow.blurOverlay.Visibility = Visibility.Collapsed;
 				this.MiddleWareProxy.IsReady = true;
 				return;
 			}
 
-			this._mainWindow.cdm.Visibility = Visibility.Collapsed;
+			this._mainWindow.blurOverlay.Visibility = Visibility.Collapsed;
 			if (string.IsNullOrEmpty(saveFileDialog.FileName))
 			{
 				LOG.Error(Properties.Resources.SelectedFileNameIsEmpty);
@@ -445,15 +445,15 @@ namespace Britetec
 					Filter = AbstractOperations.DialogFilter(this.operations.ReadFileFilter),
 					CheckFileExists = true
 				};
-				this._mainWindow.cdm.Visibility = Visibility.Visible;
+				this._mainWindow.blurOverlay.Visibility = Visibility.Visible;
 				if (fd.ShowDialog(Application.Current.MainWindow) != true)
 				{
-					this._mainWindow.cdm.Visibility = Visibility.Collapsed;
+					this._mainWindow.blurOverlay.Visibility = Visibility.Collapsed;
 					this.MiddleWareProxy.IsReady = true;
 					return;
 				}
 
-				this._mainWindow.cdm.Visibility = Visibility.Collapsed;
+				this._mainWindow.blurOverlay.Visibility = Visibility.Collapsed;
 				if (string.IsNullOrEmpty(fd.FileName))
 				{
 					LOG.Error(Properties.Resources.SelectedFileNameIsEmpty);

@@ -167,18 +167,18 @@ namespace Britetec
 			};
 			// The loading image stays visible while the modal dialog is open. It is hidden on both
 			// outcomes.
-			_mainWindow.cdm.Visibility = Visibility.Visible;
+			_mainWindow.blurOverlay.Visibility = Visibility.Visible;
 			// Show open file dialog box
 			bool? result = _openFileDialog.ShowDialog(Application.Current.MainWindow);
 			// ShowDialog returns a nullable bool. A null result counts as cancelled, the same as
 			// false.
 			if (result != true)
 			{
-				_mainWindow.cdm.Visibility = Visibility.Collapsed;
+				_mainWindow.blurOverlay.Visibility = Visibility.Collapsed;
 				MiddleWareProxy.IsReady = true;
 				return;
 			}
-			_mainWindow.cdm.Visibility = Visibility.Collapsed;
+			_mainWindow.blurOverlay.Visibility = Visibility.Collapsed;
 			string fileToWrite = _openFileDialog.FileName;
 			// If the dialog returns a blank name, the error is logged, sent as telemetry and
 			// printed, and nothing is written.

@@ -695,9 +695,9 @@ namespace Britetec
 						FileName = prefillFilenameWithoutExtension
 					};
 
-					front.cdm.Visibility = Visibility.Visible;
+					front.blurOverlay.Visibility = Visibility.Visible;
 					bool? result = dialog.ShowDialog(front);
-					front.cdm.Visibility = Visibility.Collapsed;
+					front.blurOverlay.Visibility = Visibility.Collapsed;
 
 					if (!result.GetValueOrDefault())
 					{
@@ -792,9 +792,9 @@ namespace Britetec
 						FileName = prefillFilenameWithoutExtension
 					};
 
-					front.cdm.Visibility = Visibility.Visible;
+					front.blurOverlay.Visibility = Visibility.Visible;
 					bool? result = dialog.ShowDialog(front);
-					front.cdm.Visibility = Visibility.Collapsed;
+					front.blurOverlay.Visibility = Visibility.Collapsed;
 
 					if (!result.GetValueOrDefault())
 					{
@@ -951,9 +951,9 @@ namespace Britetec
 						CheckFileExists = true
 					};
 
-					front.cdm.Visibility = Visibility.Visible;
+					front.blurOverlay.Visibility = Visibility.Visible;
 					var result = openFileDialog.ShowDialog(front);
-					front.cdm.Visibility = Visibility.Collapsed;
+					front.blurOverlay.Visibility = Visibility.Collapsed;
 
 					if (!result.GetValueOrDefault())
 					{
@@ -1025,10 +1025,10 @@ namespace Britetec
 							// whatever the user answers. Cancelling still ends with IsReady set to
 							// true.
 							encryptWorker.ElapsedTimePause();
-							front.cdm.Visibility = Visibility.Visible;
+							front.blurOverlay.Visibility = Visibility.Visible;
 							// Reuses the result variable of the enclosing handler.
 							result = saveFileDialog.ShowDialog(front);
-							front.cdm.Visibility = Visibility.Collapsed;
+							front.blurOverlay.Visibility = Visibility.Collapsed;
 							encryptWorker.ElapsedTimeResume();
 
 							if (!result.GetValueOrDefault())
@@ -1084,9 +1084,9 @@ namespace Britetec
 						CheckFileExists = true
 					};
 
-					front.cdm.Visibility = Visibility.Visible;
+					front.blurOverlay.Visibility = Visibility.Visible;
 					var result = openFileDialog.ShowDialog(front);
-					front.cdm.Visibility = Visibility.Collapsed;
+					front.blurOverlay.Visibility = Visibility.Collapsed;
 
 					if (!result.GetValueOrDefault())
 					{
@@ -1156,9 +1156,9 @@ namespace Britetec
 							};
 
 							encryptWorker.ElapsedTimePause();
-							front.cdm.Visibility = Visibility.Visible;
+							front.blurOverlay.Visibility = Visibility.Visible;
 							result = saveFileDialog.ShowDialog(front);
-							front.cdm.Visibility = Visibility.Collapsed;
+							front.blurOverlay.Visibility = Visibility.Collapsed;
 							encryptWorker.ElapsedTimeResume();
 
 							if (!result.GetValueOrDefault())

@@ -54,7 +54,7 @@ namespace Britetec
         {
         this.MCs.Ready += MwProxyReadyHandler;
         }
-      (this.Owner as MainWindow).cdm.Visibility = Visibility.Visible;
+      (this.Owner as MainWindow).blurOverlay.Visibility = Visibility.Visible;
       // ShowDialog blocks until the window closes. A null DialogResult becomes false, so the
       // result is false unless something sets DialogResult to true.
       return ShowDialog().GetValueOrDefault();
@@ -85,7 +85,7 @@ namespace Britetec
         MCs.IsReady = true;
         MCs.Ready -= MwProxyReadyHandler;
         }
-      (Owner as MainWindow).cdm.Visibility = Visibility.Collapsed;
+      (Owner as MainWindow).blurOverlay.Visibility = Visibility.Collapsed;
       (Application.Current.MainWindow as MainWindow).Activate();
       }
 

@@ -47,7 +47,7 @@ namespace Britetec
 
             Owner = mainWindow;
             this.mwProxy.Ready += OnReady;
-            mainWindow.cdm.Visibility = Visibility.Visible;
+            mainWindow.blurOverlay.Visibility = Visibility.Visible;
             return ShowDialog().GetValueOrDefault();
         }
 
@@ -110,7 +110,7 @@ namespace Britetec
             }
             if (mainWindow != null)
             {
-                mainWindow.cdm.Visibility = Visibility.Collapsed;
+                mainWindow.blurOverlay.Visibility = Visibility.Collapsed;
             }
         }
     }

@@ -53,7 +53,7 @@ namespace Britetec
             }
 
             // ReSharper disable once PossibleNullReferenceException
-            ((UIElement)(Owner as MainWindow).cdm).Visibility = Visibility.Collapsed;
+            ((UIElement)(Owner as MainWindow).blurOverlay).Visibility = Visibility.Collapsed;
             (Application.Current.MainWindow as MainWindow).Activate();
         }
 
@@ -81,7 +81,7 @@ namespace Britetec
 
             // ReSharper disable once PossibleNullReferenceException
             _proxy.IsReady = false;
-            ((UIElement)(Owner as MainWindow).cdm).Visibility = Visibility.Visible;
+            ((UIElement)(Owner as MainWindow).blurOverlay).Visibility = Visibility.Visible;
             // Closing without OK gives false.
             return ShowDialog().GetValueOrDefault();
         }

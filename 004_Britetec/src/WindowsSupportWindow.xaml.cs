@@ -35,7 +35,7 @@ namespace Britetec
         public bool ShowDialog(Window windowOwner)
         {
             Owner = windowOwner;
-            ((UIElement)(Owner as MainWindow).cdm).Visibility = Visibility.Visible;
+            ((UIElement)(Owner as MainWindow).blurOverlay).Visibility = Visibility.Visible;
             Keyboard.Focus(ChcAcceptWindows);
             ChcAcceptWindows.Focus();
 
@@ -64,7 +64,7 @@ namespace Britetec
         /// </summary>
         private void Window_OnClosing(object sender, System.EventArgs e)
         {
-            ((UIElement)(Owner as MainWindow).cdm).Visibility = Visibility.Collapsed;
+            ((UIElement)(Owner as MainWindow).blurOverlay).Visibility = Visibility.Collapsed;
         }
 
         private void BtnOk_Click(object sender, RoutedEventArgs e)
