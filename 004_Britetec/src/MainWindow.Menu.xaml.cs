@@ -455,9 +455,7 @@ namespace Britetec
                 switch (maintenance.Status)
                 {
                     case Gui.V1.MaintenanceStatus.WaitingForStart:
-                        IsEnabled = true;
-                        _maintenanceBoxModeDiag?.Dispose();
-                        _maintenanceBoxModeDiag = null;
+                        EndMaintenanceBlock();
                         // The popup appears once per run; the header text is refreshed on every
                         // tick so the times stay current.
                         if (!_checkedScheduled)
@@ -484,14 +482,7 @@ namespace Britetec
 
                         return false;
                     default:
-                        IsEnabled = true;
-                        // Closes the maintenance box once maintenance ends so the next active
-                        // window opens a fresh one.
-                        if (_maintenanceBoxModeDiag != null)
-                        {
-                            _maintenanceBoxModeDiag.Dispose();
-                            _maintenanceBoxModeDiag = null;
-                        }
+                        EndMaintenanceBlock();
                         break;
                 }
                 return true;
@@ -503,9 +494,7 @@ namespace Britetec
                 if (e.StatusCode == StatusCode.NotFound && e.Status.Detail.Contains("No maintenance scheduled found in database"))
                 {
                     if (logger.IsDebugEnabled) logger.Debug("No closest maintenance available in database");
-                    IsEnabled = true;
-                    _maintenanceBoxModeDiag?.Dispose();
-                    _maintenanceBoxModeDiag = null;
+                    EndMaintenanceBlock();
                 }
                 else
                 {
@@ -520,6 +509,17 @@ namespace Britetec
                 return true;
             }
 
+        }
+
+        /// <summary>
+        /// Enables the window again and closes the maintenance box once maintenance is not
+        /// running, so the next active window opens a fresh one.
+        /// </summary>
+        private void EndMaintenanceBlock()
+        {
+            IsEnabled = true;
+            _maintenanceBoxModeDiag?.Dispose();
+            _maintenanceBoxModeDiag = null;
         }
 
         /// <summary>
