@@ -164,8 +164,7 @@ namespace Britetec.Models
         /// <returns></returns>
         public override int GetHashCode()
         {
-            // The hash uses the full name and fuel, as Equals does.
-            return Fullname.GetHashCode() * 37 + Fuel.GetHashCode();
+            return this.GetHashCode(this);
         }
 
         /// <summary>
@@ -175,28 +174,8 @@ namespace Britetec.Models
         /// <returns></returns>
         public int GetHashCode(ATEngine obj)
         {
-            // Each step multiplies by 37 and adds the next field; overflow wraps silently because
-            // the code is unchecked by default.
-            int hash = 29;
-            // The Id comes from this instance, not from obj, even when another engine is passed
-            // in.
-            hash = hash * 37 + this.Id;
-            // Null fields are skipped rather than hashed as zero, so a missing field and a field
-            // whose hash is zero give different results.
-            if (obj.Name != null)
-            {
-                hash = hash * 37 + obj.Name.GetHashCode();
-            }
-            if (obj.Power != null)
-            {
-                hash = hash * 37 + obj.Power.GetHashCode();
-            }
-            if (obj.Torque != null)
-            {
-                hash = hash * 37 + obj.Torque.GetHashCode();
-            }
-            hash = hash * 37 + obj.Fuel.GetHashCode();
-            return hash;
+            // The full name and fuel of obj, as Equals compares them.
+            return obj.Fullname.GetHashCode() * 37 + obj.Fuel.GetHashCode();
         }
     }
 }
