@@ -243,7 +243,7 @@ namespace Britetec.Controllers
 			       "\"uri\":\"" + URI?.ToString() + "\",\n\t" +
 			       "\"date\":\"" + ShortDate + "\",\n\t" +
 			       "\"isread\":\"" + IsRead + "\",\n\t" +
-			       "\"bannerfile\":\"" + (BannerPath == null || BannerFileName == null || string.IsNullOrEmpty(BannerFullPath) ? string.Empty : BannerFullPath) + "\"" +
+			       "\"bannerfile\":\"" + (BannerPath == null || BannerFileName == null ? string.Empty : BannerFullPath) + "\"" +
 			       "\n}";
 		}
 	}
