@@ -445,7 +445,7 @@ namespace Britetec.Controllers
                                     }
                                     else if (reader.Entry.Key.Contains("RAW_IFLA0"))
                                     {
-                                        if (ecuData == null) throw new OperationException(string.Format("{0}: {1}", Resources.Error, Resources.CouldNotFindWhichEcuFileIsForError));
+                                        EnsureEcuTypeKnown(ecuData);
                                         reader.WriteEntryTo(memoryStream);
                                         memoryStream.Seek(0, SeekOrigin.Begin);
                                         using (var binaryReader = new BinaryReader(memoryStream))
@@ -455,7 +455,7 @@ namespace Britetec.Controllers
                                     }
                                     else if (reader.Entry.Key.Contains("RAW_DFLA0"))
                                     {
-                                        if (ecuData == null) throw new OperationException(string.Format("{0}: {1}", Resources.Error, Resources.CouldNotFindWhichEcuFileIsForError));
+                                        EnsureEcuTypeKnown(ecuData);
                                         reader.WriteEntryTo(memoryStream);
                                         memoryStream.Seek(0, SeekOrigin.Begin);
                                         using (var binaryReader = new BinaryReader(memoryStream))
@@ -465,7 +465,7 @@ namespace Britetec.Controllers
                                     }
                                     else if (reader.Entry.Key.Contains("RAW_EFLA.BIN"))
                                     {
-                                        if (ecuData == null) throw new OperationException(string.Format("{0}: {1}", Resources.Error, Resources.CouldNotFindWhichEcuFileIsForError));
+                                        EnsureEcuTypeKnown(ecuData);
                                         reader.WriteEntryTo(memoryStream);
                                         memoryStream.Seek(0, SeekOrigin.Begin);
                                         using (var binaryReader = new BinaryReader(memoryStream))
@@ -475,7 +475,7 @@ namespace Britetec.Controllers
                                     }
                                     else if (reader.Entry.Key.Contains("RAW_EEPR.BIN"))
                                     {
-                                        if (ecuData == null) throw new OperationException(string.Format("{0}: {1}", Resources.Error, Resources.CouldNotFindWhichEcuFileIsForError));
+                                        EnsureEcuTypeKnown(ecuData);
                                         reader.WriteEntryTo(memoryStream);
                                         memoryStream.Seek(0, SeekOrigin.Begin);
                                         using (var binaryReader = new BinaryReader(memoryStream))
@@ -714,6 +714,14 @@ namespace Britetec.Controllers
         #endregion
 
         #region private methods
+
+        private static void EnsureEcuTypeKnown(EcuData ecuData)
+        {
+            if (ecuData == null)
+            {
+                throw new OperationException(string.Format("{0}: {1}", Resources.Error, Resources.CouldNotFindWhichEcuFileIsForError));
+            }
+        }
 
         private bool IsZipFile(string filename)
         {
