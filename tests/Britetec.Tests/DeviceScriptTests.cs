@@ -168,6 +168,32 @@ namespace Britetec.Tests
             }
         }
 
+        // A Read Flash whose read-back loses a block (here the device locks again as the read-back
+        // starts) ends as failed, after the block's error, and reports no success.
+        [Fact]
+        public void AReadBackThatLosesABlockEndsTheOperationAsFailed()
+        {
+            using (var run = new Run())
+            {
+                var dataIn = new EcuData(run.Protocol.Ecu.Name);
+                dataIn.AddIFlashData(new byte[16]);
+                var printed = new List<ProgressType>();
+                var worker = new GenericScriptWorker(run.Proxy, Dispatcher.CurrentDispatcher, "Read Flash", Encoding.UTF8.GetBytes("message INFO reading"), true, run.Protocol)
+                {
+                    DataIn = dataIn,
+                    DoPrintMessage = (type, message, logMsg, cons) =>
+                    {
+                        printed.Add(type);
+                        if (message == Properties.Resources.RetrievingDataFromATDevice)
+                            run.Device.Lock();
+                    }
+                };
+                Assert.IsType<OperationException>(run.Work(worker, new DoWorkEventArgs(null)));
+                Assert.Contains(ProgressType.OPERATION_ERROR, printed);
+                Assert.DoesNotContain(ProgressType.OPERATION_SUCCESS, printed);
+            }
+        }
+
         // A missing VR ends the operation with the ScriptVrMissingException on which
         // the completion opens NoVRAvailableDialog (its VR and the VIN the script read).
         [Fact]

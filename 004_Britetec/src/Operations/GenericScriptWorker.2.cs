@@ -297,6 +297,12 @@ namespace Britetec.Operations
                 if (this.Operation.Equals(Am.St(495387807)))
                 {
                     e.Result = DownloadEcuData(DataIn);
+                    // A failed block was reported as an error and gives no result: the operation
+                    // ends as failed.
+                    if (e.Result == null)
+                    {
+                        throw new OperationException(Britetec.Properties.Resources.OperationCompletedWithErrors);
+                    }
                 }
                 else
                 {
@@ -304,8 +310,7 @@ namespace Britetec.Operations
                 }
             }
 
-            // Reached only when nothing above has thrown; a failed read-back in DownloadEcuData
-            // still ends with this message after its error.
+            // Reached only when nothing above has thrown.
             this.OnProgressChanged(ProgressType.INFO, this.OperationSuccessfulMessage,
                 this.OperationSuccessfulMessageInvariantCulture, true);
         }

@@ -232,7 +232,13 @@ namespace Britetec.Operations
                 // drive the download. For any other operation, e.Result is the raw byte array of
                 // IFLASH slot 0.
                 if (Operation.Equals("Read Flash"))
+                {
                     e.Result = DownloadDataFromDevice(DataIn);
+                    // A failed block was reported as an error and gives no result: the operation
+                    // ends as failed.
+                    if (e.Result == null)
+                        throw new OperationException(Resources.OperationCompletedWithErrors);
+                }
                 else
                     e.Result = RetrieveDataFromDevice(MiddleWareProxy.DeviceMode, DataType.IFLASH, (byte)0);
             }
