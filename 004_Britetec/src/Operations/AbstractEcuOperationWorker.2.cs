@@ -456,12 +456,11 @@ namespace Britetec.Operations
       lock (AbstractEcuOperationWorker.CompletionLock)
         this.isCompleted = true;
       this.dhe();
-      // The null check happens outside the lock, and Close runs inside it, so a window closed by
-      // DisplayClose in between is not reopened.
+      // Closed without DownloadWindowLock: this runs on the UI thread, which another worker
+      // holding the lock may be waiting on to show its message box.
       if (this.DownloadWindow != null)
       {
-        lock (AbstractEcuOperationWorker.DownloadWindowLock)
-          this.DownloadWindow.Close();
+        this.DownloadWindow.Close();
       }
       if (e.Error != null)
       {

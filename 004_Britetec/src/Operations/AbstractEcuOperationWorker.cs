@@ -514,12 +514,11 @@ namespace Britetec.Operations
 
             this.ElapsedTimePause();
 
+            // Closed without LOCKOBJ: this runs on the UI thread, which another worker holding
+            // LOCKOBJ may be waiting on to show its message box.
             if (this.dmbw != null)
             {
-                lock (LOCKOBJ)
-                {
-                    this.dmbw.Close();
-                }
+                this.dmbw.Close();
             }
 
             if (e.Error != null)
