@@ -193,6 +193,7 @@ namespace Britetec
         /// The splash screen's id while it holds the main window's panel area (PanelDispatcherStates).
         /// </summary>
         public const int SplashPanelDispatcherId = 1;
+        private const int MaxClickRetries = 3;
         #endregion
 
         #region properties
@@ -378,8 +379,9 @@ namespace Britetec
                 bool isCorrectValue = false;
                 // Each level retries until its combo box accepts the item, which only works once
                 // the items have loaded. ShowLoadingScreen is expected to block until the box is
-                // filled. If the item never shows up, the loop does not end.
-                while (!isCorrectValue)
+                // filled. An item still missing after MaxClickRetries tries (no longer in the
+                // lists) ends the click there.
+                for (int retry = 1; !isCorrectValue; retry++)
                 {
                     EcuSelectionP.VehicleTypeList.UpdateLayout();
                     vtype = new ATVehicleType { Type = protocol.Brand.VehicleType };
@@ -392,6 +394,11 @@ namespace Britetec
                         EcuSelectionP.VehicleTypeList.ScrollIntoView(vtype);
                         isCorrectValue = true;
                     }
+                    else if (retry == MaxClickRetries)
+                    {
+                        Logger.Error("[onclick] {0} cannot be selected: {1} not found", protocol, vtype.Type);
+                        return;
+                    }
                     else
                     {
                         EcuSelectionP.ApplyItemPanelState(protocol.Ecu.IsTCU, EcuSelectionP.VehicleTypeList);
@@ -400,7 +407,7 @@ namespace Britetec
 
                 _mainWindow.BrandSelectionCompleted = true;
                 bool isCorrectValue2 = false;
-                while (!isCorrectValue2)
+                for (int retry = 1; !isCorrectValue2; retry++)
                 {
                     EcuSelectionP.BrandList.SelectedItem = protocol.Brand;
                     var obj = EcuSelectionP.BrandList.SelectedItem;
@@ -408,6 +415,11 @@ namespace Britetec
                     {
                         EcuSelectionP.BrandList.ScrollIntoView(protocol.Brand);
                         isCorrectValue2 = true;
+                    }
+                    else if (retry == MaxClickRetries)
+                    {
+                        Logger.Error("[onclick] {0} cannot be selected: {1} not found", protocol, protocol.Brand);
+                        return;
                     }
                     else
                     {
@@ -417,7 +429,7 @@ namespace Britetec
 
                 _mainWindow.ModelSelectionCompleted = true;
                 bool isCorrectValue3 = false;
-                while (!isCorrectValue3)
+                for (int retry = 1; !isCorrectValue3; retry++)
                 {
                     EcuSelectionP.ModelList.SelectedItem = protocol.Model;
                     var obj2 = EcuSelectionP.ModelList.SelectedItem;
@@ -425,6 +437,11 @@ namespace Britetec
                     {
                         EcuSelectionP.ModelList.ScrollIntoView(protocol.Model);
                         isCorrectValue3 = true;
+                    }
+                    else if (retry == MaxClickRetries)
+                    {
+                        Logger.Error("[onclick] {0} cannot be selected: {1} not found", protocol, protocol.Model);
+                        return;
                     }
                     else
                     {
@@ -442,7 +459,7 @@ namespace Britetec
 
                 // searching for the aggregated protocol that contains our protocol
                 bool isCorrectValue4 = false;
-                while (!isCorrectValue4)
+                for (int retry = 1; !isCorrectValue4; retry++)
                 {
                     foreach (var itproto in EcuSelectionP.AggregatedProtocols)
                     {
@@ -466,6 +483,11 @@ namespace Britetec
                         EcuSelectionP.EngineList.ScrollIntoView(protocol.Engine);
                         isCorrectValue4 = true;
                     }
+                    else if (retry == MaxClickRetries)
+                    {
+                        Logger.Error("[onclick] {0} cannot be selected: {1} not found", protocol, protocol.Engine);
+                        return;
+                    }
                     else
                     {
                         EcuSelectionP.ApplyItemPanelState(protocol.Ecu.IsTCU, EcuSelectionP.EngineList);
@@ -477,7 +499,7 @@ namespace Britetec
                 EcuSelectionP.MethodList.UnselectAll();
                 _mainWindow.MethodSelectionCompleted = true;
                 bool isCorrectValue5 = false;
-                while (!isCorrectValue5)
+                for (int retry = 1; !isCorrectValue5; retry++)
                 {
                     EcuSelectionP.MethodList.SelectedItem = protocol.Method;
                     var obj3 = EcuSelectionP.MethodList.SelectedItem;
@@ -485,6 +507,11 @@ namespace Britetec
                     {
                         EcuSelectionP.MethodList.ScrollIntoView(protocol.Method);
                         isCorrectValue5 = true;
+                    }
+                    else if (retry == MaxClickRetries)
+                    {
+                        Logger.Error("[onclick] {0} cannot be selected: {1} not found", protocol, protocol.Method);
+                        return;
                     }
                     else
                     {
