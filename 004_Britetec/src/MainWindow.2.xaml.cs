@@ -905,6 +905,7 @@ namespace Britetec
             if (this.cfe != null)
             {
                 cdg.Error("upgradeWorker != null");
+                return;
             }
 
             FileInfo info;

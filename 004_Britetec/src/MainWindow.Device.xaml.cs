@@ -1023,7 +1023,7 @@ namespace Britetec
 						logger.Debug("Retry hotplug attempt!");
 					}
 
-					StartHotplug();
+					return StartHotplug();
 				}
 
 				return false;
@@ -1057,6 +1057,7 @@ namespace Britetec
 			if ( _upgradeWorker != null )
 			{
 				logger.Error( "An upgrade is already running." );
+				return;
 			}
 
 			FileInfo fileInfo;
