@@ -283,6 +283,12 @@ namespace Britetec
         /// </summary>
         private void SaveToRegistry()
         {
+            // Every slot's key is dropped first, so a slot that is now a dummy or past the end of
+            // the list keeps no tile that was removed from it.
+            for (int i = 0; i < maxCount; i++)
+            {
+                Registry.CurrentUser.DeleteSubKey(textForRegistry + i.ToString(), false);
+            }
             // Сохраняем каждый тайл
             for (int i = 0; i < Count(); i++)
             {
