@@ -86,7 +86,8 @@ namespace Britetec
             {
                 cdg.Debug("User has chosen {FileName} as the filename for exporting the logs.", dialog.FileName);
             }
-            get_current_content();
+            // The panel on screen and the one before it, shown again after the screenshot below.
+            UIElement shownContent = get_current_content(), contentBeforeShown = cem;
             try
             {
                 MiddleWareProxy.IsReady = false;
@@ -110,6 +111,8 @@ namespace Britetec
 
                         this.DispatcherCapture((UIElement) OperationPanel);
                         logsExporter.processConsoleScreenShot();
+                        this.DispatcherCapture(shownContent);
+                        cem = contentBeforeShown;
                     }
                     logsExporter.processDeviceDump();
 

@@ -79,8 +79,8 @@ public sealed partial class MainWindow : Window
             logger.Debug("Log saving started: {path}", saveLogsDialog.FileName);
         }
 
-        // The return value is thrown away. The call only reads the topmost child.
-        _ = CurrentPanel();
+        // The panel on screen and the one before it, shown again after the screenshot below.
+        UIElement? shownPanel = CurrentPanel(), panelBeforeShown = _previousPanel;
 
         try
         {
@@ -103,12 +103,15 @@ public sealed partial class MainWindow : Window
                 logExporter.ExportLiveProcessLogs();
 
                 // Screenshots are taken only when an operation panel exists. It is made opaque and
-                // brought to the front first, so the capture shows its content.
+                // brought to the front first, so the capture shows its content; then the panel the
+                // user was on comes back.
                 if (OperationPanel is not null)
                 {
                     OperationPanel.Opacity = 1;
                     RenderTarget(OperationPanel);
                     logExporter.ExportTelemetryScreenShot();
+                    RenderTarget(shownPanel);
+                    _previousPanel = panelBeforeShown;
                 }
 
                 logExporter.ExportProcessLogsFromLogCarouselAndErrs();
