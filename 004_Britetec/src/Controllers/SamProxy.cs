@@ -546,10 +546,9 @@ namespace Britetec.Controllers
                 SupportRequestURL urlData = JsonConvert.DeserializeObject<SupportRequestURL>(json);
 
                 BitmapSource qrCode;
-                string donationUrl = "test.de";
                 QRCodeGenerator qrGenerator = new QRCodeGenerator();
                 // Erstellen eines QR-Codes aus dem Inhalt
-                QRCodeData qrCodeData = qrGenerator.CreateQrCode(string.Format("{0}{1}", urlData.url, donationUrl), QRCodeGenerator.ECCLevel.L);
+                QRCodeData qrCodeData = qrGenerator.CreateQrCode(urlData.url, QRCodeGenerator.ECCLevel.L);
                 QRCode code = new QRCode(qrCodeData);
 
                 // Generieren der Grafik (als System.Drawing.Image) aus dem QR-Code
@@ -592,7 +591,7 @@ namespace Britetec.Controllers
                 HttpResponseMessage response = await SendSupportRequestAsync(supportPanel, fileName, protocol, appName, fileContent, desc, email);
                 var json = await response.Content.ReadAsStringAsync();
                 SupportRequestURL urlData = JsonConvert.DeserializeObject<SupportRequestURL>(json);
-                System.Diagnostics.Process.Start(string.Format("{0}{1}", urlData.url, "test.de"));
+                System.Diagnostics.Process.Start(urlData.url);
                 return true;
             }
             catch (Exception exception)
