@@ -673,6 +673,11 @@ namespace Britetec
         /// </summary>
         internal void ShowPreviousEcuList(ATEcuList ecuList)
         {
+            if (ecuList == null)
+            {
+                return;
+            }
+
             AggregatedProtocolsList = ecuList.AggregatedProtocolsList;
 
             // Check if any protocol is selectable
@@ -710,11 +715,6 @@ namespace Britetec
             UpdateFilters();
             VehicleTypes.Clear();
             Brands.Clear();
-
-            if (ecuList == null)
-            {
-                return;
-            }
 
             // Brands are appended to AllBrands. Only VehicleTypes and Brands are cleared before a
             // load.

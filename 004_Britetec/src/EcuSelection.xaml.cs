@@ -612,6 +612,10 @@ namespace Britetec
         /// </summary>
         private HierarchicalListData CreateHierarchicalListData(ATEcuList ecuList)
         {
+            var dataSet = new HierarchicalListData();
+            if (ecuList == null)
+                return dataSet;
+
             aggregatedProtocols = ecuList.AggregatedProtocolsList;
 
             bool foundSelectable = false;
@@ -642,10 +646,6 @@ namespace Britetec
             }
 
             FillProtocolsFilterCapabilities();
-
-            var dataSet = new HierarchicalListData();
-            if (ecuList == null)
-                return dataSet;
 
             foreach (var brand in ecuList.Brands)
             {
