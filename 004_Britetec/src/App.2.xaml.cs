@@ -291,7 +291,7 @@ namespace Britetec
                     {
                         // A freshly created key starts with only the Language value. Every other
                         // setting falls back to its default below.
-                        regkey.SetValue("Language", "af-ZA");
+                        regkey.SetValue("Language", "en-GB");
 
                         logger.Warn("The registry keys created");
                     }
